@@ -1,0 +1,15 @@
+using Vallevan.Core.Journal;
+
+namespace Vallevan.Windows.InstallMonitor;
+
+/// <summary>
+/// Defaults give an empty journal, an empty module name and the system clock.
+/// </summary>
+public sealed record InstallMonitorOptions
+{
+    public ChangeJournal Journal { get; init; } = ChangeJournal.Empty;
+
+    public string ModuleName { get; init; } = "";
+
+    public TimeProvider Time { get; init; } = TimeProvider.System;
+}

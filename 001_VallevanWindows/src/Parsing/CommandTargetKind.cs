@@ -1,0 +1,14 @@
+namespace Vallevan.Windows.Parsing;
+
+// What kind of thing a startup command's executable is.
+public enum CommandTargetKind
+{
+    /// <summary>
+    /// Empty is the first member and therefore the default value.
+    /// </summary>
+    Empty,
+    File,
+    BareName,
+    MsiExec,
+    Interpreter,
+}

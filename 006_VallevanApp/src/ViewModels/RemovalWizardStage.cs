@@ -1,0 +1,12 @@
+using CommunityToolkit.Mvvm.Input;
+using Vallevan.App.Services;
+using Vallevan.Core.Trace;
+using Vallevan.Windows.RemovalWizard;
+using Microsoft.Win32;
+
+namespace Vallevan.App.ViewModels;
+
+/// <summary>
+/// Removal wizard stages; UninstallProblem and Review come between Working and Done.
+/// </summary>
+public enum RemovalWizardStage { Loading, Failed, Ready, Working, UninstallProblem, Review, Done }

@@ -1,0 +1,10 @@
+using Avalonia.Controls;
+
+namespace Vallevan.App.Views;
+public partial class BrowserIntegrationCard : UserControl
+{
+    /// <summary>
+    /// Loads the markup; bindings expect a BrowserIntegrationPanelViewModel as DataContext.
+    /// </summary>
+    public BrowserIntegrationCard() => InitializeComponent();
+}

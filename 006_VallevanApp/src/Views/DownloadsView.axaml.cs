@@ -1,0 +1,19 @@
+using System;
+using Avalonia.Controls;
+using Vallevan.App.ViewModels;
+
+namespace Vallevan.App.Views;
+
+public partial class DownloadsView : UserControl
+{
+    /// <summary>
+    /// Static, so one callback slot is shared by every DownloadsView instance.
+    /// </summary>
+    private static Action<object> ui;
+
+    public DownloadsView()
+    {
+        // Must run first so XAML-defined controls exist before use.
+        InitializeComponent();
+    }
+}
