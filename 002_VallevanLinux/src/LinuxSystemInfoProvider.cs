@@ -31,16 +31,16 @@ public sealed class LinuxSystemInfoProvider : ISystemInfoProvider
                 : 0d;
 
             return new SystemInfo(
-                PrettyName: osRelease.GetValueOrDefault("PRETTY_NAME")
+                OsName: osRelease.GetValueOrDefault("PRETTY_NAME")
                     ?? osRelease.GetValueOrDefault("NAME")
                     ?? "Linux",
-                Version: osRelease.GetValueOrDefault("VERSION_ID") ?? "",
-                KernelVersion: ProcFs.ReadTrimmed("/proc/sys/kernel/osrelease") ?? Environment.OSVersion.Version.ToString(),
-                MachineName: Environment.MachineName,
+                OsVersion: osRelease.GetValueOrDefault("VERSION_ID") ?? "",
+                Kernel: ProcFs.ReadTrimmed("/proc/sys/kernel/osrelease") ?? Environment.OSVersion.Version.ToString(),
+                Hostname: Environment.MachineName,
                 UserName: Environment.UserName,
                 CpuModel: cpu,
-                LogicalCores: Environment.ProcessorCount,
-                TotalRamBytes: totalBytes,
+                CpuCores: Environment.ProcessorCount,
+                TotalMemoryBytes: totalBytes,
                 Uptime: TimeSpan.FromSeconds(uptimeSeconds),
                 Volumes: Volumes(),
                 IsElevated: Environment.IsPrivilegedProcess,

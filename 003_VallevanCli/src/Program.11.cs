@@ -102,7 +102,7 @@ internal static partial class Program
                     Console.WriteLine($"     [{code}] {finding.Title,-48} {SizeFormatter.Format(finding.SizeBytes),10}{severity}{elevation}");
                     // Details are shown only for Notice severity and above; lower severities would
                     // add noise to the terminal listing.
-                    if (!string.IsNullOrEmpty(finding.Detail) && finding.Severity >= Severity.Notice)
+                    if (!string.IsNullOrEmpty(finding.Detail) && finding.Severity >= Severity.Low)
                         Console.WriteLine($"         {finding.Detail}");
                 }
                 // Count() walks the group again; the remaining number is the group size minus the

@@ -1071,7 +1071,7 @@ internal static partial class Program
                 Console.WriteLine((string)$"     [{mark}] {f.Title}{sev}");
                 // Detail is shown for updates, for findings of Matter severity or higher, and for
                 // the driver-updates summary finding.
-                if (!string.IsNullOrEmpty(f.Detail) && (drift || f.Severity >= Severity.Matter || f.Id == "driver-updates"))
+                if (!string.IsNullOrEmpty(f.Detail) && (drift || f.Severity >= Severity.Medium || f.Id == "driver-updates"))
                 {
                     Console.WriteLine("         " + f.Detail);
                 }

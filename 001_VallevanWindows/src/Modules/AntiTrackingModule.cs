@@ -63,7 +63,7 @@ public sealed class AntiTrackingModule : CareModuleBase, IRevertWatch, IReversib
     public override string Description => L.T("Reklam kimliği, Başlat ve kilit ekranı önerileri, Gezgin tanıtımları, web araması, etkinlik geçmişi, tanılama verisi ve yapay zekâ özellikleri gibi izleme ayarlarını gösterir; seçtiklerinizi kapatır, eski değerleri saklar ve \"Geri al\" ile geri yazar.");
 
     /// <summary>Ağaçtaki grubu.</summary>
-    public override ModuleCategory Category => ModuleCategory.Privacy;
+    public override ModuleCategory Category => ModuleCategory.Protection;
 
     /// <summary>Düzeltme düğmesinin metni ("Kapat").</summary>
     public override string FixVerb => L.C("eylem", "Kapat");

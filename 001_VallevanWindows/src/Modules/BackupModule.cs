@@ -38,7 +38,7 @@ public sealed class BackupModule : CareModuleBase, IReversibleModule
     public override string Description => L.T(
         "Dosya Geçmişi, OneDrive klasör yedeklemesi ve sistem korumasını denetler; sistem korumasını sorarak açabilir.");
 
-    public override ModuleCategory Category => ModuleCategory.RepairAndBackup;
+    public override ModuleCategory Category => ModuleCategory.Protection;
 
     public override string FixVerb => L.C("sistem koruması", "Aç");
 

@@ -41,7 +41,7 @@ public sealed class BrokenShortcutsModule : CareModuleBase
     public override string Description =>
         "Başlat menüsü, masaüstü ve görev çubuğunda hedefi artık olmayan kısayolları bulur. Seçtikleriniz Geri Dönüşüm Kutusu'na taşınır; takılı olmayan sürücüdeki ve ağdaki hedeflere dokunulmaz.".T();
 
-    public override ModuleCategory Category => ModuleCategory.KayitDefteri;
+    public override ModuleCategory Category => ModuleCategory.Cleanup;
     public override string FixVerb => "Geri Dönüşüm Kutusu'na taşı".T();
 
     /// <summary>
@@ -118,7 +118,7 @@ public sealed class BrokenShortcutsModule : CareModuleBase
                 ? L.T($"Hedef bulunamıyor: {c.Judgement.Target}. Kısayol Geri Dönüşüm Kutusu'na taşınır, geri alınabilir.{tip}")
                 : L.T($"{Capitalize(c.Judgement.Reason)} (hedef: {c.Judgement.Target}). Disk takılınca kısayol yine çalışır; bozuk sayılmaz, dokunulmaz."),
             Path = c.LinkPath,
-            Severity = broken ? Severity.Warning : Severity.Info,
+            Severity = broken ? Severity.Medium : Severity.Info,
 
             SelectedByDefault = broken,
 

@@ -56,7 +56,7 @@ public sealed class ContextMenuModule : CareModuleBase
         "devre dışı bırakıp geri açmanızı, bozuk girdileri silmenizi sağlar. " +
         "Windows'un kendi girdilerine dokunulmaz.");
 
-    public override ModuleCategory Category => ModuleCategory.Repair;
+    public override ModuleCategory Category => ModuleCategory.Tools;
 
     /// <summary>
     /// This module stays out of quick care, and nothing here is selected or fixed automatically.
@@ -167,7 +167,7 @@ public sealed class ContextMenuModule : CareModuleBase
             Title = e.DisplayName,
             Detail = string.Join(" · ", detailParts),
             Path = e.Location,
-            Severity = e.Broken && !e.Protected ? Severity.Warning : Severity.Hint,
+            Severity = e.Broken && !e.Protected ? Severity.Medium : Severity.Info,
             SelectedByDefault = false,
             CanFix = false,
             RequiresElevation = e.Root == RegistryRoot.LocalMachine,
@@ -207,7 +207,6 @@ public sealed class ContextMenuModule : CareModuleBase
                 actions.Add(new FindingAction(
                     ActionToggle,
                     e.Enabled ? L.T("Devre dışı bırak") : L.T("Etkinleştir"),
-                    RequiresConfirmation: false,
                     RequiresElevation: e.Root == RegistryRoot.LocalMachine));
             }
 
@@ -225,10 +224,10 @@ public sealed class ContextMenuModule : CareModuleBase
         // Reveal is offered only with a target path. RunActionAsync assumes this.
         if (!string.IsNullOrEmpty(e.TargetPath))
         {
-            actions.Add(new FindingAction(ActionReveal, L.T("Konumu aç"), RequiresConfirmation: false, RequiresElevation: false));
+            actions.Add(new FindingAction(ActionReveal, L.T("Konumu aç"), RequiresElevation: false));
         }
         actions.Add(new FindingAction(
-            ActionShowBackups, L.T("Yedekleri göster"), RequiresConfirmation: false, RequiresElevation: false));
+            ActionShowBackups, L.T("Yedekleri göster"), RequiresElevation: false));
         return actions;
     }
 
@@ -346,7 +345,7 @@ public sealed class ContextMenuModule : CareModuleBase
         // reported, even if there are several.
         var outcome = await _editor.DeleteAsync(deletions, ct).ConfigureAwait(false);
         return outcome.Success
-            ? ActionResult.Ok(L.T("Etkinleştirildi.") + " " + AppliesNote, restartRequired: true)
+            ? ActionResult.Ok(L.T("Etkinleştirildi.") + " " + AppliesNote, true)
             : ActionResult.Fail(outcome.Errors[0]);
     }
 
@@ -367,7 +366,7 @@ public sealed class ContextMenuModule : CareModuleBase
             var fail = await _editor.SetValueAsync(
                 e.Root, e.Key, DisableValue, string.Empty, RegistryValueType.String, ct).ConfigureAwait(false);
             return fail is null
-                ? ActionResult.Ok(L.T("Devre dışı bırakıldı (LegacyDisable).") + " " + AppliesNote, restartRequired: true)
+                ? ActionResult.Ok(L.T("Devre dışı bırakıldı (LegacyDisable).") + " " + AppliesNote, true)
                 : ActionResult.Fail(fail);
         }
         // Enabling removes only the LegacyDisable value. The verb key and its other values stay as
@@ -375,7 +374,7 @@ public sealed class ContextMenuModule : CareModuleBase
         var outcome = await _editor.DeleteAsync(
             new[] { new RegistryDeletion(e.Root, e.Key, "LegacyDisable") }, ct).ConfigureAwait(false);
         return outcome.Success
-            ? ActionResult.Ok(L.T("Etkinleştirildi.") + " " + AppliesNote, restartRequired: true)
+            ? ActionResult.Ok(L.T("Etkinleştirildi.") + " " + AppliesNote, true)
             : ActionResult.Fail(outcome.Errors[0]);
     }
 

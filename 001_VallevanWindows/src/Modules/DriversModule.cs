@@ -77,7 +77,7 @@ public sealed class DriversModule : CareModuleBase, IReversibleModule
     public override string Description => L.T("Windows Update'in bu bilgisayar için önerdiği sürücüleri kurulu sürümle karşılaştırır ve kurar (önce geri yükleme noktası ve şu anki sürücünün yedeği; geri alınabilir), eksik oyun ve uygulama bileşenlerini (Visual C++, DirectX) kurar; sorunlu aygıtlar, imzasız ve eski sürücüler, tüm sürücülerin yedeği. Kaynak Windows Update'tir; Vallevan'ın kendi sürücü veritabanı yoktur.");
 
     // Sürücü kurmak yeniden başlatma isteyebilir; hızlı bakıma eklenmez — elle taratın.
-    public override ModuleCategory Category => ModuleCategory.System;
+    public override ModuleCategory Category => ModuleCategory.Protection;
     public override bool IncludedInQuickCare => false;
     public override string FixVerb => L.T("Güncelle");
 

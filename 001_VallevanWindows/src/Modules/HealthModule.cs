@@ -33,7 +33,7 @@ public sealed class HealthModule : CareModuleBase
     public override string Id => "health";
     public override string Name => L.T("Sistem Sağlığı");
     public override string Description => L.T("Disk sağlığı, TRIM, sürücü iyileştirme, bileşen deposu, olay günlüğü hataları ve pil ömrü gibi göstergeleri denetler; güvenli onarımları uygular.");
-    public override ModuleCategory Category => ModuleCategory.Clean;
+    public override ModuleCategory Category => ModuleCategory.Protection;
     public override string FixVerb => L.T("Onar");
 
     /// <summary>Fiziksel diskler ve güvenilirlik sayaçları, JSON olarak.</summary>
@@ -772,7 +772,7 @@ public sealed class HealthModule : CareModuleBase
         }
         IEnumerable<string> fragments = parsed.Where(a => a.DriveLetter is not null)
             .Select(a => $"{a.DriveLetter}: {(a.FragmentedPercent is { } p ? L.Percent(p.ToString(CultureInfo.InvariantCulture)) : L.T("oran okunamadı"))}");
-        return ActionResult.Ok(L.T($"Parçalanma: {string.Join(", ", fragments)}. Yeniden tarayınca birim satırları güncellenir."), refresh: true);
+        return ActionResult.Ok(L.T($"Parçalanma: {string.Join(", ", fragments)}. Yeniden tarayınca birim satırları güncellenir."), true);
     }
 
     private static void TryWriteText(string path, string text)

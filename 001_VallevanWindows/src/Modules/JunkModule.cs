@@ -36,7 +36,7 @@ public sealed class JunkModule : CareModuleBase
     public override string Id => "junk";
     public override string Name => L.T("Gereksiz Dosyalar");
     public override string Description => L.T("Geçici dosyaları, sistem ve uygulama önbelleklerini, eski günlükleri, çökme dökümlerini ve Geri Dönüşüm Kutusu'nu temizler.");
-    public override ModuleCategory Category => ModuleCategory.Essentials;
+    public override ModuleCategory Category => ModuleCategory.Cleanup;
 
     protected override Task<IReadOnlyList<Finding>> ScanCoreAsync(
         IProgress<ScanProgress>? progress, List<string> warnings, CancellationToken ct)
@@ -72,7 +72,7 @@ public sealed class JunkModule : CareModuleBase
                             Detail = spec.Detail,
                             SizeBytes = b.Value.Bytes,
                             ItemCount = (int)Math.Min(int.MaxValue, b.Value.Count),
-                            Severity = Severity.Warning,
+                            Severity = Severity.Medium,
                             SelectedByDefault = spec.SelectedByDefault,
                             PersonalData = true,
                             Payload = new RecycleBinPayload(b.Value.Bytes, b.Value.Count),

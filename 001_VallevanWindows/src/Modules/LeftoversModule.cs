@@ -164,7 +164,7 @@ public sealed class LeftoversModule : CareModuleBase
                     Path = entry.FullName,
                     SizeBytes = size.Bytes,
                     ItemCount = Math.Max(1, size.Files),
-                    Severity = Severity.Attention,
+                    Severity = Severity.Medium,
                     SelectedByDefault = false,
                     RequiresElevation = requiresElevation,
                     CanFix = true,
@@ -208,7 +208,7 @@ public sealed class LeftoversModule : CareModuleBase
             Title = o.Name,
             Detail = L.T($"{o.Location}{extra} · kurulum yolu artık yok: {o.MissingPath}. Yüklü program listesinde karşılığı yok. Silmeden önce anahtar reg export ile yedeklenir."),
             Path = o.Location,
-            Severity = Severity.Attention,
+            Severity = Severity.Medium,
             SelectedByDefault = false,
             RequiresElevation = o.Root == RegistryRoot.LocalMachine,
             CanFix = true,
@@ -353,11 +353,11 @@ public sealed class LeftoversModule : CareModuleBase
     {
         FolderLeftover => new[]
         {
-            new FindingAction(ActionOpenFolder, L.T("Klasörü aç"), Primary: false),
+            new FindingAction(ActionOpenFolder, L.T("Klasörü aç")),
         },
         RegistryLeftover => new[]
         {
-            new FindingAction(ActionShowBackups, L.T("Yedekleri göster"), Primary: false),
+            new FindingAction(ActionShowBackups, L.T("Yedekleri göster")),
         },
         _ => Array.Empty<FindingAction>(),
     };

@@ -48,7 +48,7 @@ public sealed class PreinstalledAppsModule : CareModuleBase
         L.T("Windows'la gelen ya da kendiliğinden yüklenen, çoğu kişinin kullanmadığı uygulamalar (oyunlar, tanıtım " +
         "uygulamaları, MSN uygulamaları). Seçtiklerinizi yalnızca bu kullanıcı için kaldırır; hepsi " +
         "Microsoft Store'dan yeniden yüklenebilir.");
-    public override ModuleCategory Category => ModuleCategory.Privacy;
+    public override ModuleCategory Category => ModuleCategory.Cleanup;
 
     public override bool IncludedInQuickCare => false;
 

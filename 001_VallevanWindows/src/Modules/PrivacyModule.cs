@@ -39,7 +39,7 @@ public sealed class PrivacyModule : CareModuleBase, ICookieSource
     public override string Description => L.T(
         "Tarayıcı önbelleklerini, geçmişi ve çerezleri, Windows'un son kullanılanlar / " +
         "etkinlik / bildirim / arama / Çalıştır geçmişi ile Office son belgeler gibi izlerini temizler.");
-    public override ModuleCategory Category => ModuleCategory.Junk;
+    public override ModuleCategory Category => ModuleCategory.Cleanup;
 
     protected override Task<IReadOnlyList<Finding>> ScanCoreAsync(
         IProgress<ScanProgress>? progress, List<string> warnings, CancellationToken ct)
@@ -111,7 +111,7 @@ public sealed class PrivacyModule : CareModuleBase, ICookieSource
                 Path = group.Key,
                 ItemCount = group.Values.Count,
                 Items = group.Values.Select(v => v.Name.Length == 0 ? L.T("(varsayılan)") : v.Name).ToList(),
-                Severity = Severity.Maintenance,
+                Severity = Severity.Low,
                 SelectedByDefault = group.SelectedByDefault,
                 Payload = new RegistryValuesPayload(group.Values),
             });
@@ -189,7 +189,7 @@ public sealed class PrivacyModule : CareModuleBase, ICookieSource
             Detail = preview.Describe(keepDomains) + (running ? " " + L.T($"{g.Group} şu an açık; kapatmadan temizlenemez.") : ""),
             ItemCount = preview.DeleteCount,
             Items = preview.DeleteHosts.Take(500).ToList(),
-            Severity = Severity.Maintenance,
+            Severity = Severity.Low,
             SelectedByDefault = false,
             Payload = new CookieExceptPayload(database.Value.File, database.Value.Kind, key, g.LockingProcess!),
         };

@@ -35,7 +35,7 @@ public sealed class ProcessesModule : CareModuleBase
     public override string Name => L.T("Süreçler ve Turbo");
     public override string Description =>
         L.T("Çalışan süreçleri CPU ve bellek kullanımıyla listeler; seçtiklerinizi sonlandırır.");
-    public override ModuleCategory Category => ModuleCategory.Optimize;
+    public override ModuleCategory Category => ModuleCategory.Speedup;
     /// <summary>
     /// This is only a snapshot, so it stays out of Quick Care.
     /// </summary>
@@ -278,9 +278,9 @@ public sealed class ProcessesModule : CareModuleBase
         if (finding.Payload is not ProcessEntry e) return [];
         var list = new List<FindingAction>();
         if (!e.Protected)
-            list.Add(new FindingAction(ActionKill, L.T("Sonlandır"), Destructive: true, RequiresAdmin: false));
+            list.Add(new FindingAction(ActionKill, L.T("Sonlandır"), IsDestructive: true, RequiresElevation: false));
         if (!string.IsNullOrEmpty(e.Path))
-            list.Add(new FindingAction(ActionReveal, L.T("Konumu aç"), Destructive: false, RequiresAdmin: false));
+            list.Add(new FindingAction(ActionReveal, L.T("Konumu aç"), IsDestructive: false, RequiresElevation: false));
         return list;
     }
 
@@ -301,7 +301,7 @@ public sealed class ProcessesModule : CareModuleBase
             case ActionKill:
                 var (ok, err) = await Task.Run(() => Kill(e), ct).ConfigureAwait(false);
                 return ok
-                    ? ActionResult.Ok(L.T($"{e.Name} sonlandırıldı."), rescanRecommended: true)
+                    ? ActionResult.Ok(L.T($"{e.Name} sonlandırıldı."), true)
                     : ActionResult.Fail(err ?? L.T("Sonlandırılamadı."));
             default:
                 return ActionResult.Fail(L.T("Bu modülde böyle bir eylem yok."));

@@ -58,7 +58,7 @@ public sealed class RegistryCleanerModule : CareModuleBase, IReversibleModule
         "Kaldırılmış programlardan kalan, artık var olmayan dosyalara işaret eden kayıt " +
         "defteri girdilerini bulur. Silmeden önce yedek alınır.");
 
-    public override ModuleCategory Category => ModuleCategory.Cleaners;
+    public override ModuleCategory Category => ModuleCategory.Cleanup;
     public override string FixVerb => L.T("Onar");
 
     /// <summary>Yedeklerin durduğu klasör.</summary>
@@ -88,7 +88,7 @@ public sealed class RegistryCleanerModule : CareModuleBase, IReversibleModule
         Title = o.Title,
         Detail = o.Detail,
         Path = o.Location,
-        Severity = Severity.Warning,
+        Severity = Severity.Medium,
         // Öksüz font girdileri varsayılan olarak seçilmez.
         SelectedByDefault = o.Kind != RegistryOrphanKind.Font,
         // HKLM girdisi için reg.exe UAC'lı yolla çağrılır (RegistryEditor).
@@ -136,8 +136,8 @@ public sealed class RegistryCleanerModule : CareModuleBase, IReversibleModule
             // reaches the delete list, so nothing is removed without a .reg file to restore from.
             if (backup is null)
             {
-                outcomes.Add(new FixOutcome(finding, Success: false, BytesCleaned: 0,
-                    Detail: L.T("Yedek alınamadı (reg export başarısız); güvenlik için silinmedi.")));
+                outcomes.Add(new FixOutcome(finding, Success: false, BytesFreed: 0,
+                    Error: L.T("Yedek alınamadı (reg export başarısız); güvenlik için silinmedi.")));
                 done++;
                 continue;
             }
@@ -164,7 +164,7 @@ public sealed class RegistryCleanerModule : CareModuleBase, IReversibleModule
                     : !_registry.ValueExists(orphan.Root, orphan.Key, orphan.ValueName);
                 if (gone)
                 {
-                    outcomes.Add(new FixOutcome(finding, Success: true, BytesCleaned: 0));
+                    outcomes.Add(new FixOutcome(finding, Success: true, BytesFreed: 0));
                 }
                 else
                 {
@@ -174,7 +174,7 @@ public sealed class RegistryCleanerModule : CareModuleBase, IReversibleModule
                     var error = deletion.Errors.FirstOrDefault(e => e.Contains(orphan.Key, StringComparison.OrdinalIgnoreCase))
                         ?? deletion.Errors.FirstOrDefault()
                         ?? L.T("Silinemedi.");
-                    outcomes.Add(new FixOutcome(finding, Success: false, BytesCleaned: 0, Detail: error));
+                    outcomes.Add(new FixOutcome(finding, Success: false, BytesFreed: 0, Error: error));
                 }
             }
         }
@@ -192,8 +192,8 @@ public sealed class RegistryCleanerModule : CareModuleBase, IReversibleModule
         var result = await FixBatchAsync([finding], null, ct).ConfigureAwait(false);
         return result.Outcomes.Count > 0
             ? result.Outcomes[0]
-            : new FixOutcome(finding, Success: false, BytesCleaned: 0,
-                Detail: L.T("Bu bulgunun verisi tanınmadı."));
+            : new FixOutcome(finding, Success: false, BytesFreed: 0,
+                Error: L.T("Bu bulgunun verisi tanınmadı."));
     }
 
     /// <summary>
@@ -207,7 +207,7 @@ public sealed class RegistryCleanerModule : CareModuleBase, IReversibleModule
     // -----------------------------------------------------------------
 
     public override IReadOnlyList<FindingAction> GetActions(Finding finding) =>
-        [new FindingAction(ActionShowBackups, L.T("Yedekleri göster"), RequiresFullScan: false, Destructive: false)];
+        [new FindingAction(ActionShowBackups, L.T("Yedekleri göster"), IsDestructive: false)];
 
     public override Task<ActionResult> RunActionAsync(Finding finding, FindingAction action, CancellationToken ct)
     {

@@ -56,7 +56,7 @@ public sealed class RepairModule : CareModuleBase
     public override string Description => L.T("Windows Update, ağ, DNS, Mağaza, simge önbelleği, arama dizini, yazdırma kuyruğu ve saat gibi sık bozulan bileşenleri sıfırlar; sistem dosyası onarımı ve Windows'un tanılama araçlarına kısayollar sunar.");
 
     /// <summary>Onarım araçları tek kategoride.</summary>
-    public override ModuleCategory Category => ModuleCategory.Repair;
+    public override ModuleCategory Category => ModuleCategory.Tools;
 
     /// <summary>Onarım araçları isteğe bağlı bulgulardır, Hızlı Bakımda önerilmez.</summary>
     public override bool IncludedInQuickCare => false;
@@ -91,7 +91,7 @@ public sealed class RepairModule : CareModuleBase
         Title = t.Title,
         Detail = t.Detail,
         Path = t.Path,
-        Severity = Severity.Advisory,
+        Severity = Severity.Low,
         SelectedByDefault = false,
         CanFix = false,
         RequiresElevation = t.RequiresElevation,

@@ -19,7 +19,7 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
     public override string Id => "services";
     public override string Name => L.T("Servisler");
     public override string Description => L.T("Windows servislerini durumları ve başlatma türleriyle listeler; gereksiz olanları durdurmanızı ya da elle başlatmaya almanızı sağlar.");
-    public override ModuleCategory Category => ModuleCategory.Tuneup;
+    public override ModuleCategory Category => ModuleCategory.Speedup;
     public override bool IncludedInQuickCare => false;
     public override bool SupportsFix => false;
 
@@ -216,7 +216,7 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
         // Runs sc.exe with elevated rights and a one-minute timeout.
         var result = await _services.Privileged.RunAsync("sc.exe", args, ct, timeout: TimeSpan.FromMinutes(1)).ConfigureAwait(false);
         // Every successful change reports that a reboot may be needed.
-        return result.Success ? ActionResult.Ok(doing, requiresReboot: true)
+        return result.Success ? ActionResult.Ok(doing, true)
              : ActionResult.Fail(result.ExitCode == 1223
                  ? L.T("Yetki yükseltme iptal edildi.")
                  : L.T($"sc başarısız: {result.ErrorSummary}"));

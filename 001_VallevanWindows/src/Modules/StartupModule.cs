@@ -49,7 +49,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule, IStartupI
     public override string Id => "startup";
     public override string Name => L.T("Başlangıç Yöneticisi");
     public override string Description => L.T("Windows açılırken kendiliğinden başlayan programları listeler; devre dışı bırakıp yeniden etkinleştirmenizi sağlar.");
-    public override ModuleCategory Category => ModuleCategory.System;
+    public override ModuleCategory Category => ModuleCategory.Speedup;
     public override bool IncludedInQuickCare => false;
     public override bool SupportsFix => false;
 
@@ -244,14 +244,14 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule, IStartupI
                         try { _registry.DeleteValue(e.ApprovedRoot, e.ApprovedKey, e.Name); }
                         catch (Exception) { }
                     }
-                    return ActionResult.Ok(L.T("Başlangıç girdisi silindi."), RequiresRestart: true);
+                    return ActionResult.Ok(L.T("Başlangıç girdisi silindi."), true);
                 }
                 if (e.FilePath is null)
                 {
                     return ActionResult.Fail(L.T("Silinecek dosya yolu yok."));
                 }
                 var trashed = await _services.Trash.TryMoveToTrashAsync(e.FilePath, ct).ConfigureAwait(false);
-                return trashed ? ActionResult.Ok(L.T("Geri Dönüşüm Kutusu'na taşındı."), RequiresRestart: true)
+                return trashed ? ActionResult.Ok(L.T("Geri Dönüşüm Kutusu'na taşındı."), true)
                                : ActionResult.Fail(L.T("Dosya Geri Dönüşüm Kutusu'na taşınamadı."));
 
             case ActionReveal:

@@ -63,7 +63,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
     public override string Description => L.T(
         "Yüklü programlar, Microsoft Store uygulamaları ve tarayıcı eklentileri. Seçilenleri toplu kaldırır; istenirse kalıntı klasör, kısayol ve kayıt defteri anahtarlarını da temizler.");
 
-    public override ModuleCategory Category => ModuleCategory.AdvancedTools;
+    public override ModuleCategory Category => ModuleCategory.Tools;
 
     public override bool IncludedInQuickCare => false;
     public override string FixVerb => L.T("Seçilenleri kaldır");
@@ -101,7 +101,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
                     Title = p.Name,
                     Detail = L.T($"sürüm {p.Version} · {p.PackageFullName} · Remove-AppxPackage ile kaldırılır"),
                     Path = p.InstallLocation,
-                    Severity = Severity.Attention,
+                    Severity = Severity.Medium,
                     SelectedByDefault = false,
                     CanFix = true,
                     Payload = p
@@ -184,7 +184,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
             Detail = string.Join(" · ", extras),
             Path = p.InstallLocation ?? UninstallerDirectory(p),
             SizeBytes = p.SizeBytes,
-            Severity = Severity.Attention,
+            Severity = Severity.Medium,
             SelectedByDefault = false,
             CanFix = true,
             RequiresElevation = !p.IsPerUser,
@@ -234,7 +234,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
                     Detail = L.T($"{e.Id} · sürüm {e.Version}"),
                     Path = e.Path,
                     SizeBytes = MeasureExtension(e.Path, ct),
-                    Severity = Severity.Attention,
+                    Severity = Severity.Medium,
                     SelectedByDefault = false,
                     CanFix = false,
                     Payload = new ExtensionPayload(e, b, executable)
@@ -280,7 +280,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
             $"Remove-AppxPackage -Package '{pkg.PackageFullName.Replace("'", "''")}'", ct,
             timeout: TimeSpan.FromMinutes(5)).ConfigureAwait(false);
         return result.Success
-            ? ActionResult.Ok(L.T($"{pkg.Name} kaldırıldı."), rescanRecommended: true)
+            ? ActionResult.Ok(L.T($"{pkg.Name} kaldırıldı."), true)
             : ActionResult.Fail(L.T($"Kaldırılamadı: {result.ErrorSummary}"));
     }
 
@@ -513,7 +513,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
         // A forced removal that found no keys, folder or shortcut reports that explicitly instead
         // of returning an empty success message.
         if (force && plan.IsEmpty && plan.SkippedFolder == null)
-            return ActionResult.Ok(L.T($"{p.DisplayName} için temizlenecek kalıntı bulunamadı: Uninstall kaydı, kurulum klasörü ve kısayol yok."), rescanRecommended: true);
+            return ActionResult.Ok(L.T($"{p.DisplayName} için temizlenecek kalıntı bulunamadı: Uninstall kaydı, kurulum klasörü ve kısayol yok."), true);
 
         var done = string.Join("; ", notes);
         if (problems.Count == 0)
@@ -524,7 +524,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
         // A partial run counts as success when at least one step produced a note; only a run with
         // problems and no notes fails.
         return notes.Count > 0
-            ? ActionResult.Ok(message, rescanRecommended: true)
+            ? ActionResult.Ok(message, true)
             : ActionResult.Fail(message);
     }
 
@@ -574,25 +574,25 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
             .. LeftoverPlanner.IsUninstallerMissing(p, FileProbe.Real())
                 ? new[] { new FindingAction(ActionForceRemove, L.T("Zorla kaldır"), RequiresElevation: !p.IsPerUser) }
                 : Array.Empty<FindingAction>(),
-            .. finding.Path != null ? new[] { new FindingAction(ActionOpenFolder, L.T("Klasörü aç"), NeedsTarget: false) } : Array.Empty<FindingAction>()
+            .. finding.Path != null ? new[] { new FindingAction(ActionOpenFolder, L.T("Klasörü aç")) } : Array.Empty<FindingAction>()
         ],
         AppxPackage p =>
         [
             DeepUninstall("appx:" + p.PackageFullName),
             new FindingAction(ActionUninstall, L.C("program", "Kaldır"), RequiresElevation: false),
-            .. p.InstallLocation != null ? new[] { new FindingAction(ActionOpenFolder, L.T("Klasörü aç"), NeedsTarget: false) } : Array.Empty<FindingAction>()
+            .. p.InstallLocation != null ? new[] { new FindingAction(ActionOpenFolder, L.T("Klasörü aç")) } : Array.Empty<FindingAction>()
         ],
         ExtensionPayload e => e.Executable != null
             ? new[]
             {
-                new FindingAction(ActionOpenExtensions, L.T("Eklenti sayfasını aç"), NeedsTarget: false),
+                new FindingAction(ActionOpenExtensions, L.T("Eklenti sayfasını aç")),
                 new FindingAction(ActionDeleteExtension, L.T("Eklentiyi sil"), RequiresElevation: false),
-                new FindingAction(ActionOpenFolder, L.T("Klasörü aç"), NeedsTarget: false)
+                new FindingAction(ActionOpenFolder, L.T("Klasörü aç"))
             }
             : new[]
             {
                 new FindingAction(ActionDeleteExtension, L.T("Eklentiyi sil"), RequiresElevation: false),
-                new FindingAction(ActionOpenFolder, L.T("Klasörü aç"), NeedsTarget: false)
+                new FindingAction(ActionOpenFolder, L.T("Klasörü aç"))
             },
         _ => Array.Empty<FindingAction>()
     };
@@ -627,7 +627,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
             {
                 case ActionUninstall:
                     var (ok, message) = await UninstallAsync(p, ct).ConfigureAwait(false);
-                    return ok ? ActionResult.Ok(message, rescanRecommended: true) : ActionResult.Fail(message);
+                    return ok ? ActionResult.Ok(message, true) : ActionResult.Fail(message);
                 case ActionUninstallWithLeftovers:
                     return await RemoveWithLeftoversAsync(p, force: false, ct).ConfigureAwait(false);
                 case ActionForceRemove:
@@ -674,7 +674,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
         var browserNote = e.Extension.IsFirefox
             ? L.T("Firefox bir sonraki açılışta eklentiyi kaldırılmış sayar.")
             : L.T("Chromium tabanlı tarayıcılar mağazadan kurulmuş bir eklentiyi bir sonraki açılışta bozuk sayıp onarmayı önerebilir ya da yeniden indirebilir; kesin kaldırma için tarayıcının eklenti sayfasını kullanın.");
-        return ActionResult.Ok(L.T($"{e.Extension.Name} Geri Dönüşüm Kutusu'na taşındı. {browserNote}"), rescanRecommended: true);
+        return ActionResult.Ok(L.T($"{e.Extension.Name} Geri Dönüşüm Kutusu'na taşındı. {browserNote}"), true);
     }
 
     public UndoInfo? DescribeUndo(AppliedChange change) => null;

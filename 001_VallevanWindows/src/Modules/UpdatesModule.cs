@@ -45,7 +45,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
     public override string Name => L.T("Yazılım Güncelleyici");
     public override string Description =>
         L.T("winget ile güncellenebilir programları bulur ve Windows Update durumunu gösterir.");
-    public override ModuleCategory Category => ModuleCategory.Software;
+    public override ModuleCategory Category => ModuleCategory.Protection;
     public override string? FixVerb => L.T("Güncelle");
 
     // Only a sane per-command timeout: winget's upgrade-listing runs for a while, so no short overall cap.
@@ -195,7 +195,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
         Title = L.T($"winget eski (v{version})"),
         Detail = L.T($"Bu winget sürümü eski; en az v{UpdateRules.MinimumWinget} gerekir. Sabitleme ve bazı " +
                      "güncellemeler çalışmayabilir. Microsoft Store'daki 'Uygulama Yükleyici' güncellenince winget de güncellenir."),
-        Severity = Severity.Warning,
+        Severity = Severity.Medium,
         CanFix = false,
         SelectedByDefault = false,
         ManualSteps = L.T("Microsoft Store'da 'Uygulama Yükleyici'yi (App Installer) güncelleyin."),
@@ -299,7 +299,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
             case WingetPackage pkg when !pkg.IdLooksTruncated && Vallevan.Core.Migration.PackageNames.IsValidWingetId(pkg.Id):
                 return PackageActions(pkg);
             case WingetPin:
-                return new[] { new FindingAction(ActionUnpin, L.T("Sabitlemeyi kaldır"), Destructive: true) };
+                return new[] { new FindingAction(ActionUnpin, L.T("Sabitlemeyi kaldır"), IsDestructive: true) };
             default:
                 return Array.Empty<FindingAction>();
         }
@@ -338,14 +338,14 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
                 var r = await RunWingetAsync(WingetCommands.PinAddArgs(target.Id, target.Version,
                     NullIfEmpty(target.Source), blocking: false), ct).ConfigureAwait(false);
                 return r.Success
-                    ? ActionResult.Ok(L.T($"{target.Name} {target.Version} sürümünde kalacak; winget daha yenisine yükseltmez."), changed: true)
+                    ? ActionResult.Ok(L.T($"{target.Name} {target.Version} sürümünde kalacak; winget daha yenisine yükseltmez."), true)
                     : ActionResult.Fail($"winget pin add {r.ExitCode}: {r.ErrorSummary}");
             }
             case ActionUnpin when finding.Payload is WingetPin pin:
             {
                 var r = await RunWingetAsync(WingetCommands.PinRemoveArgs(pin.Id, NullIfEmpty(pin.Source)), ct).ConfigureAwait(false);
                 return r.Success
-                    ? ActionResult.Ok(L.T($"{pin.Id} sabitlemesi kaldırıldı."), changed: true)
+                    ? ActionResult.Ok(L.T($"{pin.Id} sabitlemesi kaldırıldı."), true)
                     : ActionResult.Fail($"winget pin remove {r.ExitCode}: {r.ErrorSummary}");
             }
             case ActionSkipVersion when finding.Payload is WingetPackage target:
@@ -354,14 +354,14 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
                 // write failures this way rather than throwing.
                 var problem = _skips.Skip(target.Id, target.Available, DateTimeOffset.Now);
                 return problem is null
-                    ? ActionResult.Ok(L.T($"{target.Name} {target.Available} atlanacak; daha yeni bir sürüm çıkınca yeniden önerilir."), changed: true)
+                    ? ActionResult.Ok(L.T($"{target.Name} {target.Available} atlanacak; daha yeni bir sürüm çıkınca yeniden önerilir."), true)
                     : ActionResult.Fail(L.T($"Atlama listesi yazılamadı: {problem}"));
             }
             case ActionUnskip when finding.Payload is WingetPackage target:
             {
                 var problem = _skips.Unskip(target.Id);
                 return problem is null
-                    ? ActionResult.Ok(L.T($"{target.Name} {target.Available} yeniden güncellenebilir."), changed: true)
+                    ? ActionResult.Ok(L.T($"{target.Name} {target.Available} yeniden güncellenebilir."), true)
                     : ActionResult.Fail(L.T($"Atlama listesi yazılamadı: {problem}"));
             }
             default:

@@ -88,7 +88,7 @@ public static class WindowsBackupRules
                 Detail = L.T(
                     $"{p.SystemDrive} sürücüsünde geri yükleme noktası oluşturulamıyor; bir sürücü ya da güncelleme sorun çıkarırsa sistemi önceki bir ana döndüremezsiniz. Açmak, geri yükleme noktaları için sürücüde disk alanının küçük bir bölümünü (genelde %3–10) ayırır."),
                 ManualSteps = L.T("Başlat'ta \"Geri yükleme noktası oluştur\"u açın, sistem sürücüsünü seçip Yapılandır › \"Sistem korumasını aç\"ı işaretleyin."),
-                Severity = Severity.Advisory,
+                Severity = Severity.Low,
                 CanFix = true,
                 SelectedByDefault = false,
                 SafeToAutoApply = false,
@@ -108,7 +108,7 @@ public static class WindowsBackupRules
                 Title = L.T("Yedek bulunamadı"),
                 Detail = L.T("Dosya Geçmişi kapalı, OneDrive klasör yedeklemesi (Windows Yedekleme) görünmüyor ve sistem koruması kapalı. Bir disk arızasında ya da istenmeyen bir değişiklikten sonra dosyalarınızı geri getirmenin en sağlam yolu bir yedektir."),
                 ManualSteps = L.T("Ayarlar › Hesaplar › Windows Yedekleme'den klasörlerinizi yedeklemeyi açın ya da Denetim Masası › Dosya Geçmişi'nden harici bir diske yedekleyin."),
-                Severity = Severity.Advisory,
+                Severity = Severity.Low,
                 CanFix = false,
                 SelectedByDefault = false,
             });

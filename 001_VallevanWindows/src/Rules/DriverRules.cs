@@ -150,7 +150,7 @@ public static class DriverRules
 		{
 			yield return new DriverCheck("devices", GroupDevices, L.T("Sorunlu aygıtlar"),
 				L.T("Aygıt durumu okunamadı (Get-PnpDevice)."),
-				Severity.Ok, false, DriverFix.None, [manager]);
+				Severity.Info, false, DriverFix.None, [manager]);
 			yield break;
 		}
 		// An empty list is a real pass; only this case reports success.
@@ -158,7 +158,7 @@ public static class DriverRules
 		{
 			yield return new DriverCheck("devices", GroupDevices, L.T("Sorunlu aygıtlar"),
 				L.T("Bağlı tüm aygıtlar sorunsuz çalışıyor."),
-				Severity.Ok, true, DriverFix.None, [device, manager]);
+				Severity.Info, true, DriverFix.None, [device, manager]);
 			yield break;
 		}
 		int index = 0;
@@ -179,7 +179,7 @@ public static class DriverRules
 					+ $"'Aygıtları yeniden tara' (pnputil /scan-devices) donanım değişikliklerini "
 					+ $"taratır; düzelmezse Aygıt Yöneticisi'nden sürücüyü güncelleyin ya da "
 					+ $"üreticinin sitesinden kurun. {NoDatabaseNote}"),
-					Severity.Critical, false, DriverFix.None, [device, manager],
+					Severity.High, false, DriverFix.None, [device, manager],
 					actionNote: ProblemDeviceSteps);
 			}
 			else
@@ -187,7 +187,7 @@ public static class DriverRules
 				yield return new DriverCheck(id, GroupDevices, d.DisplayName,
 					L.T($"Durum: {d.Status}{cls}{inst}. Windows aygıtın durumunu belirleyemiyor; "
 					+ $"çoğu zaman zararsızdır."),
-					Severity.Ok, false, DriverFix.None, [device, manager]);
+					Severity.Info, false, DriverFix.None, [device, manager]);
 			}
 		}
 		// The overflow row escalates to Warning only if a hidden device is in error. For example,
@@ -198,7 +198,7 @@ public static class DriverRules
 			bool any = more.Any(c => c.IsError);
 			yield return new DriverCheck("devices-more", GroupDevices, L.T("Diğer sorunlu aygıtlar"),
 				L.T($"{more.Count} aygıt daha listelenmedi; tam liste Aygıt Yöneticisi'nde."),
-				any ? Severity.Warning : Severity.Ok, false, DriverFix.None, [manager],
+				any ? Severity.Medium : Severity.Info, false, DriverFix.None, [manager],
 				actionNote: any ? L.T("Aygıt Yöneticisi'ni açıp sarı ünlemli aygıtların sürücüsünü güncelleştirin.") : null);
 		}
 	}
@@ -214,7 +214,7 @@ public static class DriverRules
 		{
 			return new DriverCheck("unsigned-drivers", GroupDrivers, title,
 				L.T("Sürücü imza durumu okunamadı (Win32_PnPSignedDriver)."),
-				Severity.Ok, false, DriverFix.None, [manager]);
+				Severity.Info, false, DriverFix.None, [manager]);
 		}
 		// Uses an explicit "== false", so a driver with unknown signing status is not counted as
 		// unsigned.
@@ -223,7 +223,7 @@ public static class DriverRules
 		{
 			return new DriverCheck("unsigned-drivers", GroupDrivers, title,
 				L.T("Yüklü sürücülerin tümü imzalı."),
-				Severity.Ok, true, DriverFix.None, [manager]);
+				Severity.Info, true, DriverFix.None, [manager]);
 		}
 		IEnumerable<string> shown = unsigned.Take(MaxUnsignedDriversListed).Select(x =>
 		{
@@ -251,7 +251,7 @@ public static class DriverRules
 			L.T($"{unsigned.Count} imzasız sürücü: {string.Join("; ", shown)}{more}. "
 			+ $"İmzasız sürücü Microsoft tarafından doğrulanmamıştır; kararlılık ve güvenlik riski "
 			+ $"taşıyabilir. Üreticinin güncel imzalı sürümünü ya da Windows Update'i tercih edin. {NoDatabaseNote}"),
-			Severity.Warning, false, DriverFix.None, [manager],
+			Severity.Medium, false, DriverFix.None, [manager],
 			actionNote: L.T("Bu aygıtların sürücüsünü üreticinin sitesinden ya da Windows Update'ten imzalı sürümle güncelleştirin."),
 			acknowledgeDays: UnsignedDriversAcknowledgeDays, acknowledgeAlways: true);
 	}
@@ -266,7 +266,7 @@ public static class DriverRules
 		{
 			return new DriverCheck("old-drivers", GroupDrivers, title,
 				L.T("Sürücü tarihleri okunamadı (Win32_PnPSignedDriver)."),
-				Severity.Ok, false, DriverFix.None, [manager]);
+				Severity.Info, false, DriverFix.None, [manager]);
 		}
 		IReadOnlyList<PnpDriver> old = OldThirdPartyDrivers(p.Drivers, p.Now);
 		if (old.Count == 0)
@@ -274,7 +274,7 @@ public static class DriverRules
 			return new DriverCheck("old-drivers", GroupDrivers, title,
 				L.T($"Üçüncü taraf sürücülerin tümü son {OldDriverYears} yıl içinde tarihlenmiş "
 				+ $"(Windows'un yerleşik sürücüleri sayılmaz; tarihleri kasıtlı olarak eskidir)."),
-				Severity.Ok, true, DriverFix.None, [manager]);
+				Severity.Info, true, DriverFix.None, [manager]);
 		}
 		List<string> shown = old.Take(MaxOldDriversListed).Select(d =>
 		{
@@ -299,7 +299,7 @@ public static class DriverRules
 			L.T($"{old.Count} üçüncü taraf sürücünün tarihi {OldDriverYears} yıldan eski (Windows'un "
 			+ $"yerleşik sürücüleri sayılmaz). Eski tarih tek başına sorun değildir: donanım sorunsuz "
 			+ $"çalışıyorsa değiştirmek gerekmez. {NoDatabaseNote}{more}"),
-			Severity.Ok, false, DriverFix.None, [optional, manager], affected: shown);
+			Severity.Info, false, DriverFix.None, [optional, manager], affected: shown);
 	}
 
 	private static DriverCheck DriverUpdates()
@@ -311,7 +311,7 @@ public static class DriverRules
 			+ $"Update'in etkileşimli taramasını başlatır (UsoClient StartInteractiveScan); sonuç "
 			+ $"Ayarlar penceresinde görünür. {NoDatabaseNote} "
 			+ $"Sorunsuz çalışan bir sürücüyü sırf yeni sürümü var diye değiştirmek gerekmez."),
-			Severity.Ok, true, DriverFix.None, [
+			Severity.Info, true, DriverFix.None, [
 				new DriverAction("optional-updates", L.T("İsteğe bağlı güncellemeleri aç"), OptionalUpdatesTarget),
 				new DriverAction(ActionScanUpdates, L.T("Şimdi ara"), RequiresAdmin: true),
 			]);
@@ -350,6 +350,6 @@ public static class DriverRules
 			+ $"kopyalanır; Windows'u yeniden kurduktan sonra Aygıt Yöneticisi › Sürücüyü güncelle "
 			+ $"› Bilgisayarımda ara ile bu klasör gösterilir. Yönetici yetkisi ister, birkaç yüz MB "
 			+ $"tutabilir ve birkaç dakika sürebilir. {NoDatabaseNote}{existing}"),
-			Severity.Ok, true, DriverFix.ExportAll, actions, affectedDetail: p.BackupRoot);
+			Severity.Info, true, DriverFix.ExportAll, actions, affectedDetail: p.BackupRoot);
 	}
 }

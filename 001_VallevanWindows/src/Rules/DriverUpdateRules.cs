@@ -238,8 +238,8 @@ public static class DriverUpdateRules
         // Severity rises only for recommended offers: a missing driver or a device that reports a
         // problem is a Warning, and any other recommended update is a Caution.
         var severity = !recommended ? Severity.Info
-                       : p.Comparison == DriverComparison.NewInstall || offer.DeviceProblem != 0 ? Severity.Warning
-                       : Severity.Caution;
+                       : p.Comparison == DriverComparison.NewInstall || offer.DeviceProblem != 0 ? Severity.Medium
+                       : Severity.Medium;
         var kind = offer.IsOptional ? L.T("İsteğe bağlı güncelleme") : L.T("Windows Update'in önerdiği güncelleme");
         var download = offer.DownloadBytes > 0 ? L.T($"{SizeFormatter.Format(offer.DownloadBytes)} indirme") + " · " : "";
 

@@ -104,7 +104,7 @@ public static class HealthRules
                 : L.T("Parçalanma çözümlemesi yönetici yetkisi ister; 'Çözümle' eylemi yetki isteyip sonucu kaydeder, bir sonraki taramada birim birim görünür. Windows'un zamanlanmış görevi açıksa bu zaten haftalık yapılır.");
             yield return new HealthCheck(
                 "defrag", GroupStorage, L.T("Sürücü iyileştirme"), note,
-                Severity.None, false, HealthFix.None, 0, Actions: actions, IsObserved: true);
+                Severity.Info, false, HealthFix.None, 0, Actions: actions, IsObserved: true);
             yield break;
         }
         // Letters are merged in order, fixed volumes first and then any extra letters reported
@@ -127,7 +127,7 @@ public static class HealthRules
         {
             yield return new HealthCheck(
                 "defrag", GroupStorage, L.T("Sürücü iyileştirme"), L.T("Çözümlenecek sabit birim bulunamadı."),
-                Severity.None, false, HealthFix.None, 0, Actions: actions, IsObserved: true);
+                Severity.Info, false, HealthFix.None, 0, Actions: actions, IsObserved: true);
             yield break;
         }
         // This suffix is shared by every per-volume row. It is empty when no analysis timestamp
@@ -161,7 +161,7 @@ public static class HealthRules
                 yield return new HealthCheck(
                     subject, GroupStorage, title,
                     L.T($"{media} · çözümleme sonucu yok (defrag {letter}: /A yanıt vermedi ya da birim atlandı).{analyzed}"),
-                    Severity.None, false, HealthFix.None, 0,
+                    Severity.Info, false, HealthFix.None, 0,
                     null, actions, true, letter);
                 continue;
             }
@@ -174,7 +174,7 @@ public static class HealthRules
                 yield return new HealthCheck(
                     subject, GroupStorage, title,
                     L.T($"SSD: TRIM ile iyileştirilir. {Capitalize(pctPhrase)}; SSD'de parçalanma hız kaybı yaratmaz ve birleştirme aşındırır. Windows haftalık görevle yeniden kırpma (retrim) yapar; onarım 'defrag {letter}: /O' ile aynı işlemi şimdi yapar, gerekli değildir.{analyzed}"),
-                    Severity.None, true, HealthFix.OptimizeVolume, 0,
+                    Severity.Info, true, HealthFix.OptimizeVolume, 0,
                     null, [optimizeAction], false, letter);
                 continue;
             }
@@ -199,7 +199,7 @@ public static class HealthRules
             yield return new HealthCheck(
                 subject, GroupStorage, title,
                 L.T($"{Capitalize(pctPhrase)} ({media}); birleştirme gerekmiyor.{hint}{analyzed}"),
-                Severity.None, true, HealthFix.None, 0,
+                Severity.Info, true, HealthFix.None, 0,
                 null, [optimizeAction], true, letter);
         }
     }
@@ -221,7 +221,7 @@ public static class HealthRules
             return new HealthCheck(
                 "defrag-schedule", GroupStorage, title,
                 L.T("Görev okunamadı (schtasks ScheduledDefrag). Durum Sürücüleri İyileştir penceresinde görünür."),
-                Severity.None, false, HealthFix.None, 0, Actions: [optimizeAction], IsObserved: true);
+                Severity.Info, false, HealthFix.None, 0, Actions: [optimizeAction], IsObserved: true);
         }
         if (!sched.Enabled)
         {
@@ -244,7 +244,7 @@ public static class HealthRules
         return new HealthCheck(
             "defrag-schedule", GroupStorage, title,
             L.T($"Haftalık iyileştirme zamanlanmış: Windows sürücüleri {cadence} kendisi iyileştiriyor (HDD'de birleştirme, SSD'de retrim).{nextPhrase}"),
-            Severity.None, true, HealthFix.None, 0,
+            Severity.Info, true, HealthFix.None, 0,
             Actions: [optimizeAction], IsObserved: true);
     }
 
@@ -257,14 +257,14 @@ public static class HealthRules
             yield return new HealthCheck(
                 "disks", GroupStorage, L.T("Disk sağlığı"),
                 L.T("Okunamadı (Get-PhysicalDisk yanıt vermedi). Sanal makinelerde ve bazı denetleyicilerde bu bilgi olmayabilir."),
-                Severity.None, false, HealthFix.None, 0, IsObserved: true);
+                Severity.Info, false, HealthFix.None, 0, IsObserved: true);
             yield break;
         }
         if (p.Disks.Count == 0)
         {
             yield return new HealthCheck(
                 "disks", GroupStorage, L.T("Disk sağlığı"), L.T("Fiziksel disk listelenmedi."),
-                Severity.None, false, HealthFix.None, 0, IsObserved: true);
+                Severity.Info, false, HealthFix.None, 0, IsObserved: true);
             yield break;
         }
         var index = 0;
@@ -287,7 +287,7 @@ public static class HealthRules
             // SMART findings override the row only when Windows itself reports healthy or unknown.
             // A disk that Windows already reports as unhealthy always goes to the High branch
             // further down.
-            if ((disk.IsHealthy || disk.IsUnknownHealth) && smart is { Severity: > Severity.None })
+            if ((disk.IsHealthy || disk.IsUnknownHealth) && smart is { Severity: > Severity.Info })
             {
                 var state = disk.IsHealthy ? L.T("sağlıklı") : L.T("sağlık durumu bilinmiyor");
                 // The note is shown only when the SMART evaluation found counters that rose
@@ -307,7 +307,7 @@ public static class HealthRules
                 yield return new HealthCheck(
                     subject, GroupStorage, disk.FriendlyName,
                     L.T($"{summary} · sağlıklı{extras}"),
-                    Severity.None, true, HealthFix.None, 0,
+                    Severity.Info, true, HealthFix.None, 0,
                     Actions: null, IsObserved: true);
             }
             else if (disk.IsUnknownHealth)
@@ -315,7 +315,7 @@ public static class HealthRules
                 yield return new HealthCheck(
                     subject, GroupStorage, disk.FriendlyName,
                     L.T($"{summary} · sağlık durumu bilinmiyor{extras}"),
-                    Severity.None, false, HealthFix.None, 0,
+                    Severity.Info, false, HealthFix.None, 0,
                     Actions: null, IsObserved: true);
             }
             else
@@ -369,14 +369,14 @@ public static class HealthRules
             return new HealthCheck(
                 "trim", GroupStorage, "TRIM (SSD)",
                 L.T("Durum okunamadı (fsutil behavior query DisableDeleteNotify)."),
-                Severity.None, false, HealthFix.None, 0, IsObserved: true);
+                Severity.Info, false, HealthFix.None, 0, IsObserved: true);
         }
         if (!p.TrimDisabled.Value)
         {
             return new HealthCheck(
                 "trim", GroupStorage, "TRIM (SSD)",
                 L.T("Açık: SSD silinen blokları öğrenir; yazma hızı ve ömür korunur."),
-                Severity.None, true, HealthFix.None, 0, IsObserved: true);
+                Severity.Info, true, HealthFix.None, 0, IsObserved: true);
         }
         if (ssdPresent)
         {
@@ -390,7 +390,7 @@ public static class HealthRules
         return new HealthCheck(
             "trim", GroupStorage, "TRIM (SSD)",
             L.T("Kapalı, ancak bu makinede SSD görünmüyor; sabit disklerde etkisi yoktur. İsterseniz onarımla açabilirsiniz."),
-            Severity.None, false, HealthFix.EnableTrim, 0, IsObserved: false);
+            Severity.Info, false, HealthFix.EnableTrim, 0, IsObserved: false);
     }
 
     private static HealthCheck ComponentStore(HealthProbe p)
@@ -408,7 +408,7 @@ public static class HealthRules
                 : L.T("Çözümleme yönetici yetkisi ister; 'Çözümle' eylemi yetki isteyip sonucu kaydeder, bir sonraki taramada boyut ve öneri görünür. Temizlik (StartComponentCleanup) her durumda güvenlidir: eski güncelleme bileşenlerini kaldırır; sonrasında o güncellemeler geri alınamaz.");
             return new HealthCheck(
                 "winsxs", GroupStorage, title,
-                note, Severity.None, false, HealthFix.ComponentCleanup, 0,
+                note, Severity.Info, false, HealthFix.ComponentCleanup, 0,
                 Actions: deferredAnalyze, IsObserved: false);
         }
         var size = store.ActualSizeBytes is { } s ? L.T($"Depo {SizeFormatter.Format(s)}") : L.T("Depo boyutu okunamadı");
@@ -441,13 +441,13 @@ public static class HealthRules
             return new HealthCheck(
                 "winsxs", GroupStorage, title,
                 L.T($"{size}{detail}; DISM temizlik önermiyor.{clAt}{analyzed}"),
-                Severity.None, true, HealthFix.None, 0,
+                Severity.Info, true, HealthFix.None, 0,
                 null, deferredAnalyze, true, store);
         }
         return new HealthCheck(
             "winsxs", GroupStorage, title,
             L.T($"{size}{detail}; öneri satırı okunamadı. Temizlik yine de güvenle çalıştırılabilir.{analyzed}"),
-            Severity.None, false, HealthFix.ComponentCleanup, 0,
+            Severity.Info, false, HealthFix.ComponentCleanup, 0,
             null, deferredAnalyze, false, store);
     }
 
@@ -458,7 +458,7 @@ public static class HealthRules
         return new HealthCheck(
             "hiberfil", GroupStorage, L.T("Hazırda bekletme dosyası (hiberfil.sys)"),
             L.T($"{SizeFormatter.Format(bytes)} yer kaplıyor. Hazırda bekletme ve hızlı başlatma bu dosyayı kullanır. Kapatmak (powercfg /h off) alanı boşaltır ama hazırda bekletme ve hızlı başlatma devre dışı kalır; dizüstünde genellikle açık kalması daha iyidir. İsteğe bağlıdır, varsayılan olarak işaretli değildir."),
-            Severity.None, true, HealthFix.HibernateOff, bytes,
+            Severity.Info, true, HealthFix.HibernateOff, bytes,
             Target: p.HiberfilPath, IsObserved: false);
     }
 
@@ -473,18 +473,18 @@ public static class HealthRules
             return new HealthCheck(
                 "storage-sense", GroupStorage, title,
                 L.T("Kapalı. Açarsanız Windows geçici dosyaları ve Geri Dönüşüm Kutusu'nu düzenli olarak kendisi temizler; Vallevan'la birlikte kullanılabilir."),
-                Severity.None, false, HealthFix.None, 0, Actions: [openAction], IsObserved: true);
+                Severity.Info, false, HealthFix.None, 0, Actions: [openAction], IsObserved: true);
         }
         return new HealthCheck(
             "storage-sense", GroupStorage, title,
             L.T("Açık: Windows geçici dosyaları ve Geri Dönüşüm Kutusu'nu belirli aralıklarla kendisi temizliyor."),
-            Severity.None, true, HealthFix.None, 0, Actions: [openAction], IsObserved: true);
+            Severity.Info, true, HealthFix.None, 0, Actions: [openAction], IsObserved: true);
     }
 
     private static HealthCheck SystemFiles() => new(
         ActionSfc, GroupSystem, L.T("Sistem dosyası denetimi"),
         L.T("Tarama sırasında çalıştırılmaz (uzun sürer). Açıklanamayan hatalar yaşıyorsanız 'sfc /scannow' korunan sistem dosyalarını denetleyip onarır; başarısız olursa 'DISM /RestoreHealth' bileşen deposunu Windows Update'ten onarır. İkisi de yönetici yetkisi ister ve 5–20 dakika sürebilir; sonuç burada özetlenir."),
-        Severity.None, true, HealthFix.None, 0,
+        Severity.Info, true, HealthFix.None, 0,
         Actions: [new HealthAction(ActionSfc, L.T("sfc /scannow çalıştır"), null, ProvidesResult: true), new HealthAction(ActionDismRestore, L.T("DISM /RestoreHealth çalıştır"), null, ProvidesResult: true)], IsObserved: true);
 
     private static HealthCheck EventLog(HealthProbe p)
@@ -496,14 +496,14 @@ public static class HealthRules
             return new HealthCheck(
                 "events", GroupSystem, title,
                 L.T("Sistem günlüğü okunamadı (wevtutil)."),
-                Severity.None, false, HealthFix.None, 0, Actions: [openAction], IsObserved: true);
+                Severity.Info, false, HealthFix.None, 0, Actions: [openAction], IsObserved: true);
         }
         if (summary.Count == 0)
         {
             return new HealthCheck(
                 "events", GroupSystem, title,
                 L.T("Sistem günlüğünde hata ya da kritik düzeyde olay yok."),
-                Severity.None, true, HealthFix.None, 0, Actions: [openAction], IsObserved: true);
+                Severity.Info, true, HealthFix.None, 0, Actions: [openAction], IsObserved: true);
         }
         // When the reader stopped at a limit, the count is shown as "at least N". Invariant
         // formatting avoids culture-specific digit grouping.
@@ -514,7 +514,7 @@ public static class HealthRules
         return new HealthCheck(
             "events", GroupSystem, title,
             L.T($"Sistem günlüğünde {count} hata/kritik olay.{providersPhrase} Her hata bir sorun değildir (ör. geç başlayan bir servis); tekrarlayanlar için Olay Görüntüleyici'ye bakın."),
-            Severity.None, false, HealthFix.None, 0, IsObserved: true,
+            Severity.Info, false, HealthFix.None, 0, IsObserved: true,
             Actions: [openAction]);
     }
 
@@ -534,13 +534,13 @@ public static class HealthRules
         return new HealthCheck(
             "uptime", GroupSystem, title,
             L.T($"Son başlangıçtan bu yana {TimeFormatter.Duration(p.Uptime)}."),
-            Severity.None, true, HealthFix.None, 0, IsObserved: true);
+            Severity.Info, true, HealthFix.None, 0, IsObserved: true);
     }
 
     private static HealthCheck MemoryDiagnostic() => new(
         "memory", GroupSystem, L.T("Bellek tanılama"),
         L.T("Rastgele mavi ekran ya da çökmeler yaşıyorsanız Windows Bellek Tanılama aracı bir sonraki yeniden başlatmada RAM'i sınar (birkaç dakika sürer; bilgisayar bu sırada kullanılamaz)."),
-        Severity.None, true, HealthFix.None, 0, IsObserved: true,
+        Severity.Info, true, HealthFix.None, 0, IsObserved: true,
         Actions: [new HealthAction("memory-diagnostic", L.T("Bellek tanılamayı başlat"), "mdsched.exe")]);
 
     private static IEnumerable<HealthCheck> Batteries(HealthProbe p)
@@ -563,7 +563,7 @@ public static class HealthRules
                 yield return new HealthCheck(
                     subject, GroupBattery, title,
                     L.T("Kapasite bilgisi okunamadı (tasarım kapasitesi 0)."),
-                    Severity.None, false, HealthFix.None, 0, IsObserved: true);
+                    Severity.Info, false, HealthFix.None, 0, IsObserved: true);
                 continue;
             }
             // Thresholds are applied to the rounded value. Math.Round rounds halves to even by
@@ -597,7 +597,7 @@ public static class HealthRules
                 yield return new HealthCheck(
                     subject, GroupBattery, title,
                     L.T($"%{pctInt}: {facts}. Normal yıpranma."),
-                    Severity.None, true, HealthFix.None, 0, IsObserved: true);
+                    Severity.Info, true, HealthFix.None, 0, IsObserved: true);
             }
         }
     }
@@ -619,7 +619,7 @@ public static class HealthRules
             return new HealthCheck(
                 "bluescreens", GroupSystem, title,
                 L.T("Son 30 günde mavi ekran (hata denetimi) kaydı yok."),
-                Severity.None, true, HealthFix.None, 0,
+                Severity.Info, true, HealthFix.None, 0,
                 Actions: [openAction], IsObserved: true);
         }
         // Records are grouped by the code name, or by the raw code text when there is no name, and
@@ -643,7 +643,7 @@ public static class HealthRules
             return new HealthCheck(
                 "bluescreens", GroupSystem, title,
                 countFmt + culpritPhrase + " " + L.T("Tek bir çökme rastlantı olabilir; tekrarlarsa bu satır uyarıya döner.") + detailsPhrase,
-                Severity.None, false, HealthFix.None, 0, IsObserved: true,
+                Severity.Info, false, HealthFix.None, 0, IsObserved: true,
                 Actions: [memoryAction, openAction]);
         }
         var culpritList = string.Join(" " + L.T("ve") + " ", components);

@@ -185,7 +185,7 @@ public static class RuntimeComponentRules
             {
                 checks.Add(new DriverCheck(key, Group, L.T($"{c.Name}: kurulu"),
                     version is null ? L.T("Gereken dosyalar sistem klasörlerinde.") : L.T($"Sürüm {version}."),
-                    Severity.Clean, true, DriverFix.None, null, null, null, false, null));
+                    Severity.Info, true, DriverFix.None, null, null, null, false, null));
                 continue;
             }
 
@@ -208,7 +208,7 @@ public static class RuntimeComponentRules
             {
                 checks.Add(new DriverCheck(key, Group, title,
                     L.T($"{reason} winget bulunamadığı için Vallevan kuramıyor; Microsoft'un sayfasından indirip kurun."),
-                    Severity.Attention, false, DriverFix.None, [download], null, null, false, L.T($"{c.Name} paketini Microsoft'un indirme sayfasından kurun.")));
+                    Severity.Medium, false, DriverFix.None, [download], null, null, false, L.T($"{c.Name} paketini Microsoft'un indirme sayfasından kurun.")));
                 continue;
             }
 
@@ -218,7 +218,7 @@ public static class RuntimeComponentRules
             // install path with both the install and download actions.
             checks.Add(new DriverCheck(key, Group, title,
                 L.T($"{reason} Vallevan winget ile Microsoft'un kendi paketini kurar ({c.WingetId}); paket lisansı kurulumda kabul edilir."),
-                Severity.Attention, false, DriverFix.InstallRuntime, [install, download],
+                Severity.Medium, false, DriverFix.InstallRuntime, [install, download],
                 null, null, true, null)
             { Runtime = c, AutoApply = true });
         }

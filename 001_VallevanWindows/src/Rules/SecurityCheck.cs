@@ -43,7 +43,7 @@ public sealed record SecurityCheck(
     {
         Id = Id,
         ModuleId = moduleId,
-        Group = Passed ? L.T("Sorunsuz") : Severity >= Severity.Warning ? L.T("Dikkat gerektirenler") : L.T("Bilgi"),
+        Group = Passed ? L.T("Sorunsuz") : Severity >= Severity.Medium ? L.T("Dikkat gerektirenler") : L.T("Bilgi"),
         Title = Title,
         Detail = RestartNeeded && !Passed
             ? Detail + " " + L.T("Onarımdan sonra yeniden başlatma gerekir.")

@@ -130,7 +130,7 @@ public static class SecurityRules
             return new(
                 "defender", "Microsoft Defender",
                 L.T("Durum okunamadı (Get-MpComputerStatus yanıt vermedi). Başka bir antivirüs kullanıyor olabilirsiniz; Windows Güvenliği'nden denetleyin."),
-                Severity.Notice, false, SecurityFix.None, DefenderTarget);
+                Severity.Low, false, SecurityFix.None, DefenderTarget);
 
         // Another antivirus is only reported when Defender is passive. If Defender runs with
         // real-time protection on, OtherAntivirus is ignored here.
@@ -140,7 +140,7 @@ public static class SecurityRules
             if (p.OtherAntivirus is { Count: > 0 })
                 return new("defender", "Microsoft Defender",
                     L.T($"Defender pasif; koruma {string.Join(", ", p.OtherAntivirus)} tarafından sağlanıyor (Windows Güvenlik Merkezi'ne kayıtlı ve etkin). İki antivirüsün aynı anda çalışmaması normaldir."),
-                    Severity.Notice, true, SecurityFix.None, DefenderTarget);
+                    Severity.Low, true, SecurityFix.None, DefenderTarget);
 
             // No fix is offered for either case, because the message says only the user can turn
             // these back on under Tamper Protection. The user is pointed to Windows Security
@@ -148,11 +148,11 @@ public static class SecurityRules
             return !defender.AntivirusEnabled
                 ? new("defender", "Microsoft Defender",
                     L.T("Antivirüs kapalı. Başka bir antivirüs kullanmıyorsanız cihaz zararlı yazılımlara karşı denetimsiz kalır. Windows bunu yalnızca sizin açmanıza izin verir (Kurcalama Koruması)."),
-                    Severity.Warning, false, SecurityFix.None, DefenderTarget,
+                    Severity.Medium, false, SecurityFix.None, DefenderTarget,
                     TroubleshooterHint: L.T("Windows Güvenliği › Virüs ve tehdit koruması'nı açıp korumayı etkinleştirin."))
                 : new("defender", "Microsoft Defender",
                     L.T("Gerçek zamanlı koruma kapalı: dosyalar açılırken denetlenmiyor. Windows bunu yalnızca sizin açmanıza izin verir (Kurcalama Koruması)."),
-                    Severity.Warning, false, SecurityFix.None, DefenderTarget,
+                    Severity.Medium, false, SecurityFix.None, DefenderTarget,
                     TroubleshooterHint: L.T("Windows Güvenliği › Virüs ve tehdit koruması › Ayarları yönet'ten 'Gerçek zamanlı koruma'yı açın."));
         }
 
@@ -171,15 +171,15 @@ public static class SecurityRules
             return days > SignatureMaxAgeDays
                 ? new("defender", "Microsoft Defender",
                     L.T($"Etkin, gerçek zamanlı koruma açık; ancak imzalar {days} gündür güncellenmemiş (son güncelleme {TimeFormatter.Relative(last, p.Now)}). Yeni tehditler tanınmayabilir. Onarım imzaları şimdi indirir (MpCmdRun -SignatureUpdate); başarısız olursa internet bağlantısını ve Windows Update'i denetleyin.{scanNote}"),
-                    Severity.Attention, false, SecurityFix.UpdateDefenderSignatures, DefenderTarget)
+                    Severity.Medium, false, SecurityFix.UpdateDefenderSignatures, DefenderTarget)
                 : new("defender", "Microsoft Defender",
                     L.T($"Etkin, gerçek zamanlı koruma açık; imzalar {TimeFormatter.Relative(last, p.Now)} güncellendi.{scanNote}"),
-                    Severity.Notice, true, SecurityFix.None, DefenderTarget);
+                    Severity.Low, true, SecurityFix.None, DefenderTarget);
         }
 
         return new("defender", "Microsoft Defender",
             L.T($"Etkin, gerçek zamanlı koruma açık; imza tarihi okunamadı.{scanNote}"),
-            Severity.Notice, true, SecurityFix.None, DefenderTarget);
+            Severity.Low, true, SecurityFix.None, DefenderTarget);
     }
 
     private static SecurityCheck Firewall(SecurityProbe p)
@@ -190,7 +190,7 @@ public static class SecurityRules
         if (fw is null)
             return new("firewall", title,
                 L.T("Profil durumları okunamadı (netsh yanıt vermedi)."),
-                Severity.Notice, false, SecurityFix.None, "ms-settings:windowsdefender");
+                Severity.Low, false, SecurityFix.None, "ms-settings:windowsdefender");
 
         if (fw.AnyOff)
         {
@@ -200,11 +200,11 @@ public static class SecurityRules
                 ? " " + L.T("Şu an dışarıdan erişilebilir, izin kuralı olmayan bir servis görünmüyor.")
                 : " " + L.T($"Şu an dinleyen ve etkilenecek servisler: {string.Join(", ", p.FirewallAtRiskPorts.Select(RemoteAccessPorts.DisplayName))}.") + " " +
                   L.T("Onarım, açmadan önce bunlara yerel ağdan erişim için otomatik izin kuralı ekler; eklenemezse etkinleştirme yapılmaz.");
-            return new("firewall", title, detail, Severity.Warning, false, SecurityFix.FirewallOn, "ms-settings:windowsdefender");
+            return new("firewall", title, detail, Severity.Medium, false, SecurityFix.FirewallOn, "ms-settings:windowsdefender");
         }
 
         return new("firewall", title, L.T("Tüm profillerde açık."),
-            Severity.Notice, true, SecurityFix.None, "ms-settings:windowsdefender");
+            Severity.Low, true, SecurityFix.None, "ms-settings:windowsdefender");
     }
 
     private static SecurityCheck Uac(SecurityProbe p)
@@ -212,22 +212,22 @@ public static class SecurityRules
         string title = L.T("Kullanıcı Hesabı Denetimi (UAC)");
         var uac = p.Uac;
         if (uac is null)
-            return new("uac", title, L.T("Ayar okunamadı."), Severity.Notice, false, SecurityFix.None, "UserAccountControlSettings.exe");
+            return new("uac", title, L.T("Ayar okunamadı."), Severity.Low, false, SecurityFix.None, "UserAccountControlSettings.exe");
 
         // Any EnableLua value other than 1, including 0, counts as UAC being off. The fix takes
         // effect only after a reboot.
         if (uac.EnableLua != 1)
             return new("uac", title,
                 L.T("UAC kapalı: her program sormadan yönetici yetkisi alabilir. Onarım UAC'yi açar; etkili olması için yeniden başlatma gerekir."),
-                Severity.Warning, false, SecurityFix.UacOn, "UserAccountControlSettings.exe", RequiresReboot: true, NeedsAdmin: true);
+                Severity.Medium, false, SecurityFix.UacOn, "UserAccountControlSettings.exe", RequiresReboot: true, NeedsAdmin: true);
 
         if (uac.ConsentPromptBehaviorAdmin == 0)
             return new("uac", title,
                 L.T("UAC sormadan yükseltiyor (ConsentPromptBehaviorAdmin = 0). Onarım varsayılan onay istemini geri getirir."),
-                Severity.Warning, false, SecurityFix.UacOn, "UserAccountControlSettings.exe", RequiresReboot: true, NeedsAdmin: true);
+                Severity.Medium, false, SecurityFix.UacOn, "UserAccountControlSettings.exe", RequiresReboot: true, NeedsAdmin: true);
 
         return new("uac", title, L.T("Açık; yönetici yetkisi isteyen işlemler onay soruyor."),
-            Severity.Notice, true, SecurityFix.None, "UserAccountControlSettings.exe");
+            Severity.Low, true, SecurityFix.None, "UserAccountControlSettings.exe");
     }
 
     private static SecurityCheck SmartScreen(SecurityProbe p)
@@ -237,7 +237,7 @@ public static class SecurityRules
         if (string.Equals(p.SmartScreen, "Off", StringComparison.OrdinalIgnoreCase))
             return new("smartscreen", "SmartScreen",
                 L.T("Uygulama ve dosya denetimi kapalı; internetten inen tanınmayan programlar uyarısız çalışır. Onarım 'Uyar' düzeyine alır."),
-                Severity.Attention, false, SecurityFix.SmartScreenWarn, "windowsdefender://smartscreen");
+                Severity.Medium, false, SecurityFix.SmartScreenWarn, "windowsdefender://smartscreen");
 
         string state = string.IsNullOrEmpty(p.SmartScreen)
             ? L.T("açık (varsayılan)")
@@ -246,7 +246,7 @@ public static class SecurityRules
                 : L.T("açık (uyar)");
 
         return new("smartscreen", "SmartScreen", L.T($"Uygulama ve dosya denetimi {state}."),
-            Severity.Notice, true, SecurityFix.None, "windowsdefender://smartscreen");
+            Severity.Low, true, SecurityFix.None, "windowsdefender://smartscreen");
     }
 
     private static SecurityCheck RemoteDesktop(SecurityProbe p)
@@ -257,11 +257,11 @@ public static class SecurityRules
         {
             true => new("rdp", title,
                 L.T("Uzak Masaüstü bağlantıları açık. Bilinçli kullanıyorsanız güçlü parola ve ağ düzeyinde kimlik doğrulama yeterlidir; kullanmıyorsanız 'Ayarları aç' ile kapatmak saldırı yüzeyini küçültür."),
-                Severity.Notice, false, SecurityFix.None, "SystemPropertiesRemote.exe"),
+                Severity.Low, false, SecurityFix.None, "SystemPropertiesRemote.exe"),
             false => new("rdp", title, L.T("Kapalı."),
-                Severity.Notice, true, SecurityFix.None, "SystemPropertiesRemote.exe"),
+                Severity.Low, true, SecurityFix.None, "SystemPropertiesRemote.exe"),
             _ => new("rdp", title, L.T("Ayar okunamadı."),
-                Severity.Notice, false, SecurityFix.None, "SystemPropertiesRemote.exe"),
+                Severity.Low, false, SecurityFix.None, "SystemPropertiesRemote.exe"),
         };
     }
 
@@ -273,14 +273,14 @@ public static class SecurityRules
         if (p.AutoLogon?.AutoAdminLogon == "1")
             return new("autologon", title,
                 L.T("Windows parola sormadan oturum açıyor: cihazı açan herkes hesabınıza girer. Onarım bunu kapatır (bilinçli bir tercihse işaretlemeyin)."),
-                Severity.Warning, false, SecurityFix.AutoLogonOff, "netplwiz.exe", NeedsAdmin: false);
+                Severity.Medium, false, SecurityFix.AutoLogonOff, "netplwiz.exe", NeedsAdmin: false);
         return new("autologon", title, L.T("Kapalı; oturum açarken parola soruluyor."),
-            Severity.Notice, true, SecurityFix.None, "netplwiz.exe");
+            Severity.Low, true, SecurityFix.None, "netplwiz.exe");
     }
 
     private static SecurityCheck StoredPassword() => new("autologon-password", L.T("Kayıt defterinde düz metin parola"),
         L.T("Winlogon altında DefaultPassword değeri var: hesap parolanız şifrelenmeden duruyor ve bu makinedeki her yönetici okuyabilir. Onarım değeri siler."),
-        Severity.Warning, false, SecurityFix.RemoveStoredPassword, "netplwiz.exe");
+        Severity.Medium, false, SecurityFix.RemoveStoredPassword, "netplwiz.exe");
 
     private static SecurityCheck BitLocker(SecurityProbe p)
     {
@@ -294,34 +294,34 @@ public static class SecurityRules
             if (volume.IsEncrypted && volume.ProtectionOn)
                 return new("bitlocker", title,
                     L.T($"Koruma açık; disk çalınsa da veriler okunamaz (koruyucular: {volume.ProtectorSummary})."),
-                    Severity.Notice, true, SecurityFix.None, "ms-settings:deviceencryption");
+                    Severity.Low, true, SecurityFix.None, "ms-settings:deviceencryption");
 
             // Encrypted but with protection off means suspended or waiting. This is Advisory
             // rather than Attention, because it also happens for a short time during updates.
             if (volume.IsEncrypted)
                 return new("bitlocker", title,
                     L.T("Disk şifreli ama koruma askıda ya da etkinleştirilmeyi bekliyor: şifreleme anahtarı diskte açıkta duruyor, disk çalınırsa veriler okunabilir. Güncellemeler sırasında kısa süre askıya alınması normaldir; yeniden başlatınca kendiliğinden sürer. Windows 11 24H2'de yerel hesapla kurulan bilgisayarlarda Microsoft hesabıyla oturum açılana kadar bu durumda kalır."),
-                    Severity.Advisory, false, SecurityFix.None, "ms-settings:deviceencryption",
+                    Severity.Low, false, SecurityFix.None, "ms-settings:deviceencryption",
                     TroubleshooterHint: L.T("Ayarlar › Gizlilik ve güvenlik › Cihaz şifreleme'yi açın (Microsoft hesabıyla oturum açınca kurtarma anahtarı yedeklenir ve koruma başlar) ya da Denetim Masası › BitLocker'dan 'Korumayı sürdür'ü seçin."));
 
             if (volume.IsDecrypting)
-                return new("bitlocker", title, L.T("Şifre çözülüyor: sistem sürücüsündeki BitLocker kaldırılıyor."), Severity.Notice, false, SecurityFix.None, "ms-settings:deviceencryption");
+                return new("bitlocker", title, L.T("Şifre çözülüyor: sistem sürücüsündeki BitLocker kaldırılıyor."), Severity.Low, false, SecurityFix.None, "ms-settings:deviceencryption");
         }
 
         return p.BitLocker switch
         {
             BitLockerState.On => new("bitlocker", title, L.T("Koruma açık; disk çalınsa da veriler okunamaz."),
-                Severity.Notice, true, SecurityFix.None, "ms-settings:deviceencryption"),
+                Severity.Low, true, SecurityFix.None, "ms-settings:deviceencryption"),
             BitLockerState.Off => new("bitlocker", title,
                 L.T("Sistem sürücüsü şifrelenmemiş. Disk şifreleme kayıp/çalınma durumunda verileri korur. Şifrelemeyi Vallevan başlatmaz: kurtarma anahtarını sizin saklamanız gerekir, yoksa veriler geri alınamaz hâle gelebilir."),
-                Severity.Attention, false, SecurityFix.None, "ms-settings:deviceencryption",
+                Severity.Medium, false, SecurityFix.None, "ms-settings:deviceencryption",
                 TroubleshooterHint: L.T("Ayarlar › Gizlilik ve güvenlik › Cihaz şifreleme / BitLocker'ı açın; kurtarma anahtarını Microsoft hesabınıza ya da bir USB belleğe kaydedip saklayın.")),
             BitLockerState.Unknown => new("bitlocker", title,
                 L.T("Durum çözümlenemedi (manage-bde çıktısı beklenmedik)."),
-                Severity.Notice, false, SecurityFix.None, "ms-settings:deviceencryption"),
+                Severity.Low, false, SecurityFix.None, "ms-settings:deviceencryption"),
             _ => new("bitlocker", title,
                 L.T("Okunamadı: Home sürümde BitLocker yoktur, diğer sürümlerde durum için yönetici yetkisi gerekir."),
-                Severity.Notice, false, SecurityFix.None, "ms-settings:deviceencryption"),
+                Severity.Low, false, SecurityFix.None, "ms-settings:deviceencryption"),
         };
     }
 
@@ -340,7 +340,7 @@ public static class SecurityRules
             return new("bitlocker-recovery", L.T("BitLocker kurtarma anahtarı"),
                 L.T("Kurtarma anahtarı koruyucuları okunamadı (Get-BitLockerVolume yönetici yetkisi ister). " +
                     "Microsoft hesabıyla oturum açtıysanız anahtar orada yedeklenmiştir."),
-                Severity.Notice, false, SecurityFix.None,
+                Severity.Low, false, SecurityFix.None,
                 "https://account.microsoft.com/devices/recoverykey", title, false, true);
 
         // This result's id includes the volume fingerprint. Acknowledging it with "Yedekledim"
@@ -356,7 +356,7 @@ public static class SecurityRules
                 note + L.T($"Sistem sürücüsü şifreli (koruyucular: {volume.ProtectorSummary}). Anakart, TPM ya da UEFI ayarları değişirse (ör. BIOS güncellemesi, onarım) Windows açılışta 48 haneli kurtarma anahtarını ister; anahtar yoksa veriler geri alınamaz.") + " " +
                     L.T("Microsoft hesabıyla oturum açtıysanız anahtar orada yedeklenmiştir. 'Anahtarı dosyaya kaydet…' anahtarı yalnızca siz isteyince okur ve seçtiğiniz dosyaya yazar; Vallevan onu başka hiçbir yerde göstermez ya da saklamaz.") + " " +
                     L.T("Anahtarın yerini biliyorsanız 'Yedekledim' deyin; koruyucular değişirse yeniden sorulur."),
-                Severity.Advisory, false, SecurityFix.None,
+                Severity.Low, false, SecurityFix.None,
                 "https://account.microsoft.com/devices/recoverykey", title, false, true,
                 L.F("Kurtarma anahtarınızı {0} adresinde bulun ya da 'Anahtarı dosyaya kaydet…' ile bir USB belleğe kaydedip yazdırın; sonra 'Yedekledim' deyin.", "https://account.microsoft.com/devices/recoverykey"),
                 null, RecoveryKeyAcknowledgeLabel, false, true);
@@ -371,17 +371,17 @@ public static class SecurityRules
         return new("bitlocker-recovery", L.T("BitLocker kurtarma anahtarı yok"),
             L.T($"Disk şifreli ama 48 haneli kurtarma anahtarı (kurtarma parolası) yok; koruyucular: {volume.ProtectorSummary}. TPM ya da anakart değişirse ya da TPM sıfırlanırsa disk açılamaz ve veriler kaybolur.") + " " +
                 L.T("Onarım 'manage-bde -protectors -add C: -RecoveryPassword' ile bir kurtarma anahtarı ekler (var olan koruyuculara dokunmaz); ardından satırdaki 'Anahtarı dosyaya kaydet…' ile saklayın."),
-            Severity.Attention, false, SecurityFix.AddRecoveryPassword, "ms-settings:deviceencryption");
+            Severity.Medium, false, SecurityFix.AddRecoveryPassword, "ms-settings:deviceencryption");
     }
 
     private static SecurityCheck SecureBoot(SecurityProbe p) => p.SecureBootEnabled switch
     {
-        true => new("secureboot", L.T("Güvenli Önyükleme"), L.T("Açık; önyükleme zinciri imzalı bileşenlerle sınırlı."), Severity.Notice, true, SecurityFix.None, null),
+        true => new("secureboot", L.T("Güvenli Önyükleme"), L.T("Açık; önyükleme zinciri imzalı bileşenlerle sınırlı."), Severity.Low, true, SecurityFix.None, null),
         false => new("secureboot", L.T("Güvenli Önyükleme"),
             L.T("Kapalı. Önyükleme sırasında yüklenen zararlı yazılımlara karşı koruma sağlar; UEFI (BIOS) ayarlarından açılır, Vallevan bunu değiştiremez."),
-            Severity.Attention, false, SecurityFix.None, null,
+            Severity.Medium, false, SecurityFix.None, null,
             TroubleshooterHint: L.T("Bilgisayarı yeniden başlatıp UEFI (BIOS) ayarlarına girin ve Secure Boot'u etkinleştirin (disk eski MBR/Legacy kipindeyse önce üreticinin yönergesine bakın).")),
-        _ => new("secureboot", L.T("Güvenli Önyükleme"), L.T("Okunamadı (eski BIOS modu ya da yetki yok)."), Severity.Notice, false, SecurityFix.None, null),
+        _ => new("secureboot", L.T("Güvenli Önyükleme"), L.T("Okunamadı (eski BIOS modu ya da yetki yok)."), Severity.Low, false, SecurityFix.None, null),
     };
 
     /// <summary>Yalnızca Güvenli Önyükleme açıkken, UEFI db'de "Windows UEFI CA 2023" sertifikasının bulunup bulunmadığını denetler;
@@ -409,17 +409,17 @@ public static class SecurityRules
         {
             true => new("secureboot-certs", title,
                 L.T("UEFI db'de \"Windows UEFI CA 2023\" var: 2011 sertifikalarının süresi 2026'da dolduktan sonra da önyükleme yöneticisi ve Güvenli Önyükleme güncellemeleri alınabilir.") + suffix,
-                Severity.Notice, true, SecurityFix.None, "ms-settings:windowsupdate"),
+                Severity.Low, true, SecurityFix.None, "ms-settings:windowsupdate"),
             false => new("secureboot-certs", title,
                 L.T("UEFI db'de \"Windows UEFI CA 2023\" sertifikası yok. Microsoft'un 2011 tarihli Güvenli Önyükleme sertifikalarının süresi Haziran 2026 (KEK ve üçüncü taraf UEFI CA) ile Ekim 2026 (Windows Production PCA 2011) arasında doluyor. Yeni sertifika gelmezse bilgisayar açılmaya devam eder ama önyükleme yöneticisi ve Güvenli Önyükleme güvenlik güncellemelerini alamaz. Sertifikayı Windows Update kendisi yükler; bazı bilgisayarlarda üreticinin UEFI (BIOS) güncellemesi gerekir.") +
                   (string.Equals(p.SecureBootCa2023Status, "InProgress", StringComparison.OrdinalIgnoreCase) ? " " + L.T("Windows yüklemeye başlamış (UEFICA2023Status = InProgress); bir iki yeniden başlatmadan sonra yeniden bakın.") : "") +
                   suffix,
-                Severity.Advisory, false, SecurityFix.None, "ms-settings:windowsupdate", null, false, true,
+                Severity.Low, false, SecurityFix.None, "ms-settings:windowsupdate", null, false, true,
                 L.T("Windows Update'ten tüm güncellemeleri kurup bilgisayarı yeniden başlatın; sertifika yine gelmezse üreticinin sitesinden UEFI/BIOS güncellemesini kurun."),
                 SecureBootCertsAcknowledgeDays, null, true, false),
             null => new("secureboot-certs", title,
                 L.T("Sertifika durumu okunamadı (Get-SecureBootUEFI yönetici yetkisi ister)."),
-                Severity.Notice, false, SecurityFix.None, "ms-settings:windowsupdate"),
+                Severity.Low, false, SecurityFix.None, "ms-settings:windowsupdate"),
         };
     }
 
@@ -431,9 +431,9 @@ public static class SecurityRules
         return p.Smb1Enabled == true
             ? new("smb1", title,
                 L.T("SMBv1 açık: WannaCry gibi saldırıların kullandığı eski protokol. Onarım kayıt defterinden kapatır; yeniden başlatma gerekir. Çok eski ağ cihazları etkilenebilir."),
-                Severity.Warning, false, SecurityFix.Smb1Off, "ms-settings:optionalfeatures", RequiresReboot: true, NeedsAdmin: true)
+                Severity.Medium, false, SecurityFix.Smb1Off, "ms-settings:optionalfeatures", RequiresReboot: true, NeedsAdmin: true)
             : new("smb1", title, L.T("Kapalı."),
-                Severity.Notice, true, SecurityFix.None, null);
+                Severity.Low, true, SecurityFix.None, null);
     }
 
     private static SecurityCheck WindowsUpdateService(SecurityProbe p)
@@ -445,12 +445,12 @@ public static class SecurityRules
         {
             ServiceStart.Disabled => new("wuauserv", title,
                 L.T("Servis devre dışı: güvenlik güncellemeleri inmez. Onarım başlatma türünü 'Elle' yapar (Windows'un varsayılanı)."),
-                Severity.Attention, false, SecurityFix.WindowsUpdateManual, "ms-settings:windowsupdate"),
+                Severity.Medium, false, SecurityFix.WindowsUpdateManual, "ms-settings:windowsupdate"),
             not null
                 => new("wuauserv", title, L.T("Etkin."),
-                    Severity.Notice, true, SecurityFix.None, "ms-settings:windowsupdate"),
+                    Severity.Low, true, SecurityFix.None, "ms-settings:windowsupdate"),
             _ => new("wuauserv", title, L.T("Başlatma türü okunamadı."),
-                Severity.Notice, false, SecurityFix.None, "ms-settings:windowsupdate"),
+                Severity.Low, false, SecurityFix.None, "ms-settings:windowsupdate"),
         };
     }
 
@@ -463,15 +463,15 @@ public static class SecurityRules
         {
             1 => new("pua", title,
                 L.T("Açık: reklam yazılımı, paketlenmiş yükleyiciler ve kripto para madencileri gibi istenmeyebilecek uygulamalar engelleniyor."),
-                Severity.Notice, true, SecurityFix.None, AppBrowserTarget),
+                Severity.Low, true, SecurityFix.None, AppBrowserTarget),
             0 => new("pua", title,
                 L.T("Kapalı: Defender, kötü amaçlı sayılmayan ama istenmeyebilecek uygulamaları (reklam yazılımı, yanında başka program kuran yükleyiciler, kripto madencileri) engellemiyor. Onarım PUA korumasını açar (Set-MpPreference -PUAProtection Enabled); gerekirse Windows Güvenliği › Uygulama ve tarayıcı denetimi › İtibar tabanlı koruma'dan kapatılabilir."),
-                Severity.Advisory, false, SecurityFix.PuaOn, AppBrowserTarget),
+                Severity.Low, false, SecurityFix.PuaOn, AppBrowserTarget),
             2 => new("pua", title,
                 L.T("Yalnızca denetim kipinde: istenmeyebilecek uygulamalar engellenmiyor, yalnızca kaydediliyor (çoğunlukla bir kuruluş ilkesidir). Onarım engelleme kipine alır."),
-                Severity.Notice, false, SecurityFix.PuaOn, AppBrowserTarget, NeedsAdmin: false),
+                Severity.Low, false, SecurityFix.PuaOn, AppBrowserTarget, NeedsAdmin: false),
             _ => new("pua", title, L.T("Durum okunamadı (Get-MpPreference)."),
-                Severity.Notice, false, SecurityFix.None, AppBrowserTarget),
+                Severity.Low, false, SecurityFix.None, AppBrowserTarget),
         };
     }
 
@@ -485,13 +485,13 @@ public static class SecurityRules
         {
             true => new("tamper", title,
                 L.T("Açık: zararlı yazılımlar Defender'ın ayarlarını değiştiremez."),
-                Severity.Notice, true, SecurityFix.None, ThreatSettingsTarget),
+                Severity.Low, true, SecurityFix.None, ThreatSettingsTarget),
             false => new("tamper", title,
                 L.T("Kapalı: zararlı yazılımlar Defender'ın gerçek zamanlı korumasını ve diğer ayarlarını kapatabilir. Windows bu ayarı programların değiştirmesine izin vermez; yalnızca siz açabilirsiniz."),
-                Severity.Advisory, false, SecurityFix.None, ThreatSettingsTarget,
+                Severity.Low, false, SecurityFix.None, ThreatSettingsTarget,
                 TroubleshooterHint: L.T("Windows Güvenliği › Virüs ve tehdit koruması › Ayarları yönet'ten 'Kurcalama Koruması'nı açın.")),
             null => new("tamper", title, L.T("Durum okunamadı (Get-MpComputerStatus)."),
-                Severity.Notice, false, SecurityFix.None, ThreatSettingsTarget),
+                Severity.Low, false, SecurityFix.None, ThreatSettingsTarget),
         };
     }
 
@@ -504,18 +504,18 @@ public static class SecurityRules
         {
             1 => new("controlled-folders", title,
                 L.T("Açık: Belgeler, Resimler gibi korunan klasörlere yalnızca izin verilen uygulamalar yazabiliyor."),
-                Severity.Notice, true, SecurityFix.None, RansomwareTarget),
+                Severity.Low, true, SecurityFix.None, RansomwareTarget),
             3 or 4 => new("controlled-folders", title,
                 L.T("Yalnızca disk değişikliklerini engelleme / denetleme kipinde."),
-                Severity.Notice, true, SecurityFix.None, RansomwareTarget),
+                Severity.Low, true, SecurityFix.None, RansomwareTarget),
             0 => new("controlled-folders", title,
                 L.T("Kapalı (Windows'un varsayılanı). Açmak belgelerinizi fidye yazılımına karşı korur, ancak tanınmayan uygulamaların (bazı oyunlar, fotoğraf / video düzenleyiciler, yedekleme ve eşitleme araçları) Belgeler, Resimler ve Masaüstü'ne yazmasını engeller; engellenenlere Windows Güvenliği'nden tek tek izin vermeniz gerekir. Onarım Set-MpPreference -EnableControlledFolderAccess Enabled ile açar."),
-                Severity.Notice, false, SecurityFix.ControlledFolderAccessOn, RansomwareTarget, NeedsAdmin: false),
+                Severity.Low, false, SecurityFix.ControlledFolderAccessOn, RansomwareTarget, NeedsAdmin: false),
             2 => new("controlled-folders", title,
                 L.T("Denetim kipinde: engellemiyor, yalnızca kaydediyor. Onarım engelleme kipine alır; tanınmayan uygulamaların korunan klasörlere yazması engellenir."),
-                Severity.Notice, false, SecurityFix.ControlledFolderAccessOn, RansomwareTarget, NeedsAdmin: false),
+                Severity.Low, false, SecurityFix.ControlledFolderAccessOn, RansomwareTarget, NeedsAdmin: false),
             _ => new("controlled-folders", title, L.T("Durum okunamadı (Get-MpPreference)."),
-                Severity.Notice, false, SecurityFix.None, RansomwareTarget),
+                Severity.Low, false, SecurityFix.None, RansomwareTarget),
         };
     }
 
@@ -526,19 +526,19 @@ public static class SecurityRules
         if (p.Extras?.HvciRunning == true)
             return new("memory-integrity", title,
                 L.T("Açık ve çalışıyor: çekirdeğe kötü amaçlı kod yüklenmesi sanallaştırma tabanlı güvenlikle engelleniyor."),
-                Severity.Notice, true, SecurityFix.None, CoreIsolationTarget);
+                Severity.Low, true, SecurityFix.None, CoreIsolationTarget);
 
         // This runs only when HvciRunning is not true, because the true case returned above.
         // Enabled with the running state unknown is still reported as on.
         if (p.HvciEnabled is 1 && p.Extras?.HvciRunning != false)
             return new("memory-integrity", title,
                 L.T("Açık."),
-                Severity.Notice, true, SecurityFix.None, CoreIsolationTarget);
+                Severity.Low, true, SecurityFix.None, CoreIsolationTarget);
 
         if (p.HvciEnabled is 1 && p.Extras?.HvciRunning == false)
             return new("memory-integrity", title,
                 L.T("Açık ama çalışmıyor: yeniden başlatma bekliyor olabilir ya da uyumsuz bir sürücü yüzünden Windows başlatmadı. Windows Güvenliği › Cihaz güvenliği › Çekirdek yalıtımı sayfası uyumsuz sürücüleri listeler."),
-                Severity.Notice, false, SecurityFix.None, CoreIsolationTarget);
+                Severity.Low, false, SecurityFix.None, CoreIsolationTarget);
 
         // Only when both the setting and the running state are unknown is the result "could not
         // read". If either one is known and memory integrity is not on, the code falls through to
@@ -546,11 +546,11 @@ public static class SecurityRules
         if (p.HvciEnabled is null && p.Extras?.HvciRunning is null)
             return new("memory-integrity", title,
                 L.T("Durum okunamadı (Win32_DeviceGuard)."),
-                Severity.Notice, false, SecurityFix.None, CoreIsolationTarget);
+                Severity.Low, false, SecurityFix.None, CoreIsolationTarget);
 
         return new("memory-integrity", title,
             L.T("Kapalı. Bellek bütünlüğü (HVCI) çekirdeği sanallaştırmayla korur. Açmak eski ya da imzasız sürücüleri (eski donanım, bazı oyunların hile önleyici korumaları, sanal aygıt sürücüleri) çalışmaz hâle getirebilir. Windows Güvenliği açmadan önce uyumsuz sürücüleri listelediği için 'Ayarları aç' ile oradan açmak en güvenlisidir. Onarım aynı anahtarı yazar (DeviceGuard\\Scenarios\\HypervisorEnforcedCodeIntegrity\\Enabled = 1)."),
-            Severity.Notice, false, SecurityFix.MemoryIntegrityOn, CoreIsolationTarget, RequiresReboot: true, NeedsAdmin: false);
+            Severity.Low, false, SecurityFix.MemoryIntegrityOn, CoreIsolationTarget, RequiresReboot: true, NeedsAdmin: false);
     }
 
     private static SecurityCheck LsaProtection(SecurityProbe p)
@@ -565,14 +565,14 @@ public static class SecurityRules
         if (activeSinceBoot == true)
             return new("lsa-protection", title,
                 L.T("Açık: LSASS korumalı süreç olarak çalışıyor; kimlik bilgisi çalan araçlar ona erişemez."),
-                Severity.Notice, true, SecurityFix.None, CoreIsolationTarget);
+                Severity.Low, true, SecurityFix.None, CoreIsolationTarget);
 
         if (configured)
             return new("lsa-protection", title,
                 activeSinceBoot == false
                     ? L.T("Açık (RunAsPPL ayarlı); bu açılışta korumalı başlatılmamış görünüyor, yeniden başlatınca etkinleşir.")
                     : L.T("Açık (RunAsPPL ayarlı)."),
-                Severity.Notice, true, SecurityFix.None, CoreIsolationTarget);
+                Severity.Low, true, SecurityFix.None, CoreIsolationTarget);
 
         string compat = L.T("Açmak LSASS'a yüklenen eski eklentileri (bazı akıllı kart / parmak izi sürücüleri, parola eşitleme ve kimlik doğrulama eklentileri, eski güvenlik yazılımları) engelleyebilir.");
         // The fix writes RunAsPPL = 2 only on 22H2 (build 22621) and later. On older builds, or
@@ -583,12 +583,12 @@ public static class SecurityRules
                 L.T("Kapalı ya da ayarlanmamış: LSASS korumasız çalışıyor, kimlik bilgisi çalan araçlar belleğini okuyabilir.")
                 + " " + compat + " " +
                 L.T("Onarım RunAsPPL = 2 yazar (UEFI kilidi olmadan, Windows Güvenliği › Çekirdek yalıtımı'ndaki anahtarla aynı; geri alınabilir)."),
-                Severity.Notice, false, SecurityFix.LsaProtectionOn, CoreIsolationTarget, RequiresReboot: true, NeedsAdmin: false);
+                Severity.Low, false, SecurityFix.LsaProtectionOn, CoreIsolationTarget, RequiresReboot: true, NeedsAdmin: false);
 
         return new("lsa-protection", title,
             L.T("Kapalı ya da ayarlanmamış.") + " " + compat + " " +
             L.T("Bu Windows sürümünde kayıt defteriyle açmak UEFI'ye kilitlenir ve geri almak özel bir araç ister; Vallevan bu yüzden kendisi açmaz (kuruluşlarda Grup İlkesi ile yönetilir)."),
-            Severity.Notice, false, SecurityFix.None, CoreIsolationTarget);
+            Severity.Low, false, SecurityFix.None, CoreIsolationTarget);
     }
 
     private static SecurityCheck DriverBlocklist(SecurityProbe p)
@@ -598,14 +598,14 @@ public static class SecurityRules
         if (p.VulnerableDriverBlocklist == 1)
             return new("driver-blocklist", title,
                 L.T("Açık: bilinen açıklı imzalı sürücülerin yüklenmesi engelleniyor."),
-                Severity.Notice, true, SecurityFix.None, CoreIsolationTarget);
+                Severity.Low, true, SecurityFix.None, CoreIsolationTarget);
 
         // With memory integrity running, the blocklist is always enforced, so a registry value
         // other than 1 does not matter here.
         if (p.Extras?.HvciRunning == true)
             return new("driver-blocklist", title,
                 L.T("Bellek bütünlüğü açık olduğundan liste her zaman uygulanıyor."),
-                Severity.Notice, true, SecurityFix.None, CoreIsolationTarget);
+                Severity.Low, true, SecurityFix.None, CoreIsolationTarget);
 
         string compat = L.T("Açmak listedeki eski sürücüleri (bazı eski donanım araçları, overclock / fan denetim yazılımları, eski hile önleyici sürücüler) engelleyebilir.");
         // Only an explicit 0 gets a fix. An unset value falls through to the rules based on build.
@@ -613,18 +613,18 @@ public static class SecurityRules
             return new("driver-blocklist", title,
                 L.T("Kapalı. Liste, saldırganların bilinen açıklı ama imzalı sürücülerle çekirdeğe girmesini engeller.") + " " + compat + " " +
                 L.T("Onarım VulnerableDriverBlocklistEnable = 1 yazar."),
-                Severity.Notice, false, SecurityFix.DriverBlocklistOn, CoreIsolationTarget, RequiresReboot: true, NeedsAdmin: false);
+                Severity.Low, false, SecurityFix.DriverBlocklistOn, CoreIsolationTarget, RequiresReboot: true, NeedsAdmin: false);
 
         // An unset value counts as on for 22H2 and later. A null Build fails the comparison, so an
         // unknown build is reported as not applied.
         if (p.Build >= Windows11_22H2Build)
             return new("driver-blocklist", title,
                 L.T("Ayarlanmamış: Windows 11 22H2 ve sonrasında varsayılan olarak açık."),
-                Severity.Notice, true, SecurityFix.None, CoreIsolationTarget);
+                Severity.Low, true, SecurityFix.None, CoreIsolationTarget);
 
         return new("driver-blocklist", title,
             L.T("Ayarlanmamış: bu Windows sürümünde liste yalnızca bellek bütünlüğü açıkken uygulanır."),
-            Severity.Notice, false, SecurityFix.None, CoreIsolationTarget);
+            Severity.Low, false, SecurityFix.None, CoreIsolationTarget);
     }
 
     /// <summary>Akıllı Uygulama Denetimi durumu (<see cref="SecurityProbe.SmartAppControl"/>: 1 açık, 2 değerlendirme, 0 kapalı).
@@ -640,18 +640,18 @@ public static class SecurityRules
         {
             1 => new("smart-app-control", title,
                 L.T("Açık: güvenilmeyen ya da imzasız uygulamalar çalıştırılmadan engelleniyor."),
-                Severity.Notice, true, SecurityFix.None, AppBrowserTarget),
+                Severity.Low, true, SecurityFix.None, AppBrowserTarget),
             2 => new("smart-app-control", title,
                 L.T("Değerlendirme kipinde: Windows bu bilgisayarın kullanımına bakıp açıp açmayacağına kendisi karar verecek."),
-                Severity.Notice, true, SecurityFix.None, AppBrowserTarget),
+                Severity.Low, true, SecurityFix.None, AppBrowserTarget),
             0 => new("smart-app-control", title,
                 L.T("Kapalı. Açıkken tanınmayan ve imzasız uygulamaları engeller; bazı geliştirici araçları ve eski programlar çalışmayabilir.")
                 + " " + (b < SmartAppControlReenableMinBuild
                     ? L.T($"Bu Windows sürümünde (yapı {b}) kapatılan Akıllı Uygulama Denetimi yalnızca Windows sıfırlanarak (temiz kurulum) yeniden açılabilir; yeni sürümler (yapı {SmartAppControlReenableMinBuild} ve sonrası) Windows Güvenliği'nden açmaya izin veriyor.")
                     : L.T("Bu Windows sürümünde Windows Güvenliği › Uygulama ve tarayıcı denetimi › Akıllı Uygulama Denetimi'nden yeniden açılabilir."))
                 + " " + L.T("Vallevan bu ayarı değiştirmez."),
-                Severity.Notice, false, SecurityFix.None, AppBrowserTarget),
-            _ => new("smart-app-control", title, L.T("Durum okunamadı."), Severity.Notice, false, SecurityFix.None, AppBrowserTarget),
+                Severity.Low, false, SecurityFix.None, AppBrowserTarget),
+            _ => new("smart-app-control", title, L.T("Durum okunamadı."), Severity.Low, false, SecurityFix.None, AppBrowserTarget),
         };
     }
 
@@ -679,7 +679,7 @@ public static class SecurityRules
         if (IsLtsc(p.EditionId))
             return new("windows-version", title,
                 L.T($"Windows 10 LTSC / LTSB (yapı {build}): Uzun Süreli Hizmet Kanalı sürümleri 14 Ekim 2025'ten sonra da kendi destek tarihlerine kadar güvenlik güncellemesi alır."),
-                Severity.Notice, true, SecurityFix.None, "ms-settings:windowsupdate");
+                Severity.Low, true, SecurityFix.None, "ms-settings:windowsupdate");
 
         var upgrade = p.Upgrade;
         // If the upgrade data is missing, there is no verdict, and the hardware sentence is left
@@ -709,7 +709,7 @@ public static class SecurityRules
 
         return new("windows-version", title,
             L.T($"Windows 10 (yapı {build}) desteği 14 Ekim 2025'te bitti; ESU'ya kayıtlı olmayan bilgisayarlar artık güvenlik güncellemesi almıyor.{configInfo}{prerequisiteDetail}"),
-            esu ? Severity.Advisory : Severity.Attention, false, SecurityFix.None, "ms-settings:windowsupdate", TroubleshooterHint: hint);
+            esu ? Severity.Low : Severity.Medium, false, SecurityFix.None, "ms-settings:windowsupdate", TroubleshooterHint: hint);
     }
 
     /// <summary>Sürüm kimliği LTSC dışındaki bir Enterprise / Education / IoT Enterprise sürümünü gösteriyor mu; bunlar için kurumsal destek tarihleri geçerlidir.</summary>
@@ -732,7 +732,7 @@ public static class SecurityRules
         // release table has no dates for LTSC, so any date would be wrong there.
         if (release.Name is null || IsLtsc(editionId))
             return new(id, title, L.T($"Windows 11 (yapı {build}) destekleniyor."),
-                Severity.Notice, true, SecurityFix.None, open);
+                Severity.Low, true, SecurityFix.None, open);
 
         // Enterprise, Education and IoT Enterprise editions use the later end date, and every
         // other edition uses the Home date. For example, 22H2 ends on 2024-10-08 for Home and on
@@ -752,7 +752,7 @@ public static class SecurityRules
         if (today > end)
             return new(id, title,
                 L.T($"Windows 11 {release.Name} (yapı {build}) desteği {end:d MMMM yyyy} tarihinde bitti; bu sürüm artık güvenlik güncellemesi almıyor. En yeni sürüm {latest}."),
-                Severity.Attention, false, SecurityFix.None, open, SuppressibleForDays: SecureBootCertsAcknowledgeDays, TroubleshooterHint: hint);
+                Severity.Medium, false, SecurityFix.None, open, SuppressibleForDays: SecureBootCertsAcknowledgeDays, TroubleshooterHint: hint);
 
         // DayNumber gives whole days between the two dates. For example, from 2026-08-14 to
         // 2026-10-13 is 60 days, which still falls in the warning window below.
@@ -762,16 +762,16 @@ public static class SecurityRules
         if (days <= 60)
             return new(id, title,
                 L.T($"Windows 11 {release.Name} (yapı {build}) desteği {end:d MMMM yyyy} tarihinde bitiyor ({days} gün kaldı). Bitmeden yeni sürüme geçin."),
-                Severity.Advisory, false, SecurityFix.None, open, SuppressibleForDays: SecureBootCertsAcknowledgeDays, TroubleshooterHint: hint);
+                Severity.Low, false, SecurityFix.None, open, SuppressibleForDays: SecureBootCertsAcknowledgeDays, TroubleshooterHint: hint);
 
         return new(id, title,
             L.T($"Windows 11 {release.Name} (yapı {build}) destekleniyor ({end:d MMMM yyyy} tarihine kadar)."),
-            Severity.Notice, true, SecurityFix.None, open);
+            Severity.Low, true, SecurityFix.None, open);
     }
 
     private static SecurityCheck RebootPending() => new("reboot", L.T("Bekleyen yeniden başlatma"),
         L.T("Kurulmuş güncellemelerin tamamlanması için yeniden başlatma bekleniyor; güvenlik düzeltmeleri o zamana kadar tam etkin değildir."),
-        Severity.Advisory, false, SecurityFix.None, "ms-settings:windowsupdate",
+        Severity.Low, false, SecurityFix.None, "ms-settings:windowsupdate",
         TroubleshooterHint: L.T("Bilgisayarı yeniden başlatın (Başlat › Güç › Yeniden başlat)."),
         SuppressibleForDays: RebootAcknowledgeDays);
 }

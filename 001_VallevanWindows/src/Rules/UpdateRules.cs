@@ -65,7 +65,7 @@ public static class UpdateRules
     public static string GroupSkipped => L.T("Atlanan sürümler");
 
     /// <summary>Classifies one outdated winget package without running winget. Packages that are
-    /// not auto-applied get <see cref="Severity.Info"/>, the rest <see cref="Severity.Notice"/>.
+    /// not auto-applied get <see cref="Severity.Info"/>, the rest <see cref="Severity.Low"/>.
     /// Anything that needs the user to act themselves (running program, truncated id,
     /// pinned/skipped/version-less packages) is deliberately NOT auto-applied and not pre-selected
     /// — winget's own pin/hold and ignored-version decisions are respected.
@@ -134,7 +134,7 @@ public static class UpdateRules
                 : runningInUse
                     ? GroupRunning
                     : storeSource ? GroupStore : GroupWinget;
-        var severity = notAutoApplied ? Severity.Info : Severity.Notice;
+        var severity = notAutoApplied ? Severity.Info : Severity.Low;
         return new PackageUpdateCheck(
             group,
             detail,
@@ -142,7 +142,7 @@ public static class UpdateRules
             CanFix: actionable,
             SelectedByDefault: actionable && !notAutoApplied,
             SafeToAutoApply: actionable && !notAutoApplied && !runningInUse,
-            ManualSteps: actionable ? null : (severity == Severity.Notice ? TruncatedIdSteps : null),
+            ManualSteps: actionable ? null : (severity == Severity.Low ? TruncatedIdSteps : null),
             AcknowledgeForDays: actionable || severity == Severity.Info ? null : TruncatedIdAcknowledgeDays,
             DeferInAutoCare: runningInUse);
     }
@@ -218,7 +218,7 @@ public static class UpdateRules
         if (elapsed > TimeSpan.FromDays(WindowsUpdateStaleDays))
         {
             return new WindowsUpdateCheck(
-                Severity: Severity.Warning,
+                Severity: Severity.Medium,
                 Detail: detail + " " + L.T("Bir aydan uzun süredir güncelleme yüklenmemiş; güvenlik düzeltmeleri eksik olabilir."),
                 ManualSteps: WindowsUpdateSteps,
                 AcknowledgeForDays: WindowsUpdateAcknowledgeDays);

@@ -40,7 +40,7 @@ public sealed class UpdateRemovalModule : CareModuleBase, IReversibleModule
     public override string Description => L.T(
         "Kurulu Windows güncellemeleri (KB), açıklaması ve kurulum tarihiyle. Sorun çıkaran bir güncellemeyi seçip kaldırın: önce geri yükleme noktası, sonra wusa, wusa reddederse DISM. Hizmet yığınıyla birleşik bazı toplu güncelleştirmeler kaldırılamaz; Vallevan bunu açıkça söyler. Yeniden başlatmayı siz yaparsınız.");
 
-    public override ModuleCategory Category => ModuleCategory.SystemCare;
+    public override ModuleCategory Category => ModuleCategory.Tools;
     public override bool IncludedInQuickCare => false;
     public override string FixVerb => L.T("Seçilenleri kaldır");
 
@@ -129,7 +129,7 @@ public sealed class UpdateRemovalModule : CareModuleBase, IReversibleModule
         // Only update rows get the support-page action.
         if (finding.Payload is not InstalledUpdate)
             return Array.Empty<FindingAction>();
-        return new[] { new FindingAction(ActionSupport, L.T("Microsoft destek sayfası"), requiresElevation: false, isDestructive: false) };
+        return new[] { new FindingAction(ActionSupport, L.T("Microsoft destek sayfası"), RequiresElevation: false, IsDestructive: false) };
     }
 
     public override Task<ActionResult> RunActionAsync(Finding finding, FindingAction action, CancellationToken ct)

@@ -29,7 +29,7 @@ public sealed class AntiTrackingModule : CareModuleBase, IReversibleModule
     public override string Id => "antitracking";
     public override string Name => L.T("İzleme Karşıtı");
     public override string Description => L.T("Ubuntu'nun çökme raporlama, hata izleyici, paket anketi, haber ve veri paylaşımı ayarlarını gösterir; seçtiklerinizi kapatır, önceki hâli saklar ve \"Geri al\" ile geri getirir.");
-    public override ModuleCategory Category => ModuleCategory.Privacy;
+    public override ModuleCategory Category => ModuleCategory.Protection;
 
     /// <summary>
     /// The verb the hub and the setup wizard show on this module's single elevating button. Every
@@ -286,8 +286,8 @@ public sealed class AntiTrackingModule : CareModuleBase, IReversibleModule
         // elevation only when that check needs root.
         if (finding.Payload is not LinuxTrackingCheck { State: LinuxTrackingState.OffByVallevan } check)
             return [];
-        return [new FindingAction(ActionRestore, L.T("Geri al"), destructive: false,
-            needsElevation: check.RequiresElevation)];
+        return [new FindingAction(ActionRestore, L.T("Geri al"), IsDestructive: false,
+            RequiresElevation: check.RequiresElevation)];
     }
 
     public override async Task<ActionResult> RunActionAsync(

@@ -24,7 +24,7 @@ public sealed class BackupModule : CareModuleBase
     public override string Description =>
         L.T("Timeshift, Snapper ya da Déjà Dup gibi bir yedeğiniz olup olmadığını ve ne kadar yeni olduğunu denetler; yalnızca okur.");
 
-    public override ModuleCategory Category => ModuleCategory.Backup;
+    public override ModuleCategory Category => ModuleCategory.Protection;
 
     // Yedekleme düzelticisi bilerek yoktur: hangi aracın hangi deposu, parolası ve zamanlaması denetleyicinin
     // bilmeyeceği bir işlerliktir; uydurup "yedek şimdi" ya da başka bir şey yapamazdık.

@@ -169,7 +169,7 @@ public static class ChargeLimitRules
         // offered.
         return Choices.Where(c => c != current).Select(c => new FindingAction(ActionFor(c),
             c < 100 ? T($"%{c}'de durdur") : T("Sınırı kaldır (%100)"),
-            destructive: false, requiresRestart: true)
+            IsDestructive: false, requiresRestart: true)
         {
             Confirmation = (c < 100
                              ? L.T($"{s.Battery} için şarj %{c}'de duracak. Pil daha yavaş yıpranır ama tam şarjla kullanım süresi yaklaşık %{100 - c} kısalır.")

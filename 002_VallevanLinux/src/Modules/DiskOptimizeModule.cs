@@ -19,7 +19,7 @@ public sealed partial class DiskOptimizeModule : CareModuleBase
     public override string Description => L.T(
         "ext4 parçalanma analizi ve birleştirme, SSD'ler için TRIM, btrfs birleştirme. " +
         "HDD'de parçalanma yavaşlatır; SSD'de TRIM ömrü ve hızı korur.");
-    public override ModuleCategory Category => ModuleCategory.Optimize;
+    public override ModuleCategory Category => ModuleCategory.Speedup;
     public override bool IncludedInQuickCare => false;
     public override string FixVerb => L.T("İyileştir");
 
@@ -97,7 +97,7 @@ public sealed partial class DiskOptimizeModule : CareModuleBase
                     Id = "fstrim-timer", ModuleId = Id, Group = "SSD",
                     Title = isEnabled ? L.T("Haftalık TRIM zamanlayıcısı etkin") : L.T("Haftalık TRIM zamanlayıcısı kapalı"),
                     Detail = isEnabled ? L.T("fstrim.timer her hafta çalışıyor.") : L.T("Etkinleştirilmezse SSD zamanla yavaşlar."),
-                    Severity = isEnabled ? Severity.Safe : Severity.Recommended,
+                    Severity = isEnabled ? Severity.Info : Severity.Low,
                     CanFix = !isEnabled, SelectedByDefault = !isEnabled,
                     RequiresElevation = true,
                     Payload = new Item("fstrim-timer"), SafeToAutoApply = !isEnabled
@@ -122,8 +122,8 @@ public sealed partial class DiskOptimizeModule : CareModuleBase
         // A definite "needs" verdict only rises to Recommended on a known HDD. On an SSD or
         // unknown disk it stays Optional, and a score above 30 alone is Optional too.
         var severity = needs == true
-            ? (rotational == true ? Severity.Recommended : Severity.Optional)
-            : score > 30 ? Severity.Optional : Severity.Safe;
+            ? (rotational == true ? Severity.Low : Severity.Info)
+            : score > 30 ? Severity.Info : Severity.Info;
         var verdict = needs == true ? L.T("birleştirme öneriliyor")
             : score > 30 ? L.T("hafif parçalanmış") : L.T("sorun yok");
         return new Finding
@@ -242,9 +242,9 @@ public sealed partial class DiskOptimizeModule : CareModuleBase
     public override IReadOnlyList<FindingAction> GetActions(Finding finding) => finding.Payload switch
     {
         Item { Kind: "e4defrag-analyze" } => [
-            new FindingAction("analyze", L.T("Analiz et"), needsElevation: true),
-            new FindingAction("defrag", L.T("Birleştir"), true, needsElevation: true)],
-        Item { Kind: "e4defrag" } => [new FindingAction("defrag", L.T("Birleştir"), true, needsElevation: true)],
+            new FindingAction("analyze", L.T("Analiz et"), RequiresElevation: true),
+            new FindingAction("defrag", L.T("Birleştir"), true, RequiresElevation: true)],
+        Item { Kind: "e4defrag" } => [new FindingAction("defrag", L.T("Birleştir"), true, RequiresElevation: true)],
         _ => Array.Empty<FindingAction>()
     };
 

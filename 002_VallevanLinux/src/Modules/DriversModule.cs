@@ -20,7 +20,7 @@ public sealed class DriversModule : CareModuleBase
     public override string Id => "drivers";
     public override string Name => L.T("Sürücüler ve Aygıt Yazılımı");
     public override string Description => L.T("Dağıtımın önerdiği tescilli sürücüler (ubuntu-drivers), fwupd aygıt yazılımı güncellemeleri, ekran kartı sürücüsü ve dkms durumu.");
-    public override ModuleCategory Category => ModuleCategory.Hardware;
+    public override ModuleCategory Category => ModuleCategory.Protection;
     public override bool IncludedInQuickCare => false;
 
     public override string FixVerb => L.T("Kur / Güncelle");
@@ -60,7 +60,7 @@ public sealed class DriversModule : CareModuleBase
                         Group = L.T("Tescilli sürücüler"),
                         Title = L.T($"{title}: önerilen sürücü kurulu değil"),
                         Detail = L.T($"Önerilen paket {recommended.Name}. Şu an yerleşik/açık sürücü kullanılıyor; oyun ve CUDA gibi işler için tescilli sürücü gerekebilir. 'ubuntu-drivers autoinstall' ile kurulur, yeniden başlatma ister."),
-                        Severity = Severity.Warning,
+                        Severity = Severity.Medium,
                         CanFix = true,
                         SelectedByDefault = false,
                         RequiresElevation = true,
@@ -115,7 +115,7 @@ public sealed class DriversModule : CareModuleBase
                     Group = L.T("Ekran kartı"),
                     Title = card,
                     Detail = driver != null ? L.T($"Kullanılan çekirdek sürücüsü: {driver}") : L.T("Çekirdek sürücüsü yüklenmemiş görünüyor."),
-                    Severity = driver == null ? Severity.Critical : Severity.Ok,
+                    Severity = driver == null ? Severity.High : Severity.Info,
                     CanFix = false,
                     ManualSteps = driver == null
                         ? L.T("Ek Sürücüler penceresinden (software-properties-gtk) bir sürücü seçin ya da terminalde 'sudo ubuntu-drivers autoinstall' çalıştırıp yeniden başlatın.")
@@ -141,7 +141,7 @@ public sealed class DriversModule : CareModuleBase
                     Group = L.T("Çekirdek modülleri (dkms)"),
                     Title = line.Split(',')[0].Trim(),
                     Detail = line,
-                    Severity = ok ? Severity.Ok : Severity.Warning,
+                    Severity = ok ? Severity.Info : Severity.Medium,
                     CanFix = false,
                     ManualSteps = ok ? null : L.T("Terminalde 'sudo dkms autoinstall' ile modülü yeniden derleyin; olmazsa ilgili sürücü paketini yeniden kurun."),
                 });
@@ -163,7 +163,7 @@ public sealed class DriversModule : CareModuleBase
                     Group = L.T("Aygıt yazılımı"),
                     Title = $"{name}: {from} → {to}",
                     Detail = L.T("fwupd güncellemesi. Dizüstünde fişe takılı olun; işlem sırasında bilgisayarı kapatmayın. Bazı aygıtlar yeniden başlatmada güncellenir."),
-                    Severity = Severity.Critical,
+                    Severity = Severity.High,
                     CanFix = true,
                     SelectedByDefault = false,
                     RequiresElevation = true,

@@ -200,7 +200,7 @@ public static partial class FirmwareSecurity
                 : T($"fwupd ölçemedi: {err}");
             // Measurement failures still report Pass severity, so a missing hardware report never
             // counts as a problem.
-            return new SecurityCheck("hsi", area, T("Donanım güvenlik düzeyi (HSI) ölçülemedi"), hint, Severity.Pass);
+            return new SecurityCheck("hsi", area, T("Donanım güvenlik düzeyi (HSI) ölçülemedi"), hint, Severity.Info);
         }
 
         var failing = report.Failing;
@@ -223,7 +223,7 @@ public static partial class FirmwareSecurity
 
         // The level is shown with a "!" appended when runtime issues exist, for example "HSI-2!",
         // and the severity stays Pass whatever the level.
-        return new SecurityCheck("hsi", area, T($"Donanım güvenlik düzeyi: HSI-{report.Level}{(report.RuntimeIssues ? "!" : "")}"), intro, Severity.Pass, null, false, null, findings)
+        return new SecurityCheck("hsi", area, T($"Donanım güvenlik düzeyi: HSI-{report.Level}{(report.RuntimeIssues ? "!" : "")}"), intro, Severity.Info, null, false, null, findings)
         { ManualSteps = manualSteps.Count > 0 ? string.Join("; ", manualSteps) + "." : null };
     }
 }

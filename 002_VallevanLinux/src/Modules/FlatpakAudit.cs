@@ -162,7 +162,7 @@ public static partial class FlatpakAudit
                 Group = EolGroup,
                 Title = L.T($"{rt.Id} {rt.Branch} artık güncellenmiyor"),
                 Detail = L.T($"Bu çalışma zamanının desteği bitti{reason}; onu kullanan uygulamalara güvenlik düzeltmesi gelmiyor: {string.Join(", ", users)}.{successor} Uygulamaların yeni sürümü genellikle yeni bir çalışma zamanına geçer."),
-                Severity = Severity.Warning,
+                Severity = Severity.Medium,
                 CanFix = false,
                 SelectedByDefault = false,
                 Items = users,
@@ -185,7 +185,7 @@ public static partial class FlatpakAudit
                 Detail = p.EolRebase is { } rebase
                     ? L.T($"Bu uygulamanın bu adla desteği bitti{reason}; yeni adı {rebase}. 'flatpak update' yeni ada geçmeyi önerir.")
                     : L.T($"Bu uygulamanın desteği bitti{reason}; güvenlik düzeltmesi gelmiyor."),
-                Severity = Severity.Warning,
+                Severity = Severity.Medium,
                 CanFix = false,
                 SelectedByDefault = false,
                 Items = new[] { p.Id },
@@ -336,7 +336,7 @@ public static partial class FlatpakAudit
                        + " " + L.T("Bu çoğu zaman uygulamanın işi için gereklidir (geliştirme araçları, dosya yöneticileri, oyunlar).")
                        + " " + L.T("Gerekmiyorsa \"Erişimi daralt\" bu izinleri yalnızca sizin kullanıcınız için kapatır (flatpak override --user); bu, dosya açma/kaydetme, yerleşik terminal ya da oyun kolu gibi özellikleri bozabilir.")
                        + " " + L.T("Bozulursa \"Geri al\" yalnızca Vallevan'ın yaptığını geri çevirir. Uygulama açıksa değişiklik yeniden açınca geçerli olur."),
-                Severity = Severity.Warning,
+                Severity = Severity.Medium,
                 CanFix = true,
                 SelectedByDefault = false,
                 SafeToAutoApply = false,

@@ -38,7 +38,7 @@ public sealed class FlatpakPermissionsModule : CareModuleBase
         "tüm aygıtlar, ana makinede komut çalıştırma. Seçtiklerinizin erişimini yalnızca sizin için " +
         "daraltır; \"Geri al\" eski hâline döndürür.");
 
-    public override ModuleCategory Category => ModuleCategory.Security;
+    public override ModuleCategory Category => ModuleCategory.Protection;
 
     public override bool IncludedInQuickCare => false;
 
@@ -211,7 +211,7 @@ public sealed class FlatpakPermissionsModule : CareModuleBase
     {
         // Undo is offered only for findings marked as narrowed by this module.
         return finding.Payload is FlatpakPermissionCheck { NarrowedByVallevan: true }
-            ? [new FindingAction(ActionRestore, L.T("Geri al"), Risky: false)]
+            ? [new FindingAction(ActionRestore, L.T("Geri al"), IsDestructive: false)]
             : [];
     }
 

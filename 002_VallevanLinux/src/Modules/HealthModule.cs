@@ -36,7 +36,7 @@ public sealed partial class HealthModule : CareModuleBase, IReversibleModule
         "arama dizinleyici, disk sağlığı (SMART), TRIM, saat eşitleme, pil sağlığı, " +
         "doluluk ve bellek baskısı.");
 
-    public override ModuleCategory Category => ModuleCategory.Maintenance;
+    public override ModuleCategory Category => ModuleCategory.Protection;
     public override string FixVerb => L.T("Onar");
 
     protected override async Task<IReadOnlyList<Finding>> ScanCoreAsync(
@@ -550,12 +550,12 @@ public sealed partial class HealthModule : CareModuleBase, IReversibleModule
 
         var list = new List<FindingAction>();
         if (fix.FixId == "reset-failed")
-            list.Add(new FindingAction("restart", L.T("Yeniden başlat"), Destructive: false,
-                Privileged: !fix.User));
+            list.Add(new FindingAction("restart", L.T("Yeniden başlat"), IsDestructive: false,
+                RequiresElevation: !fix.User));
         if (fix.OpenCommand is not null)
             list.Add(new FindingAction("open",
                 fix.OpenCommand.StartsWith("fwupdmgr", StringComparison.Ordinal)
-                    ? L.T("Terminalde güncelle") : L.T("Aç"), Destructive: false));
+                    ? L.T("Terminalde güncelle") : L.T("Aç"), IsDestructive: false));
         return list;
     }
 
@@ -604,7 +604,7 @@ public sealed partial class HealthModule : CareModuleBase, IReversibleModule
                     var psi = new ProcessStartInfo(parts[0]) { UseShellExecute = false };
                     foreach (var a in parts.Skip(1)) psi.ArgumentList.Add(a);
                     Process.Start(psi);
-                    return ActionResult.Ok(null, Changed: false);
+                    return ActionResult.Ok(null, false);
                 }
                 catch (Exception ex)
                 {
@@ -643,7 +643,7 @@ public sealed partial class HealthModule : CareModuleBase, IReversibleModule
                 ? (after?.UPowerEnd is { } end ? L.T($"Pil sağlığını koruma açık: şarj %{end}'de duracak ({limit.Battery}).")
                                                : L.T($"Pil sağlığını koruma açık: şarj belirlenen eşikte duracak ({limit.Battery})."))
                 : L.T($"Şarj sınırı kapatıldı: pil %100'e kadar dolacak ({limit.Battery}).");
-            return ActionResult.Ok(msg, Changed: true);
+            return ActionResult.Ok(msg, true);
         }
 
         if (ChargeLimitRules.PercentOf(actionId) is { } pct)
@@ -674,7 +674,7 @@ public sealed partial class HealthModule : CareModuleBase, IReversibleModule
             string msg = pct < 100
                 ? L.T($"Şarj %{pct}'de duracak ({limit.Battery}). Bazı dizüstüler değeri yeniden başlatınca unutur.")
                 : L.T($"Şarj sınırı kaldırıldı: pil %100'e kadar dolacak ({limit.Battery}).");
-            return ActionResult.Ok(msg, Changed: true);
+            return ActionResult.Ok(msg, true);
         }
 
         return ActionResult.Fail(L.T("Bilinmeyen eylem."));
@@ -785,11 +785,11 @@ public sealed partial class HealthModule : CareModuleBase, IReversibleModule
         if (ix.Kind == IndexerKind.Baloo)
             actions.Add(ix.Suspended
                 ? new FindingAction("indexer-resume", L.T("Sürdür"))
-                : new FindingAction("indexer-suspend", L.T("Duraklat"), Destructive: true));
+                : new FindingAction("indexer-suspend", L.T("Duraklat"), IsDestructive: true));
         // Disabling a tracker needs at least one user unit to act on; Baloo is disabled through
         // its own tool.
         if (ix.Kind == IndexerKind.Baloo || ix.Units.Count > 0)
-            actions.Add(new FindingAction("indexer-disable", L.T("Dizinlemeyi kapat"), Destructive: true));
+            actions.Add(new FindingAction("indexer-disable", L.T("Dizinlemeyi kapat"), IsDestructive: true));
         return actions;
     }
 

@@ -738,7 +738,7 @@ public sealed partial class JunkModule : CareModuleBase, IReversibleModule
 
     public override IReadOnlyList<FindingAction> GetActions(Finding finding)
         => finding.Path != null && Directory.Exists(finding.Path)
-            ? new[] { new FindingAction("reveal", L.T("Klasörü aç"), RequiresConsent: false) }
+            ? new[] { new FindingAction("reveal", L.T("Klasörü aç")) }
             : Array.Empty<FindingAction>();
 
     public override Task<ActionResult> RunActionAsync(Finding finding, FindingAction action, CancellationToken ct)

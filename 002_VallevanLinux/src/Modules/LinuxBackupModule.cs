@@ -106,7 +106,7 @@ public static class LinuxBackupRules
                         Title = L.T("Yedek bulunamadı"),
                         Detail = L.T("Timeshift, Snapper ya da Déjà Dup (Yedekler) gibi bir yedekleme yapılandırılmamış görünüyor. Bir disk arızasında ya da istenmeyen bir değişiklikten sonra dosyalarınızı geri getirmenin en sağlam yolu bir yedektir."),
                         ManualSteps = L.T("\"Yedekler\" (Déjà Dup) uygulamasını açıp dosyalarınız için düzenli yedeklemeyi açın; sistem için Timeshift'i kurup bir yedek diski seçebilirsiniz."),
-                        Severity = Severity.Warning,
+                        Severity = Severity.Medium,
                         CanFix = false,
                         SelectedByDefault = false,
                     }
@@ -122,7 +122,7 @@ public static class LinuxBackupRules
                         Title = L.T($"Son yedek {a.DaysSinceNewest} gün önce"),
                         Detail = L.T($"En yeni yedek: {L.T(a.Newest!.Name)} · {a.Newest.LastBackup!.Value.ToLocalTime():dd.MM.yyyy}. {StaleAfterDays} günden eski bir yedek son değişikliklerinizi kapsamaz."),
                         ManualSteps = L.T("Yedekleme uygulamanızı açıp şimdi bir yedek alın; düzenli (otomatik) yedeklemeyi açmanız iyi olur."),
-                        Severity = Severity.Warning,
+                        Severity = Severity.Medium,
                         CanFix = false,
                         SelectedByDefault = false,
                         Timestamp = a.Newest.LastBackup,

@@ -41,14 +41,14 @@ public static class LinuxHealthRules
                     user ? L.T($"Başarısız servis: {unit.Name} (kullanıcı)")
                           : L.T($"Başarısız servis: {unit.Name}"),
                     L.T($"{unit.Description} · durum {unit.Active}/{unit.Sub}. Onar, birimin \"başarısız\" kaydını temizler; birim yine düşerse yeniden listelenir. Sürekli düşüyorsa günlüğüne bakın ({scope})."),
-                    Severity.Warning, new HealthFix("reset-failed", unit.Name, user, null, null), canFix: true, safe: true,
+                    Severity.Medium, new HealthFix("reset-failed", unit.Name, user, null, null), canFix: true, safe: true,
                     elevation: !user, manual: L.T($"{scope} ile nedenine bakın; gerekmiyorsa devre dışı bırakın.")));
             }
             // The Ok finding appears only when systemd is available and nothing failed, so an
             // empty list on a non-systemd machine says nothing.
             if (p.FailedUnits.Count == 0)
                 found.Add(Make("failed", L.T("Servisler"), L.T("Başarısız servis yok"),
-                    L.T("Tüm systemd birimleri sağlıklı."), Severity.Ok));
+                    L.T("Tüm systemd birimleri sağlıklı."), Severity.Info));
 
             if (p.BootTotal is { } total)
             {
@@ -58,7 +58,7 @@ public static class LinuxHealthRules
                 found.Add(Make("boot", L.T("Açılış"), L.T($"Açılış süresi {TimeFormatter.Duration(total)}"),
                     (slow ? L.T("Kullanıcı alanı 1 dakikadan uzun sürüyor; en yavaş servisler aşağıda.") : L.T("Normal.")) +
                         " " + L.T($"En yavaş: {string.Join(", ", p.BootSlowest.Take(3))}"),
-                    Severity.Ok, items: p.BootSlowest));
+                    Severity.Info, items: p.BootSlowest));
             }
             // Boot culprits are only looked for when systemd is present, since the blame and chain
             // data come from it.
@@ -76,7 +76,7 @@ public static class LinuxHealthRules
                 errors == 0 ? L.T("Bu açılışta günlük hatası yok") : L.T($"Bu açılışta {errors} hata kaydı"),
                 errors == 0 ? L.T("journalctl -p err temiz.")
                              : L.T($"En çok hata üreten: {sources}. Çoğu zararsız olabilir; tekrar edenlere bakın."),
-                Severity.Ok, new HealthFix("none", null, false, null, p.JournalViewer),
+                Severity.Info, new HealthFix("none", null, false, null, p.JournalViewer),
                 items: p.JournalSample));
         }
 
@@ -84,7 +84,7 @@ public static class LinuxHealthRules
             found.Add(Make("oom", L.T("Bellek"),
                 L.T($"Bu açılışta {p.OomEvents.Count} bellek tükenmesi (OOM) olayı"),
                 L.T("Çekirdek bellek bittiği için süreç öldürdü. RAM artırımı, takas alanı ya da daha az eşzamanlı uygulama gerekebilir."),
-                Severity.Ok, items: p.OomEvents.Take(10).ToList()));
+                Severity.Info, items: p.OomEvents.Take(10).ToList()));
 
         // Above 10 (PSI some avg60, a percent of time over the last minute) the text turns to a
         // warning, yet the severity stays Ok.
@@ -94,7 +94,7 @@ public static class LinuxHealthRules
                 pressure > 10
                     ? L.T("Son bir dakikada süreçler zamanlarının önemli bölümünü bellek beklerken geçirdi. Açık uygulamaları azaltın.")
                     : L.T($"Son bir dakikada %{pressure:0.#} (PSI some avg60)."),
-                Severity.Ok));
+                Severity.Info));
 
         // Only a known RAM size between zero and 8 GiB counts; an unknown or zero size never
         // triggers the swap finding.
@@ -109,7 +109,7 @@ public static class LinuxHealthRules
             found.Add(Make($"full:{v.MountPoint}", L.T("Diskler"),
                 L.T($"{v.Name} ({v.MountPoint}) {SizeFormatter.Percent(v.UsedFraction)} dolu"),
                 L.T($"{SizeFormatter.Format(v.FreeBytes)} boş kaldı. Disk dolunca güncellemeler ve uygulamalar hata verir; Gereksiz Dosyalar ve Büyük Dosyalar bölümlerine bakın."),
-                v.UsedFraction >= DiskFullCritical ? Severity.Critical : Severity.Warning,
+                v.UsedFraction >= DiskFullCritical ? Severity.High : Severity.Medium,
                 manual: L.T("Gereksiz Dosyalar ve Büyük Dosyalar bölümleriyle yer açın; diskin en az %10'unu boş bırakın."),
                 ackDays: DiskFullAcknowledgeDays));
 
@@ -119,7 +119,7 @@ public static class LinuxHealthRules
             found.Add(Make($"inode:{mount}", L.T("Diskler"),
                 L.T($"{mount} inode tablosu %{percent} dolu"),
                 L.T("Yer olsa da yeni dosya oluşturulamayabilir; çok sayıda küçük dosya (önbellek, node_modules) temizlenmeli."),
-                Severity.Warning, manual: L.T("Gereksiz Dosyalar'ı çalıştırın; yetmezse çok sayıda küçük dosya barındıran klasörleri (önbellekler, eski node_modules) silin."), ackDays: DiskFullAcknowledgeDays));
+                Severity.Medium, manual: L.T("Gereksiz Dosyalar'ı çalıştırın; yetmezse çok sayıda küçük dosya barındıran klasörleri (önbellekler, eski node_modules) silin."), ackDays: DiskFullAcknowledgeDays));
 
         foreach (var drive in p.Drives.Where(d => d.HasSmart))
         {
@@ -132,10 +132,10 @@ public static class LinuxHealthRules
             // Severity is taken from the first matching rule in order: a failing drive or any NVMe
             // critical-warning bit outranks bad sectors, which outrank wear of 90% or more; a null
             // PercentUsed never matches ">= 90", so it falls through to Ok.
-            var severity = drive.Failing is true || drive.CriticalWarningBits is > 0 ? Severity.Critical
-                         : drive.BadSectors is > 0 ? Severity.Warning
+            var severity = drive.Failing is true || drive.CriticalWarningBits is > 0 ? Severity.High
+                         : drive.BadSectors is > 0 ? Severity.Medium
                          : drive.PercentUsed >= 90 ? Severity.Low
-                         : Severity.Ok;
+                         : Severity.Info;
             // The trend from stored history can only raise the severity, never lower it below what
             // the current SMART readings give.
             if (trend is not null && trend.Severity > severity)
@@ -154,13 +154,13 @@ public static class LinuxHealthRules
 
             // The id is keyed by model only, so two drives of the same model share one id.
             found.Add(Make($"smart:{drive.Model}", L.T("Diskler"),
-                severity == Severity.Ok ? L.T($"{drive.Model} ({SizeFormatter.Format(drive.SizeBytes)}) sağlıklı")
+                severity == Severity.Info ? L.T($"{drive.Model} ({SizeFormatter.Format(drive.SizeBytes)}) sağlıklı")
                                          : L.T($"{drive.Model} ({SizeFormatter.Format(drive.SizeBytes)}) dikkat"),
                 detail, severity,
                 manual: severity switch
                 {
-                    Severity.Critical => SmartRules.ManualHigh,
-                    Severity.Warning => SmartRules.ManualMedium,
+                    Severity.High => SmartRules.ManualHigh,
+                    Severity.Medium => SmartRules.ManualMedium,
                     Severity.Low => SmartRules.ManualLow,
                     _ => null
                 },
@@ -174,7 +174,7 @@ public static class LinuxHealthRules
         if (p.TrimTimerEnabled is { } trim)
             found.Add(Make("trim", L.T("Diskler"), trim ? L.T("SSD TRIM zamanlayıcısı etkin") : L.T("SSD TRIM zamanlayıcısı kapalı"),
                 trim ? L.T("fstrim.timer haftalık çalışıyor; SSD performansı korunur.") : L.T("Haftalık TRIM olmadan SSD zamanla yavaşlar. fstrim.timer etkinleştirilmeli."),
-                trim ? Severity.Ok : Severity.Warning, trim ? null : new HealthFix("fstrim", null, false, null, null),
+                trim ? Severity.Info : Severity.Medium, trim ? null : new HealthFix("fstrim", null, false, null, null),
                 canFix: !trim, selected: !trim, safe: !trim, elevation: true));
 
         // Without NTP the clock drifts and everything HTTPS depends on it.
@@ -182,7 +182,7 @@ public static class LinuxHealthRules
             found.Add(Make("ntp", L.T("Sistem"), synced ? L.T("Saat ağdan eşitleniyor") : L.T("Saat ağdan eşitlenmiyor"),
                 synced ? L.T("NTP eşitlemesi açık.")
                         : L.T("Yanlış saat TLS bağlantılarını ve güncellemeleri bozar. Eşitlemeyi açın."),
-                synced ? Severity.Ok : Severity.Low, synced ? null : new HealthFix("ntp", null, false, null, null),
+                synced ? Severity.Info : Severity.Low, synced ? null : new HealthFix("ntp", null, false, null, null),
                 canFix: !synced, selected: !synced, safe: !synced, elevation: true));
 
         foreach (var battery in p.Batteries)
@@ -199,7 +199,7 @@ public static class LinuxHealthRules
                     + (battery.Cycles is { } cy ? " " + L.T($"{cy} döngü.") : "")
                     + (battery.HealthPercent < 70 ? " " + L.T("Pil ömrü belirgin azalmış; değişim düşünülebilir.") : "")
                     + (trend is { } ? " " + L.T($"Eğilim: {TrendAnalysis.BatteryText(trend)}.") : ""),
-                low ? Severity.Warning : Severity.Ok,
+                low ? Severity.Medium : Severity.Info,
                 manual: low ? L.T("Pili değiştirin (yetkili servis ya da üreticinin yedek parçası); o zamana kadar cihazı prize takılı kullanın.") : null));
         }
 
@@ -224,17 +224,17 @@ public static class LinuxHealthRules
             if (dpkgProblems.Count > 0)
                 found.Add(Make("dpkg-audit", L.T("Sistem"), L.T("Yarım kalmış paket işlemi var"),
                     L.T("dpkg --audit sorun bildiriyor; 'apt-get -f install' ile tamamlanır. Bu işlem bağımlılıkları çözmek için paket kaldırabileceğinden önce onay istenir."),
-                    Severity.Critical, new HealthFix("dpkg-fix", null, false, null, null), canFix: true, elevation: true,
+                    Severity.High, new HealthFix("dpkg-fix", null, false, null, null), canFix: true, elevation: true,
                     items: dpkgProblems));
             else
-                found.Add(Make("dpkg-audit", L.T("Sistem"), L.T("Paket veritabanı tutarlı"), L.T("dpkg --audit temiz."), Severity.Ok));
+                found.Add(Make("dpkg-audit", L.T("Sistem"), L.T("Paket veritabanı tutarlı"), L.T("dpkg --audit temiz."), Severity.Info));
         }
 
         // The is > 0 pattern also skips a null count, which means fwupd gave no answer.
         if (p.FirmwareUpdates is > 0)
             found.Add(Make("fwupd", L.T("Sistem"), L.T($"{p.FirmwareUpdates} aygıt yazılımı güncellemesi var"),
                 L.T("fwupd güncelleme buldu (BIOS/UEFI, SSD, dock...). 'fwupdmgr update' ile kurulur; dizüstünde fişe takılı olun."),
-                Severity.Warning, new HealthFix("none", null, false, null, "fwupdmgr update"),
+                Severity.Medium, new HealthFix("none", null, false, null, "fwupdmgr update"),
                 manual: L.T("Sürücüler ve Aygıt Yazılımı bölümünden kurun ya da terminalde 'fwupdmgr update' çalıştırın; dizüstündeyseniz fişe takılı olun."), ackDays: FirmwareAcknowledgeDays));
 
         foreach (var entry in p.BrokenDesktopEntries)
@@ -272,7 +272,7 @@ public static class LinuxHealthRules
                     + L.T("Paralel ya da arka planda başlayan servisler (zamanlayıcıyla çalışan fstrim gibi) uzun sürse de açılışı bekletmez.")
                     + (p.NetworkMounts && p.WaitOnlineEnabled.Count > 0
                         ? " " + L.T("Ağ klasörü bağlı olduğu için ağ bekleme servisinin kapatılması önerilmez.") : ""),
-                Severity.Ok, items: BootAnalysis.Describe(slow, p.BootChain)));
+                Severity.Info, items: BootAnalysis.Describe(slow, p.BootChain)));
         }
 
         // With a network folder mounted the wait for the network is needed,
@@ -291,7 +291,7 @@ public static class LinuxHealthRules
             found.Add(Make($"wait-online:{unit}", L.T("Açılış"),
                 L.T($"{unit} açılışı {BootAnalysis.Format(k)} bekletiyor"),
                 L.T("Ağ bağlantısı tam kurulana kadar açılışı bekletir. Ağ klasörü (NFS / SMB / sshfs) bağlamıyorsanız masaüstünde gerekmez; kapatılınca ağa ihtiyaç duyan servisler (ör. docker) yine başlar, yalnızca ağın hazır olmasını beklemez. Açılışta ağa bağlanıp bir şey yapan kendi betikleriniz varsa açık bırakın. Onar açılıştan kaldırır (systemctl disable); Değişiklikler'den geri alınabilir."),
-                Severity.Ok, new HealthFix("disable-unit", unit, false, null, null), canFix: true, elevation: true));
+                Severity.Info, new HealthFix("disable-unit", unit, false, null, null), canFix: true, elevation: true));
         }
 
         return found;
@@ -328,7 +328,7 @@ public static class LinuxHealthRules
             Detail = detail,
             Path = ix.IndexPath,
             SizeBytes = ix.IndexBytes,
-            Severity = Severity.Ok,
+            Severity = Severity.Info,
             CanFix = false,
             SelectedByDefault = false,
             Payload = ix

@@ -157,7 +157,7 @@ public sealed class PackageLeftoversModule : CareModuleBase
                             Detail = detail + " " + T($"Toplam {row.TotalCount}, etkin {row.Active}."),
                             SizeBytes = row.ReclaimableBytes,
                             SelectedByDefault = selected,
-                            Severity = kind == Kind.DockerVolumes ? Severity.Warning : Severity.Info,
+                            Severity = kind == Kind.DockerVolumes ? Severity.Medium : Severity.Info,
                             // Docker çoğu sistemde kullanıcının grubundadır: yönetici gerekmez (gerekirse
                             // engine "permission denied" der, bu Hata sayılır).
                             Payload = new Payload(kind, Array.Empty<string>())

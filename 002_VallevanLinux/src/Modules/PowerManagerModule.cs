@@ -84,7 +84,7 @@ public static class PowerManagerRules
             Group = T("Sistem"),
             Title = T($"Birden çok güç yöneticisi etkin: {string.Join(", ", enabled)}"),
             Detail = T("Aynı ayarları (işlemci hız kipi, USB / PCIe güç tasarrufu, şarj eşikleri) yönetirler ve birbirinin ayarını ezer: pil süresi ve performans tutarsızlaşır. Yalnızca biri etkin kalmalı; Vallevan hangisini tercih ettiğinizi bilemeyeceği için kendisi kapatmaz."),
-            Severity = Severity.Warning,
+            Severity = Severity.Medium,
             CanFix = false,
             SelectedByDefault = false,
             ManualSteps = Steps(enabled),

@@ -34,7 +34,7 @@ public sealed class PrivacyModule : CareModuleBase, ICookieSource
         "Tarayıcı önbellekleri, çerezler (Ayarlar'daki istisna siteler hariç) " +
         "ve form geçmişi; son kullanılan dosyalar; kabuk geçmişi. " +
         "Yer imleri ve parolalar dokunulmaz.");
-    public override ModuleCategory Category => ModuleCategory.Privacy;
+    public override ModuleCategory Category => ModuleCategory.Cleanup;
 
     // Bulgu yükü türleri
     private enum Kind { DirectoryContents, Files, ResetRecentlyUsed, CookiesExcept }

@@ -21,7 +21,7 @@ public sealed class ProcessesModule : CareModuleBase
     public override string Id => "processes";
     public override string Name => L.T("Süreçler ve Turbo");
     public override string Description => L.T("En çok bellek ve işlemci kullanan süreçler. Seçtiklerinizi sonlandırır; masaüstü bileşenleri korunur.");
-    public override ModuleCategory Category => ModuleCategory.Performance;
+    public override ModuleCategory Category => ModuleCategory.Speedup;
     public override bool IncludedInQuickCare => false;
     public override string FixVerb => L.T("Seçilenleri sonlandır");
 
@@ -92,7 +92,7 @@ public sealed class ProcessesModule : CareModuleBase
                 Detail = L.T($"PID {info.Pid} · CPU %{cpu:0.#} · {PathUtil.Ellipsize(info.CommandLine!, 90)}"),
                 Path = info.Exe,
                 SizeBytes = info.RssBytes,
-                Severity = cpu >= 50 ? Severity.Recommended : Severity.Info,
+                Severity = cpu >= 50 ? Severity.Low : Severity.Info,
                 CanFix = mine && !protectedProc,
                 SelectedByDefault = false, // hiçbir şey önceden seçili gelmesin — Turbo'da seçim bilinçli olmalı
                 RequiresElevation = !mine && !protectedProc,

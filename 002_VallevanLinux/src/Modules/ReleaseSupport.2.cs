@@ -237,7 +237,7 @@ public static class ReleaseSupport
         if (info.Rolling)
         {
             return new("release", category, L.T($"{info.DisplayName}: sürekli güncellenen dağıtım"),
-                L.T("Sürüm sonu yok; güncellemeleri düzenli kurdukça güvenlik desteği sürer."), Severity.Ok);
+                L.T("Sürüm sonu yok; güncellemeleri düzenli kurdukça güvenlik desteği sürer."), Severity.Info);
         }
         // DetectAsync never returns a non-rolling result without a standard date. This branch
         // covers info built elsewhere.
@@ -245,7 +245,7 @@ public static class ReleaseSupport
         {
             // Takvim bilinmiyorsa korkutmadan dağıtımın sitesine yönlendirilir.
             return new("release", category, L.T($"{info.DisplayName}: destek süresi bilinmiyor"), L.T(
-                "Bu sürümün destek takvimi bulunamadı; dağıtımınızın sitesinden bakın."), Severity.Ok);
+                "Bu sürümün destek takvimi bulunamadı; dağıtımınızın sitesinden bakın."), Severity.Info);
         }
 
         // Uzun destek only counts when it is switched on and ends after standard support.
@@ -268,7 +268,7 @@ public static class ReleaseSupport
         {
             return new("release", category, L.T("Bu sürüm artık güvenlik güncellemesi almıyor"),
                 L.T($"{info.DisplayName} için güvenlik desteği {eol:dd.MM.yyyy} tarihinde bitti{extNote}. Yeni bulunan açıklar bu sürümde kapatılmıyor; desteklenen bir sürüme yükseltin."),
-                Severity.SecurityHigh)
+                Severity.High)
             { ManualSteps = UpgradeSteps(info.Family), AcknowledgeForDays = AcknowledgeDays };
         }
         if (days <= WarnDays)
@@ -276,7 +276,7 @@ public static class ReleaseSupport
             // Day 0 is still within support and gets its own wording.
             var when = days == 0 ? L.T("Güvenlik desteği bugün bitiyor") : L.T($"Güvenlik desteği {days} gün sonra bitiyor");
             return new("release", category, when, L.T($"{info.DisplayName} için güvenlik desteği {eol:dd.MM.yyyy} tarihinde bitiyor{extNote}. Ondan sonra açıklar kapatılmaz; şimdiden yükseltmeyi planlayın."),
-                Severity.SecurityWarning)
+                Severity.Medium)
             { ManualSteps = UpgradeSteps(info.Family), AcknowledgeForDays = AcknowledgeDays };
         }
         // Reached only when more than WarnDays remain on ESM/LTS while standard support has
@@ -284,10 +284,10 @@ public static class ReleaseSupport
         if (extended && std < today) // ESM/LTS aktifken standart desteğin bitmesi alarm değildir — okunak
         {
             return new("release", category, L.T($"{info.DisplayName}: güvenlik desteği sürüyor"),
-                L.T($"Standart destek {std:dd.MM.yyyy} tarihinde bitti; güvenlik güncellemeleri {info.ExtendedName} ile {eol:dd.MM.yyyy} tarihine kadar geliyor."), Severity.Ok);
+                L.T($"Standart destek {std:dd.MM.yyyy} tarihinde bitti; güvenlik güncellemeleri {info.ExtendedName} ile {eol:dd.MM.yyyy} tarihine kadar geliyor."), Severity.Info);
         }
         return new("release", category, L.T($"{info.DisplayName}: güvenlik desteği sürüyor"),
-            L.T($"Güvenlik güncellemeleri {eol:dd.MM.yyyy} tarihine kadar geliyor{extNote}."), Severity.Ok);
+            L.T($"Güvenlik güncellemeleri {eol:dd.MM.yyyy} tarihine kadar geliyor{extNote}."), Severity.Info);
     }
 
     /// <summary>Aileye göre elle yapılacaklar. Komutlar genel tarif — denetçi yükseltmeyi kendisi YAPMAZ.</summary>

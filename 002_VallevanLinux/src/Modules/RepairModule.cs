@@ -32,7 +32,7 @@ public sealed class RepairModule : CareModuleBase
     public override string Id => "repair";
     public override string Name => L.T("Onarım Araçları");
     public override string Description => L.T("Sık karşılaşılan sorunlar için tek tıkla onarımlar: ağ ve DNS, ses, Bluetooth, yazıcı, önbellekler, paket veritabanı, GRUB, günlük boyutu, GNOME otomatik temizlik.");
-    public override ModuleCategory Category => ModuleCategory.Fix;
+    public override ModuleCategory Category => ModuleCategory.Tools;
     public override bool IncludedInQuickCare => false;
     public override bool SupportsFix => false;
 
@@ -168,7 +168,7 @@ public sealed class RepairModule : CareModuleBase
     /// </summary>
     public override IReadOnlyList<FindingAction> GetActions(Finding finding)
         => finding.Payload is Tool t
-            ? [new FindingAction("run", L.T("Çalıştır"), Destructive: t.Destructive,
+            ? [new FindingAction("run", L.T("Çalıştır"), IsDestructive: t.Destructive,
                                  RequiresElevation: t.Steps.Any(st => st.Privileged))]
             : [];
 

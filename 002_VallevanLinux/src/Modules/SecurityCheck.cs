@@ -25,7 +25,7 @@ public sealed record SecurityCheck(
     /// names a fix counts as failed. Any other severity fails even without a fix id, which is how a
     /// manual check with only ManualSteps stays unresolved.
     /// </summary>
-    public bool Passed => Severity == Severity.Ok && FixId is null;
+    public bool Passed => Severity == Severity.Info && FixId is null;
 
     /// <summary>
     /// Steps the user handles themselves — a check only. Null on a

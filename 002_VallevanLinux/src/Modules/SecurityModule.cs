@@ -29,7 +29,7 @@ public sealed partial class SecurityModule : CareModuleBase, IReversibleModule
     public override string Id => ModuleKey;
     public override string Name => L.T("Güvenlik Denetimi");
     public override string Description => L.T("Güvenlik duvarı, SSH, otomatik güncellemeler, sürümün destek süresi, ekran kilidi, dosya izinleri, disk şifreleme, önyükleme ayarları ve donanım güvenlik düzeyini denetler.");
-    public override ModuleCategory Category => ModuleCategory.Security;
+    public override ModuleCategory Category => ModuleCategory.Protection;
     public override string FixVerb => L.T("Onar");
 
     protected override async Task<IReadOnlyList<Finding>> ScanCoreAsync(

@@ -47,7 +47,7 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
         "Sistem servisleri. Temel bileşenler korunur; diğerlerini "
         + "durdurabilir ya da açılıştan kaldırabilirsiniz.");
 
-    public override ModuleCategory Category => ModuleCategory.Services;
+    public override ModuleCategory Category => ModuleCategory.Speedup;
     public override bool IncludedInQuickCare => false;
     public override bool SupportsFix => false;
 
@@ -121,12 +121,12 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
 
         var actions = new List<FindingAction>();
         if (payload.Active)
-            actions.Add(new FindingAction("stop", L.T("Durdur"), Destructive: true, RequiresElevation: true));
+            actions.Add(new FindingAction("stop", L.T("Durdur"), IsDestructive: true, RequiresElevation: true));
         else
             actions.Add(new FindingAction("start", L.T("Başlat"), RequiresElevation: true));
 
         if (payload.Enabled)
-            actions.Add(new FindingAction("disable", L.T("Açılıştan kaldır"), Destructive: true, RequiresElevation: true));
+            actions.Add(new FindingAction("disable", L.T("Açılıştan kaldır"), IsDestructive: true, RequiresElevation: true));
         else
             actions.Add(new FindingAction("enable", L.T("Açılışta başlat"), RequiresElevation: true));
 

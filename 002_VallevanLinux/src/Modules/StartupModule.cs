@@ -58,7 +58,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule
         "Oturum açılışında kendiliğinden başlayan uygulamalar ve kullanıcı servisleri. " +
         "Gereksizleri kapatmak açılışı hızlandırır.");
 
-    public override ModuleCategory Category => ModuleCategory.System;
+    public override ModuleCategory Category => ModuleCategory.Speedup;
     /// <summary>
     /// Disabling startup entries is a user choice, not routine maintenance, so this module stays
     /// out of quick care.
@@ -198,7 +198,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule
                 // Açılışta başlamaya ayarlı ama çalıştıramayacağı komutlu girdiler
                 // gerçek bir sorun; gerisi bir oturum tercihi.
                 Severity = enabled && entry.Exec is not null && executable is null
-                    ? Severity.Warning
+                    ? Severity.Medium
                     : Severity.Info,
                 Payload = new AutostartPayload(fileName, userFile, systemFile)
             });
@@ -274,7 +274,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule
             // Silme yalnız girdinin sistem karşılığı yokken sunulur.
             if (entry.SystemFile is null)
             {
-                actions.Add(new FindingAction("delete", T("Sil"), Danger: true));
+                actions.Add(new FindingAction("delete", T("Sil"), IsDestructive: true));
             }
 
             actions.Add(new FindingAction("reveal", T("Klasörü aç")));
@@ -289,7 +289,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule
         {
             // The action is marked dangerous because it also stops the running service
             // immediately.
-            return new[] { new FindingAction("unit-disable", T("Devre dışı bırak"), Danger: true) };
+            return new[] { new FindingAction("unit-disable", T("Devre dışı bırak"), IsDestructive: true) };
         }
 
         return Array.Empty<FindingAction>();
@@ -354,7 +354,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule
                         File.Delete(entry.UserFile);
                     }
 
-                    return ActionResult.Ok(T("Girdi silindi."), changed: true);
+                    return ActionResult.Ok(T("Girdi silindi."), true);
                 }
 
                 case AutostartPayload entry when action.Id == "reveal":
@@ -369,7 +369,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule
                     CommandResult result = await _s.Commands.RunAsync(
                         "systemctl", new[] { "--user", "disable", "--now", unit.Unit }, ct).ConfigureAwait(false);
                     return result.Success
-                        ? ActionResult.Ok(T($"{unit.Unit} devre dışı bırakıldı."), changed: true)
+                        ? ActionResult.Ok(T($"{unit.Unit} devre dışı bırakıldı."), true)
                         : ActionResult.Fail(result.ErrorSummary);
                 }
 

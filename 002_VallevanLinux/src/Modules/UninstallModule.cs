@@ -26,7 +26,7 @@ public sealed class UninstallModule : CareModuleBase
     public override string Id => "uninstall";
     public override string Name => L.T("Program Kaldırıcı");
     public override string Description => L.T("Menüde görünen uygulamalar, kaynakları (APT / snap / flatpak) ve kapladıkları yer; kaldırılmış programların kalıntı klasörleri; tarayıcı eklentileri. Toplu kaldırma yapılabilir.");
-    public override ModuleCategory Category => ModuleCategory.Apps;
+    public override ModuleCategory Category => ModuleCategory.Tools;
     public override bool IncludedInQuickCare => false;
     public override string FixVerb => L.T("Seçilenleri kaldır");
 

@@ -64,7 +64,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
     public override string Id => ModuleKey;
     public override string Name => T("Yazılım Güncelleyici");
     public override string Description => T("APT, snap ve flatpak için bekleyen güncellemeler, desteği biten Flatpak çalışma zamanları ve yeniden başlatma bekleyenler. Güvenlik güncellemeleri öne çıkarılır.");
-    public override ModuleCategory Category => ModuleCategory.Updates;
+    public override ModuleCategory Category => ModuleCategory.Protection;
     public override string FixVerb => T("Güncelle");
 
     protected override async Task<IReadOnlyList<Finding>> ScanCoreAsync(
@@ -278,7 +278,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
             CanFix = stale,
             SelectedByDefault = stale,
             SafeToAutoApply = stale,
-            Severity = stale ? Severity.Attention : Severity.Info,
+            Severity = stale ? Severity.Medium : Severity.Info,
             Payload = new RefreshLists()
         };
     }
@@ -294,7 +294,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
             Group = security ? T("Güvenlik güncellemeleri (APT)") : T("APT paketleri"),
             Title = name,
             Detail = $"{oldVersion} → {newVersion} · {suite}",
-            Severity = security ? Severity.ActionNeeded : Severity.Info,
+            Severity = security ? Severity.Medium : Severity.Info,
             Payload = new Pkg("apt", name),
             RequiresElevation = true,
             SafeToAutoApply = true
@@ -352,7 +352,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
         Detail = packages.Count > 0
             ? T($"Güncellenen paketler: {string.Join(", ", packages)}")
             : T("Son güncellemelerin etkin olması için yeniden başlatın."),
-        Severity = Severity.Attention,
+        Severity = Severity.Medium,
         CanFix = false,
         Items = packages,
         ManualSteps = T("Bilgisayarı yeniden başlatın."),
@@ -405,7 +405,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
                 " ",
                 T("\"Servisleri yeniden başlat\" yalnızca needrestart'ın bildirdiği servisleri yeniden başlatır; kısa bir kesinti olabileceği için önce sorulur."),
                 notes.Count > 0 ? " " + string.Join(" ", notes) : ""),
-            Severity = Severity.Attention,
+            Severity = Severity.Medium,
             CanFix = true,
             SelectedByDefault = false,
             SafeToAutoApply = false,
@@ -498,17 +498,17 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
     {
         RefreshLists => new[]
         {
-            new FindingAction("refresh", T("Listeyi yenile"), Elevated: true)
+            new FindingAction("refresh", T("Listeyi yenile"), RequiresElevation: true)
         },
         SnapHoldPayload hold => SnapHoldActions(hold),
         Pkg p when p.Source == "snap" => new[]
         {
-            new FindingAction(SnapHoldActionPrefix + "1w", T("Bu snap'i 1 hafta beklet"), Elevated: true),
-            new FindingAction(SnapHoldActionPrefix + "forever", T("Bu snap'i süresiz beklet"), Elevated: true)
+            new FindingAction(SnapHoldActionPrefix + "1w", T("Bu snap'i 1 hafta beklet"), RequiresElevation: true),
+            new FindingAction(SnapHoldActionPrefix + "forever", T("Bu snap'i süresiz beklet"), RequiresElevation: true)
         },
         RestartServices => new[]
         {
-            new FindingAction("restart-services", T("Servisleri yeniden başlat"), Destructive: true, Elevated: true)
+            new FindingAction("restart-services", T("Servisleri yeniden başlat"), IsDestructive: true, RequiresElevation: true)
         },
         _ => Array.Empty<FindingAction>()
     };
@@ -616,9 +616,9 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
         // unhold, and Pkg findings use the fixed 1w and forever actions.
         if (hold.Snap is null)
             actions.AddRange(SnapHold.Durations.Select(d =>
-                new FindingAction(SnapHoldActionPrefix + d.Item1, T(d.Item2), Elevated: true)));
+                new FindingAction(SnapHoldActionPrefix + d.Item1, T(d.Item2), RequiresElevation: true)));
         if (hold.Hold.Held)
-            actions.Add(new FindingAction(SnapUnholdAction, T("Beklemeyi kaldır"), Elevated: true));
+            actions.Add(new FindingAction(SnapUnholdAction, T("Beklemeyi kaldır"), RequiresElevation: true));
         return actions;
     }
 

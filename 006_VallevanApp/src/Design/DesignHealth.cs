@@ -104,7 +104,7 @@ internal static class DesignHealth
         Id = ModuleId,
         Name = L.T("Sistem Sağlığı"),
         Description = L.T("Başarısız servisler, günlük hataları, açılış süresi, disk sağlığı (SMART) ve eğilimleri, TRIM, pil ve şarj sınırı."),
-        Category = ModuleCategory.Maintenance,
+        Category = ModuleCategory.Protection,
         FixVerb = L.T("Onar"),
         ProgressMessages = [L.T("Başarısız servisler"), L.T("Açılış süresi"), L.T("Disk sağlığı"), L.T("Saat ve pil")],
         Findings = () => Findings(trends.History(), trends.Today),
@@ -118,7 +118,7 @@ internal static class DesignHealth
     /// Every finding built here is informational: CanFix and SelectedByDefault are always false,
     /// and a null item list becomes empty.
     /// </summary>
-    private static Finding F(string id, string group, string title, string detail, Severity severity = Severity.None, string? manual = null, IReadOnlyList<string>? items = null)
+    private static Finding F(string id, string group, string title, string detail, Severity severity = Severity.Info, string? manual = null, IReadOnlyList<string>? items = null)
         => new()
         {
             Id = id, ModuleId = ModuleId, Group = group, Title = title, Detail = detail,
@@ -191,7 +191,7 @@ internal static class DesignHealth
             findings.Add(F(
                 "smart:" + d.Model,
                 L.T("Diskler"),
-                smart.Severity == Severity.None ? L.T($"{d.Model} ({size}) sağlıklı") : L.T($"{d.Model} ({size}) dikkat"),
+                smart.Severity == Severity.Info ? L.T($"{d.Model} ({size}) sağlıklı") : L.T($"{d.Model} ({size}) dikkat"),
                 $"{model} · {smart.Summary}",
                 smart.Severity,
                 smart.ManualSteps,
@@ -207,7 +207,7 @@ internal static class DesignHealth
             // the detail ends after the fixed text.
             findings.Add(F("battery:BAT0", L.T("Sistem"), L.T("Pil sağlığı %88 (BAT0)"), L.T("Tam şarj kapasitesi tasarım kapasitesinin %88'i. 256 döngü.") + (bat == null ? "" : L.T($" Eğilim: {TrendAnalysis.BatteryText(bat)}."))));
             findings.Add(F("charge-limit:BAT0", L.T("Pil"), L.T("Pil şarj sınırı yok (BAT0, %100'e kadar dolar)"), L.T("Pili sürekli %100'de tutmak yıpranmayı hızlandırır; %80–90'da durdurmak ömrü uzatır ama tam şarjla kullanım süresi kısalır. Vallevan değeri çekirdeğin şarj sınırı dosyasına yazar (yönetici parolası sorulur). Bazı dizüstüler değeri yeniden başlatınca unutur; o zaman yeniden ayarlayın.")));
-            findings.Add(F("power-managers", L.T("Sistem"), L.T("Birden çok güç yöneticisi etkin: TLP, power-profiles-daemon"), L.T("Aynı ayarları (işlemci hız kipi, USB / PCIe güç tasarrufu, şarj eşikleri) yönetirler ve birbirinin ayarını ezer: pil süresi ve performans tutarsızlaşır. Yalnızca biri etkin kalmalı; Vallevan hangisini tercih ettiğinizi bilemeyeceği için kendisi kapatmaz."), Severity.Information, L.T("Birini seçin: masaüstünün güç kipi düğmesini (Dengeli / Güç tasarrufu) kullanıyorsanız TLP'yi kapatın ('sudo systemctl disable --now tlp'); TLP'nin ayrıntılı ayarlarını istiyorsanız power-profiles-daemon'u maskeleyin ('sudo systemctl mask --now power-profiles-daemon'). Sonra yeniden başlatın."), items: ["tlp.service (enabled)", "power-profiles-daemon.service (enabled)"]));
+            findings.Add(F("power-managers", L.T("Sistem"), L.T("Birden çok güç yöneticisi etkin: TLP, power-profiles-daemon"), L.T("Aynı ayarları (işlemci hız kipi, USB / PCIe güç tasarrufu, şarj eşikleri) yönetirler ve birbirinin ayarını ezer: pil süresi ve performans tutarsızlaşır. Yalnızca biri etkin kalmalı; Vallevan hangisini tercih ettiğinizi bilemeyeceği için kendisi kapatmaz."), Severity.Info, L.T("Birini seçin: masaüstünün güç kipi düğmesini (Dengeli / Güç tasarrufu) kullanıyorsanız TLP'yi kapatın ('sudo systemctl disable --now tlp'); TLP'nin ayrıntılı ayarlarını istiyorsanız power-profiles-daemon'u maskeleyin ('sudo systemctl mask --now power-profiles-daemon'). Sonra yeniden başlatın."), items: ["tlp.service (enabled)", "power-profiles-daemon.service (enabled)"]));
         }
 
         return findings;

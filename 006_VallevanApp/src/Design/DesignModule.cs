@@ -107,7 +107,7 @@ internal sealed class DesignModule : CareModuleBase, IReversibleModule
         ActionResult Removed(string message)
         {
             _removed.Add(finding.Id);
-            return ActionResult.Ok(message, removedFinding: true);
+            return ActionResult.Ok(message, true);
         }
     }
 

@@ -10,7 +10,7 @@ public readonly record struct AutoCareDecision(AutoCareAction Action, AutoCareRe
 /// <b>sırayla</b> uygulanır:
 /// fixable değilse → skip; kapsam dışı → skip; personel verisi → ask; ertelenmiş → skip;
 /// <c>SafeToAutoApply</c> → apply; Temizlik → varsayılan seçili değilse skip, seçiliyse apply;
-/// önem en az <see cref="FindingSeverity.Medium"/> → ask; kalanı skip.
+/// önem en az <see cref="Severity.Medium"/> → ask; kalanı skip.
 /// Bulguların hangi koşuda işlendiği ise <see cref="AutoCareRunner"/>'ın işi.
 /// </summary>
 public static class AutoCarePolicy
@@ -77,7 +77,7 @@ public static class AutoCarePolicy
         }
 
         // Severity below Medium with no other rule matching falls through to skip.
-        if (finding.Severity >= FindingSeverity.Medium)
+        if (finding.Severity >= Severity.Medium)
             return new(AutoCareAction.Ask, AutoCareReason.Disable);
 
         return new(AutoCareAction.Skip, AutoCareReason.NotRecommended);

@@ -11,7 +11,6 @@ namespace Vallevan.Core.BrowserIntegration;
 /// <summary>
 /// Gömülü eklentinin hangi tarayıcı ailesi için hazırlanacağı.
 /// </summary>
-public enum ExtensionVariant { Chromium, Firefox }
 
 /// <summary>
 /// Tarayıcı eklentisi kodu derlemeye gömülü kaynak olarak taşınır ve

@@ -1,5 +1,4 @@
 using System.Runtime.Versioning;
-using Vallevan.Core.Diagnostics.Wmi;
 
 namespace Vallevan.Core.Diagnostics;
 

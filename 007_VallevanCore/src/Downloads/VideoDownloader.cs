@@ -1,7 +1,6 @@
 using System.Text.Json.Serialization;
 using System.Windows;
 using Vallevan.Core.Localization;
-using Vallevan.Core.Paths;
 using Vallevan.Core.Util;
 
 namespace Vallevan.Core.Downloads;

@@ -217,8 +217,8 @@ public sealed class GameModeModule : CareModuleBase, IReversibleModule
         // Only "on" is the primary action. A finding without the status payload gets no buttons.
         return finding.Payload is GameModeStatusPayload on
             ? on.IsOn
-                ? new[] { new FindingAction(ActionOff, L.T("Oyun modunu kapat"), RequiresAdmin: false, IsPrimary: false) }
-                : new[] { new FindingAction(ActionOn, L.T("Oyun modunu aç"), RequiresAdmin: false, IsPrimary: true) }
+                ? new[] { new FindingAction(ActionOff, L.T("Oyun modunu kapat"), RequiresElevation: false) }
+                : new[] { new FindingAction(ActionOn, L.T("Oyun modunu aç"), RequiresElevation: false) { Role = FindingAction.ActionRole.Primary } }
             : Array.Empty<FindingAction>();
     }
 
@@ -324,7 +324,7 @@ public sealed class GameModeModule : CareModuleBase, IReversibleModule
         // reports afterwards.
         DateTimeOffset? since = Controller.Load().Since;
         ActionResult result = await engine.RunActionAsync(this, StatusFinding(),
-            new FindingAction(on ? ActionOn : ActionOff, Name, RequiresAdmin: false, IsPrimary: false), ct).ConfigureAwait(false);
+            new FindingAction(on ? ActionOn : ActionOff, Name, RequiresElevation: false), ct).ConfigureAwait(false);
         if (!on && result.Success)
         {
             // Only the entry of the session that was on when this started.

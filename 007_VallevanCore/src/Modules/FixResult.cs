@@ -7,7 +7,7 @@ namespace Vallevan.Core.Modules;
 /// <param name="Success">Whether the action succeeded.</param>
 /// <param name="BytesFreed">Bytes actually freed.</param>
 /// <param name="Error">Error when it failed.</param>
-public sealed record FixOutcome(Finding Finding, bool Success, long BytesFreed, string? Error = null);
+public sealed record FixOutcome(Finding Finding, bool Success, long BytesFreed = 0, string? Error = null);
 
 /// <summary>Result of applying a fix to a module.</summary>
 public sealed class FixResult

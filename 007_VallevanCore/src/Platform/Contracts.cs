@@ -1,5 +1,4 @@
 using Vallevan.Core.Localization;
-using Vallevan.Core.Model;
 
 namespace Vallevan.Core.Platform;
 

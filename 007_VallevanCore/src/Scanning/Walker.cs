@@ -2,8 +2,6 @@ using System.Security;
 
 namespace Vallevan.Core.Scanning;
 
-public sealed record FileEntry(string FullPath, long Size, DateTime LastWriteTimeUtc);
-
 public sealed class WalkOptions
 {
     public bool SkipHiddenDirectories { get; set; }

@@ -40,7 +40,7 @@ public static class TrendFindings
         L.T("Disk haritasıyla yeri kaplayan klasörleri bulun; Gereksiz Dosyalar ve Büyük Dosyalar ile yer açın.");
 
     public static FindingAction DiskMapAction =>
-        new(ActionDiskMap, L.T("Disk haritasını aç"), CanFix: false, Destructive: false)
+        new(ActionDiskMap, L.T("Disk haritasını aç"))
         {
             NavigateTo = DiskMapPageKey,
         };
@@ -109,7 +109,7 @@ public static class TrendFindings
                 Id = $"forecast:{subject}",
                 ModuleId = moduleId,
                 Group = group,
-                Severity = urgent ? Severity.Warn : Severity.Info,
+                Severity = urgent ? Severity.Medium : Severity.Info,
                 Title = title,
                 Detail = string.Join(" ", lines),
                 Path = v.MountPoint,

@@ -157,7 +157,7 @@ public static class TrendReport
     public static IReadOnlyList<Finding> Alerts(IEnumerable<ScanResult> results) =>
         results.Where(r => !r.Failed && r.ModuleId == "health")
             .SelectMany(r => r.Findings)
-            .Where(f => f.Severity > Severity.Ok &&
+            .Where(f => f.Severity > Severity.Info &&
                         (f.Id.StartsWith("forecast:", StringComparison.Ordinal) ||
                          f.Id.StartsWith("smart:", StringComparison.Ordinal) ||
                          f.Id.StartsWith("disk:", StringComparison.Ordinal)))

@@ -58,7 +58,7 @@ public sealed class DiskAnalysisModule : CareModuleBase
                 SizeBytes = volume.UsedBytes,
                 Severity = used >= 0.95 ? Severity.High
                     : used >= 0.90 ? Severity.Medium
-                    : Severity.None,
+                    : Severity.Info,
                 CanFix = false,
                 Payload = volume
             });
@@ -110,7 +110,7 @@ public sealed class DiskAnalysisModule : CareModuleBase
     /// confirmation is asked.
     /// </summary>
     public override IReadOnlyList<FindingAction> GetActions(Finding finding) =>
-        [new FindingAction("open", L.T("Aç"), IsDefault: false, Confirm: false)];
+        [new FindingAction("open", L.T("Aç"))];
 
     /// <summary>
     /// Runs synchronously and wraps the result; a failed open is reported as a failed action result

@@ -116,8 +116,8 @@ public sealed class DownloadsModule : CareModuleBase
     /// </summary>
     public override IReadOnlyList<FindingAction> GetActions(Finding finding) => new[]
     {
-        new FindingAction("reveal", L.T("Klasörü aç"), Destructive: false, RequiresConfirmation: false),
-        new FindingAction("delete", L.T("Kalıcı sil"), Destructive: true, RequiresConfirmation: false),
+        new FindingAction("reveal", L.T("Klasörü aç"), IsDestructive: false),
+        new FindingAction("delete", L.T("Kalıcı sil"), IsDestructive: true),
     };
 
     public override Task<ActionResult> RunActionAsync(Finding finding, FindingAction action, CancellationToken ct)
@@ -136,7 +136,7 @@ public sealed class DownloadsModule : CareModuleBase
     {
         var outcome = FileCleaner.DeleteFiles(new[] { finding.Path }, ct);
         return outcome is { Success: true }
-            ? ActionResult.Ok(L.T($"{finding.Title} silindi ({SizeFormatter.Format(outcome.BytesFreed)})."), putsBackIntoView: true)
+            ? ActionResult.Ok(L.T($"{finding.Title} silindi ({SizeFormatter.Format(outcome.BytesFreed)})."), true)
             : ActionResult.Fail(L.T("Silinemedi."));
     }
 }

@@ -136,12 +136,12 @@ public sealed class DuplicatesModule : CareModuleBase
         return failures.Count == 0
             ? new FixOutcome(finding, Success: true, BytesFreed: freed)
             : new FixOutcome(finding, Success: false, BytesFreed: freed,
-                Reason: L.T($"Çöp kutusuna taşınamadı: {string.Join(", ", failures)}"));
+                Error: L.T($"Çöp kutusuna taşınamadı: {string.Join(", ", failures)}"));
     }
 
     public override IReadOnlyList<FindingAction> GetActions(Finding finding) => new[]
     {
-        new FindingAction("reveal", L.T("Klasörü aç"), Destructive: false, RequiresConfirmation: false),
+        new FindingAction("reveal", L.T("Klasörü aç"), IsDestructive: false),
     };
 
     public override Task<ActionResult> RunActionAsync(Finding finding, FindingAction action, CancellationToken ct)

@@ -193,7 +193,7 @@ public sealed class NetworkAuditModule : CareModuleBase
         }
 
         return Task.FromResult(ShellOpener.Open(link.Uri.ToString())
-            ? ActionResult.Ok(L.T($"{link.Uri} tarayıcıda açıldı."), requiresRescan: false)
+            ? ActionResult.Ok(L.T($"{link.Uri} tarayıcıda açıldı."), false)
             : ActionResult.Fail(L.T($"Tarayıcı açılamadı; adresi elle girin: {link.Uri}")));
     }
 }

@@ -2,7 +2,6 @@ using Vallevan.Core.Journal;
 using Vallevan.Core.Localization;
 using Vallevan.Core.PhoneLink;
 using Vallevan.Core.Platform;
-using Vallevan.Core.Script;
 using Vallevan.Core.Settings;
 using Vallevan.Core.Util;
 
