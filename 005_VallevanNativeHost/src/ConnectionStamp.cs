@@ -24,10 +24,11 @@ public static class ConnectionStamp
         // An empty variable counts as unset. Only the exact value "-" switches stamping off; any
         // other value is used as the path.
         if (over is { Length: > 0 }) return over == "-" ? null : over;
-        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        // Without a local application data folder there is no place for the stamp, so stamping is
+        // Core's AppPaths.ConfigDir + BrowserIntegrationPaths.StampFile, where the App reads the stamp.
+        var local = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
+        // Without an application data folder there is no place for the stamp, so stamping is
         // off.
-        return string.IsNullOrEmpty(local) ? null : Path.Combine(local, "Vallevan", "tarayici", "son-baglanti.json");
+        return string.IsNullOrEmpty(local) ? null : Path.Combine(local, OperatingSystem.IsWindows() ? "Vallevan" : "vallevan", "tarayici", "son-baglanti.json");
     }
 
     /// <summary>

@@ -89,13 +89,13 @@ public interface IVallevanChannel
   /// <param name="request">The request to forward.</param>
   /// <param name="startIfNeeded">Launch the app when its pipe is not present yet.</param>
   /// <param name="ct">Cancels the wait.</param>
-  /// <returns>The app's reply, or one this channel answered itself.</returns>
-  Task<JsonObject> SendAsync(JsonObject request, bool startIfNeeded, CancellationToken ct);
+  /// <returns>The app's reply, or one this channel answered itself; null when the app could not be reached.</returns>
+  Task<JsonObject?> SendAsync(JsonObject request, bool startIfNeeded, CancellationToken ct);
 }
 
 /// <summary>Starts the Vallevan app when this host needs it.</summary>
 public interface IVallevanLauncher
 {
-  /// <summary>Launches the Vallevan app.</summary>
-  string Start();
+  /// <summary>Launches the Vallevan app; null on success, else a short reason.</summary>
+  string? Start();
 }

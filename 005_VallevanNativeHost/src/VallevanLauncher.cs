@@ -31,8 +31,8 @@ public sealed class VallevanLauncher : IVallevanLauncher
         var over = Environment.GetEnvironmentVariable("VALLEVAN_UYGULAMA");
         if (over is { Length: > 0 }) return over;
         var here = Path.GetDirectoryName(Environment.ProcessPath);
-        // The name "vallevan.exe" is looked for on every platform, not only on Windows.
-        return here == null ? null : Path.Combine(here, "vallevan.exe");
+        // "vallevan.exe" on Windows, "vallevan" elsewhere (AssemblyMarker.AppName).
+        return here == null ? null : Path.Combine(here, AssemblyMarker.AppName());
     }
 
     /// <summary>The ordered launch attempts for the running platform.</summary>

@@ -73,7 +73,7 @@ public sealed class VallevanPipeClient
                 .ConfigureAwait(false);
 
             // A process that does not own the pipe gets nothing sent to it.
-            VerifyOwnerWindows(pipe);
+            if (OperatingSystem.IsWindows()) VerifyOwnerWindows(pipe);
         }
         catch (TimeoutException ex)
         {
@@ -122,6 +122,23 @@ public sealed class VallevanPipeClient
 
         return ParseReply(reply);
     }
+
+    /// <summary>
+    /// Quick attempt: <see cref="SendAsync"/>, but null instead of <c>vallevan-kapali</c> when no
+    /// Vallevan accepts within <paramref name="connectTimeout"/>, so the caller may launch it.
+    /// </summary>
+    public async Task<JsonObject?> TrySendAsync(JsonObject request, TimeSpan connectTimeout, TimeSpan replyTimeout, CancellationToken ct)
+    {
+        try { return await SendAsync(request, connectTimeout, replyTimeout, ct).ConfigureAwait(false); }
+        catch (VallevanChannelException e) when (e.Code == "vallevan-kapali") { return null; }
+    }
+
+    /// <summary>
+    /// After a launch: the connect keeps retrying until the freshly started Vallevan opens its pipe
+    /// or <paramref name="connectTimeout"/> ends; null when it never does.
+    /// </summary>
+    public Task<JsonObject?> WaitAndSendAsync(JsonObject request, TimeSpan connectTimeout, TimeSpan replyTimeout, CancellationToken ct)
+        => TrySendAsync(request, connectTimeout, replyTimeout, ct);
 
     /// <summary>
     /// Validate one reply line: a JSON object carrying <c>tamam</c> as a JSON
