@@ -27,7 +27,7 @@ using Vallevan.Hosting;
 
 namespace Vallevan.App;
 
-public class App : Avalonia.Application
+public partial class App : Avalonia.Application
 {
     private MainWindow? _window;
     private ViewModels.MainViewModel? _viewModel;
@@ -119,7 +119,7 @@ public class App : Avalonia.Application
         void ApplyLabel(LicenseState s) => Dispatcher.UIThread.Post(() => viewModel.LicenseText = s.Kind switch
         {
             LicenseKind.Trial => L.T($"Deneme: {s.DaysLeft} gün kaldı") + " · " + L.T("Abonelik"),
-            LicenseKind.Active => L.T("Abonelik etkin"),
+            LicenseKind.Subscriber => L.T("Abonelik etkin"),
             _ => null, // license check hasn't returned yet: hide the warning rather than show a wrong label
         });
 
@@ -129,7 +129,7 @@ public class App : Avalonia.Application
             // and opening the dialog itself can re-raise Activated on the main window.
             if (gateOpen || manager.State.IsAllowed) return;
             gateOpen = true;
-            var dialog = new LicenseWindow(manager, trial: true);
+            var dialog = new LicenseWindow(manager, blocking: true);
             await dialog.ShowDialog(window);
             // Cleared before the shutdown check so a later activation can reopen the gate if the
             // state is still not allowed.
@@ -153,7 +153,7 @@ public class App : Avalonia.Application
             // The gate dialog is already modal over the window; a second dialog from the tray
             // would stack on top of it.
             if (gateOpen) return; // The startup window already covers the user's request.
-            await new LicenseWindow(manager, trial: false).ShowDialog(window);
+            await new LicenseWindow(manager, blocking: false).ShowDialog(window);
         }
 
         window.Opened += async (_, _) =>
@@ -516,12 +516,12 @@ public class App : Avalonia.Application
 
         // Review brings up the main window on this entry; dismiss acknowledges all of them.
         new StartupAlertWindow(title, body,
-            review: () =>
+            onReview: () =>
             {
                 ShowWindow();
                 viewModel.Dashboard.ReviewStartupEntry(first.Key);
             },
-            dismiss: () => viewModel.Dashboard.AcknowledgeStartupKeys(items.Select(i => i.Key)))
+            onOk: () => viewModel.Dashboard.AcknowledgeStartupKeys(items.Select(i => i.Key)))
             .Show();
     }
 

@@ -43,6 +43,9 @@ public sealed record EnvFlags(
                 : null);
     }
 
+    /// <summary>Any automation flag is set: the shell runs unattended (no licence window, tray helpers or background jobs).</summary>
+    public bool IsAutomation => AutoScan || AutoFix || ScreenshotPath is not null || AutoExitSeconds is not null;
+
     internal static string? EnvValue(string name)
     {
         var value = Environment.GetEnvironmentVariable(name);

@@ -284,7 +284,7 @@ public partial class DnsViewModel : ViewModelBase
         if (!SkipConfirmation && !await _dialogs.ConfirmAsync(
                 L.T("DNS değiştirilsin mi?"),
                 L.T($"{provider.Name} ({string.Join(", ", servers)}) şu bağlantılarda kullanılacak:\n{ConnectionBullets()}\n\nÖnceki ayar kaydedilir; \"Geri al\" ya da \"Otomatiğe (DHCP) dön\" ile dönebilirsiniz. Bağlantı bir an kesilebilir.") + filterNote,
-                L.T("DNS'i değiştir"), confirmDestructive: false))
+                L.T("DNS'i değiştir"), destructive: false))
         {
             return;
         }
@@ -301,7 +301,7 @@ public partial class DnsViewModel : ViewModelBase
         if (!SkipConfirmation && !await _dialogs.ConfirmAsync(
                 L.T("Otomatik DNS'e dönülsün mü?"),
                 L.T($"Şu bağlantılar DNS'i yeniden ağdan (DHCP, genelde modem) alacak:\n{ConnectionBullets()}\n\nBağlantı bir an kesilebilir."),
-                L.T("Otomatiğe dön"), confirmDestructive: false))
+                L.T("Otomatiğe dön"), destructive: false))
         {
             return;
         }
@@ -321,7 +321,7 @@ public partial class DnsViewModel : ViewModelBase
         if (!SkipConfirmation && !await _dialogs.ConfirmAsync(
                 L.T("Önceki DNS ayarına dönülsün mü?"),
                 L.T($"Vallevan'ın değiştirmeden önce kaydettiği ayar geri yüklenecek:\n{details}\n\nBağlantı bir an kesilebilir."),
-                L.T("Geri al"), confirmDestructive: false))
+                L.T("Geri al"), destructive: false))
         {
             return;
         }

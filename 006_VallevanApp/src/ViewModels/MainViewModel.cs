@@ -399,7 +399,7 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
             L.T("Bu telefon eklensin mi?"),
             L.T($"{name} bu bilgisayarla eşlenmek istiyor.") + "\n\n"
                 + L.T("Kodu siz verdiyseniz ve telefonun ekranındaki parmak izi Telefonlarım sayfasındakiyle aynıysa Ekle'ye basın. Eklenen telefon yalnızca sağlık özetini bu bilgisayara gönderebilir; 2 dakika içinde yanıt verilmezse eklenmez."),
-            L.T("Ekle"), danger: false));
+            L.T("Ekle"), destructive: false));
 
     public void StartPhoneLink()
     {

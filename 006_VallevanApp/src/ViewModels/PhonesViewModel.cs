@@ -172,7 +172,7 @@ public sealed partial class PhonesViewModel : ViewModelBase, IDisposable
 
         var confirmed = await _dialogs.ConfirmAsync(
             L.T("Güvenlik duvarı kuralı eklensin mi?"),
-            adapter.DescribeAdd(Link.Port), L.T("Kural ekle"), danger: false);
+            adapter.DescribeAdd(Link.Port), L.T("Kural ekle"), destructive: false);
         if (!confirmed) return;
 
         // FirewallBusy re-evaluates the command, so it cannot be started twice while a rule is
@@ -223,7 +223,7 @@ public sealed partial class PhonesViewModel : ViewModelBase, IDisposable
             L.T("Eşleme kaldırılsın mı?"),
             L.T($"{card.Name} artık bu bilgisayara özet gönderemez; saklanan {card.History.Count} özet de silinir. " +
                 "Telefonda da Ayarlar › Bilgisayara gönder › Eşlemeyi kaldır'a basın."),
-            L.T("Eşlemeyi kaldır"), danger: true);
+            L.T("Eşlemeyi kaldır"), destructive: true);
         if (!confirmed) return;
 
         // Remove returns false when the phone is already gone; this is reported as a plain notice,

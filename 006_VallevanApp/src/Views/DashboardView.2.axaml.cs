@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -16,6 +17,9 @@ public partial class DashboardView : UserControl
     public DashboardView()
     {
         AvaloniaXamlLoader.Load(this);
+        // The row and storage-card templates are built in code.
+        this.FindControl<ItemsControl>("ModuleRows")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_6.Build_6(null!));
+        this.FindControl<ItemsControl>("StorageList")!.ItemTemplate = StorageCardTemplate;
     }
 
     /// <summary>
@@ -30,13 +34,13 @@ public partial class DashboardView : UserControl
             // checkbox is the only other control inside that takes input.
             var row = new Button();
             row.Classes.Add("row");
-            row.Bind(Button.CommandProperty, new Binding("Command"));
+            row.Bind(Button.CommandProperty, new Binding("OpenCommand"));
             // The localized text is resolved through the service provider passed in, so this must
             // run while that provider is available.
             ToolTip.SetTip(row, new TExtension("Modülü aç").ProvideValue(serviceProvider));
             // Screen readers announce the title as the row's name and the hint as its help text.
-            row.Bind(AutomationProperties.NameProperty, new Binding("Title"));
-            row.Bind(AutomationProperties.HelpTextProperty, new Binding("Hint"));
+            row.Bind(AutomationProperties.NameProperty, new Binding("Name"));
+            row.Bind(AutomationProperties.HelpTextProperty, new Binding("SummaryText"));
 
             // The columns are selection box, icon, text, state and mark. The star column gets
             // whatever width the fixed and Auto columns leave. For example, with a 400 px row and
@@ -63,11 +67,11 @@ public partial class DashboardView : UserControl
                 Padding = new Thickness(0),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            select.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
+            select.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked"));
             // When this is hidden, column 0 still keeps its fixed 28 px, so the icon and text do
             // not shift.
-            select.Bind(Visual.IsVisibleProperty, new Binding("ActionsCheckVisible"));
-            select.Bind(AutomationProperties.NameProperty, new Binding("ActionsCheckAriaLabel"));
+            select.Bind(Visual.IsVisibleProperty, new Binding("CanCheck"));
+            select.Bind(AutomationProperties.NameProperty, new Binding("CheckName"));
             grid.Children.Add(select);
 
             var icon = new PathIcon
@@ -77,7 +81,7 @@ public partial class DashboardView : UserControl
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(icon, 1);
-            icon.Bind(PathIcon.DataProperty, new Binding("Icon") { Converter = Vallevan.App.Converters.Converters.Icon });
+            icon.Bind(PathIcon.DataProperty, new Binding("IconKey") { Converter = Vallevan.App.Converters.Converters.Icon });
             // The brush comes from a resource observable rather than a one-time lookup, so the
             // icon follows theme or resource changes.
             icon.Bind(TemplatedControl.ForegroundProperty, icon.GetResourceObservable("VallevanMutedBrush"));
@@ -89,38 +93,38 @@ public partial class DashboardView : UserControl
             grid.Children.Add(texts);
 
             var title = new TextBlock();
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Name"));
             title.Classes.Add("h3");
             texts.Children.Add(title);
 
             var subtitle = new TextBlock();
-            subtitle.Bind(TextBlock.TextProperty, new Binding("SubtitleResolved"));
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Message"));
             subtitle.Classes.Add("small");
             subtitle.Classes.Add("muted");
-            subtitle.Bind(Visual.IsVisibleProperty, new Binding("SubtitleVisible"));
+            subtitle.Bind(Visual.IsVisibleProperty, new Binding("IsScanning"));
             texts.Children.Add(subtitle);
 
             var hint = new TextBlock();
-            hint.Bind(TextBlock.TextProperty, new Binding("Hint"));
+            hint.Bind(TextBlock.TextProperty, new Binding("SummaryText"));
             hint.Classes.Add("small");
             hint.Classes.Add("muted");
-            hint.Bind(Visual.IsVisibleProperty, new Binding("HintVisible"));
+            hint.Bind(Visual.IsVisibleProperty, new Binding("IsDone"));
             texts.Children.Add(hint);
 
             // This is the only text that wraps, so a long message grows the row taller instead of
             // being cut off.
             var state = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            state.Bind(TextBlock.TextProperty, new Binding("Hint"));
+            state.Bind(TextBlock.TextProperty, new Binding("SummaryText"));
             state.Classes.Add("small");
             state.Classes.Add("danger");
-            state.Bind(Visual.IsVisibleProperty, new Binding("HasState"));
+            state.Bind(Visual.IsVisibleProperty, new Binding("IsFailed"));
             texts.Children.Add(state);
 
             var count = new TextBlock();
-            count.Bind(TextBlock.TextProperty, new Binding("CountLabel"));
+            count.Bind(TextBlock.TextProperty, new Binding("FixNote"));
             count.Classes.Add("small");
             count.Classes.Add("accent");
-            count.Bind(Visual.IsVisibleProperty, new Binding("CountVisible"));
+            count.Bind(Visual.IsVisibleProperty, new Binding("HasFixNote"));
             texts.Children.Add(count);
 
             var progress = new ProgressBar
@@ -133,7 +137,7 @@ public partial class DashboardView : UserControl
             // decide which one shows, and the Auto column collapses when neither does.
             Grid.SetColumn(progress, 3);
             progress.Classes.Add("thin");
-            progress.Bind(Visual.IsVisibleProperty, new Binding("SubtitleVisible"));
+            progress.Bind(Visual.IsVisibleProperty, new Binding("IsScanning"));
             grid.Children.Add(progress);
 
             var waiting = new TextBlock
@@ -144,7 +148,7 @@ public partial class DashboardView : UserControl
             Grid.SetColumn(waiting, 3);
             waiting.Classes.Add("small");
             waiting.Classes.Add("muted");
-            waiting.Bind(Visual.IsVisibleProperty, new Binding("SubtitleMissing"));
+            waiting.Bind(Visual.IsVisibleProperty, new Binding("IsPending"));
             grid.Children.Add(waiting);
 
             var done = new PathIcon
@@ -157,7 +161,7 @@ public partial class DashboardView : UserControl
             // The done and alert marks share column 4 in the same way as column 3.
             Grid.SetColumn(done, 4);
             done.Bind(TemplatedControl.ForegroundProperty, done.GetResourceObservable("VallevanAccentBrush"));
-            done.Bind(Visual.IsVisibleProperty, new Binding("HintVisible"));
+            done.Bind(Visual.IsVisibleProperty, new Binding("IsDone"));
             grid.Children.Add(done);
 
             var alert = new PathIcon
@@ -169,7 +173,7 @@ public partial class DashboardView : UserControl
             };
             Grid.SetColumn(alert, 4);
             alert.Bind(TemplatedControl.ForegroundProperty, alert.GetResourceObservable("VallevanDangerBrush"));
-            alert.Bind(Visual.IsVisibleProperty, new Binding("HasState"));
+            alert.Bind(Visual.IsVisibleProperty, new Binding("IsFailed"));
             grid.Children.Add(alert);
 
             return row;

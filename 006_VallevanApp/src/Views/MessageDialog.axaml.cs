@@ -13,9 +13,10 @@ public partial class MessageDialog : Window
     /// Error mode swaps the info icon and brushes set in XAML; if a danger brush is not found or is
     /// not an IBrush, that part keeps its info styling.
     /// </summary>
-    public MessageDialog(string title, string message, bool isError)
+    public MessageDialog(string title, string message, bool isError = false, bool wide = false)
     {
         InitializeComponent();
+        if (wide) Width = 560;
         Title = title;
         TitleText.Text = title;
         MessageText.Text = message;

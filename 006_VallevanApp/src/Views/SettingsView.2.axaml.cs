@@ -35,7 +35,7 @@ public partial class SettingsView : UserControl
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            valueText.Bind(TextBlock.TextProperty, new Binding("Value"));
+            valueText.Bind(TextBlock.TextProperty, new Binding("Domain"));
             valueText.Classes.Add("mono");
             grid.Children.Add(valueText);
 
@@ -44,7 +44,7 @@ public partial class SettingsView : UserControl
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(detailText, 1);
-            detailText.Bind(TextBlock.TextProperty, new Binding("Detail"));
+            detailText.Bind(TextBlock.TextProperty, new Binding("BrowserText"));
             detailText.Classes.Add("small");
             detailText.Classes.Add("muted");
             grid.Children.Add(detailText);
@@ -56,7 +56,7 @@ public partial class SettingsView : UserControl
             AutomationProperties.SetName(removeButton, new TExtension("Kaldır").ProvideValue(serviceProvider));
             // The button's name is the same for every row, so the entry's value as help text tells
             // screen-reader users which one gets removed.
-            removeButton.Bind(AutomationProperties.HelpTextProperty, new Binding("Value"));
+            removeButton.Bind(AutomationProperties.HelpTextProperty, new Binding("Domain"));
             // ElementName "Root" reaches past the row's own DataContext to the view's, so one
             // RemoveCommand serves every row; renaming the root element silently unbinds the
             // button.
@@ -95,9 +95,9 @@ public partial class SettingsView : UserControl
             // The "!" negates IsAdded, so a suggestion already added stays visible but can't be
             // added twice.
             addButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsAdded"));
-            addButton.Bind(ToolTip.TipProperty, new Binding("Description"));
-            addButton.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
-            addButton.Bind(AutomationProperties.HelpTextProperty, new Binding("Description"));
+            addButton.Bind(ToolTip.TipProperty, new Binding("CountText"));
+            addButton.Bind(AutomationProperties.NameProperty, new Binding("AddName"));
+            addButton.Bind(AutomationProperties.HelpTextProperty, new Binding("CountText"));
             // Same root lookup as the remove button; the item goes in as the parameter so
             // AddCommand knows which suggestion was picked.
             addButton.Bind(Button.CommandProperty, new Binding("DataContext.AddCommand") { ElementName = "Root" });
@@ -116,7 +116,7 @@ public partial class SettingsView : UserControl
             });
 
             var labelText = new TextBlock();
-            labelText.Bind(TextBlock.TextProperty, new Binding("Label"));
+            labelText.Bind(TextBlock.TextProperty, new Binding("Domain"));
             content.Children.Add(labelText);
 
             addButton.Content = content;
