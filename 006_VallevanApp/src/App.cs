@@ -19,7 +19,6 @@ using Vallevan.Core.Downloads;
 using Vallevan.Core.GameMode;
 using Vallevan.Core.Licensing;
 using Vallevan.Core.Localization;
-using Vallevan.Core.Model;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Startup;
 using Vallevan.Core.Update;

@@ -4,7 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using AppServices = Vallevan.App.Services.AppServices;
+using AppServices = Vallevan.App.AppServices;
 using System;
 using System.Collections.Generic;
 using System.IO;

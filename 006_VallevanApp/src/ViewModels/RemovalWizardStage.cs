@@ -1,9 +1,3 @@
-using CommunityToolkit.Mvvm.Input;
-using Vallevan.App.Services;
-using Vallevan.Core.Trace;
-using Vallevan.Windows.RemovalWizard;
-using Microsoft.Win32;
-
 namespace Vallevan.App.ViewModels;
 
 /// <summary>

@@ -18,8 +18,6 @@ namespace Vallevan.App.Views;
 /// </summary>
 public partial class ModuleView : UserControl
 {
-    public ModuleView() => InitializeComponent();
-
     private static Control BuildModuleCard()
     {
         // Builds the card in code rather than markup; every binding path is resolved against the

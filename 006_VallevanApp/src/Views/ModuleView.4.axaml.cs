@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Vallevan.App.Localization;
 using Vallevan.App.Resources;
 using Vallevan.App.ViewModels;
-using Vallevan.Core.Findings;
 
 namespace Vallevan.App.Views;
 

@@ -5,8 +5,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Threading;
 using Vallevan.App.ViewModels;
-using Vallevan.Core.Hosting;
-using Vallevan.Windows;
 namespace Vallevan.App.Views
 {
     public partial class ModuleView : UserControl
