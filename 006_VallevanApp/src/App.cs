@@ -288,7 +288,7 @@ public partial class App : Avalonia.Application
                     if (window.IsActive) return; // already looking at Vallevan
                     DesktopNotifier.NotifyAsync(
                         L.T("Vallevan indiriyor"),
-                        item.SuggestedFileName ?? item.Title ?? item.Url);
+                        item.SuggestedFileName ?? item.Title ?? item.Url, CancellationToken.None);
                 });
 
                 _clipboardWatcher = new DownloadClipboardWatcher(() => window, manager);
@@ -472,7 +472,7 @@ public partial class App : Avalonia.Application
             store.Update(s => s.BackgroundHintShown = true);
             DesktopNotifier.NotifyAsync(
                 L.T("Vallevan arka planda çalışıyor"),
-                L.T("Otonom bakım sürüyor. Pencereyi tepsideki Vallevan simgesinden açabilir, oradan tamamen çıkabilirsiniz."));
+                L.T("Otonom bakım sürüyor. Pencereyi tepsideki Vallevan simgesinden açabilir, oradan tamamen çıkabilirsiniz."), CancellationToken.None);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* state file can't be written — just skip the hint */ }
     }
@@ -488,7 +488,7 @@ public partial class App : Avalonia.Application
         _downloadHintShown = true;
         DesktopNotifier.NotifyAsync(
             L.T("Vallevan indirmeye devam ediyor"),
-            L.T("Pencere kapandı ama indirmeler tepside sürüyor. Vallevan'ı tepsideki simgeden açabilir, oradan tamamen çıkabilirsiniz."));
+            L.T("Pencere kapandı ama indirmeler tepside sürüyor. Vallevan'ı tepsideki simgeden açabilir, oradan tamamen çıkabilirsiniz."), CancellationToken.None);
     }
 
     /// <summary>

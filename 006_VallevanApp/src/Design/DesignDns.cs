@@ -15,7 +15,7 @@ internal static class DesignDns
     /// </summary>
     public static DnsModule CreateModule(ISettingsProvider settings) =>
         new(settings, new DesignDnsConfigurator(), new DesignDnsProber(),
-            probeTimeout: TimeSpan.FromMilliseconds(300));
+            new DnsBenchmarkOptions { Timeout = TimeSpan.FromMilliseconds(300) });
 }
 
 /// <summary>
@@ -61,7 +61,7 @@ internal sealed class DesignDnsProber : IDnsProber
             return new DnsProbeResult(DnsProbeStatus.Timeout, timeout, false, 0);
 
         return new DnsProbeResult(
-            random ? DnsProbeStatus.NxDomain : DnsProbeStatus.Answered,
+            random ? DnsProbeStatus.NxDomain : DnsProbeStatus.Ok,
             TimeSpan.FromMilliseconds(ms), false, random ? 0 : 1);
     }
 }

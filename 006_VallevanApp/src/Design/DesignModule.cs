@@ -94,7 +94,7 @@ internal sealed class DesignModule : CareModuleBase, IReversibleModule
             "save-recovery-key" => ActionResult.Ok(L.T(
                 $"Sahte platform: kurtarma anahtarı yazılmadı ({action.TargetPath ?? L.T("yol seçilmedi")}).")),
             "indexer-reset" => ActionResult.Ok(
-                L.T($"{finding.Title}: dizin silindi; dizinleyici yeniden kuracak (örnek veri)."), removedFinding: true),
+                L.T($"{finding.Title}: dizin silindi; dizinleyici yeniden kuracak (örnek veri)."), rescanSuggested: true),
             "indexer-disable" => Removed(L.T($"{finding.Title}: kapatıldı (örnek veri).")),
             "keep-on" => Removed(L.T($"{finding.Title}: açık kalacak; Vallevan bunu artık \"geri açılan\" saymaz.")),
             var id when id.StartsWith("charge-limit:", StringComparison.Ordinal) =>
@@ -127,14 +127,13 @@ internal sealed class DesignModule : CareModuleBase, IReversibleModule
 
         // A plain fix in these categories only writes settings, so there is nothing to restore.
         if (change.Action is null && _spec.Category
-            is ModuleCategory.PrivacyAudit or ModuleCategory.ReviewOnly)
+            is ModuleCategory.Protection or ModuleCategory.Tools)
             return null;
 
         // Only a plain fix in a cleaning module says the finding itself comes back. Action-based
         // undos still put the id back in the scan but don't make that claim.
         return UndoInfo.Undoable(
-            new DesignUndo(change.Finding.Id),
-            restoresFinding: change.Action is null && _spec.Category == ModuleCategory.Cleaning);
+            new DesignUndo(change.Finding.Id));
     }
 
     public Task<UndoResult> UndoAsync(JournalEntry entry, CancellationToken ct)

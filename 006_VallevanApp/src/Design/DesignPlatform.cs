@@ -80,13 +80,13 @@ public sealed class DesignPlatform : IPlatform
         var now = DateTimeOffset.Now;
         // Full and Controlled entries share the same timestamp in pairs, so each sample care run
         // shows both kinds side by side, nine days and about two days back.
-        store.Append(new CareHistoryEntry(now.AddDays(-9), CareHistoryKind.Full,
+        store.Append(new CareHistoryEntry(now.AddDays(-9), CareHistoryKind.Scan,
             ["junk", "privacy", "startup"], 31, 6_400_000_000));
-        store.Append(new CareHistoryEntry(now.AddDays(-9), CareHistoryKind.Controlled,
+        store.Append(new CareHistoryEntry(now.AddDays(-9), CareHistoryKind.Fix,
             ["junk", "privacy"], 27, 3_150_000_000));
-        store.Append(new CareHistoryEntry(now.AddDays(-2).AddHours(-3), CareHistoryKind.Full,
+        store.Append(new CareHistoryEntry(now.AddDays(-2).AddHours(-3), CareHistoryKind.Scan,
             ["junk", "privacy", "startup", "services", "security"], 38, 5_900_000_000));
-        store.Append(new CareHistoryEntry(now.AddDays(-2).AddHours(-3), CareHistoryKind.Controlled,
+        store.Append(new CareHistoryEntry(now.AddDays(-2).AddHours(-3), CareHistoryKind.Fix,
             ["junk", "privacy", "startup"], 33, 1_920_000_000));
         return store;
     }
@@ -108,7 +108,7 @@ public sealed class DesignPlatform : IPlatform
         string snapshotMessage = L.T("Timeshift anlık görüntüsü oluşturuldu (\"Vallevan öncesi\").");
         // Kept in a variable because its generated Id is needed after appending to mark it undone.
         var apportEntry = DesignEntry(30, "antitracking", L.T("İzleme Karşıtı"), L.T("Çökme raporlayıcısı (apport) kapatıldı"),
-            ChangeKind.Applied, true, true,
+            ChangeKind.Setting, true, true,
             L.T("Vallevan'tan önceki hâli geri getirilir."), false, "tracking:apport", null, 0);
         // Entries are listed oldest first (218 hours down to 0.2 hours ago). Three entries at 51
         // hours and one at 50.9 share batch "ornekbatch01" with the snapshot entry, so they appear
@@ -116,28 +116,28 @@ public sealed class DesignPlatform : IPlatform
         var entries = new JournalEntry[]
         {
             DesignEntry(218, "startup", L.T("Başlangıç Yöneticisi"), L.T("Discord açılışta başlamayacak"),
-                ChangeKind.Quarantined, true, true, null, false, "autostart:discord.desktop", "disable"),
+                ChangeKind.Startup, true, true, null, false, "autostart:discord.desktop", "disable"),
             DesignEntry(217, "junk", L.T("Gereksiz Dosyalar"), L.T("Küçük resim önbelleği — temizlendi · 412 MB"),
-                ChangeKind.Cleaned, true, false,
+                ChangeKind.Files, true, false,
                 L.T("Silinen önbellek ve iz dosyaları geri getirilemez (uygulamalar gerekirse yeniden oluşturur)."), false, null, null, 412_000_000),
             DesignEntry(51, "snapshot", "Timeshift", L.T("Geri yükleme noktası oluşturuldu (\"Vallevan öncesi\")"),
-                ChangeKind.Snapshot, true, false,
+                ChangeKind.Other, true, false,
                 L.T("Bu noktaya dönmek ya da onu silmek için Timeshift kullanılır."), false, null, null, 0,
                 snapshotMessage, "ornekbatch01", SnapshotStatus.Created, snapshotMessage),
             DesignEntry(51, "security", L.T("Güvenlik Denetimi"), L.T("Otomatik güvenlik güncellemeleri açıldı"),
-                ChangeKind.Applied, true, true,
+                ChangeKind.Setting, true, true,
                 L.T("Otomatik güvenlik güncellemeleri önceki ayarına döner; paket kurulu kalır."), true, "unattended", null, 0, null, "ornekbatch01", SnapshotStatus.Created, snapshotMessage),
             DesignEntry(51, "security", L.T("Güvenlik Denetimi"), L.T("Güvenlik duvarı kapalı — onarılamadı"),
-                ChangeKind.Applied, false, false, null, false, "firewall", null, 0,
+                ChangeKind.Setting, false, false, null, false, "firewall", null, 0,
                 L.T("ufw bulunamadı (paket kurulu değil); 'sudo apt install ufw' ile kurun."), "ornekbatch01", SnapshotStatus.Created, snapshotMessage),
             DesignEntry(50.9, "duplicates", L.T("Çift Dosyalar"), L.T("3 öğe çöp kutusuna taşındı · 1,4 GB"),
-                ChangeKind.Cleaned, true, false,
+                ChangeKind.Files, true, false,
                 L.T("Çöp kutusundan geri yükleyin."), false, null, null, 1_400_000_000, null, "ornekbatch01", SnapshotStatus.Created, snapshotMessage),
             apportEntry,
             DesignEntry(3, "services", L.T("Servisler"), L.T("cups-browsed servisi durduruldu"),
-                ChangeKind.Disabled, true, true, null, false, "cups-browsed", "stop"),
+                ChangeKind.Service, true, true, null, false, "cups-browsed", "stop"),
             DesignEntry(0.4, "security", L.T("Güvenlik Denetimi"), L.T("Bilerek bırakıldı: Güvenli Önyükleme kapalı"),
-                ChangeKind.Applied, true, false,
+                ChangeKind.Setting, true, false,
                 L.T("Sorun yeniden puana girer."), false, "secureboot", null, 0,
                 L.T("Sağlık puanına girmez; sorun kendiliğinden değişirse yeniden sorulur.")) with
             {
@@ -146,7 +146,7 @@ public sealed class DesignPlatform : IPlatform
                 Undo = JournalJson.ToElement(new CareEngine.AcknowledgementUndo("security:secureboot:Low")),
             },
             DesignEntry(0.2, "startup", L.T("Başlangıç Yöneticisi"), L.T("Slack açılışta başlamayacak"),
-                ChangeKind.Quarantined, true, true, null, false, "autostart:slack.desktop", "disable"),
+                ChangeKind.Startup, true, true, null, false, "autostart:slack.desktop", "disable"),
         };
         // Entries must be in the journal before MarkUndone can find the apport entry by its Id.
         journal.AppendRange(entries);

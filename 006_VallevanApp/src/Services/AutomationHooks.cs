@@ -13,7 +13,7 @@ namespace Vallevan.App.Services;
 /// opens the requested page, scans and fixes on start, saves a screenshot of the window and
 /// closes the app after the given seconds. Nothing happens when no flag is set.
 /// </summary>
-public static class AutomationHooks
+public static partial class AutomationHooks
 {
     public static void Attach(MainWindow window, MainViewModel viewModel, IClassicDesktopStyleApplicationLifetime desktop, EnvFlags env)
     {
@@ -26,12 +26,6 @@ public static class AutomationHooks
                 await ScanAndFixAsync(viewModel, env.AutoFix);
             await FinishAsync(window, desktop, env);
         };
-    }
-
-    public static void AttachRemovalWizard(Window window, RemovalWizardViewModel viewModel, IClassicDesktopStyleApplicationLifetime desktop, EnvFlags env)
-    {
-        if (!env.IsAutomation) return;
-        window.Opened += async (_, _) => await FinishAsync(window, desktop, env);
     }
 
     /// <summary>Runs the current page's scan (the dashboard's or a module's) and, when asked, its fix.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Input.Platform;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using Vallevan.Core.Downloads;

@@ -134,7 +134,7 @@ public static class DownloadService
     private static Task NotifyAsync(DownloadManager manager, string title, string? body)
     {
         return manager.Settings.Current.NotifyOnComplete && !AppServices.IsDesign
-            ? DesktopNotifier.NotifyAsync(title, body)
+            ? DesktopNotifier.NotifyAsync(title, body, CancellationToken.None)
             : Task.CompletedTask;
     }
 

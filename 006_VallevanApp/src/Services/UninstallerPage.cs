@@ -27,7 +27,7 @@ public static class UninstallerPage
                 // An empty or cancelled pick does nothing; a false return is only reported when a
                 // file was actually chosen.
                 if (!string.IsNullOrWhiteSpace(installer) && !RemovalFlow.OpenInstallMonitor(installer!, owner))
-                    page.ShowNotice(L.T("Kurulum izleme yalnızca Windows'ta çalışır."), failed: true);
+                    page.ShowNotice(L.T("Kurulum izleme yalnızca Windows'ta çalışır."), error: true);
             }));
         // Toplu kaldırmadan sonra arta kalanların tamamı tek bir kaldırma penceresinde sunulur.
         page.AfterFix = result =>
@@ -36,7 +36,7 @@ public static class UninstallerPage
             // unrelated fixes never open the leftovers window.
             var removed = UninstalledPrograms(result);
             if (removed.Count > 0 && !RemovalFlow.OpenBatchLeftovers(removed, owner))
-                page.ShowNotice(L.T("Kalıntı taraması açılamadı."), failed: true);
+                page.ShowNotice(L.T("Kalıntı taraması açılamadı."), error: true);
             // The window is opened without waiting for it to close, so the fix flow finishes
             // straight away.
             return Task.CompletedTask;

@@ -158,7 +158,7 @@ public partial class AutoCareViewModel : ViewModelBase, IDisposable
 
         try
         {
-            var status = await _host.GetStatusAsync();
+            var status = await _host.GetStatusAsync(CancellationToken.None);
             IsSetUp = status.TaskInstalled;
             // The setup button is offered only while auto care is on and the task is missing.
             CanSetUp = IsEnabled && !status.TaskInstalled;
@@ -198,7 +198,7 @@ public partial class AutoCareViewModel : ViewModelBase, IDisposable
     private async Task SetUpAsync()
     {
         Message = null;
-        var result = await _host.SetUpAsync(_settings.Current.AutoCareBackground);
+        var result = await _host.SetUpAsync(_settings.Current.AutoCareBackground, CancellationToken.None);
         if (result.Success)
         {
             _store.Update(static s => s.SetupDeclinedAt = null);
@@ -237,7 +237,7 @@ public partial class AutoCareViewModel : ViewModelBase, IDisposable
         {
             // Tetikleyici önce yazılır ki görev çalışmaya başlar başlamaz onu bulsun.
             AutoCareRunner.Request(_store, trigger, DateTimeOffset.Now);
-            if ((await _host.StartNowAsync()).Success)
+            if ((await _host.StartNowAsync(CancellationToken.None)).Success)
             {
                 // The flag is set here because the task runs outside this process and its state
                 // may not be stored yet.
@@ -266,11 +266,11 @@ public partial class AutoCareViewModel : ViewModelBase, IDisposable
             // The run is moved off the UI thread so the timer and the window stay responsive. The
             // continuation returns to the UI context, so Message and Refresh are still updated
             // there.
-            var result = await Task.Run(() => runner.RunAsync(new AutoCareRunOptions(trigger, Environment.IsPrivilegedProcess)));
+            var result = await Task.Run(() => runner.RunAsync(new AutoCareRunOptions(trigger, Environment.IsPrivilegedProcess), null, CancellationToken.None));
             if (trigger != AutoCareTrigger.Manual && _settings.Current.NotifyAfterMaintenance && AutoCareTexts.ShouldNotify(result))
             {
                 // El ile başlatılan bakımlar bildirim göstermez.
-                await DesktopNotifier.NotifyAsync(AutoCareTexts.NotificationTitle, AutoCareTexts.Body(result));
+                await DesktopNotifier.NotifyAsync(AutoCareTexts.NotificationTitle, AutoCareTexts.Body(result), CancellationToken.None);
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

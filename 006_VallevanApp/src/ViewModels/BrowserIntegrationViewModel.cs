@@ -193,7 +193,7 @@ public partial class BrowserIntegrationViewModel : ViewModelBase
         var registered = targets.Where(t => t.State == RegistrationState.Registered).SelectMany(t => t.Browsers).Distinct().ToList();
         // Unreadable registrations are reported together with outdated ones, as needing a refresh,
         // not as errors.
-        var outdated = targets.Where(t => t.State is RegistrationState.Outdated or RegistrationState.Unreadable)
+        var outdated = targets.Where(t => t.State is RegistrationState.Outdated or RegistrationState.Missing)
             .SelectMany(t => t.Browsers).Distinct().ToList();
 
         if (outdated.Count > 0)

@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Vallevan.Core.Diagnostics;
 using Vallevan.Core.Localization;
+using Vallevan.Core.Modules;
 using Vallevan.Core.Modules.Common;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Util;
@@ -209,7 +210,7 @@ public partial class CrashHistoryViewModel : ViewModelBase
                 return new CrashRowViewModel(
                     CrashHistoryText.BlueScreenTitle(b),
                     CrashHistoryText.Date(b.At) + (b.Component is { } c ? $" · {L.T($"olası kaynak: {c}")}" : ""),
-                    detail, b.CodeText, IsProblem: true);
+                    detail, b.CodeText, IsWarning: true);
             })
             .ToList();
 
@@ -283,7 +284,7 @@ public partial class CrashHistoryViewModel : ViewModelBase
             BootStatLabel = trend.Count > 1
                 ? L.T($"son açılış · ortanca {CrashHistoryText.Seconds(trend.MedianMs)}")
                 : L.T("son açılış");
-            BootStatWarning = trend.Direction == BootTrendDirection.Worse;
+            BootStatWarning = trend.Direction == BootTrendDirection.Slower;
             BootSummary = CrashHistoryText.TrendText(trend);
 
             // Bars sorted by time, oldest left. Height is proportional to the slowest.

@@ -293,10 +293,10 @@ internal static class DiskMapPalette
         FileKind.Video => Color.Parse("#8FCFCB"),
         FileKind.Audio => Color.Parse("#E6A9C4"),
         FileKind.Archive => Color.Parse("#F0BC8A"),
-        FileKind.Installer => Color.Parse("#E09A96"),
+        FileKind.Program => Color.Parse("#E09A96"),
         FileKind.Document => Color.Parse("#9DBEDD"),
-        FileKind.Source => Color.Parse("#AAB6C6"),
-        FileKind.Disk => Color.Parse("#C4AE9F"),
+        FileKind.Code => Color.Parse("#AAB6C6"),
+        FileKind.DiskImage => Color.Parse("#C4AE9F"),
         _ => Color.Parse("#C3CBC7"),
     };
 

@@ -274,9 +274,9 @@ public partial class DnsViewModel : ViewModelBase
         var servers = provider.ServersStartingWith(row.Address);
         var filterNote = provider.Filter switch
         {
-            DnsFilter.AdsMalware => "\n\n" + L.T(
+            DnsFilter.Ads => "\n\n" + L.T(
                 "Bu sunucu reklam ve izleyici alan adlarını engeller; bazı siteler ya da uygulamalar düzgün çalışmayabilir."),
-            DnsFilter.Adult => "\n\n" + L.T("Bu sunucu zararlı yazılım ve yetişkin içerikli siteleri engeller."),
+            DnsFilter.Family => "\n\n" + L.T("Bu sunucu zararlı yazılım ve yetişkin içerikli siteleri engeller."),
             DnsFilter.Malware => "\n\n" + L.T("Bu sunucu bilinen zararlı alan adlarını engeller."),
             _ => "",
         };

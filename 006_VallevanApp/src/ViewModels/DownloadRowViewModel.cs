@@ -156,14 +156,14 @@ public sealed partial class DownloadRowViewModel : ObservableObject
         if (d.Priority != DownloadPriority.Normal) info.Add(PriorityName(d.Priority));
         if (d.SpeedLimit > 0) info.Add(L.T($"sınır {SizeFormatter.Format(d.SpeedLimit)}/sn"));
         // The scheduler mark is dropped once the item is completed or cancelled.
-        if (d.Scheduled && d.Status is not (DownloadStatus.Completed or DownloadStatus.Cancelled))
+        if (d.Scheduled && d.Status is not (DownloadStatus.Completed or DownloadStatus.Canceled))
             info.Add(L.T("zamanlayıcıyla"));
         InfoText = string.Join(" · ", info);
 
         // Scheduled is in both CanPause and CanResume, so a scheduled item offers both actions.
         CanPause = d.Status is DownloadStatus.Queued or DownloadStatus.Scheduled or DownloadStatus.Running;
         CanResume = d.Status is DownloadStatus.Paused or DownloadStatus.Failed
-            or DownloadStatus.Cancelled or DownloadStatus.Scheduled;
+            or DownloadStatus.Canceled or DownloadStatus.Scheduled;
         CanCancel = !IsFinished;
         // Opening the file also needs the file to exist on disk right now, so a completed item
         // whose file was moved or deleted cannot be opened.

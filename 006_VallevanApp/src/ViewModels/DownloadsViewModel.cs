@@ -170,7 +170,7 @@ public sealed partial class DownloadsViewModel : ViewModelBase, IDisposable
             Selected = null;
         }
 
-        var downloading = snapshots.Count(s => s.Item.Status == DownloadStatus.Downloading);
+        var downloading = snapshots.Count(s => s.Item.Status == DownloadStatus.Running);
         var waiting = snapshots.Count(s => s.Item.Status is DownloadStatus.Queued or DownloadStatus.Scheduled);
         var speed = snapshots.Sum(s => s.BytesPerSecond);
         var parts = new List<string>();
@@ -709,10 +709,10 @@ public sealed partial class DownloadsViewModel : ViewModelBase, IDisposable
                 }
                 // A playlist gets a fixed preset list instead of per-video presets. Mp3 is offered
                 // only when ffmpeg is found.
-                VideoQuality[] videoQualities = [VideoQuality.Best, VideoQuality.Max1080, VideoQuality.Max720];
+                VideoQuality[] videoQualities = [VideoQuality.Best, VideoQuality.Up1080, VideoQuality.Up720];
                 IEnumerable<VideoQuality> audioQualities = hasFfmpeg
-                    ? [VideoQuality.Mp3, VideoQuality.AudioOnly]
-                    : [VideoQuality.AudioOnly];
+                    ? [VideoQuality.AudioMp3, VideoQuality.AudioM4a]
+                    : [VideoQuality.AudioM4a];
                 VideoQualities = [.. videoQualities.Concat(audioQualities).Select(QualityOption)];
                 SelectedVideoQuality = VideoQualities[0];
                 Playlist = playlist;

@@ -73,6 +73,9 @@ public sealed partial class ExplanationViewModel : ViewModelBase
     public string Why => Explanation.Why;
     public string Action => Explanation.Action;
 
+    /// <summary>A written catalog entry matched (not the generic fallback).</summary>
+    public bool HasCatalogEntry => !Explanation.IsGeneric;
+
     public string SourceText => Explanation.IsGeneric
         ? L.T("Bu bulgu türü için Vallevan'ta yazılmış bir açıklama yok; bu genel bilgi bölümün tanımından ve satırın kendi metninden. Hiçbir yere gönderilmez.")
         : L.T("Vallevan'ın kendi açıklaması; bu bilgisayarda hazırlanır, hiçbir yere gönderilmez.");

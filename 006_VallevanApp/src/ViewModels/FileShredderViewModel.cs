@@ -252,9 +252,9 @@ public partial class FileShredderViewModel : ViewModelBase
             // The change is recorded even when nothing was deleted; hadEffects tells the two cases
             // apart.
             _engine.RecordChange(_module, title,
-                hadEffects: report.ShreddedFiles + report.ShreddedFolders > 0,
-                target: string.Join(Environment.NewLine, plan.Targets.Select(t => t.Path)),
-                undo: UndoInfo.NotReversible(ShredText.IrreversibleNote, title, ChangeKind.Destroyed));
+                success: report.ShreddedFiles + report.ShreddedFolders > 0,
+                message: string.Join(Environment.NewLine, plan.Targets.Select(t => t.Path)),
+                undo: UndoInfo.NotReversible(ShredText.IrreversibleNote, title, ChangeKind.Files));
 
             Summary = ShredText.Summary(report);
             SummaryIsError = !report.Success;
@@ -268,7 +268,7 @@ public partial class FileShredderViewModel : ViewModelBase
 
             // Parçalanan gitmiştiyse listeden düşür: aynı liste yeniden çalıştırılınca
             // "bulunamadı" diyemez, gidenlerle ilgili şaşırtır.
-            var gone = report.Items.Where(i => i.Status == ShredItemStatus.Completed)
+            var gone = report.Items.Where(i => i.Status == ShredItemStatus.Shredded)
                 .Select(i => i.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Report paths are full paths, so entries are normalized before the comparison.
             foreach (var entry in Entries.Where(e => gone.Contains(SafeFull(e.Path))).ToList())

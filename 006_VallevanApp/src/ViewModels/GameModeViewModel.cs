@@ -151,7 +151,7 @@ public partial class GameModeViewModel : ViewModelBase, IDisposable
         {
             // The work runs off the UI thread; turningOn was captured before the await, so a
             // signal that flips IsOn meanwhile does not change which way this call goes.
-            var r = await System.Threading.Tasks.Task.Run(() => _module.SetAsync(_engine, turningOn));
+            var r = await System.Threading.Tasks.Task.Run(() => _module.SetAsync(_engine, turningOn, CancellationToken.None));
             if (!r.Success)
             {
                 // A failed result with no message still shows a generic error text.

@@ -62,13 +62,13 @@ public sealed partial class HealthItemViewModel
     public string AccessibleSummary => $"{ModuleName} · {SeverityText} · {KindLabel}";
 
     public bool IsAutomatic => Kind == HealthFixKind.Automatic;
-    public bool IsConfirm => Kind == HealthFixKind.Confirm;
+    public bool IsConfirm => Kind == HealthFixKind.NeedsConfirmation;
     public bool IsManual => Kind == HealthFixKind.Manual;
 
     public string KindLabel => Kind switch
     {
         HealthFixKind.Automatic => L.T("Otomatik düzeltilir"),
-        HealthFixKind.Confirm => L.T("Onayınla düzeltilir (kapatma / silme)"),
+        HealthFixKind.NeedsConfirmation => L.T("Onayınla düzeltilir (kapatma / silme)"),
         _ => L.T("Elle yapılmalı"),
     };
 

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Vallevan.Core.Localization;
+using Vallevan.Core.Modules;
 using Vallevan.Core.Modules.Common;
 using Vallevan.Core.Security;
 

@@ -180,21 +180,21 @@ public sealed partial class PhonesViewModel : ViewModelBase, IDisposable
         FirewallBusy = true;
         try
         {
-            var (rule, warning) = await Link.AddFirewallRuleAsync();
+            var (rule, warning) = await Link.AddFirewallRuleAsync(CancellationToken.None);
 
             if (rule is not null)
             {
                 var undo = PhonesModule.DescribeRuleAdded(rule);
                 // The change is recorded with its undo, so the rule can be removed later from the
                 // changes page.
-                _engine?.RecordChange(_module, undo.Title, succeeded: true, undo: undo);
+                _engine?.RecordChange(_module, undo.Title, success: true, message: null, undo: undo);
                 SetNotice(L.T("Kural eklendi. Değişiklikler sayfasından geri alabilirsiniz."), false);
             }
             else
             {
                 // A failed attempt is recorded too, with the warning as its result text.
                 _engine?.RecordChange(_module, L.T("Telefon bağlantısı için güvenlik duvarı kuralı eklenemedi"),
-                    succeeded: false, resultText: warning);
+                    success: false, message: warning);
                 SetNotice(warning ?? L.T("Kural eklenemedi."), true);
             }
         }
@@ -274,14 +274,14 @@ public sealed partial class PhonesViewModel : ViewModelBase, IDisposable
 
         // Pairing needs a listening link and no phone waiting for approval. RefreshPairing applies
         // the same rule.
-        CanPair = IsListening && Link.Pairing.Phase != PairingPhase.AwaitingApproval;
+        CanPair = IsListening && Link.Pairing.Phase != PairingPhase.Confirming;
     }
 
     private void RefreshPairing()
     {
         var session = Link.Pairing;
         var phase = session.Phase;
-        IsPairing = phase == PairingPhase.Active;
+        IsPairing = phase == PairingPhase.WaitingForPhone;
 
         var code = session.Code;
         // Shows the code as two groups split after the third character, e.g. "123456" becomes "123
@@ -295,17 +295,17 @@ public sealed partial class PhonesViewModel : ViewModelBase, IDisposable
 
         switch (phase)
         {
-            case PairingPhase.AwaitingApproval:
+            case PairingPhase.Confirming:
                 // Keep the pending phone's name so the Accepted message, shown on a later refresh,
                 // can still name it. StartPairing clears it so an old name is not reused.
                 _lastPairedName = session.PendingPhoneName;
                 SetPairMessage(L.T($"{_lastPairedName} eklemek için onay bekliyor."), false);
                 break;
-            case PairingPhase.Accepted:
+            case PairingPhase.Paired:
                 SetPairMessage(_lastPairedName is not null
                     ? L.T($"Telefon eklendi: {_lastPairedName}.") : L.T("Telefon eklendi."), false);
                 break;
-            case PairingPhase.Deferred:
+            case PairingPhase.Rejected:
                 SetPairMessage(L.T("Telefon eklenmedi (reddedildi ya da 2 dakikada yanıt verilmedi)."), true);
                 break;
             case PairingPhase.Expired:
@@ -319,7 +319,7 @@ public sealed partial class PhonesViewModel : ViewModelBase, IDisposable
         // Same rule as in RefreshStatus. Both refreshes set it, so whichever runs last leaves it
         // correct. A new code cannot be started while a phone waits for approval.
         CanPair = Link.Status.State == PhoneLinkState.Listening &&
-                  phase != PairingPhase.AwaitingApproval;
+                  phase != PairingPhase.Confirming;
 
         // Geri sayım yalnızca eşleme açıkken akar; başka hiçbir zaman.
         if (IsPairing && !_timer.IsEnabled) _timer.Start();
@@ -359,7 +359,7 @@ public sealed partial class PhonesViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        var status = await Link.GetFirewallStatusAsync();
+        var status = await Link.GetFirewallStatusAsync(CancellationToken.None);
         FirewallText = status.Text;
         FirewallNeedsRule = status.CanAdd;
         AddFirewallRuleCommand.NotifyCanExecuteChanged();

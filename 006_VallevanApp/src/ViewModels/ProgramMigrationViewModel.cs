@@ -157,7 +157,7 @@ public partial class ProgramMigrationViewModel : ViewModelBase
             {
                 ImportStatus.Missing => L.T("Eksik — kurulabilir"),
                 ImportStatus.Installed => L.T("Zaten kurulu"),
-                ImportStatus.Impossible => L.T("Bu sistemde kurulamaz"),
+                ImportStatus.Unavailable => L.T("Bu sistemde kurulamaz"),
                 _ => L.T("Başka işletim sisteminin programları"),
             };
             Groups.Add(new ImportGroupViewModel(title, [.. group.Select(i => new ImportItemViewModel(i))]));

@@ -112,13 +112,13 @@ public partial class SystemInfoViewModel : ViewModelBase
         {
             // The read runs on a worker thread so the UI stays responsive. The await returns to
             // the caller's context, so the property sets below happen there.
-            var inventory = await Task.Run(() => _module.ReadAsync());
+            var inventory = await Task.Run(() => _module.ReadAsync(CancellationToken.None));
             _inventory = inventory;
             // Trend servisi yoksa geçmiş de yoktur.
             _history = _trends?.History();
 
             // Bölümlere ayırma Core'da (saf veri) — view yalnız bu iki listeyi çizer.
-            var (left, right) = HardwareReport.SplitColumns(HardwareReport.Sections(inventory, history: _history));
+            var (left, right) = HardwareReport.SplitColumns(HardwareReport.Sections(inventory, trends: _history));
             LeftColumn = left;
             RightColumn = right;
 
@@ -155,7 +155,7 @@ public partial class SystemInfoViewModel : ViewModelBase
         try
         {
             // Yeniden okumadan, yüklü envanterden üretilir.
-            var text = HardwareReport.ToText(_inventory, history: _history);
+            var text = HardwareReport.ToText(_inventory, trends: _history);
             var ok = await _dialogs.CopyTextAsync(text);
             // A false result means the clipboard could not be used. It is shown as an error even
             // though no exception was thrown.

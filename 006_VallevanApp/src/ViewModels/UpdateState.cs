@@ -7,4 +7,4 @@ namespace Vallevan.App.ViewModels;
 /// <summary>
 /// Update states; InstalledNeedsRestart and Failed are where the flow can stop.
 /// </summary>
-public enum UpdateState { Idle, Checking, Available, Downloading, Installing, Restarting, InstalledNeedsRestart, Failed }
+public enum UpdateState { Idle, Checking, Available, Downloading, Verifying, Installing, Restarting, InstalledNeedsRestart, Failed }

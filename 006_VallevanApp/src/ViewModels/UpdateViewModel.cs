@@ -230,13 +230,13 @@ public partial class UpdateViewModel : ViewModelBase
         // setters below raise change notifications there.
         UpdateCheckResult result = await Task.Run(() => _updater.CheckAsync(CancellationToken.None));
 
-        if (result.Status == UpdateCheckStatus.CheckFailed)
+        if (result.Status == UpdateCheckStatus.Failed)
         {
             // Background failures are only logged. They leave CheckResultText, the state and the
             // last check time untouched, so the next due check tries again.
             if (silent)
             {
-                Console.Error.WriteLine("[vallevan] güncelleme denetlenemedi: " + result.Error);
+                Console.Error.WriteLine("[vallevan] güncelleme denetlenemedi: " + result.Reason);
                 return;
             }
             CheckResultText = result.Summary;

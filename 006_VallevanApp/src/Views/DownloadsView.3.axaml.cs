@@ -41,7 +41,7 @@ public partial class DownloadsView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("FileName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         title.Bind(ToolTip.TipProperty, new Binding("Url"));
         header.Children.Add(title);
 
@@ -54,10 +54,10 @@ public partial class DownloadsView : UserControl
 
         var progress = new ProgressBar { Minimum = 0, Maximum = 100 };
         progress.Classes.Add("thin");
-        progress.Bind(ProgressBar.ValueProperty, new Binding("ProgressPercent"));
+        progress.Bind(ProgressBar.ValueProperty, new Binding("Percent"));
         progress.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsIndeterminate"));
         // The bar is named after the file so its progress is announced against the right download.
-        progress.Bind(AutomationProperties.NameProperty, new Binding("FileName"));
+        progress.Bind(AutomationProperties.NameProperty, new Binding("Name"));
         info.Children.Add(progress);
 
         // Status line: state, speed, remaining time, size
@@ -87,7 +87,7 @@ public partial class DownloadsView : UserControl
         Grid.SetColumn(eta, 2);
         eta.Classes.Add("small");
         eta.Classes.Add("muted");
-        eta.Bind(TextBlock.TextProperty, new Binding("EtaText"));
+        eta.Bind(TextBlock.TextProperty, new Binding("RemainingText"));
         details.Children.Add(eta);
 
         var size = new TextBlock();
@@ -102,15 +102,15 @@ public partial class DownloadsView : UserControl
         message.Classes.Add("muted");
         // The message uses the muted style by default and switches to danger only when it carries
         // an error.
-        message.BindClass("danger", new Binding("HasError"), null);
-        message.Bind(TextBlock.TextProperty, new Binding("Message"));
-        message.Bind(IsVisibleProperty, new Binding("HasMessage"));
+        message.BindClass("danger", new Binding("DetailIsError"), null);
+        message.Bind(TextBlock.TextProperty, new Binding("DetailText"));
+        message.Bind(IsVisibleProperty, new Binding("HasDetail"));
         info.Children.Add(message);
 
         var destination = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         destination.Classes.Add("small");
         destination.Classes.Add("muted");
-        destination.Bind(TextBlock.TextProperty, new Binding("DestinationPath"));
+        destination.Bind(TextBlock.TextProperty, new Binding("LocationText"));
         info.Children.Add(destination);
 
         // Row actions

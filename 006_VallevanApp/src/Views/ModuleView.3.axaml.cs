@@ -52,7 +52,7 @@ public partial class ModuleView : UserControl
         // ProvideValue is called with a null service provider to get the translated tooltip text
         // outside markup.
         ToolTip.SetTip(expander, new TExtension("Göster / gizle").ProvideValue(null!));
-        expander.Bind(AutomationProperties.NameProperty, new Binding("ExpandLabel"));
+        expander.Bind(AutomationProperties.NameProperty, new Binding("ExpandName"));
         expander.Content = new PathIcon
         {
             Data = Icons.ChevronDown,
@@ -70,11 +70,11 @@ public partial class ModuleView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(select, 1);
-        select.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
+        select.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked"));
         // A hidden checkbox still holds its Auto column, but that column collapses to zero width,
         // so the title moves left.
-        select.Bind(Visual.IsVisibleProperty, new Binding("IsSelectable"));
-        select.Bind(AutomationProperties.NameProperty, new Binding("SelectLabel"));
+        select.Bind(Visual.IsVisibleProperty, new Binding("HasFixable"));
+        select.Bind(AutomationProperties.NameProperty, new Binding("CheckName"));
         header.Children.Add(select);
 
         var title = new TextBlock
@@ -84,7 +84,7 @@ public partial class ModuleView : UserControl
         };
         Grid.SetColumn(title, 2);
         title.Classes.Add("h3");
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         header.Children.Add(title);
 
         var summary = new TextBlock
@@ -94,7 +94,7 @@ public partial class ModuleView : UserControl
         Grid.SetColumn(summary, 3);
         summary.Classes.Add("small");
         summary.Classes.Add("muted");
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("SizeText"));
         header.Children.Add(summary);
 
         var count = new TextBlock
@@ -106,7 +106,7 @@ public partial class ModuleView : UserControl
         Grid.SetColumn(count, 4);
         count.Classes.Add("h3");
         count.Bind(TextBlock.TextProperty, new Binding("CountText"));
-        count.Bind(Visual.IsVisibleProperty, new Binding("HasCount"));
+        count.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
         header.Children.Add(count);
 
         // Body with findings
@@ -121,7 +121,7 @@ public partial class ModuleView : UserControl
 
         var findings = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<FindingViewModel>((_, _) => BuildFindingRow()),
+            ItemTemplate = new FuncDataTemplate<FindingViewModel>((_, _) => BuildTemplate(null!)),
         };
         findings.Bind(ItemsControl.ItemsSourceProperty, new Binding("Findings"));
         body.Child = findings;

@@ -21,7 +21,7 @@ public partial class ModuleView : UserControl
         {
             BorderThickness = new Thickness(0, 0, 0, 1),
             Padding = new Thickness(16, 10, 16, 10),
-            [!IsVisibleProperty] = new Binding(nameof(FindingActionViewModel.IsVisible))
+            [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.IsVisible))
         };
         // Brushes come from resource observables rather than a one-off lookup, so they follow
         // theme changes while the row is alive.
@@ -46,28 +46,28 @@ public partial class ModuleView : UserControl
 
         var check = new CheckBox
         {
-            [!!CheckBox.IsCheckedProperty] = new Binding(nameof(FindingActionViewModel.IsSelected)),
-            [!IsVisibleProperty] = new Binding(nameof(FindingActionViewModel.IsSelectable)),
+            [!!CheckBox.IsCheckedProperty] = new Binding(nameof(FindingViewModel.IsSelected)),
+            [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.CanFix)),
             MinWidth = 32,
             MinHeight = 32,
             Padding = new Thickness(),
             // Hiza, metin blogunun ilk satirindaki basliga gelsin.
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, -2, 0, 0),
-            [!AutomationProperties.NameProperty] = new Binding(nameof(FindingActionViewModel.SelectionLabel))
+            [!AutomationProperties.NameProperty] = new Binding(nameof(FindingViewModel.CheckName))
         };
         grid.Children.Add(check);
 
         var text = new StackPanel { Spacing = 3 };
         Grid.SetColumn(text, 1);
-        text.Children.Add(new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding(nameof(FindingActionViewModel.Title)) });
-        text.Children.Add(new TextBlock { Classes = { "small", "muted" }, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding(nameof(FindingActionViewModel.Category)), [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingActionViewModel.HasCategory)) });
+        text.Children.Add(new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.Title)) });
+        text.Children.Add(new TextBlock { Classes = { "small", "muted" }, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.Detail)), [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasDetail)) });
         // Detail is trimmed to one line; the tooltip carries the full text so nothing is lost.
-        text.Children.Add(new TextBlock { Classes = { "mono" }, TextTrimming = TextTrimming.CharacterEllipsis, [!TextBlock.TextProperty] = new Binding(nameof(FindingActionViewModel.DisplayDetail)), [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingActionViewModel.HasDetail)), [!ToolTip.TipProperty] = new Binding(nameof(FindingActionViewModel.DisplayDetail)) });
+        text.Children.Add(new TextBlock { Classes = { "mono" }, TextTrimming = TextTrimming.CharacterEllipsis, [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.Path)), [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasPath)), [!ToolTip.TipProperty] = new Binding(nameof(FindingViewModel.Path)) });
 
-        var explanation = new StackPanel { Spacing = 4, [!IsVisibleProperty] = new Binding(nameof(FindingActionViewModel.ShowExplanation)) };
-        explanation.Children.Add(new Button { Classes = { "link" }, HorizontalAlignment = HorizontalAlignment.Left, [!ContentControl.ContentProperty] = new Binding(nameof(FindingActionViewModel.MoreInformationLabel)), [!Button.CommandProperty] = new Binding(nameof(FindingActionViewModel.OpenHelpCommand)) });
-        explanation.Children.Add(new ListBox { Classes = { "details" }, [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(FindingActionViewModel.Flags)), [!IsVisibleProperty] = new Binding(nameof(FindingActionViewModel.HasFlags)) });
+        var explanation = new StackPanel { Spacing = 4, [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasItems)) };
+        explanation.Children.Add(new Button { Classes = { "link" }, HorizontalAlignment = HorizontalAlignment.Left, [!ContentControl.ContentProperty] = new Binding(nameof(FindingViewModel.ItemsHeader)), [!Button.CommandProperty] = new Binding(nameof(FindingViewModel.ToggleItemsCommand)) });
+        explanation.Children.Add(new ListBox { Classes = { "details" }, [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(FindingViewModel.Items)), [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.ShowItems)) });
         text.Children.Add(explanation);
 
         var severity = new StackPanel();
@@ -76,21 +76,21 @@ public partial class ModuleView : UserControl
         // or missing severity.
         severity.MinWidth = 72;
         severity.VerticalAlignment = VerticalAlignment.Top;
-        var severityText = new TextBlock { FontWeight = FontWeight.SemiBold, TextAlignment = TextAlignment.Right, [!TextBlock.TextProperty] = new Binding(nameof(FindingActionViewModel.SeverityText)), [!IsVisibleProperty] = new Binding(nameof(FindingActionViewModel.HasSeverity)) };
-        var subject = new TextBlock { Classes = { "small", "muted" }, TextAlignment = TextAlignment.Right, [!TextBlock.TextProperty] = new Binding(nameof(FindingActionViewModel.Subject)), [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingActionViewModel.HasSubject)) };
-        var applesTo = new TextBlock { Classes = { "small", "muted" }, TextAlignment = TextAlignment.Right, [!TextBlock.TextProperty] = new Binding(nameof(FindingActionViewModel.AppliesToPhrase)), [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingActionViewModel.HasAppliesTo)) };
+        var severityText = new TextBlock { FontWeight = FontWeight.SemiBold, TextAlignment = TextAlignment.Right, [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.SizeText)), [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasSize)) };
+        var subject = new TextBlock { Classes = { "small", "muted" }, TextAlignment = TextAlignment.Right, [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.ItemCountText)), [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasItemCount)) };
+        var applesTo = new TextBlock { Classes = { "small", "muted" }, TextAlignment = TextAlignment.Right, [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.TimestampText)), [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.IsVisible)) };
         severity.Children.Add(severityText);
         severity.Children.Add(subject);
         severity.Children.Add(applesTo);
 
-        var dot = new Border { Classes = { "sev" }, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 1, 0, 0), Child = new TextBlock { [!TextBlock.TextProperty] = new Binding(nameof(FindingActionViewModel.TrustText)), [!AutomationProperties.NameProperty] = new Binding(nameof(FindingActionViewModel.TrustDescription)) } };
+        var dot = new Border { Classes = { "sev" }, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 1, 0, 0), Child = new TextBlock { [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.SeverityText)), [!AutomationProperties.NameProperty] = new Binding(nameof(FindingViewModel.SeverityName)) } };
         // At most one of the three trust flags is expected to be true; if several are, the badge
         // carries several classes and the styles decide which one shows.
-        dot.BindClass("low", new Binding(nameof(FindingActionViewModel.IsLowTrust)), null);
-        dot.BindClass("medium", new Binding(nameof(FindingActionViewModel.IsMediumTrust)), null);
-        dot.BindClass("high", new Binding(nameof(FindingActionViewModel.IsHighTrust)), null);
+        dot.BindClass("low", new Binding(nameof(FindingViewModel.IsLow)), null);
+        dot.BindClass("medium", new Binding(nameof(FindingViewModel.IsMedium)), null);
+        dot.BindClass("high", new Binding(nameof(FindingViewModel.IsHigh)), null);
         Grid.SetColumn(dot, 3);
-        var lockIcon = new PathIcon { Data = Vallevan.App.Resources.Icons.ShieldLock, Width = 16, Height = 16, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 0, 0), [!IsVisibleProperty] = new Binding(nameof(FindingActionViewModel.IsElevationRequired)) };
+        var lockIcon = new PathIcon { Data = Vallevan.App.Resources.Icons.ShieldLock, Width = 16, Height = 16, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 0, 0), [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.RequiresElevation)) };
         // The warning brush is bound the same way, so the lock icon recolours with the theme.
         lockIcon.Bind(TemplatedControl.ForegroundProperty, lockIcon.GetResourceObservable("VallevanWarningBrush"));
         // The text is looked up once, when the row is built, so it is fixed text rather than a
@@ -103,14 +103,14 @@ public partial class ModuleView : UserControl
         var actionButtons = new ItemsControl
         {
             ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 }),
-            [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(FindingActionViewModel.Actions)),
-            [!IsVisibleProperty] = new Binding(nameof(FindingActionViewModel.HasActions)),
+            [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(FindingViewModel.Actions)),
+            [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasActions)),
             VerticalAlignment = VerticalAlignment.Top,
             ItemTemplate = new FuncDataTemplate<FindingActionViewModel>((action, _) => new Button
             {
                 Content = action.Label,
-                Command = action.Command,
-                Classes = { action.Role == FindingAction.ActionRole.Primary ? "primary" : action.Role == FindingAction.ActionRole.Secondary ? "secondary" : "" }
+                Command = action.RunCommand,
+                Classes = { action.IsDestructive ? "danger" : "secondary" }
             })
         };
         Grid.SetColumn(actionButtons, 5);
@@ -120,17 +120,17 @@ public partial class ModuleView : UserControl
             Classes = { "explain" },
             Content = "?",
             VerticalAlignment = VerticalAlignment.Top,
-            [!IsVisibleProperty] = new Binding(nameof(FindingActionViewModel.HasExplanation)),
-            [!ToggleButton.IsCheckedProperty] = new Binding($"{nameof(FindingActionViewModel.Explanation)}.IsExpanded"),
-            [!ToolTip.TipProperty] = new Binding($"{nameof(FindingActionViewModel.Explanation)}.ToggleToolTip"),
-            [!AutomationProperties.NameProperty] = new Binding($"{nameof(FindingActionViewModel.Explanation)}.ToggleName")
+            [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasExplanation)),
+            [!ToggleButton.IsCheckedProperty] = new Binding($"{nameof(FindingViewModel.Explanation)}.IsExpanded"),
+            [!ToolTip.TipProperty] = new Binding($"{nameof(FindingViewModel.Explanation)}.ToggleToolTip"),
+            [!AutomationProperties.NameProperty] = new Binding($"{nameof(FindingViewModel.Explanation)}.ToggleName")
         };
         Grid.SetColumn(explain, 6);
 
         // The expanded explanation sits in row 1 from column 1 across six columns, so it lines up
         // under the title and spans the badge, icon, buttons and toggle, leaving the checkbox
         // column empty.
-        var explanationHost = new ContentControl { [!ContentControl.ContentProperty] = new Binding($"{nameof(FindingActionViewModel.Explanation)}.Content") };
+        var explanationHost = new ContentControl { [!ContentControl.ContentProperty] = new Binding($"{nameof(FindingViewModel.Explanation)}.Content") };
         Grid.SetRow(explanationHost, 1);
         Grid.SetColumn(explanationHost, 1);
         Grid.SetColumnSpan(explanationHost, 6);

@@ -42,8 +42,8 @@ namespace Vallevan.App.Views
             // These paths resolve by name at runtime against the action item, so renaming Label,
             // Command or ToolTip breaks them silently.
             button.Bind(ContentControl.ContentProperty, new Binding("Label"));
-            button.Bind(Button.CommandProperty, new Binding("Command"));
-            button.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+            button.Bind(Button.CommandProperty, new Binding("RunCommand"));
+            button.Bind(ToolTip.TipProperty, new Binding("Tip"));
             return button;
         }
     }

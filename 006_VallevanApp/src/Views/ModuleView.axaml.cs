@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Vallevan.App.Localization;
@@ -65,7 +66,7 @@ public partial class ModuleView : UserControl
         var moduleIcon = new PathIcon { Width = 24, Height = 24 };
         // Icon comes from the view model as a value that the shared Icon converter turns into path
         // geometry. PathIcon.Data cannot take the raw bound value directly.
-        moduleIcon.Bind(PathIcon.DataProperty, new Binding("Icon") { Converter = Vallevan.App.Converters.Converters.Icon });
+        moduleIcon.Bind(PathIcon.DataProperty, new Binding("IconKey") { Converter = Vallevan.App.Converters.Converters.Icon });
         moduleIcon.Bind(TemplatedControl.ForegroundProperty, moduleIcon.GetResourceObservable("VallevanAccentTextBrush"));
         iconBox.Child = moduleIcon;
         header.Children.Add(iconBox);
@@ -75,12 +76,12 @@ public partial class ModuleView : UserControl
 
         var titleRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         var title = new TextBlock { Classes = { "h1" } };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         titleRow.Children.Add(title);
 
         var chip = new Border { Classes = { "chip" } };
         var chipText = new TextBlock();
-        chipText.Bind(TextBlock.TextProperty, new Binding("Badge"));
+        chipText.Bind(TextBlock.TextProperty, new Binding("CategoryName"));
         chip.Child = chipText;
         titleRow.Children.Add(chip);
         titleBlock.Children.Add(titleRow);
@@ -130,10 +131,10 @@ public partial class ModuleView : UserControl
             PlaceholderText = T("Süz…")
         };
         Grid.SetColumn(filter, 2);
-        filter.Bind(TextBox.TextProperty, new Binding("FilterText"));
+        filter.Bind(TextBox.TextProperty, new Binding("Filter"));
         // Filtering is disabled until there are findings, so FilterText cannot be edited against
         // an empty list.
-        filter.Bind(InputElement.IsEnabledProperty, new Binding("HasFindings"));
+        filter.Bind(InputElement.IsEnabledProperty, new Binding("HasResults"));
         // The placeholder is not read as an accessible name, so the box gets its own name for
         // screen readers.
         AutomationProperties.SetName(filter, T("Bulguları süz"));
@@ -153,24 +154,24 @@ public partial class ModuleView : UserControl
         selectAllButton.Bind(Button.CommandProperty, new Binding("SelectAllCommand"));
         // Select all, clear and the footer apply button all depend on CanModify. A module that
         // cannot change anything shows findings without any selection controls.
-        selectAllButton.Bind(Visual.IsVisibleProperty, new Binding("CanModify"));
+        selectAllButton.Bind(Visual.IsVisibleProperty, new Binding("SupportsFix"));
         toolbar.Children.Add(selectAllButton);
 
         var clearButton = new Button { Content = T("Seçimi kaldır") };
         Grid.SetColumn(clearButton, 4);
-        clearButton.Bind(Button.CommandProperty, new Binding("ClearSelectionCommand"));
-        clearButton.Bind(Visual.IsVisibleProperty, new Binding("CanModify"));
+        clearButton.Bind(Button.CommandProperty, new Binding("SelectNoneCommand"));
+        clearButton.Bind(Visual.IsVisibleProperty, new Binding("SupportsFix"));
         toolbar.Children.Add(clearButton);
 
         // Module-specific tools come from PageTools. Both the panel and each item are built by
         // helpers through templates, so an empty collection leaves this column at zero width.
         var pageTools = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(BuildPageToolsPanel),
-            ItemTemplate = new FuncDataTemplate<PageToolViewModel>((_, _) => BuildPageToolItem())
+            ItemsPanel = new FuncTemplate<Panel?>(CreateActionsPanel),
+            ItemTemplate = new FuncDataTemplate<PageToolViewModel>((_, _) => CreateActionButton())
         };
         Grid.SetColumn(pageTools, 5);
-        pageTools.Bind(ItemsControl.ItemsSourceProperty, new Binding("PageTools"));
+        pageTools.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tools"));
         toolbar.Children.Add(pageTools);
 
         var summary = new TextBlock
@@ -180,7 +181,7 @@ public partial class ModuleView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(summary, 6);
-        summary.Bind(TextBlock.TextProperty, new Binding("SummaryText"));
+        summary.Bind(TextBlock.TextProperty, new Binding("FooterText"));
         toolbar.Children.Add(summary);
 
         return toolbar;
@@ -225,8 +226,8 @@ public partial class ModuleView : UserControl
             Classes = { "small", "muted" },
             TextWrapping = TextWrapping.Wrap
         };
-        lastScan.Bind(TextBlock.TextProperty, new Binding("LastScanText"));
-        lastScan.Bind(Visual.IsVisibleProperty, new Binding("HasLastScan"));
+        lastScan.Bind(TextBlock.TextProperty, new Binding("ScanInfoText"));
+        lastScan.Bind(Visual.IsVisibleProperty, new Binding("HasResults"));
         status.Children.Add(lastScan);
 
         var progressPanel = new StackPanel { Spacing = 6 };
@@ -239,8 +240,8 @@ public partial class ModuleView : UserControl
             Minimum = 0,
             Maximum = 100
         };
-        progress.Bind(RangeBase.ValueProperty, new Binding("Progress"));
-        progress.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsProgressIndeterminate"));
+        progress.Bind(RangeBase.ValueProperty, new Binding("ProgressValue"));
+        progress.Bind(ProgressBar.IsIndeterminateProperty, new Binding("ProgressIndeterminate"));
         // The bar's accessible name follows ProgressText, so assistive tools announce the same
         // line that is shown under it.
         progress.Bind(AutomationProperties.NameProperty, new Binding("ProgressText"));
@@ -263,7 +264,7 @@ public partial class ModuleView : UserControl
     {
         // The heading is fixed; only ErrorMessage below it varies.
         var banner = new Border { Classes = { "banner", "error" } };
-        banner.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+        banner.Bind(Visual.IsVisibleProperty, new Binding("HasScanError"));
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
         grid.Children.Add(new PathIcon
@@ -282,7 +283,7 @@ public partial class ModuleView : UserControl
             FontWeight = FontWeight.SemiBold
         });
         var message = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        message.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+        message.Bind(TextBlock.TextProperty, new Binding("ScanError"));
         texts.Children.Add(message);
         grid.Children.Add(texts);
 
@@ -296,7 +297,7 @@ public partial class ModuleView : UserControl
         // The notice banner switches to the error style through the "error" class while
         // IsNoticeError is true, and keeps the neutral style otherwise. The null converter
         // argument assumes BindClass accepts it.
-        banner.BindClass("error", new Binding("IsNoticeError"), null!);
+        banner.BindClass("error", new Binding("NoticeIsError"), null!);
         banner.Bind(Visual.IsVisibleProperty, new Binding("HasNotice"));
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
@@ -315,7 +316,7 @@ public partial class ModuleView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(text, 1);
-        text.Bind(TextBlock.TextProperty, new Binding("NoticeText"));
+        text.Bind(TextBlock.TextProperty, new Binding("Notice"));
         grid.Children.Add(text);
 
         // This is an icon-only button, so both the tooltip and the automation name carry its
@@ -338,7 +339,7 @@ public partial class ModuleView : UserControl
     private Control BuildResultBanner()
     {
         var banner = new Border { Classes = { "banner", "success" } };
-        banner.Bind(Visual.IsVisibleProperty, new Binding("HasResult"));
+        banner.Bind(Visual.IsVisibleProperty, new Binding("HasFixSummary"));
 
         var content = new StackPanel { Spacing = 6 };
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
@@ -357,7 +358,7 @@ public partial class ModuleView : UserControl
             TextWrapping = TextWrapping.Wrap
         };
         Grid.SetColumn(text, 1);
-        text.Bind(TextBlock.TextProperty, new Binding("ResultText"));
+        text.Bind(TextBlock.TextProperty, new Binding("FixSummaryText"));
         grid.Children.Add(text);
 
         // A link-styled button whose text, command and visibility all come from the view model.
@@ -365,9 +366,9 @@ public partial class ModuleView : UserControl
         // and do nothing.
         var actionLink = new Button { Classes = { "link" } };
         Grid.SetColumn(actionLink, 2);
-        actionLink.Bind(ContentControl.ContentProperty, new Binding("ResultActionText"));
+        actionLink.Bind(ContentControl.ContentProperty, new Binding("PageHint"));
         actionLink.Bind(Button.CommandProperty, new Binding("ResultActionCommand"));
-        actionLink.Bind(Visual.IsVisibleProperty, new Binding("HasResultAction"));
+        actionLink.Bind(Visual.IsVisibleProperty, new Binding("HasPageHint"));
         grid.Children.Add(actionLink);
         content.Children.Add(grid);
 
@@ -378,8 +379,8 @@ public partial class ModuleView : UserControl
             Margin = new Thickness(28, 0, 0, 0),
             ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildResultDetailItem())
         };
-        details.Bind(ItemsControl.ItemsSourceProperty, new Binding("ResultDetails"));
-        details.Bind(Visual.IsVisibleProperty, new Binding("HasResultDetails"));
+        details.Bind(ItemsControl.ItemsSourceProperty, new Binding("FixErrors"));
+        details.Bind(Visual.IsVisibleProperty, new Binding("HasFixErrors"));
         content.Children.Add(details);
 
         banner.Child = content;
@@ -389,7 +390,7 @@ public partial class ModuleView : UserControl
     private Control BuildSkippedBanner()
     {
         var banner = new Border { Classes = { "banner", "warning" } };
-        banner.Bind(Visual.IsVisibleProperty, new Binding("HasSkipped"));
+        banner.Bind(Visual.IsVisibleProperty, new Binding("HasWarnings"));
 
         var content = new StackPanel { Spacing = 6 };
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
@@ -414,8 +415,8 @@ public partial class ModuleView : UserControl
 
         var toggleLink = new Button { Classes = { "link" } };
         Grid.SetColumn(toggleLink, 2);
-        toggleLink.Bind(ContentControl.ContentProperty, new Binding("SkippedToggleText"));
-        toggleLink.Bind(Button.CommandProperty, new Binding("ToggleSkippedCommand"));
+        toggleLink.Bind(ContentControl.ContentProperty, new Binding("WarningsHeader"));
+        toggleLink.Bind(Button.CommandProperty, new Binding("ToggleWarningsCommand"));
         grid.Children.Add(toggleLink);
         content.Children.Add(grid);
 
@@ -426,8 +427,8 @@ public partial class ModuleView : UserControl
             Margin = new Thickness(28, 0, 0, 0),
             ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildSkippedItem())
         };
-        skipped.Bind(ItemsControl.ItemsSourceProperty, new Binding("SkippedItems"));
-        skipped.Bind(Visual.IsVisibleProperty, new Binding("ShowSkipped"));
+        skipped.Bind(ItemsControl.ItemsSourceProperty, new Binding("Warnings"));
+        skipped.Bind(Visual.IsVisibleProperty, new Binding("ShowWarnings"));
         content.Children.Add(skipped);
 
         banner.Child = content;
@@ -448,14 +449,14 @@ public partial class ModuleView : UserControl
             Spacing = 14,
             MaxWidth = 460
         };
-        intro.Bind(Visual.IsVisibleProperty, new Binding("ShowIntro"));
+        intro.Bind(Visual.IsVisibleProperty, new Binding("IsEmpty"));
         var introText = new TextBlock
         {
             Classes = { "muted" },
             TextWrapping = TextWrapping.Wrap,
             TextAlignment = TextAlignment.Center
         };
-        introText.Bind(TextBlock.TextProperty, new Binding("IntroText"));
+        introText.Bind(TextBlock.TextProperty, new Binding("EmptyText"));
         intro.Children.Add(introText);
         intro.Children.Add(CreateScanButton(new Thickness(22, 8, 22, 8), true));
         results.Children.Add(intro);
@@ -466,7 +467,7 @@ public partial class ModuleView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             Spacing = 8
         };
-        clean.Bind(Visual.IsVisibleProperty, new Binding("IsClean"));
+        clean.Bind(Visual.IsVisibleProperty, new Binding("NoFindings"));
         var cleanIcon = new PathIcon
         {
             Data = Icons.CheckCircle,
@@ -493,12 +494,12 @@ public partial class ModuleView : UserControl
         // The scroller gives the findings list a bounded height within the star row. Without it, a
         // long list would stretch past the window and push the footer off screen.
         var scroller = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        scroller.Bind(Visual.IsVisibleProperty, new Binding("HasFindings"));
+        scroller.Bind(Visual.IsVisibleProperty, new Binding("HasResults"));
         var groups = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<FindingGroupViewModel>((_, _) => BuildFindingGroupItem())
+            ItemTemplate = new FuncDataTemplate<FindingGroupViewModel>((_, _) => BuildModuleCard())
         };
-        groups.Bind(ItemsControl.ItemsSourceProperty, new Binding("GroupedFindings"));
+        groups.Bind(ItemsControl.ItemsSourceProperty, new Binding("Groups"));
         scroller.Content = groups;
         results.Children.Add(scroller);
 
@@ -519,7 +520,7 @@ public partial class ModuleView : UserControl
         footer.Bind(Border.BorderBrushProperty, footer.GetResourceObservable("VallevanCardBorderBrush"));
         // The footer shares HasFindings with the results scroller, so the selection summary never
         // shows without a list.
-        footer.Bind(Visual.IsVisibleProperty, new Binding("HasFindings"));
+        footer.Bind(Visual.IsVisibleProperty, new Binding("HasResults"));
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
 
@@ -528,7 +529,7 @@ public partial class ModuleView : UserControl
             Classes = { "muted" },
             VerticalAlignment = VerticalAlignment.Center
         };
-        selection.Bind(TextBlock.TextProperty, new Binding("SelectionSummary"));
+        selection.Bind(TextBlock.TextProperty, new Binding("FooterText"));
         grid.Children.Add(selection);
 
         var applyButton = new Button
@@ -537,9 +538,9 @@ public partial class ModuleView : UserControl
             Padding = new Thickness(20, 8, 20, 8)
         };
         Grid.SetColumn(applyButton, 1);
-        applyButton.Bind(ContentControl.ContentProperty, new Binding("ActionLabel"));
-        applyButton.Bind(Button.CommandProperty, new Binding("ApplyCommand"));
-        applyButton.Bind(Visual.IsVisibleProperty, new Binding("CanModify"));
+        applyButton.Bind(ContentControl.ContentProperty, new Binding("FixVerb"));
+        applyButton.Bind(Button.CommandProperty, new Binding("FixCommand"));
+        applyButton.Bind(Visual.IsVisibleProperty, new Binding("SupportsFix"));
         grid.Children.Add(applyButton);
 
         footer.Child = grid;
