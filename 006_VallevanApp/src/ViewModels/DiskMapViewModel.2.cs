@@ -210,7 +210,7 @@ public partial class DiskMapViewModel : ViewModelBase
     {
         try
         {
-            var info = await Task.Run(() => _systemInfo.GetAsync());
+            var info = await Task.Run(() => _systemInfo.GetAsync(CancellationToken.None));
             // Detected drives go after the built-in roots and before any custom folder, keeping
             // the picked folder at the end of the list.
             var insertAt = Roots.Count(r => !r.IsCustom);
@@ -428,7 +428,7 @@ public partial class DiskMapViewModel : ViewModelBase
         Breadcrumb = chain
             .Select((n, i) => new DiskMapCrumbViewModel(n,
                 i == 0 ? PathUtil.Ellipsize(Shorten(n.FullPath), 36) : n.Name,
-                IsLast: i == chain.Count - 1))
+                isLast: i == chain.Count - 1))
             .ToList();
         CanGoUp = current.Parent is not null;
     }
@@ -454,12 +454,12 @@ public partial class DiskMapViewModel : ViewModelBase
             foreach (var file in frontFiles.Files)
                 entries.Add(DiskMapEntryViewModel.ForFile(file, total, Why(file.Path)));
             if (frontFiles.OtherCount > 0)
-                entries.Add(DiskMapEntryViewModel.ForOtherFiles(frontFiles.OtherBytes, frontFiles.OtherCount, total, withinLoaded: true));
+                entries.Add(DiskMapEntryViewModel.ForOtherFiles(frontFiles.OtherBytes, frontFiles.OtherCount, total, listed: true));
         }
         else if (current.OwnFileCount > 0)
         {
             // Liste yükleniyor (ya da açılamadı): toplam yine de görünür olsun.
-            entries.Add(DiskMapEntryViewModel.ForOtherFiles(current.OwnBytes, current.OwnFileCount, total, withinLoaded: false));
+            entries.Add(DiskMapEntryViewModel.ForOtherFiles(current.OwnBytes, current.OwnFileCount, total, listed: false));
         }
 
         // Entries are ordered largest first, and BuildTiles relies on this when it keeps only the
@@ -529,11 +529,11 @@ public partial class DiskMapViewModel : ViewModelBase
             // does not divide by zero.
             var entry = DiskMapEntryViewModel.ForFolder(child, Math.Max(1L, node.Bytes),
                 DiskMapPalette.Shade(parent.Color, i++), Why(child.FullPath));
-            tiles.Add(new TreemapTile(child.Name, child.Bytes, entry.SizeText, entry.Color, entry, IsFolder: true));
+            tiles.Add(new TreemapTile(child.Name, child.Bytes, entry.SizeText, entry.Color, entry, isFolder: true));
         }
         if (restBytes > 0)
             tiles.Add(new TreemapTile(T("diğer klasörler"), restBytes, SizeFormatter.Format(restBytes),
-                DiskMapPalette.Shade(parent.Color, i), parent, IsFolder: true));
+                DiskMapPalette.Shade(parent.Color, i), parent, isFolder: true));
         if (node.OwnBytes > 0)
             tiles.Add(new TreemapTile(T($"{DiskMapEntryViewModel.Count(node.OwnFileCount)} dosya"), node.OwnBytes,
                 SizeFormatter.Format(node.OwnBytes), DiskMapPalette.FilesOf(parent.Color), parent));
@@ -610,7 +610,7 @@ public partial class DiskMapViewModel : ViewModelBase
             // Without one, the trash service is called directly.
             moved = await Task.Run(() => _engine is not null
                 ? _engine.MoveToTrashAsync(PageKey, path, entry.Bytes)
-                : _trash.TryMoveToTrashAsync(path));
+                : _trash.TryMoveToTrashAsync(path, CancellationToken.None));
         }
         catch (Exception e)
         {

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
 
 namespace Vallevan.App.Views;
@@ -13,5 +14,10 @@ public partial class CrashHistoryView : UserControl
     {
         // Loads the AXAML layout; must run before any named control is touched.
         InitializeComponent();
+        // The row, bar and bar-panel templates are built in code (CrashHistoryView.3.axaml.cs, .axaml.generated.cs).
+        DataTemplates.Clear();
+        DataTemplates.Add(new FuncDataTemplate<ViewModels.CrashRowViewModel>((_, _) => BuildCrashEntry()));
+        BootBarList.ItemsPanel = new FuncTemplate<Panel?>(BuildBadgePanel);
+        BootBarList.ItemTemplate = new FuncDataTemplate<ViewModels.BootBarViewModel>((_, _) => BuildHistoryBar());
     }
 }

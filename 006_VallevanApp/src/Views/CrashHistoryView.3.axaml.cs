@@ -34,7 +34,7 @@ public partial class CrashHistoryView : UserControl
 		var summary = new TextBlock { TextWrapping = TextWrapping.Wrap };
 		summary.Classes.Add("small");
 		summary.Classes.Add("muted");
-		summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+		summary.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
 		texts.Children.Add(summary);
 
 		var details = new SelectableTextBlock
@@ -43,10 +43,10 @@ public partial class CrashHistoryView : UserControl
 			TextWrapping = TextWrapping.Wrap,
 			Margin = new Thickness(0, 2, 0, 0)
 		};
-		details.Bind(TextBlock.TextProperty, new Binding("Details"));
+		details.Bind(TextBlock.TextProperty, new Binding("Detail"));
 		// Details stays hidden unless HasDetails is true, so an empty details block adds no
 		// margin.
-		details.Bind(Visual.IsVisibleProperty, new Binding("HasDetails"));
+		details.Bind(Visual.IsVisibleProperty, new Binding("HasDetail"));
 		texts.Children.Add(details);
 
 		var severityBadge = new Border { VerticalAlignment = VerticalAlignment.Top };
@@ -54,14 +54,14 @@ public partial class CrashHistoryView : UserControl
 		severityBadge.Classes.Add("sev");
 		// The "medium" class is toggled on top of "sev" from IsMedium, so the medium style applies
 		// only while IsMedium is true; the null anchor leaves the binding without a target anchor.
-		severityBadge.BindClass("medium", new Binding("IsMedium"), null);
+		severityBadge.BindClass("medium", new Binding("IsWarning"), null);
 		// Hidden badges collapse, so the Auto column shrinks to zero and the texts take the full
 		// width.
-		severityBadge.Bind(Visual.IsVisibleProperty, new Binding("HasSeverity"));
+		severityBadge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
 		grid.Children.Add(severityBadge);
 
 		var severityText = new TextBlock();
-		severityText.Bind(TextBlock.TextProperty, new Binding("Severity"));
+		severityText.Bind(TextBlock.TextProperty, new Binding("Badge"));
 		severityBadge.Child = severityText;
 
 		return grid;

@@ -19,17 +19,17 @@ namespace Vallevan.App.Views
                 VerticalAlignment = VerticalAlignment.Bottom,
                 Spacing = 3d
             };
-            column.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+            column.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
             // The screen-reader name uses the same text as the hover tip.
-            column.Bind(AutomationProperties.NameProperty, new Binding("Tooltip"));
+            column.Bind(AutomationProperties.NameProperty, new Binding("ToolTip"));
 
             var bar = new Border();
             column.Children.Add(bar);
-            bar.Bind(Layoutable.HeightProperty, new Binding("BarHeight"));
+            bar.Bind(Layoutable.HeightProperty, new Binding("Height"));
             bar.CornerRadius = new CornerRadius(4d, 4d, 0d, 0d);
             bar.VerticalAlignment = VerticalAlignment.Bottom;
             bar.BindClass("last", new Binding("IsLast"), null);
-            bar.BindClass("slow", new Binding("IsSlow"), null);
+            bar.BindClass("slow", new Binding("Degraded"), null);
 
             // Styles are applied in the order added, so a bar that is both latest and slow shows
             // the warning brush. Dynamic resources let the tints follow theme changes.

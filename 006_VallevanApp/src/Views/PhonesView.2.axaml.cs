@@ -234,7 +234,7 @@ public partial class PhonesView : UserControl
         // BuildPhoneCard, and the panel comes from BuildPhoneListPanel.
         var phoneList = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(BuildPhoneListPanel),
+            ItemsPanel = PhonesPanelTemplate,
             ItemTemplate = new FuncDataTemplate<PhoneCardViewModel>((_, _) => BuildPhoneCard()),
         };
         phoneList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Phones"));

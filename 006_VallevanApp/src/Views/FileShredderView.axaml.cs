@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Vallevan.App.Views;
+
+public partial class FileShredderView : UserControl
+{
+    public FileShredderView()
+    {
+        InitializeComponent();
+    }
+}
