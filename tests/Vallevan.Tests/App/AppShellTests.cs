@@ -1,0 +1,120 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Vallevan.App.Services;
+using Vallevan.App.ViewModels;
+using Vallevan.App.Views;
+using Vallevan.Core.Journal;
+using Vallevan.Core.Platform;
+using Vallevan.Core.Settings;
+using Vallevan.Hosting;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(Vallevan.Tests.App.TestAppBuilder))]
+
+namespace Vallevan.Tests.App;
+
+public static class TestAppBuilder
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<Vallevan.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
+
+/// <summary>
+/// The shell as Program and App build it — Linux platform from PlatformFactory, MainWindow and
+/// MainViewModel — over a throwaway home (HOME and XDG point there, so trash and settings stay in
+/// it; network targets are loopback). No licence, automation or design flag is set: the pages are
+/// worked behind the licence gate, which only App.AttachLicense puts in front.
+/// </summary>
+internal sealed class Shell : IDisposable
+{
+    public readonly string Home = Directory.CreateTempSubdirectory("vallevan-app-").FullName;
+    public readonly AppPaths Paths;
+    public readonly MainWindow Window = new();
+    public readonly MainViewModel Vm;
+
+    public Shell(Action<VallevanSettings>? settings = null)
+    {
+        foreach (var (name, sub) in new[] { ("HOME", ""), ("XDG_DATA_HOME", ".local/share"), ("XDG_CONFIG_HOME", ".config"), ("XDG_CACHE_HOME", ".cache") })
+            Environment.SetEnvironmentVariable(name, Path.Combine(Home, sub));
+        Environment.SetEnvironmentVariable("VALLEVAN_YEREL_HEDEF", "127.0.0.1:53");
+        Paths = new AppPaths(Home, Path.Combine(Home, ".config", "vallevan"));
+        var store = new SettingsStore(Paths);
+        if (settings is not null) { var s = store.Current.Clone(); settings(s); store.Save(s); }
+        Vallevan.App.AppServices.Initialize(PlatformFactory.Create(Paths, store), store, new CareHistoryStore(Paths), new ChangeJournal(Paths));
+        Vm = new MainViewModel(Vallevan.App.AppServices.Platform, store, Vallevan.App.AppServices.History, Vallevan.App.AppServices.Engine,
+            new ResultsStore(), new DialogService(() => Window), new ThemeService());
+        Window.DataContext = Vm;
+        Window.Show();
+    }
+
+    public T Find<T>(string? name = null) where T : Control =>
+        Window.GetVisualDescendants().OfType<T>().First(c => name is null || c.Name == name);
+
+    public void Dispose()
+    {
+        Window.Close();
+        try { Directory.Delete(Home, true); } catch (IOException) { }
+    }
+}
+
+public class AppShellTests
+{
+    [AvaloniaFact]
+    public async Task Dashboard_Scan_ListsEachLinuxModulesResult()
+    {
+        using var shell = new Shell(s => s.QuickCareModules = ["junk", "privacy", "backup", "antitracking", "health"]);
+        var dash = Assert.IsType<DashboardViewModel>(shell.Vm.CurrentPage);
+        Assert.True(shell.Vm.DashboardItem.IsSelected);
+
+        await dash.ScanCommand.ExecuteAsync(null);
+
+        Assert.NotEmpty(dash.Rows);
+        Assert.All(dash.Rows, r => Assert.True(r.IsDone || r.IsFailed, r.Name));
+        Assert.Contains(dash.Rows, r => r.IsDone);
+        Assert.Equal(dash.Rows.Count, shell.Find<ItemsControl>("ModuleRows").ItemCount);
+        Assert.NotNull(dash.Score);
+    }
+
+    [AvaloniaFact]
+    public void Settings_ChangeIsHeldBySettingsStore()
+    {
+        using var shell = new Shell();
+        shell.Vm.NavigateCommand.Execute(shell.Vm.SettingsItem);
+        Dispatch();
+        var box = shell.Find<CheckBox>("ConfirmBox");
+        Assert.True(box.IsChecked);
+
+        box.IsChecked = false;
+
+        Assert.False(new SettingsStore(shell.Paths).Current.ConfirmBeforeFix);
+    }
+
+    [AvaloniaFact]
+    public async Task Changes_ListsAFixAndUndoesIt()
+    {
+        using var shell = new Shell(s => { s.LargeFileThresholdMb = 1; s.ConfirmBeforeFix = false; });
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(shell.Home, "Belgeler")).FullName, "buyuk.bin");
+        File.WriteAllBytes(file, new byte[2 * 1024 * 1024]);
+        var page = Assert.IsType<ModuleViewModel>(shell.Vm.NavigateToModule("largefiles"));
+        await page.ScanCommand.ExecuteAsync(null);
+        var finding = page.Groups.SelectMany(g => g.Findings).Single(f => f.Path == file);
+        finding.IsSelected = true;
+        await page.FixCommand.ExecuteAsync(null);
+        Assert.False(File.Exists(file));
+
+        shell.Vm.NavigateCommand.Execute(shell.Vm.ChangesItem);
+        var changes = Assert.IsType<ChangesViewModel>(shell.Vm.CurrentPage);
+        await changes.LoadAsync();
+        var row = changes.Days.SelectMany(d => d.Rows).Single(r => r.Entry.ModuleId == "largefiles");
+        Assert.True(row.CanUndo);
+        await row.UndoCommand.ExecuteAsync(null);
+
+        Assert.True(File.Exists(file));
+        Assert.Contains(changes.Days.SelectMany(d => d.Rows), r => r.Entry.ModuleId == "largefiles" && r.IsUndone);
+    }
+
+    internal static void Dispatch() => Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+}
