@@ -47,7 +47,7 @@ internal static partial class Program
         // Progress goes to stderr with a carriage return and an erase-line sequence, so each
         // update overwrites the last one and stdout keeps only the report.
         var progress = new Progress<EngineProgress>(p => Console.Error.Write($"\r\x1b[K{p.ModuleId}: {PathUtil.Ellipsize(p.Progress.Message, 70)}"));
-        CareReport report = await engine.ScanAsync(modules, progress, ct, parallelism: 3);
+        CareReport report = await engine.ScanAsync(modules, progress, ct, maxParallel: 3);
         // Clears the last progress line so the report does not start in the middle of it.
         Console.Error.Write("\r\x1b[K");
 

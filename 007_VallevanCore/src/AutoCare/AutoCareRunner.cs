@@ -68,7 +68,7 @@ public sealed class AutoCareRunner
 
         progress?.Report(Vallevan.Core.Localization.L.T("Taranıyor…"));
         // DegreeOfParallelism KASTEN 3 — §11.2 "en fazla 3 paralel modül".
-        CareReport report = await _engine.ScanAsync(modules, progress: null, ct, degreeOfParallelism: 3)
+        CareReport report = await _engine.ScanAsync(modules, progress: null, ct, maxParallel: 3)
             .ConfigureAwait(false);
 
         // ───── 1) Sınıfla, planı kur ─────
@@ -146,16 +146,16 @@ public sealed class AutoCareRunner
         int newPending = pending.Count(p => !previousPending.ContainsKey(p.Key));
 
         AutoCareRunSummary summary = new(
-            When: started,
+            StartedAt: started,
             Duration: _time.GetLocalNow() - started,
             Trigger: options.Trigger,
             BytesFreed: fixes.Sum(r => r.BytesFreed),
-            Fixed: fixes.Sum(r => r.Succeeded),
+            Applied: fixes.Sum(r => r.Succeeded),
             Failed: fixes.Sum(r => r.Failed),
-            SystemRestorePoints: fixes.Where(r => string.Equals(r.ModuleId, "updates", StringComparison.OrdinalIgnoreCase)).Sum(r => r.Succeeded),
-            SkippedAdmin: skippedAdmin,
-            PendingCount: pending.Count,
-            NewPendingCount: newPending,
+            Updated: fixes.Where(r => string.Equals(r.ModuleId, "updates", StringComparison.OrdinalIgnoreCase)).Sum(r => r.Succeeded),
+            SkippedNeedsAdmin: skippedAdmin,
+            Pending: pending.Count,
+            NewPending: newPending,
             Errors: [.. fixes.SelectMany(r => r.Errors).Take(MaxErrorLines)],
             Modules: lines,
             false);

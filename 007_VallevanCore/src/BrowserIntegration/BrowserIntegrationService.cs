@@ -34,6 +34,64 @@ public sealed class BrowserIntegrationService
     }
 
     /// <summary>
+    /// Kurar: kurulu tarayicilarin manifestlerini ve plandaki anahtarlari yazar; zaten guncel olani
+    /// yeniden yazmaz. Tarayicisi olmayan hedef <see cref="RegistrationState.Skipped"/> kalir.
+    /// </summary>
+    public RegistrationReport Register()
+    {
+        var statuses = new List<RegistrationTargetStatus>();
+        var changed = 0;
+
+        foreach (var file in Plan.Files)
+        {
+            if (file.PresenceDirectories.Count > 0 && !file.PresenceDirectories.Any(_files.DirectoryExists))
+            {
+                statuses.Add(new RegistrationTargetStatus(file.Id, file.Browsers, file.Path, RegistrationState.Skipped));
+                continue;
+            }
+            try
+            {
+                var content = NativeHostManifest.Build(file.Family, Plan.HostPath);
+                if (_files.ReadText(file.Path) != content)
+                {
+                    _files.WriteText(file.Path, content);
+                    changed++;
+                }
+                statuses.Add(new RegistrationTargetStatus(file.Id, file.Browsers, file.Path, RegistrationState.Registered));
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                statuses.Add(new RegistrationTargetStatus(file.Id, file.Browsers, file.Path, RegistrationState.Failed, e.Message));
+            }
+        }
+
+        foreach (var key in Plan.Keys)
+        {
+            var location = "HKCU\\" + key.Key;
+            if (_registry is null)
+            {
+                statuses.Add(new RegistrationTargetStatus(key.Id, key.Browsers, location, RegistrationState.Skipped));
+                continue;
+            }
+            try
+            {
+                if (!string.Equals(_registry.GetDefaultValue(key.Key), key.ManifestPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    _registry.SetDefaultValue(key.Key, key.ManifestPath);
+                    changed++;
+                }
+                statuses.Add(new RegistrationTargetStatus(key.Id, key.Browsers, location, RegistrationState.Registered));
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException or ArgumentException)
+            {
+                statuses.Add(new RegistrationTargetStatus(key.Id, key.Browsers, location, RegistrationState.Failed, e.Message));
+            }
+        }
+
+        return new RegistrationReport(statuses, changed);
+    }
+
+    /// <summary>
     /// Kapatma butonu: yalniz <see cref="BrowserIntegrationIds.HostName"/> adini tasiyan
     /// (ya da okunamayan) manifestleri ve plandaki anahtarlari siler. Her hedefi
     /// <see cref="RegistrationState.Missing"/>, hatada <see cref="RegistrationState.Failed"/>

@@ -36,7 +36,7 @@ public static class NativeHostManifest
 
             // Chrome-family browsers authorise callers by origin, while every other family gets an
             // extension-id allow list; any non-Chrome value takes the second branch.
-            if (family == BrowserFamily.Chrome)
+            if (family == BrowserFamily.Chromium)
             {
                 w.WriteStartArray("allowed_origins");
                 foreach (string origin in BrowserIntegrationIds.AllowedOrigins)

@@ -499,7 +499,7 @@ public sealed class CareEngine
                 ModuleId = SnapshotModuleId,
                 ModuleName = service.Name,
                 Title = result.Status == SnapshotStatus.Created
-                    ? L.F("Geri yükleme noktası oluşturuldu (\"{0}\")", OsSnapshotService.SnapshotDescription)
+                    ? L.F("Geri yükleme noktası oluşturuldu (\"{0}\")", SnapshotCommands.Comment)
                     : L.T("Geri yükleme noktası oluşturulamadı"),
                 Kind = ChangeKind.Other,
                 Success = result.Status == SnapshotStatus.Created,

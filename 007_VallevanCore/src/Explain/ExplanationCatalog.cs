@@ -175,7 +175,7 @@ public static class ExplanationCatalog
                     : L.T("Bu satır bilgi içindir; Vallevan burada kendiliğinden bir şey değiştirmez. Satırdaki düğmeler varsa işi tek tek, sorarak yapar.")
                 : L.T("Bu satır bilgi içindir; Vallevan burada kendiliğinden bir şey değiştirmez. Satırdaki düğmeler varsa işi tek tek, sorarak yapar.");
 
-        return new Explanation(what, why, action);
+        return new Explanation(what, why, action, null);
     }
 
     // ---------------------------------------------------------------- internals

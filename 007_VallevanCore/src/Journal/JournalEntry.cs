@@ -88,6 +88,9 @@ public sealed partial record JournalEntry
     /// </summary>
     [JsonIgnore] public bool CanUndo => Reversible && UndoneAt is null;
 
+    /// <summary>True once an undo marker for this entry was read (or set in memory).</summary>
+    [JsonIgnore] public bool IsUndone => UndoneAt is not null;
+
     /// <summary>
     /// Reads the opaque payload as the handler's own type. Only the owning handler should call
     /// this, with its own payload type.

@@ -27,4 +27,14 @@ public static class JournalJson
     /// </summary>
     public static JsonElement ToElement<T>(T value) =>
         JsonSerializer.SerializeToElement(value, Options);
+
+    /// <summary>
+    /// Reads an opaque payload back with the same profile; a missing or unreadable payload gives null.
+    /// </summary>
+    public static T? FromElement<T>(JsonElement? element) where T : class
+    {
+        if (element is not { ValueKind: not JsonValueKind.Undefined and not JsonValueKind.Null } e) return null;
+        try { return e.Deserialize<T>(Options); }
+        catch (JsonException) { return null; }
+    }
 }

@@ -105,7 +105,7 @@ public sealed class LicenseManager
         }
         if (p.Status == "abone")
             return new(LicenseKind.Locked, 0, null,
-                t >= p.Expires && t < p.SubscriptionEnd + grace ? LockReason.NeedsInternet : LockReason.Expired);
+                t >= p.Expires && t < p.SubscriptionEnd + grace ? LockReason.NeedsInternet : LockReason.SubscriptionEnded);
         return new(LicenseKind.Locked, 0, null, LockReason.TrialEnded);
     }
 

@@ -5,7 +5,7 @@ using Vallevan.Core.Localization;
 
 namespace Vallevan.Core.Platform;
 
-public sealed record CommandResult(int ExitCode, string StdOut, string StdErr, bool TimedOut)
+public sealed record CommandResult(int ExitCode, string StdOut, string StdErr, bool TimedOut = false)
 {
     /// <summary>
     /// A timed-out run counts as a failure even if an exit code of 0 was recorded.

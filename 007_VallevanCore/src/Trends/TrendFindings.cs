@@ -136,6 +136,6 @@ public static class TrendFindings
         if (action.Id != ActionDiskMap) return null;
         return ActionResult.Ok(
             L.T("Disk Analizi › Disk haritası yeri kaplayan klasörleri gösterir."),
-            Refresh: false);
+            rescanSuggested: false);
     }
 }

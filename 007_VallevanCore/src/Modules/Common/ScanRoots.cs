@@ -1,6 +1,7 @@
 using Vallevan.Core.Platform;
 using Vallevan.Core.Scanning;
 using Vallevan.Core.Settings;
+using Vallevan.Core.Util;
 
 namespace Vallevan.Core.Modules.Common;
 
