@@ -202,8 +202,8 @@ public sealed class AutoCareRunner
     /// Planlanmış koşu — başka bir koşu sürüyorsa ya da başlatma koşulu yoksa atlanmış bir özet döndürür.
     /// </summary>
     public async Task<AutoCareRunSummary> RunScheduledAsync(
-        bool elevated, IProgress<string>? progress, CancellationToken ct,
-        TimeSpan? idleFor = null, bool gameModeActive = false)
+        bool elevated, IProgress<string>? progress = null, CancellationToken ct = default,
+        TimeSpan? idle = null, bool gameModePaused = false)
     {
         DateTimeOffset now = _time.GetLocalNow();
         AutoCareState state = _store.Load();
@@ -212,7 +212,7 @@ public sealed class AutoCareRunner
         if (AutoCareTriggers.IsRunning(state, now))
             return Skipped(now, AutoCareTrigger.Scheduled, state);
 
-        AutoCareTrigger? trigger = AutoCareTriggers.ForScheduledStart(state, now, idleFor, gameModeActive);
+        AutoCareTrigger? trigger = AutoCareTriggers.ForScheduledStart(state, now, idle, gameModePaused);
 
         if (trigger is null)
             return Skipped(now, AutoCareTrigger.Scheduled, state);

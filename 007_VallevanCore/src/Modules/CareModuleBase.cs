@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Vallevan.Core.Journal;
 using Vallevan.Core.Localization;
 
 namespace Vallevan.Core.Modules;
@@ -45,23 +46,31 @@ public abstract class CareModuleBase : ICareModule
     public virtual async Task<FixResult> FixAsync(IReadOnlyList<Finding> findings, IProgress<FixProgress>? progress, CancellationToken ct)
     {
         var outcomes = new List<FixOutcome>(findings.Count);
+        // The engine's recorder (if any) attributes trash moves to the finding being fixed.
+        var recorder = ChangeRecorder.Current;
         for (var i = 0; i < findings.Count; i++)
         {
             ct.ThrowIfCancellationRequested();
             var finding = findings[i];
             progress?.Report(new FixProgress(finding.Title, i, findings.Count));
+            recorder?.EnterFinding(finding);
+            FixOutcome outcome;
             try
             {
-                outcomes.Add(await FixOneAsync(finding, ct).ConfigureAwait(false));
+                outcome = await FixOneAsync(finding, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
+                recorder?.ExitFinding();
                 throw;
             }
             catch (Exception ex)
             {
-                outcomes.Add(new FixOutcome(finding, false, 0, ex.Message));
+                outcome = new FixOutcome(finding, false, 0, ex.Message);
             }
+            recorder?.ExitFinding();
+            outcomes.Add(outcome);
+            recorder?.RecordOutcome(outcome);
         }
         progress?.Report(new FixProgress(L.T("Tamamlandı"), findings.Count, findings.Count));
         return new FixResult { ModuleId = Id, Outcomes = outcomes };
