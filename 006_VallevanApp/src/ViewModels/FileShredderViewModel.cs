@@ -252,8 +252,8 @@ public partial class FileShredderViewModel : ViewModelBase
             // The change is recorded even when nothing was deleted; hadEffects tells the two cases
             // apart.
             _engine.RecordChange(_module, title,
-                hadEffects: report.ShreddedFiles + report.ShreddedFolders > 0,
-                target: string.Join(Environment.NewLine, plan.Targets.Select(t => t.Path)),
+                success: report.ShreddedFiles + report.ShreddedFolders > 0,
+                message: string.Join(Environment.NewLine, plan.Targets.Select(t => t.Path)),
                 undo: UndoInfo.NotReversible(ShredText.IrreversibleNote, title, ChangeKind.Destroyed));
 
             Summary = ShredText.Summary(report);

@@ -309,7 +309,7 @@ public sealed class CareEngine
     /// Moves a single file to the trash and journals the move under the given module, so it
     /// gets the same undo as every module fix.
     /// </summary>
-    public async Task<bool> MoveToTrashAsync(string moduleId, string path, long bytes, CancellationToken ct)
+    public async Task<bool> MoveToTrashAsync(string moduleId, string path, long bytes, CancellationToken ct = default)
     {
         bool ok;
         ChangeRecorder recorder;
