@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Vallevan.Core.Explain;
+using Vallevan.Core.Journal;
 using Vallevan.Core.Licensing;
 using Vallevan.Core.Modules;
 using Vallevan.Core.Platform;
@@ -47,5 +48,15 @@ public class CoreRulesTests
         Assert.Equal(LockReason.NeedsInternet, LicenseManager.Evaluate(Sub(ms - 3_600_000), now, 0).Reason);
         Assert.Equal(LockReason.SubscriptionEnded, LicenseManager.Evaluate(Sub(ms - 86_400_000L * 10), now, 0).Reason);
         Assert.Equal(LockReason.ClockSetBack, LicenseManager.Evaluate(Sub(ms), now, ms + 86_400_000L).Reason);
+    }
+
+    [Fact]
+    public void JournalParse_SkipsTornLines_AndFoldsMarkerWrittenBeforeItsEntry()
+    {
+        var entry = ChangeJournal.Serialize(new JournalEntry { Id = "abc123", At = DateTimeOffset.UtcNow, ModuleId = "junk", Title = "t", Reversible = true });
+        var all = ChangeJournal.Parse(["{\"undone\":\"abc123\",\"at\":\"2026-01-01T00:00:00Z\"}", entry, entry[..^5], "çöp"]);
+        var e = Assert.Single(all);
+        Assert.True(e.IsUndone);
+        Assert.False(e.CanUndo);
     }
 }
