@@ -110,8 +110,8 @@ public sealed class PhonesModule : CareModuleBase, IReversibleModule
         // back to the firewall.
         return UndoInfo.Undoable(rule,
             target, ChangeKind.Network,
-            lowersProtection: false,
-            note: L.T("Kural kaldırılır; telefonlar bu bilgisayara bağlanamaz."));
+            requiresAdmin: false,
+            summary: L.T("Kural kaldırılır; telefonlar bu bilgisayara bağlanamaz."));
     }
 
     /// <summary>
