@@ -80,6 +80,9 @@ public static class L
     /// </summary>
     public static string T(ref LocalizedFormat text) => Format(text.FormatString, text.Arguments);
 
+    /// <summary>Metin ve İngilizcesi yan yana verildiğinde: dile göre biri döner (katalog aranmaz).</summary>
+    public static string T(string turkish, string english) => IsEnglish ? english : turkish;
+
     /// <summary>
     /// Biçim dizesi ve argümanlarla kurulan metnin karşılığı. İngilizce'de çevrilmiş biçim
     /// <see cref="Plurals"/>'tan geçirilir.

@@ -48,6 +48,9 @@ public sealed record DiskCriticalValues
     /// </summary>
     public string Key { get => _key ?? TrendMetrics.DiskKey(Model, SizeBytes); init => _key = value; }
 
+    /// <summary>True when the drive reported at least one critical value.</summary>
+    public bool HasAny => ToReadings().Count > 0;
+
     /// <summary>
     /// Flattens the critical values into one reading each. A drive that reported a
     /// value still reports it when it is zero.
