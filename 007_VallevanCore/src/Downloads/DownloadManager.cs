@@ -260,7 +260,7 @@ public sealed class DownloadManager : IAsyncDisposable
         var settings = Settings.Current;
 
         // A playlist is not a file, even though it answers like one.
-        var kind = request.IsPage ? DownloadKind.Page : HlsParser.IsHlsUrl(uri) ? DownloadKind.Hls : DownloadKind.Http;
+        var kind = request.IsPage ? DownloadKind.Video : HlsParser.IsHlsUrl(uri) ? DownloadKind.Hls : DownloadKind.Http;
 
         DownloadItem item;
         lock (_gate)
@@ -729,7 +729,7 @@ public sealed class DownloadManager : IAsyncDisposable
             if (item == null)
             {
                 // The item was removed during a cancel; the path comes from the job's progress.
-                if (job.Reason == StopReason.Cancel) DeleteTemporaryFiles(job.Progress.Resolved.Path, id, DownloadKind.Http);
+                if (job.Reason == StopReason.Cancel) DeleteTemporaryFiles(job.Progress.Resolved.FilePath, id, DownloadKind.Http);
                 Release(id);
             }
             else
@@ -821,7 +821,7 @@ public sealed class DownloadManager : IAsyncDisposable
         item.DownloadedBytes = Math.Max(0, p.Downloaded);
         if (p.Total is long total)
             item.TotalBytes = total;
-        else if (p.Kind is DownloadKind.Hls or DownloadKind.Page && p.Downloaded > 0)
+        else if (p.Kind is DownloadKind.Hls or DownloadKind.Video && p.Downloaded > 0)
             // Live playlists and unmeasured streams have no length — showing the one
             // from the first playlist read would be a wrong percentage forever.
             item.TotalBytes = null;

@@ -19,24 +19,24 @@ public abstract record YtDlpLine
         long? TotalBytes,
         long? BytesPerSecond,
         TimeSpan? Eta,
-        bool Finished);
+        bool Finished) : YtDlpLine;
 
     /// <summary>A file the download is being written to.</summary>
-    public sealed record Destination(string Path);
+    public sealed record Destination(string Path) : YtDlpLine;
 
     /// <summary>The file was already there — nothing to fetch.</summary>
-    public sealed record AlreadyDownloaded(string Path);
+    public sealed record AlreadyDownloaded(string Path) : YtDlpLine;
 
     /// <summary>Ffmpeg is joining, converting, or tagging.</summary>
-    public sealed record PostProcessing(string Step, string? Path);
+    public sealed record PostProcessing(string Step, string? Path) : YtDlpLine;
 
     /// <summary>The number of formats being downloaded, as listed joined by '+'.</summary>
-    public sealed record Formats(int Count);
+    public sealed record Formats(int Count) : YtDlpLine;
 
     /// <summary>
     /// yt-dlp gave up.
     /// </summary>
-    public sealed record Error(string Message, bool IsDrm);
+    public sealed record Error(string Message, bool IsDrm) : YtDlpLine;
 }
 
 /// <summary>

@@ -147,13 +147,13 @@ public sealed class YtDlpRunner
                 item, folder, tempDir, pathFile, cookieFile, globalLimit);
 
             var result = await new CommandRunner().RunAsync(
-                _ytDlp, args, ct,
+                _ytDlp, args, ct, timeout: Timeout.InfiniteTimeSpan,
                 onStdOut: reader => PumpAsync(reader, errors, tracker),
                 onStdErr: reader => PumpAsync(reader, errors, null)).ConfigureAwait(false);
 
             if (result.Success is false)
             {
-                var message = ErrorFrom(result.StdErr)
+                var message = ErrorFrom(result.StdErr) ?? errors.LastOrDefault()
                     ?? (result.TimedOut ? L.T("yt-dlp zamanında yanıt vermedi.") : result.ErrorSummary);
                 if (YtDlpOutput.IsDrmMessage(message))
                     throw new DownloadRefusedException(YtDlpOutput.DrmRefusal);

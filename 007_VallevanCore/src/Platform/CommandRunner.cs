@@ -72,7 +72,9 @@ public sealed class CommandRunner
         TimeSpan? timeout = null,
         string? workingDirectory = null,
         IReadOnlyDictionary<string, string>? environment = null,
-        string? stdin = null)
+        string? stdin = null,
+        Func<StreamReader, Task>? onStdOut = null,
+        Func<StreamReader, Task>? onStdErr = null)
     {
         var psi = new ProcessStartInfo
         {
@@ -106,8 +108,9 @@ public sealed class CommandRunner
 
         // Both pipes are drained before waiting for exit; if the child filled an unread buffer, it
         // would block and never exit.
-        Task<string> stdoutTask = proc.StandardOutput.ReadToEndAsync(ct);
-        Task<string> stderrTask = proc.StandardError.ReadToEndAsync(ct);
+        // A stream given to a callback is read by the callback as it comes; its text is not collected.
+        Task<string> stdoutTask = onStdOut is null ? proc.StandardOutput.ReadToEndAsync(ct) : Pump(onStdOut, proc.StandardOutput);
+        Task<string> stderrTask = onStdErr is null ? proc.StandardError.ReadToEndAsync(ct) : Pump(onStdErr, proc.StandardError);
         if (stdin is not null)
         {
             // Stdin is closed after writing so a child that reads until end of input can finish.
@@ -150,6 +153,12 @@ public sealed class CommandRunner
     public Task<CommandResult> RunAsync(
         string file, CancellationToken ct, params string[] args) =>
         RunAsync(file, args, ct);
+
+    private static async Task<string> Pump(Func<StreamReader, Task> reader, StreamReader stream)
+    {
+        await reader(stream).ConfigureAwait(false);
+        return "";
+    }
 
     private static int SafeExitCode(System.Diagnostics.Process p)
     {
