@@ -46,9 +46,11 @@ public static class HttpTransfer
 
         using var handle = File.OpenHandle(partPath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read,
             FileOptions.Asynchronous);
+        // The board works on these segment objects; the state gets copies of them on every save.
+        var single = state.Segments[0];
         var board = new SegmentBoard(state.Segments, options.MinSplit);
         if (segmented && RandomAccess.GetLength(handle) != total) RandomAccess.SetLength(handle, total!.Value);
-        if (!segmented && state.Segments[0].Done == 0) RandomAccess.SetLength(handle, 0);
+        if (!segmented && single.Done == 0) RandomAccess.SetLength(handle, 0);
         progress.SetDownloaded(board.Downloaded);
         if (total == 0) return;
 
@@ -82,7 +84,7 @@ public static class HttpTransfer
         var workers = segmented
             ? Enumerable.Range(0, Math.Clamp(options.Connections, 1, 16))
                 .Select(_ => Task.Run(() => job.SegmentWorkerAsync(token), CancellationToken.None)).ToList()
-            : [Task.Run(() => job.SingleStreamAsync(state.Segments[0], token), CancellationToken.None)];
+            : [Task.Run(() => job.SingleStreamAsync(single, token), CancellationToken.None)];
         var saver = Task.Run(Saver, CancellationToken.None);
 
         // The first real failure stops the other connections.
