@@ -119,6 +119,14 @@ public sealed class DownloadManagerTests : IDisposable
         var status = await client.SendAsync(new DownloadPipeRequest { Type = "durum" }, ct);
         Assert.Equal((true, (int?)1), (status.Ok, status.Downloads));
 
+        // The native host's own pipe client speaks the same keys.
+        var host = await new Vallevan.NativeHost.VallevanPipeClient(name).SendAsync(
+            new Vallevan.NativeHost.DownloadRequest("https://ornek.test/b/arsiv.zip", "yedek.zip", null, null, null, 2048).ToPipeJson(),
+            TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5), ct);
+        Assert.True(host["tamam"]!.GetValue<bool>());
+        var fromHost = manager.Get(host["kimlik"]!.GetValue<string>())!.Item;
+        Assert.Equal(("yedek.zip", (long?)2048), (fromHost.SuggestedFileName, fromHost.TotalBytes));
+
         var bad = await client.SendAsync(new DownloadPipeRequest { Type = "indir", Url = "ftp://ornek.test/x" }, ct);
         Assert.False(bad.Ok);
         Assert.Null(server.Error);
