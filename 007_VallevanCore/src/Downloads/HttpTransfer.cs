@@ -105,9 +105,10 @@ public static class HttpTransfer
         Save();
         progress.SetDownloaded(board.Downloaded);
 
+        // A stop asked for by the caller wins over what the connections failed with while stopping.
+        ct.ThrowIfCancellationRequested();
         if (failure != null && failure is not OperationCanceledException)
             ExceptionDispatchInfo.Capture(failure).Throw();
-        ct.ThrowIfCancellationRequested();
         if (!board.IsComplete)
             throw new DownloadException(L.T("İndirme tamamlanamadı; sunucu dosyanın tamamını göndermedi."));
     }
@@ -231,7 +232,7 @@ public static class HttpTransfer
                         {
                             throw new TransientDownloadException(L.T("Sunucudan bir süredir veri gelmiyor."), null, e);
                         }
-                        catch (Exception e) when (e is IOException or HttpRequestException)
+                        catch (Exception e) when (e is IOException or HttpRequestException && !ct.IsCancellationRequested)
                         {
                             throw new TransientDownloadException(L.T($"Bağlantı koptu: {e.Message}"), null, e);
                         }
