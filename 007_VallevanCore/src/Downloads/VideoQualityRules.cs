@@ -33,8 +33,6 @@ public static class VideoQualityRules
         _ => L.T("En iyi kalite"),
     };
 
-    public static bool IsAudio(VideoQuality quality) => quality is VideoQuality.AudioMp3 or VideoQuality.AudioM4a;
-
     /// <summary>The extension the saved file is expected to get.</summary>
     public static string ExpectedExtension(VideoQuality quality) => quality switch
     {
