@@ -21,7 +21,7 @@ public static class NetworkAuditRules
     public static string UpnpTitle => L.T("Modeminizde UPnP açık: programlar izin almadan dışarıya port açabilir");
     public static string HttpOnlyTitle => L.T("Modemin yönetim sayfası şifresiz bağlantıyla (HTTP) açılıyor");
     public static FindingAction OpenAdminAction => new(
-        "open-admin", L.T("Yönetim sayfasını aç"), NeedsAdmin: false, Destructive: false);
+        "open-admin", L.T("Yönetim sayfasını aç"), RequiresElevation: false, IsDestructive: false);
 
     /// <summary>Rapordaki bütün ölçümlerden denetim bulgularını üretir.</summary>
     /// <remarks>Sıra: <c>WifiFindings</c>, <c>RouterFindings</c>,
