@@ -20,6 +20,7 @@ public sealed class NetworkAuditModule : CareModuleBase
     private readonly ILanEnvironment _environment;
     private readonly LanProbeOptions _options;
     private readonly Func<HttpClient> _httpFactory;
+    private readonly IPAddress? _localTarget;
 
     public static string PrivacyNote => L.T(
         "Yalnızca yerel ağda kalır: modeme birer HTTP / HTTPS isteği (parola, çerez gönderilmez), tek " +
@@ -33,6 +34,10 @@ public sealed class NetworkAuditModule : CareModuleBase
     {
         _environment = environment;
         _options = options ?? new LanProbeOptions();
+        // With VALLEVAN_YEREL_HEDEF set, the gateway and the SSDP search are this machine.
+        _localTarget = LoopbackTargets.Read() is { } local ? local.FirstOrDefault()?.Address ?? IPAddress.Loopback : null;
+        if (_localTarget is not null)
+            _options = _options with { AllowLoopback = true, SsdpTarget = new IPEndPoint(_localTarget, _options.SsdpTarget.Port) };
         // The default factory reads _options when invoked, so it always uses the resolved options,
         // including the default instance made on the line above.
         _httpFactory = httpFactory ?? (() => LanHttp.CreateClient(_options));
@@ -70,6 +75,8 @@ public sealed class NetworkAuditModule : CareModuleBase
     {
         progress?.Report(new ScanProgress(L.T("Wi-Fi, VPN ve ağ geçidi okunuyor"), 0.10));
         var lan = await _environment.ReadAsync(ct).ConfigureAwait(false);
+        if (_localTarget is not null)
+            lan = lan with { Gateway = new LanGateway(_localTarget, lan.Gateway?.InterfaceName ?? "lo", _localTarget) };
 
         var report = new NetworkAuditReport { Lan = lan };
         var gw = lan.Gateway;
