@@ -233,7 +233,6 @@ public sealed class DnsModule : CareModuleBase, IReversibleModule
         return UndoInfo.Undoable(
             new DnsUndo(before.Select(static c => c.Copy()).ToList()),
             title, ChangeKind.Network,
-            stopsNetwork: false,
             note: L.T("Değişiklikten önceki DNS ayarına döner; bağlantı bir an kesilebilir."));
     }
 

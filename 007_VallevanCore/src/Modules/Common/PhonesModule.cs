@@ -110,8 +110,7 @@ public sealed class PhonesModule : CareModuleBase, IReversibleModule
         // back to the firewall.
         return UndoInfo.Undoable(rule,
             target, ChangeKind.Network,
-            requiresAdmin: false,
-            summary: L.T("Kural kaldırılır; telefonlar bu bilgisayara bağlanamaz."));
+            note: L.T("Kural kaldırılır; telefonlar bu bilgisayara bağlanamaz."));
     }
 
     /// <summary>
