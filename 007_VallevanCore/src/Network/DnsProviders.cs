@@ -37,7 +37,7 @@ public static class DnsProviders
             (resolvers, name) = (provider.Servers, provider.Name);
             return true;
         }
-        if (ParseServer(use) is { } ip && !IsLocal(ip))
+        if (ParseServer(use) is { } ip)
         {
             string text = ip.ToString();
             var owner = All.FirstOrDefault(p => p.Servers.Contains(text));
