@@ -4,7 +4,7 @@ public enum FirmwareMode
 {
     Unknown,
     Uefi,
-    Legacy,
+    Bios,
 }
 
 public enum DiskKind

@@ -19,8 +19,8 @@ public sealed record InventoryItem(string Title, IReadOnlyList<InventoryRow> Row
     /// Optional gauge series — e.g. per-core frequency or per-core utilization.
     /// Only shown when it holds at least two values.
     /// </summary>
-    public IReadOnlyList<double>? Sparkline { get; init; }
-    public string? SparklineCaption { get; init; }
+    public IReadOnlyList<double>? Sparkline { get; set; }
+    public string? SparklineCaption { get; set; }
     /// <summary>
     /// A single value cannot form a line, so fewer than two values hides the chart.
     /// </summary>

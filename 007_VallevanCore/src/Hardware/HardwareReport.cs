@@ -144,7 +144,7 @@ public static class HardwareReport
         rows.Add(L.T("Önyükleme"), os.Firmware switch
         {
             FirmwareMode.Uefi => "UEFI",
-            FirmwareMode.Legacy => L.T("BIOS (eski tip)"),
+            FirmwareMode.Bios => L.T("BIOS (eski tip)"),
             _ => null,
         });
         // A missing Secure Boot value is explained only in legacy BIOS mode, where the feature
@@ -153,7 +153,7 @@ public static class HardwareReport
         {
             true => L.T("Açık"),
             false => L.T("Kapalı"),
-            null => os.Firmware == FirmwareMode.Legacy ? L.T("Yok (BIOS kipinde çalışmaz)") : null,
+            null => os.Firmware == FirmwareMode.Bios ? L.T("Yok (BIOS kipinde çalışmaz)") : null,
         });
         // The single untitled item is dropped by Section when it has no rows, and the note then
         // records the gap.
