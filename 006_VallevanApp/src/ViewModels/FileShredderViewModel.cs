@@ -268,7 +268,7 @@ public partial class FileShredderViewModel : ViewModelBase
 
             // Parçalanan gitmiştiyse listeden düşür: aynı liste yeniden çalıştırılınca
             // "bulunamadı" diyemez, gidenlerle ilgili şaşırtır.
-            var gone = report.Items.Where(i => i.Status == ShredItemStatus.Completed)
+            var gone = report.Items.Where(i => i.Status == ShredItemStatus.Shredded)
                 .Select(i => i.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Report paths are full paths, so entries are normalized before the comparison.
             foreach (var entry in Entries.Where(e => gone.Contains(SafeFull(e.Path))).ToList())

@@ -72,7 +72,7 @@ public static class ShredText
     };
 
     /// <summary>Komut satırı dizilerini çevirir: yollar, --evet onay, --gecis kat sayısı (1 ya da 3).</summary>
-    public static (Options?, string?) Parse(IReadOnlyList<string> args)
+    public static (Options? Options, string? Error) Parse(IReadOnlyList<string> args)
     {
         var paths = new List<string>();
         var apply = false;
