@@ -31,7 +31,7 @@ public interface IGameModeBackend
     /// </summary>
     Task<int> TrimBackgroundMemoryAsync(CancellationToken ct);
 
-    (int, DateTimeOffset?) CurrentProcess();
+    (int Pid, DateTimeOffset? StartedAt) CurrentProcess();
 
     /// <summary>
     /// Checks the start time as well as the pid, so a reused pid is not taken for the same process.

@@ -63,10 +63,11 @@ public sealed class GameModeController
                 // call returns Success false and leaves that window's state untouched. Only a dead
                 // owner falls through to the restore below.
                 if (_backend.IsProcessAlive(current.OwnerProcessId, current.OwnerStartedAt))
-                    return current.OwnerProcessId == _backend.CurrentProcess().ProcessId
-                        ? new GameModeReport(true, true, [], [L.T("Oyun modu zaten açık.")])
+                    return current.OwnerProcessId == _backend.CurrentProcess().Pid
+                        ? new GameModeReport(true, true, [], [L.T("Oyun modu zaten açık.")], Changed: false)
                         : new GameModeReport(
                             Success: false,
+                            IsOn: true,
                             Changed: true,
                             Done: [],
                             Notes: [L.T("Oyun modu başka bir Vallevan penceresinde açık; oradan kapatın.")]);
@@ -91,7 +92,7 @@ public sealed class GameModeController
         {
             IsOn = true,
             Since = _time.GetLocalNow(),
-            OwnerProcessId = process.ProcessId,
+            OwnerProcessId = process.Pid,
             OwnerStartedAt = process.StartedAt,
             Options = options,
         };
@@ -103,7 +104,7 @@ public sealed class GameModeController
         // returning here leaves the system as it was.
         if (statusError is not null)
         {
-            return new GameModeReport(Success: false, Changed: false, Done: [],
+            return new GameModeReport(Success: false, IsOn: false, Changed: false, Done: [],
                 Notes: [L.T($"Oyun modu durumu yazılamadı, hiçbir şey değiştirilmedi: {statusError}")]);
         }
 
@@ -147,6 +148,7 @@ public sealed class GameModeController
         // MayNeedReboot is always true, whether or not any step actually ran.
         return new GameModeReport(
             Success: true,
+            IsOn: true,
             Changed: true,
             Done: done,
             Notes: notes,
@@ -250,7 +252,7 @@ public sealed class GameModeController
         {
             var current = _store.Load();
             if (!current.IsOn)
-                return new GameModeReport(true, false, [], [L.T("Oyun modu zaten kapalı.")]);
+                return new GameModeReport(true, false, [], [L.T("Oyun modu zaten kapalı.")], Changed: false);
             return await RestoreCoreAsync(current, ct).ConfigureAwait(false);
         }
         finally
@@ -348,6 +350,6 @@ public sealed class GameModeController
         // are all dropped, so a second restore has nothing left to undo.
         _store.Save(new GameModeState { Options = state.Options });
         GameModeSignal.Publish(on: false);
-        return new GameModeReport(Success: true, Changed: false, Done: done, Notes: notes, MayNeedReboot: true);
+        return new GameModeReport(Success: true, IsOn: false, Changed: true, Done: done, Notes: notes, MayNeedReboot: true);
     }
 }

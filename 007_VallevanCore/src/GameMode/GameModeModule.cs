@@ -141,7 +141,7 @@ public sealed class GameModeModule : CareModuleBase, IReversibleModule
     /// off one counts as unchanged), and whether a memory trim is due and how full memory is.
     /// Reads only; empty when the platform is not supported.
     /// </summary>
-    public async Task<IReadOnlyList<string>> PreviewAsync(GameModeOptions options, CancellationToken ct)
+    public async Task<IReadOnlyList<string>> PreviewAsync(GameModeOptions options, CancellationToken ct = default)
     {
         List<string> lines = new();
         // Returns an empty list rather than failing. ScanCoreAsync also checks support before

@@ -6,7 +6,7 @@ namespace Vallevan.Core.GameMode;
 /// anlık durumu; <see cref="Changed"/>: bu çağrı bir şeyi değiştirdi mi.
 /// </summary>
 public sealed record GameModeReport(bool Success, bool IsOn, IReadOnlyList<string> Done, IReadOnlyList<string> Notes,
-    bool Changed = true)
+    bool Changed = true, bool MayNeedReboot = false)
 {
     public IReadOnlyList<string> Done { get; init; } = Done;
     public IReadOnlyList<string> Notes { get; init; } = Notes;
