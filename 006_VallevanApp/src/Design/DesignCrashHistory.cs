@@ -29,7 +29,7 @@ internal static class DesignCrashHistory
             DateTimeOffset now = DateTimeOffset.Now;
             // The pending Slack id is also in the known-id list. Keep the two in step if the ids
             // change.
-            new StartupWatchStore(Path.Combine(configDir, "baslangic-izleme.json")).Save(
+            new StartupWatchStore(new Vallevan.Core.Platform.AppPaths(configDir, configDir)).Save(
                 new StartupWatchState(
                     ["folder:user:discord.desktop", "folder:user:slack.desktop", "folder:user:steam.desktop"],
                     [
