@@ -277,8 +277,7 @@ public sealed class GameModeModule : CareModuleBase, IReversibleModule
                         new GameModeUndo(state.Since),
                         L.T("Oyun modu açıldı") + suffix,
                         ChangeKind.Setting,
-                        RequiresAdmin: false,
-                        Note: L.T("Geri almak oyun modunu kapatır: önceki güç planına dönülür, durdurulan servisler yeniden başlatılır."))
+                        note: L.T("Geri almak oyun modunu kapatır: önceki güç planına dönülür, durdurulan servisler yeniden başlatılır."))
                     : null;
             }
 
