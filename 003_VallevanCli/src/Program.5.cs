@@ -49,7 +49,7 @@ internal static partial class Program
 
         var scanner = DiskMapFactory.CreateScanner(biggest);
         var progress = new ConsoleProgress<DiskScanProgress>(p =>
-            Console.Error.Write($"\r\x1b[K{p.Files} {L.T("dosya")}, {SizeFormatter.Format(p.Bytes)} — {PathUtil.Ellipsize(L.IsEnglish ? (p.CurrentPath ?? "") : Turkish.Common.Translate(p.CurrentPath ?? ""), 64)}"));
+            Console.Error.Write($"\r\x1b[K{p.FilesFound} {L.T("dosya")}, {SizeFormatter.Format(p.BytesFound)} — {PathUtil.Ellipsize(L.IsEnglish ? p.Current : Turkish.Common.Translate(p.Current), 64)}"));
         var result = await scanner.ScanAsync(folder, progress, ct);
         // "\r\x1b[K" returns to the line start and erases it, so the last progress line on stderr
         // does not stay in front of the report on stdout.
@@ -72,13 +72,13 @@ internal static partial class Program
             Console.WriteLine($"{SizeFormatter.Format(file.Bytes),10}  {file.LastWriteUtc.ToLocalTime().ToString(dateFormat, L.Culture)}  {paths.Shorten(file.Path)}");
         return 0;
 
-        void PrintTree(DiskMapNode folder, int level)
+        void PrintTree(DiskMapFolder folder, int level)
         {
             // At most 12 children are printed per level, and the recursion is unbounded here, so
             // output depth follows what the scanner kept in the tree.
             foreach (var child in folder.Children.Take(12))
             {
-                Console.WriteLine($"{new string(' ', level * 2)}{SizeFormatter.Format(child.Bytes),10}  {child.Name}");
+                Console.WriteLine($"{new string(' ', level * 2)}{SizeFormatter.Format(child.TotalBytes),10}  {child.Name}");
                 PrintTree(child, level + 1);
             }
         }
