@@ -158,7 +158,7 @@ public sealed class LinuxPrivilegedRunner : IPrivilegedRunner, IAsyncDisposable
             "pkexec",
             ["tee", path],
             ct,
-            input: content,
+            stdin: content,
             timeout: TimeSpan.FromMinutes(5)).ConfigureAwait(false);
         return MapPkexec(fromPkexec);
     }

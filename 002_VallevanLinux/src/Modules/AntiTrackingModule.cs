@@ -176,7 +176,7 @@ public sealed class AntiTrackingModule : CareModuleBase, IReversibleModule
     {
         // Only rows found ON by default are fixed. Anything else already counts as off, so the
         // reply is a refusal with a reason rather than a repeated change.
-        if (finding.Payload is not LinuxTrackingCheck { State: LinuxTrackingState.OnByDefault } check)
+        if (finding.Payload is not LinuxTrackingCheck { State: LinuxTrackingState.On } check)
             return new FixOutcome(finding, false, 0, L.T("Bu ayar zaten kapalı."));
 
         // The probe is taken again because the finding may be stale; the plan must start from what
@@ -220,7 +220,7 @@ public sealed class AntiTrackingModule : CareModuleBase, IReversibleModule
         // still on.
         var still = LinuxTrackingRules.Evaluate(after, new LinuxTrackingRestoreStore(null), DateTimeOffset.Now)
                                       .FirstOrDefault(c => c.Id == check.Id);
-        if (still is { State: LinuxTrackingState.OnByDefault })
+        if (still is { State: LinuxTrackingState.On })
             return new FixOutcome(finding, false, 0, L.T("Adımlar tamamlandı ama ayar hâlâ açık görünüyor."));
 
         return new FixOutcome(finding, true, 0);
@@ -357,14 +357,14 @@ public sealed class AntiTrackingModule : CareModuleBase, IReversibleModule
             return change.Success
                 ? UndoInfo.NotReversible(
                     L.T("Yeniden kapatmak için İzleme Karşıtı'nda \"Kapat\"ı kullanın."),
-                    L.T($"{check.Title}: önceki hâl geri getirildi"), ChangeKind.Telemetry)
+                    L.T($"{check.Title}: önceki hâl geri getirildi"), ChangeKind.Setting)
                 : null;
         }
         // Only a successful plain fix (no action) is journalled as undoable; failed changes and
         // any other action leave nothing to reverse.
         if (change.Action is not null || !change.Success) return null;
         return UndoInfo.Undoable(new TrackingUndo(check.Id, check.Title),
-            L.T($"{check.Title} kapatıldı"), ChangeKind.Telemetry, preserved: false,
+            L.T($"{check.Title} kapatıldı"), ChangeKind.Setting, preserved: false,
             restores: L.T("Vallevan'tan önceki hâli geri getirilir."));
     }
 

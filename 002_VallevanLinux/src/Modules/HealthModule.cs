@@ -934,9 +934,9 @@ public sealed partial class HealthModule : CareModuleBase, IReversibleModule
         // there is nothing to restore.
         return u.Commands().Count == 0
             ? UndoInfo.NotReversible(L.T("Servis zaten kapalıydı; geri alınacak bir şey yok."), label,
-                ChangeKind.StartupItem)
+                ChangeKind.Startup)
             : new UndoInfo { Reversible = true, Payload = change.Before, Title = label,
-                             Kind = ChangeKind.StartupItem };
+                             Kind = ChangeKind.Startup };
     }
 
     public async Task<UndoResult> UndoAsync(JournalEntry entry, CancellationToken ct)
@@ -1004,7 +1004,7 @@ public sealed partial class HealthModule : CareModuleBase, IReversibleModule
                                            : L.T("Şarj sınırı yeniden kapanır; pil %100'e kadar dolar.")
             : L.T($"Şarj sınırı önceki değerine (%{undo.PreviousEnd}) döner; yönetici parolası sorulur.");
 
-        return UndoInfo.Undoable(undo, ChargeLimitRules.Title(undo), kind: ChangeKind.OsSetting,
+        return UndoInfo.Undoable(undo, ChargeLimitRules.Title(undo), kind: ChangeKind.Setting,
             irrecoverable: false, description: description);
     }
 

@@ -781,7 +781,7 @@ public sealed partial class JunkModule : CareModuleBase, IReversibleModule
         // An unreadable snapshot is treated as "no previous file".
         var snapshot = JournalJson.FromElement<JournaldLimitUndo>(change.Before) ?? new JournaldLimitUndo(null);
         return UndoInfo.Undoable(snapshot, L.F("Sistem günlüğüne kalıcı {0}B sınır kondu", "500M"),
-            ChangeKind.ReappliesCleanup,
+            ChangeKind.Setting,
             detail: L.T("journald, Vallevan'tan önceki ayarına döner (günlük yeniden sınırsız büyüyebilir)."));
     }
 

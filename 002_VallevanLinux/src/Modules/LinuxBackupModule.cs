@@ -83,7 +83,7 @@ public static class LinuxBackupRules
         // Present even if the dated ones are old.
         bool allDated = sources.All(s => s.LastBackup != null);
         return new BackupAssessment(
-            allDated && days > StaleAfterDays ? BackupState.Stale : BackupState.Present,
+            allDated && days > StaleAfterDays ? BackupState.Stale : BackupState.Ok,
             sources,
             newest,
             days

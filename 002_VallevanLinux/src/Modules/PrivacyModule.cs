@@ -39,7 +39,7 @@ public sealed class PrivacyModule : CareModuleBase, ICookieSource
     // Bulgu yükü türleri
     private enum Kind { DirectoryContents, Files, ResetRecentlyUsed, CookiesExcept }
     private sealed record Payload(Kind Kind, IReadOnlyList<string> Paths, string[] Processes,
-                                  CookieDbKind CookieKind = CookieDbKind.Standard, string? BrowserKey = null);
+                                  CookieDbKind CookieKind = CookieDbKind.Chromium, string? BrowserKey = null);
 
     // BÖLÜM 1-: Tarayıcı yolları ve profil keşfi
 
@@ -135,7 +135,7 @@ public sealed class PrivacyModule : CareModuleBase, ICookieSource
                 AddCookies(findings, browser.Name, tag, L.T("Tüm sitelerdeki oturumlar kapanır; yeniden giriş yapmanız gerekir."),
                     files: new[] { "Cookies", "Cookies-journal", Path.Combine("Network", "Cookies"), Path.Combine("Network", "Cookies-journal") }
                         .Select(n => Path.Combine(profile.FullName, n)).Where(File.Exists).ToList(),
-                    database: ChromiumCookieDb(profile.FullName), kind: CookieDbKind.Standard,
+                    database: ChromiumCookieDb(profile.FullName), kind: CookieDbKind.Chromium,
                     processes: browser.Processes, running, warnings);
             }
         }
@@ -282,7 +282,7 @@ public sealed class PrivacyModule : CareModuleBase, ICookieSource
                 {
                     var db = ChromiumCookieDb(profile.FullName);
                     if (db is not null)
-                        found.Add(new CookieDatabase(browser.Name, profile.Name, db, CookieDbKind.Standard, browser.Processes));
+                        found.Add(new CookieDatabase(browser.Name, profile.Name, db, CookieDbKind.Chromium, browser.Processes));
                 }
         }
         foreach (var (root, _) in FirefoxRoots().Where(r => Directory.Exists(r.Root)))

@@ -441,10 +441,10 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule
             if (change.Action.Id == "delete" && a.PreviousContent is null)
             {
                 return UndoInfo.NotReversible(
-                    T("Silinen girdinin içeriği okunamamıştı."), verb, ChangeKind.ReEnable);
+                    T("Silinen girdinin içeriği okunamamıştı."), verb, ChangeKind.Startup);
             }
 
-            return new UndoInfo { Reversible = true, Payload = change.Before, Title = verb, Kind = ChangeKind.ReEnable };
+            return new UndoInfo { Reversible = true, Payload = change.Before, Title = verb, Kind = ChangeKind.Startup };
         }
 
         if (change.Finding.Payload is UserUnitPayload u &&
@@ -454,7 +454,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule
             {
                 Reversible = true, Payload = change.Before,
                 Title = T($"{u.Unit} kullanıcı servisi devre dışı bırakıldı"),
-                Kind = ChangeKind.ReEnable
+                Kind = ChangeKind.Startup
             };
         }
 

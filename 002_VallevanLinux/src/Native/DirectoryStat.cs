@@ -65,6 +65,50 @@ public sealed partial class DirectoryStat : Vallevan.Core.DiskMap.IDirectoryStat
         }
     }
 
+    /// <summary>
+    /// statx of one entry of the opened directory, without following a symlink. False when the
+    /// call fails or the kernel did not fill the size; the caller then uses its own listing.
+    /// </summary>
+    public unsafe bool TryStat(ReadOnlySpan<char> name, out Vallevan.Core.DiskMap.DiskFileStat stat)
+    {
+        stat = default;
+        if (_fd < 0 || _unavailable) return false;
+        // NUL-terminated UTF-8 name on the stack for short names, which is nearly every entry.
+        int max = System.Text.Encoding.UTF8.GetMaxByteCount(name.Length) + 1;
+        Span<byte> utf8 = max <= 1024 ? stackalloc byte[max] : new byte[max];
+        int len = System.Text.Encoding.UTF8.GetBytes(name, utf8);
+        utf8[len] = 0;
+        byte* buffer = stackalloc byte[StatxBufferSize];
+        int rc;
+        try
+        {
+            fixed (byte* path = utf8)
+                rc = Statx(_fd, path, AtSymlinkNoFollow | AtNoAutomount, StatxMask, buffer);
+        }
+        catch (Exception ex) when (ex is EntryPointNotFoundException or DllNotFoundException)
+        {
+            _unavailable = true;
+            return false;
+        }
+        if (rc != 0) return false;
+        var raw = new ReadOnlySpan<byte>(buffer, StatxBufferSize);
+        uint mask = MemoryMarshal.Read<uint>(raw[MaskOffset..]);
+        if ((mask & StatxSizeBit) == 0) return false;
+        long seconds = MemoryMarshal.Read<long>(raw[MtimeSecOffset..]);
+        uint nanos = MemoryMarshal.Read<uint>(raw[MtimeNsecOffset..]);
+        ulong major = MemoryMarshal.Read<uint>(raw[DevMajorOffset..]);
+        ulong minor = MemoryMarshal.Read<uint>(raw[DevMinorOffset..]);
+        stat = new Vallevan.Core.DiskMap.DiskFileStat
+        {
+            Length = (long)MemoryMarshal.Read<ulong>(raw[SizeOffset..]),
+            LastWriteUtc = DateTime.UnixEpoch.AddSeconds(seconds).AddTicks(nanos / 100),
+            LinkCount = (mask & StatxNlinkBit) != 0 ? MemoryMarshal.Read<uint>(raw[NlinkOffset..]) : 1,
+            Device = (major << 32) | minor,
+            Inode = MemoryMarshal.Read<ulong>(raw[InoOffset..]),
+        };
+        return true;
+    }
+
     public void Dispose()
     {
         // Exchange makes Dispose idempotent: only the first call sees a valid fd and closes it.

@@ -18,4 +18,8 @@ public sealed partial record DriveSmart(string Model, long SizeBytes, bool IsNvm
     public int? CriticalWarningBits => CriticalWarning == null ? null
         : Vallevan.Core.Trends.SmartAttributes.CriticalWarningBits(
             CriticalWarning.Split(new[] { ' ', ',', '[', ']', '\'' }, StringSplitOptions.RemoveEmptyEntries));
+    /// <summary>True when udisks reported any health figure for the disk; a drive listed only by
+    /// model and size has no SMART data to judge.</summary>
+    public bool HasSmart => Failing.HasValue || PercentUsed.HasValue || TemperatureC.HasValue
+                            || PowerOnHours.HasValue || BadSectors.HasValue || CriticalWarning != null;
 }

@@ -15,12 +15,12 @@ public sealed class Systemctl
     public static bool IsAvailable => CommandRunner.IsAvailable("systemctl");
 
     public async Task<IReadOnlyList<SystemdUnitFile>> ListUnitFilesAsync(
-        bool user, string? state, CancellationToken ct)
+        bool user = false, string? stateFilter = null, CancellationToken ct = default)
     {
         var args = new List<string> { "list-unit-files", "--type=service", "--no-legend", "--plain", "--no-pager" };
         // --user must come before the verb to address the user instance.
         if (user) args.Insert(0, "--user");
-        if (state != null) args.Add("--state=" + state);
+        if (stateFilter != null) args.Add("--state=" + stateFilter);
 
         var r = await _commands.RunAsync("systemctl", args, ct).ConfigureAwait(false);
         // A failed run yields an empty list, so callers cannot tell "no units" from an error.
@@ -41,7 +41,7 @@ public sealed class Systemctl
                   p.Length > 2 ? p[2] : ""))
               .ToList();
 
-    public async Task<IReadOnlyList<SystemdUnit>> ListUnitsAsync(bool user, CancellationToken ct)
+    public async Task<IReadOnlyList<SystemdUnit>> ListUnitsAsync(bool user = false, CancellationToken ct = default)
     {
         var args = new List<string> { "list-units", "--type=service", "--all", "--no-legend", "--plain", "--no-pager" };
         if (user) args.Insert(0, "--user");
