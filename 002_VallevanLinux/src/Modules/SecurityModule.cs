@@ -526,6 +526,19 @@ public sealed partial class SecurityModule : CareModuleBase, IReversibleModule
         return o is not null ? JournalJson.ToElement(o) : null;
     }
 
+    /// <summary>Günlük kaydı: başarılı bir onarım, öncesinde yakalanan hâl varsa geri
+    /// alınabilir; güvenlik güncellemesi kurulumu gibi yakalanacak hâli olmayanlar geri alınamaz.</summary>
+    public UndoInfo? DescribeUndo(AppliedChange change)
+    {
+        // Actions ("open settings") and failed fixes change nothing worth recording.
+        if (!change.Success || change.Action is not null
+            || change.Finding.Payload is not SecurityCheck { FixId: { } fix })
+            return null;
+        return JournalJson.FromElement<SecurityUndo>(change.Before) is { } undo
+            ? UndoInfo.Undoable(undo, FixTitle(fix), ChangeKind.Setting)
+            : UndoInfo.NotReversible(L.T("Bu onarım geri alınamıyor."), FixTitle(fix), ChangeKind.Setting);
+    }
+
     /// <summary>Geri alma: ufw'yi kapatır; otomatik güncelleme ayarını, SSH drop-in
     /// dosyasını, ev/ssh dizin/dosya izinlerini ve gsettings değerlerini önceki
     /// hâline döndürür.</summary>
