@@ -98,14 +98,12 @@ public sealed partial class DirectoryStat : Vallevan.Core.DiskMap.IDirectoryStat
         uint nanos = MemoryMarshal.Read<uint>(raw[MtimeNsecOffset..]);
         ulong major = MemoryMarshal.Read<uint>(raw[DevMajorOffset..]);
         ulong minor = MemoryMarshal.Read<uint>(raw[DevMinorOffset..]);
-        stat = new Vallevan.Core.DiskMap.DiskFileStat
-        {
-            Length = (long)MemoryMarshal.Read<ulong>(raw[SizeOffset..]),
-            LastWriteUtc = DateTime.UnixEpoch.AddSeconds(seconds).AddTicks(nanos / 100),
-            LinkCount = (mask & StatxNlinkBit) != 0 ? MemoryMarshal.Read<uint>(raw[NlinkOffset..]) : 1,
-            Device = (major << 32) | minor,
-            Inode = MemoryMarshal.Read<ulong>(raw[InoOffset..]),
-        };
+        stat = new Vallevan.Core.DiskMap.DiskFileStat(
+            (long)MemoryMarshal.Read<ulong>(raw[SizeOffset..]),
+            DateTime.UnixEpoch.AddSeconds(seconds).AddTicks(nanos / 100),
+            (mask & StatxNlinkBit) != 0 ? MemoryMarshal.Read<uint>(raw[NlinkOffset..]) : 1,
+            (long)((major << 32) | minor),
+            (long)MemoryMarshal.Read<ulong>(raw[InoOffset..]));
         return true;
     }
 
