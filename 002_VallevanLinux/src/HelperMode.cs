@@ -26,7 +26,7 @@ public static class HelperMode
     if (args is not null)
     {
       // The language flag is applied before any output so helper messages use that language.
-      LanguageSelection.ExtractFlag(args, ref lang);
+      LanguageSelection.ExtractFlag(args, out lang);
       if (lang is not null)
         LanguageSelection.ApplyToProcess(null, lang);
     }

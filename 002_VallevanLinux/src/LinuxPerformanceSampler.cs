@@ -14,7 +14,7 @@ public sealed class LinuxPerformanceSampler : IPerformanceSampler
     /// Counters from the previous call. The first call has none, so CPU, network and disk rates
     /// come out as 0.
     /// </summary>
-    private (long Total, long Busy)? _prevCpu;
+    private (long Total, long Idle)? _prevCpu;
     private (DateTimeOffset At, long Rx, long Tx)? _prevNet;
     private (DateTimeOffset At, long Read, long Written)? _prevDisk;
     private string? _tempPath;
@@ -31,7 +31,7 @@ public sealed class LinuxPerformanceSampler : IPerformanceSampler
         if (_prevCpu is { } prev && cpu.Total > prev.Total)
         {
             var total = cpu.Total - prev.Total;
-            var busy = cpu.Busy - prev.Busy;
+            var busy = cpu.Idle - prev.Idle;
             cpuPercent = Math.Clamp(100.0 * (total - busy) / total, 0, 100);
         }
         // Always stored, so the next call measures from this sample.

@@ -129,7 +129,7 @@ public sealed class LinuxProgramMigrator : IProgramMigrator
                 list.Programs.AddRange(apps.Select(a => new ProgramEntry
                 {
                     Source = "flatpak",
-                    Id = a.AppId,
+                    Id = a.Id,
                     Origin = a.Origin,
                 }));
             }
@@ -224,7 +224,7 @@ public sealed class LinuxProgramMigrator : IProgramMigrator
         {
             var apps = await _s.Commands.RunAsync("flatpak", ["list", "--app", "--columns=application,origin"],
                 ct, timeout: TimeSpan.FromMinutes(1), environment: CLocale).ConfigureAwait(false);
-            state.Add("flatpak", LinuxProgramRules.ParseFlatpakApps(apps.StdOut).Select(a => a.AppId));
+            state.Add("flatpak", LinuxProgramRules.ParseFlatpakApps(apps.StdOut).Select(a => a.Id));
 
             var remotes = await _s.Commands.RunAsync("flatpak", ["remotes", "--columns=name"],
                 ct, timeout: TimeSpan.FromMinutes(1), environment: CLocale).ConfigureAwait(false);

@@ -315,7 +315,7 @@ public sealed class AntiTrackingModule : CareModuleBase, IReversibleModule
         // note beside a success rather than as a failure.
         var note = saveError is null ? "" : " " + L.T($"(Geri alma kaydı güncellenemedi: {saveError})");
         return ActionResult.Ok(L.T($"{check.Title}: önceki hâl geri getirildi.") + note,
-            rescan: true);
+            rescanSuggested: true);
     }
 
     // --- durable restore record (shared by the "Geri al" button and the journal's Geri Al) ---
@@ -364,8 +364,8 @@ public sealed class AntiTrackingModule : CareModuleBase, IReversibleModule
         // any other action leave nothing to reverse.
         if (change.Action is not null || !change.Success) return null;
         return UndoInfo.Undoable(new TrackingUndo(check.Id, check.Title),
-            L.T($"{check.Title} kapatıldı"), ChangeKind.Setting, preserved: false,
-            restores: L.T("Vallevan'tan önceki hâli geri getirilir."));
+            L.T($"{check.Title} kapatıldı"), ChangeKind.Setting,
+            note: L.T("Vallevan'tan önceki hâli geri getirilir."));
     }
 
     public sealed record TrackingUndo(string Setting, string Title);

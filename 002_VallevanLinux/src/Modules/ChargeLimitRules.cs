@@ -154,11 +154,11 @@ public static class ChargeLimitRules
         // if the file is writable.
         if (s.PrefersUPower)
             return s.UPowerEnabled != true
-                ? [new(ActionUPowerOn, T("Pil sağlığını koru"), destructive: false)
+                ? [new(ActionUPowerOn, T("Pil sağlığını koru"), IsDestructive: false)
                 {
                     Confirmation = L.T($"{s.Battery} için şarj {StopPoint(s)} duracak (GNOME'daki \"Pil sağlığını koru\"). Pil daha yavaş yıpranır ama tam şarjla kullanım süresi kısalır. Değişiklikler sayfasından geri alınabilir.")
                 }]
-                : [new(ActionUPowerOff, T("Sınırı kapat"), destructive: false)
+                : [new(ActionUPowerOff, T("Sınırı kapat"), IsDestructive: false)
                 {
                     Confirmation = L.T($"{s.Battery} için şarj sınırı kapatılacak: pil yeniden %100'e kadar dolar (daha uzun kullanım, daha hızlı yıpranma). Değişiklikler sayfasından geri alınabilir.")
                 }];
@@ -169,7 +169,7 @@ public static class ChargeLimitRules
         // offered.
         return Choices.Where(c => c != current).Select(c => new FindingAction(ActionFor(c),
             c < 100 ? T($"%{c}'de durdur") : T("Sınırı kaldır (%100)"),
-            IsDestructive: false, requiresRestart: true)
+            IsDestructive: false, RequiresElevation: true)
         {
             Confirmation = (c < 100
                              ? L.T($"{s.Battery} için şarj %{c}'de duracak. Pil daha yavaş yıpranır ama tam şarjla kullanım süresi yaklaşık %{100 - c} kısalır.")

@@ -319,7 +319,7 @@ public static partial class FlatpakAudit
     {
         var broad = risks.Where(r => r.Broad).ToList();
         var rest = risks.Where(r => !r.Broad).Select(r => r.Label).ToList();
-        var check = new FlatpakPermissionCheck(app.Id, app.Installation, app.DisplayName, broad, IsNarrowed: restore is not null);
+        var check = new FlatpakPermissionCheck(app.Id, app.Installation, app.DisplayName, broad, NarrowedByVallevan: restore is not null);
 
         // Broad permissions take priority: an app that was narrowed but is broad again gets a
         // fixable finding, not the narrowed one.

@@ -594,7 +594,7 @@ public sealed partial class HealthModule : CareModuleBase, IReversibleModule
                 if (parts[0] == "fwupdmgr")
                 {
                     return ActionResult.Ok(
-                        L.T("Terminalde şunu çalıştırın: fwupdmgr update"), Changed: false);
+                        L.T("Terminalde şunu çalıştırın: fwupdmgr update"), rescanSuggested: false);
                 }
                 try
                 {
@@ -667,7 +667,7 @@ public sealed partial class HealthModule : CareModuleBase, IReversibleModule
                 return applied != limit.EndThreshold
                     ? ActionResult.Ok(
                         L.T($"Çekirdek şarj sınırını %{applied} olarak ayarladı (istenen %{pct}; bu dizüstü yalnızca belirli eşikleri kabul ediyor olabilir)."),
-                        Changed: true)
+                        rescanSuggested: true)
                     : ActionResult.Fail(
                         L.T($"Değer yazıldı ama çekirdek hâlâ %{applied} bildiriyor; bu dizüstü %{pct} eşiğini kabul etmiyor olabilir."));
 
@@ -780,7 +780,7 @@ public sealed partial class HealthModule : CareModuleBase, IReversibleModule
             return new[] { new FindingAction("indexer-enable", L.T("Dizinlemeyi aç")) };
         var actions = new List<FindingAction>
         {
-            new("indexer-reset", L.T("Dizini sıfırla"), Destructive: true),
+            new("indexer-reset", L.T("Dizini sıfırla"), IsDestructive: true),
         };
         if (ix.Kind == IndexerKind.Baloo)
             actions.Add(ix.Suspended
@@ -824,7 +824,7 @@ public sealed partial class HealthModule : CareModuleBase, IReversibleModule
             "indexer-enable" => L.T($"{ix.DisplayName} yeniden açıldı."),
             "indexer-suspend" => L.T($"{ix.DisplayName} duraklatıldı."),
             _ => L.T($"{ix.DisplayName} sürdürülüyor."),
-        }, Changed: true);
+        }, rescanSuggested: true);
     }
 
     // -------------------------------------------------------------------
@@ -1005,7 +1005,7 @@ public sealed partial class HealthModule : CareModuleBase, IReversibleModule
             : L.T($"Şarj sınırı önceki değerine (%{undo.PreviousEnd}) döner; yönetici parolası sorulur.");
 
         return UndoInfo.Undoable(undo, ChargeLimitRules.Title(undo), kind: ChangeKind.Setting,
-            irrecoverable: false, description: description);
+            note: description);
     }
 
     private async Task<UndoResult> UndoChargeLimitAsync(JournalEntry entry, CancellationToken ct)

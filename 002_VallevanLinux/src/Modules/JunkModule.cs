@@ -5,11 +5,9 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Vallevan.Core.Scanning;
 using Vallevan.Core.Modules;
-using Vallevan.Core.Modules.Actions;
 using Vallevan.Core.Journal;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Platform;
-using Vallevan.Core.Reporting;
 using Vallevan.Core.Util;
 using Vallevan.Linux.Native;
 
@@ -782,7 +780,7 @@ public sealed partial class JunkModule : CareModuleBase, IReversibleModule
         var snapshot = JournalJson.FromElement<JournaldLimitUndo>(change.Before) ?? new JournaldLimitUndo(null);
         return UndoInfo.Undoable(snapshot, L.F("Sistem günlüğüne kalıcı {0}B sınır kondu", "500M"),
             ChangeKind.Setting,
-            detail: L.T("journald, Vallevan'tan önceki ayarına döner (günlük yeniden sınırsız büyüyebilir)."));
+            note: L.T("journald, Vallevan'tan önceki ayarına döner (günlük yeniden sınırsız büyüyebilir)."));
     }
 
     public async Task<UndoResult> UndoAsync(JournalEntry entry, CancellationToken ct)

@@ -168,14 +168,14 @@ public sealed record LinuxSecurityProbe
     /// Every finding here is about the release itself, and advice without the release's own
     /// support state is guessing at a different release — so it is carried the way a reading is.
     /// </summary>
-    public ReleaseSupportInfo Release { get; init; } = new();
+    public ReleaseSupportInfo? Release { get; init; }
 
     /// <summary>
     /// The Hardware &amp; Security Inventory — the host's own account of its risk posture, the way the
     /// firmware reports it. Its sections are carried because they answer an HSI question this
     /// report phrases differently, so the priority merge corroborates rather than guesses.
     /// </summary>
-    public HsiReport Hsi { get; init; } = new();
+    public HsiReport? Hsi { get; init; }
 
     /// <summary>
     /// Host date, injected rather than read in the rules, so no rule depends on the host clock.

@@ -41,8 +41,8 @@ public static class LinuxSecurityRules
             // UFW hiç kurulu değil ama kurabiliriz: Onar kurup dinleyenlere izin verir.
             checks.Add(new SecurityCheck("firewall", cat, L.T("Güvenlik duvarı kurulu değil"),
                 L.T("ufw kurulu değil; gelen bağlantılar süzülmüyor. Onar, ufw'yi kurar ve dinleyen servislere yerel ağdan izin vererek etkinleştirir; izin eklenemezse etkinleştirmez."),
-                Severity.Medium, FixId: "ufw-install", AutoFixable: true,
-                LooseItems: p.ExposedListeners.Select(ListeningSockets.DisplayName).ToList()));
+                Severity.Medium, FixId: "ufw-install",
+                Items: p.ExposedListeners.Select(ListeningSockets.DisplayName).ToList()));
         else if (p.UfwInstalled == false)
             checks.Add(new SecurityCheck("firewall", cat, L.T("Güvenlik duvarı kurulu değil"),
                 L.T("ufw kurulu değil; gelen bağlantılar süzülmüyor."), Severity.Medium)
@@ -52,8 +52,8 @@ public static class LinuxSecurityRules
                 L.T("Gelen bağlantılar varsayılan olarak engelleniyor."), Severity.Info));
         else
             checks.Add(new SecurityCheck("firewall", cat, L.T("Güvenlik duvarı kapalı"),
-                FirewallOffDetail(p.ExposedListeners), Severity.Medium, FixId: "ufw-enable", AutoFixable: true,
-                LooseItems: p.ExposedListeners.Select(ListeningSockets.DisplayName).ToList()));
+                FirewallOffDetail(p.ExposedListeners), Severity.Medium, FixId: "ufw-enable",
+                Items: p.ExposedListeners.Select(ListeningSockets.DisplayName).ToList()));
 
         // The root and password checks run only while sshd is active. The comparison with "yes"
         // ignores case, so "Yes" is flagged too.
@@ -64,7 +64,7 @@ public static class LinuxSecurityRules
             if (string.Equals(p.SshPermitRootLogin, "yes", StringComparison.OrdinalIgnoreCase))
                 checks.Add(new SecurityCheck("ssh-root", cat, L.T("SSH ile root girişine izin veriliyor"),
                     L.T("PermitRootLogin yes: root parolası kaba kuvvetle denenebilir. Kapatınca normal kullanıcıyla girip sudo kullanılır."),
-                    Severity.High, FixId: "ssh-root-disable", AutoFixable: true));
+                    Severity.High, FixId: "ssh-root-disable"));
             else
                 checks.Add(new SecurityCheck("ssh-root", cat, L.T("SSH root girişi kapalı"),
                     $"PermitRootLogin {p.SshPermitRootLogin ?? "prohibit-password"}.", Severity.Info));
@@ -94,7 +94,7 @@ public static class LinuxSecurityRules
         if (p.UnattendedUpgradesConfigured == false)
             checks.Add(new SecurityCheck("unattended", upd, L.T("Otomatik güvenlik güncellemeleri kapalı"),
                 L.T("unattended-upgrades güvenlik yamalarını siz uğraşmadan kurar."), Severity.Medium,
-                FixId: "unattended-enable", AutoFixable: true));
+                FixId: "unattended-enable"));
         else if (p.UnattendedUpgradesConfigured == true)
             checks.Add(new SecurityCheck("unattended", upd, L.T("Otomatik güvenlik güncellemeleri açık"),
                 L.T("Güvenlik yamaları kendiliğinden kuruluyor."), Severity.Info));
@@ -106,7 +106,7 @@ public static class LinuxSecurityRules
                 L.T($"{p.SecurityUpdatesPending} güvenlik güncellemesi bekliyor"),
                 L.T("Onar, bekleyen güvenlik güncellemelerini kurar; hiçbir paketi kaldırmaz. Yazılım Güncelleyici bölümünden de kurabilirsiniz."),
                 p.SecurityUpdatesPending >= 10 ? Severity.High : Severity.Medium,
-                FixId: "sec-updates-install", AutoFixable: true, LooseItems: p.SecurityUpdatePackages));
+                FixId: "sec-updates-install", Items: p.SecurityUpdatePackages));
         else
             checks.Add(new SecurityCheck("sec-updates", upd, L.T("Bekleyen güvenlik güncellemesi yok"),
                 L.T("Bilinen paket listesine göre sistem güncel."), Severity.Info));
@@ -138,7 +138,7 @@ public static class LinuxSecurityRules
         if (p.AutoLoginEnabled == true)
             checks.Add(new SecurityCheck("autologin", sc, L.T("Otomatik oturum açma etkin"),
                 L.T("Açılışta parola sorulmuyor; bilgisayara erişen herkes dosyalarınıza ulaşır. Ayarlar › Kullanıcılar'dan kapatın."),
-                Severity.Medium, ConfigureCommand: "gnome-control-center user-accounts")
+                Severity.Medium, OpenCommand: "gnome-control-center user-accounts")
             { ManualSteps = L.T("Ayarlar › Kullanıcılar'da \"Otomatik Oturum Açma\"yı kapatın.") });
         else if (p.AutoLoginEnabled == false)
             checks.Add(new SecurityCheck("autologin", sc, L.T("Açılışta parola soruluyor"),
@@ -160,7 +160,7 @@ public static class LinuxSecurityRules
                                              UnixFileMode.GroupWrite | UnixFileMode.GroupRead)) != 0)
             checks.Add(new SecurityCheck("ssh-perms", sc, L.T("SSH anahtar izinleri gevşek"),
                 L.T("~/.ssh 700, özel anahtarlar 600 olmalı; ssh de zaten böyle olmadan anahtarı reddeder."),
-                Severity.Medium, FixId: "ssh-perms", LooseItems: p.LoosePrivateKeys));
+                Severity.Medium, FixId: "ssh-perms", Items: p.LoosePrivateKeys));
         else if (p.SshDirMode is not null)
             checks.Add(new SecurityCheck("ssh-perms", sc, L.T("SSH anahtar izinleri doğru"),
                 L.T("~/.ssh ve anahtar dosyaları yalnızca size ait."), Severity.Info));
@@ -206,7 +206,7 @@ public static class LinuxSecurityRules
         if (p.ThirdPartySources.Count > 0)
             checks.Add(new SecurityCheck("sources", sys, L.T($"{p.ThirdPartySources.Count} üçüncü taraf paket kaynağı"),
                 L.T("PPA ve dış depolar sisteme root olarak paket kurar; yalnızca güvendiklerinizi tutun."),
-                Severity.Info, LooseItems: p.ThirdPartySources));
+                Severity.Info, Items: p.ThirdPartySources));
         else
             checks.Add(new SecurityCheck("sources", sys, L.T("Yalnızca resmi paket kaynakları"),
                 L.T("Üçüncü taraf depo tanımlı değil."), Severity.Info));

@@ -43,10 +43,10 @@ public sealed class ProcessesModule : CareModuleBase
 
         // İlk örnek → 0,6 sn sonra ikinci örnekle CPU yüzdesi hesapla (Linux top'u gibi)
         var first = ProcFs.ListProcesses().ToDictionary(p => p.Pid);
-        long sys1 = ProcFs.CpuTicks().total;
+        long sys1 = ProcFs.CpuTicks().Total;
         await Task.Delay(600, ct).ConfigureAwait(false);
         var second = ProcFs.ListProcesses().ToList();
-        long sys2 = ProcFs.CpuTicks().total;
+        long sys2 = ProcFs.CpuTicks().Total;
         // Clamped to at least 1 so the division below never hits zero when the tick counter did
         // not advance.
         long sysDelta = Math.Max(1, sys2 - sys1);

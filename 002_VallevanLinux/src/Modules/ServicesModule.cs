@@ -157,7 +157,7 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
         // On success the result asks the user to log in again.
         return result.Success
             ? ActionResult.Ok(L.T($"{finding.Title}: {action.Label.ToLowerInvariant()} uygulandı."),
-                              RequiresRelogin: true)
+                              rescanSuggested: true)
             : ActionResult.Fail(result.ErrorSummary);
     }
 

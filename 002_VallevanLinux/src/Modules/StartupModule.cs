@@ -316,7 +316,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule
                     // from a system file, so the system file is never modified.
                     desktopEntry.Save(Path.Combine(UserAutostartDir, entry.FileName));
                     return ActionResult.Ok(T($"{finding.Title} artık açılışta başlamayacak."),
-                        changed: true);
+                        rescanSuggested: true);
                 }
 
                 case AutostartPayload entry when action.Id == "enable":
@@ -342,7 +342,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule
                         desktopEntry.Save(userPath);
                     }
                     return ActionResult.Ok(T($"{finding.Title} açılışta başlayacak."),
-                        changed: true);
+                        rescanSuggested: true);
                 }
 
                 case AutostartPayload entry when action.Id == "delete":
@@ -360,7 +360,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule
                 case AutostartPayload entry when action.Id == "reveal":
                     // Reveal changes nothing, so it reports changed: false and records no undo.
                     return ShellOpener.RevealInFolder(entry.UserFile ?? entry.SystemFile!)
-                        ? ActionResult.Ok(changed: false)
+                        ? ActionResult.Ok(rescanSuggested: false)
                         : ActionResult.Fail(T("Açılamadı."));
 
                 case UserUnitPayload unit when action.Id == "unit-disable":

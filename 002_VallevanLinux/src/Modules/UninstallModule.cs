@@ -551,8 +551,8 @@ public sealed class UninstallModule : CareModuleBase
     {
         AppPayload { Source.Length: > 0 } => new FindingAction[]
         {
-            new("remove", L.C("program", "Kaldır"), true, CanRevert: finding.Payload is AppPayload { Source: not "flatpak" }),
-            new("purge", L.T("Ayarlarıyla kaldır"), true, CanRevert: finding.Payload is AppPayload { Source: "apt" }),
+            new("remove", L.C("program", "Kaldır"), true),
+            new("purge", L.T("Ayarlarıyla kaldır"), true),
             new("reveal", L.T("Girdiyi göster"), RequiresElevation: false),
         },
         LeftoverPayload => new FindingAction[]
