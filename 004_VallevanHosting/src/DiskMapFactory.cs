@@ -1,3 +1,4 @@
+using Vallevan.Core;
 using Vallevan.Core.DiskMap;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Platform;
