@@ -81,7 +81,7 @@ public sealed class LinuxTrendSampler : ITrendSampler
             }
             var critical = UdisksSmartAttributes.ToCritical(drive, ata, nvme);
             // Disks with no critical value at all produce no readings.
-            if (critical.ToReadings().Count > 0) result.Add(critical);
+            if (critical.HasAny) result.Add(critical);
         }
         return result;
     }

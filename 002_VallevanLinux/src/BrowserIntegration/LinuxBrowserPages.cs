@@ -77,7 +77,7 @@ public sealed class LinuxBrowserPages : IBrowserPageOpener
                 RedirectStandardError = true,
             });
             if (started is null)
-                return L.T($"{browser.Name} açılamadı.");
+                return L.T($"{browser.Name} açılamadı.", $"{browser.Name} could not be started.");
 
             // The screen itself explains the install; the browser has nothing
             // to show on stdin or stdout, and a pipe nobody reads is a pipe
@@ -90,7 +90,7 @@ public sealed class LinuxBrowserPages : IBrowserPageOpener
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
-            return L.T($"{browser.Name} açılamadı: {ex.Message}");
+            return L.T($"{browser.Name} açılamadı: {ex.Message}", $"{browser.Name} could not be started: {ex.Message}");
         }
     }
 }
