@@ -1,5 +1,4 @@
 using System.Runtime.Versioning;
-using Vallevan.Core.Application;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Trends;

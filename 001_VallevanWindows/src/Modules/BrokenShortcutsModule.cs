@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
-using Vallevan.Core.Execution;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Modules;
 using Vallevan.Core.Platform;

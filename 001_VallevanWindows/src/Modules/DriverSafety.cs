@@ -1,7 +1,6 @@
 using System.ServiceProcess;
 using System.Text.Json;
 using Vallevan.Core.Journal;
-using Vallevan.Core.Models;
 using Vallevan.Windows;
 using Vallevan.Windows.Rules;
 

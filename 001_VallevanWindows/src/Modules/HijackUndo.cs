@@ -1,4 +1,3 @@
-using Vallevan.Core.Persistence;
 using Vallevan.Windows.Parsing;
 using Vallevan.Windows.Platform;
 using Vallevan.Windows.Rules;

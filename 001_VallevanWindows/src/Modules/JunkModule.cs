@@ -1,7 +1,6 @@
 using System.Runtime.Versioning;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Modules;
-using Vallevan.Core.Persistence;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Scanning;
 using Vallevan.Windows.Interop;

@@ -4,7 +4,6 @@ using System.Net.NetworkInformation;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using Vallevan.Core;
-using Vallevan.Core.Actions;
 using Vallevan.Windows.Rules;
 
 namespace Vallevan.Windows.Modules;

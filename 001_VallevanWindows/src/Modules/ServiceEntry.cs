@@ -1,5 +1,4 @@
 using Vallevan.Core;
-using Vallevan.Windows.Commands;
 using Vallevan.Windows.Modules;
 using Vallevan.Windows.Rules;
 using Microsoft.Win32;

@@ -3,7 +3,6 @@ using Vallevan.Core.Journal;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Modules;
 using Vallevan.Core.Platform;
-using Vallevan.Core.SoftwareUpdates;
 using Vallevan.Windows.Parsing;
 using Vallevan.Windows.Platform;
 using Vallevan.Windows.Rules;

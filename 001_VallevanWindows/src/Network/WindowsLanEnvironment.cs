@@ -4,7 +4,6 @@ using System.Net.NetworkInformation;
 using System.Runtime.Versioning;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Network;
-using Vallevan.Core.Parse;
 using Vallevan.Core.Platform;
 using Vallevan.Windows.Interop;
 using Vallevan.Windows.Platform;

@@ -1,6 +1,5 @@
 using System.Net;
 using Vallevan.Core.Network;
-using Vallevan.Core.Parse;
 
 namespace Vallevan.Windows.Network;
 

@@ -11,4 +11,12 @@ public enum CommandTargetKind
     BareName,
     MsiExec,
     Interpreter,
+    /// <summary>Hedef dosya yolu tam, kökten yazılmış — doğrulayabiliriz.</summary>
+    Path,
+    /// <summary>Hedef kökten yazılı değil; yolu sistem tarafından aranır.</summary>
+    Host,
+    Unrecognized,
+    Uri,
+    Unquoted,
+    ShellCommand,
 }

@@ -3,20 +3,6 @@ using Vallevan.Windows.Platform;
 
 namespace Vallevan.Windows.Parsing;
 
-public enum CommandTargetKind
-{
-    /// <summary>Hedef dosya yolu tam, kökten yazılmış — doğrulayabiliriz.</summary>
-    Path = 1,
-    /// <summary>Hedef bir yorumlayıcı (ör. cmd.exe, powershell) tarafından çalıştırılıyor.</summary>
-    Interpreter = 3,
-    /// <summary>Hedef kökten yazılı değil; yolu sistem tarafından aranır.</summary>
-    Host = 2,
-    /// <summary>Kayıtta hedef yok.</summary>
-    Empty = 0,
-    /// <summary>Hedef msiexec ile çalıştırılan bir kurucu.</summary>
-    MsiExec = 4,
-}
-
 /// <summary>Komut satırında hem gerçek yolu (Path) hem de gerçekten çalıştırılacak (Host) programı yakalar.</summary>
 public sealed record CommandTarget(CommandTargetKind Kind, string? Path, string? Arguments, string? Host = null, string? HostArguments = null)
 {

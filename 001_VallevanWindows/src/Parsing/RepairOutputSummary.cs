@@ -3,15 +3,6 @@ using Vallevan.Core.Localization;
 
 namespace Vallevan.Windows.Parsing;
 
-public enum RepairOutcome
-{
-    NoProblems,
-    Repaired,
-    PartiallyRepaired,
-    CouldNotRun,
-    Unknown,
-}
-
 public sealed record RepairSummary(RepairOutcome Outcome, string Message)
 {
     public bool Success => Outcome is RepairOutcome.NoProblems or RepairOutcome.Repaired;

@@ -1,4 +1,3 @@
-using Vallevan.Core.Hosting;
 using Vallevan.Core.Modules;
 using Vallevan.Core.Platform;
 

@@ -1,6 +1,6 @@
 using Vallevan.Core.Localization;
 
-namespace Vallevan.Windows.Registry;
+namespace Vallevan.Windows.Platform;
 
 /// <summary>
 /// Silinecek bir kayıt defteri öğesi: <see cref="ValueName"/> <c>null</c> ise <see cref="Key"/>

@@ -2,7 +2,6 @@ namespace Vallevan.Windows.Removal;
 
 using Vallevan.Core;
 using Vallevan.Core.Localization;
-using Vallevan.Windows.Cleanup;
 using Vallevan.Windows.Parsing;
 using Vallevan.Windows.Platform;
 using Vallevan.Windows.Rules;

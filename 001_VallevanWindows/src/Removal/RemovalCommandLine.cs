@@ -1,4 +1,3 @@
-using Vallevan.Core.Uninstall;
 using Vallevan.Core.Util;
 using Vallevan.Windows.Rules;
 using Vallevan.Core.Localization;

@@ -136,7 +136,7 @@ public static class ContextMenuRules
         // If expansion throws ArgumentException, the raw string is used instead of failing.
         try { expanded = expand(raw); }
         catch (ArgumentException) { expanded = raw; }
-        var cleaned = Platform.WinPath.Clean(expanded);
+        var cleaned = Vallevan.Windows.Platform.WinPath.Clean(expanded);
         // Returns null when cleaning leaves nothing, so callers never see an empty path.
         return cleaned.Length == 0 ? null : cleaned;
     }

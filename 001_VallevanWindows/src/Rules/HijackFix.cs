@@ -11,4 +11,5 @@ public enum HijackFix
     ClearUserProxy,
     ResetWinHttpProxy,
     RemovePolicyValue,
+    DisableProxy,
 }

@@ -29,18 +29,6 @@ public sealed record HijackProbe
     public DateTimeOffset Now { get; init; } = DateTimeOffset.Now;
 }
 
-/// <summary>How a finding is remediated.</summary>
-public enum HijackFix
-{
-    None,
-    RemoveHostsEntries,
-    StripBrowserPolicies,
-    ApplyBrowserPolicies,
-    ResetWinHttp,
-    ClearUserProxy,
-    RemoveCertificates
-}
-
 /// <summary>
 /// One diagnosed hijack; becomes a <see cref="Finding"/> with a typed payload the module executes.
 /// </summary>

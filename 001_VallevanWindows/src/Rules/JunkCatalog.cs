@@ -1,4 +1,3 @@
-using Vallevan.Core.Categories;
 using Vallevan.Core.Scanning;
 using Vallevan.Core.Settings;
 using Vallevan.Windows.Platform;

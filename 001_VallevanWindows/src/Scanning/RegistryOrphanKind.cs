@@ -11,4 +11,7 @@ public enum RegistryOrphanKind
     MuiCache,
     Font,
     StartupEntry,
+    // Names the scanner uses for the same kinds.
+    Uninstall = UninstallEntry,
+    RunEntry = StartupEntry,
 }

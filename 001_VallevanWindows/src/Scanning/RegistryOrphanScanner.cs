@@ -4,8 +4,6 @@ using Vallevan.Windows.Rules;
 
 namespace Vallevan.Windows.Scanning;
 
-public enum RegistryOrphanKind { UninstallEntry, AppPath, SharedDll, MuiCache, Font, StartupEntry }
-
 /// <summary>
 /// One registry leftover: its kind, where it lives, what it names and the
 /// path that was checked to prove the leftover.
