@@ -6,6 +6,7 @@ using Vallevan.Windows.Modules;
 using Vallevan.Windows.Parsing;
 using Vallevan.Windows.Platform;
 using Vallevan.Windows.Rules;
+using Vallevan.Windows.Sensors;
 
 namespace Vallevan.Windows;
 

@@ -27,7 +27,7 @@ public sealed class BrokenShortcutsModule : CareModuleBase
     private readonly PlatformServices _services;
     private readonly KnownFolders _folders;
 
-    public static string GroupNotBroken => "Bozuk sayılmayanlar (sürücü takılı değil)".T();
+    public static string GroupNotBroken => L.T("Bozuk sayılmayanlar (sürücü takılı değil)");
 
     public BrokenShortcutsModule(PlatformServices services, KnownFolders folders)
     {
@@ -36,12 +36,12 @@ public sealed class BrokenShortcutsModule : CareModuleBase
     }
 
     public override string Id => ModuleId;
-    public override string Name => "Bozuk Kısayollar".T();
+    public override string Name => L.T("Bozuk Kısayollar");
     public override string Description =>
-        "Başlat menüsü, masaüstü ve görev çubuğunda hedefi artık olmayan kısayolları bulur. Seçtikleriniz Geri Dönüşüm Kutusu'na taşınır; takılı olmayan sürücüdeki ve ağdaki hedeflere dokunulmaz.".T();
+        L.T("Başlat menüsü, masaüstü ve görev çubuğunda hedefi artık olmayan kısayolları bulur. Seçtikleriniz Geri Dönüşüm Kutusu'na taşınır; takılı olmayan sürücüdeki ve ağdaki hedeflere dokunulmaz.");
 
     public override ModuleCategory Category => ModuleCategory.Cleanup;
-    public override string FixVerb => "Geri Dönüşüm Kutusu'na taşı".T();
+    public override string FixVerb => L.T("Geri Dönüşüm Kutusu'na taşı");
 
     /// <summary>
     /// Current user before all users, start menu before desktop, and the desktop and its
@@ -52,23 +52,23 @@ public sealed class BrokenShortcutsModule : CareModuleBase
         var roots = new List<ShortcutRoot>
         {
             new(
-                "Başlat menüsü (bu kullanıcı)".T(),
+                L.T("Başlat menüsü (bu kullanıcı)"),
                 Path.Combine(_folders.RoamingAppData, "Microsoft", "Windows", "Start Menu"),
                 Recursive: true, RequiresElevation: false),
             new(
-                "Başlat menüsü (tüm kullanıcılar)".T(),
+                L.T("Başlat menüsü (tüm kullanıcılar)"),
                 Path.Combine(_folders.ProgramData, "Microsoft", "Windows", "Start Menu"),
                 Recursive: true, RequiresElevation: true),
             new(
-                "Masaüstü".T(),
+                L.T("Masaüstü"),
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
                 Recursive: false, RequiresElevation: false),
             new(
-                "Ortak masaüstü".T(),
+                L.T("Ortak masaüstü"),
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory),
                 Recursive: false, RequiresElevation: true),
             new(
-                "Görev çubuğu ve Hızlı Başlat".T(),
+                L.T("Görev çubuğu ve Hızlı Başlat"),
                 Path.Combine(_folders.RoamingAppData, "Microsoft", "Internet Explorer", "Quick Launch"),
                 Recursive: true, RequiresElevation: false),
         };
@@ -104,7 +104,7 @@ public sealed class BrokenShortcutsModule : CareModuleBase
         // The tip is added only to shortcuts inside the User Pinned\TaskBar folder, which lies
         // under the Quick Launch root.
         var tip = c.LinkPath.Contains("\\User Pinned\\TaskBar\\", StringComparison.OrdinalIgnoreCase)
-            ? " " + "Görev çubuğu sabitlemesiyse boş simge Gezgin yeniden başlayınca kaybolur; kaybolmazsa sağ tık › Görev çubuğundan kaldır.".T()
+            ? " " + L.T("Görev çubuğu sabitlemesiyse boş simge Gezgin yeniden başlayınca kaybolur; kaybolmazsa sağ tık › Görev çubuğundan kaldır.")
             : "";
 
         return new Finding
@@ -141,7 +141,7 @@ public sealed class BrokenShortcutsModule : CareModuleBase
     protected override async Task<FixOutcome> FixOneAsync(Finding finding, CancellationToken ct)
     {
         if (finding.Payload is not ShortcutCandidate c)
-            return new FixOutcome(finding, false, 0, "Bu bulgunun verisi tanınmadı.".T());
+            return new FixOutcome(finding, false, 0, L.T("Bu bulgunun verisi tanınmadı."));
 
         // The verdict is worked out again from the file on disk rather than taken from the scan
         // result, because a drive may have been plugged in or the target restored since the scan.
@@ -160,10 +160,10 @@ public sealed class BrokenShortcutsModule : CareModuleBase
         if (judgement.Verdict != ShortcutVerdict.Broken)
             return new FixOutcome(finding, false, 0, judgement.Verdict switch
             {
-                ShortcutVerdict.NotBroken => "Hedef artık var; kısayol taşınmadı.".T(),
+                ShortcutVerdict.NotBroken => L.T("Hedef artık var; kısayol taşınmadı."),
                 ShortcutVerdict.WaitingForDrive or ShortcutVerdict.TargetUnverifiable
                     => L.T($"{Capitalize(judgement.Reason)}; kısayol taşınmadı."),
-                _ => "Kısayol yeniden okunamadı; taşınmadı.".T(),
+                _ => L.T("Kısayol yeniden okunamadı; taşınmadı."),
             });
 
         try
@@ -186,8 +186,8 @@ public sealed class BrokenShortcutsModule : CareModuleBase
         // elevation, the message tells the user to run the program as administrator.
         return new FixOutcome(finding, false, 0,
             c.Root.RequiresElevation
-                ? "Geri Dönüşüm Kutusu'na taşınamadı; tüm kullanıcıların kısayolları yönetici yetkisi ister. Vallevan'ı yönetici olarak çalıştırıp yineleyin.".T()
-                : "Geri Dönüşüm Kutusu'na taşınamadı.".T());
+                ? L.T("Geri Dönüşüm Kutusu'na taşınamadı; tüm kullanıcıların kısayolları yönetici yetkisi ister. Vallevan'ı yönetici olarak çalıştırıp yineleyin.")
+                : L.T("Geri Dönüşüm Kutusu'na taşınamadı."));
     }
 
     public override IReadOnlyList<FindingAction> GetActions(Finding finding)
@@ -195,13 +195,13 @@ public sealed class BrokenShortcutsModule : CareModuleBase
         if (finding.Payload is not ShortcutCandidate)
             return [];
 
-        return [new FindingAction(ActionReveal, "Konumu aç".T())];
+        return [new FindingAction(ActionReveal, L.T("Konumu aç"))];
     }
 
     public override Task<ActionResult> RunActionAsync(Finding finding, FindingAction action, CancellationToken ct)
     {
         if (action.Id != ActionReveal || finding.Payload is not ShortcutCandidate c)
-            return Task.FromResult(ActionResult.Fail("Bu modülde böyle bir eylem yok.".T()));
+            return Task.FromResult(ActionResult.Fail(L.T("Bu modülde böyle bir eylem yok.")));
 
         return Task.FromResult(ShellLauncher.RevealInExplorer(c.LinkPath));
     }

@@ -11,6 +11,7 @@ using Vallevan.Windows.Diagnostics;
 using Vallevan.Windows.Parsing;
 using Vallevan.Windows.Platform;
 using Vallevan.Windows.Rules;
+using Vallevan.Windows.Sensors;
 
 namespace Vallevan.Windows.Modules;
 

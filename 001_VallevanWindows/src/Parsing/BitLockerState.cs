@@ -11,4 +11,6 @@ public enum BitLockerState
     Unknown,
     On,
     Off,
+    // Not read (the default of a probe that never asked).
+    Indeterminate,
 }

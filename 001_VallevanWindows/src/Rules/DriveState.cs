@@ -13,4 +13,5 @@ public enum DriveState
     CdRom,
     Network,
     Other,
+    Unknown,
 }

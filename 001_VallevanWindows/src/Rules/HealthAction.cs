@@ -8,4 +8,6 @@ public sealed record HealthAction(
     string Id,
     string Label,
     string? OpenTarget = null,
-    bool RequiresElevation = false);
+    bool RequiresElevation = false,
+    // Running the action records a result the next scan shows (an analysis), not a change.
+    bool ProvidesResult = false);

@@ -25,8 +25,8 @@ public sealed record HealthCheck(
     string Group,
     string Title,
     string Detail,
-    Severity Severity,
-    bool Passed,
+    Severity Severity = Severity.Info,
+    bool Passed = false,
     HealthFix Fix = HealthFix.None,
     long SizeBytes = 0,
     string? Path = null,
@@ -34,7 +34,11 @@ public sealed record HealthCheck(
     bool SelectedByDefault = true,
     object? Data = null,
     string? ManualSteps = null,
-    int? AcknowledgeForDays = null)
+    int? AcknowledgeForDays = null,
+    // The file or setting the check is about when it is not a path to clean.
+    string? Target = null,
+    // False when nothing was measured and the check only offers an action.
+    bool IsObserved = true)
 {
     /// <summary>Whether an explicit opt-in applies the fix (computed from the primary action).</summary>
     public bool CanFix => Fix != HealthFix.None;
@@ -56,7 +60,7 @@ public sealed record HealthCheck(
         Group = Group,
         Title = Title,
         Detail = Detail,
-        Path = Path,
+        Path = Path ?? Target,
         SizeBytes = SizeBytes,
         Severity = Severity,
         // An OS change needs a kit action even when the user opts in, because the shared

@@ -2,6 +2,7 @@ using System.Globalization;
 using Vallevan.Core.Diagnostics;
 using Vallevan.Core.Trends;
 using Vallevan.Windows.Parsing;
+using Vallevan.Windows.Sensors;
 
 namespace Vallevan.Windows.Rules;
 

@@ -1,5 +1,6 @@
 using Vallevan.Core.Modules;
 using Vallevan.Windows.Parsing;
+using Vallevan.Windows.Security;
 
 namespace Vallevan.Windows.Rules;
 

@@ -239,5 +239,11 @@ public static class RuntimeComponentRules
         => exitCode == 0 ? "0" : "0x" + unchecked((uint)exitCode).ToString("X8", CultureInfo.InvariantCulture);
 }
 
-public sealed record UacState(int? EnableLua, int? ConsentPromptBehaviorAdmin);
-public sealed record AutoLogonState(string? AutoAdminLogon, bool HasDefaultPassword);
+public sealed record UacState(int? EnableLua, int? ConsentPromptBehaviorAdmin)
+{
+    public static readonly UacState Unknown = new(null, null);
+}
+public sealed record AutoLogonState(string? AutoAdminLogon, bool HasDefaultPassword)
+{
+    public static readonly AutoLogonState Unknown = new(null, false);
+}

@@ -11,4 +11,13 @@ public enum ShortcutVerdict
     DriveNotMounted,
     OnRemovableMedia,
     Skipped,
+    // A shell target (a known-folder id or item list) that cannot be resolved, and a target
+    // that is not a valid path.
+    UnresolvableShellTarget,
+    MalformedTarget,
+    // Names the scanner and the module use for the same verdicts.
+    BrokenTarget = Broken,
+    NotBroken = Ok,
+    WaitingForDrive = DriveNotMounted,
+    TargetUnverifiable = Skipped,
 }

@@ -1,5 +1,6 @@
 using Vallevan.Core.Trends;
 using Vallevan.Windows.Parsing;
+using Vallevan.Windows.Sensors;
 
 namespace Vallevan.Windows.Rules;
 

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Vallevan.Windows.Parsing;
 
 namespace Vallevan.Windows.Security;
 
