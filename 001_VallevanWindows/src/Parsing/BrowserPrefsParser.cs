@@ -116,8 +116,8 @@ public static class BrowserPrefsParser
             search,
             homes.FirstOrDefault(),
             homes.Count > 1 ? homes : [],
-            ProxyMode: mode is 1 or 2 && proxy is not null ? mode : null,
-            Proxy: mode is 1 or 2 ? proxy : null);
+            ProxyType: mode is 1 or 2 && proxy is not null ? mode : null,
+            ProxyTarget: mode is 1 or 2 ? proxy : null);
     }
 
     /// <summary>

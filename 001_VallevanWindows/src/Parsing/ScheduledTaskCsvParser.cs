@@ -73,7 +73,7 @@ public static class ScheduledTaskCsvParser
                 ScheduleType: fields[schedType].Trim(),
                 State: fields[state].Trim(),
                 RunAsUser: fields[runAs].Trim(),
-                NextRun: fields[nextRun].Trim()));
+                NextRunTime: fields[nextRun].Trim()));
         }
         return rows;
     }

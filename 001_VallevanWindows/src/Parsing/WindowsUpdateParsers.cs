@@ -132,19 +132,19 @@ public static partial class WindowsUpdateDriverParser
                 UpdateId: id,
                 Title: title,
                 DriverClass: (view.DriverClass ?? "").Trim(),
-                DriverManufacturer: (view.DriverManufacturer ?? "").Trim(),
-                DriverModel: (view.DriverModel ?? "").Trim(),
-                DriverProvider: (view.DriverProvider ?? "").Trim(),
-                DriverHardwareId: (view.DriverHardwareId ?? "").Trim(),
-                DriverVerDate: view.DriverVerDate,
+                Manufacturer: (view.DriverManufacturer ?? "").Trim(),
+                Model: (view.DriverModel ?? "").Trim(),
+                Provider: (view.DriverProvider ?? "").Trim(),
+                HardwareId: (view.DriverHardwareId ?? "").Trim(),
+                DriverDate: view.DriverVerDate,
                 Version: VersionFromTitle(title),
-                MaxDownloadSize: Math.Max(0, view.MaxDownloadSize),
+                DownloadBytes: Math.Max(0, view.MaxDownloadSize),
                 BrowseOnly: view.BrowseOnly,
                 IsDownloaded: view.IsDownloaded,
                 EulaAccepted: view.EulaAccepted,
                 CanRequestUserInput: view.CanRequestUserInput,
                 RebootBehavior: view.RebootBehavior,
-                DeviceProblemNumber: view.DeviceProblemNumber));
+                DeviceProblem: view.DeviceProblemNumber));
         }
 
         // Sıralama deterministiktir: önce isteğe bağlı olmayanlar, sonra model, en sonunda kimlik.

@@ -278,7 +278,7 @@ public static class AntiTrackingRules
             L.N("Kapat, bu kullanıcı için AdvertisingInfo\\Enabled = 0 yazar (Ayarlar › Gizlilik ve güvenlik › Genel'deki ilk anahtarla aynı). Reklamlar kalkmaz, yalnızca kişiselleştirilmez."),
             new[] { new TrackingValue(RegistryRoot.CurrentUser,
                 @"Software\Microsoft\Windows\CurrentVersion\AdvertisingInfo", "Enabled", 0) },
-            protectsData: true, settingsUri: "ms-settings:privacy-general"),
+            SelectedByDefault: true, OpenTarget: "ms-settings:privacy-general"),
 
         new("start-suggestions",
             L.N("Başlat menüsündeki öneriler"),
@@ -293,7 +293,7 @@ public static class AntiTrackingRules
                     @"Software\Microsoft\Windows\CurrentVersion\ContentDeliveryManager",
                     "SubscribedContent-338388Enabled", 0),
             },
-            protectsData: true, settingsUri: "ms-settings:personalization-start")
+            SelectedByDefault: true, OpenTarget: "ms-settings:personalization-start")
         { AppliesTo = env => env.ContentDeliveryManagerPresent && (env.Build is null || env.Build < Windows11MinBuild) },
 
         new("start-recommendations",
@@ -302,7 +302,7 @@ public static class AntiTrackingRules
             L.N("Kapat, bu kullanıcı için Explorer\\Advanced\\Start_IrisRecommendations = 0 yazar (Ayarlar › Kişiselleştirme › Başlat'taki \"İpuçları, kısayollar, yeni uygulamalar ve daha fazlası için öneriler göster\" anahtarıyla aynı). Son açılan dosyalar ve yüklenen uygulamalar listesi etkilenmez."),
             new[] { new TrackingValue(RegistryRoot.CurrentUser,
                 @"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "Start_IrisRecommendations", 0) },
-            protectsData: true, settingsUri: "ms-settings:personalization-start")
+            SelectedByDefault: true, OpenTarget: "ms-settings:personalization-start")
         { AppliesTo = env => env.Build is >= Windows11_22H2Build },
 
         new("lockscreen-tips",
@@ -318,7 +318,7 @@ public static class AntiTrackingRules
                     @"Software\Microsoft\Windows\CurrentVersion\ContentDeliveryManager",
                     "SubscribedContent-338387Enabled", 0),
             },
-            protectsData: true, settingsUri: "ms-settings:lockscreen")
+            SelectedByDefault: true, OpenTarget: "ms-settings:lockscreen")
         { AppliesTo = env => env.ContentDeliveryManagerPresent },
 
         new("settings-suggestions",
@@ -334,7 +334,7 @@ public static class AntiTrackingRules
                     @"Software\Microsoft\Windows\CurrentVersion\ContentDeliveryManager",
                     "SubscribedContent-353696Enabled", 0),
             },
-            protectsData: true, settingsUri: "ms-settings:privacy-general")
+            SelectedByDefault: true, OpenTarget: "ms-settings:privacy-general")
         { AppliesTo = env => env.ContentDeliveryManagerPresent },
 
         new("tips", L.N("Windows ipuçları ve önerileri"),
@@ -349,7 +349,7 @@ public static class AntiTrackingRules
                     @"Software\Microsoft\Windows\CurrentVersion\ContentDeliveryManager",
                     "SoftLandingEnabled", 0),
             },
-            protectsData: true, settingsUri: "ms-settings:notifications")
+            SelectedByDefault: true, OpenTarget: "ms-settings:notifications")
         { AppliesTo = env => env.ContentDeliveryManagerPresent },
 
         new("explorer-sync-ads", L.N("Dosya Gezgini'ndeki tanıtım bildirimleri"),
@@ -357,21 +357,21 @@ public static class AntiTrackingRules
             L.N("Kapat, bu kullanıcı için Explorer\\Advanced\\ShowSyncProviderNotifications = 0 yazar (Klasör Seçenekleri › Görünüm'deki \"Eşitleme sağlayıcısı bildirimlerini göster\" kutusuyla aynı). OneDrive eşitlemesi etkilenmez; yeni Gezgin pencerelerinde geçerlidir."),
             new[] { new TrackingValue(RegistryRoot.CurrentUser,
                 @"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "ShowSyncProviderNotifications", 0) },
-            protectsData: true),
+            SelectedByDefault: true),
 
         new("tailored", L.N("Tanılama verisiyle kişiselleştirilmiş deneyimler"),
             L.N("Açık: Microsoft tanılama verinizi size özel ipuçları, öneriler ve reklamlar için kullanabilir."),
             L.N("Kapat, bu kullanıcı için Privacy\\TailoredExperiencesWithDiagnosticDataEnabled = 0 yazar (Ayarlar › Tanılama ve geri bildirim'deki anahtarla aynı)."),
             new[] { new TrackingValue(RegistryRoot.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Privacy",
                 "TailoredExperiencesWithDiagnosticDataEnabled", 0) },
-            protectsData: true, settingsUri: "ms-settings:privacy-feedback"),
+            SelectedByDefault: true, OpenTarget: "ms-settings:privacy-feedback"),
 
         new("web-search", L.N("Başlat aramasında web (Bing) sonuçları"),
             L.N("Açık: Başlat'ta yazdıklarınız Bing'e de gönderilir ve web sonuçları gösterilir."),
             L.N("Kapat, bu kullanıcı için DisableSearchBoxSuggestions = 1 ilkesini yazar: arama yalnızca bu bilgisayarda yapılır, Gezgin arama kutusu da son aramaları önermez. Oturumu kapatıp açınca etkinleşir."),
             new[] { new TrackingValue(RegistryRoot.CurrentUser, @"Software\Policies\Microsoft\Windows\Explorer",
                 "DisableSearchBoxSuggestions", 1) },
-            protectsData: false) { PolicyNote = true },
+            SelectedByDefault: false) { PolicyNote = true },
 
         new("activity", L.N("Etkinlik geçmişi"),
             L.N("İlke ile kapatılmamış: Windows açtığınız uygulama, belge ve sitelerin geçmişini tutabilir ve hesabınızla eşitleyebilir."),
@@ -383,14 +383,14 @@ public static class AntiTrackingRules
                 new TrackingValue(RegistryRoot.LocalMachine, @"SOFTWARE\Policies\Microsoft\Windows\System",
                     "UploadUserActivities", 0),
             },
-            protectsData: true, settingsUri: "ms-settings:privacy-activityhistory") { PolicyNote = true },
+            SelectedByDefault: true, OpenTarget: "ms-settings:privacy-activityhistory") { PolicyNote = true },
 
         new("telemetry", L.N("Tanılama verisi"),
             L.N("İsteğe bağlı tanılama verisi gönderiliyor ya da düzey ilke ile sınırlanmamış."),
             L.N("Kapat, makine ilkesi olarak AllowTelemetry = 1 yazar: yalnızca \"Gerekli\" tanılama verisi gönderilir. Home ve Pro sürümlerinde Gerekli'nin altına inilemez; Windows Insider programı isteğe bağlı veri ister."),
             new[] { new TrackingValue(RegistryRoot.LocalMachine,
                 @"SOFTWARE\Policies\Microsoft\Windows\DataCollection", "AllowTelemetry", 1, true) },
-            protectsData: true, settingsUri: "ms-settings:privacy-feedback")
+            SelectedByDefault: true, OpenTarget: "ms-settings:privacy-feedback")
         { AlsoOffWhen = new[] { new TrackingValue(RegistryRoot.LocalMachine,
             @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\DataCollection", "AllowTelemetry", 1,
             true) }, PolicyNote = true },
@@ -400,7 +400,7 @@ public static class AntiTrackingRules
             L.N("Kapat, bu kullanıcı için TurnOffWindowsCopilot = 1 ilkesini yazar; Copilot düğmesi ve kenar çubuğu kalkar."),
             new[] { new TrackingValue(RegistryRoot.CurrentUser, @"Software\Policies\Microsoft\Windows\WindowsCopilot",
                 "TurnOffWindowsCopilot", 1) },
-            protectsData: false)
+            SelectedByDefault: false)
         {
             // Applies on build 22621 with update revision 2361 or later, and on builds from 22631
             // up to but not including 24H2's 26100. A 22621 machine at revision 2360 and any 26100
@@ -414,14 +414,14 @@ public static class AntiTrackingRules
             L.N("Açık: Edge'in sağ kenar çubuğu ve oradaki Copilot düğmesi açık; Copilot açık sayfanın içeriğini okuyabilir."),
             L.N("Kapat, makine ilkesi olarak Edge için HubsSidebarEnabled = 0 yazar: kenar çubuğu (Copilot dâhil) tüm kullanıcılar için kapanır, kenar çubuğundaki diğer uygulamalar da gider. Edge yeniden başlatılınca etkinleşir ve edge://policy'de görünür; yeni Edge sürümlerinde araç çubuğundaki Copilot düğmesi ayrıca kalabilir. Edge \"Tarayıcınız kuruluşunuz tarafından yönetiliyor\" notunu gösterir; Geri al ilkeyi kaldırır."),
             new[] { new TrackingValue(RegistryRoot.LocalMachine, EdgePolicy, "HubsSidebarEnabled", 0) },
-            protectsData: false) { AppliesTo = env => env.EdgeInstalled },
+            SelectedByDefault: false) { AppliesTo = env => env.EdgeInstalled },
 
         new("recall", L.N("Recall anlık görüntüleri"),
             L.N("Açık: Recall ekranın anlık görüntülerini düzenli olarak kaydedip aranabilir hâle getirir."),
             L.N("Kapat, bu kullanıcı için DisableAIDataAnalysis = 1 ilkesini yazar: yeni anlık görüntü kaydedilmez. Özellik kaldırılmaz. Windows bu ilkeyle mevcut anlık görüntüleri de silebilir; Geri al yalnızca ilkeyi kaldırır, silinenleri geri getirmez."),
             new[] { new TrackingValue(RegistryRoot.CurrentUser, @"Software\Policies\Microsoft\Windows\WindowsAI",
                 "DisableAIDataAnalysis", 1) },
-            protectsData: false)
+            SelectedByDefault: false)
         {
             // RecallFeatureEnabled must be exactly true. A null from an unreadable feature listing
             // keeps the switch hidden.
@@ -434,7 +434,7 @@ public static class AntiTrackingRules
             L.N("Kapat, bu kullanıcı için WindowsAI\\DisableClickToDo = 1 ilkesini yazar: Click to Do açılmaz. Özellik kaldırılmaz."),
             new[] { new TrackingValue(RegistryRoot.CurrentUser, @"Software\Policies\Microsoft\Windows\WindowsAI",
                 "DisableClickToDo", 1) },
-            protectsData: false)
+            SelectedByDefault: false)
         {
             // Requires a 24H2 or later build and a CopilotPlusPc machine. The Build comparison is
             // false when Build is null, so an unknown build never applies.

@@ -7,7 +7,9 @@ public sealed record DriverAction(
     string Id,
     string Label,
     string? OpenTarget = null,
-    bool RequiresElevation = false)
+    bool RequiresElevation = false,
+    // The action the page shows first.
+    bool Primary = false)
 {
     public string? Confirmation { get; init; }
     public IReadOnlyList<string>? FixFindingIds { get; init; }

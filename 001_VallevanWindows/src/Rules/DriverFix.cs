@@ -10,4 +10,7 @@ public enum DriverFix
     ExportAll,
     InstallUpdate,
     InstallRuntime,
+    // Names the update rules use for installing an offered Windows Update driver.
+    ApplySafe = InstallUpdate,
+    CheckWindowsUpdate = InstallUpdate,
 }

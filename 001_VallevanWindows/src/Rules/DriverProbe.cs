@@ -14,7 +14,7 @@ public sealed record DriverProbe
     public IReadOnlyList<DriverBackup> Backups { get; init; } = Array.Empty<DriverBackup>();
     public string BackupRoot { get; init; } = "";
     public DateTimeOffset Now { get; init; } = DateTimeOffset.Now;
-    public DriverUpdateInput Updates { get; init; } = new([], false, false);
+    public DriverUpdateInput? Updates { get; init; }
     public RuntimeProbe Runtime { get; init; } = new();
     public bool WingetAvailable { get; init; } = false;
 }

@@ -141,7 +141,7 @@ public static class DriverRules
 
 	private static IEnumerable<DriverCheck> Devices(DriverProbe p)
 	{
-		DriverAction device = new(ActionRescanDevices, L.T("Aygıtları yeniden tara"), RequiresAdmin: true);
+		DriverAction device = new(ActionRescanDevices, L.T("Aygıtları yeniden tara"), RequiresElevation: true);
 		DriverAction manager = new("device-manager", L.T("Aygıt Yöneticisi'ni aç"), DeviceManagerTarget);
 
 		// A null list means the probe failed, not that the device list is empty. The row stays Ok
@@ -180,7 +180,7 @@ public static class DriverRules
 					+ $"taratır; düzelmezse Aygıt Yöneticisi'nden sürücüyü güncelleyin ya da "
 					+ $"üreticinin sitesinden kurun. {NoDatabaseNote}"),
 					Severity.High, false, DriverFix.None, [device, manager],
-					actionNote: ProblemDeviceSteps);
+					ManualSteps: ProblemDeviceSteps);
 			}
 			else
 			{
@@ -199,7 +199,7 @@ public static class DriverRules
 			yield return new DriverCheck("devices-more", GroupDevices, L.T("Diğer sorunlu aygıtlar"),
 				L.T($"{more.Count} aygıt daha listelenmedi; tam liste Aygıt Yöneticisi'nde."),
 				any ? Severity.Medium : Severity.Info, false, DriverFix.None, [manager],
-				actionNote: any ? L.T("Aygıt Yöneticisi'ni açıp sarı ünlemli aygıtların sürücüsünü güncelleştirin.") : null);
+				ManualSteps: any ? L.T("Aygıt Yöneticisi'ni açıp sarı ünlemli aygıtların sürücüsünü güncelleştirin.") : null);
 		}
 	}
 
@@ -252,7 +252,7 @@ public static class DriverRules
 			+ $"İmzasız sürücü Microsoft tarafından doğrulanmamıştır; kararlılık ve güvenlik riski "
 			+ $"taşıyabilir. Üreticinin güncel imzalı sürümünü ya da Windows Update'i tercih edin. {NoDatabaseNote}"),
 			Severity.Medium, false, DriverFix.None, [manager],
-			actionNote: L.T("Bu aygıtların sürücüsünü üreticinin sitesinden ya da Windows Update'ten imzalı sürümle güncelleştirin."),
+			ManualSteps: L.T("Bu aygıtların sürücüsünü üreticinin sitesinden ya da Windows Update'ten imzalı sürümle güncelleştirin."),
 			acknowledgeDays: UnsignedDriversAcknowledgeDays, acknowledgeAlways: true);
 	}
 
@@ -299,7 +299,7 @@ public static class DriverRules
 			L.T($"{old.Count} üçüncü taraf sürücünün tarihi {OldDriverYears} yıldan eski (Windows'un "
 			+ $"yerleşik sürücüleri sayılmaz). Eski tarih tek başına sorun değildir: donanım sorunsuz "
 			+ $"çalışıyorsa değiştirmek gerekmez. {NoDatabaseNote}{more}"),
-			Severity.Info, false, DriverFix.None, [optional, manager], affected: shown);
+			Severity.Info, false, DriverFix.None, [optional, manager], Items: shown);
 	}
 
 	private static DriverCheck DriverUpdates()
@@ -313,7 +313,7 @@ public static class DriverRules
 			+ $"Sorunsuz çalışan bir sürücüyü sırf yeni sürümü var diye değiştirmek gerekmez."),
 			Severity.Info, true, DriverFix.None, [
 				new DriverAction("optional-updates", L.T("İsteğe bağlı güncellemeleri aç"), OptionalUpdatesTarget),
-				new DriverAction(ActionScanUpdates, L.T("Şimdi ara"), RequiresAdmin: true),
+				new DriverAction(ActionScanUpdates, L.T("Şimdi ara"), RequiresElevation: true),
 			]);
 	}
 
@@ -321,7 +321,7 @@ public static class DriverRules
 	{
 		string title = L.T("Tüm sürücüleri yedekle");
 		IReadOnlyList<DriverAction> actions = [
-			new DriverAction(ActionExport, L.T("Şimdi yedekle"), RequiresAdmin: true),
+			new DriverAction(ActionExport, L.T("Şimdi yedekle"), RequiresElevation: true),
 			new DriverAction(ActionOpenBackups, L.T("Yedek klasörünü aç")),
 		];
 		// Backups whose date could not be read sort as the oldest, so a dated backup is preferred
@@ -350,6 +350,6 @@ public static class DriverRules
 			+ $"kopyalanır; Windows'u yeniden kurduktan sonra Aygıt Yöneticisi › Sürücüyü güncelle "
 			+ $"› Bilgisayarımda ara ile bu klasör gösterilir. Yönetici yetkisi ister, birkaç yüz MB "
 			+ $"tutabilir ve birkaç dakika sürebilir. {NoDatabaseNote}{existing}"),
-			Severity.Info, true, DriverFix.ExportAll, actions, affectedDetail: p.BackupRoot);
+			Severity.Info, true, DriverFix.ExportAll, actions, Path: p.BackupRoot);
 	}
 }

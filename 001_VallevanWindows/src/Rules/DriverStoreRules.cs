@@ -134,7 +134,7 @@ public static class DriverStoreRules
     /// </summary>
     public static IReadOnlyList<(DriverPackage Outdated, DriverPackage Latest)> OlderVersions(IEnumerable<DriverPackage> packages)
     {
-        var result = new List<(DriverPackage, DriverPackage)>();
+        var result = new List<(DriverPackage Outdated, DriverPackage Latest)>();
         foreach (var grp in packages
             .Where(p => p.HasPublishedOemName && !p.Inbox && p.OriginalName.Length > 0)
             .GroupBy(GroupKey))

@@ -529,12 +529,31 @@ public static class HealthRules
                 "uptime", GroupSystem, title,
                 L.T($"Bilgisayar {(int)p.Uptime.TotalDays} gündür yeniden başlatılmadı. Bekleyen güncellemeler ve biriken bellek için 'Yeniden başlat' kullanın; hızlı başlatma açıkken 'Kapat' çalışma süresini sıfırlamaz."),
                 Severity.Low, false, HealthFix.None, 0, IsObserved: true,
-                ManualSteps: L.T("Bilgisayarı yeniden başlatın (Başlat › Güç › Yeniden başlat; 'Kapat' yetmez)."), AcknowledgeDays: UptimeAcknowledgeDays);
+                ManualSteps: L.T("Bilgisayarı yeniden başlatın (Başlat › Güç › Yeniden başlat; 'Kapat' yetmez)."), AcknowledgeForDays: UptimeAcknowledgeDays);
         }
         return new HealthCheck(
             "uptime", GroupSystem, title,
             L.T($"Son başlangıçtan bu yana {TimeFormatter.Duration(p.Uptime)}."),
             Severity.Info, true, HealthFix.None, 0, IsObserved: true);
+    }
+
+    // Fast Startup is reported, never changed: on, 'Shut down' hibernates the kernel instead of
+    // a full shutdown, which is why uptime keeps growing.
+    private static HealthCheck FastStartup(HealthProbe p)
+    {
+        var title = L.T("Hızlı başlatma");
+        var open = new HealthAction("power-options", L.T("Güç seçeneklerini aç"), "powercfg.cpl");
+        return p.FastStartupEnabled switch
+        {
+            true => new HealthCheck("fast-startup", GroupSystem, title,
+                L.T("Açık: 'Kapat' tam kapanma yapmaz, çekirdek hazırda bekletilir. Sürücü ya da güncelleme sorunlarında 'Yeniden başlat' kullanın."),
+                Severity.Info, true, HealthFix.None, 0, Actions: [open]),
+            false => new HealthCheck("fast-startup", GroupSystem, title,
+                L.T("Kapalı: her kapatma tam kapanmadır; açılış biraz daha uzun sürebilir."),
+                Severity.Info, true, HealthFix.None, 0, Actions: [open]),
+            null => new HealthCheck("fast-startup", GroupSystem, title,
+                L.T("Durumu okunamadı."), Severity.Info, true, HealthFix.None, 0, Actions: [open], IsObserved: false),
+        };
     }
 
     private static HealthCheck MemoryDiagnostic() => new(
@@ -654,6 +673,6 @@ public static class HealthRules
             countFmt + culpritPhrase + " " + L.T("Tekrarlayan mavi ekran çoğunlukla bir sürücüden ya da bellekten (RAM) kaynaklanır. Vallevan bunu onaramaz.") + detailsPhrase,
             Severity.Medium, false, HealthFix.None, 0, IsObserved: true,
             Actions: [memoryAction, openAction],
-            ManualSteps: L.T($"Sürücüleri güncelleyin ({culpritFix} için üreticinin sitesine ya da Windows Update'in isteğe bağlı güncellemelerine bakın), Windows Bellek Tanılama'yı çalıştırın (mdsched) ve sorun yeni bir program ya da sürücüden sonra başladıysa onu kaldırın."), AcknowledgeDays: BlueScreenAcknowledgeDays);
+            ManualSteps: L.T($"Sürücüleri güncelleyin ({culpritFix} için üreticinin sitesine ya da Windows Update'in isteğe bağlı güncellemelerine bakın), Windows Bellek Tanılama'yı çalıştırın (mdsched) ve sorun yeni bir program ya da sürücüden sonra başladıysa onu kaldırın."), AcknowledgeForDays: BlueScreenAcknowledgeDays);
     }
 }
