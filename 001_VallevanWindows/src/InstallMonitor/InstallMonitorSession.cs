@@ -5,35 +5,6 @@ using Vallevan.Windows.Scanning;
 
 namespace Vallevan.Windows.InstallMonitor;
 
-public enum InstallMonitorStage
-{
-    Before,
-    Installing,
-    After,
-    Saving,
-}
-
-/// <summary>
-/// A progress update: the stage it belongs to plus text ready to show.
-/// </summary>
-public readonly record struct InstallMonitorProgress(InstallMonitorStage Stage, string Text);
-
-/// <summary>What one monitored install produced.</summary>
-public sealed record InstallMonitorResult(
-    bool Saved,
-    string Summary,
-    InstallLog? Log,
-    InstallerRun? Run,
-    InstallChanges? Changes)
-{
-    /// <summary>
-    /// A failure never carries a log, but it can still carry the run and the diff so the caller can
-    /// explain why.
-    /// </summary>
-    public static InstallMonitorResult Fail(string summary, InstallerRun? run = null, InstallChanges? changes = null)
-        => new(false, summary, null, run, changes);
-}
-
 /// <summary>
 /// One guided install: snapshot, run the vendor installer with its own window,
 /// snapshot again, match the new programs, store a log.

@@ -11,4 +11,6 @@ public enum InstallMonitorStage
     Installing,
     After,
     Saving,
+    // The name the App uses for the installer running.
+    During = Installing,
 }

@@ -52,11 +52,11 @@ public static class BundlewareRules
     /// </summary>
     public static string KindName(BundleKind? kind) => kind switch
     {
-        BundleKind.Toolbar => "tarayıcı araç çubuğu".T(),
-        BundleKind.BrowserHijacker => "arama / ana sayfa değiştirici".T(),
-        BundleKind.Optimizer => "\"bilgisayar hızlandırıcı\" türü".T(),
-        BundleKind.Offer => "kurulum teklifi".T(),
-        _ => "başka bir programın kurulumuyla".T(),
+        BundleKind.Toolbar => L.T("tarayıcı araç çubuğu"),
+        BundleKind.BrowserHijacker => L.T("arama / ana sayfa değiştirici"),
+        BundleKind.Optimizer => L.T("\"bilgisayar hızlandırıcı\" türü"),
+        BundleKind.Offer => L.T("kurulum teklifi"),
+        _ => L.T("başka bir programın kurulumuyla"),
     };
 
     /// <summary>
@@ -90,7 +90,7 @@ public static class BundlewareRules
                 // TryAdd keeps the first log's parent when a program appears in several logs; log
                 // evidence is also never replaced by the timing pass.
                 found.TryAdd(program.Id, new BundleHint(
-                    program.Id, parent.DisplayName, KindOf(program), Monitored: true));
+                    program.Id, parent.DisplayName, KindOf(program), Proven: true));
             }
         }
 
@@ -118,7 +118,7 @@ public static class BundlewareRules
 
             // With no candidate in range the program stays unflagged.
             if (parent is not null)
-                found[program.Id] = new BundleHint(program.Id, parent.DisplayName, k, Monitored: false);
+                found[program.Id] = new BundleHint(program.Id, parent.DisplayName, k, Proven: false);
         }
 
         return found;

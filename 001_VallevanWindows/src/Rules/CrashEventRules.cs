@@ -75,7 +75,7 @@ public static class CrashEventRules
                     // kapanmanın düzgün yapılmaması sayıyor
                     shutdowns.Add(new UnexpectedShutdownRecord(
                         at,
-                        SleepInProgress: e.Get("SleepInProgress") is { } sleep && sleep != "0"
+                        DuringSleep: e.Get("SleepInProgress") is { } sleep && sleep != "0"
                                          && !sleep.Equals("false", StringComparison.OrdinalIgnoreCase),
                         PowerButtonPressed: ParseNumber(e.Get("PowerButtonTimestamp")) is > 0));
                 else

@@ -29,7 +29,9 @@ public sealed record DriverCheck(
     bool SelectedByDefault = false,
     string? ManualSteps = null,
     int? AcknowledgeForDays = null,
-    bool AcknowledgeAsNoUpdate = false)
+    bool AcknowledgeAsNoUpdate = false,
+    // The acknowledge choice is offered even though the check has no fix.
+    bool AcknowledgeAlways = false)
 {
     /// <summary>
     /// A check is fixable exactly when it carries a fix kind.

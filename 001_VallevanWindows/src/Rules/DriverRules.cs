@@ -253,7 +253,7 @@ public static class DriverRules
 			+ $"taşıyabilir. Üreticinin güncel imzalı sürümünü ya da Windows Update'i tercih edin. {NoDatabaseNote}"),
 			Severity.Medium, false, DriverFix.None, [manager],
 			ManualSteps: L.T("Bu aygıtların sürücüsünü üreticinin sitesinden ya da Windows Update'ten imzalı sürümle güncelleştirin."),
-			acknowledgeDays: UnsignedDriversAcknowledgeDays, acknowledgeAlways: true);
+			AcknowledgeForDays: UnsignedDriversAcknowledgeDays, AcknowledgeAlways: true);
 	}
 
 	private static DriverCheck OldDrivers(DriverProbe p)

@@ -12,9 +12,9 @@ public sealed record HijackProbe
 {
     public string HostsPath { get; init; } = "C:\\Windows\\System32\\drivers\\etc\\hosts";
     public string? HostsText { get; init; }
-    public UserProxySettings UserProxy { get; init; } = new();
+    public UserProxySettings UserProxy { get; init; } = new(false, null, null, null);
     public bool ProxyByPolicy { get; init; }
-    public ConnectionSettings WinHttp { get; init; } = new();
+    public ConnectionSettings WinHttp { get; init; } = new(ConnectionSettings.FlagDirect, null, null, null);
     /// <summary>
     /// Defaults to true, so a probe that never sets it treats WinHttp as successfully read.
     /// </summary>

@@ -28,7 +28,9 @@ public sealed record SecurityCheck(
     int? AcknowledgeForDays = null,
     string? AcknowledgeLabel = null,
     bool AcknowledgeAsNoUpdate = false,
-    bool OffersRecoveryKeySave = false)
+    bool OffersRecoveryKeySave = false,
+    // False for fixes that run in the user's own session (no elevation prompt).
+    bool NeedsAdmin = true)
 {
     /// <summary>Ayar bir tıkla (güvenli şekilde) düzeltilebilir mi?</summary>
     public bool CanFix => Fix != SecurityFix.None;
@@ -51,7 +53,7 @@ public sealed record SecurityCheck(
         Severity = Severity,
         CanFix = CanFix,
         SelectedByDefault = CanFix && SelectedByDefault,
-        RequiresElevation = CanFix,
+        RequiresElevation = CanFix && NeedsAdmin,
         SafeToAutoApply = CanFix && SafeToAutoApply,
         ManualSteps = ManualSteps,
         AcknowledgeForDays = AcknowledgeForDays,

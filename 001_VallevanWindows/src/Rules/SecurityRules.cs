@@ -149,11 +149,11 @@ public static class SecurityRules
                 ? new("defender", "Microsoft Defender",
                     L.T("Antivirüs kapalı. Başka bir antivirüs kullanmıyorsanız cihaz zararlı yazılımlara karşı denetimsiz kalır. Windows bunu yalnızca sizin açmanıza izin verir (Kurcalama Koruması)."),
                     Severity.Medium, false, SecurityFix.None, DefenderTarget,
-                    TroubleshooterHint: L.T("Windows Güvenliği › Virüs ve tehdit koruması'nı açıp korumayı etkinleştirin."))
+                    ManualSteps: L.T("Windows Güvenliği › Virüs ve tehdit koruması'nı açıp korumayı etkinleştirin."))
                 : new("defender", "Microsoft Defender",
                     L.T("Gerçek zamanlı koruma kapalı: dosyalar açılırken denetlenmiyor. Windows bunu yalnızca sizin açmanıza izin verir (Kurcalama Koruması)."),
                     Severity.Medium, false, SecurityFix.None, DefenderTarget,
-                    TroubleshooterHint: L.T("Windows Güvenliği › Virüs ve tehdit koruması › Ayarları yönet'ten 'Gerçek zamanlı koruma'yı açın."));
+                    ManualSteps: L.T("Windows Güvenliği › Virüs ve tehdit koruması › Ayarları yönet'ten 'Gerçek zamanlı koruma'yı açın."));
         }
 
         string scanNote = defender.QuickScanEndTime is { } scan
@@ -219,12 +219,12 @@ public static class SecurityRules
         if (uac.EnableLua != 1)
             return new("uac", title,
                 L.T("UAC kapalı: her program sormadan yönetici yetkisi alabilir. Onarım UAC'yi açar; etkili olması için yeniden başlatma gerekir."),
-                Severity.Medium, false, SecurityFix.UacOn, "UserAccountControlSettings.exe", RequiresReboot: true, NeedsAdmin: true);
+                Severity.Medium, false, SecurityFix.UacOn, "UserAccountControlSettings.exe", RestartNeeded: true, NeedsAdmin: true);
 
         if (uac.ConsentPromptBehaviorAdmin == 0)
             return new("uac", title,
                 L.T("UAC sormadan yükseltiyor (ConsentPromptBehaviorAdmin = 0). Onarım varsayılan onay istemini geri getirir."),
-                Severity.Medium, false, SecurityFix.UacOn, "UserAccountControlSettings.exe", RequiresReboot: true, NeedsAdmin: true);
+                Severity.Medium, false, SecurityFix.UacOn, "UserAccountControlSettings.exe", RestartNeeded: true, NeedsAdmin: true);
 
         return new("uac", title, L.T("Açık; yönetici yetkisi isteyen işlemler onay soruyor."),
             Severity.Low, true, SecurityFix.None, "UserAccountControlSettings.exe");
@@ -302,7 +302,7 @@ public static class SecurityRules
                 return new("bitlocker", title,
                     L.T("Disk şifreli ama koruma askıda ya da etkinleştirilmeyi bekliyor: şifreleme anahtarı diskte açıkta duruyor, disk çalınırsa veriler okunabilir. Güncellemeler sırasında kısa süre askıya alınması normaldir; yeniden başlatınca kendiliğinden sürer. Windows 11 24H2'de yerel hesapla kurulan bilgisayarlarda Microsoft hesabıyla oturum açılana kadar bu durumda kalır."),
                     Severity.Low, false, SecurityFix.None, "ms-settings:deviceencryption",
-                    TroubleshooterHint: L.T("Ayarlar › Gizlilik ve güvenlik › Cihaz şifreleme'yi açın (Microsoft hesabıyla oturum açınca kurtarma anahtarı yedeklenir ve koruma başlar) ya da Denetim Masası › BitLocker'dan 'Korumayı sürdür'ü seçin."));
+                    ManualSteps: L.T("Ayarlar › Gizlilik ve güvenlik › Cihaz şifreleme'yi açın (Microsoft hesabıyla oturum açınca kurtarma anahtarı yedeklenir ve koruma başlar) ya da Denetim Masası › BitLocker'dan 'Korumayı sürdür'ü seçin."));
 
             if (volume.IsDecrypting)
                 return new("bitlocker", title, L.T("Şifre çözülüyor: sistem sürücüsündeki BitLocker kaldırılıyor."), Severity.Low, false, SecurityFix.None, "ms-settings:deviceencryption");
@@ -315,7 +315,7 @@ public static class SecurityRules
             BitLockerState.Off => new("bitlocker", title,
                 L.T("Sistem sürücüsü şifrelenmemiş. Disk şifreleme kayıp/çalınma durumunda verileri korur. Şifrelemeyi Vallevan başlatmaz: kurtarma anahtarını sizin saklamanız gerekir, yoksa veriler geri alınamaz hâle gelebilir."),
                 Severity.Medium, false, SecurityFix.None, "ms-settings:deviceencryption",
-                TroubleshooterHint: L.T("Ayarlar › Gizlilik ve güvenlik › Cihaz şifreleme / BitLocker'ı açın; kurtarma anahtarını Microsoft hesabınıza ya da bir USB belleğe kaydedip saklayın.")),
+                ManualSteps: L.T("Ayarlar › Gizlilik ve güvenlik › Cihaz şifreleme / BitLocker'ı açın; kurtarma anahtarını Microsoft hesabınıza ya da bir USB belleğe kaydedip saklayın.")),
             BitLockerState.Unknown => new("bitlocker", title,
                 L.T("Durum çözümlenemedi (manage-bde çıktısı beklenmedik)."),
                 Severity.Low, false, SecurityFix.None, "ms-settings:deviceencryption"),
@@ -380,7 +380,7 @@ public static class SecurityRules
         false => new("secureboot", L.T("Güvenli Önyükleme"),
             L.T("Kapalı. Önyükleme sırasında yüklenen zararlı yazılımlara karşı koruma sağlar; UEFI (BIOS) ayarlarından açılır, Vallevan bunu değiştiremez."),
             Severity.Medium, false, SecurityFix.None, null,
-            TroubleshooterHint: L.T("Bilgisayarı yeniden başlatıp UEFI (BIOS) ayarlarına girin ve Secure Boot'u etkinleştirin (disk eski MBR/Legacy kipindeyse önce üreticinin yönergesine bakın).")),
+            ManualSteps: L.T("Bilgisayarı yeniden başlatıp UEFI (BIOS) ayarlarına girin ve Secure Boot'u etkinleştirin (disk eski MBR/Legacy kipindeyse önce üreticinin yönergesine bakın).")),
         _ => new("secureboot", L.T("Güvenli Önyükleme"), L.T("Okunamadı (eski BIOS modu ya da yetki yok)."), Severity.Low, false, SecurityFix.None, null),
     };
 
@@ -431,7 +431,7 @@ public static class SecurityRules
         return p.Smb1Enabled == true
             ? new("smb1", title,
                 L.T("SMBv1 açık: WannaCry gibi saldırıların kullandığı eski protokol. Onarım kayıt defterinden kapatır; yeniden başlatma gerekir. Çok eski ağ cihazları etkilenebilir."),
-                Severity.Medium, false, SecurityFix.Smb1Off, "ms-settings:optionalfeatures", RequiresReboot: true, NeedsAdmin: true)
+                Severity.Medium, false, SecurityFix.Smb1Off, "ms-settings:optionalfeatures", RestartNeeded: true, NeedsAdmin: true)
             : new("smb1", title, L.T("Kapalı."),
                 Severity.Low, true, SecurityFix.None, null);
     }
@@ -489,7 +489,7 @@ public static class SecurityRules
             false => new("tamper", title,
                 L.T("Kapalı: zararlı yazılımlar Defender'ın gerçek zamanlı korumasını ve diğer ayarlarını kapatabilir. Windows bu ayarı programların değiştirmesine izin vermez; yalnızca siz açabilirsiniz."),
                 Severity.Low, false, SecurityFix.None, ThreatSettingsTarget,
-                TroubleshooterHint: L.T("Windows Güvenliği › Virüs ve tehdit koruması › Ayarları yönet'ten 'Kurcalama Koruması'nı açın.")),
+                ManualSteps: L.T("Windows Güvenliği › Virüs ve tehdit koruması › Ayarları yönet'ten 'Kurcalama Koruması'nı açın.")),
             null => new("tamper", title, L.T("Durum okunamadı (Get-MpComputerStatus)."),
                 Severity.Low, false, SecurityFix.None, ThreatSettingsTarget),
         };
@@ -550,7 +550,7 @@ public static class SecurityRules
 
         return new("memory-integrity", title,
             L.T("Kapalı. Bellek bütünlüğü (HVCI) çekirdeği sanallaştırmayla korur. Açmak eski ya da imzasız sürücüleri (eski donanım, bazı oyunların hile önleyici korumaları, sanal aygıt sürücüleri) çalışmaz hâle getirebilir. Windows Güvenliği açmadan önce uyumsuz sürücüleri listelediği için 'Ayarları aç' ile oradan açmak en güvenlisidir. Onarım aynı anahtarı yazar (DeviceGuard\\Scenarios\\HypervisorEnforcedCodeIntegrity\\Enabled = 1)."),
-            Severity.Low, false, SecurityFix.MemoryIntegrityOn, CoreIsolationTarget, RequiresReboot: true, NeedsAdmin: false);
+            Severity.Low, false, SecurityFix.MemoryIntegrityOn, CoreIsolationTarget, RestartNeeded: true, NeedsAdmin: false);
     }
 
     private static SecurityCheck LsaProtection(SecurityProbe p)
@@ -583,7 +583,7 @@ public static class SecurityRules
                 L.T("Kapalı ya da ayarlanmamış: LSASS korumasız çalışıyor, kimlik bilgisi çalan araçlar belleğini okuyabilir.")
                 + " " + compat + " " +
                 L.T("Onarım RunAsPPL = 2 yazar (UEFI kilidi olmadan, Windows Güvenliği › Çekirdek yalıtımı'ndaki anahtarla aynı; geri alınabilir)."),
-                Severity.Low, false, SecurityFix.LsaProtectionOn, CoreIsolationTarget, RequiresReboot: true, NeedsAdmin: false);
+                Severity.Low, false, SecurityFix.LsaProtectionOn, CoreIsolationTarget, RestartNeeded: true, NeedsAdmin: false);
 
         return new("lsa-protection", title,
             L.T("Kapalı ya da ayarlanmamış.") + " " + compat + " " +
@@ -613,7 +613,7 @@ public static class SecurityRules
             return new("driver-blocklist", title,
                 L.T("Kapalı. Liste, saldırganların bilinen açıklı ama imzalı sürücülerle çekirdeğe girmesini engeller.") + " " + compat + " " +
                 L.T("Onarım VulnerableDriverBlocklistEnable = 1 yazar."),
-                Severity.Low, false, SecurityFix.DriverBlocklistOn, CoreIsolationTarget, RequiresReboot: true, NeedsAdmin: false);
+                Severity.Low, false, SecurityFix.DriverBlocklistOn, CoreIsolationTarget, RestartNeeded: true, NeedsAdmin: false);
 
         // An unset value counts as on for 22H2 and later. A null Build fails the comparison, so an
         // unknown build is reported as not applied.
@@ -709,7 +709,7 @@ public static class SecurityRules
 
         return new("windows-version", title,
             L.T($"Windows 10 (yapı {build}) desteği 14 Ekim 2025'te bitti; ESU'ya kayıtlı olmayan bilgisayarlar artık güvenlik güncellemesi almıyor.{configInfo}{prerequisiteDetail}"),
-            esu ? Severity.Low : Severity.Medium, false, SecurityFix.None, "ms-settings:windowsupdate", TroubleshooterHint: hint);
+            esu ? Severity.Low : Severity.Medium, false, SecurityFix.None, "ms-settings:windowsupdate", ManualSteps: hint);
     }
 
     /// <summary>Sürüm kimliği LTSC dışındaki bir Enterprise / Education / IoT Enterprise sürümünü gösteriyor mu; bunlar için kurumsal destek tarihleri geçerlidir.</summary>
@@ -752,7 +752,7 @@ public static class SecurityRules
         if (today > end)
             return new(id, title,
                 L.T($"Windows 11 {release.Name} (yapı {build}) desteği {end:d MMMM yyyy} tarihinde bitti; bu sürüm artık güvenlik güncellemesi almıyor. En yeni sürüm {latest}."),
-                Severity.Medium, false, SecurityFix.None, open, SuppressibleForDays: SecureBootCertsAcknowledgeDays, TroubleshooterHint: hint);
+                Severity.Medium, false, SecurityFix.None, open, AcknowledgeForDays: SecureBootCertsAcknowledgeDays, ManualSteps: hint);
 
         // DayNumber gives whole days between the two dates. For example, from 2026-08-14 to
         // 2026-10-13 is 60 days, which still falls in the warning window below.
@@ -762,7 +762,7 @@ public static class SecurityRules
         if (days <= 60)
             return new(id, title,
                 L.T($"Windows 11 {release.Name} (yapı {build}) desteği {end:d MMMM yyyy} tarihinde bitiyor ({days} gün kaldı). Bitmeden yeni sürüme geçin."),
-                Severity.Low, false, SecurityFix.None, open, SuppressibleForDays: SecureBootCertsAcknowledgeDays, TroubleshooterHint: hint);
+                Severity.Low, false, SecurityFix.None, open, AcknowledgeForDays: SecureBootCertsAcknowledgeDays, ManualSteps: hint);
 
         return new(id, title,
             L.T($"Windows 11 {release.Name} (yapı {build}) destekleniyor ({end:d MMMM yyyy} tarihine kadar)."),
@@ -772,6 +772,6 @@ public static class SecurityRules
     private static SecurityCheck RebootPending() => new("reboot", L.T("Bekleyen yeniden başlatma"),
         L.T("Kurulmuş güncellemelerin tamamlanması için yeniden başlatma bekleniyor; güvenlik düzeltmeleri o zamana kadar tam etkin değildir."),
         Severity.Low, false, SecurityFix.None, "ms-settings:windowsupdate",
-        TroubleshooterHint: L.T("Bilgisayarı yeniden başlatın (Başlat › Güç › Yeniden başlat)."),
-        SuppressibleForDays: RebootAcknowledgeDays);
+        ManualSteps: L.T("Bilgisayarı yeniden başlatın (Başlat › Güç › Yeniden başlat)."),
+        AcknowledgeForDays: RebootAcknowledgeDays);
 }
