@@ -42,7 +42,7 @@ public sealed class RecycleBinTrashService : ITrashService
 
                     // Zero from the shell call is taken as success only together with the
                     // existence checks below.
-                    var result = Win32.MoveToRecycleBin(full, confirm: false);
+                    var result = Win32.MoveToRecycleBin(full, warnIfPermanent: false);
                     // Success only when the call reports it and the path is really gone.
                     return result == 0 && !File.Exists(full) && !Directory.Exists(full);
                 }

@@ -94,10 +94,10 @@ public sealed class JunkModule : CareModuleBase
             findings.Add(FileGroupSupport.ToFinding(
                 Id, spec.Id, spec.Group, spec.Title, spec.Detail, collected,
                 spec.SelectedByDefault, spec.RequiresElevation,
-                removeEmptyDirectories: spec.RemoveEmptyDirectories
+                directoriesForEmptyCleanup: spec.RemoveEmptyDirectories
                     ? spec.Sources.Where(s => s.Recursive).Select(s => s.Directory)
                     : [],
-                prefetch: null,
+                lockingProcess: null,
                 spec.Sources[0].Directory));
         }
 

@@ -91,10 +91,10 @@ public sealed class PrivacyModule : CareModuleBase, ICookieSource
             }
 
             findings.Add(FileGroupSupport.ToFinding(
-                Id, g.Id, g.Group, g.Title, detail, files, g.SelectedByDefault, payloadRecursive: false,
-                deepFolders: g.Sources.Where(s => s.Recursive).Select(s => s.Directory),
+                Id, g.Id, g.Group, g.Title, detail, files, g.SelectedByDefault, requiresElevation: false,
+                directoriesForEmptyCleanup: g.Sources.Where(s => s.Recursive).Select(s => s.Directory),
                 lockingProcess: g.LockingProcess,
-                cleanupRoot: g.Sources[0].Directory));
+                path: g.Sources[0].Directory));
         }
 
         progress?.Report(new ScanProgress(L.T("Kayıt defteri izleri"), (double)groups.Count / (groups.Count + 1)));

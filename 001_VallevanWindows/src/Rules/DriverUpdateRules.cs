@@ -38,7 +38,8 @@ public static class DriverUpdateRules
     /// </summary>
     public static bool RestorePointUsable(Vallevan.Core.Journal.SnapshotResult? r) => r?.Status switch
     {
-        Vallevan.Core.Journal.SnapshotStatus.Created or Vallevan.Core.Journal.SnapshotStatus.SkippedByUser => true,
+        Vallevan.Core.Journal.SnapshotStatus.Created or Vallevan.Core.Journal.SnapshotStatus.Skipped
+            or Vallevan.Core.Journal.SnapshotStatus.SkippedRecent => true,
         _ => false,
     };
 
