@@ -56,7 +56,7 @@ public sealed class WindowsUserPathStore : IUserPathStore
 {
     private const string ValueName = "Path";
 
-    public (string? raw, bool expandable) Read()
+    public (string? Value, bool Expandable) Read()
     {
         using var key = Registry.CurrentUser.OpenSubKey("Environment", writable: false);
         // A missing key, a missing value or a non-string value all lead to (null, true).

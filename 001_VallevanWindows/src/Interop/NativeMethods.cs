@@ -108,6 +108,10 @@ internal static unsafe class NativeMethods
     public static extern uint GetTickCount();
 
     [DllImport("kernel32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool SetSystemFileCacheSize(nint minimum, nint maximum, uint flags);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
     public static extern nint CreateToolhelp32Snapshot(uint flags, uint pid);
 
     [DllImport("kernel32.dll", SetLastError = true, EntryPoint = "Process32FirstW")]

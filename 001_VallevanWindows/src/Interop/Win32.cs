@@ -31,7 +31,7 @@ public sealed record MemoryStatus(
 }
 
 [SupportedOSPlatform("windows")]
-public static class Win32 {
+public static partial class Win32 {
     /// <summary>Physical memory and commit figures. Null on the call failing.</summary>
     public static MemoryStatus? GetMemoryStatus() {
         // The struct's size has to be set in dwLength before the call.

@@ -92,7 +92,7 @@ public sealed class BrokenShortcutsModule : CareModuleBase
             var candidates = scanner.Scan(
                 Roots(),
                 ct,
-                onRoot: label => progress?.Report(new ScanProgress(label)));
+                progress: label => progress?.Report(new ScanProgress(label)));
 
             return candidates.Select(ToFinding).ToList();
         }, ct);
@@ -214,8 +214,8 @@ public sealed class BrokenShortcutsModule : CareModuleBase
         // calling thread, so each drive letter is looked at only once.
         var drives = new Dictionary<char, DriveState>();
         return new ShortcutProbe(
-            presence: Presence,
-            drive: letter =>
+            Presence: Presence,
+            Drive: letter =>
             {
                 // The probe may be called from more than one thread, so the cache is read and
                 // filled under the lock. Holding the lock while DriveOf runs means a slow drive is
@@ -228,8 +228,8 @@ public sealed class BrokenShortcutsModule : CareModuleBase
                     return state;
                 }
             },
-            expand: Environment.ExpandEnvironmentVariables,
-            environmentPaths: [
+            ExpandEnvironment: Environment.ExpandEnvironmentVariables,
+            EquivalentFolders: [
                 (_folders.ProgramFiles, _folders.ProgramFilesX86),
             ]);
     }

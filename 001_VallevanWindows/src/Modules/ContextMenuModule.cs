@@ -197,7 +197,7 @@ public sealed class ContextMenuModule : CareModuleBase
                         ActionToggle,
                         e.Enabled ? L.T("Devre dışı bırak") : L.T("Etkinleştir"),
                         // Makine genelinde engellenmiş uzantıyı etkinleştirmek yükseltme ister.
-                        RequiresConfirmation: false,
+                        IsDestructive: false,
                         RequiresElevation: !e.Enabled && e.BlockedInMachine));
                 }
             }
@@ -217,7 +217,7 @@ public sealed class ContextMenuModule : CareModuleBase
                 actions.Add(new FindingAction(
                     ActionDelete,
                     L.T("Sil"),
-                    RequiresConfirmation: true,
+                    IsDestructive: true,
                     RequiresElevation: e.Root == RegistryRoot.LocalMachine));
             }
         }
@@ -303,7 +303,7 @@ public sealed class ContextMenuModule : CareModuleBase
                 RegistryValueType.String, ct).ConfigureAwait(false);
             return fail is null
                 ? ActionResult.Ok(L.T("Devre dışı bırakıldı (bu kullanıcı için engellenenler listesine yazıldı).") +
-                                  " " + AppliesNote, restartRequired: true)
+                                  " " + AppliesNote, rescanSuggested: true)
                 : ActionResult.Fail(fail);
         }
 
@@ -329,7 +329,7 @@ public sealed class ContextMenuModule : CareModuleBase
         {
             return ActionResult.Ok(
                 L.T("Girdi zaten engellenenler listesinde değil; yeniden tarayın."),
-                restartRequired: true);
+                rescanSuggested: true);
         }
         // Every affected Blocked key is exported before any deletion runs. One failed export
         // aborts the whole action, so no list is left changed.
@@ -409,7 +409,7 @@ public sealed class ContextMenuModule : CareModuleBase
         }
 
         return ActionResult.Ok(L.T(
-            $"Girdi silindi: {e.Location}. Yedek: {_backup.Directory}"), restartRequired: true);
+            $"Girdi silindi: {e.Location}. Yedek: {_backup.Directory}"), rescanSuggested: true);
     }
 
     /// <summary>

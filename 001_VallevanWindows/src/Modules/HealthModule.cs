@@ -225,7 +225,7 @@ public sealed class HealthModule : CareModuleBase
                 ct, TimeSpan.FromSeconds(45)).ConfigureAwait(false);
             // A failed exit is treated the same as unparsable output, with the error summary added
             // as a warning.
-            events = r.Success ? WevtutilTextParser.Parse(r.StdOut, maxEvents: EventMax) : null;
+            events = r.Success ? WevtutilTextParser.Parse(r.StdOut, requestedMax: EventMax) : null;
             if (events is null)
             {
                 warnings.Add(L.T($"Olay günlüğü okunamadı: {r.ErrorSummary}"));
@@ -708,7 +708,7 @@ public sealed class HealthModule : CareModuleBase
         return ActionResult.Ok(parsed.CleanupRecommended is true
             ? L.T($"Bileşen deposu {size}; DISM temizlik öneriyor (tahmini kazanç {SizeFormatter.Format(parsed.EstimatedReclaimableBytes)}). Yeniden tarayınca satır güncellenir.")
             : L.T($"Bileşen deposu {size}; DISM temizlik önermiyor. Yeniden tarayınca satır güncellenir."),
-            refresh: true);
+            rescanSuggested: true);
     }
 
     /// <summary>

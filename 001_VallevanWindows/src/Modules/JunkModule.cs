@@ -61,7 +61,7 @@ public sealed class JunkModule : CareModuleBase
                         var b = Win32.QueryRecycleBin();
                         // A failed query (null) and an empty bin are treated alike: no row, so the
                         // user never sees a zero-size bin to approve.
-                        if (b is null || b.Value.Count <= 0) continue;
+                        if (b is null || b.Value.Items <= 0) continue;
                         findings.Add(new Finding
                         {
                             Id = spec.Id,
@@ -70,11 +70,11 @@ public sealed class JunkModule : CareModuleBase
                             Title = spec.Title,
                             Detail = spec.Detail,
                             SizeBytes = b.Value.Bytes,
-                            ItemCount = (int)Math.Min(int.MaxValue, b.Value.Count),
+                            ItemCount = (int)Math.Min(int.MaxValue, b.Value.Items),
                             Severity = Severity.Medium,
                             SelectedByDefault = spec.SelectedByDefault,
                             PersonalData = true,
-                            Payload = new RecycleBinPayload(b.Value.Bytes, b.Value.Count),
+                            Payload = new RecycleBinPayload(b.Value.Bytes, b.Value.Items),
                         });
                         continue;
                     }

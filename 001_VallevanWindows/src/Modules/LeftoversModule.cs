@@ -93,7 +93,7 @@ public sealed class LeftoversModule : CareModuleBase
     {
         progress?.Report(new ScanProgress(L.T("Yüklü programlar"), Fraction: 0.05));
 
-        var installed = await Task.Run(() => UninstallEntryReader.Read(_registry, includeReleaseType: false), ct).ConfigureAwait(false);
+        var installed = await Task.Run(() => UninstallEntryReader.Read(_registry, includeHidden: false), ct).ConfigureAwait(false);
         var keys = installed.Select(InstalledKey.FromProgram).ToList();
 
         // Store/MSIX uygulamaları uninstall anahtarlarında görünmez; Get-AppxPackage ile okunmazsa

@@ -25,7 +25,7 @@ namespace Vallevan.Windows.Modules;
 /// </list>
 /// </remarks>
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-public sealed class RegistryCleanerModule : CareModuleBase, IReversibleModule
+public sealed class RegistryCleanerModule : CareModuleBase, ICareModule, IReversibleModule
 {
     private const string ActionShowBackups = "show-backups";
 

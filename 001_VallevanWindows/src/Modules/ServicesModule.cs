@@ -174,13 +174,13 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
         // offered.
         if (e.Protected) return actions;
 
-        if (e.State == ServiceState.Running) actions.Add(new FindingAction(ActionStop, L.T("Durdur"), Safe: true, RequiresElevation: true));
+        if (e.State == ServiceState.Running) actions.Add(new FindingAction(ActionStop, L.T("Durdur"), IsDestructive: true, RequiresElevation: true));
         // Start is offered only for a stopped service that is not disabled, since a disabled
         // service cannot be started.
         if (e.State == ServiceState.Stopped && e.Start != ServiceStart.Disabled)
-            actions.Add(new FindingAction(ActionStart, L.T("Başlat"), Safe: false, RequiresElevation: true));
-        if (e.Start != ServiceStart.Manual) actions.Add(new FindingAction(ActionManual, L.T("Elle başlat"), Safe: false, RequiresElevation: true));
-        if (e.Start != ServiceStart.Disabled) actions.Add(new FindingAction(ActionDisable, L.T("Devre dışı bırak"), Safe: true, RequiresElevation: true));
+            actions.Add(new FindingAction(ActionStart, L.T("Başlat"), IsDestructive: false, RequiresElevation: true));
+        if (e.Start != ServiceStart.Manual) actions.Add(new FindingAction(ActionManual, L.T("Elle başlat"), IsDestructive: false, RequiresElevation: true));
+        if (e.Start != ServiceStart.Disabled) actions.Add(new FindingAction(ActionDisable, L.T("Devre dışı bırak"), IsDestructive: true, RequiresElevation: true));
         return actions;
     }
 

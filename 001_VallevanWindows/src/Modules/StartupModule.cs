@@ -223,7 +223,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule, IStartupI
                 }
                 // Startup changes only take effect at the next sign-in, hence RequiresRestart.
                 return ActionResult.Ok(e.Enabled ? L.T("Devre dışı bırakıldı; bir sonraki oturum açılışında başlamayacak.") : L.T("Etkinleştirildi."),
-                    RequiresRestart: true);
+                    rescanSuggested: true);
 
             case ActionDelete:
                 if (e.IsRegistry)

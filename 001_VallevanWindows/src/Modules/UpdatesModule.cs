@@ -150,6 +150,16 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
         }
     }
 
+    /// <summary>Running programs with their image paths; processes that cannot be opened are left out.</summary>
+    private static IReadOnlyList<PackageProcess> ReadRunningProcesses()
+    {
+        if (!OperatingSystem.IsWindows()) return [];
+        var list = new List<PackageProcess>();
+        foreach (var (pid, _, name) in Vallevan.Windows.Interop.Win32.SnapshotProcesses())
+            if (Vallevan.Windows.Interop.Win32.GetProcessImagePath(pid) is { } path) list.Add(new PackageProcess(name, path));
+        return list;
+    }
+
     public static Finding PackageFinding(WingetPackage pkg, PackageContext? context = null)
     {
         var c = UpdateRules.ForPackage(pkg, context);

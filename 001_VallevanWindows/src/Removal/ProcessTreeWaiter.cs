@@ -64,10 +64,10 @@ internal static class ProcessTreeWaiter
 
     private static IReadOnlyList<ProcessEntry> Snapshot(HashSet<int> tracked) =>
         Win32.SnapshotProcesses()
-             .Select(p => tracked.Contains(p.Pid) || tracked.Contains(p.Parent)
-                 ? new ProcessEntry(p.Pid, p.Parent,
+             .Select(p => tracked.Contains(p.Pid) || tracked.Contains(p.ParentPid)
+                 ? new ProcessEntry(p.Pid, p.ParentPid,
                                     Win32.GetProcessImagePath(p.Pid) ?? p.Name,
                                     Win32.GetProcessStartTime(p.Pid))
-                 : new ProcessEntry(p.Pid, p.Parent, p.Name, null))
+                 : new ProcessEntry(p.Pid, p.ParentPid, p.Name, null))
              .ToList();
 }
