@@ -6,18 +6,22 @@ namespace Vallevan.Windows.Rules;
 /// <summary>What an undo must put back: captured registry values, service state, system protection.</summary>
 public static class UndoRules
 {
-    /// <summary>Reads each value as it is now, so <see cref="Operations"/> can restore it later.</summary>
+    /// <summary>
+    /// Reads each value as it is now, so <see cref="Operations"/> can restore it later. Data is
+    /// text for every kind so it survives the journal's JSON: numbers in invariant form, binary as
+    /// base64, multi-strings joined with '\0'.
+    /// </summary>
     public static RegistryUndo Capture(IRegistry registry, IEnumerable<RegistryValueRef> refs)
-        => new(refs.Select(r => Captured(r, registry.GetValue(r.Root, r.Key, r.Name))).ToList());
+        => new(refs.Select(r => Snapshot(r, registry.GetValue(r.Root, r.Key, r.Name))).ToList());
 
-    static RegistryCapturedValue Captured(RegistryValueRef r, object? value) => value switch
+    public static RegistrySnapshot Snapshot(RegistryValueRef r, object? value) => value switch
     {
-        null => new(r.Root, r.Key, r.Name, null, null),
-        int i => new(r.Root, r.Key, r.Name, RegistryValueType.DWord, i.ToString(CultureInfo.InvariantCulture)),
-        long l => new(r.Root, r.Key, r.Name, RegistryValueType.QWord, l.ToString(CultureInfo.InvariantCulture)),
-        byte[] b => new(r.Root, r.Key, r.Name, RegistryValueType.Binary, Convert.ToBase64String(b)),
-        string[] lines => new(r.Root, r.Key, r.Name, RegistryValueType.MultiString, string.Join('\0', lines)),
-        _ => new(r.Root, r.Key, r.Name, RegistryValueType.String, Convert.ToString(value, CultureInfo.InvariantCulture)),
+        null => new(r.Root, r.Key, r.Name, false),
+        int i => new(r.Root, r.Key, r.Name, true, RegistryValueType.DWord, i.ToString(CultureInfo.InvariantCulture)),
+        long l => new(r.Root, r.Key, r.Name, true, RegistryValueType.QWord, l.ToString(CultureInfo.InvariantCulture)),
+        byte[] b => new(r.Root, r.Key, r.Name, true, RegistryValueType.Binary, Convert.ToBase64String(b)),
+        string[] lines => new(r.Root, r.Key, r.Name, true, RegistryValueType.MultiString, string.Join('\0', lines)),
+        _ => new(r.Root, r.Key, r.Name, true, RegistryValueType.String, Convert.ToString(value, CultureInfo.InvariantCulture)),
     };
 
     /// <summary>Values that existed are written back as they were; values that did not are deleted.</summary>
@@ -27,9 +31,9 @@ public static class UndoRules
         var delete = new List<RegistryDeletion>();
         foreach (var v in undo.Values)
         {
-            if (v.Type is not { } type) { delete.Add(new RegistryDeletion(v.Root, v.Key, v.Name)); continue; }
+            if (!v.Existed) { delete.Add(new RegistryDeletion(v.Root, v.Key, v.Name)); continue; }
             string data = v.Data ?? "";
-            object value = type switch
+            object value = v.Kind switch
             {
                 RegistryValueType.DWord => int.Parse(data, CultureInfo.InvariantCulture),
                 RegistryValueType.QWord => long.Parse(data, CultureInfo.InvariantCulture),
@@ -37,7 +41,7 @@ public static class UndoRules
                 RegistryValueType.MultiString => data.Length == 0 ? Array.Empty<string>() : data.Split('\0'),
                 _ => data,
             };
-            restore.Add(new RegistryAssignment(v.Root, v.Key, v.Name, value, type));
+            restore.Add(new RegistryAssignment(v.Root, v.Key, v.Name, value, v.Kind));
         }
         return (restore, delete);
     }
