@@ -170,7 +170,7 @@ public sealed class DriverUpdater
     private DriverInstallResult Guarded(DriverUpdatePlan plan,
         DriverGuardKind kind, string why, string message) => new(
         false, message, Undo: null,
-        Failure: new DriverGuardFailure(plan.UpdateId, kind, why, _time.GetUtcNow()));
+        Guard: new DriverGuardFailure(plan.UpdateId, kind, why, _time.GetUtcNow()));
 
     private async Task<(string? Folder, string? Failure)> BackupAsync(
         DriverUpdatePlan plan, CancellationToken ct)

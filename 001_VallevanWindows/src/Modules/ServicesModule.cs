@@ -154,7 +154,7 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
             },
             Title = e.DisplayName,
             Detail = subtitle,
-            Path = e.ImagePath is null ? null : WinPath.Clean(RegistryPathResolver.SplitHead(e.ImagePath).Path),
+            Path = e.ImagePath is null ? null : WinPath.Clean(RegistryPathResolver.SplitHead(e.ImagePath).Target),
             Severity = Severity.Info,
             SelectedByDefault = false,
             CanFix = false,
@@ -168,7 +168,7 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
         if (finding.Payload is not ServiceEntry e) return Array.Empty<FindingAction>();
         var actions = new List<FindingAction>
         {
-            new(ActionDetails, L.T("Ayrıntı"), Safe: false, RequiresElevation: false),
+            new(ActionDetails, L.T("Ayrıntı"), IsDestructive: false, RequiresElevation: false),
         };
         // Protected services get only the details action; no state or start-type change is
         // offered.

@@ -193,7 +193,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
         Severity = Severity.Info,
         CanFix = false,
         SelectedByDefault = false,
-        Payload = new WingetProblemPayload(NotFound: true, null),
+        Payload = new WingetProblemPayload(Missing: true, null),
     };
 
     public static Finding WingetOutdatedFinding(Version version) => new()
@@ -209,7 +209,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
         SelectedByDefault = false,
         ManualSteps = L.T("Microsoft Store'da 'Uygulama Yükleyici'yi (App Installer) güncelleyin."),
         AcknowledgeForDays = 30,
-        Payload = new WingetProblemPayload(NotFound: false, version),
+        Payload = new WingetProblemPayload(Missing: false, version),
     };
 
     /// <summary>UpdateRules.WindowsUpdate applied to the recorded LastSuccessTime; unreadable/unparseable data

@@ -73,8 +73,8 @@ public static class PhysicalDiskParser
         // bir sensör hatasının %0 / -2.147.483.648 da raporlaması normal.
         return new DiskReliability(
             DeviceId: id,
-            Temperature: JsonOutput.Int64(e, "Temperature") is long t and > 0 and < 200 ? (int)t : null,
-            Wear: JsonOutput.Int64(e, "Wear") is long w and >= 0 and <= 100 ? (int)w : null,
+            TemperatureCelsius: JsonOutput.Int64(e, "Temperature") is long t and > 0 and < 200 ? (int)t : null,
+            WearPercent: JsonOutput.Int64(e, "Wear") is long w and >= 0 and <= 100 ? (int)w : null,
             ReadErrorsTotal: JsonOutput.Int64(e, "ReadErrorsTotal"))
         {
             ReadErrorsUncorrected = JsonOutput.Int64(e, "ReadErrorsUncorrected") is long r and >= 0 ? r : null,

@@ -31,13 +31,13 @@ public sealed class WindowsPhoneLinkFirewall(PlatformServices services) : IPhone
 		if (show.ExitCode != 0)
 		{
 			return new PhoneFirewallStatus(
-				FirewallNeed.Needed,
+				FirewallNeed.RuleNeeded,
 				L.T($"Windows Güvenlik Duvarı telefonların bağlanmasını engelleyebilir. Vallevan, yalnızca yerel alt ağdan ve " +
 					$"yalnızca bu programa {port}/tcp izni veren bir kural ekleyebilir (sorar; Değişiklikler'den geri alınır). " +
 					$"Ağınız \"Genel\" olarak işaretliyse kural uygulanmaz: ev ağını Ayarlar › Ağ ve İnternet'te \"Özel\" yapın."));
 		}
 		return new PhoneFirewallStatus(
-			FirewallNeed.Sufficient,
+			FirewallNeed.NotNeeded,
 			L.T($"Windows Güvenlik Duvarı: \"{name}\" kuralı yalnızca yerel ağdan, yalnızca Vallevan'a {port}/tcp izni veriyor " +
 				$"(Özel ağ profili)."));
 	}

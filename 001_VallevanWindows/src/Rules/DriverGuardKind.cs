@@ -8,4 +8,7 @@ public enum DriverGuardKind
     /// </summary>
     RestorePoint,
     Backup,
+    // Names the updater uses when that guard could not be put in place.
+    RestorePointMissing = RestorePoint,
+    BackupFailed = Backup,
 }

@@ -14,4 +14,5 @@ public enum TrackingState
     OnAgain = Reverted,
     Normal = On,
     OffByMachine = Off,
+    OnDrifted = Reverted,
 }
