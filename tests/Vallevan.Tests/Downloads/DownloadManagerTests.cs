@@ -84,10 +84,11 @@ public sealed class DownloadManagerTests : IDisposable
         Assert.True(manager.Resume(id));
         var finished = await done.Task.WaitAsync(TimeSpan.FromSeconds(30), ct);
         Assert.Equal(data, File.ReadAllBytes(finished.FilePath!));
-        // After the resume each segment went on from its saved position; only the probe asked for byte 0.
+        // After the resume each segment went on from its saved position; besides the probe only a
+        // segment that had not started yet asks for byte 0.
         var resumed = server.Starts.Skip(firstStarts).ToList();
         Assert.Superset(saved, resumed.ToHashSet());
-        Assert.Single(resumed, s => s == 0);
+        Assert.Equal(saved.Contains(0) ? 2 : 1, resumed.Count(s => s == 0));
     }
 
     [Fact]
