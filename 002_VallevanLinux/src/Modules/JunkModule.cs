@@ -5,11 +5,9 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Vallevan.Core.Scanning;
 using Vallevan.Core.Modules;
-using Vallevan.Core.Modules.Actions;
 using Vallevan.Core.Journal;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Platform;
-using Vallevan.Core.Reporting;
 using Vallevan.Core.Util;
 using Vallevan.Linux.Native;
 
@@ -781,8 +779,8 @@ public sealed partial class JunkModule : CareModuleBase, IReversibleModule
         // An unreadable snapshot is treated as "no previous file".
         var snapshot = JournalJson.FromElement<JournaldLimitUndo>(change.Before) ?? new JournaldLimitUndo(null);
         return UndoInfo.Undoable(snapshot, L.F("Sistem günlüğüne kalıcı {0}B sınır kondu", "500M"),
-            ChangeKind.ReappliesCleanup,
-            detail: L.T("journald, Vallevan'tan önceki ayarına döner (günlük yeniden sınırsız büyüyebilir)."));
+            ChangeKind.Setting,
+            note: L.T("journald, Vallevan'tan önceki ayarına döner (günlük yeniden sınırsız büyüyebilir)."));
     }
 
     public async Task<UndoResult> UndoAsync(JournalEntry entry, CancellationToken ct)
