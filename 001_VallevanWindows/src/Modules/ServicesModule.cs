@@ -154,7 +154,7 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
             },
             Title = e.DisplayName,
             Detail = subtitle,
-            Path = e.ImagePath is null ? null : WinPath.Clean(RegistryPathResolver.SplitHead(e.ImagePath).Path),
+            Path = e.ImagePath is null ? null : WinPath.Clean(RegistryPathResolver.SplitHead(e.ImagePath).Target),
             Severity = Severity.Info,
             SelectedByDefault = false,
             CanFix = false,
@@ -168,19 +168,19 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
         if (finding.Payload is not ServiceEntry e) return Array.Empty<FindingAction>();
         var actions = new List<FindingAction>
         {
-            new(ActionDetails, L.T("Ayrıntı"), Safe: false, RequiresElevation: false),
+            new(ActionDetails, L.T("Ayrıntı"), IsDestructive: false, RequiresElevation: false),
         };
         // Protected services get only the details action; no state or start-type change is
         // offered.
         if (e.Protected) return actions;
 
-        if (e.State == ServiceState.Running) actions.Add(new FindingAction(ActionStop, L.T("Durdur"), Safe: true, RequiresElevation: true));
+        if (e.State == ServiceState.Running) actions.Add(new FindingAction(ActionStop, L.T("Durdur"), IsDestructive: true, RequiresElevation: true));
         // Start is offered only for a stopped service that is not disabled, since a disabled
         // service cannot be started.
         if (e.State == ServiceState.Stopped && e.Start != ServiceStart.Disabled)
-            actions.Add(new FindingAction(ActionStart, L.T("Başlat"), Safe: false, RequiresElevation: true));
-        if (e.Start != ServiceStart.Manual) actions.Add(new FindingAction(ActionManual, L.T("Elle başlat"), Safe: false, RequiresElevation: true));
-        if (e.Start != ServiceStart.Disabled) actions.Add(new FindingAction(ActionDisable, L.T("Devre dışı bırak"), Safe: true, RequiresElevation: true));
+            actions.Add(new FindingAction(ActionStart, L.T("Başlat"), IsDestructive: false, RequiresElevation: true));
+        if (e.Start != ServiceStart.Manual) actions.Add(new FindingAction(ActionManual, L.T("Elle başlat"), IsDestructive: false, RequiresElevation: true));
+        if (e.Start != ServiceStart.Disabled) actions.Add(new FindingAction(ActionDisable, L.T("Devre dışı bırak"), IsDestructive: true, RequiresElevation: true));
         return actions;
     }
 

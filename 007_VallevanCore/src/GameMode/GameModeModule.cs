@@ -141,7 +141,7 @@ public sealed class GameModeModule : CareModuleBase, IReversibleModule
     /// off one counts as unchanged), and whether a memory trim is due and how full memory is.
     /// Reads only; empty when the platform is not supported.
     /// </summary>
-    public async Task<IReadOnlyList<string>> PreviewAsync(GameModeOptions options, CancellationToken ct)
+    public async Task<IReadOnlyList<string>> PreviewAsync(GameModeOptions options, CancellationToken ct = default)
     {
         List<string> lines = new();
         // Returns an empty list rather than failing. ScanCoreAsync also checks support before
@@ -277,8 +277,7 @@ public sealed class GameModeModule : CareModuleBase, IReversibleModule
                         new GameModeUndo(state.Since),
                         L.T("Oyun modu açıldı") + suffix,
                         ChangeKind.Setting,
-                        RequiresAdmin: false,
-                        Note: L.T("Geri almak oyun modunu kapatır: önceki güç planına dönülür, durdurulan servisler yeniden başlatılır."))
+                        note: L.T("Geri almak oyun modunu kapatır: önceki güç planına dönülür, durdurulan servisler yeniden başlatılır."))
                     : null;
             }
 
