@@ -59,6 +59,11 @@ public partial class DashboardViewModel
     }
 
     /// <summary>Marks the entries as seen so they are not announced again.</summary>
-    public void AcknowledgeStartupKeys(IEnumerable<string> keys) =>
-        new StartupWatchStore(_platform.Services.Paths).Acknowledge(keys);
+    public void AcknowledgeStartupKeys(IEnumerable<string> keys)
+    {
+        var store = new StartupWatchStore(_platform.Services.Paths);
+        var seen = keys.ToHashSet(StringComparer.Ordinal);
+        var state = store.Load();
+        store.Save(state with { Pending = [.. state.Pending.Where(p => !seen.Contains(p.Key))] });
+    }
 }

@@ -23,10 +23,9 @@ public partial class DiskMapView : UserControl
         // The command lives on the view's DataContext, not the crumb's item, so the binding
         // resolves the element named "Root" in this view's name scope and reads
         // NavigateToCrumbCommand from there.
-        crumb.Bind(Button.CommandProperty, new Binding("DataContext.NavigateToCrumbCommand")
+        crumb.Bind(Button.CommandProperty, new Binding("DataContext.NavigateCrumbCommand")
         {
-            ElementName = "Root",
-            NameScope = new WeakReference<INameScope?>(NameScope.GetNameScope(this))
+            Source = this
         });
         // An empty binding passes the crumb item itself as the parameter, so the command knows
         // which folder to navigate back to.

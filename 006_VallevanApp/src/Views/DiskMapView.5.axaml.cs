@@ -22,11 +22,6 @@ public partial class DiskMapView : UserControl
 {
     private IDataTemplate? _rowTemplate;
 
-    public DiskMapView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>Satır şablonu; öğenin kendisi komut parametresi olarak geçer.</summary>
     public IDataTemplate RowTemplate => _rowTemplate ??= new FuncDataTemplate<object>((_, _) => BuildRow());
 
@@ -62,7 +57,7 @@ public partial class DiskMapView : UserControl
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, 5, 0, 0),
         };
-        swatch.Bind(Border.BackgroundProperty, new Binding("ColorBrush"));
+        swatch.Bind(Border.BackgroundProperty, new Binding("SwatchBrush"));
         grid.Children.Add(swatch);
 
         // Ad, ayrıntı ve pay çubuğu
@@ -78,13 +73,13 @@ public partial class DiskMapView : UserControl
         name.Bind(TextBlock.TextProperty, new Binding("Name"));
         // The full path appears as a tooltip because the name is trimmed with an ellipsis when
         // space runs short.
-        name.Bind(ToolTip.TipProperty, new Binding("FullPath"));
+        name.Bind(ToolTip.TipProperty, new Binding("Path"));
         info.Children.Add(name);
 
         var detail = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         detail.Classes.Add("small");
         detail.Classes.Add("muted");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("DetailText"));
         info.Children.Add(detail);
 
         // Share bar range is 0 to 100, so Percent is expected as a whole percentage; a value of
@@ -187,8 +182,7 @@ public partial class DiskMapView : UserControl
     /// </summary>
     private Binding RootBinding(string path) => new($"DataContext.{path}")
     {
-        ElementName = "Root",
-        NameScope = new WeakReference<INameScope?>(NameScope.GetNameScope(this)),
+        Source = this,
     };
 
     /// <summary>

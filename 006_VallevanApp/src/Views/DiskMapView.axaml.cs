@@ -8,16 +8,6 @@ namespace Vallevan.App.Views
     public partial class DiskMapView : UserControl
     {
         /// <summary>
-        /// Subscribes to the map's own tile event, so the menu is built per right-click instead of
-        /// being declared once in markup.
-        /// </summary>
-        public DiskMapView()
-        {
-            InitializeComponent();
-            Map.TileContextRequested += OnTileContextRequested;
-        }
-
-        /// <summary>
         /// Sağ tık → içeriğe göre bağlam menüsü: klasörse içine gir + göster, dosyaysa göster + taşı,
         /// korumalıysa bilgi.
         /// </summary>
