@@ -34,18 +34,21 @@ internal sealed class Shell : IDisposable
     public readonly AppPaths Paths;
     public readonly MainWindow Window = new();
     public readonly MainViewModel Vm;
+    private readonly Dictionary<string, string?> _env = [];
 
-    public Shell(Action<VallevanSettings>? settings = null)
+    public Shell(Action<VallevanSettings>? settings = null, IDialogService? dialogs = null)
     {
-        foreach (var (name, sub) in new[] { ("HOME", ""), ("XDG_DATA_HOME", ".local/share"), ("XDG_CONFIG_HOME", ".config"), ("XDG_CACHE_HOME", ".cache") })
-            Environment.SetEnvironmentVariable(name, Path.Combine(Home, sub));
-        Environment.SetEnvironmentVariable("VALLEVAN_YEREL_HEDEF", "127.0.0.1:53");
+        foreach (var (name, value) in new[] { ("HOME", ""), ("XDG_DATA_HOME", ".local/share"), ("XDG_CONFIG_HOME", ".config"), ("XDG_CACHE_HOME", ".cache"), ("VALLEVAN_YEREL_HEDEF", null) })
+        {
+            _env[name] = Environment.GetEnvironmentVariable(name);
+            Environment.SetEnvironmentVariable(name, value is null ? "127.0.0.1:53" : Path.Combine(Home, value));
+        }
         Paths = new AppPaths(Home, Path.Combine(Home, ".config", "vallevan"));
         var store = new SettingsStore(Paths);
         if (settings is not null) { var s = store.Current.Clone(); settings(s); store.Save(s); }
         Vallevan.App.AppServices.Initialize(PlatformFactory.Create(Paths, store), store, new CareHistoryStore(Paths), new ChangeJournal(Paths));
         Vm = new MainViewModel(Vallevan.App.AppServices.Platform, store, Vallevan.App.AppServices.History, Vallevan.App.AppServices.Engine,
-            new ResultsStore(), new DialogService(() => Window), new ThemeService());
+            new ResultsStore(), dialogs ?? new DialogService(() => Window), new ThemeService());
         Window.DataContext = Vm;
         Window.Show();
     }
@@ -56,6 +59,7 @@ internal sealed class Shell : IDisposable
     public void Dispose()
     {
         Window.Close();
+        foreach (var (name, value) in _env) Environment.SetEnvironmentVariable(name, value);
         try { Directory.Delete(Home, true); } catch (IOException) { }
     }
 }
@@ -117,4 +121,23 @@ public class AppShellTests
     }
 
     internal static void Dispatch() => Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+    /// <summary>Pumps the UI queue until the condition holds (pages load without being awaited).</summary>
+    internal static async Task Until(Func<bool> done, int seconds = 60)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done() && DateTime.UtcNow < end) { Dispatch(); await Task.Delay(20); }
+        Assert.True(done());
+    }
+}
+
+/// <summary>OS dialogs answered by the test: every confirmation yes, pickers return the given path.</summary>
+internal sealed class AnsweringDialogs(string? path = null) : IDialogService
+{
+    public Task<bool> ConfirmAsync(string title, string message, string? okText = null, bool destructive = false) => Task.FromResult(true);
+    public Task ShowMessageAsync(string title, string message, bool isError = false) => Task.CompletedTask;
+    public Task<string?> PickFolderAsync(string title) => Task.FromResult(path);
+    public Task<string?> PickSaveFileAsync(string title, string suggestedFileName, string fileTypeName, string extension) => Task.FromResult(path);
+    public Task<string?> PickOpenFileAsync(string title, string fileTypeName, string extension) => Task.FromResult(path);
+    public Task<bool> CopyTextAsync(string text) => Task.FromResult(true);
 }
