@@ -73,7 +73,7 @@ public partial class PhonesView : UserControl
         var headerIcon = new PathIcon { Width = 24, Height = 24 };
         // The icon data comes from the view model's Icon value through a converter; the other
         // icons on this screen are fixed.
-        headerIcon.Bind(PathIcon.DataProperty, new Binding("Icon") { Converter = Vallevan.App.Converters.Converters.Icon });
+        headerIcon.Bind(PathIcon.DataProperty, new Binding("IconKey") { Converter = Vallevan.App.Converters.Converters.Icon });
         BindResource(headerIcon, TemplatedControl.ForegroundProperty, "VallevanAccentTextBrush");
         iconTile.Child = headerIcon;
         header.Children.Add(iconTile);
@@ -83,11 +83,11 @@ public partial class PhonesView : UserControl
 
         var titleRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         var title = new TextBlock { Classes = { "h1" } };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         titleRow.Children.Add(title);
         var chip = new Border { Classes = { "chip" } };
         var chipText = new TextBlock();
-        chipText.Bind(TextBlock.TextProperty, new Binding("Badge"));
+        chipText.Bind(TextBlock.TextProperty, new Binding("CategoryName"));
         chip.Child = chipText;
         titleRow.Children.Add(chip);
         titles.Children.Add(titleRow);
@@ -99,7 +99,7 @@ public partial class PhonesView : UserControl
             MaxWidth = 820,
             HorizontalAlignment = HorizontalAlignment.Left,
         };
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Description"));
         titles.Children.Add(subtitle);
         header.Children.Add(titles);
 
@@ -130,11 +130,11 @@ public partial class PhonesView : UserControl
         var banner = new Border { Classes = { "banner" } };
         // The "error" and "success" classes are driven from the same flag with opposite signs, so
         // exactly one of them is set at any moment.
-        banner.BindClass("error", new Binding("StatusIsError"), null!);
-        banner.BindClass("success", new Binding("!StatusIsError"), null!);
+        banner.BindClass("error", new Binding("NoticeIsError"), null!);
+        banner.BindClass("success", new Binding("!NoticeIsError"), null!);
         // The banner host stays in the layout when the banner is hidden; only the banner itself
         // collapses.
-        banner.Bind(IsVisibleProperty, new Binding("HasStatus"));
+        banner.Bind(IsVisibleProperty, new Binding("HasNotice"));
 
         var bannerGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         bannerGrid.Children.Add(new PathIcon
@@ -152,7 +152,7 @@ public partial class PhonesView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(message, 1);
-        message.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
+        message.Bind(TextBlock.TextProperty, new Binding("Notice"));
         bannerGrid.Children.Add(message);
 
         var dismissButton = new Button
@@ -161,7 +161,7 @@ public partial class PhonesView : UserControl
             Content = new PathIcon { Data = Icons.Close, Width = 14, Height = 14 },
         };
         Grid.SetColumn(dismissButton, 2);
-        dismissButton.Bind(Button.CommandProperty, new Binding("DismissStatusCommand"));
+        dismissButton.Bind(Button.CommandProperty, new Binding("DismissNoticeCommand"));
         ToolTip.SetTip(dismissButton, T("Kapat"));
         // The close button shows only an icon, so it needs both a tooltip and an accessible name.
         AutomationProperties.SetName(dismissButton, T("Bildirimi kapat"));
@@ -213,7 +213,7 @@ public partial class PhonesView : UserControl
         securityRow.Children.Add(lockIcon);
         var securityNote = new TextBlock { Classes = { "small", "muted" }, TextWrapping = TextWrapping.Wrap };
         Grid.SetColumn(securityNote, 1);
-        securityNote.Bind(TextBlock.TextProperty, new Binding("SecurityNote"));
+        securityNote.Bind(TextBlock.TextProperty, new Binding("PrivacyNote"));
         securityRow.Children.Add(securityNote);
         body.Children.Add(securityRow);
 
@@ -227,7 +227,7 @@ public partial class PhonesView : UserControl
         var emptyText = new TextBlock { Classes = { "muted" }, Text = T("Henüz eşli telefon yok.") };
         // The empty message and the list are bound separately; HasNoPhones must stay in step with
         // Phones or both can show at once.
-        emptyText.Bind(IsVisibleProperty, new Binding("HasNoPhones"));
+        emptyText.Bind(IsVisibleProperty, new Binding("ShowNoPhones"));
         body.Children.Add(emptyText);
 
         // The phone list has no selection state; each phone item gets a freshly built card from
@@ -252,8 +252,8 @@ public partial class PhonesView : UserControl
         content.Children.Add(new TextBlock { Classes = { "h2" }, Text = T("Bağlantı") });
 
         var connectionStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        connectionStatus.Bind(TextBlock.TextProperty, new Binding("ConnectionStatus"));
-        connectionStatus.BindClass("danger", new Binding("ConnectionHasProblem"), null!);
+        connectionStatus.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        connectionStatus.BindClass("danger", new Binding("HasLinkError"), null!);
         content.Children.Add(connectionStatus);
 
         var settingsButton = new Button
@@ -265,24 +265,24 @@ public partial class PhonesView : UserControl
         // The settings button and the identity grid below use opposite values of IsReceiving, so
         // the card shows either the way to settings or this computer's address and fingerprint,
         // never both.
-        settingsButton.Bind(IsVisibleProperty, new Binding("!IsReceiving"));
+        settingsButton.Bind(IsVisibleProperty, new Binding("!IsListening"));
         content.Children.Add(settingsButton);
 
         var identity = BuildIdentityGrid(centerLabels: true, addressFontSize: 15);
-        identity.Bind(IsVisibleProperty, new Binding("IsReceiving"));
+        identity.Bind(IsVisibleProperty, new Binding("IsListening"));
         content.Children.Add(identity);
 
         var connectionHint = new TextBlock { Classes = { "small", "muted" }, TextWrapping = TextWrapping.Wrap };
-        connectionHint.Bind(TextBlock.TextProperty, new Binding("ConnectionHint"));
+        connectionHint.Bind(TextBlock.TextProperty, new Binding("OtherAddressesText"));
         // The hint is shown only while ConnectionHint is not null; an empty string still counts as
         // present and leaves an empty line in the layout.
-        connectionHint.Bind(IsVisibleProperty, new Binding("ConnectionHint") { Converter = ObjectConverters.IsNotNull });
+        connectionHint.Bind(IsVisibleProperty, new Binding("OtherAddressesText") { Converter = ObjectConverters.IsNotNull });
         content.Children.Add(connectionHint);
 
         var firewallPanel = new StackPanel { Spacing = 6 };
         // The whole firewall block, rule button included, hides while FirewallNote is null,
         // whatever CanAddFirewallRule says.
-        firewallPanel.Bind(IsVisibleProperty, new Binding("FirewallNote") { Converter = ObjectConverters.IsNotNull });
+        firewallPanel.Bind(IsVisibleProperty, new Binding("FirewallText") { Converter = ObjectConverters.IsNotNull });
 
         var firewallRow = new Grid
         {
@@ -301,7 +301,7 @@ public partial class PhonesView : UserControl
         firewallRow.Children.Add(shieldIcon);
         var firewallNote = new TextBlock { Classes = { "small" }, TextWrapping = TextWrapping.Wrap };
         Grid.SetColumn(firewallNote, 1);
-        firewallNote.Bind(TextBlock.TextProperty, new Binding("FirewallNote"));
+        firewallNote.Bind(TextBlock.TextProperty, new Binding("FirewallText"));
         firewallRow.Children.Add(firewallNote);
         firewallPanel.Children.Add(firewallRow);
 
@@ -311,7 +311,7 @@ public partial class PhonesView : UserControl
             HorizontalAlignment = HorizontalAlignment.Left,
         };
         addRuleButton.Bind(Button.CommandProperty, new Binding("AddFirewallRuleCommand"));
-        addRuleButton.Bind(IsVisibleProperty, new Binding("CanAddFirewallRule"));
+        addRuleButton.Bind(IsVisibleProperty, new Binding("FirewallNeedsRule"));
         firewallPanel.Children.Add(addRuleButton);
         content.Children.Add(firewallPanel);
 
@@ -360,7 +360,7 @@ public partial class PhonesView : UserControl
             FontWeight = FontWeight.SemiBold,
             LetterSpacing = 4,
         };
-        code.Bind(TextBlock.TextProperty, new Binding("PairingCode"));
+        code.Bind(TextBlock.TextProperty, new Binding("PairCode"));
         pairingPanel.Children.Add(code);
 
         // Shows the same address and fingerprint as the connection card, so the user can compare
@@ -369,10 +369,10 @@ public partial class PhonesView : UserControl
 
         var pairingFooter = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         var expiresIn = new TextBlock { Classes = { "small" }, VerticalAlignment = VerticalAlignment.Center };
-        expiresIn.Bind(TextBlock.TextProperty, new Binding("PairingExpiresIn"));
+        expiresIn.Bind(TextBlock.TextProperty, new Binding("PairRemainingText"));
         pairingFooter.Children.Add(expiresIn);
         var pairingStatus = new TextBlock { Classes = { "small", "muted" }, VerticalAlignment = VerticalAlignment.Center };
-        pairingStatus.Bind(TextBlock.TextProperty, new Binding("PairingStatus"));
+        pairingStatus.Bind(TextBlock.TextProperty, new Binding("PairAttemptsText"));
         pairingFooter.Children.Add(pairingStatus);
         var cancelButton = new Button { Classes = { "compact" }, Content = T("İptal") };
         cancelButton.Bind(Button.CommandProperty, new Binding("CancelPairingCommand"));
@@ -383,10 +383,10 @@ public partial class PhonesView : UserControl
         var result = new TextBlock { Classes = { "small" }, TextWrapping = TextWrapping.Wrap };
         // "danger" and "accent" mirror each other on PairingFailed, so the result text always
         // carries exactly one of the two styles.
-        result.BindClass("danger", new Binding("PairingFailed"), null!);
-        result.BindClass("accent", new Binding("!PairingFailed"), null!);
-        result.Bind(TextBlock.TextProperty, new Binding("PairingResult"));
-        result.Bind(IsVisibleProperty, new Binding("HasPairingResult"));
+        result.BindClass("danger", new Binding("PairMessageIsError"), null!);
+        result.BindClass("accent", new Binding("!PairMessageIsError"), null!);
+        result.Bind(TextBlock.TextProperty, new Binding("PairMessage"));
+        result.Bind(IsVisibleProperty, new Binding("HasPairMessage"));
         content.Children.Add(result);
 
         return card;
@@ -414,7 +414,7 @@ public partial class PhonesView : UserControl
 
         var address = new TextBlock { Classes = { "mono" } };
         Grid.SetColumn(address, 1);
-        address.Bind(TextBlock.TextProperty, new Binding("Address"));
+        address.Bind(TextBlock.TextProperty, new Binding("AddressText"));
         if (addressFontSize is { } fontSize)
             address.FontSize = fontSize;
         grid.Children.Add(address);
@@ -428,7 +428,7 @@ public partial class PhonesView : UserControl
         var fingerprint = new TextBlock { Classes = { "mono" } };
         Grid.SetRow(fingerprint, 1);
         Grid.SetColumn(fingerprint, 1);
-        fingerprint.Bind(TextBlock.TextProperty, new Binding("Fingerprint"));
+        fingerprint.Bind(TextBlock.TextProperty, new Binding("FingerprintText"));
         grid.Children.Add(fingerprint);
 
         return grid;
