@@ -1,5 +1,4 @@
 using System.Runtime.Versioning;
-using Vallevan.Core.Application;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Trends;
@@ -7,6 +6,7 @@ using Vallevan.Windows.Modules;
 using Vallevan.Windows.Parsing;
 using Vallevan.Windows.Platform;
 using Vallevan.Windows.Rules;
+using Vallevan.Windows.Sensors;
 
 namespace Vallevan.Windows;
 

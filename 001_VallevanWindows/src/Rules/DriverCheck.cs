@@ -7,7 +7,9 @@ public sealed record DriverAction(
     string Id,
     string Label,
     string? OpenTarget = null,
-    bool RequiresElevation = false)
+    bool RequiresElevation = false,
+    // The action the page shows first.
+    bool Primary = false)
 {
     public string? Confirmation { get; init; }
     public IReadOnlyList<string>? FixFindingIds { get; init; }
@@ -27,7 +29,9 @@ public sealed record DriverCheck(
     bool SelectedByDefault = false,
     string? ManualSteps = null,
     int? AcknowledgeForDays = null,
-    bool AcknowledgeAsNoUpdate = false)
+    bool AcknowledgeAsNoUpdate = false,
+    // The acknowledge choice is offered even though the check has no fix.
+    bool AcknowledgeAlways = false)
 {
     /// <summary>
     /// A check is fixable exactly when it carries a fix kind.

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text;
 using Vallevan.Core.Modules.Common;
 using Vallevan.Core.Network;
+using Vallevan.Core.Settings;
 using Xunit;
 
 namespace Vallevan.Tests.Network;
@@ -53,6 +54,12 @@ public sealed class LoopbackTargetTests
         finally { Environment.SetEnvironmentVariable(LoopbackTargets.EnvironmentVariable, null); }
     }
 
+    private sealed class Configurator(DnsSystemState state) : IDnsConfigurator
+    {
+        public Task<DnsSystemState> ReadAsync(CancellationToken ct) => Task.FromResult(state);
+        public Task<DnsChangeResult> ApplyAsync(IReadOnlyList<DnsConnectionSetting> settings, CancellationToken ct) => throw new NotSupportedException();
+    }
+
     [Fact]
     public async Task Dns_test_with_the_setting_ranks_the_resolvers_answering_on_loopback()
     {
@@ -63,8 +70,9 @@ public sealed class LoopbackTargetTests
         // The configurator's servers would be probed without the setting; with it they are not.
         var state = new DnsSystemState { Servers = [new DnsCurrentServer(IPAddress.Parse("192.168.1.1"), "wlan0")] };
 
-        var report = await WithSetting($"{current.EndPoint},{fast.EndPoint},{silent.EndPoint}", () =>
-            new DnsBenchmark(new UdpDnsProber(), options).RunAsync(DnsTarget.Build(state), null, CancellationToken.None));
+        var dns = new DnsModule(new InMemorySettings(), new Configurator(state), options: options);
+        var report = (await WithSetting($"{current.EndPoint},{fast.EndPoint},{silent.EndPoint}", () =>
+            dns.RunTestAsync(null, CancellationToken.None))).Report;
 
         Assert.All(report.Results, r => Assert.True(IPAddress.IsLoopback(r.Target.EndPoint.Address)));
         Assert.Equal([fast.EndPoint, current.EndPoint, silent.EndPoint], report.Results.Select(r => r.Target.EndPoint));
