@@ -94,6 +94,16 @@ public class AppShellTests
         box.IsChecked = false;
 
         Assert.False(new SettingsStore(shell.Paths).Current.ConfirmBeforeFix);
+
+        // A kept cookie site is listed by the code-built row, whose remove button reaches the page's command.
+        var vm = Assert.IsType<SettingsViewModel>(shell.Vm.CurrentPage);
+        vm.NewCookieDomain = "ornek.com";
+        vm.AddCommand.Execute(null);
+        Dispatch();
+        Assert.Equal("ornek.com", Assert.Single(new SettingsStore(shell.Paths).Current.CookieKeepList).Domain);
+        var remove = shell.Find<ItemsControl>("KeepList").GetVisualDescendants().OfType<Button>().Single();
+        remove.Command!.Execute(remove.CommandParameter);
+        Assert.Empty(new SettingsStore(shell.Paths).Current.CookieKeepList);
     }
 
     [AvaloniaFact]
