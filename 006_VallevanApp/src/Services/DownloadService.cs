@@ -208,7 +208,7 @@ public static class DownloadService
 
         if (manager != null)
         {
-            await manager.StopAsync();
+            await manager.StopAsync().ConfigureAwait(false);
         }
     }
 }
