@@ -38,7 +38,7 @@ public sealed class InstallMonitorSession
     }
 
     /// <summary>The wording for a refusal; empty when <paramref name="installer"/> is OK.</summary>
-    public string Check(string installer) => InstallerCommands.For(installer, _fileExists).Error;
+    public string Check(string installer) => InstallerCommands.For(installer, _fileExists).Failed ?? "";
 
     public async Task<InstallMonitorResult> RunAsync(
         string installer, IProgress<InstallMonitorProgress>? progress, CancellationToken ct)

@@ -21,4 +21,4 @@ public sealed record RegistryWatch(
     RegistryRoot Root,
     string Key,
     int Depth,
-    IReadOnlyList<string> ValueNames);
+    IReadOnlyList<string>? ValueNames = null);

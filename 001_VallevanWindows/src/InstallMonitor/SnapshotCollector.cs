@@ -131,7 +131,7 @@ namespace Vallevan.Windows.InstallMonitor {
                         // Watched values like DisplayName are read only on direct children,
                         // meaning each Uninstall entry, not on deeper keys.
                         if (depth == 1) {
-                            foreach (var valueName in watch.ValueNames) {
+                            foreach (var valueName in watch.ValueNames ?? []) {
                                 var data = ReadData(watch.Root, child, valueName);
                                 if (data != null)
                                     snapshot.AddValue(new SnapshotValue(watch.Root, child, valueName, data));

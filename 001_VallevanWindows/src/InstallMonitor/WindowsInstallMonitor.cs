@@ -39,7 +39,7 @@ public static class WindowsInstallMonitor
         // includeSystemComponents keeps entries flagged as system components in the list that the
         // session compares.
         Func<IReadOnlyList<Scanning.InstalledProgram>> listPrograms =
-            () => Scanning.UninstallEntryReader.Read(registry, includeSystemComponents: true);
+            () => Scanning.UninstallEntryReader.Read(registry, includeHidden: true);
 
         // File.Exists is handed over as a delegate, so the session checks paths only through what
         // it is given.

@@ -9,4 +9,6 @@ public enum FolderOrigin
     Declared,
     NameMatch,
     Portable,
+    // The program's own InstallLocation folder.
+    InstallLocation,
 }

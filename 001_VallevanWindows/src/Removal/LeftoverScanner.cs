@@ -163,7 +163,7 @@ public sealed class LeftoverScanner
         var result = new List<OwnedFolder>();
         foreach (var program in programs)
         {
-            foreach (var (folder, _) in ProgramFolders.Of(program, _env.Files, declaredOnly: false))
+            foreach (var (folder, _) in ProgramFolders.Of(program, _env.Files, strict: false))
             {
                 // Roots, their ancestors and system folders are not recorded as owned by other
                 // programs, because they would shield almost every path.
@@ -203,7 +203,7 @@ public sealed class LeftoverScanner
         }
         else if (target.Program is { } program)
         {
-            raw.AddRange(ProgramFolders.Of(program, _env.Files, declaredOnly: true)
+            raw.AddRange(ProgramFolders.Of(program, _env.Files, strict: true)
                 .Select(d => (d.Item1, FolderOrigin.Declared)));
         }
 

@@ -2,26 +2,6 @@ using Vallevan.Windows.Platform;
 
 namespace Vallevan.Windows.Removal;
 
-/// What kind of thing a removal item is.
-public enum RemovalItemKind
-{
-    /// <summary>
-    /// Listed first so that ending processes can precede the steps that would otherwise find files
-    /// in use.
-    /// </summary>
-    RunningProcess,     // the app is running and must be ended first
-    Registration,       // a per-user AppX / MSIX package
-    ProvisionedPackage, // a machine-wide provisioned package (every new account)
-    Package,            // an MSI product
-    RegistryKey,        // a registry key
-    /// <summary>
-    /// Its Id includes ValueName, so several values under one key stay distinct, while a key item's
-    /// Id is Location alone.
-    /// </summary>
-    RegistryValue,      // a registry value inside a key
-    File,               // a file or folder left on disk
-}
-
 /// One concrete thing that removal will act on.
 public sealed record RemovalItem
 {

@@ -15,4 +15,24 @@ public enum RemovalItemKind
     Shortcut,
     File,
     Folder,
+    // An emptied folder removed only when nothing is left in it.
+    FolderPrune,
+    // Store (AppX/MSIX) packages: per-user registration, machine-wide provisioning, an MSI product.
+    Registration,
+    ProvisionedPackage,
+    Package,
+    // Leftovers the wizard lists by where Windows keeps them.
+    RegistryEntry,
+    InstallerRegistration,
+    UrlProtocol,
+    AppPath,
+    BackgroundTaskRegistration,
+    AppInstallation,
+    AppModelRepository,
+    StateRepository,
+    AppStateNotification,
+    ExplorerLayout,
+    // Names other files use for the same kinds.
+    RunningProcess = Process,
+    Directory = Folder,
 }

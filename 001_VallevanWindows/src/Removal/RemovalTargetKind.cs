@@ -9,4 +9,6 @@ public enum RemovalTargetKind
     Installed,
     StoreApp,
     Portable,
+    // The name the wizard uses.
+    PortableFolder = Portable,
 }
