@@ -3,11 +3,11 @@ using Vallevan.Core.Journal;
 namespace Vallevan.Windows.InstallMonitor;
 
 /// <summary>
-/// Defaults give an empty journal, an empty module name and the system clock.
+/// Defaults give no journal (nothing journaled), an empty module name and the system clock.
 /// </summary>
 public sealed record InstallMonitorOptions
 {
-    public ChangeJournal Journal { get; init; } = ChangeJournal.Empty;
+    public ChangeJournal? Journal { get; init; }
 
     public string ModuleName { get; init; } = "";
 

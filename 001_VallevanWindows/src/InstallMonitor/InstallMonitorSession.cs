@@ -1,6 +1,7 @@
 using Vallevan.Core.Journal;
 using Vallevan.Core.Localization;
 using Vallevan.Windows.Platform;
+using Vallevan.Windows.Removal;
 using Vallevan.Windows.Scanning;
 
 namespace Vallevan.Windows.InstallMonitor;
@@ -157,7 +158,7 @@ public sealed class InstallMonitorSession
             FindingId = log.Primary?.Id,
             ActionId = "kurulumu-izle",
             Title = L.T($"Kurulum izlendi: {name} ({InstallLogPlanner.Counts(log.Changes)})"),
-            Kind = ChangeKind.Removed,
+            Kind = ChangeKind.Package,
             Success = true,
             Message = log.Installer,
             Reversible = false,
