@@ -269,8 +269,8 @@ public sealed class RemovalSession
     }
 
     public Task<RemovalOutcome> RemoveAsync(RemovalTarget target, UninstallStep uninstall,
-        IReadOnlyList<RemovalItem> selected, IProgress<(string Stage, double Fraction)>? progress,
-        CancellationToken ct) => RemoveCoreAsync(target, uninstall, selected, progress, ct, journalUninstall: true);
+        IReadOnlyList<RemovalItem> selected, IProgress<(string Stage, double Fraction)>? progress = null,
+        CancellationToken ct = default) => RemoveCoreAsync(target, uninstall, selected, progress, ct, journalUninstall: true);
 
     private async Task<RemovalOutcome> RemoveCoreAsync(RemovalTarget target, UninstallStep uninstall,
         IReadOnlyList<RemovalItem> selected, IProgress<(string Stage, double Fraction)>? progress,

@@ -196,8 +196,8 @@ public partial class RemovalWizardViewModel : ViewModelBase
             ? L.T("Zorla kaldır") : L.C("program", "Kaldır");
         ElevationNote = p.Elevation switch
         {
-            ElevationDecision.AskFirst => L.T("Yönetici izni gerekiyor: \"Kaldır\"a basınca bir kez onay istenir ve sihirbaz yönetici olarak devam eder."),
-            ElevationDecision.AutoSkips => L.T("Bazı kalıntılar yönetici izni istiyor; bu hesap yönetici olmadığı için onlara dokunulmayacak."),
+            ElevationDecision.Relaunch => L.T("Yönetici izni gerekiyor: \"Kaldır\"a basınca bir kez onay istenir ve sihirbaz yönetici olarak devam eder."),
+            ElevationDecision.RunHereSkipElevated => L.T("Bazı kalıntılar yönetici izni istiyor; bu hesap yönetici olmadığı için onlara dokunulmayacak."),
             _ => null,   // gerekmiyor: sessiz geç
         };
     }
@@ -212,7 +212,7 @@ public partial class RemovalWizardViewModel : ViewModelBase
             return;
 
         // Yönetici eşiği: yönetici izni gerekiyorsa sihirbaz yönetici olarak yeniden başlatılır.
-        if (_preview.Elevation == ElevationDecision.AskFirst && _relaunchElevated is not null)
+        if (_preview.Elevation == ElevationDecision.Relaunch && _relaunchElevated is not null)
         {
             var message = _relaunchElevated(_target!.Link);
             if (message is not null)
@@ -240,7 +240,7 @@ public partial class RemovalWizardViewModel : ViewModelBase
             // NotRun counts as a normal path to the scan, which covers programs with no
             // uninstaller of their own. Any other status stops at UninstallProblem, where the user
             // can choose ContinueAnyway or SkipLeftovers.
-            if (_step.Status is UninstallStatus.Succeeded or UninstallStatus.NotRun)
+            if (_step.Status is UninstallStatus.Completed or UninstallStatus.Skipped)
                 await ScanAsync();
             else
                 Stage = RemovalWizardStage.UninstallProblem;
@@ -374,7 +374,7 @@ public partial class RemovalWizardViewModel : ViewModelBase
             _session.RecordUninstallOnly(_target, _step);
         // The summary claims the program was removed only when its uninstaller reported success.
         // It also covers reaching this point from UninstallProblem.
-        SummaryText = _step?.Status == UninstallStatus.Succeeded
+        SummaryText = _step?.Status == UninstallStatus.Completed
             ? L.T($"{ProgramName} kaldırıldı; kalıntılar silinmedi.")
             : L.T("Hiçbir kalıntı silinmedi.");
         SummaryIsError = false;
