@@ -204,7 +204,7 @@ public static class InstallFlow
         }
 
         var offer = InstallPlan.DecideOffer(
-            runningFromInstall: false, service.IsInstalled,
+            runningFromInstallRoot: false, service.IsInstalled,
             service.InstalledVersion, service.CurrentVersion, ReadDeclinedVersion());
         if (offer == InstallOffer.None)
         {
