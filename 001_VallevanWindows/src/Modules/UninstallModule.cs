@@ -518,7 +518,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
         var done = string.Join("; ", notes);
         if (problems.Count == 0)
             return ActionResult.Ok(done.Length > 0 ? done + "." : L.T($"{p.DisplayName} için yapılacak bir şey kalmadı."),
-                rescanRecommended: true);
+                rescanSuggested: true);
         var issues = string.Join("; ", problems);
         var message = done.Length > 0 ? L.T($"{done}. Sorunlar: {issues}.") : L.T($"Sorunlar: {issues}.");
         // A partial run counts as success when at least one step produced a note; only a run with
@@ -559,7 +559,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
     }
 
     private static FindingAction DeepUninstall(string link) => new(
-        ActionDeepUninstall, L.T("Vallevan ile kaldır (A'dan Z'ye)"), NeedsTarget: false)
+        ActionDeepUninstall, L.T("Vallevan ile kaldır (A'dan Z'ye)"), IsDestructive: false)
     {
         NavigateTo = RemovalArguments.WizardPage(link)
     };
