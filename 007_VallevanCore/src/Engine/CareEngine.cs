@@ -309,7 +309,7 @@ public sealed class CareEngine
     /// Moves a single file to the trash and journals the move under the given module, so it
     /// gets the same undo as every module fix.
     /// </summary>
-    public async Task<bool> MoveToTrashAsync(string moduleId, string path, long bytes, CancellationToken ct)
+    public async Task<bool> MoveToTrashAsync(string moduleId, string path, long bytes, CancellationToken ct = default)
     {
         bool ok;
         ChangeRecorder recorder;
@@ -499,7 +499,7 @@ public sealed class CareEngine
                 ModuleId = SnapshotModuleId,
                 ModuleName = service.Name,
                 Title = result.Status == SnapshotStatus.Created
-                    ? L.F("Geri yükleme noktası oluşturuldu (\"{0}\")", OsSnapshotService.SnapshotDescription)
+                    ? L.F("Geri yükleme noktası oluşturuldu (\"{0}\")", SnapshotCommands.Comment)
                     : L.T("Geri yükleme noktası oluşturulamadı"),
                 Kind = ChangeKind.Other,
                 Success = result.Status == SnapshotStatus.Created,
