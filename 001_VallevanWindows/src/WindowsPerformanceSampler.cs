@@ -85,9 +85,9 @@ public sealed partial class WindowsPerformanceSampler : IPerformanceSampler
                 totalPhysical,
                 pageUsed,
                 pageTotal,
-                GpuLoadPercent: null,
-                NetBytesInPerSec: rx,
-                NetBytesOutPerSec: tx,
+                TemperatureC: null,
+                NetRxBytesPerSec: rx,
+                NetTxBytesPerSec: tx,
                 DiskReadBytesPerSec: 0,
                 DiskWriteBytesPerSec: 0);
             return Task.FromResult(sample);

@@ -49,7 +49,7 @@ public sealed class WindowsBrowserPages: IBrowserPageOpener
             {
                 found.Add(new InstalledBrowser(
                     definition.Name,
-                    BrowserFamily.MozillaFirefox,
+                    BrowserFamily.Firefox,
                     executable,
                     FirefoxDebuggingUrl));
             }

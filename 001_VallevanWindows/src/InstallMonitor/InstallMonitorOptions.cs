@@ -7,7 +7,7 @@ namespace Vallevan.Windows.InstallMonitor;
 /// </summary>
 public sealed record InstallMonitorOptions
 {
-    public ChangeJournal Journal { get; init; } = ChangeJournal.Empty;
+    public ChangeJournal? Journal { get; init; }
 
     public string ModuleName { get; init; } = "";
 

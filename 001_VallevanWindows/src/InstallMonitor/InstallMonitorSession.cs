@@ -157,7 +157,7 @@ public sealed class InstallMonitorSession
             FindingId = log.Primary?.Id,
             ActionId = "kurulumu-izle",
             Title = L.T($"Kurulum izlendi: {name} ({InstallLogPlanner.Counts(log.Changes)})"),
-            Kind = ChangeKind.Removed,
+            Kind = ChangeKind.Other,
             Success = true,
             Message = log.Installer,
             Reversible = false,

@@ -566,18 +566,18 @@ public sealed class DriversModule : CareModuleBase, IReversibleModule
         if (check.Runtime is { } component && action is null or "install-runtime")
         {
             if (!change.Success)
-                return UndoInfo.Described(L.T($"{component.Name} kurulamadı"), ChangeKind.Optimized);
+                return UndoInfo.Described(L.T($"{component.Name} kurulamadı"), ChangeKind.Package);
             return UndoInfo.NotReversible(
                 L.T("Çalışma zamanı bileşenleri birçok programın ortak parçasıdır; Vallevan kaldırmaz. Gerekirse Ayarlar › Uygulamalar'dan kaldırın."),
-                L.T($"{component.Name} kuruldu"), ChangeKind.Optimized);
+                L.T($"{component.Name} kuruldu"), ChangeKind.Package);
         }
 
         if (check.Fix == DriverFix.ExportAll || action == "export-drivers")
         {
-            if (!change.Success) return UndoInfo.Described(L.T("Sürücüler yedeklenemedi"), ChangeKind.Cleaned);
+            if (!change.Success) return UndoInfo.Described(L.T("Sürücüler yedeklenemedi"), ChangeKind.Files);
             return UndoInfo.NotReversible(
                 L.T("Yedek yalnızca kopya ekler, hiçbir sürücüyü değiştirmez; gerekmezse yedek klasöründen silebilirsiniz."),
-                L.T("Tüm sürücüler yedeklendi"), ChangeKind.Cleaned);
+                L.T("Tüm sürücüler yedeklendi"), ChangeKind.Files);
         }
         return null;
     }
@@ -588,14 +588,14 @@ public sealed class DriversModule : CareModuleBase, IReversibleModule
         // Both the journal's success flag and the stored result are required; if the finding was
         // collected and the result lost, the change is described as failed.
         if (!change.Success || result is not { Success: true })
-            return UndoInfo.Described(L.T($"{plan.DeviceName}: sürücü güncellenemedi"), ChangeKind.Optimized);
+            return UndoInfo.Described(L.T($"{plan.DeviceName}: sürücü güncellenemedi"), ChangeKind.Package);
 
         var title = InstalledTitle(plan, result.RebootRequired);
         string point = result.RestorePointNote is { Length: > 0 } note ? " " + L.T($"Geri yükleme noktası: {note}") : "";
         if (plan.Offer.IsFirmware)
             return UndoInfo.NotReversible(
                 L.T("Aygıt yazılımı (BIOS / UEFI) güncellemeleri geri alınamaz; üreticinin aracıyla eski sürüme dönmek çoğu zaman engellidir.") + point,
-                title, ChangeKind.Optimized);
+                title, ChangeKind.Package);
 
         // Without at least one identified new INF there is nothing to remove, so only the manual
         // Device Manager rollback is offered, plus the backup folder if one exists.
@@ -604,13 +604,13 @@ public sealed class DriversModule : CareModuleBase, IReversibleModule
             string backupText = result.Undo?.BackupFolder is { } folder ? " " + L.T($"Önceki sürücünün yedeği: {folder}") : "";
             return UndoInfo.NotReversible(
                 L.T("Vallevan bu kurulumla gelen paketi kesin olarak belirleyemedi; geri almak için Aygıt Yöneticisi'nde aygıta sağ tıklayıp Özellikler › Sürücü › Sürücüyü Geri Al'ı kullanın.") + backupText + point,
-                title, ChangeKind.Optimized);
+                title, ChangeKind.Package);
         }
 
         string text = undo.BackupFolder == null
             ? L.T($"Geri alınca yeni paket ({string.Join(", ", undo.NewInfs.Select(static i => i.Name))}) kaldırılır; Windows yerleşik ya da depodaki önceki sürücüye döner ve güncelleme Windows Update'te gizlenir. Yeniden başlatma gerekebilir.")
             : L.T($"Geri alınca yeni paket ({string.Join(", ", undo.NewInfs.Select(static i => i.Name))}) kaldırılır ve yedekteki önceki sürücü ({DriverUpdateRules.VersionText(undo.PreviousVersion, undo.PreviousDate)}) yeniden kurulur; güncelleme Windows Update'te gizlenir. Yeniden başlatma gerekebilir.");
-        return UndoInfo.Undoable(undo, title, ChangeKind.Optimized, text: text + point);
+        return UndoInfo.Undoable(undo, title, ChangeKind.Package, note: text + point);
     }
 
     private static string InstalledTitle(DriverUpdatePlan plan, bool reboot)

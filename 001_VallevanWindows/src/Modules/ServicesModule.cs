@@ -267,12 +267,12 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
         // as it was; that is recorded as not reversible rather than null.
         var commands = UndoRules.ServiceCommands(entry.Name, change.Action.Id, entry.State, entry.Start, entry.DelayedStart);
         if (commands.Count == 0)
-            return UndoInfo.NotReversible(L.T("Önceki durumu bilinmiyor ya da zaten buydu."), what, ChangeKind.Modified);
+            return UndoInfo.NotReversible(L.T("Önceki durumu bilinmiyor ya da zaten buydu."), what, ChangeKind.Service);
 
         // Commands are copied into a list so the journal stores its own sc argument arrays for
         // each step.
         var undo = new ServiceUndo(entry.Name, entry.DisplayName, commands.ToList());
-        return UndoInfo.Undoable(undo, what, ChangeKind.Modified,
+        return UndoInfo.Undoable(undo, what, ChangeKind.Service,
             note: L.T($"Önceki hâli: {ServiceRules.StateLabel(entry.State)}, başlatma {ServiceRules.StartLabel(entry.Start, entry.DelayedStart)}."));
     }
 

@@ -313,7 +313,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule, IStartupI
                 {
                     Reversible = true,
                     Payload = change.Before,
-                    Kind = ChangeKind.RestoreSetting,
+                    Kind = ChangeKind.Startup,
                     Title = e.Enabled ? L.T($"{title} açılışta başlamayacak") : L.T($"{title} açılışta başlayacak")
                 };
 
@@ -324,7 +324,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule, IStartupI
                 {
                     Reversible = true,
                     Payload = change.Before,
-                    Kind = ChangeKind.RestoreSetting,
+                    Kind = ChangeKind.Startup,
                     Title = L.T($"{change.Finding.Title} başlangıç girdisi silindi"),
                     Note = L.T("Silinen kayıt defteri değeri önceki hâliyle geri yazılır.")
                 };

@@ -160,7 +160,7 @@ public static class WindowsLanParsers
         if (a.Contains("WPA3", StringComparison.Ordinal)) return (WifiSecurity.Wpa3, isTkip);
         if (a.Contains("WPA2", StringComparison.Ordinal)) return (WifiSecurity.Wpa2, isTkip);
         // Plain WPA always reports IsTkip as false, even when the cipher is TKIP.
-        if (a.Contains("WPA", StringComparison.Ordinal)) return (WifiSecurity.Wpa, false);
+        if (a.Contains("WPA", StringComparison.Ordinal)) return (WifiSecurity.Wpa1, false);
         // A WEP cipher alone is enough for the WEP level, even when the authentication text was
         // not recognised.
         if (a == "WEP" || SharedWords.Any(w => a.StartsWith(w, StringComparison.Ordinal)) || c == "WEP")

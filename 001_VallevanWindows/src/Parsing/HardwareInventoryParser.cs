@@ -398,10 +398,10 @@ public static class HardwareInventoryParser
             || model.Contains("VBOX", StringComparison.OrdinalIgnoreCase))
             return DiskKind.Virtual;
         if (bus == "NVMe")
-            return DiskKind.NvmeSolidState;
+            return DiskKind.Nvme;
         if (bus == "USB")
-            return DiskKind.UsbRemovable;
-        return mediaType.ToUpperInvariant() switch { "SSD" or "SCM" => DiskKind.SolidState, "HDD" => DiskKind.Mechanical, _ => DiskKind.Unknown };
+            return DiskKind.Usb;
+        return mediaType.ToUpperInvariant() switch { "SSD" or "SCM" => DiskKind.Ssd, "HDD" => DiskKind.Hdd, _ => DiskKind.Unknown };
     }
 
     private static IReadOnlyList<NetworkAdapterInfo> ParseNetwork(JsonElement root)

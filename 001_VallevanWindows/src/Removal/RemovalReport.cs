@@ -170,8 +170,8 @@ public static class RemovalReport
             };
             // The default irreversible reason is attached only on success. A failed uninstaller
             // changed nothing to explain.
-            entries.Add(Entry(title, ChangeKind.Uninstalled, ok, reversible: false,
-                ok ? ChangeCatalog.DefaultIrreversibleReason(ModuleId, ChangeKind.Uninstalled) : null,
+            entries.Add(Entry(title, ChangeKind.Package, ok, reversible: false,
+                ok ? ChangeCatalog.DefaultIrreversibleReason(ModuleId, ChangeKind.Package) : null,
                 message: u.Message));
         }
 
@@ -188,7 +188,7 @@ public static class RemovalReport
             var allBacked = backed.Count == regKeys.Count;
             // One entry covers all registry deletions, keys and values alike.
             entries.Add(Entry(L.T($"{name}: {Count(RemovalItemKind.RegistryKey, regKeys.Count)} silindi"),
-                ChangeKind.RegistryValueDeleted, success: true, reversible: allBacked,
+                ChangeKind.Registry, success: true, reversible: allBacked,
                 note: allBacked ? L.T("Silmeden önce alınan .reg yedekleri içe aktarılır.")
                                 : L.T($"Yedek dosyaları: {backupDirectory}"),
                 undo: allBacked
@@ -207,7 +207,7 @@ public static class RemovalReport
             // Same all-or-nothing rule as for registry keys.
             var allBacked = backed.Count == tasks.Count;
             entries.Add(Entry(L.T($"{name}: {Count(RemovalItemKind.ScheduledTask, tasks.Count)} silindi"),
-                ChangeKind.ScheduledTaskDeleted, success: true, reversible: allBacked,
+                ChangeKind.Startup, success: true, reversible: allBacked,
                 note: allBacked ? L.T("Görevler silinmeden önce alınan .xml yedeklerinden yeniden oluşturulur.")
                                 : L.T($"Yedek dosyaları: {backupDirectory}"),
                 undo: allBacked
@@ -232,7 +232,7 @@ public static class RemovalReport
                 : L.T($"{name}: {files.Count} klasör ve kısayol Geri Dönüşüm Kutusu'na taşındı{size}");
             // The message lists every moved location, one per line, so the user can find each one
             // in the Recycle Bin.
-            entries.Add(Entry(title, ChangeKind.FileDeleted, success: true,
+            entries.Add(Entry(title, ChangeKind.Files, success: true,
                 reversible: false, note: L.T("Geri Dönüşüm Kutusu'ndan geri yükleyin."),
                 bytes: bytes, message: string.Join(Environment.NewLine, files.Select(r => r.Item.Location))));
         }
@@ -242,7 +242,7 @@ public static class RemovalReport
         // Service entries point to the .reg backup in the note but carry no undo data.
         if (services.Count > 0)
             entries.Add(Entry(L.T($"{name}: {Count(RemovalItemKind.Service, services.Count)} silindi"),
-                ChangeKind.ServiceRemoved, success: true, reversible: false,
+                ChangeKind.Service, success: true, reversible: false,
                 note: L.T($"Servis kayıtları silinmeden önce yedeklendi ({backupDirectory}); geri yüklemek için .reg dosyasını içe aktarıp bilgisayarı yeniden başlatın."),
                 message: string.Join(", ", services.Select(r => r.Item.Name))));
 
@@ -251,7 +251,7 @@ public static class RemovalReport
         // Firewall rules are listed by location and carry no undo data.
         if (fw.Count > 0)
             entries.Add(Entry(L.T($"{name}: {Count(RemovalItemKind.FirewallRule, fw.Count)} silindi"),
-                ChangeKind.FirewallRuleChanged, success: true, reversible: false,
+                ChangeKind.Network, success: true, reversible: false,
                 note: L.T("Program yeniden kurulursa güvenlik duvarı kurallarını yeniden oluşturur."),
                 message: string.Join(", ", fw.Select(r => r.Item.Location))));
 
@@ -260,13 +260,13 @@ public static class RemovalReport
         // Stopped processes are listed by location for the audit trail only.
         if (procs.Count > 0)
             entries.Add(Entry(L.T($"{name}: {Count(RemovalItemKind.Process, procs.Count)} kapatıldı"),
-                ChangeKind.ProcessStopped, success: true, reversible: false,
+                ChangeKind.Other, success: true, reversible: false,
                 note: L.T("Kapatılan süreç geri getirilemez."),
                 message: string.Join(", ", procs.Select(r => r.Item.Location))));
 
         // 8. Failures — the honest, unresolved half.
         if (o.Failed.Count > 0)
-            entries.Add(Entry(L.T($"{name}: {o.Failed.Count} öğe silinemedi"), ChangeKind.ProcessStopped,
+            entries.Add(Entry(L.T($"{name}: {o.Failed.Count} öğe silinemedi"), ChangeKind.Other,
                 success: false, reversible: false, note: null,
                 message: string.Join(Environment.NewLine, o.Failed.Take(10).Select(r => $"{r.Item.Location}: {r.Error}"))));
 

@@ -152,7 +152,7 @@ public sealed class UpdateRemovalModule : CareModuleBase, IReversibleModule
         if (change.Finding.Payload is not InstalledUpdate u) return null;
         // A failed removal still gets a journal description, with no undo attached.
         if (!change.Success)
-            return UndoInfo.Described(L.T($"{u.Kb} kaldırılamadı"), ChangeKind.FileDelete);
+            return UndoInfo.Described(L.T($"{u.Kb} kaldırılamadı"), ChangeKind.Package);
 
         // The restart note appears only when a stored result says so. If there is no result for
         // this KB, the plain message is used.
@@ -161,7 +161,7 @@ public sealed class UpdateRemovalModule : CareModuleBase, IReversibleModule
             : L.T($"{u.Kb} kaldırıldı");
         return UndoInfo.NotReversible(
             L.T("Kaldırılan güncelleme Vallevan'tan geri alınamaz; Windows Update ile yeniden kurulur (Ayarlar › Windows Update › Güncelleştirmeleri denetle)."),
-            mesaj, ChangeKind.FileDelete);
+            mesaj, ChangeKind.Package);
     }
 
     /// <summary>
