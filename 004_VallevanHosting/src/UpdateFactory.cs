@@ -59,7 +59,8 @@ public static class UpdateFactory
             WindowsInstallRoot = OperatingSystem.IsWindows()
                 ? new Vallevan.Windows.Install.InstallPlan(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)).InstallRoot
+                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)).InstallRoot
                 : null,
 #endif
             LinuxUserInstallRoot = OperatingSystem.IsWindows()
