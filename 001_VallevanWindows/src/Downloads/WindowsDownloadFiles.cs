@@ -1,65 +1,48 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
-using Microsoft.Win32.SafeHandles;
-using Vallevan.Core.Platform;
-using Vallevan.Windows.Platform;
+using Vallevan.Windows.Interop;
 
 namespace Vallevan.Windows.Downloads;
 
-/// <summary>The Windows download-file hooks: sparse part files, the "came from the internet" mark, and opening
-/// a finished download without Vallevan's elevation.</summary>
+/// <summary>Windows hooks of the download manager: sparse part files, the "from the internet" mark, opening as the user.</summary>
 [SupportedOSPlatform("windows")]
-public static partial class WindowsDownloadFiles
+public static class WindowsDownloadFiles
 {
-    private const uint FsctlSetSparse = 0x000900C4;
-
-    /// <summary>Marks a part file sparse, so unwritten ranges of a multi-segment download take no disk space.
-    /// Best effort: a volume without sparse support keeps a normal file.</summary>
-    public static void TryMakeSparse(string partPath)
+    /// <summary>Marks a part file sparse so pre-sized segments take no disk space until written; failures are ignored.</summary>
+    public static void TryMakeSparse(string path)
     {
         try
         {
-            using var handle = File.OpenHandle(partPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
-            DeviceIoControl(handle, FsctlSetSparse, 0, 0, 0, 0, out _, 0);
+            using var handle = File.OpenHandle(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
+            NativeMethods.DeviceIoControl(handle, NativeMethods.FSCTL_SET_SPARSE, 0, 0, 0, 0, out _, 0);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { }
     }
 
-    /// <summary>Writes the Zone.Identifier stream (zone 3, internet) as browsers do, so SmartScreen and Office
-    /// treat the file as downloaded.</summary>
+    /// <summary>
+    /// Writes the Zone.Identifier stream (zone 3, internet) the browsers write, so SmartScreen and
+    /// Office treat the file as downloaded; failures (e.g. FAT drives) are ignored.
+    /// </summary>
     public static void MarkFromInternet(string path, string url, string? referrer)
     {
         var text = "[ZoneTransfer]\r\nZoneId=3\r\n"
-            + (string.IsNullOrWhiteSpace(referrer) ? "" : $"ReferrerUrl={referrer}\r\n")
-            + (Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Scheme is "http" or "https" ? $"HostUrl={url}\r\n" : "");
+                   + (string.IsNullOrEmpty(referrer) ? "" : "ReferrerUrl=" + referrer + "\r\n")
+                   + (url.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "HostUrl=" + url + "\r\n" : "");
         try { File.WriteAllText(path + ":Zone.Identifier", text); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
-        {
-            // FAT volumes and some shares have no alternate streams.
-        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException) { }
     }
 
-    /// <summary>Opens a downloaded file. From an elevated Vallevan it goes through Explorer, so the file (often an
-    /// installer) starts with the user's normal rights rather than inheriting administrator rights.</summary>
+    /// <summary>
+    /// Opens a downloaded file through Explorer, which runs as the signed-in user, so a Vallevan
+    /// running as administrator never starts a download elevated.
+    /// </summary>
     public static bool OpenUnelevated(string path)
     {
-        if (!WindowsSystemInfoProvider.IsElevated()) return ShellOpener.Open(path);
         try
         {
-            using var _ = Process.Start(new ProcessStartInfo("explorer.exe", ArgumentQuoter.Quote(path)) { UseShellExecute = false });
-            return true;
+            using var p = Process.Start(new ProcessStartInfo("explorer.exe", "\"" + path + "\"") { UseShellExecute = false });
+            return p is not null;
         }
-        catch (System.ComponentModel.Win32Exception)
-        {
-            return false;
-        }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { return false; }
     }
-
-    [LibraryImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool DeviceIoControl(SafeFileHandle device, uint code, nint inBuffer, uint inSize,
-        nint outBuffer, uint outSize, out uint returned, nint overlapped);
 }

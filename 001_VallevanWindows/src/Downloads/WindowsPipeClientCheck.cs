@@ -1,49 +1,34 @@
+using System.Diagnostics;
 using System.IO.Pipes;
-using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Security.Principal;
-using Microsoft.Win32.SafeHandles;
 using Vallevan.Windows.Interop;
 
 namespace Vallevan.Windows.Downloads;
 
-/// <summary>The download pipe's client check on Windows: only a process running as the same user as Vallevan
-/// may hand it downloads.</summary>
+/// <summary>Accepts a download-pipe client only when its process runs as the same user as Vallevan.</summary>
 [SupportedOSPlatform("windows")]
-public static partial class WindowsPipeClientCheck
+public static class WindowsPipeClientCheck
 {
-    private const uint TokenQuery = 0x0008;
-
     public static bool IsSameUser(NamedPipeServerStream pipe)
     {
-        if (!GetNamedPipeClientProcessId(pipe.SafePipeHandle, out var pid)) return false;
-        var process = NativeMethods.OpenProcess(NativeMethods.PROCESS_QUERY_LIMITED_INFORMATION, false, (int)pid);
-        if (process == 0) return false;
+        if (!NativeMethods.GetNamedPipeClientProcessId(pipe.SafePipeHandle, out uint pid)) return false;
+        nint token = 0;
         try
         {
-            if (!OpenProcessToken(process, TokenQuery, out var token)) return false;
-            try
-            {
-                using var client = new WindowsIdentity(token);
-                using var self = WindowsIdentity.GetCurrent();
-                return client.User is { } user && user.Equals(self.User);
-            }
-            finally
-            {
-                NativeMethods.CloseHandle(token);
-            }
+            using var process = Process.GetProcessById((int)pid);
+            if (!NativeMethods.OpenProcessToken(process.Handle, NativeMethods.TOKEN_QUERY, out token)) return false;
+            using var client = new WindowsIdentity(token);
+            using var self = WindowsIdentity.GetCurrent();
+            return client.User is { } sid && sid.Equals(self.User);
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception or UnauthorizedAccessException)
+        {
+            return false;
         }
         finally
         {
-            NativeMethods.CloseHandle(process);
+            if (token != 0) NativeMethods.CloseHandle(token);
         }
     }
-
-    [LibraryImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint processId);
-
-    [LibraryImport("advapi32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool OpenProcessToken(nint process, uint access, out nint token);
 }

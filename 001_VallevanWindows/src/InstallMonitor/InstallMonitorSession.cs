@@ -158,7 +158,7 @@ public sealed class InstallMonitorSession
             FindingId = log.Primary?.Id,
             ActionId = "kurulumu-izle",
             Title = L.T($"Kurulum izlendi: {name} ({InstallLogPlanner.Counts(log.Changes)})"),
-            Kind = ChangeKind.Package,
+            Kind = ChangeKind.Other,
             Success = true,
             Message = log.Installer,
             Reversible = false,

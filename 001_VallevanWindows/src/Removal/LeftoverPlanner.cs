@@ -1,5 +1,3 @@
-using System.Runtime.Versioning;
-using Vallevan.Windows.Parsing;
 using Vallevan.Windows.Platform;
 using Vallevan.Windows.Rules;
 using Vallevan.Windows.Scanning;
@@ -7,72 +5,51 @@ using Vallevan.Windows.Scanning;
 namespace Vallevan.Windows.Removal;
 
 /// <summary>
-/// The program list's "remove with leftovers" plan for one program, made after its uninstaller ran: the
-/// uninstall keys still there, the install folder (when it is safe to delete), and the Start menu and desktop
-/// shortcuts that point into it. Reads only; the uninstall module does the deleting.
+/// What stays behind after a program's own uninstaller (or with it gone): its install folder, the
+/// shortcuts pointing into it and its uninstall entry. Folders go through <see cref="RemovalSafety"/>;
+/// one that is refused is named in <see cref="UninstallPlan.SkippedFolder"/> instead.
 /// </summary>
-public sealed class LeftoverPlanner(IRemovalEnvironment env)
+public sealed class LeftoverPlanner(RemovalSafety safety, FileProbe files, Func<string, IEnumerable<string>> listShortcuts, Func<string, string?> shortcutTarget)
 {
-    private readonly RemovalSafety _safety = new(env.Locations);
-
-    [SupportedOSPlatform("windows")]
-    public static LeftoverPlanner Real(IRegistry registry, KnownFolders folders) =>
-        new(new WindowsRemovalEnvironment(registry, folders));
-
-    /// <summary>
-    /// True when the entry names an uninstaller file that is no longer on disk (the program was deleted by
-    /// hand). An MSI entry always has msiexec, and an entry without any uninstall command is not "missing".
-    /// </summary>
-    public static bool IsUninstallerMissing(InstalledProgram p, FileProbe files)
+    public static LeftoverPlanner Real(IRegistry registry, KnownFolders folders)
     {
-        if (p.WindowsInstaller && UninstallCommandSelector.ProductCode(p) is not null) return false;
-        var commands = new[] { p.UninstallString, p.QuietUninstallString }
-            .Where(s => !string.IsNullOrWhiteSpace(s))
-            .Select(s => UninstallStringParser.Parse(s, files.Expand, files.FileExists))
-            .ToList();
-        if (commands.Count == 0 || commands.Any(c => c is { IsMsi: true })) return false;
-        // An unparsable command names no file; only a rooted, absent file is proof the uninstaller is gone.
-        var files2 = commands.Where(c => c is not null).Select(c => c!.File).ToList();
-        return files2.Count > 0 && files2.All(f => WinPath.IsRooted(f) && !files.FileExists(files.Expand(f)));
+        static string Special(Environment.SpecialFolder f) => Environment.GetFolderPath(f);
+        var locations = new RemovalLocations(folders,
+            [Special(Environment.SpecialFolder.MyDocuments), Special(Environment.SpecialFolder.MyPictures), Special(Environment.SpecialFolder.MyMusic), Special(Environment.SpecialFolder.MyVideos)],
+            [Special(Environment.SpecialFolder.DesktopDirectory), Special(Environment.SpecialFolder.CommonDesktopDirectory)],
+            WinPath.Combine(folders.UserProfile, "Downloads"), [AppContext.BaseDirectory.TrimEnd('\\', '/')]);
+        return new LeftoverPlanner(new RemovalSafety(locations), FileProbe.Real(),
+            dir => { try { return Directory.Exists(dir) ? Directory.EnumerateFiles(dir, "*.lnk", SearchOption.AllDirectories).ToList() : []; } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return []; } },
+            path => { try { return Vallevan.Windows.Parsing.ShellLinkParser.Parse(File.ReadAllBytes(path))?.TargetPath; } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; } });
     }
 
-    /// <param name="p">The program being removed.</param>
-    /// <param name="live">The uninstall entries read after its uninstaller ran.</param>
-    public UninstallPlan Plan(InstalledProgram p, IReadOnlyList<InstalledProgram> live)
-    {
-        var keys = live.Where(e => e.Id.Equals(p.Id, StringComparison.OrdinalIgnoreCase)
-                || (e.Root == p.Root && string.Equals(e.ParentKeyName, p.KeyName, StringComparison.OrdinalIgnoreCase)))
-            .Select(e => new RegistryDeletion(e.Root, e.Key, null))
-            .ToList();
+    /// <summary>The uninstall command names a program file that no longer exists (msiexec entries never count).</summary>
+    public static bool IsUninstallerMissing(InstalledProgram p, FileProbe files)
+        => UninstallCommandSelector.Choose(p, files) is { IsMsi: false } c && WinPath.IsRooted(c.File) && !files.FileExists(c.File);
 
-        var others = LeftoverScanner.Others(RemovalTarget.ForProgram(p), live);
-        var owned = new LeftoverScanner(env, _safety).OwnedFolders(others);
-        string? leftover = null, skipped = null;
-        var folder = ProgramFolders.Of(p, env.Files, strict: true).FirstOrDefault(f => f.Weight == 3).Folder;
-        if (folder is not null && env.Files.DirectoryExists(folder))
+    /// <param name="liveKeys">The uninstall entries as they are now; another program's folder is never planned.</param>
+    public UninstallPlan Plan(InstalledProgram p, IReadOnlyList<InstalledProgram> liveKeys)
+    {
+        string? folder = null, skipped = null;
+        if (p.InstallLocation is { Length: > 0 } raw && WinPath.Clean(files.Expand(raw)).TrimEnd('\\', '/') is { Length: > 3 } install
+            && files.DirectoryExists(install))
         {
-            if (_safety.CheckFolder(folder, FolderOrigin.InstallLocation, NameForms.For(p, folder), owned) is null)
-                leftover = folder;
-            else
-                skipped = folder;
+            var others = liveKeys.Where(o => !o.Id.Equals(p.Id, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(o.InstallLocation))
+                .Select(o => new OwnedFolder(WinPath.Clean(o.InstallLocation).TrimEnd('\\', '/'), o.DisplayName, o.Id)).ToList();
+            if (safety.CheckFolder(install, FolderOrigin.InstallLocation, null, others) is null) folder = install;
+            else skipped = install;
         }
 
-        var files = ProgramFolders.Files(p, env.Files);
-        var shortcuts = new List<string>();
-        foreach (var root in _safety.Locations.ShortcutRoots.Where(r => !string.IsNullOrWhiteSpace(r)).Distinct(StringComparer.OrdinalIgnoreCase))
-            foreach (var link in env.ListShortcuts(root))
-            {
-                if (!_safety.IsRemovableShortcut(link)) continue;
-                ShellLinkInfo? info;
-                try { info = env.ReadShortcut(link); }
-                catch (Exception) { continue; }
-                var target = info?.ResolveTarget(WinPath.DirectoryName(link), env.Files.Expand);
-                if (string.IsNullOrWhiteSpace(target)) continue;
-                if ((leftover ?? folder) is { } dir && RemovalSafety.IsSameOrInside(target, dir)
-                    || files.Any(f => LeftoverMatcher.NormalizePath(f) == LeftoverMatcher.NormalizePath(target)))
-                    shortcuts.Add(link);
-            }
+        var shortcuts = folder is null ? [] : safety.Locations.ShortcutRoots
+            .Where(r => !string.IsNullOrWhiteSpace(r)).SelectMany(listShortcuts)
+            .Where(s => safety.IsRemovableShortcut(s) && shortcutTarget(s) is { } t && RemovalSafety.IsSameOrInside(WinPath.Clean(files.Expand(t)), folder))
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
-        return new UninstallPlan(leftover, skipped, shortcuts, keys, IsUninstallerMissing(p, env.Files));
+        var missing = IsUninstallerMissing(p, files);
+        // The uninstall entry is only removed once nothing of the program is left to run it.
+        var stillListed = liveKeys.Any(k => k.Id.Equals(p.Id, StringComparison.OrdinalIgnoreCase));
+        IReadOnlyList<RegistryDeletion> keys = stillListed && (missing || folder is null && skipped is null)
+            ? [new RegistryDeletion(p.Root, p.Key, null)] : [];
+        return new UninstallPlan(folder, skipped, shortcuts, keys, missing);
     }
 }

@@ -1,6 +1,6 @@
 namespace Vallevan.Windows.Removal;
 
-/// <summary>What <see cref="ProgramResolver"/> made of an argument: a target, or why there is none.</summary>
+/// <summary>What a removal argument named: the target, or why none could be taken (with the text to show).</summary>
 public sealed record ResolveResult(RemovalTarget? Target, ResolveFailure? Failure, string? Message)
 {
     public bool Success => Target is not null;

@@ -9,41 +9,38 @@ using Vallevan.Windows.Rules;
 
 namespace Vallevan.Windows.Removal;
 
-/// <summary>Runs a program's own uninstaller with its window and waits for it and every child it starts;
-/// removes a Store package for the current user through Remove-AppxPackage.</summary>
+/// <summary>
+/// Runs a publisher's uninstaller through the shell (so it can ask for elevation itself) and waits
+/// for its whole process tree; removes Store packages for the current user.
+/// </summary>
 [SupportedOSPlatform("windows")]
-public sealed class WindowsUninstallerRunner(CommandRunner commands) : IUninstallerRunner
+public sealed class WindowsUninstallerRunner(PlatformServices services) : IUninstallerRunner
 {
-    /// <summary>How long an uninstaller's windows may stay open before the run counts as timed out.</summary>
-    public static readonly TimeSpan Timeout = TimeSpan.FromMinutes(30);
+    public static readonly TimeSpan Timeout = TimeSpan.FromHours(1);
 
     public async Task<UninstallerRun> RunAsync(UninstallInvocation invocation, IProgress<string> progress, CancellationToken ct)
     {
         Process? process;
         try
         {
-            // Shell execute, so an uninstaller that asks for administrator rights gets its UAC prompt.
             process = Process.Start(new ProcessStartInfo(invocation.File, invocation.Arguments) { UseShellExecute = true });
         }
         catch (Win32Exception ex)
         {
-            // 1223: the UAC prompt was declined.
-            return new UninstallerRun(false, ex.NativeErrorCode == 1223 ? 1223 : null, false,
-                ex.NativeErrorCode == 1223 ? L.T("Yönetici izni verilmedi.") : L.T($"Kaldırıcı başlatılamadı: {ex.Message}"));
+            return new UninstallerRun(false, ex.NativeErrorCode, false, ex.Message);
         }
         if (process is null) return new UninstallerRun(false, null, false, L.T("Kaldırıcı başlatılamadı."));
-
         using (process)
         {
+            progress.Report(L.T($"Kaldırıcı çalışıyor: {WinPath.FileName(invocation.File)}"));
             var (timedOut, exitCode) = await ProcessTreeWaiter.WaitAsync(process, invocation.File, Timeout, ct).ConfigureAwait(false);
-            return new UninstallerRun(true, exitCode, timedOut);
+            return new UninstallerRun(true, timedOut ? null : exitCode, timedOut);
         }
     }
 
     public async Task<UninstallerRun> RemovePackageAsync(AppxPackage package, CancellationToken ct)
     {
-        var result = await PowerShellRunner.RunAsync(commands, PreinstalledAppCatalog.RemoveScript(package.PackageFullName), ct,
-            TimeSpan.FromMinutes(5)).ConfigureAwait(false);
-        return new UninstallerRun(true, result.ExitCode, result.TimedOut, result.Success ? null : result.ErrorSummary);
+        var r = await PowerShellRunner.RunAsync(services.Commands, PreinstalledAppCatalog.RemoveScript(package.PackageFullName), ct, TimeSpan.FromMinutes(5)).ConfigureAwait(false);
+        return new UninstallerRun(true, r.ExitCode, r.TimedOut, r.Success ? null : r.ErrorSummary);
     }
 }
