@@ -882,7 +882,7 @@ internal static partial class Program
         Console.WriteLine(step.Message);
 
         // An already-absent program counts as uninstalled, so leftovers are still cleaned.
-        bool continues = step.Status is UninstallStatus.Completed or UninstallStatus.Skipped;
+        bool continues = step.Status is UninstallStatus.Completed or UninstallStatus.AlreadyAbsent;
         // Without --zorla a failed uninstaller stops here and only the uninstall step is
         // journaled; leftovers are kept.
         if (!continues && !options.Force)

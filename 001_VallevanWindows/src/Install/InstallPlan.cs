@@ -54,7 +54,7 @@ public sealed class InstallPlan
     /// <param name="roamingAppData">Dolaşım uygulama verisi (Başlat-menüsü
     /// klasörü).</param>
     /// <param name="desktop">Masaüstü (isteğe bağlı kısayol).</param>
-    public InstallPlan(string localAppData, string roamingAppData, string desktop = "")
+    public InstallPlan(string localAppData, string roamingAppData, string desktop)
     {
         InstallRoot = WinPath.Combine(WinPath.Combine(localAppData, "Programs"), AppName);
         StartMenuShortcut = WinPath.Combine(

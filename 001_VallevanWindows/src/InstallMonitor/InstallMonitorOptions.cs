@@ -3,7 +3,7 @@ using Vallevan.Core.Journal;
 namespace Vallevan.Windows.InstallMonitor;
 
 /// <summary>
-/// Defaults give no journal (nothing journaled), an empty module name and the system clock.
+/// Defaults give an empty journal, an empty module name and the system clock.
 /// </summary>
 public sealed record InstallMonitorOptions
 {

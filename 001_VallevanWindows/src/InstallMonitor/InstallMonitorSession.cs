@@ -1,7 +1,6 @@
 using Vallevan.Core.Journal;
 using Vallevan.Core.Localization;
 using Vallevan.Windows.Platform;
-using Vallevan.Windows.Removal;
 using Vallevan.Windows.Scanning;
 
 namespace Vallevan.Windows.InstallMonitor;

@@ -42,7 +42,7 @@ public sealed record RemovalOutcome(
     /// The bytes freed by successfully removed files and pruned folders.
     /// </summary>
     public long BytesFreed => Succeeded
-        .Where(r => r.Item.Kind is RemovalItemKind.File or RemovalItemKind.Folder)
+        .Where(r => r.Item.Kind is RemovalItemKind.File or RemovalItemKind.FolderPrune)
         .Sum(r => r.Item.SizeBytes);
 
     /// <summary>
@@ -50,7 +50,7 @@ public sealed record RemovalOutcome(
     /// succeeded or was skipped.
     /// </summary>
     public bool Success => Failed.Count == 0 &&
-        (Uninstall?.Status is null or UninstallStatus.Completed or UninstallStatus.Skipped);
+        (Uninstall?.Status is null or UninstallStatus.Success or UninstallStatus.Skipped);
 
     /// <summary>
     /// How many successfully removed results are of any of these kinds.

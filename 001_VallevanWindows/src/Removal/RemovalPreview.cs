@@ -9,7 +9,7 @@ namespace Vallevan.Windows.Removal;
 /// </summary>
 public sealed record RemovalPreview(
     RemovalTarget Target,
-    UninstallInvocation? Invocation,
+    UninstallInvocation Invocation,
     bool UninstallerMissing,
     bool SharedRuntime,
     RemovalPlan Prescan,

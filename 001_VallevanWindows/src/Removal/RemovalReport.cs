@@ -75,10 +75,10 @@ public static class RemovalReport
 
         var ownUninstallerOk = o.Uninstall?.Status == UninstallStatus.Completed;
         // A null status means no uninstaller ran, and that counts as forced removal just like
-        // Failed, Cancelled or Skipped (no uninstaller). Other non-Completed statuses, such as Unknown, fall
+        // Failed, Cancelled or TimedOut. Other non-Completed statuses, such as Unknown, fall
         // through to the leftovers wording.
         var forced = o.Uninstall?.Status is null
-            or UninstallStatus.Failed or UninstallStatus.Cancelled or UninstallStatus.Skipped;
+            or UninstallStatus.Failed or UninstallStatus.Cancelled or UninstallStatus.TimedOut;
 
         string head;
         if (parts.Count == 0)

@@ -240,7 +240,7 @@ public partial class RemovalWizardViewModel : ViewModelBase
             // NotRun counts as a normal path to the scan, which covers programs with no
             // uninstaller of their own. Any other status stops at UninstallProblem, where the user
             // can choose ContinueAnyway or SkipLeftovers.
-            if (_step.Status is UninstallStatus.Completed or UninstallStatus.Skipped)
+            if (_step.Status is UninstallStatus.Succeeded or UninstallStatus.NotRun)
                 await ScanAsync();
             else
                 Stage = RemovalWizardStage.UninstallProblem;
@@ -374,7 +374,7 @@ public partial class RemovalWizardViewModel : ViewModelBase
             _session.RecordUninstallOnly(_target, _step);
         // The summary claims the program was removed only when its uninstaller reported success.
         // It also covers reaching this point from UninstallProblem.
-        SummaryText = _step?.Status == UninstallStatus.Completed
+        SummaryText = _step?.Status == UninstallStatus.Succeeded
             ? L.T($"{ProgramName} kaldırıldı; kalıntılar silinmedi.")
             : L.T("Hiçbir kalıntı silinmedi.");
         SummaryIsError = false;
