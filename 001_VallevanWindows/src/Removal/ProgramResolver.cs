@@ -35,6 +35,11 @@ public sealed class ProgramResolver(IRemovalEnvironment env, RemovalSafety safet
             return ResolveResult.Ok(new RemovalTarget(RemovalTargetKind.StoreApp, package.Name, arg) { Package = package, Version = package.Version });
         }
 
+        // A target's own Link comes back from the elevated relaunch: the bare entry id, or "portable:<folder>".
+        if (arg.StartsWith("portable:", StringComparison.OrdinalIgnoreCase)) arg = arg["portable:".Length..];
+        else if (env.ReadPrograms().FirstOrDefault(p => p.Id.Equals(arg, StringComparison.OrdinalIgnoreCase)) is { } byId)
+            return ResolveResult.Ok(RemovalTarget.ForProgram(byId));
+
         if (WinPath.IsRooted(arg)) return ResolvePath(arg);
 
         var byName = env.ReadPrograms().Where(p => p.DisplayName.Equals(arg, StringComparison.CurrentCultureIgnoreCase)).ToList();

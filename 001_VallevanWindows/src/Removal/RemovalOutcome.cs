@@ -42,7 +42,7 @@ public sealed record RemovalOutcome(
     /// The bytes freed by successfully removed files and pruned folders.
     /// </summary>
     public long BytesFreed => Succeeded
-        .Where(r => r.Item.Kind is RemovalItemKind.File or RemovalItemKind.FolderPrune)
+        .Where(r => r.Item.Kind is RemovalItemKind.File or RemovalItemKind.Folder)
         .Sum(r => r.Item.SizeBytes);
 
     /// <summary>
@@ -61,7 +61,7 @@ public sealed record RemovalOutcome(
         // reflects the change. An empty kinds array matches nothing and yields 0, and a kind
         // passed twice is still counted once per result. Only succeeded results count, so failed
         // items of the same kind are never included; BytesFreed likewise sums sizes only for
-        // succeeded File and FolderPrune items.
+        // succeeded File and Folder items (FolderPrune is never planned; the folders swept are Folder).
         return Succeeded.Count(r => kinds.Contains(r.Item.Kind));
     }
 }

@@ -196,8 +196,8 @@ public partial class RemovalWizardViewModel : ViewModelBase
             ? L.T("Zorla kaldır") : L.C("program", "Kaldır");
         ElevationNote = p.Elevation switch
         {
-            ElevationDecision.Relaunch => L.T("Yönetici izni gerekiyor: \"Kaldır\"a basınca bir kez onay istenir ve sihirbaz yönetici olarak devam eder."),
-            ElevationDecision.RunHereSkipElevated => L.T("Bazı kalıntılar yönetici izni istiyor; bu hesap yönetici olmadığı için onlara dokunulmayacak."),
+            ElevationDecision.AskFirst => L.T("Yönetici izni gerekiyor: \"Kaldır\"a basınca bir kez onay istenir ve sihirbaz yönetici olarak devam eder."),
+            ElevationDecision.AutoSkips => L.T("Bazı kalıntılar yönetici izni istiyor; bu hesap yönetici olmadığı için onlara dokunulmayacak."),
             _ => null,   // gerekmiyor: sessiz geç
         };
     }
@@ -212,7 +212,7 @@ public partial class RemovalWizardViewModel : ViewModelBase
             return;
 
         // Yönetici eşiği: yönetici izni gerekiyorsa sihirbaz yönetici olarak yeniden başlatılır.
-        if (_preview.Elevation == ElevationDecision.Relaunch && _relaunchElevated is not null)
+        if (_preview.Elevation == ElevationDecision.AskFirst && _relaunchElevated is not null)
         {
             var message = _relaunchElevated(_target!.Link);
             if (message is not null)
