@@ -32,7 +32,7 @@ public sealed class WindowsUninstallerRunner(PlatformServices services) : IUnins
         if (process is null) return new UninstallerRun(false, null, false, L.T("Kaldırıcı başlatılamadı."));
         using (process)
         {
-            progress.Report(L.T($"Kaldırıcı çalışıyor: {WinPath.FileName(invocation.File)}"));
+            progress?.Report(L.T($"Kaldırıcı çalışıyor: {WinPath.FileName(invocation.File)}"));
             var (timedOut, exitCode) = await ProcessTreeWaiter.WaitAsync(process, invocation.File, Timeout, ct).ConfigureAwait(false);
             return new UninstallerRun(true, timedOut ? null : exitCode, timedOut);
         }
