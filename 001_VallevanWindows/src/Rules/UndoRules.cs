@@ -1,4 +1,3 @@
-using System.Globalization;
 using Vallevan.Windows.Platform;
 
 namespace Vallevan.Windows.Rules;
@@ -7,44 +6,15 @@ namespace Vallevan.Windows.Rules;
 public static class UndoRules
 {
     /// <summary>
-    /// Reads each value as it is now, so <see cref="Operations"/> can restore it later. Data is
-    /// text for every kind so it survives the journal's JSON: numbers in invariant form, binary as
-    /// base64, multi-strings joined with '\0'.
+    /// Reads each value as it is now (in the snapshot form the anti-tracking undo already uses),
+    /// so <see cref="Operations"/> can restore it later.
     /// </summary>
     public static RegistryUndo Capture(IRegistry registry, IEnumerable<RegistryValueRef> refs)
-        => new(refs.Select(r => Snapshot(r, registry.GetValue(r.Root, r.Key, r.Name))).ToList());
-
-    public static RegistrySnapshot Snapshot(RegistryValueRef r, object? value) => value switch
-    {
-        null => new(r.Root, r.Key, r.Name, false),
-        int i => new(r.Root, r.Key, r.Name, true, RegistryValueType.DWord, i.ToString(CultureInfo.InvariantCulture)),
-        long l => new(r.Root, r.Key, r.Name, true, RegistryValueType.QWord, l.ToString(CultureInfo.InvariantCulture)),
-        byte[] b => new(r.Root, r.Key, r.Name, true, RegistryValueType.Binary, Convert.ToBase64String(b)),
-        string[] lines => new(r.Root, r.Key, r.Name, true, RegistryValueType.MultiString, string.Join('\0', lines)),
-        _ => new(r.Root, r.Key, r.Name, true, RegistryValueType.String, Convert.ToString(value, CultureInfo.InvariantCulture)),
-    };
+        => new(refs.Select(r => AntiTrackingRules.Snapshot(r.Root, r.Key, r.Name, registry.GetValue(r.Root, r.Key, r.Name))).ToList());
 
     /// <summary>Values that existed are written back as they were; values that did not are deleted.</summary>
     public static (IReadOnlyList<RegistryAssignment> Restore, IReadOnlyList<RegistryDeletion> Delete) Operations(RegistryUndo undo)
-    {
-        var restore = new List<RegistryAssignment>();
-        var delete = new List<RegistryDeletion>();
-        foreach (var v in undo.Values)
-        {
-            if (!v.Existed) { delete.Add(new RegistryDeletion(v.Root, v.Key, v.Name)); continue; }
-            string data = v.Data ?? "";
-            object value = v.Kind switch
-            {
-                RegistryValueType.DWord => int.Parse(data, CultureInfo.InvariantCulture),
-                RegistryValueType.QWord => long.Parse(data, CultureInfo.InvariantCulture),
-                RegistryValueType.Binary => Convert.FromBase64String(data),
-                RegistryValueType.MultiString => data.Length == 0 ? Array.Empty<string>() : data.Split('\0'),
-                _ => data,
-            };
-            restore.Add(new RegistryAssignment(v.Root, v.Key, v.Name, value, v.Kind));
-        }
-        return (restore, delete);
-    }
+        => AntiTrackingRules.RestoreOperations(new TrackingRestoreEntry("", default, undo.Values));
 
     /// <summary>
     /// sc.exe argument lists that return a service to its earlier state after the action
