@@ -165,4 +165,45 @@ public class WindowsRuleTests
         Assert.Equal([")", ">", @"C:\t\out.txt", "2>&1"], script.TakeLast(4));
         Assert.Empty(RepairScript.Build([RepairStep.Launch("wsreset.exe")], "x"));
     }
+
+    [Fact]
+    public void Shortcuts_BrokenOnlyWhenTheTargetIsProvablyGone()
+    {
+        var probe = ShortcutProbe.Fake(existing: [@"C:\Apps\a.exe"], drives: new Dictionary<char, DriveState> { ['C'] = DriveState.Fixed, ['E'] = DriveState.Missing });
+        Assert.Equal(ShortcutVerdict.Ok, BrokenShortcutRules.JudgeTarget(@"C:\Apps\a.exe", probe).Verdict);
+        Assert.Equal(ShortcutVerdict.Broken, BrokenShortcutRules.JudgeTarget(@"C:\Apps\gone.exe", probe).Verdict);
+        Assert.Equal(ShortcutVerdict.Skipped, BrokenShortcutRules.JudgeTarget(@"E:\Games\g.exe", probe).Verdict);
+        Assert.Equal(ShortcutVerdict.Skipped, BrokenShortcutRules.JudgeTarget("https://example.org", probe).Verdict);
+    }
+
+    [Fact]
+    public void Updates_GroupRunningPinnedAndSkippedPackages()
+    {
+        var pkg = new WingetPackage("Editor", "Acme.Editor", "1.0", "2.0", "winget", false);
+        var plain = UpdateRules.ForPackage(pkg);
+        Assert.True(plain.CanFix);
+        Assert.Equal(UpdateRules.GroupRunning, UpdateRules.ForPackage(pkg, new PackageContext(RunningAs: new PackageProcess("ed.exe", @"C:\Acme\ed.exe"))).Group);
+        Assert.Equal(UpdateRules.GroupSkipped, UpdateRules.ForPackage(pkg, new PackageContext(VersionSkipped: true)).Group);
+        var info = RunningPackageRules.InfoFor(pkg, [new InstalledProgram(RegistryRoot.LocalMachine, "k", "k", "Editor", "1.0", "Acme Corp", null, 0, @"C:\Acme", null, null, false, null)]);
+        Assert.Equal("Acme Corp", info.Publisher);
+        Assert.NotNull(RunningPackageRules.FindRunning(pkg, info, [new PackageProcess("ed.exe", @"C:\Acme\ed.exe")]));
+        Assert.Null(RunningPackageRules.FindRunning(pkg, info, [new PackageProcess("x.exe", @"C:\AcmeOther\x.exe")]));
+        Assert.True(SkippedUpdates.IsSkipped([new SkippedUpdate("acme.editor", "2.0", DateTimeOffset.Now)], pkg.Id, "2.0"));
+        Assert.False(SkippedUpdates.IsSkipped([new SkippedUpdate("acme.editor", "2.0", DateTimeOffset.Now)], pkg.Id, "2.1"));
+    }
+
+    [Fact]
+    public void Drivers_ProblemDevicesAndMissingRuntimes()
+    {
+        var checks = DriverRules.Evaluate(new DriverProbe
+        {
+            ProblemDevices = [new PnpDevice("Wi-Fi", "Error", "Net", @"PCI\VEN_1")],
+            Runtime = new RuntimeProbe(new VcRuntimeState(false, null), new VcRuntimeState(true, "14.38.33130.0"), []),
+            WingetAvailable = true,
+        });
+        Assert.Contains(checks, c => c.Title == "Wi-Fi" && !c.Passed);
+        var x64 = Assert.Single(checks, c => c.Id == RuntimeComponentRules.FindingPrefix + "vcredist-x64");
+        Assert.Equal(DriverFix.InstallRuntime, x64.Fix);
+        Assert.Equal(RuntimeStatus.Outdated, RuntimeComponentRules.VcStatus(new VcRuntimeState(true, "14.38.33130.0")));
+    }
 }
