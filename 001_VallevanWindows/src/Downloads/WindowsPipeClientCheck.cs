@@ -20,7 +20,7 @@ public static class WindowsPipeClientCheck
             if (!NativeMethods.OpenProcessToken(process.Handle, NativeMethods.TOKEN_QUERY, out token)) return false;
             using var client = new WindowsIdentity(token);
             using var self = WindowsIdentity.GetCurrent();
-            return client.User is { } sid && sid.Equals(self.User);
+            return client.User is { } sid && self.User is { } me && sid.Equals(me);
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception or UnauthorizedAccessException)
         {
