@@ -78,10 +78,7 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
         var antivirus = SecurityCenterAntivirusParser.Parse(await PowerShellAsync(
             "ConvertTo-Json -Compress -InputObject @(Get-CimInstance -Namespace root/SecurityCenter2 -ClassName AntiVirusProduct | Select-Object displayName,productState)", ct).ConfigureAwait(false));
         var netsh = await _services.Commands.RunAsync("netsh", ["advfirewall", "show", "allprofiles", "state"], ct).ConfigureAwait(false);
-        var listening = ListeningPortsParser.Parse(await PowerShellAsync(
-            "ConvertTo-Json -Compress -InputObject @(Get-NetTCPConnection -State Listen | Where-Object { $_.LocalAddress -notin '127.0.0.1','::1' } | Select-Object LocalPort)", ct).ConfigureAwait(false));
-        var allowed = AllowedFirewallPortsParser.Parse(await PowerShellAsync(
-            "ConvertTo-Json -Compress -InputObject @(Get-NetFirewallRule -Direction Inbound -Action Allow -Enabled True | Get-NetFirewallPortFilter | Select-Object Protocol,LocalPort)", ct).ConfigureAwait(false));
+        var atRisk = await AtRiskPortsAsync(ct).ConfigureAwait(false);
         var bitlocker = await _services.Commands.RunAsync("manage-bde", ["-status", _folders.SystemDrive.TrimEnd('\\')], ct).ConfigureAwait(false);
         var extras = SecurityExtrasParser.Parse(await PowerShellAsync(SecurityScripts.ExtrasOneLine(build is < 22000), ct).ConfigureAwait(false));
         if (defender is null) warnings.Add(L.T("Microsoft Defender durumu okunamadı (Get-MpComputerStatus)."));
@@ -98,7 +95,7 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
             Defender = defender!,
             OtherAntivirus = antivirus ?? ["unknown"],
             Firewall = NetshFirewallParser.Parse(netsh.StdOut)!,
-            FirewallAtRiskPorts = FirewallPortSpec.AtRisk(listening, allowed),
+            FirewallAtRiskPorts = atRisk,
             Uac = new UacState(Dword(PoliciesSystem, "EnableLUA"), Dword(PoliciesSystem, "ConsentPromptBehaviorAdmin")),
             SmartScreen = _registry.GetString(RegistryRoot.LocalMachine, ExplorerKey, "SmartScreenEnabled") ?? "",
             RemoteDesktopEnabled = Dword(@"SYSTEM\CurrentControlSet\Control\Terminal Server", "fDenyTSConnections") is { } deny ? deny == 0 : null,
@@ -124,6 +121,16 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
             Upgrade = new UpgradeProbe(extras?.TpmPresent, extras?.TpmSpecVersion, firmware is null ? null : firmware == 2,
                 extras?.MemoryBytes, disk, cpu),
         };
+    }
+
+    /// <summary>Ports something listens on from outside this computer that no enabled inbound rule allows.</summary>
+    private async Task<IReadOnlyList<int>> AtRiskPortsAsync(CancellationToken ct)
+    {
+        var listening = ListeningPortsParser.Parse(await PowerShellAsync(
+            "ConvertTo-Json -Compress -InputObject @(Get-NetTCPConnection -State Listen | Where-Object { $_.LocalAddress -notin '127.0.0.1','::1' } | Select-Object LocalPort)", ct).ConfigureAwait(false));
+        var allowed = AllowedFirewallPortsParser.Parse(await PowerShellAsync(
+            "ConvertTo-Json -Compress -InputObject @(Get-NetFirewallRule -Direction Inbound -Action Allow -Enabled True | Get-NetFirewallPortFilter | Select-Object Protocol,LocalPort)", ct).ConfigureAwait(false));
+        return FirewallPortSpec.AtRisk(listening, allowed);
     }
 
     private HijackProbe ReadHijackProbe()
@@ -279,6 +286,14 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
     {
         if (Writes(c.Fix) is { } writes) return await _editor.SetValuesAsync(writes, ct).ConfigureAwait(false);
         if (Command(c.Fix) is not var (file, args)) return L.T("Bu bulgu onarılamaz.");
+        if (c.Fix == SecurityFix.FirewallOn && await AtRiskPortsAsync(ct).ConfigureAwait(false) is { Count: > 0 } ports)
+        {
+            // Services listening now keep their local-network access: one allow rule per port is
+            // added first, and the firewall is only switched on when every rule went in ("&&").
+            var steps = ports.Select(port => $"netsh advfirewall firewall add rule name=\"Vallevan - {RemoteAccessPorts.DisplayName(port)}\" dir=in action=allow protocol=TCP localport={port} remoteip=localsubnet")
+                .Append("netsh advfirewall set allprofiles state on");
+            (file, args) = ("cmd.exe", ["/c", string.Join(" && ", steps)]);
+        }
         var r = await _services.Privileged.RunAsync(file, args, ct, TimeSpan.FromMinutes(5)).ConfigureAwait(false);
         return r.Success ? null : r.ExitCode == WindowsPrivilegedRunner.ErrorCancelled ? L.T("Yetki yükseltme iptal edildi.") : $"{file}: {r.ErrorSummary}";
     }
