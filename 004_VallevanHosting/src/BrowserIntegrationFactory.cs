@@ -24,7 +24,6 @@ public static class BrowserIntegrationFactory
             ?? Path.Combine(Path.GetDirectoryName(Environment.ProcessPath) ?? "", NativeHostLocator.FileName(isWindows));
         // The Windows branch registers the native host in the registry; Linux gets no registry and
         // relies on manifest files under the home or XDG config directory.
-#if WINDOWS_BACKEND
         if (OperatingSystem.IsWindows())
         {
             var registry = new Vallevan.Windows.Platform.WindowsRegistry();
@@ -34,7 +33,6 @@ public static class BrowserIntegrationFactory
             return new BrowserIntegration(paths, windowsPlan, nativeHostPath, locatorNote, new ManifestFileSystem(),
                 new Vallevan.Windows.BrowserIntegration.WindowsNativeHostRegistry(registry), pages);
         }
-#endif
         // An unset XDG_CONFIG_HOME arrives here as null, and the Linux plan receives it that way.
         var plan = BrowserRegistrationPlan.ForLinux(paths.Home, Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), manifestHostPath);
         // This is reached on any non-Windows system, but Linux browser pages are only created on

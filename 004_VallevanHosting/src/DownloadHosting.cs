@@ -28,7 +28,6 @@ public static class DownloadHosting
         if (_configured) return;
         _configured = true;
 
-#if WINDOWS_BACKEND
         if (OperatingSystem.IsWindows())
         {
             DownloadFileHooks.PreparePart = Vallevan.Windows.Downloads.WindowsDownloadFiles.TryMakeSparse;
@@ -37,7 +36,6 @@ public static class DownloadHosting
             // The pipe server then accepts only clients running as the same user.
             DownloadPipeServer.ClientValidator = Vallevan.Windows.Downloads.WindowsPipeClientCheck.IsSameUser;
         }
-#endif
     }
 
     /// <summary>İndirilen dosyayı açar: takılı OS kancası varsa onunla, yoksa kabuğun varsayılan açıcısıyla.</summary>

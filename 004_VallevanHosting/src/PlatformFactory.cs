@@ -32,7 +32,6 @@ public static class PlatformFactory
             return platform;
         }
 
-#if WINDOWS_BACKEND
         if (OperatingSystem.IsWindows())
         {
             var services2 = Vallevan.Windows.WindowsPlatform.CreateServices(paths, settings);
@@ -42,7 +41,6 @@ public static class PlatformFactory
                 ..common2, new Vallevan.Core.Modules.Common.PhonesModule(services2, new Vallevan.Windows.PhoneLink.WindowsPhoneLinkFirewall(services2))]);
             return platform;
         }
-#endif
 
         // Any system other than Linux or Windows ends here, which matches IsSupported returning
         // false.

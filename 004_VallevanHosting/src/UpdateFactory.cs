@@ -23,11 +23,9 @@ public static class UpdateFactory
         // is still built with a null installer.
         IUpdateInstaller? installer = target.Kind switch
         {
-#if WINDOWS_BACKEND
             InstallKind.WindowsInstalled or InstallKind.WindowsPortable
                 => new SetupUpdateInstaller(new ProcessSetupLauncher(),
                     () => ReadWindowsVersion(installedVersion)),
-#endif
             InstallKind.LinuxDeb
                 => new DebUpdateInstaller(platform.Services.Privileged),
             _ => null,
@@ -55,14 +53,12 @@ public static class UpdateFactory
         {
             IsWindows = OperatingSystem.IsWindows(),
             ProcessPath = processPath,
-#if WINDOWS_BACKEND
             WindowsInstallRoot = OperatingSystem.IsWindows()
                 ? new Vallevan.Windows.Install.InstallPlan(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                     Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)).InstallRoot
                 : null,
-#endif
             LinuxUserInstallRoot = OperatingSystem.IsWindows()
                 ? null
                 : UpdateTarget.LinuxUserRoot(userProfile, Environment.GetEnvironmentVariable("XDG_DATA_HOME")),
@@ -107,11 +103,9 @@ public static class UpdateFactory
         }
     }
 
-#if WINDOWS_BACKEND
     /// <summary>Windows'ta kurulu sürümü okur; diğer sistemlerde <c>null</c>.</summary>
     private static string? ReadWindowsVersion(string runningVersion) =>
         !OperatingSystem.IsWindows()
             ? null
             : Vallevan.Windows.Install.SelfInstaller.ForCurrentUser(runningVersion).InstalledVersion;
-#endif
 }
