@@ -2,7 +2,6 @@ using Vallevan.Core.Downloads;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Util;
-using Vallevan.Core.Update;
 namespace Vallevan.Cli;
 
 internal static class DownloadCommand
@@ -10,99 +9,103 @@ internal static class DownloadCommand
     /// <summary>
     /// Every option is pulled out of args with Take before the URL is read, so the URL has to be
     /// the first argument left over. Returns 2 for bad usage, 1 for a blocked or failed download,
-    /// and 0 on success.
+    /// and 0 on success. Ctrl+C pauses the download; the same command resumes it.
     /// </summary>
     public static async Task<int> RunAsync(AppPaths paths, List<string> args, CancellationToken ct)
     {
-        string? outPath = Take(args, "--cikis"), fileName = Take(args, "--ad");
-        string? checksum = null, algorithm = null, modeText = Take(args, "--mod");
-        var settings = SettingsStore.Load(paths);
-        int? parallel = int.TryParse(Take(args, "--paralel"), out var p) ? p : null;
-        bool sharesExplicit = Take(args, "--paylas") is { } sh && int.TryParse(sh, out _);
-        // Only one checksum is used, chosen in the order SHA-256, then MD5, then SHA-1.
-        if (Take(args, "--sha256") is { } sha) { checksum = sha; algorithm = "SHA-256"; }
-        else if (Take(args, "--md5") is { } md5) { checksum = md5; algorithm = "MD5"; }
-        else if (Take(args, "--sha1") is { } sha1) { checksum = sha1; algorithm = "SHA-1"; }
-        if (args.FirstOrDefault() is not { } url || !url.Contains("://"))
-        { Console.Error.WriteLine(L.T("Kullanım: vallevan-cli indir <url> [--mod özel|tarayici] [--cikis dosya] [--ad ad] [--sha256 hex|--md5|--sha1 hex]")); return 2; }
-        if (modeText == "tarayici")
+        string? folder = Take(args, "--klasor") ?? Take(args, "--klasör"), fileName = Take(args, "--ad");
+        string? connText = Take(args, "--baglanti") ?? Take(args, "--bağlantı"), checksum = Take(args, "--sha256");
+        string? quality = Take(args, "--kalite");
+        bool mp4 = args.Remove("--mp4"), page = args.Remove("--sayfa");
+        int? connections = int.TryParse(connText, out var c) && c is >= 1 and <= 16 ? c : null;
+        if (args.FirstOrDefault() is not { } url || !url.Contains("://") || (connText != null && connections == null))
+        { Console.Error.WriteLine(L.T("Kullanım: vallevan-cli indir <adres> [--klasor X] [--baglanti N (1–16)] [--sha256 H] [--mp4] [--sayfa [--kalite 1080p|720p|mp3|m4a]]")); return 2; }
+
+        // The CLI keeps its own queue beside the app's, so the app's list is never run or
+        // overwritten from here; paused CLI downloads resume from this queue.
+        await using var manager = new DownloadManager(new DownloadManagerOptions
         {
-            var hand = new Vallevan.Core.Downloads.IncomingDownloadHandoff(settings.BrowserIntegration, settings.BrowserIntegration.BrowserHandoffEnabled, settings.BrowserIntegration.Version);
-            // The handoff is refused unless the status is Accept and a target is set.
-            if (hand.HandleAbsolute(url) is { Status: not InterceptionStatus.Accept } or { Target: null })
-            { Console.Error.WriteLine(L.T("Bağlantı Vallevan tarafından alınamadı. Gizli adres, desteklenen bir indirme şeması mı, Vallevan'ta kapalı mı bir profil / Etki alanı mı? Tarayıcı eklentisinin sunduğu alma yolu kullanılır.")); return 1; }
-            url = hand.Target!;
+            ConfigDir = Path.Combine(paths.ConfigDir, "indir-cli"),
+            DefaultDownloadsFolder = () => paths.DownloadsDirectory,
+            TempDir = Path.Combine(paths.CacheDir, "video-gecici"),
+        });
+        DownloadItem item;
+        try
+        {
+            item = manager.Add(new DownloadRequest
+            {
+                Url = url, FileName = fileName, Connections = connections, Sha256 = checksum,
+                Folder = folder is null ? null : Path.GetFullPath(paths.Expand(folder)),
+                RemuxToMp4 = mp4 ? true : null, IsPage = page, VideoQuality = quality,
+            });
         }
-        // This check runs after the handoff, so a target rewritten by the browser step is checked
-        // too.
-        if (!PathGuards.IsValidPublicUrl(url)) { Console.Error.WriteLine(L.T("Bu bağlantı engellendi (gizli/yerel adres veya desteklenmeyen şema).")); return 1; }
-        using var http = new HttpClient(DownloadEngine.CreateHttpHandler(settings.TimeoutSeconds, settings.CertificateCheck)) { Timeout = TimeSpan.FromMinutes(4) };
-        var engine = new DownloadEngine(http);
-        var progress = new DownloadProgress(); using var stop = new CancellationTokenSource();
-        var reporter = ReportAsync(progress, stop.Token);
-        try {
-            // Parallel parts are requested for mode "özel" or when --paralel is above 1.
-            var result = await engine.DownloadAsync(url, () => settings, progress, ct,
-                userChunkCount: modeText == "özel" || (parallel.HasValue && parallel.Value > 1), outputPath: outPath, fileName: fileName,
-                checksum: checksum, checksumAlgorithm: algorithm, expectedTotal: null, ifRange: null, freshTransfer: false, hostScheduler: null);
-            // The reporter is stopped before the line is cleared, so a late progress write cannot
-            // overwrite the final message.
-            stop.Cancel(); await reporter;
+        catch (ArgumentException ex) { Console.Error.WriteLine(ex.Message); return 2; }
+        // Add hands back the unfinished download of the same address, so a paused one resumes.
+        if (item.Status is DownloadStatus.Paused or DownloadStatus.Failed)
+        {
+            manager.Resume(item.Id);
+            Console.Error.WriteLine(L.T("Yarım kalan indirme sürdürülüyor."));
+        }
+        manager.Start();
+        try
+        {
+            var last = await ReportAsync(manager, item.Id, ct);
             Console.Error.Write("\r" + new string(' ', 120) + "\r");
-            Console.WriteLine(L.T("Tamamlandı: ") + result);
-            return 0;
-        } catch (DownloadException ex) {
-            stop.Cancel(); await reporter;
-            Console.Error.Write("\r" + new string(' ', 120) + "\r");
-            Console.Error.WriteLine(ex.Message);
+            if (last?.Item.Status == DownloadStatus.Completed)
+            {
+                Console.WriteLine(L.T("Tamamlandı: ") + last.Item.FilePath);
+                return 0;
+            }
+            Console.Error.WriteLine(last?.Item.Error ?? L.T("İndirme tamamlanamadı."));
             return 1;
+        }
+        catch (OperationCanceledException)
+        {
+            manager.Pause(item.Id);
+            await manager.StopAsync();
+            Console.Error.Write("\r" + new string(' ', 120) + "\r");
+            Console.Error.WriteLine(L.T("Duraklatıldı; sürdürmek için aynı komutu yeniden çalıştırın."));
+            throw;
         }
     }
 
     /// <summary>
     /// Redirected output gets one line every 2 s. A terminal gets one line redrawn in place every
-    /// 0.5 s. The loop ends only on cancellation or an IOException.
+    /// 0.5 s. Returns the snapshot that finished the download, or null if it left the list.
     /// </summary>
-    private static async System.Threading.Tasks.Task ReportAsync(DownloadProgress progress, CancellationToken ct)
+    private static async Task<DownloadSnapshot?> ReportAsync(DownloadManager manager, string id, CancellationToken ct)
     {
         var redirected = Console.IsErrorRedirected;
         var interval = TimeSpan.FromMilliseconds(redirected ? 2000 : 500);
         var sw = System.Diagnostics.Stopwatch.StartNew();
-        long lastBytes = progress.Downloaded;
-        var lastTime = sw.Elapsed;
-        double speed = 0;
-        try
+        var lastLine = TimeSpan.Zero;
+        while (true)
         {
-            while (true)
+            await Task.Delay(TimeSpan.FromMilliseconds(200), ct);
+            var snap = manager.Get(id);
+            if (snap is null || DownloadManager.IsFinished(snap.Item.Status)) return snap;
+            if (sw.Elapsed - lastLine < interval) continue;
+            lastLine = sw.Elapsed;
+            var line = Line(snap);
+            try
             {
-                await System.Threading.Tasks.Task.Delay(interval, ct);
-                var now = sw.Elapsed;
-                long bytes = progress.Downloaded;
-                var dt = (now - lastTime).TotalSeconds;
-                // The first sample is used as it is. After that the speed is smoothed: 1000 B/s
-                // before and a 2000 B/s sample give 600 + 800 = 1400 B/s.
-                if (dt > 0) speed = speed == 0 ? (bytes - lastBytes) / dt : speed * 0.6 + (bytes - lastBytes) / dt * 0.4;
-                lastBytes = bytes; lastTime = now;
-                var line = Line(progress, bytes, Math.Max(0, speed));
                 if (redirected) Console.Error.WriteLine(line);
                 else Console.Error.Write("\r" + line.PadRight(Math.Min(Console.BufferWidth > 0 ? Console.BufferWidth - 1 : 100, 110)));
             }
+            catch (IOException) { }
         }
-        catch (System.OperationCanceledException) { }
-        catch (System.IO.IOException) { }
     }
 
-    internal static string Line(DownloadProgress progress, long bytes, double speed)
+    internal static string Line(DownloadSnapshot snap)
     {
+        var item = snap.Item;
         // Shows a percentage when the total is known, otherwise parts done out of total, otherwise
         // nothing.
-        var pct = progress.Total is { } t && t > 0 ? SizeFormatter.Percent((double)bytes / t) + " · " : progress.Parts is { Total: > 0 } parts ? $"{L.T($"{parts.Done}/{parts.Total} parça")} · " : "";
-        var size = progress.Total is { } tot && tot > 0 ? $"{SizeFormatter.Format(bytes)} / {SizeFormatter.Format(tot)}" : SizeFormatter.Format(bytes);
-        var spd = L.T($"{SizeFormatter.Format((long)speed)}/sn");
-        // An ETA needs a known total and a speed above 1 B/s. For example, 10 MB left at 2 MB/s
-        // gives 5 s.
-        var eta = progress.Total is { } total && total > 0 && speed > 1 ? " · " + L.T($"kalan {TimeFormatter.Duration(TimeSpan.FromSeconds((total - bytes) / speed))}") : "";
-        var conn = progress.Connections > 1 ? " · " + L.T($"{progress.Connections} bağlantı") : "";
+        var pct = item.TotalBytes is { } t && t > 0 ? SizeFormatter.Percent(snap.Fraction ?? 0) + " · " : snap.Parts is { Total: > 0 } parts ? $"{L.T($"{parts.Done}/{parts.Total} parça")} · " : "";
+        var size = item.TotalBytes is { } tot && tot > 0 ? $"{SizeFormatter.Format(item.DownloadedBytes)} / {SizeFormatter.Format(tot)}" : SizeFormatter.Format(item.DownloadedBytes);
+        var spd = L.T($"{SizeFormatter.Format(snap.BytesPerSecond)}/sn");
+        var eta = snap.Remaining is { } left ? " · " + L.T($"kalan {TimeFormatter.Duration(left)}") : "";
+        var conn = snap.ActiveConnections > 1 ? " · " + L.T($"{snap.ActiveConnections} bağlantı") : "";
         return $"{pct}{size} · {spd}{eta}{conn}";
     }
 

@@ -117,7 +117,7 @@ internal static partial class Program
             // The preview names at most 20 programs and appends an ellipsis when more will be
             // installed.
             Console.WriteLine(L.T($"{missing.Count} program kurulacak: {string.Join(", ", missing.Take(20).Select(i => i.Entry.Label))}{(missing.Count > 20 ? "…" : "")}"));
-            if (missing.Any(i => module.NeedsRoot(i)))
+            if (missing.Any(i => module.Migrator.NeedsElevation(i.Entry)))
                 Console.WriteLine(L.T("APT ve snap kurulumu yönetici parolası ister."));
             if (missing.Any(i => i.Entry.Source == "winget"))
                 Console.WriteLine(L.T("winget, paketlerin lisans sözleşmelerini sizin adınıza kabul eder (--accept-package-agreements)."));
@@ -167,7 +167,7 @@ internal static partial class Program
         SystemInfoModule? sysinfo = engine.Platform.Modules.OfType<SystemInfoModule>().FirstOrDefault();
         // Hardware is read separately only when the system info module did not already run in this
         // scan, so the same data is not read twice.
-        if (sysinfo != null && report.Results.All(r => r.ModuleId != sysinfo.Info.Id))
+        if (sysinfo != null && report.Results.All(r => r.ModuleId != sysinfo.Id))
         {
             try
             {

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Vallevan.Core.Engine;
-using Vallevan.Core.History;
 using Vallevan.Core.Journal;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Modules;
@@ -15,8 +14,6 @@ using Vallevan.Core.Platform;
 using Vallevan.Core.Util;
 using Vallevan.Hosting;
 using Vallevan.Core.Diagnostics;
-using Vallevan.Core.Duplicates;
-using Vallevan.Core.Introspection;
 using Vallevan.Core.Shredding;
 
 namespace Vallevan.Cli;
@@ -174,7 +171,7 @@ internal static partial class Program
 
     private static async Task<int> ShredPaths(CareEngine engine, List<string> args, CancellationToken ct)
     {
-        var parsed = ShredText.Parse(args);
+        (ShredText.Options? Options, string? Error) parsed = ShredText.Parse(args);
         if (parsed.Options is null)
         {
             Console.Error.WriteLine(parsed.Error);
@@ -230,7 +227,7 @@ internal static partial class Program
         engine.RecordChange(module, ShredText.JournalTitle(shred),
             shred.ShreddedFiles + shred.ShreddedFolders > 0,
             string.Join(Environment.NewLine, plan.Targets.Select(target => target.Path)),
-            UndoInfo.NotReversible(ShredText.IrreversibleNote, ShredText.JournalTitle(shred), ChangeKind.Shredded));
+            UndoInfo.NotReversible(ShredText.IrreversibleNote, ShredText.JournalTitle(shred), ChangeKind.Destroyed));
 
         Console.WriteLine();
         Console.WriteLine(ShredText.Summary(shred));

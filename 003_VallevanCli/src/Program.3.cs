@@ -28,7 +28,7 @@ internal static partial class Program
             return 2;
         }
 
-        return await InstallMonitorOnWindowsAsync(engine, outcomes[0], ct);
+        return await RunMonitoredInstallAsync(engine, outcomes[0], ct);
     }
 
     private sealed class ConsoleProgress<T> : IProgress<T>

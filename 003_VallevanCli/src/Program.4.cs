@@ -51,7 +51,7 @@ internal static partial class Program
                 {
                     Console.WriteLine($"   ! {error}");
                 }
-                PrintNextSteps(store.Load());
+                PrintAutoCarePending(store.Load());
                 // Exit code is 1 when any module action failed, even if others were applied.
                 return summary.Failed > 0 ? 1 : 0;
             }
@@ -69,7 +69,7 @@ internal static partial class Program
                         ? L.T("Oturum açılınca Vallevan tepside başlar.")
                         : L.T("Oturum açılınca başlamaz."));
                 }
-                PrintNextSteps(state);
+                PrintAutoCarePending(state);
                 return 0;
             }
 

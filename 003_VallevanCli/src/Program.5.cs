@@ -1,15 +1,10 @@
 using Vallevan.Cli;
 using Vallevan.Core;
-using Vallevan.Core.Actions;
-using Vallevan.Core.Daemon;
-using Vallevan.Core.Disk;
 using Vallevan.Core.DiskMap;
 using Vallevan.Core.Drivers;
 using Vallevan.Core.Engine;
-using Vallevan.Core.Health;
 using Vallevan.Core.Journal;
 using Vallevan.Core.Localization;
-using Vallevan.Core.Memory;
 using Vallevan.Core.Modules;
 using Vallevan.Core.Modules.Common;
 using Vallevan.Core.Network;
@@ -49,7 +44,7 @@ internal static partial class Program
 
         var scanner = DiskMapFactory.CreateScanner(biggest);
         var progress = new ConsoleProgress<DiskScanProgress>(p =>
-            Console.Error.Write($"\r\x1b[K{p.FilesFound} {L.T("dosya")}, {SizeFormatter.Format(p.BytesFound)} — {PathUtil.Ellipsize(L.IsEnglish ? p.Current : Turkish.Common.Translate(p.Current), 64)}"));
+            Console.Error.Write($"\r\x1b[K{p.Files} {L.T("dosya")}, {SizeFormatter.Format(p.Bytes)} — {PathUtil.Ellipsize(p.CurrentPath ?? "", 64)}"));
         var result = await scanner.ScanAsync(folder, progress, ct);
         // "\r\x1b[K" returns to the line start and erases it, so the last progress line on stderr
         // does not stay in front of the report on stdout.
@@ -72,14 +67,14 @@ internal static partial class Program
             Console.WriteLine($"{SizeFormatter.Format(file.Bytes),10}  {file.LastWriteUtc.ToLocalTime().ToString(dateFormat, L.Culture)}  {paths.Shorten(file.Path)}");
         return 0;
 
-        void PrintTree(DiskMapFolder folder, int level)
+        void PrintTree(DiskMapNode folder, int level)
         {
-            // At most 12 children are printed per level, and the recursion is unbounded here, so
-            // output depth follows what the scanner kept in the tree.
+            // At most 12 children are printed per level, down to --derinlik levels (the scanner
+            // keeps the whole tree).
             foreach (var child in folder.Children.Take(12))
             {
-                Console.WriteLine($"{new string(' ', level * 2)}{SizeFormatter.Format(child.TotalBytes),10}  {child.Name}");
-                PrintTree(child, level + 1);
+                Console.WriteLine($"{new string(' ', level * 2)}{SizeFormatter.Format(child.Bytes),10}  {child.Name}");
+                if (level + 1 < depth) PrintTree(child, level + 1);
             }
         }
     }

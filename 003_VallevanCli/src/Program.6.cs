@@ -28,7 +28,7 @@ internal static partial class Program
         // JSON tüketicisi ilerleme ANSI'siyle bulaştırılamaz; sessiz ve temiz çalışır.
         IProgress<EngineProgress>? progress = options.Json
             ? null
-            : new Progress<EngineProgress>(p => Console.Error.Write($"\r\x1b[K{p.Message}"));
+            : new Progress<EngineProgress>(p => Console.Error.Write($"\r\x1b[K{p.Progress.Message}"));
 
         CareReport diagnosis = await engine.ScanAsync([module], progress, ct);
         if (!options.Json)

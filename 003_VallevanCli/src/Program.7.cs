@@ -1,18 +1,7 @@
-using Vallevan.Core.Agent;
-using Vallevan.Core.Agent.Catalog;
-using Vallevan.Core.Agent.Providers;
-using Vallevan.Core.Contracts.Services;
 using Vallevan.Core.Engine;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Journal;
-using Vallevan.Core.Journal.History;
 using Vallevan.Core.Modules;
-using Vallevan.Core.Modules.Advisor;
-using Vallevan.Core.Modules.ErrorWatcher;
-using Vallevan.Core.Modules.NetworkRelief;
-using Vallevan.Core.Modules.ResourceMonitor;
-using Vallevan.Core.Modules.Watchman;
-using Vallevan.Core.Modules.WindowsOptimizer;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Settings;
 using Vallevan.Core.Util;
@@ -37,7 +26,7 @@ internal static partial class Program
 
         // With --otomatik the default modules are included, so an automatic run with no names
         // still has work to do.
-        var modules = ResolveModules(engine, args, includeDefaults: automatic);
+        var modules = ResolveModules(engine, args, defaultQuick: automatic);
         if (modules.Count == 0)
         {
             Console.Error.WriteLine(L.T("Temizlenecek modül belirtin: vallevan-cli temizle junk privacy --evet"));
@@ -47,7 +36,7 @@ internal static partial class Program
         // Progress goes to stderr with a carriage return and an erase-line sequence, so each
         // update overwrites the last one and stdout keeps only the report.
         var progress = new Progress<EngineProgress>(p => Console.Error.Write($"\r\x1b[K{p.ModuleId}: {PathUtil.Ellipsize(p.Progress.Message, 70)}"));
-        CareReport report = await engine.ScanAsync(modules, progress, ct, parallelism: 3);
+        CareReport report = await engine.ScanAsync(modules, progress, ct, maxParallel: 3);
         // Clears the last progress line so the report does not start in the middle of it.
         Console.Error.Write("\r\x1b[K");
 
@@ -131,7 +120,7 @@ internal static partial class Program
         if (notify && engine.Platform.Services.Settings.Current.NotifyAfterMaintenance)
         {
             int failed = results.Sum(r => r.Failed);
-            string modulesCleaned = string.Join(", ", results.Select(r => L.ModuleName(r.ModuleId)));
+            string modulesCleaned = string.Join(", ", results.Select(r => engine.FindModule(r.ModuleId)?.Name ?? r.ModuleId));
             string message = L.T($"{SizeFormatter.Format(totalFreed)} temizlendi ({modulesCleaned})");
             if (failed > 0)
             {

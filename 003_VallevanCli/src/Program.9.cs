@@ -1,8 +1,6 @@
 using System.Net.Http;
 using System.Text;
 using System.Threading;
-using Vallevan.Core.Care;
-using Vallevan.Core.Decisions;
 using Vallevan.Core.Diagnostics;
 using Vallevan.Core.Engine;
 using Vallevan.Core.Hardware;
@@ -14,7 +12,6 @@ using Vallevan.Core.Network;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Security;
 using Vallevan.Core.Settings;
-using Vallevan.Core.Updates;
 using Vallevan.Hosting;
 
 namespace Vallevan.Cli;
@@ -52,8 +49,8 @@ internal static partial class Program
         // both config and cache keep their defaults.
         var paths = new AppPaths(
             home: home ?? defaults.Home,
-            config: configArg ?? defaults.ConfigDir,
-            cache: configArg is null ? defaults.CacheDir : null);
+            configDir: configArg ?? defaults.ConfigDir,
+            cacheDir: configArg is null ? defaults.CacheDir : null);
 
         var settingsStore = new SettingsStore(paths);
         // Language is applied a second time now that settings are loaded; precedence stays --dil
@@ -85,7 +82,7 @@ internal static partial class Program
         // no license at all.
         var license = Environment.GetEnvironmentVariable("VALLEVAN_LISANS_ATLA") == "1" ||
                       rest[0] is "modüller" or "moduller" or "modules" or "acikla" or "açıkla" or "explain"
-            ? new LicenseState(LicenseKind.Deneme, DaysRemaining: 1, Expiry: null, Lock: LockReason.None)
+            ? new LicenseState(LicenseKind.Trial, DaysLeft: 1, EndsAt: null, Reason: LockReason.None)
             : LicenseGate.CheckOffline(paths);
         // Exit code 3 means the license blocks use, distinct from 2 for usage errors and 130 for
         // cancellation.
@@ -112,35 +109,35 @@ internal static partial class Program
                 case "sistem-bilgisi" or "sistem" or "system-info":
                     return await SystemInfoAsync(platform, rest.Skip(1).ToList(), cts.Token);
                 case "bilgi" or "info":
-                    return await InfoAsync(platform, history, cts.Token);
+                    return await RunStatusAsync(platform, history, cts.Token);
                 case "modüller" or "modules" or "moduller":
                     return Modules(platform);
 
                 case "tara" or "scan":
-                    return await ScanAsync(engine, rest.Skip(1).ToList(), cts.Token);
+                    return await ScanAndPrint(engine, rest.Skip(1).ToList(), cts.Token);
                 case "temizle" or "clean":
-                    return await FixAsync(engine, rest.Skip(1).ToList(), cts.Token);
+                    return await RunOptimizeAsync(engine, rest.Skip(1).ToList(), cts.Token);
                 case "otonom" or "autocare":
-                    return await AutoCareAsync(engine, paths, rest.Skip(1).FirstOrDefault(), cts.Token);
+                    return await RunAutoCareAsync(paths, engine, rest.Skip(1).FirstOrDefault(), cts.Token);
 
                 case "monitor" or "izle":
                     return await MonitorAsync(platform, rest.Skip(1).FirstOrDefault(), cts.Token);
                 case "disk-haritasi" or "disk-haritası" or "disk-map":
-                    return await DiskMapAsync(paths, rest.Skip(1).ToList(), cts.Token);
+                    return await RunDiskMapAsync(paths, rest.Skip(1).ToList(), cts.Token);
                 case "zamanla" or "schedule":
                     // With no subcommand, schedule defaults to "durum".
-                    return await ScheduleAsync(platform, rest.Skip(1).FirstOrDefault() ?? "durum", cts.Token);
+                    return await Zamanla(platform, rest.Skip(1).FirstOrDefault() ?? "durum", cts.Token);
 
                 case "rapor" or "report":
-                    return await ReportAsync(engine, rest.Skip(1).ToList(), cts.Token);
+                    return await ReportAsync(rest.Skip(1).ToList(), engine, cts.Token);
 
                 case "güncelle" or "guncelle" or "update":
-                    return await UpdateAsync(platform, rest.Skip(1).ToList(), cts.Token);
+                    return await RunSelfUpdateAsync(rest.Skip(1).ToList(), platform, cts.Token);
                 case "güncellemeler" or "guncellemeler" or "software-updates":
-                    return await SoftwareUpdatesAsync(engine, rest.Skip(1).ToList(), cts.Token);
+                    return await RunProgramUpdatesAsync(rest.Skip(1).ToList(), engine, cts.Token);
 
                 case "dns-testi" or "dns-test" or "dns":
-                    return await DnsTestAsync(engine, rest.Skip(1).ToList(), cts.Token);
+                    return await RunDnsTestAsync(engine, rest.Skip(1).ToList(), cts.Token);
 
                 case "parola-denetle" or "password-check":
                     return await PasswordCheckAsync(engine, rest.Skip(1).ToList(), cts.Token);
@@ -152,19 +149,19 @@ internal static partial class Program
                     return await InstallMonitorAsync(engine, rest.Skip(1).ToList(), cts.Token);
 
                 case "parçala" or "parcala" or "shred":
-                    return await ShredAsync(engine, rest.Skip(1).ToList(), cts.Token);
+                    return await ShredPaths(engine, rest.Skip(1).ToList(), cts.Token);
 
                 case "değişiklikler" or "degisiklikler" or "changes":
-                    return await ChangesAsync(engine, rest.Skip(1).ToList(), cts.Token);
+                    return await RunJournalAsync(engine, rest.Skip(1).ToList(), cts.Token);
 
                 case "programlar" or "programs":
                     return await ProgramsAsync(engine, rest.Skip(1).ToList(), cts.Token);
 
                 case "sürücüler" or "suruculer" or "drivers":
-                    return await DriversAsync(engine, journal, rest.Skip(1).ToList(), cts.Token);
+                    return await RunDriversAsync(engine, rest.Skip(1).ToList(), journal, cts.Token);
 
                 case "baslangic-izle" or "başlangıç-izle" or "startup-watch":
-                    return await StartupWatchAsync(platform, rest.Skip(1).ToList(), cts.Token);
+                    return await RunWatchStartupAsync(rest.Skip(1).ToList(), platform, cts.Token);
 
                 case "açıkla" or "acikla" or "explain":
                     return Explain(platform, rest.Skip(1).ToList());

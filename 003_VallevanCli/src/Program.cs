@@ -410,7 +410,7 @@ internal static partial class Program
             if (match is { } explanation)
             {
                 Console.WriteLine($"[{explanation.Key.Raw}]");
-                Console.Write(new Explanation(explanation.Value.What, explanation.Value.Why, explanation.Value.Action, explanation.Key.Raw).ToText("  "));
+                Console.Write(new Explanation(explanation.Entry.What, explanation.Entry.Why, explanation.Entry.Action, explanation.Key.Raw).ToText("  "));
                 return 0;
             }
 
@@ -424,7 +424,7 @@ internal static partial class Program
 
         // Aynı metne düşen kimlikler yan yana
         // gösterilir; açıklama türü kadar bölüm basılır.
-        var blocks = entries.GroupBy(entry => entry.Value).ToList();
+        var blocks = entries.GroupBy(entry => entry.Entry).ToList();
         var catalog = module is not null ? L.T($"{explained.Name} ({explained.Id}) — {blocks.Count} açıklama") : L.T($"{explained.Id} (bu işletim sisteminde yok) — {blocks.Count} açıklama");
         Console.WriteLine(catalog);
         // A known module with no catalog entries still prints its heading with a count of 0,
