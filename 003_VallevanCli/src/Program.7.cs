@@ -44,8 +44,9 @@ internal static partial class Program
         foreach (ScanResult result in report.Results)
         {
             // Findings of zero or negative size are dropped, so modules that would free nothing
-            // never reach FixAsync.
-            var findings = result.Findings.Where(f => f.SizeBytes > 0).ToList();
+            // never reach FixAsync. Only the findings ticked at the start are applied (as the usage
+            // says); --yetkisiz leaves out those that need elevation.
+            var findings = result.Findings.Where(f => f.SizeBytes > 0 && f.SelectedByDefault && !(unprivileged && f.RequiresElevation)).ToList();
             if (findings.Count == 0)
             {
                 continue;
