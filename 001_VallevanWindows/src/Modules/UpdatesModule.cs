@@ -3,7 +3,6 @@ using Vallevan.Core.Journal;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Modules;
 using Vallevan.Core.Platform;
-using Vallevan.Core.SoftwareUpdates;
 using Vallevan.Windows.Parsing;
 using Vallevan.Windows.Platform;
 using Vallevan.Windows.Rules;
@@ -151,6 +150,16 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
         }
     }
 
+    /// <summary>Running programs with their image paths; processes that cannot be opened are left out.</summary>
+    private static IReadOnlyList<PackageProcess> ReadRunningProcesses()
+    {
+        if (!OperatingSystem.IsWindows()) return [];
+        var list = new List<PackageProcess>();
+        foreach (var (pid, _, name) in Vallevan.Windows.Interop.Win32.SnapshotProcesses())
+            if (Vallevan.Windows.Interop.Win32.GetProcessImagePath(pid) is { } path) list.Add(new PackageProcess(name, path));
+        return list;
+    }
+
     public static Finding PackageFinding(WingetPackage pkg, PackageContext? context = null)
     {
         var c = UpdateRules.ForPackage(pkg, context);
@@ -184,7 +193,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
         Severity = Severity.Info,
         CanFix = false,
         SelectedByDefault = false,
-        Payload = new WingetProblemPayload(NotFound: true, null),
+        Payload = new WingetProblemPayload(Missing: true, null),
     };
 
     public static Finding WingetOutdatedFinding(Version version) => new()
@@ -200,7 +209,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
         SelectedByDefault = false,
         ManualSteps = L.T("Microsoft Store'da 'Uygulama Yükleyici'yi (App Installer) güncelleyin."),
         AcknowledgeForDays = 30,
-        Payload = new WingetProblemPayload(NotFound: false, version),
+        Payload = new WingetProblemPayload(Missing: false, version),
     };
 
     /// <summary>UpdateRules.WindowsUpdate applied to the recorded LastSuccessTime; unreadable/unparseable data

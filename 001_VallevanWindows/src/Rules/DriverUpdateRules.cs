@@ -38,7 +38,8 @@ public static class DriverUpdateRules
     /// </summary>
     public static bool RestorePointUsable(Vallevan.Core.Journal.SnapshotResult? r) => r?.Status switch
     {
-        Vallevan.Core.Journal.SnapshotStatus.Created or Vallevan.Core.Journal.SnapshotStatus.SkippedByUser => true,
+        Vallevan.Core.Journal.SnapshotStatus.Created or Vallevan.Core.Journal.SnapshotStatus.Skipped
+            or Vallevan.Core.Journal.SnapshotStatus.SkippedRecent => true,
         _ => false,
     };
 
@@ -168,7 +169,7 @@ public static class DriverUpdateRules
             rows.Add(new DriverCheck(RebootId, GroupUpdates,
                 L.T("Sürücü kurulumunun tamamlanması için yeniden başlatın"),
                 L.T($"{pending.Count} sürücü değişikliği yeniden başlatmadan sonra tamamlanır: {string.Join("; ", pending.Take(5))}."),
-                Severity.Info, false, DriverFix.None, null, null, null, false, Instructions: L.T("Çalışmalarınızı kaydedip bilgisayarı yeniden başlatın.")));
+                Severity.Info, false, DriverFix.None, null, null, null, false, ManualSteps: L.T("Çalışmalarınızı kaydedip bilgisayarı yeniden başlatın.")));
         }
         return rows;
     }

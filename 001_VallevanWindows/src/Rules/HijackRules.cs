@@ -1,5 +1,6 @@
 using Vallevan.Core.Modules;
 using Vallevan.Windows.Parsing;
+using Vallevan.Windows.Security;
 
 namespace Vallevan.Windows.Rules;
 
@@ -11,9 +12,9 @@ public sealed record HijackProbe
 {
     public string HostsPath { get; init; } = "C:\\Windows\\System32\\drivers\\etc\\hosts";
     public string? HostsText { get; init; }
-    public UserProxySettings UserProxy { get; init; } = new();
+    public UserProxySettings UserProxy { get; init; } = new(false, null, null, null);
     public bool ProxyByPolicy { get; init; }
-    public ConnectionSettings WinHttp { get; init; } = new();
+    public ConnectionSettings WinHttp { get; init; } = new(ConnectionSettings.FlagDirect, null, null, null);
     /// <summary>
     /// Defaults to true, so a probe that never sets it treats WinHttp as successfully read.
     /// </summary>
@@ -27,18 +28,6 @@ public sealed record HijackProbe
     /// moment.
     /// </summary>
     public DateTimeOffset Now { get; init; } = DateTimeOffset.Now;
-}
-
-/// <summary>How a finding is remediated.</summary>
-public enum HijackFix
-{
-    None,
-    RemoveHostsEntries,
-    StripBrowserPolicies,
-    ApplyBrowserPolicies,
-    ResetWinHttp,
-    ClearUserProxy,
-    RemoveCertificates
 }
 
 /// <summary>
