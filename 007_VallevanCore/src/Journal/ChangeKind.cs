@@ -23,4 +23,7 @@ public enum ChangeKind
     Network,
 
     Other,
+
+    /// <summary>Overwritten and deleted beyond recovery (shredding); the CLI and the app journal it.</summary>
+    Destroyed,
 }
