@@ -201,7 +201,7 @@ internal static partial class Program
         }
 
         // Exit 3 marks the case that needs an elevated prompt, apart from ordinary failures.
-        if (preview.Elevation == ElevationDecision.Relaunch)
+        if (preview.Elevation == ElevationDecision.RequiredForRemoval)
         {
             Console.Error.WriteLine(L.T("Bu program bilgisayarın tamamına kurulu ya da kalıntıları yönetici izni istiyor: komut satırını yönetici olarak açıp yeniden çalıştırın."));
             return 3;
@@ -227,7 +227,7 @@ internal static partial class Program
         Console.WriteLine(step.Message);
 
         // An already-absent program counts as uninstalled, so leftovers are still cleaned.
-        bool continues = step.Status is UninstallStatus.Completed or UninstallStatus.Skipped;
+        bool continues = step.Status is UninstallStatus.Completed or UninstallStatus.AlreadyAbsent;
         // Without --zorla a failed uninstaller stops here and only the uninstall step is
         // journaled; leftovers are kept.
         if (!continues && !options.Force)
