@@ -38,7 +38,7 @@ public sealed class InstallMonitorSession
     }
 
     /// <summary>The wording for a refusal; empty when <paramref name="installer"/> is OK.</summary>
-    public string Check(string installer) => InstallerCommands.For(installer, _fileExists).Error;
+    public string Check(string installer) => InstallerCommands.For(installer, _fileExists).Failed ?? "";
 
     public async Task<InstallMonitorResult> RunAsync(
         string installer, IProgress<InstallMonitorProgress>? progress, CancellationToken ct)
@@ -157,7 +157,7 @@ public sealed class InstallMonitorSession
             FindingId = log.Primary?.Id,
             ActionId = "kurulumu-izle",
             Title = L.T($"Kurulum izlendi: {name} ({InstallLogPlanner.Counts(log.Changes)})"),
-            Kind = ChangeKind.Removed,
+            Kind = ChangeKind.Other,
             Success = true,
             Message = log.Installer,
             Reversible = false,
