@@ -245,7 +245,7 @@ internal static partial class Program
             Console.WriteLine(line);
         }
 
-        var cleanup = await session.RemoveAsync(target, step, scanned.Items, ct: ct);
+        var cleanup = await session.RemoveAsync(target, step, scanned.Items, progress: null, ct: ct);
         Console.WriteLine();
         Console.WriteLine(RemovalReport.Summary(cleanup));
         foreach (var failure in cleanup.Failed)
