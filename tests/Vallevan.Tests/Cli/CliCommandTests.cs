@@ -201,6 +201,71 @@ public sealed class CliCommandTests : IDisposable
     }
 
     [Fact]
+    public async Task Info_and_system_info_read_this_machine()
+    {
+        var info = await Run("RunStatusAsync", Platform, new CareHistoryStore(_paths), Ct);
+        Assert.Equal(0, info.Code);
+        Assert.Contains("Platform", info.Out);
+        var json = await Run("SystemInfoAsync", Platform, new List<string> { "--json" }, Ct);
+        Assert.Equal(0, json.Code);
+        Assert.StartsWith("{", json.Out.TrimStart());
+    }
+
+    [Fact]
+    public async Task Schedule_autocare_startup_watch_and_phones_report_their_state()
+    {
+        Assert.Equal(0, (await Run("Zamanla", Platform, "durum", Ct)).Code);
+        Assert.Equal(2, (await Run("Zamanla", Platform, "ayda-bir", Ct)).Code);
+        Assert.Equal(0, (await Run("RunAutoCareAsync", _paths, _engine, "durum", Ct)).Code);
+        Assert.Equal(2, (await Run("RunAutoCareAsync", _paths, _engine, "bilinmeyen", Ct)).Code);
+        Assert.Equal(OperatingSystem.IsWindows() ? 0 : 2, (await Run("RunWatchStartupAsync", new List<string>(), Platform, Ct)).Code);
+        var phones = await Capture(() => Task.FromResult(PhonesCommand.Run(Platform, [])));
+        Assert.Equal(0, phones.Code);
+        Assert.Equal(2, (await Capture(() => Task.FromResult(PhonesCommand.Run(Platform, ["--kaldir"])))).Code);
+    }
+
+    [Fact]
+    public async Task Report_writes_one_html_file()
+    {
+        Plant(".cache/deneme-uygulama/blob.bin", 2 * 1024 * 1024);
+        var file = Path.Combine(_root, "rapor.html");
+        var (code, output) = await Run("ReportAsync", new List<string> { "junk", "--cikti", file }, _engine, Ct);
+        Assert.Equal(0, code);
+        Assert.Contains("deneme-uygulama", File.ReadAllText(file));
+        Assert.Contains(file, output);
+    }
+
+    [Fact]
+    public async Task Dns_test_ranks_the_loopback_servers_it_is_given()
+    {
+        using var udp = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var port = ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
+        using var stop = new CancellationTokenSource();
+        // Answers every query with its own question, flagged as a response.
+        _ = Task.Run(async () =>
+        {
+            while (!stop.IsCancellationRequested)
+            {
+                var r = await udp.ReceiveAsync(stop.Token);
+                r.Buffer[2] |= 0x80;
+                await udp.SendAsync(r.Buffer, r.RemoteEndPoint, stop.Token);
+            }
+        });
+        Environment.SetEnvironmentVariable("VALLEVAN_YEREL_HEDEF", $"127.0.0.1:{port},127.0.0.1:{port}");
+        try
+        {
+            var (code, output) = await Run("RunDnsTestAsync", _engine, new List<string>(), Ct);
+            Assert.Equal(0, code);
+            Assert.Contains($"127.0.0.1:{port} *", output);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("VALLEVAN_YEREL_HEDEF", null);
+            stop.Cancel();
+        }
+    }
+
+    [Fact]
     public async Task Download_fetches_a_loopback_file_checks_its_hash_and_rejects_a_bad_address()
     {
         var body = RandomNumberGenerator.GetBytes(256 * 1024);
