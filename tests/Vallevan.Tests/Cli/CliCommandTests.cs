@@ -1,8 +1,10 @@
+using System.Globalization;
 using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using Vallevan.Core.Engine;
 using Vallevan.Core.Journal;
+using Vallevan.Core.Localization;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Settings;
 using Vallevan.Hosting;
@@ -64,8 +66,21 @@ public sealed class CliCommandTests : IDisposable
         }
     }
 
-    private Task<(int Code, string Out)> Main(params string[] args) =>
-        Run("Main", new object[] { new[] { "--ev", _paths.Home, "--ayar", _paths.ConfigDir }.Concat(args).ToArray() });
+    /// <summary>Main applies the language to the whole process; it is put back afterwards.</summary>
+    private async Task<(int Code, string Out)> Main(params string[] args)
+    {
+        var (language, culture) = (L.Language, L.Culture);
+        var (current, currentUi) = (CultureInfo.DefaultThreadCurrentCulture, CultureInfo.DefaultThreadCurrentUICulture);
+        try
+        {
+            return await Run("Main", new object[] { new[] { "--ev", _paths.Home, "--ayar", _paths.ConfigDir }.Concat(args).ToArray() });
+        }
+        finally
+        {
+            L.SetLanguage(language, culture);
+            (CultureInfo.DefaultThreadCurrentCulture, CultureInfo.DefaultThreadCurrentUICulture) = (current, currentUi);
+        }
+    }
 
     /// <summary>A file of the given size under the throwaway home (zero-filled and sparse unless asked).</summary>
     private string Plant(string relative, long bytes, bool sparse = true)
