@@ -281,7 +281,7 @@ public sealed class CliCommandTests : IDisposable
     }
 
     [Fact]
-    public async Task Download_fetches_a_loopback_file_checks_its_hash_and_rejects_a_bad_address()
+    public async Task Download_fetches_a_loopback_file_pauses_on_cancel_resumes_and_rejects_a_bad_address()
     {
         var body = RandomNumberGenerator.GetBytes(256 * 1024);
         var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
@@ -291,20 +291,35 @@ public sealed class CliCommandTests : IDisposable
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
+        var slow = true;
         _ = Task.Run(async () =>
         {
             while (listener.IsListening)
             {
                 var ctx = await listener.GetContextAsync();
                 ctx.Response.ContentLength64 = body.Length;
-                if (ctx.Request.HttpMethod != "HEAD") await ctx.Response.OutputStream.WriteAsync(body);
-                ctx.Response.Close();
+                try
+                {
+                    // The first transfer trickles, so it can be interrupted halfway.
+                    for (var at = 0; at < body.Length && ctx.Request.HttpMethod != "HEAD"; at += 16 * 1024)
+                    {
+                        await ctx.Response.OutputStream.WriteAsync(body.AsMemory(at, 16 * 1024));
+                        if (slow) await Task.Delay(100);
+                    }
+                    ctx.Response.Close();
+                }
+                catch (HttpListenerException) { }
             }
         });
 
         var hash = Convert.ToHexStringLower(SHA256.HashData(body));
-        var (code, output) = await Capture(() => DownloadCommand.RunAsync(_paths, [$"http://127.0.0.1:{port}/dosya.bin", "--sha256", hash, "--baglanti", "1"], Ct));
+        string[] args = [$"http://127.0.0.1:{port}/dosya.bin", "--sha256", hash, "--baglanti", "1"];
+        using (var ctrlC = new CancellationTokenSource(TimeSpan.FromMilliseconds(600)))
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Capture(() => DownloadCommand.RunAsync(_paths, [.. args], ctrlC.Token)));
+        slow = false;
+        var (code, output) = await Capture(() => DownloadCommand.RunAsync(_paths, [.. args], Ct));
         Assert.Equal(0, code);
+        Assert.Contains("sürdürülüyor", output);
         var saved = Directory.GetFiles(_paths.DownloadsDirectory, "dosya.bin", SearchOption.AllDirectories);
         Assert.Equal(body, File.ReadAllBytes(Assert.Single(saved)));
         Assert.Contains(saved[0], output);
