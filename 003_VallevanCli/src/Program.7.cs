@@ -1,18 +1,7 @@
-using Vallevan.Core.Agent;
-using Vallevan.Core.Agent.Catalog;
-using Vallevan.Core.Agent.Providers;
-using Vallevan.Core.Contracts.Services;
 using Vallevan.Core.Engine;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Journal;
-using Vallevan.Core.Journal.History;
 using Vallevan.Core.Modules;
-using Vallevan.Core.Modules.Advisor;
-using Vallevan.Core.Modules.ErrorWatcher;
-using Vallevan.Core.Modules.NetworkRelief;
-using Vallevan.Core.Modules.ResourceMonitor;
-using Vallevan.Core.Modules.Watchman;
-using Vallevan.Core.Modules.WindowsOptimizer;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Settings;
 using Vallevan.Core.Util;
@@ -37,7 +26,7 @@ internal static partial class Program
 
         // With --otomatik the default modules are included, so an automatic run with no names
         // still has work to do.
-        var modules = ResolveModules(engine, args, includeDefaults: automatic);
+        var modules = ResolveModules(engine, args, defaultQuick: automatic);
         if (modules.Count == 0)
         {
             Console.Error.WriteLine(L.T("Temizlenecek modül belirtin: vallevan-cli temizle junk privacy --evet"));
@@ -55,8 +44,9 @@ internal static partial class Program
         foreach (ScanResult result in report.Results)
         {
             // Findings of zero or negative size are dropped, so modules that would free nothing
-            // never reach FixAsync.
-            var findings = result.Findings.Where(f => f.SizeBytes > 0).ToList();
+            // never reach FixAsync. Only the findings ticked at the start are applied (as the usage
+            // says); --yetkisiz leaves out those that need elevation.
+            var findings = result.Findings.Where(f => f.SizeBytes > 0 && f.SelectedByDefault && !(unprivileged && f.RequiresElevation)).ToList();
             if (findings.Count == 0)
             {
                 continue;
@@ -131,7 +121,7 @@ internal static partial class Program
         if (notify && engine.Platform.Services.Settings.Current.NotifyAfterMaintenance)
         {
             int failed = results.Sum(r => r.Failed);
-            string modulesCleaned = string.Join(", ", results.Select(r => L.ModuleName(r.ModuleId)));
+            string modulesCleaned = string.Join(", ", results.Select(r => engine.FindModule(r.ModuleId)?.Name ?? r.ModuleId));
             string message = L.T($"{SizeFormatter.Format(totalFreed)} temizlendi ({modulesCleaned})");
             if (failed > 0)
             {
