@@ -8,6 +8,7 @@ using Vallevan.Core.Modules;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Privacy;
 using Vallevan.Core.Settings;
+using Vallevan.Hosting;
 
 namespace Vallevan.App.ViewModels;
 
@@ -31,6 +32,8 @@ public partial class SettingsViewModel : ViewModelBase
         _platform = platform;
         Updates = updates;
         AutoCare = autoCare;
+        BrowserIntegration = new BrowserIntegrationViewModel(
+            BrowserIntegrationFactory.IsSupported ? BrowserIntegrationFactory.Create(platform.Services.Paths) : null, dialogs);
         QuickCareModules = platform.Modules.Where(m => m.SupportsFix || m.IncludedInQuickCare)
             .Select(m => new ModuleToggleViewModel(m.Id, m.Name, m.Category.DisplayName(), m.IncludedInQuickCare,
                 IsQuickCare(m)))
@@ -42,6 +45,8 @@ public partial class SettingsViewModel : ViewModelBase
 
     public UpdateViewModel Updates { get; }
     public AutoCareViewModel AutoCare { get; }
+    /// <summary>The browser-extension card (BrowserIntegrationCard).</summary>
+    public BrowserIntegrationViewModel BrowserIntegration { get; }
     public string Title => L.T("Ayarlar");
 
     private VallevanSettings Current => _settings.Current;

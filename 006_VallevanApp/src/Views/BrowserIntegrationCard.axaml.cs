@@ -4,7 +4,7 @@ namespace Vallevan.App.Views;
 public partial class BrowserIntegrationCard : UserControl
 {
     /// <summary>
-    /// Loads the markup; bindings expect a BrowserIntegrationPanelViewModel as DataContext.
+    /// Loads the markup; bindings expect a BrowserIntegrationViewModel as DataContext.
     /// </summary>
     public BrowserIntegrationCard() => InitializeComponent();
 }
