@@ -26,7 +26,9 @@ public static class DownloadPipeProtocol
 
     /// <summary>Pipe adı işletim sistemi kullanıcısına bağlanır.</summary>
     public static string PipeName(string? userName = null)
-        => $"vallevan-{userName ?? Environment.UserName}-indir";
+        // VALLEVAN_INDIR_KANALI (the native host's override) names the pipe unless a user is given.
+        => userName is null && Environment.GetEnvironmentVariable("VALLEVAN_INDIR_KANALI") is { Length: > 0 } env
+            ? env : $"vallevan-{userName ?? Environment.UserName}-indir";
 
     /// <summary>
     /// Null properties are left out of the output, so a reply with no error carries no error field
