@@ -32,8 +32,9 @@ public partial class SettingsViewModel : ViewModelBase
         _platform = platform;
         Updates = updates;
         AutoCare = autoCare;
-        BrowserIntegration = new BrowserIntegrationViewModel(
-            BrowserIntegrationFactory.IsSupported ? BrowserIntegrationFactory.Create(platform.Services.Paths) : null, dialogs);
+        // As at start-up (BrowserIntegrationStartup), design mode registers nothing: its home is the real one.
+        BrowserIntegration = new BrowserIntegrationViewModel(BrowserIntegrationFactory.IsSupported && !AppServices.IsDesign
+            ? BrowserIntegrationFactory.Create(platform.Services.Paths) : null, dialogs);
         QuickCareModules = platform.Modules.Where(m => m.SupportsFix || m.IncludedInQuickCare)
             .Select(m => new ModuleToggleViewModel(m.Id, m.Name, m.Category.DisplayName(), m.IncludedInQuickCare,
                 IsQuickCare(m)))
