@@ -77,11 +77,9 @@ internal static partial class Program
         if (rest[0] is "lisans" or "license")
             return await LicenseCommandAsync(paths, rest.Skip(1).ToList());
 
-        // Any value of the variable other than exactly "1" leaves the gate in force. The listed
-        // commands skip the offline check and run under a one-day trial state, so they work with
-        // no license at all.
-        var license = Environment.GetEnvironmentVariable("VALLEVAN_LISANS_ATLA") == "1" ||
-                      rest[0] is "modüller" or "moduller" or "modules" or "acikla" or "açıkla" or "explain"
+        // The gate holds for every command but the listed ones, which skip the offline check and
+        // run under a one-day trial state, so they work with no license at all.
+        var license = rest[0] is "modüller" or "moduller" or "modules" or "acikla" or "açıkla" or "explain"
             ? new LicenseState(LicenseKind.Trial, DaysLeft: 1, EndsAt: null, Reason: LockReason.None)
             : LicenseGate.CheckOffline(paths);
         // Exit code 3 means the license blocks use, distinct from 2 for usage errors and 130 for

@@ -227,8 +227,8 @@ public partial class App : Avalonia.Application
             // assigns it later.
             if (!fromAutoStart)
                 desktop.MainWindow = window;
-            if (!env.IsAutomation && !AppServices.IsDesign)
-                AttachLicense(window, viewModel, desktop);
+            // The licence gate holds in every mode, automation and sample data included.
+            AttachLicense(window, viewModel, desktop);
             _window = window;
             _viewModel = viewModel;
             _desktop = desktop;

@@ -2,6 +2,7 @@ using Avalonia.Threading;
 using Vallevan.App.ViewModels;
 using Vallevan.Core.AutoCare;
 using Vallevan.Core.GameMode;
+using Vallevan.Core.Licensing;
 using Vallevan.Core.Settings;
 
 namespace Vallevan.App.Services;
@@ -37,7 +38,8 @@ public sealed class AutoCareAgent
 
     private async Task CheckAsync()
     {
-        if (!_settings.Current.AutoCareEnabled) return;
+        // Like the scheduled run (AutoCareEntry), care runs only while the licence allows use.
+        if (!_settings.Current.AutoCareEnabled || !LicenseGate.CheckOffline(AppServices.Platform.Services.Paths).IsAllowed) return;
         try
         {
             var now = DateTimeOffset.Now;

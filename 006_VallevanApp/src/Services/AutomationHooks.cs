@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
+using Vallevan.Core.Licensing;
 using Vallevan.App.ViewModels;
 using Vallevan.App.Views;
 
@@ -22,7 +23,8 @@ public static partial class AutomationHooks
         {
             if (env.Page is { } page && !viewModel.NavigateToKey(page))
                 Console.Error.WriteLine($"[vallevan] otomasyon: sayfa yok: {page}");
-            if (env.AutoScan || env.AutoFix)
+            // Scans and fixes run only behind the licence gate.
+            if ((env.AutoScan || env.AutoFix) && LicenseGate.CheckOffline(AppServices.Platform.Services.Paths).IsAllowed)
                 await ScanAndFixAsync(viewModel, env.AutoFix);
             await FinishAsync(window, desktop, env);
         };
