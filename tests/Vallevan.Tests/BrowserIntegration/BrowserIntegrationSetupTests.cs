@@ -17,6 +17,8 @@ public class BrowserIntegrationSetupTests
         try
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+            // The host beside the test binary, named outright: a checkout under the temp folder would be refused.
+            Environment.SetEnvironmentVariable("VALLEVAN_NATIVEHOST", Path.Combine(AppContext.BaseDirectory, "vallevan-nativehost"));
             Directory.CreateDirectory(Path.Combine(home, ".config", "chromium"));
             Directory.CreateDirectory(Path.Combine(home, ".mozilla"));
             body(BrowserIntegrationFactory.Create(new AppPaths(home, Path.Combine(home, ".config", "vallevan"))), home);
@@ -24,6 +26,7 @@ public class BrowserIntegrationSetupTests
         finally
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", xdg);
+            Environment.SetEnvironmentVariable("VALLEVAN_NATIVEHOST", null);
             Directory.Delete(home, true);
         }
     }
