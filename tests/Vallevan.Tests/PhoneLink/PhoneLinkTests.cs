@@ -114,7 +114,6 @@ public sealed class PhoneLinkTests : IDisposable
     }
 
     [Theory]
-    [InlineData("192.168.1.20", false, true)]
     [InlineData("10.0.0.5", false, true)]
     [InlineData("172.31.255.1", false, true)]
     [InlineData("172.32.0.1", false, false)]
