@@ -201,7 +201,7 @@ internal static partial class Program
         }
 
         // Exit 3 marks the case that needs an elevated prompt, apart from ordinary failures.
-        if (preview.Elevation == ElevationDecision.RequiredForRemoval)
+        if (preview.Elevation == ElevationDecision.Relaunch)
         {
             Console.Error.WriteLine(L.T("Bu program bilgisayarın tamamına kurulu ya da kalıntıları yönetici izni istiyor: komut satırını yönetici olarak açıp yeniden çalıştırın."));
             return 3;

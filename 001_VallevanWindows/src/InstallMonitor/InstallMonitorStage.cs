@@ -11,6 +11,4 @@ public enum InstallMonitorStage
     Installing,
     After,
     Saving,
-    // The name the App uses for the installer running.
-    During = Installing,
 }

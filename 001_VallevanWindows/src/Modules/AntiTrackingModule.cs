@@ -226,7 +226,7 @@ public sealed class AntiTrackingModule : CareModuleBase, IRevertWatch, IReversib
             actions.Add(new FindingAction(ActionRestore, L.T("Geri al"), false, c.Setting.RequiresElevation));
         }
         // OnDrifted is a setting that was turned off here and is now on again.
-        if (c.State == TrackingState.OnDrifted)
+        if (c.State == TrackingState.Reverted)
         {
             // Ayar bilerek açık bırakılabilir; o zaman geri alma kaydı silinir.
             actions.Add(new FindingAction(ActionKeepOn, L.T("Açık kalsın"), false, false));

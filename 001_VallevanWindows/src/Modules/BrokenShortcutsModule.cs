@@ -160,8 +160,8 @@ public sealed class BrokenShortcutsModule : CareModuleBase
         if (judgement.Verdict != ShortcutVerdict.Broken)
             return new FixOutcome(finding, false, 0, judgement.Verdict switch
             {
-                ShortcutVerdict.NotBroken => L.T("Hedef artık var; kısayol taşınmadı."),
-                ShortcutVerdict.WaitingForDrive or ShortcutVerdict.TargetUnverifiable
+                ShortcutVerdict.Ok => L.T("Hedef artık var; kısayol taşınmadı."),
+                ShortcutVerdict.DriveNotMounted or ShortcutVerdict.Skipped
                     => L.T($"{Capitalize(judgement.Reason)}; kısayol taşınmadı."),
                 _ => L.T("Kısayol yeniden okunamadı; taşınmadı."),
             });

@@ -73,7 +73,7 @@ public sealed class DriverUpdater
             var reason = restorePoint?.Message is { Length: > 0 }
                 ? restorePoint.Message
                 : L.T("geri yükleme noktası hizmeti yok");
-            return Guarded(plan, DriverGuardKind.RestorePointMissing, reason,
+            return Guarded(plan, DriverGuardKind.RestorePoint, reason,
                 L.T($"Geri yükleme noktası oluşturulamadığı için sürücü kurulmadı ({reason}). Bir sonraki taramada onayınız istenir."));
         }
 
@@ -82,7 +82,7 @@ public sealed class DriverUpdater
         // failure is still named in the success message.
         if (backup.Failure is not null && !plan.WaiveBackup)
         {
-            return Guarded(plan, DriverGuardKind.BackupFailed, backup.Failure,
+            return Guarded(plan, DriverGuardKind.Backup, backup.Failure,
                 L.T($"Şu anki sürücü yedeklenemediği için güncelleme kurulmadı ({backup.Failure}). Bir sonraki taramada onayınız istenir."));
         }
 

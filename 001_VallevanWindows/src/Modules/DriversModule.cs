@@ -620,7 +620,7 @@ public sealed class DriversModule : CareModuleBase, IReversibleModule
         // Shows "old → new" only when the comparison established a real previous version; for
         // example "1.2 → 1.5", otherwise just "1.5".
         string version = plan.PreviousVersion is { } previous
-            && plan.Comparison is not (DriverComparison.Unknown or DriverComparison.Missing)
+            && plan.Comparison is not (DriverComparison.Unknown or DriverComparison.NoDriver)
                 ? previous + " → " + newVersion
                 : newVersion;
         string title = L.T($"{plan.DeviceName}: {version} kuruldu");

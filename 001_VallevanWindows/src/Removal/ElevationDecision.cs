@@ -9,8 +9,4 @@ public enum ElevationDecision
     RunHere,
     Relaunch,
     RunHereSkipElevated,
-    // Names the wizard and the CLI use: relaunch elevated (after asking), or skip what needs it.
-    AskFirst = Relaunch,
-    RequiredForRemoval = Relaunch,
-    AutoSkips = RunHereSkipElevated,
 }

@@ -49,7 +49,7 @@ public sealed record RemovalItem
     /// Stable identifier, used to key the user's per-item selection.
     public string Id => Kind switch
     {
-        RemovalItemKind.RunningProcess => $"{Kind}:{ProcessId}:{Location}",
+        RemovalItemKind.Process => $"{Kind}:{ProcessId}:{Location}",
         RemovalItemKind.RegistryValue => $"{Kind}:{Location}→{ValueName}",
         _ => $"{Kind}:{Location}",
     };

@@ -32,7 +32,4 @@ public enum RemovalItemKind
     StateRepository,
     AppStateNotification,
     ExplorerLayout,
-    // Names other files use for the same kinds.
-    RunningProcess = Process,
-    Directory = Folder,
 }

@@ -50,7 +50,7 @@ public sealed record RemovalOutcome(
     /// succeeded or was skipped.
     /// </summary>
     public bool Success => Failed.Count == 0 &&
-        (Uninstall?.Status is null or UninstallStatus.Success or UninstallStatus.Skipped);
+        (Uninstall?.Status is null or UninstallStatus.Completed or UninstallStatus.Skipped);
 
     /// <summary>
     /// How many successfully removed results are of any of these kinds.

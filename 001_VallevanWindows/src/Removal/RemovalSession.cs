@@ -345,7 +345,7 @@ public sealed class RemovalSession
         done += chosen.Count(i => i.Kind is RemovalItemKind.RegistryKey or RemovalItemKind.RegistryValue);
 
         var pruned = new List<string>();
-        foreach (var item in chosen.Where(i => i.Kind is RemovalItemKind.Directory or RemovalItemKind.File
+        foreach (var item in chosen.Where(i => i.Kind is RemovalItemKind.Folder or RemovalItemKind.File
                      or RemovalItemKind.Shortcut).OrderBy(i => i.Kind))
         {
             ct.ThrowIfCancellationRequested();

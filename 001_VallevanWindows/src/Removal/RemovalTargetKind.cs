@@ -9,6 +9,4 @@ public enum RemovalTargetKind
     Installed,
     StoreApp,
     Portable,
-    // The name the wizard uses.
-    PortableFolder = Portable,
 }

@@ -17,10 +17,6 @@ public enum UninstallStatus
     // The uninstaller ran past its time limit; the program was already gone before anything ran.
     TimedOut,
     AlreadyAbsent,
-    // Names the wizard and the outcome use.
-    Success = Completed,
-    Succeeded = Completed,
-    NotRun = Skipped,
 }
 
 // What registering or unregistering Vallevan's own context menu entry did

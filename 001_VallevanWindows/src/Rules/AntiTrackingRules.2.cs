@@ -121,12 +121,12 @@ public static class AntiTrackingRules
             // Off with a stored entry means this app turned it off, and off without one means the
             // machine already had it off. On with a stored entry means something turned it back on
             // after this app wrote it.
-            TrackingState state = off ? entry != null ? TrackingState.OffByVallevan : TrackingState.OffByMachine
-                : entry != null ? TrackingState.OnAgain : TrackingState.Normal;
+            TrackingState state = off ? entry != null ? TrackingState.OffByVallevan : TrackingState.Off
+                : entry != null ? TrackingState.Reverted : TrackingState.On;
             // The entry is attached only for OffByVallevan and OnAgain, the two states where a
             // restore record was found.
             checks.Add(new TrackingCheck(setting, state, readings,
-                state is TrackingState.OnAgain or TrackingState.OffByVallevan ? entry : null));
+                state is TrackingState.Reverted or TrackingState.OffByVallevan ? entry : null));
         }
         // The order follows the TrackingState enum declaration, not the catalog, so changing the
         // enum's member order changes the list the user sees. OrderBy is stable, so switches in

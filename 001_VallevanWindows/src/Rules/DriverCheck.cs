@@ -67,7 +67,7 @@ public sealed record DriverCheck(
     /// Windows Update and runtime fixes auto-apply only when the check opts in; other fix kinds
     /// defer to DriverRules.
     /// </summary>
-    public bool SafeToAutoApply => Fix is DriverFix.CheckWindowsUpdate or DriverFix.InstallRuntime
+    public bool SafeToAutoApply => Fix is DriverFix.InstallUpdate or DriverFix.InstallRuntime
         ? AutoApply
         : DriverRules.IsSafeToAutoApply(Fix);
     /// <summary>

@@ -10,7 +10,4 @@ public enum DriverFix
     ExportAll,
     InstallUpdate,
     InstallRuntime,
-    // Names the update rules use for installing an offered Windows Update driver.
-    ApplySafe = InstallUpdate,
-    CheckWindowsUpdate = InstallUpdate,
 }

@@ -8,7 +8,4 @@ public enum DriverGuardKind
     /// </summary>
     RestorePoint,
     Backup,
-    // Names the updater uses when that guard could not be put in place.
-    RestorePointMissing = RestorePoint,
-    BackupFailed = Backup,
 }

@@ -85,8 +85,4 @@ public enum DriverComparison
     /// <summary>Version and date were not comparable.</summary>
     Unknown,
 
-    // Names the rules and the module use for the same outcomes.
-    NewInstall = NoDriver,
-    Missing = NoDriver,
-    Update = Newer,
 }

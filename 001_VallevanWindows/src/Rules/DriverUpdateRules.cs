@@ -138,7 +138,7 @@ public static class DriverUpdateRules
     /// <summary>A driver that helps the computer run, offered by Microsoft, newer than what is installed.</summary>
     public static bool IsRecommended(DriverUpdatePlan p)
         => !p.Offer.IsOptional && !p.Offer.IsFirmware && !BootCriticalClasses.Contains(p.Offer.DriverClass)
-           && p.Comparison is DriverComparison.NewInstall or DriverComparison.Update or DriverComparison.Extension
+           && p.Comparison is DriverComparison.NoDriver or DriverComparison.Newer or DriverComparison.Extension
            && !p.RolledBack;
 
     // ------------------------------------------------------------------ findings
@@ -230,7 +230,7 @@ public static class DriverUpdateRules
 
         var title = p.Comparison switch
         {
-            DriverComparison.NewInstall => L.T($"{p.DeviceName}: sürücüsü yok → {offered}"),
+            DriverComparison.NoDriver => L.T($"{p.DeviceName}: sürücüsü yok → {offered}"),
             DriverComparison.Extension => L.T($"{p.DeviceName}: uzantı sürücüsü {offered}"),
             _ when p.PreviousVersion is not null || p.PreviousDate.HasValue => $"{p.DeviceName}: {installed} → {offered}",
             _ => $"{p.DeviceName}: {offered}",
@@ -239,14 +239,14 @@ public static class DriverUpdateRules
         // Severity rises only for recommended offers: a missing driver or a device that reports a
         // problem is a Warning, and any other recommended update is a Caution.
         var severity = !recommended ? Severity.Info
-                       : p.Comparison == DriverComparison.NewInstall || offer.DeviceProblem != 0 ? Severity.Medium
+                       : p.Comparison == DriverComparison.NoDriver || offer.DeviceProblem != 0 ? Severity.Medium
                        : Severity.Medium;
         var kind = offer.IsOptional ? L.T("İsteğe bağlı güncelleme") : L.T("Windows Update'in önerdiği güncelleme");
         var download = offer.DownloadBytes > 0 ? L.T($"{SizeFormatter.Format(offer.DownloadBytes)} indirme") + " · " : "";
 
         var summary = p.Comparison switch
         {
-            DriverComparison.NewInstall => L.T($"Aygıtın sürücüsü yok; Windows Update {offered} sürümünü öneriyor."),
+            DriverComparison.NoDriver => L.T($"Aygıtın sürücüsü yok; Windows Update {offered} sürümünü öneriyor."),
             DriverComparison.Extension => L.T($"Ana sürücünün yanına eklenen uzantı paketi ({offered}); ana sürücü değişmez."),
             _ when p.PreviousVersion is not null || p.PreviousDate.HasValue => L.T($"Kurulu: {installed} → Windows Update: {offered}."),
             _ => L.T($"Windows Update: {offered}."),
@@ -290,7 +290,7 @@ public static class DriverUpdateRules
 
         return new DriverCheck(FindingId(offer.UpdateId), GroupUpdates, title, $"{download}{kind}. {summary} {stepsText}",
             severity, false,
-            offer.EulaAccepted ? DriverFix.ApplySafe : DriverFix.None,
+            offer.EulaAccepted ? DriverFix.InstallUpdate : DriverFix.None,
             actions, lines, null, recommended,
             offer.EulaAccepted ? null : L.T("Ayarlar › Windows Update › Gelişmiş seçenekler › İsteğe bağlı güncellemeler'den kurun."))
         {

@@ -15,9 +15,4 @@ public enum ShortcutVerdict
     // that is not a valid path.
     UnresolvableShellTarget,
     MalformedTarget,
-    // Names the scanner and the module use for the same verdicts.
-    BrokenTarget = Broken,
-    NotBroken = Ok,
-    WaitingForDrive = DriveNotMounted,
-    TargetUnverifiable = Skipped,
 }

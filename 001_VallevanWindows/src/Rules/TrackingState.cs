@@ -9,10 +9,4 @@ public enum TrackingState
     On,
     OffByVallevan,
     Off,
-    // Names the rules use: turned back on after Vallevan turned it off, on as Windows ships it,
-    // off without Vallevan.
-    OnAgain = Reverted,
-    Normal = On,
-    OffByMachine = Off,
-    OnDrifted = Reverted,
 }

@@ -74,7 +74,7 @@ public sealed class BrokenShortcutScanner(
                     shellTarget is null ? null : () => shellTarget(lnk));
                 // Only these three verdicts are reported; every other verdict is left out of the
                 // result.
-                if (judgement.Verdict is ShortcutVerdict.BrokenTarget
+                if (judgement.Verdict is ShortcutVerdict.Broken
                     or ShortcutVerdict.UnresolvableShellTarget
                     or ShortcutVerdict.MalformedTarget)
                     result.Add(new(lnk, root, judgement));

@@ -11,7 +11,4 @@ public enum RegistryOrphanKind
     MuiCache,
     Font,
     StartupEntry,
-    // Names the scanner uses for the same kinds.
-    Uninstall = UninstallEntry,
-    RunEntry = StartupEntry,
 }

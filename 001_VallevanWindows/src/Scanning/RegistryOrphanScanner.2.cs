@@ -104,7 +104,7 @@ public sealed class RegistryOrphanScanner
                 var displayName = _registry.GetString(root, path, "DisplayName");
 
                 yield return new RegistryOrphan(
-                    RegistryOrphanKind.Uninstall,
+                    RegistryOrphanKind.UninstallEntry,
                     root,
                     path,
                     null,
@@ -289,7 +289,7 @@ public sealed class RegistryOrphanScanner
                     _files.FileExists);
 
                 yield return new RegistryOrphan(
-                    RegistryOrphanKind.RunEntry,
+                    RegistryOrphanKind.StartupEntry,
                     root,
                     baseKey,
                     value,

@@ -84,7 +84,7 @@ public partial class InstallMonitorViewModel : ViewModelBase
             StageText = p.Stage switch
             {
                 InstallMonitorStage.Before => L.T("1 / 3 · Kurulumdan önce"),
-                InstallMonitorStage.During => L.T("2 / 3 · Kurulum"),
+                InstallMonitorStage.Installing => L.T("2 / 3 · Kurulum"),
                 _ => L.T("3 / 3 · Kurulumdan sonra"),
             };
             StatusText = p.Text;

@@ -159,7 +159,7 @@ public partial class RemovalWizardViewModel : ViewModelBase
         if (!string.IsNullOrWhiteSpace(t.Publisher)) lines.Add(t.Publisher!);
         if (!string.IsNullOrWhiteSpace(t.Version)) lines.Add(L.T($"sürüm {t.Version}"));
         lines.Add(t.Kind == RemovalTargetKind.StoreApp ? L.T("Microsoft Store uygulaması")
-            : t.Kind == RemovalTargetKind.PortableFolder ? L.T("taşınabilir program (kurulu değil)")
+            : t.Kind == RemovalTargetKind.Portable ? L.T("taşınabilir program (kurulu değil)")
             : (t.Program.IsPerUser ? L.T("yalnızca bu kullanıcı") : L.T("bütün kullanıcılar")));
         Details = string.Join(" · ", lines);
         InstallFolder = t.InstallFolder;
@@ -178,7 +178,7 @@ public partial class RemovalWizardViewModel : ViewModelBase
             Notes.Add(L.T("Bu, başka programların da kullandığı ortak bir çalışma zamanı; kaldırmak o programları bozabilir. Yalnızca kendi kaldırıcısı çalıştırılır, dosyalarına Vallevan dokunmaz."));
         if (p.UninstallerMissing)
             Notes.Add(L.T("Programın kaldırıcısı yok (elle silinmiş olabilir): Vallevan kalan her şeyi doğrudan siler (zorla kaldırma)."));
-        if (p.Target.Kind == RemovalTargetKind.PortableFolder)
+        if (p.Target.Kind == RemovalTargetKind.Portable)
             Notes.Add(L.T("Bu klasör hiçbir kurulu programa ait değil; taşınabilir bir program olarak zorla kaldırılır. Klasör Geri Dönüşüm Kutusu'na gider."));
         // Notes is changed in place, so the derived flag needs an explicit notification. The same
         // applies to HasSkipped and HasFailed.
@@ -240,7 +240,7 @@ public partial class RemovalWizardViewModel : ViewModelBase
             // NotRun counts as a normal path to the scan, which covers programs with no
             // uninstaller of their own. Any other status stops at UninstallProblem, where the user
             // can choose ContinueAnyway or SkipLeftovers.
-            if (_step.Status is UninstallStatus.Succeeded or UninstallStatus.NotRun)
+            if (_step.Status is UninstallStatus.Completed or UninstallStatus.Skipped)
                 await ScanAsync();
             else
                 Stage = RemovalWizardStage.UninstallProblem;
@@ -374,7 +374,7 @@ public partial class RemovalWizardViewModel : ViewModelBase
             _session.RecordUninstallOnly(_target, _step);
         // The summary claims the program was removed only when its uninstaller reported success.
         // It also covers reaching this point from UninstallProblem.
-        SummaryText = _step?.Status == UninstallStatus.Succeeded
+        SummaryText = _step?.Status == UninstallStatus.Completed
             ? L.T($"{ProgramName} kaldırıldı; kalıntılar silinmedi.")
             : L.T("Hiçbir kalıntı silinmedi.");
         SummaryIsError = false;

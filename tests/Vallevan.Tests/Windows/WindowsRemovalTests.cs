@@ -115,8 +115,8 @@ public class WindowsRemovalTests
         Assert.NotNull(RemovalCommandLine.Parse(["a", "b"]).Error);
         Assert.NotNull(RemovalCommandLine.Parse([]).Error);
 
-        Assert.Equal(ElevationDecision.RequiredForRemoval, RemovalRules.Decide(false, true, perMachineTarget: true, anyElevatedItem: false));
-        Assert.Equal(ElevationDecision.AutoSkips, RemovalRules.Decide(false, false, false, true));
+        Assert.Equal(ElevationDecision.Relaunch, RemovalRules.Decide(false, true, perMachineTarget: true, anyElevatedItem: false));
+        Assert.Equal(ElevationDecision.RunHereSkipElevated, RemovalRules.Decide(false, false, false, true));
         Assert.Equal(UninstallStatus.Completed, RemovalRules.Judge(true, 0, false, entryStillExists: false));
         Assert.Equal(UninstallStatus.Unknown, RemovalRules.Judge(true, 0, false, entryStillExists: true));
         Assert.Equal(UninstallStatus.Cancelled, RemovalRules.Judge(false, 1223, false, true));
