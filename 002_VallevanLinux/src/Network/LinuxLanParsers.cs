@@ -16,25 +16,6 @@ public static class LinuxLanParsers
     public sealed record DefaultRoute(IPAddress? Via, string Device, IPAddress? Source, int Metric);
 
     /// <summary>
-    /// Splits one nmcli <c>-t</c> line on unescaped colons; nmcli writes a literal colon as
-    /// <c>\:</c> and a backslash as <c>\\</c>.
-    /// </summary>
-    public static List<string> SplitTerse(string line)
-    {
-        var fields = new List<string>();
-        var current = new System.Text.StringBuilder();
-        for (int i = 0; i < line.Length; i++)
-        {
-            char c = line[i];
-            if (c == '\\' && i + 1 < line.Length) { current.Append(line[++i]); continue; }
-            if (c == ':') { fields.Add(current.ToString()); current.Clear(); continue; }
-            current.Append(c);
-        }
-        fields.Add(current.ToString());
-        return fields;
-    }
-
-    /// <summary>
     /// The connected network from <c>nmcli -t -f ACTIVE,SSID,SECURITY,WPA-FLAGS,RSN-FLAGS dev
     /// wifi list</c>; null when no line is marked active.
     /// </summary>
@@ -42,7 +23,7 @@ public static class LinuxLanParsers
     {
         foreach (var raw in output.Split('\n'))
         {
-            var f = SplitTerse(raw.TrimEnd('\r'));
+            var f = Nmcli.SplitTerse(raw.TrimEnd('\r'));
             if (f.Count < 3 || f[0] != "yes") continue;
             string security = f[2].Trim();
             string flags = string.Join(' ', f.Skip(3)).ToLowerInvariant();
@@ -69,7 +50,7 @@ public static class LinuxLanParsers
     /// <summary><c>nmcli -t -f TYPE,DEVICE connection show --active</c> as (type, device) pairs.</summary>
     public static IReadOnlyList<(string type, string device)> ParseActiveConnections(string output) =>
         output.Split('\n', StringSplitOptions.RemoveEmptyEntries)
-              .Select(l => SplitTerse(l.TrimEnd('\r')))
+              .Select(l => Nmcli.SplitTerse(l.TrimEnd('\r')))
               .Where(f => f.Count >= 2 && f[0].Length > 0)
               .Select(f => (f[0], f[1]))
               .ToList();
