@@ -37,8 +37,8 @@ public sealed class InstallMonitorSession
         _options = options ?? new InstallMonitorOptions();
     }
 
-    /// <summary>The wording for a refusal; empty when <paramref name="installer"/> is OK.</summary>
-    public string Check(string installer) => InstallerCommands.For(installer, _fileExists).Failed ?? "";
+    /// <summary>The wording for a refusal; null when <paramref name="installer"/> is OK.</summary>
+    public string? Check(string installer) => InstallerCommands.For(installer, _fileExists).Failed;
 
     public async Task<InstallMonitorResult> RunAsync(
         string installer, IProgress<InstallMonitorProgress>? progress, CancellationToken ct)

@@ -43,7 +43,12 @@ public sealed record EnvFlags(
                 : null);
     }
 
-    /// <summary>Any automation flag is set: the shell runs unattended (no licence window, tray helpers or background jobs).</summary>
+    /// <summary>
+    /// Any automation flag is set: the shell runs unattended, so its background parts stay off
+    /// (downloads, single-instance listener, auto-care agent, startup watch, phone link, browser
+    /// integration, install offers). The licence window still attaches, and automated scans and
+    /// fixes run only behind it.
+    /// </summary>
     public bool IsAutomation => AutoScan || AutoFix || ScreenshotPath is not null || AutoExitSeconds is not null;
 
     internal static string? EnvValue(string name)

@@ -27,16 +27,22 @@ public sealed class CliCommandTests : IDisposable
     private readonly string _root = Directory.CreateTempSubdirectory("vallevan-cli-").FullName;
     private readonly AppPaths _paths;
     private readonly CareEngine _engine;
+    private readonly XdgHome _xdg;
 
     public CliCommandTests()
     {
         _paths = new AppPaths(Path.Combine(_root, "ev"), Path.Combine(_root, "ayar"));
         Directory.CreateDirectory(_paths.Home);
+        _xdg = new XdgHome(_paths.Home);
         var platform = PlatformFactory.Create(_paths, new SettingsStore(_paths));
         _engine = new CareEngine(platform, new CareHistoryStore(_paths), new ChangeJournal(_paths));
     }
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
+    public void Dispose()
+    {
+        _xdg.Dispose();
+        Directory.Delete(_root, recursive: true);
+    }
 
     private IPlatform Platform => _engine.Platform;
 

@@ -13,6 +13,7 @@ public sealed class LinuxPlatformTests
     {
         if (!OperatingSystem.IsLinux()) return;
         var home = Directory.CreateTempSubdirectory("vallevan-linux-").FullName;
+        var xdg = new XdgHome(home);
         try
         {
             var paths = new AppPaths(home, Path.Combine(home, ".config", "vallevan"));
@@ -34,6 +35,7 @@ public sealed class LinuxPlatformTests
         }
         finally
         {
+            xdg.Dispose();
             Directory.Delete(home, recursive: true);
         }
     }

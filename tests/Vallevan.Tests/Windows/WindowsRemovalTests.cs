@@ -106,6 +106,22 @@ public class WindowsRemovalTests
     }
 
     [Fact]
+    public void InstallMonitor_PreCheck_PassesAnExistingExeOrMsi_AndRefusesTheRest()
+    {
+        // WindowsInstallMonitor.CreateSession is Windows-only and hands over File.Exists, so the
+        // session is built here with a stand-in file check; the pre-check neither snapshots nor
+        // runs, so those parts are left out.
+        var env = new FakeEnvironment([]);
+        string[] present = [@"C:\Downloads\setup.exe", @"C:\Downloads\setup.msi", @"C:\Downloads\notes.txt"];
+        var session = new InstallMonitorSession(null!, null!, new InstallLogStore(Path.GetTempPath()), env.ReadPrograms,
+            present.Contains, InstallWatchScope.For(env.Locations));
+        Assert.Null(session.Check(@"C:\Downloads\setup.exe"));
+        Assert.Null(session.Check(@"""C:\Downloads\setup.msi"""));
+        Assert.Equal(@"Kurulum dosyası bulunamadı: C:\Downloads\gone.exe", session.Check(@"C:\Downloads\gone.exe"));
+        Assert.Equal("Yalnızca .exe ve .msi kurulum dosyaları izlenebilir.", session.Check(@"C:\Downloads\notes.txt"));
+    }
+
+    [Fact]
     public void CommandLine_And_Decisions()
     {
         var (o, error) = RemovalCommandLine.Parse([@"""C:\Tools\Tool""", "--evet", "--zorla"]);
