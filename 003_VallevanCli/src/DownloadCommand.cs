@@ -19,7 +19,11 @@ internal static class DownloadCommand
         bool mp4 = args.Remove("--mp4"), page = args.Remove("--sayfa");
         int? connections = int.TryParse(connText, out var c) && c is >= 1 and <= 16 ? c : null;
         if (args.FirstOrDefault() is not { } url || !url.Contains("://") || (connText != null && connections == null))
-        { Console.Error.WriteLine(L.T("Kullanım: vallevan-cli indir <adres> [--klasor X] [--baglanti N (1–16)] [--sha256 H] [--mp4] [--sayfa [--kalite 1080p|720p|mp3|m4a]]")); return 2; }
+        {
+            Console.Error.WriteLine(L.T("Kullanım: vallevan-cli indir <adres> [--klasor X] [--baglanti N (1–16)] [--sha256 H] [--mp4] " +
+                "[--sayfa [--kalite 1080p|720p|mp3|m4a]]"));
+            return 2;
+        }
 
         // The CLI keeps its own queue beside the app's, so the app's list is never run or
         // overwritten from here; paused CLI downloads resume from this queue.
@@ -101,8 +105,12 @@ internal static class DownloadCommand
         var item = snap.Item;
         // Shows a percentage when the total is known, otherwise parts done out of total, otherwise
         // nothing.
-        var pct = item.TotalBytes is { } t && t > 0 ? SizeFormatter.Percent(snap.Fraction ?? 0) + " · " : snap.Parts is { Total: > 0 } parts ? $"{L.T($"{parts.Done}/{parts.Total} parça")} · " : "";
-        var size = item.TotalBytes is { } tot && tot > 0 ? $"{SizeFormatter.Format(item.DownloadedBytes)} / {SizeFormatter.Format(tot)}" : SizeFormatter.Format(item.DownloadedBytes);
+        var pct = item.TotalBytes is { } t && t > 0 ? SizeFormatter.Percent(snap.Fraction ?? 0) + " · "
+            : snap.Parts is { Total: > 0 } parts ? $"{L.T($"{parts.Done}/{parts.Total} parça")} · "
+            : "";
+        var size = item.TotalBytes is { } tot && tot > 0
+            ? $"{SizeFormatter.Format(item.DownloadedBytes)} / {SizeFormatter.Format(tot)}"
+            : SizeFormatter.Format(item.DownloadedBytes);
         var spd = L.T($"{SizeFormatter.Format(snap.BytesPerSecond)}/sn");
         var eta = snap.Remaining is { } left ? " · " + L.T($"kalan {TimeFormatter.Duration(left)}") : "";
         var conn = snap.ActiveConnections > 1 ? " · " + L.T($"{snap.ActiveConnections} bağlantı") : "";

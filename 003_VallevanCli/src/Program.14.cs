@@ -25,7 +25,9 @@ internal static partial class Program
             await Task.Delay(TimeSpan.FromSeconds(1), ct);
             var s = await platform.Performance.SampleAsync(ct);
             var temperature = s.TemperatureC is { } c ? $" · {c:0}°C" : "";
-            Console.WriteLine(L.T($"{s.At.ToLocalTime():HH:mm:ss}  CPU %{s.CpuPercent,3:0} · bellek {SizeFormatter.Format(s.MemoryUsedBytes)} / {SizeFormatter.Format(s.MemoryTotalBytes)} · ağ ↓ {SizeFormatter.Format(s.NetRxBytesPerSec)}/sn ↑ {SizeFormatter.Format(s.NetTxBytesPerSec)}/sn{temperature}"));
+            Console.WriteLine(L.T($"{s.At.ToLocalTime():HH:mm:ss}  CPU %{s.CpuPercent,3:0} · " +
+                $"bellek {SizeFormatter.Format(s.MemoryUsedBytes)} / {SizeFormatter.Format(s.MemoryTotalBytes)} · " +
+                $"ağ ↓ {SizeFormatter.Format(s.NetRxBytesPerSec)}/sn ↑ {SizeFormatter.Format(s.NetTxBytesPerSec)}/sn{temperature}"));
         }
 
         return 0;

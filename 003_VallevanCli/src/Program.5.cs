@@ -44,7 +44,8 @@ internal static partial class Program
 
         var scanner = DiskMapFactory.CreateScanner(biggest);
         var progress = new ConsoleProgress<DiskScanProgress>(p =>
-            Console.Error.Write($"\r\x1b[K{p.Files} {L.T("dosya")}, {SizeFormatter.Format(p.Bytes)} — {PathUtil.Ellipsize(p.CurrentPath ?? "", 64)}"));
+            Console.Error.Write($"\r\x1b[K{p.Files} {L.T("dosya")}, {SizeFormatter.Format(p.Bytes)} — " +
+                $"{PathUtil.Ellipsize(p.CurrentPath ?? "", 64)}"));
         var result = await scanner.ScanAsync(folder, progress, ct);
         // "\r\x1b[K" returns to the line start and erases it, so the last progress line on stderr
         // does not stay in front of the report on stdout.

@@ -410,7 +410,8 @@ internal static partial class Program
             if (match is { } explanation)
             {
                 Console.WriteLine($"[{explanation.Key.Raw}]");
-                Console.Write(new Explanation(explanation.Entry.What, explanation.Entry.Why, explanation.Entry.Action, explanation.Key.Raw).ToText("  "));
+                Console.Write(new Explanation(explanation.Entry.What, explanation.Entry.Why, explanation.Entry.Action, explanation.Key.Raw)
+                    .ToText("  "));
                 return 0;
             }
 

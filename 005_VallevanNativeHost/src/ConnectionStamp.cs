@@ -28,7 +28,9 @@ public static class ConnectionStamp
         var local = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
         // Without an application data folder there is no place for the stamp, so stamping is
         // off.
-        return string.IsNullOrEmpty(local) ? null : Path.Combine(local, OperatingSystem.IsWindows() ? "Vallevan" : "vallevan", "tarayici", "son-baglanti.json");
+        return string.IsNullOrEmpty(local)
+            ? null
+            : Path.Combine(local, OperatingSystem.IsWindows() ? "Vallevan" : "vallevan", "tarayici", "son-baglanti.json");
     }
 
     /// <summary>

@@ -472,7 +472,8 @@ public partial class App : Avalonia.Application
             store.Update(s => s.BackgroundHintShown = true);
             DesktopNotifier.NotifyAsync(
                 L.T("Vallevan arka planda çalışıyor"),
-                L.T("Otonom bakım sürüyor. Pencereyi tepsideki Vallevan simgesinden açabilir, oradan tamamen çıkabilirsiniz."), CancellationToken.None);
+                L.T("Otonom bakım sürüyor. Pencereyi tepsideki Vallevan simgesinden açabilir, oradan tamamen çıkabilirsiniz."),
+                CancellationToken.None);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* state file can't be written — just skip the hint */ }
     }
@@ -488,7 +489,8 @@ public partial class App : Avalonia.Application
         _downloadHintShown = true;
         DesktopNotifier.NotifyAsync(
             L.T("Vallevan indirmeye devam ediyor"),
-            L.T("Pencere kapandı ama indirmeler tepside sürüyor. Vallevan'ı tepsideki simgeden açabilir, oradan tamamen çıkabilirsiniz."), CancellationToken.None);
+            L.T("Pencere kapandı ama indirmeler tepside sürüyor. Vallevan'ı tepsideki simgeden açabilir, oradan tamamen " +
+                "çıkabilirsiniz."), CancellationToken.None);
     }
 
     /// <summary>

@@ -22,7 +22,8 @@ public static class WindowsPipeClientCheck
             using var self = WindowsIdentity.GetCurrent();
             return client.User is { } sid && self.User is { } me && sid.Equals(me);
         }
-        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException
+            or System.ComponentModel.Win32Exception or UnauthorizedAccessException)
         {
             return false;
         }

@@ -359,7 +359,8 @@ public sealed class AntiTrackingModule : CareModuleBase, IRevertWatch, IReversib
         if (change.Action is { Id: ActionRestore })
         {
             return change.Success
-                ? UndoInfo.NotReversible(L.T("Yeniden kapatmak için İzleme Karşıtı'nda \"Kapat\"ı kullanın."), string.Format(L.T("{0}: önceki değerler geri yazıldı"), c.Setting.DisplayTitle), ChangeKind.Setting)
+                ? UndoInfo.NotReversible(L.T("Yeniden kapatmak için İzleme Karşıtı'nda \"Kapat\"ı kullanın."),
+                    string.Format(L.T("{0}: önceki değerler geri yazıldı"), c.Setting.DisplayTitle), ChangeKind.Setting)
                 : null;
         }
         // Other actions ("Open settings", "Keep on") and failed turn-offs leave no journal entry.
@@ -370,7 +371,8 @@ public sealed class AntiTrackingModule : CareModuleBase, IRevertWatch, IReversib
         }
         // Only the setting id and title go into the journal. The previous values stay in the store
         // file, so undo depends on that file still holding the entry.
-        return UndoInfo.Undoable(new TrackingUndo(c.Setting.Id, c.Setting.DisplayTitle), string.Format(L.T("{0} kapatıldı"), c.Setting.DisplayTitle), ChangeKind.Setting,
+        return UndoInfo.Undoable(new TrackingUndo(c.Setting.Id, c.Setting.DisplayTitle),
+            string.Format(L.T("{0} kapatıldı"), c.Setting.DisplayTitle), ChangeKind.Setting,
             note: L.T("Vallevan'tan önceki değerler geri yazılır."));
     }
 

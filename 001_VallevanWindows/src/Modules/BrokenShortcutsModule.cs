@@ -38,7 +38,8 @@ public sealed class BrokenShortcutsModule : CareModuleBase
     public override string Id => ModuleId;
     public override string Name => L.T("Bozuk Kısayollar");
     public override string Description =>
-        L.T("Başlat menüsü, masaüstü ve görev çubuğunda hedefi artık olmayan kısayolları bulur. Seçtikleriniz Geri Dönüşüm Kutusu'na taşınır; takılı olmayan sürücüdeki ve ağdaki hedeflere dokunulmaz.");
+        L.T("Başlat menüsü, masaüstü ve görev çubuğunda hedefi artık olmayan kısayolları bulur. Seçtikleriniz Geri " +
+            "Dönüşüm Kutusu'na taşınır; takılı olmayan sürücüdeki ve ağdaki hedeflere dokunulmaz.");
 
     public override ModuleCategory Category => ModuleCategory.Cleanup;
     public override string FixVerb => L.T("Geri Dönüşüm Kutusu'na taşı");
@@ -186,7 +187,8 @@ public sealed class BrokenShortcutsModule : CareModuleBase
         // elevation, the message tells the user to run the program as administrator.
         return new FixOutcome(finding, false, 0,
             c.Root.RequiresElevation
-                ? L.T("Geri Dönüşüm Kutusu'na taşınamadı; tüm kullanıcıların kısayolları yönetici yetkisi ister. Vallevan'ı yönetici olarak çalıştırıp yineleyin.")
+                ? L.T("Geri Dönüşüm Kutusu'na taşınamadı; tüm kullanıcıların kısayolları yönetici yetkisi ister. " +
+                    "Vallevan'ı yönetici olarak çalıştırıp yineleyin.")
                 : L.T("Geri Dönüşüm Kutusu'na taşınamadı."));
     }
 

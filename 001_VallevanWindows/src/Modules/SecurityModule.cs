@@ -46,7 +46,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
 
     public override string Id => ModuleKey;
     public override string Name => L.T("Güvenlik Denetimi");
-    public override string Description => L.T("Antivirüs, güvenlik duvarı, UAC, SmartScreen, disk şifreleme, Secure Boot, Windows sürüm desteği ile hosts dosyası, vekil sunucu, tarayıcı ilkeleri ve kök sertifikaları denetler.");
+    public override string Description => L.T("Antivirüs, güvenlik duvarı, UAC, SmartScreen, disk şifreleme, Secure Boot, " +
+        "Windows sürüm desteği ile hosts dosyası, vekil sunucu, tarayıcı ilkeleri ve kök sertifikaları denetler.");
     public override ModuleCategory Category => ModuleCategory.Protection;
     public override string FixVerb => L.T("Onar");
 
@@ -74,9 +75,11 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
     {
         var build = int.TryParse(_registry.GetString(RegistryRoot.LocalMachine, CurrentVersion, "CurrentBuild"), out var b) ? b : (int?)null;
         var defender = DefenderStatusParser.Parse(await PowerShellAsync(
-            "Get-MpComputerStatus | Select-Object AntivirusEnabled,RealTimeProtectionEnabled,AntivirusSignatureLastUpdated,QuickScanEndTime,IsTamperProtected | ConvertTo-Json -Compress", ct).ConfigureAwait(false));
+            "Get-MpComputerStatus | Select-Object AntivirusEnabled,RealTimeProtectionEnabled,AntivirusSignatureLastUpdated," +
+            "QuickScanEndTime,IsTamperProtected | ConvertTo-Json -Compress", ct).ConfigureAwait(false));
         var antivirus = SecurityCenterAntivirusParser.Parse(await PowerShellAsync(
-            "ConvertTo-Json -Compress -InputObject @(Get-CimInstance -Namespace root/SecurityCenter2 -ClassName AntiVirusProduct | Select-Object displayName,productState)", ct).ConfigureAwait(false));
+            "ConvertTo-Json -Compress -InputObject @(Get-CimInstance -Namespace root/SecurityCenter2 -ClassName AntiVirusProduct | " +
+            "Select-Object displayName,productState)", ct).ConfigureAwait(false));
         var netsh = await _services.Commands.RunAsync("netsh", ["advfirewall", "show", "allprofiles", "state"], ct).ConfigureAwait(false);
         var atRisk = await AtRiskPortsAsync(ct).ConfigureAwait(false);
         var bitlocker = await _services.Commands.RunAsync("manage-bde", ["-status", _folders.SystemDrive.TrimEnd('\\')], ct).ConfigureAwait(false);
@@ -86,7 +89,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
         var firmware = Dword(@"SYSTEM\CurrentControlSet\Control", "PEFirmwareType");
         var cpu = _registry.GetString(RegistryRoot.LocalMachine, @"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString");
         long? disk = null;
-        try { disk = new DriveInfo(_folders.SystemDrive).TotalSize; } catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException) { }
+        try { disk = new DriveInfo(_folders.SystemDrive).TotalSize; }
+        catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException) { }
         var wuStart = Dword(@"SYSTEM\CurrentControlSet\Services\wuauserv", "Start");
         var smb1Key = @"SYSTEM\CurrentControlSet\Services\mrxsmb10";
 
@@ -109,15 +113,18 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
             Ubr = Dword(CurrentVersion, "UBR"),
             ProductName = _registry.GetString(RegistryRoot.LocalMachine, CurrentVersion, "ProductName"),
             EditionId = _registry.GetString(RegistryRoot.LocalMachine, CurrentVersion, "EditionID"),
-            RebootPending = _registry.KeyExists(RegistryRoot.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending")
-                            || _registry.KeyExists(RegistryRoot.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired"),
+            RebootPending = _registry.KeyExists(RegistryRoot.LocalMachine,
+                                @"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending")
+                            || _registry.KeyExists(RegistryRoot.LocalMachine,
+                                @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired"),
             Extras = extras!,
             TamperProtected = defender?.TamperProtected,
             HvciEnabled = Dword(@"SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity", "Enabled"),
             LsaRunAsPpl = Dword(@"SYSTEM\CurrentControlSet\Control\Lsa", "RunAsPPL"),
             VulnerableDriverBlocklist = Dword(@"SYSTEM\CurrentControlSet\Control\CI\Config", "VulnerableDriverBlocklistEnable"),
             SmartAppControl = Dword(@"SYSTEM\CurrentControlSet\Control\CI\Policy", "VerifiedAndReputablePolicyState"),
-            SecureBootCa2023Status = _registry.GetString(RegistryRoot.LocalMachine, @"SYSTEM\CurrentControlSet\Control\SecureBoot\Servicing", "UEFICA2023Status"),
+            SecureBootCa2023Status = _registry.GetString(RegistryRoot.LocalMachine,
+                @"SYSTEM\CurrentControlSet\Control\SecureBoot\Servicing", "UEFICA2023Status"),
             Upgrade = new UpgradeProbe(extras?.TpmPresent, extras?.TpmSpecVersion, firmware is null ? null : firmware == 2,
                 extras?.MemoryBytes, disk, cpu),
         };
@@ -127,9 +134,11 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
     private async Task<IReadOnlyList<int>> AtRiskPortsAsync(CancellationToken ct)
     {
         var listening = ListeningPortsParser.Parse(await PowerShellAsync(
-            "ConvertTo-Json -Compress -InputObject @(Get-NetTCPConnection -State Listen | Where-Object { $_.LocalAddress -notin '127.0.0.1','::1' } | Select-Object LocalPort)", ct).ConfigureAwait(false));
+            "ConvertTo-Json -Compress -InputObject @(Get-NetTCPConnection -State Listen | " +
+            "Where-Object { $_.LocalAddress -notin '127.0.0.1','::1' } | Select-Object LocalPort)", ct).ConfigureAwait(false));
         var allowed = AllowedFirewallPortsParser.Parse(await PowerShellAsync(
-            "ConvertTo-Json -Compress -InputObject @(Get-NetFirewallRule -Direction Inbound -Action Allow -Enabled True | Get-NetFirewallPortFilter | Select-Object Protocol,LocalPort)", ct).ConfigureAwait(false));
+            "ConvertTo-Json -Compress -InputObject @(Get-NetFirewallRule -Direction Inbound -Action Allow -Enabled True | " +
+            "Get-NetFirewallPortFilter | Select-Object Protocol,LocalPort)", ct).ConfigureAwait(false));
         return FirewallPortSpec.AtRisk(listening, allowed);
     }
 
@@ -139,7 +148,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
         string? hostsText = null;
         try { hostsText = File.ReadAllText(hosts); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
 
-        var connection = ProxySettingsParser.Parse(_registry.GetValue(RegistryRoot.CurrentUser, InternetSettings + @"\Connections", "DefaultConnectionSettings") as byte[]);
+        var connection = ProxySettingsParser.Parse(
+            _registry.GetValue(RegistryRoot.CurrentUser, InternetSettings + @"\Connections", "DefaultConnectionSettings") as byte[]);
         var userProxy = new UserProxySettings(
             _registry.GetInt32(RegistryRoot.CurrentUser, InternetSettings, "ProxyEnable") == 1,
             _registry.GetString(RegistryRoot.CurrentUser, InternetSettings, "ProxyServer"),
@@ -152,13 +162,15 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
             HostsText = hostsText,
             UserProxy = userProxy,
             ProxyByPolicy = _registry.KeyExists(RegistryRoot.LocalMachine, @"SOFTWARE\Policies\Microsoft\Windows\CurrentVersion\Internet Settings")
-                            && _registry.GetInt32(RegistryRoot.LocalMachine, @"SOFTWARE\Policies\Microsoft\Windows\CurrentVersion\Internet Settings", "ProxySettingsPerUser") == 0,
+                            && _registry.GetInt32(RegistryRoot.LocalMachine,
+                                @"SOFTWARE\Policies\Microsoft\Windows\CurrentVersion\Internet Settings", "ProxySettingsPerUser") == 0,
             WinHttp = ProxySettingsParser.Parse(winHttpBlob) ?? new ConnectionSettings(ConnectionSettings.FlagDirect, null, null, null),
             WinHttpRead = true,
             Policies = ReadPolicies(),
             BrowserPrefs = ReadBrowserPrefs(),
             RootCertificates = ReadRootCertificates(),
-            IsManaged = _registry.GetString(RegistryRoot.LocalMachine, @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "Domain") is { Length: > 0 },
+            IsManaged = _registry.GetString(RegistryRoot.LocalMachine, @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "Domain")
+                is { Length: > 0 },
         };
     }
 
@@ -176,7 +188,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
         void Walk(string browser, RegistryRoot root, string browserKey, string key, bool firefox, int depth)
         {
             foreach (var name in _registry.GetValueNames(root, key))
-                list.Add(new BrowserPolicyValue(browser, root, browserKey, key, name, HijackRules.ValueText(_registry.GetValue(root, key, name)), firefox));
+                list.Add(new BrowserPolicyValue(browser, root, browserKey, key, name,
+                    HijackRules.ValueText(_registry.GetValue(root, key, name)), firefox));
             if (depth < 3)
                 foreach (var sub in _registry.GetSubKeyNames(root, key)) Walk(browser, root, browserKey, key + "\\" + sub, firefox, depth + 1);
         }
@@ -188,7 +201,11 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
 
     private List<BrowserStartupPrefs> ReadBrowserPrefs()
     {
-        static string? Read(string path) { try { return File.Exists(path) ? File.ReadAllText(path) : null; } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; } }
+        static string? Read(string path)
+        {
+            try { return File.Exists(path) ? File.ReadAllText(path) : null; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+        }
         var list = new List<BrowserStartupPrefs>();
         foreach (var (browser, dir) in new[]
                  {
@@ -262,7 +279,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
         SecurityFix.UacOn => [Set(PoliciesSystem, "EnableLUA", 1)],
         SecurityFix.SmartScreenWarn => [Set(ExplorerKey, "SmartScreenEnabled", "Warn", RegistryValueType.String)],
         SecurityFix.AutoLogonOff => [Set(Winlogon, "AutoAdminLogon", "0", RegistryValueType.String)],
-        SecurityFix.MemoryIntegrityOn => [Set(@"SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity", "Enabled", 1)],
+        SecurityFix.MemoryIntegrityOn
+            => [Set(@"SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity", "Enabled", 1)],
         SecurityFix.LsaProtectionOn => [Set(@"SYSTEM\CurrentControlSet\Control\Lsa", "RunAsPPL", 1)],
         SecurityFix.DriverBlocklistOn => [Set(@"SYSTEM\CurrentControlSet\Control\CI\Config", "VulnerableDriverBlocklistEnable", 1)],
         _ => null,
@@ -277,7 +295,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
         SecurityFix.RemoveStoredPassword => ("reg", ["delete", @"HKLM\" + Winlogon, "/v", "DefaultPassword", "/f"]),
         SecurityFix.UpdateDefenderSignatures => ("powershell.exe", ["-NoProfile", "-Command", "Update-MpSignature"]),
         SecurityFix.PuaOn => ("powershell.exe", ["-NoProfile", "-Command", "Set-MpPreference -PUAProtection Enabled"]),
-        SecurityFix.ControlledFolderAccessOn => ("powershell.exe", ["-NoProfile", "-Command", "Set-MpPreference -EnableControlledFolderAccess Enabled"]),
+        SecurityFix.ControlledFolderAccessOn
+            => ("powershell.exe", ["-NoProfile", "-Command", "Set-MpPreference -EnableControlledFolderAccess Enabled"]),
         SecurityFix.AddRecoveryPassword => ("manage-bde", ["-protectors", "-add", _folders.SystemDrive.TrimEnd('\\'), "-RecoveryPassword"]),
         _ => null,
     };
@@ -290,12 +309,15 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
         {
             // Services listening now keep their local-network access: one allow rule per port is
             // added first, and the firewall is only switched on when every rule went in ("&&").
-            var steps = ports.Select(port => $"netsh advfirewall firewall add rule name=\"Vallevan - {RemoteAccessPorts.DisplayName(port)}\" dir=in action=allow protocol=TCP localport={port} remoteip=localsubnet")
+            var steps = ports.Select(port => $"netsh advfirewall firewall add rule name=\"Vallevan - {RemoteAccessPorts.DisplayName(port)}\" " +
+                    $"dir=in action=allow protocol=TCP localport={port} remoteip=localsubnet")
                 .Append("netsh advfirewall set allprofiles state on");
             (file, args) = ("cmd.exe", ["/c", string.Join(" && ", steps)]);
         }
         var r = await _services.Privileged.RunAsync(file, args, ct, TimeSpan.FromMinutes(5)).ConfigureAwait(false);
-        return r.Success ? null : r.ExitCode == WindowsPrivilegedRunner.ErrorCancelled ? L.T("Yetki yükseltme iptal edildi.") : $"{file}: {r.ErrorSummary}";
+        return r.Success ? null
+            : r.ExitCode == WindowsPrivilegedRunner.ErrorCancelled ? L.T("Yetki yükseltme iptal edildi.")
+            : $"{file}: {r.ErrorSummary}";
     }
 
     private async Task<string?> FixHijackAsync(HijackItem item, CancellationToken ct)
@@ -305,7 +327,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
             case HijackFix.RemoveHostsLine when item.Data is HostsLineRef line && item.Path is { } hosts:
             {
                 string text;
-                try { text = File.ReadAllText(hosts); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return ex.Message; }
+                try { text = File.ReadAllText(hosts); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return ex.Message; }
                 if (HostsFileParser.RemoveLine(text, line.Index, line.Raw) is not { } updated)
                     return L.T("hosts dosyası taramadan sonra değişmiş; yeniden tarayın.");
                 return await WriteHostsAsync(hosts, updated, ct).ConfigureAwait(false);
@@ -313,9 +336,13 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
             case HijackFix.DisableProxy:
             {
                 var blob = _registry.GetValue(RegistryRoot.CurrentUser, InternetSettings + @"\Connections", "DefaultConnectionSettings") as byte[];
-                var writes = new List<RegistryAssignment> { new(RegistryRoot.CurrentUser, InternetSettings, "ProxyEnable", 0, RegistryValueType.DWord) };
+                var writes = new List<RegistryAssignment>
+                {
+                    new(RegistryRoot.CurrentUser, InternetSettings, "ProxyEnable", 0, RegistryValueType.DWord)
+                };
                 if (ProxySettingsParser.WithoutProxy(blob) is { } cleared)
-                    writes.Add(new(RegistryRoot.CurrentUser, InternetSettings + @"\Connections", "DefaultConnectionSettings", cleared, RegistryValueType.Binary));
+                    writes.Add(new(RegistryRoot.CurrentUser, InternetSettings + @"\Connections", "DefaultConnectionSettings", cleared,
+                        RegistryValueType.Binary));
                 var error = await _editor.SetValuesAsync(writes, ct).ConfigureAwait(false);
                 if (error is null && _registry.ValueExists(RegistryRoot.CurrentUser, InternetSettings, "AutoConfigURL"))
                     _registry.DeleteValue(RegistryRoot.CurrentUser, InternetSettings, "AutoConfigURL");
@@ -339,7 +366,9 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
         try
         {
             var r = await _services.Privileged.RunAsync("cmd.exe", ["/c", "copy", "/y", temp, hosts], ct).ConfigureAwait(false);
-            return r.Success ? null : r.ExitCode == WindowsPrivilegedRunner.ErrorCancelled ? L.T("Yetki yükseltme iptal edildi.") : $"hosts: {r.ErrorSummary}";
+            return r.Success ? null
+                : r.ExitCode == WindowsPrivilegedRunner.ErrorCancelled ? L.T("Yetki yükseltme iptal edildi.")
+                : $"hosts: {r.ErrorSummary}";
         }
         finally { File.Delete(temp); }
     }
@@ -365,7 +394,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
                 return JournalJson.ToElement(new WindowsSecurityUndo(c.Fix,
                     [.. UndoRules.Capture(_registry, writes.Select(w => new RegistryValueRef(w.Root, w.Key, w.Name))).Values]));
             case SecurityCheck { Fix: SecurityFix.FirewallOn } c:
-                var off = NetshFirewallParser.Parse((await _services.Commands.RunAsync("netsh", ["advfirewall", "show", "allprofiles", "state"], ct).ConfigureAwait(false)).StdOut);
+                var off = NetshFirewallParser.Parse((await _services.Commands.RunAsync(
+                    "netsh", ["advfirewall", "show", "allprofiles", "state"], ct).ConfigureAwait(false)).StdOut);
                 return JournalJson.ToElement(new WindowsSecurityUndo(c.Fix, OffProfiles: off is null ? null : ProfileNames(off)));
             case SecurityCheck { Fix: SecurityFix.WindowsUpdateManual } c:
                 return JournalJson.ToElement(new WindowsSecurityUndo(c.Fix,
@@ -380,7 +410,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
                     new(RegistryRoot.CurrentUser, InternetSettings + @"\Connections", "DefaultConnectionSettings"),
                 ])));
             case HijackItem { Fix: HijackFix.ResetWinHttpProxy } h:
-                return JournalJson.ToElement(new HijackUndo(h.Fix, UndoRules.Capture(_registry, [new(RegistryRoot.LocalMachine, WinHttpKey, "WinHttpSettings")])));
+                return JournalJson.ToElement(new HijackUndo(h.Fix,
+                    UndoRules.Capture(_registry, [new(RegistryRoot.LocalMachine, WinHttpKey, "WinHttpSettings")])));
             default:
                 return null;
         }
@@ -392,7 +423,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
 
     public UndoInfo DescribeUndo(AppliedChange change)
         => change.Success && change.Before is { } before
-            ? new UndoInfo { Reversible = true, Payload = before, Kind = ChangeKind.Setting, Title = change.Finding.Title, LowersProtection = change.Finding.Payload is SecurityCheck }
+            ? new UndoInfo { Reversible = true, Payload = before, Kind = ChangeKind.Setting, Title = change.Finding.Title,
+                LowersProtection = change.Finding.Payload is SecurityCheck }
             : UndoInfo.NotReversible(L.T("Önceki durum kaydedilmedi."), change.Finding.Title, ChangeKind.Setting);
 
     public async Task<UndoResult> UndoAsync(JournalEntry entry, CancellationToken ct)
@@ -402,7 +434,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
             if (hijack.Fix == HijackFix.RemoveHostsLine && hijack.HostsLine is { } raw)
             {
                 var hosts = Path.Combine(_folders.SystemRoot, "System32", "drivers", "etc", "hosts");
-                var error = await WriteHostsAsync(hosts, HostsFileParser.InsertLine(File.ReadAllText(hosts), hijack.HostsIndex, raw), ct).ConfigureAwait(false);
+                var error = await WriteHostsAsync(hosts, HostsFileParser.InsertLine(File.ReadAllText(hosts), hijack.HostsIndex, raw), ct)
+                    .ConfigureAwait(false);
                 return error is null ? UndoResult.Ok(L.T("hosts satırı geri yazıldı.")) : UndoResult.Fail(error);
             }
             if (hijack.Registry is { } reg) return await RestoreAsync(reg, ct).ConfigureAwait(false);
@@ -425,7 +458,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
     {
         var (restore, delete) = UndoRules.Operations(undo);
         if (restore.Count > 0 && await _editor.SetValuesAsync(restore, ct).ConfigureAwait(false) is { } error) return UndoResult.Fail(error);
-        if (delete.Count > 0 && await _editor.DeleteAsync(delete, ct).ConfigureAwait(false) is { Success: false } outcome) return UndoResult.Fail(outcome.Errors[0]);
+        if (delete.Count > 0 && await _editor.DeleteAsync(delete, ct).ConfigureAwait(false) is { Success: false } outcome)
+            return UndoResult.Fail(outcome.Errors[0]);
         return UndoResult.Ok(L.T("Önceki ayar geri getirildi."));
     }
 }

@@ -179,8 +179,10 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
         // service cannot be started.
         if (e.State == ServiceState.Stopped && e.Start != ServiceStart.Disabled)
             actions.Add(new FindingAction(ActionStart, L.T("Başlat"), IsDestructive: false, RequiresElevation: true));
-        if (e.Start != ServiceStart.Manual) actions.Add(new FindingAction(ActionManual, L.T("Elle başlat"), IsDestructive: false, RequiresElevation: true));
-        if (e.Start != ServiceStart.Disabled) actions.Add(new FindingAction(ActionDisable, L.T("Devre dışı bırak"), IsDestructive: true, RequiresElevation: true));
+        if (e.Start != ServiceStart.Manual)
+            actions.Add(new FindingAction(ActionManual, L.T("Elle başlat"), IsDestructive: false, RequiresElevation: true));
+        if (e.Start != ServiceStart.Disabled)
+            actions.Add(new FindingAction(ActionDisable, L.T("Devre dışı bırak"), IsDestructive: true, RequiresElevation: true));
         return actions;
     }
 

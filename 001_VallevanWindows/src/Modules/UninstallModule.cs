@@ -513,7 +513,8 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
         // A forced removal that found no keys, folder or shortcut reports that explicitly instead
         // of returning an empty success message.
         if (force && plan.IsEmpty && plan.SkippedFolder == null)
-            return ActionResult.Ok(L.T($"{p.DisplayName} için temizlenecek kalıntı bulunamadı: Uninstall kaydı, kurulum klasörü ve kısayol yok."), true);
+            return ActionResult.Ok(L.T($"{p.DisplayName} için temizlenecek kalıntı bulunamadı: Uninstall kaydı, kurulum klasörü ve " +
+                $"kısayol yok."), true);
 
         var done = string.Join("; ", notes);
         if (problems.Count == 0)

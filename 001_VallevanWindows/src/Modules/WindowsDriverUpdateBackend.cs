@@ -25,9 +25,12 @@ public sealed class WindowsDriverUpdateBackend(PlatformServices services, KnownF
     const string SearchScript =
         "try { $s = (New-Object -ComObject Microsoft.Update.Session).CreateUpdateSearcher(); " +
         "$r = $s.Search(\"IsInstalled=0 and Type='Driver'\"); " +
-        "$u = @($r.Updates | ForEach-Object { [ordered]@{ id = $_.Identity.UpdateID; title = $_.Title; cls = $_.DriverClass; manufacturer = $_.DriverManufacturer; " +
-        "model = $_.DriverModel; provider = $_.DriverProvider; hwid = $_.DriverHardwareID; date = $(if ($_.DriverVerDate) { $_.DriverVerDate.ToString('yyyy-MM-dd') } else { $null }); " +
-        "maxSize = [int64]$_.MaxDownloadSize; browseOnly = $_.BrowseOnly; downloaded = $_.IsDownloaded; eula = $_.EulaAccepted; input = $_.InstallationBehavior.CanRequestUserInput; " +
+        "$u = @($r.Updates | ForEach-Object { [ordered]@{ id = $_.Identity.UpdateID; title = $_.Title; cls = $_.DriverClass; " +
+        "manufacturer = $_.DriverManufacturer; " +
+        "model = $_.DriverModel; provider = $_.DriverProvider; hwid = $_.DriverHardwareID; " +
+        "date = $(if ($_.DriverVerDate) { $_.DriverVerDate.ToString('yyyy-MM-dd') } else { $null }); " +
+        "maxSize = [int64]$_.MaxDownloadSize; browseOnly = $_.BrowseOnly; downloaded = $_.IsDownloaded; eula = $_.EulaAccepted; " +
+        "input = $_.InstallationBehavior.CanRequestUserInput; " +
         "reboot = [int]$_.InstallationBehavior.RebootBehavior; problem = [int]$_.DeviceProblemNumber } }); " +
         "[ordered]@{ ok = $true; updates = $u } | ConvertTo-Json -Depth 4 -Compress } " +
         "catch { [ordered]@{ ok = $false; hresult = $_.Exception.HResult; error = $_.Exception.Message } | ConvertTo-Json -Compress }";
@@ -35,19 +38,24 @@ public sealed class WindowsDriverUpdateBackend(PlatformServices services, KnownF
     static string Quote(string s) => "'" + s.Replace("'", "''") + "'";
 
     static string FindScript(string updateId) =>
-        "$s = New-Object -ComObject Microsoft.Update.Session; $r = $s.CreateUpdateSearcher().Search(\"UpdateID=" + Quote(updateId) + "\"); $u = $r.Updates | Select-Object -First 1; ";
+        "$s = New-Object -ComObject Microsoft.Update.Session; " +
+        "$r = $s.CreateUpdateSearcher().Search(\"UpdateID=" + Quote(updateId) + "\"); $u = $r.Updates | Select-Object -First 1; ";
 
     static string InstallScript(string updateId, string output) =>
         "try { " + FindScript(updateId) +
-        "if (-not $u) { $o = [ordered]@{ found = $false } } elseif (-not $u.EulaAccepted) { $o = [ordered]@{ found = $true; eulaBlocked = $true } } else { " +
-        "$c = New-Object -ComObject Microsoft.Update.UpdateColl; [void]$c.Add($u); $d = $s.CreateUpdateDownloader(); $d.Updates = $c; $dr = $d.Download(); " +
+        "if (-not $u) { $o = [ordered]@{ found = $false } } " +
+        "elseif (-not $u.EulaAccepted) { $o = [ordered]@{ found = $true; eulaBlocked = $true } } else { " +
+        "$c = New-Object -ComObject Microsoft.Update.UpdateColl; [void]$c.Add($u); " +
+        "$d = $s.CreateUpdateDownloader(); $d.Updates = $c; $dr = $d.Download(); " +
         "$i = $s.CreateUpdateInstaller(); $i.Updates = $c; $ir = $i.Install(); " +
-        "$o = [ordered]@{ found = $true; downloadCode = [int]$dr.ResultCode; downloadHResult = $dr.HResult; installCode = [int]$ir.ResultCode; installHResult = $ir.HResult; reboot = $ir.RebootRequired } } } " +
+        "$o = [ordered]@{ found = $true; downloadCode = [int]$dr.ResultCode; downloadHResult = $dr.HResult; " +
+        "installCode = [int]$ir.ResultCode; installHResult = $ir.HResult; reboot = $ir.RebootRequired } } } " +
         "catch { $o = [ordered]@{ found = $false; hresult = $_.Exception.HResult; error = $_.Exception.Message } }; " +
         "$o | ConvertTo-Json -Compress | Set-Content -Encoding UTF8 -Path " + Quote(output);
 
     static string HideScript(string updateId, string output) =>
-        "try { " + FindScript(updateId) + "if ($u) { $u.IsHidden = $true }; $o = [ordered]@{ hidden = [bool]($u -and $u.IsHidden) } } catch { $o = [ordered]@{ hidden = $false } }; " +
+        "try { " + FindScript(updateId) + "if ($u) { $u.IsHidden = $true }; " +
+        "$o = [ordered]@{ hidden = [bool]($u -and $u.IsHidden) } } catch { $o = [ordered]@{ hidden = $false } }; " +
         "$o | ConvertTo-Json -Compress | Set-Content -Encoding UTF8 -Path " + Quote(output);
 
     public bool IsElevated => services.Privileged.IsAlreadyElevated;
@@ -61,12 +69,14 @@ public sealed class WindowsDriverUpdateBackend(PlatformServices services, KnownF
 
     public async Task<IReadOnlyList<PnpDevice>> ReadProblemDevicesAsync(CancellationToken ct)
         => PnpDeviceParser.Parse(await PowerShellAsync(
-            "ConvertTo-Json -Compress -InputObject @(Get-PnpDevice -PresentOnly | Where-Object { $_.Status -ne 'OK' } | Select-Object FriendlyName,InstanceId,Status,Class)", ct).ConfigureAwait(false)) ?? [];
+            "ConvertTo-Json -Compress -InputObject @(Get-PnpDevice -PresentOnly | Where-Object { $_.Status -ne 'OK' } | " +
+            "Select-Object FriendlyName,InstanceId,Status,Class)", ct).ConfigureAwait(false)) ?? [];
 
     public async Task<DriverListRead> ReadDriversAsync(CancellationToken ct)
     {
         var r = await PowerShellRunner.RunAsync(services.Commands,
-            "ConvertTo-Json -Compress -InputObject @(Get-CimInstance Win32_PnPSignedDriver | Select-Object DeviceName,Manufacturer,DriverVersion,DriverDate,DriverProviderName,IsSigned,InfName,DeviceClass,DeviceID,HardWareID)",
+            "ConvertTo-Json -Compress -InputObject @(Get-CimInstance Win32_PnPSignedDriver | Select-Object DeviceName,Manufacturer," +
+            "DriverVersion,DriverDate,DriverProviderName,IsSigned,InfName,DeviceClass,DeviceID,HardWareID)",
             ct, TimeSpan.FromMinutes(2)).ConfigureAwait(false);
         return new DriverListRead(PnpSignedDriverParser.ParseAll(r.StdOut), r.TimedOut);
     }
@@ -76,10 +86,12 @@ public sealed class WindowsDriverUpdateBackend(PlatformServices services, KnownF
 
     public async Task<IReadOnlyList<PnpDeviceIds>> ReadDeviceIdsAsync(CancellationToken ct)
         => PnpEntityParser.Parse(await PowerShellAsync(
-            "ConvertTo-Json -Compress -InputObject @(Get-CimInstance Win32_PnPEntity | Select-Object DeviceID,Name,PNPClass,ConfigManagerErrorCode,HardwareID,CompatibleID)", ct).ConfigureAwait(false)) ?? [];
+            "ConvertTo-Json -Compress -InputObject @(Get-CimInstance Win32_PnPEntity | " +
+            "Select-Object DeviceID,Name,PNPClass,ConfigManagerErrorCode,HardwareID,CompatibleID)", ct).ConfigureAwait(false)) ?? [];
 
     public bool? SystemProtectionOn() => UndoRules.SystemProtectionOn(
-        registry.GetValue(RegistryRoot.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SPP\Clients", "{09F7EDC5-294E-4180-AF6A-FB0E6A0E9513}") as string[],
+        registry.GetValue(RegistryRoot.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SPP\Clients",
+            "{09F7EDC5-294E-4180-AF6A-FB0E6A0E9513}") as string[],
         registry.KeyExists(RegistryRoot.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SPP\Clients"),
         registry.GetInt32(RegistryRoot.LocalMachine, @"SOFTWARE\Policies\Microsoft\Windows NT\SystemRestore", "DisableSR"),
         folders.SystemDrive);
@@ -113,15 +125,18 @@ public sealed class WindowsDriverUpdateBackend(PlatformServices services, KnownF
     }
 
     public async Task<bool> HideAsync(string updateId, CancellationToken ct)
-        => WindowsUpdateDriverParser.ParseHidden(await ElevatedScriptAsync(o => HideScript(updateId, o), TimeSpan.FromMinutes(3), ct).ConfigureAwait(false));
+        => WindowsUpdateDriverParser.ParseHidden(
+            await ElevatedScriptAsync(o => HideScript(updateId, o), TimeSpan.FromMinutes(3), ct).ConfigureAwait(false));
 
     public async Task<IReadOnlyList<DeviceDriverState>> ReadDeviceDriversAsync(IReadOnlyList<string> deviceIds, CancellationToken ct)
     {
         if (deviceIds.Count == 0) return [];
         var ids = string.Join(",", deviceIds.Select(Quote));
         return PnpEntityParser.ParseDriverStates(await PowerShellAsync(
-            "$ids = @(" + ids + "); ConvertTo-Json -Compress -InputObject @(Get-CimInstance Win32_PnPSignedDriver | Where-Object { $ids -contains $_.DeviceID } | " +
-            "ForEach-Object { [ordered]@{ id = $_.DeviceID; inf = $_.InfName; version = $_.DriverVersion; date = $(if ($_.DriverDate) { $_.DriverDate.ToString('yyyy-MM-dd') } else { $null }) } })", ct).ConfigureAwait(false)) ?? [];
+            "$ids = @(" + ids + "); ConvertTo-Json -Compress -InputObject @(Get-CimInstance Win32_PnPSignedDriver | " +
+            "Where-Object { $ids -contains $_.DeviceID } | " +
+            "ForEach-Object { [ordered]@{ id = $_.DeviceID; inf = $_.InfName; version = $_.DriverVersion; " +
+            "date = $(if ($_.DriverDate) { $_.DriverDate.ToString('yyyy-MM-dd') } else { $null }) } })", ct).ConfigureAwait(false)) ?? [];
     }
 
     /// <summary>pnputil needs administrator rights; unelevated its output goes through a file the elevated cmd writes.</summary>
@@ -159,7 +174,11 @@ public sealed class WindowsDriverUpdateBackend(PlatformServices services, KnownF
 
     public string? ReadInf(string publishedName)
     {
-        try { return Vallevan.Windows.Platform.ConsoleTextDecoder.Decode(File.ReadAllBytes(Path.Combine(InfFolder, Path.GetFileName(publishedName)))); }
+        try
+        {
+            return Vallevan.Windows.Platform.ConsoleTextDecoder.Decode(
+                File.ReadAllBytes(Path.Combine(InfFolder, Path.GetFileName(publishedName))));
+        }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
     }
 

@@ -9,18 +9,28 @@ namespace Vallevan.Windows.Removal;
 /// shortcuts pointing into it and its uninstall entry. Folders go through <see cref="RemovalSafety"/>;
 /// one that is refused is named in <see cref="UninstallPlan.SkippedFolder"/> instead.
 /// </summary>
-public sealed class LeftoverPlanner(RemovalSafety safety, FileProbe files, Func<string, IEnumerable<string>> listShortcuts, Func<string, string?> shortcutTarget)
+public sealed class LeftoverPlanner(RemovalSafety safety, FileProbe files, Func<string, IEnumerable<string>> listShortcuts,
+    Func<string, string?> shortcutTarget)
 {
     public static LeftoverPlanner Real(IRegistry registry, KnownFolders folders)
     {
         static string Special(Environment.SpecialFolder f) => Environment.GetFolderPath(f);
         var locations = new RemovalLocations(folders,
-            [Special(Environment.SpecialFolder.MyDocuments), Special(Environment.SpecialFolder.MyPictures), Special(Environment.SpecialFolder.MyMusic), Special(Environment.SpecialFolder.MyVideos)],
+            [Special(Environment.SpecialFolder.MyDocuments), Special(Environment.SpecialFolder.MyPictures),
+                Special(Environment.SpecialFolder.MyMusic), Special(Environment.SpecialFolder.MyVideos)],
             [Special(Environment.SpecialFolder.DesktopDirectory), Special(Environment.SpecialFolder.CommonDesktopDirectory)],
             WinPath.Combine(folders.UserProfile, "Downloads"), [AppContext.BaseDirectory.TrimEnd('\\', '/')]);
         return new LeftoverPlanner(new RemovalSafety(locations), FileProbe.Real(),
-            dir => { try { return Directory.Exists(dir) ? Directory.EnumerateFiles(dir, "*.lnk", SearchOption.AllDirectories).ToList() : []; } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return []; } },
-            path => { try { return Vallevan.Windows.Parsing.ShellLinkParser.Parse(File.ReadAllBytes(path))?.TargetPath; } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; } });
+            dir =>
+            {
+                try { return Directory.Exists(dir) ? Directory.EnumerateFiles(dir, "*.lnk", SearchOption.AllDirectories).ToList() : []; }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return []; }
+            },
+            path =>
+            {
+                try { return Vallevan.Windows.Parsing.ShellLinkParser.Parse(File.ReadAllBytes(path))?.TargetPath; }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+            });
     }
 
     /// <summary>The uninstall command names a program file that no longer exists (msiexec entries never count).</summary>
@@ -42,7 +52,8 @@ public sealed class LeftoverPlanner(RemovalSafety safety, FileProbe files, Func<
 
         var shortcuts = folder is null ? [] : safety.Locations.ShortcutRoots
             .Where(r => !string.IsNullOrWhiteSpace(r)).SelectMany(listShortcuts)
-            .Where(s => safety.IsRemovableShortcut(s) && shortcutTarget(s) is { } t && RemovalSafety.IsSameOrInside(WinPath.Clean(files.Expand(t)), folder))
+            .Where(s => safety.IsRemovableShortcut(s) && shortcutTarget(s) is { } t
+                && RemovalSafety.IsSameOrInside(WinPath.Clean(files.Expand(t)), folder))
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
         var missing = IsUninstallerMissing(p, files);

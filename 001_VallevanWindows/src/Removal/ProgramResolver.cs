@@ -31,8 +31,10 @@ public sealed class ProgramResolver(IRemovalEnvironment env, RemovalSafety safet
             var package = packages.FirstOrDefault(p => p.PackageFullName.Equals(name, StringComparison.OrdinalIgnoreCase))
                           ?? packages.FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (package is null) return ResolveResult.Fail(ResolveFailure.NotFound, L.T($"Uygulama paketi bulunamadı: {name}"));
-            if (!package.IsUserRemovable) return ResolveResult.Fail(ResolveFailure.NotRemovable, L.T($"{package.Name} Windows'un bir parçası; kaldırılamaz."));
-            return ResolveResult.Ok(new RemovalTarget(RemovalTargetKind.StoreApp, package.Name, arg) { Package = package, Version = package.Version });
+            if (!package.IsUserRemovable)
+                return ResolveResult.Fail(ResolveFailure.NotRemovable, L.T($"{package.Name} Windows'un bir parçası; kaldırılamaz."));
+            return ResolveResult.Ok(new RemovalTarget(RemovalTargetKind.StoreApp, package.Name, arg)
+                { Package = package, Version = package.Version });
         }
 
         // A target's own Link comes back from the elevated relaunch: the bare entry id, or "portable:<folder>".
@@ -47,7 +49,8 @@ public sealed class ProgramResolver(IRemovalEnvironment env, RemovalSafety safet
         {
             1 => ResolveResult.Ok(RemovalTarget.ForProgram(byName[0])),
             0 => ResolveResult.Fail(ResolveFailure.NotFound, L.T($"Bu adla kurulu bir program yok: {arg}")),
-            _ => ResolveResult.Fail(ResolveFailure.Ambiguous, L.T($"Bu adla birden çok program var ({byName.Count}); Program Kaldırıcı sayfasından seçin.")),
+            _ => ResolveResult.Fail(ResolveFailure.Ambiguous,
+                L.T($"Bu adla birden çok program var ({byName.Count}); Program Kaldırıcı sayfasından seçin.")),
         };
     }
 
@@ -65,12 +68,16 @@ public sealed class ProgramResolver(IRemovalEnvironment env, RemovalSafety safet
         else if (!env.Files.DirectoryExists(path)) return ResolveResult.Fail(ResolveFailure.NotFound, L.T($"Dosya ya da klasör yok: {path}"));
         path = path.TrimEnd('\\', '/');
 
-        if (safety.IsVallevan(path)) return ResolveResult.Fail(ResolveFailure.Vallevan, L.T("Vallevan kendini buradan kaldırmaz; Windows Ayarlar › Uygulamalar'ı kullanın."));
-        if (RemovalSafety.StoreLibrary(path) is not null) return ResolveResult.Fail(ResolveFailure.StoreLibrary, L.T("Bu klasör bir oyun / uygulama mağazasının kitaplığı; programı o mağazadan kaldırın."));
+        if (safety.IsVallevan(path))
+            return ResolveResult.Fail(ResolveFailure.Vallevan, L.T("Vallevan kendini buradan kaldırmaz; Windows Ayarlar › Uygulamalar'ı kullanın."));
+        if (RemovalSafety.StoreLibrary(path) is not null)
+            return ResolveResult.Fail(ResolveFailure.StoreLibrary,
+                L.T("Bu klasör bir oyun / uygulama mağazasının kitaplığı; programı o mağazadan kaldırın."));
 
         // The installed program whose folder holds the path wins over a portable folder.
         var owner = env.ReadPrograms()
-            .Where(p => !string.IsNullOrWhiteSpace(p.InstallLocation) && RemovalSafety.IsSameOrInside(path, WinPath.Clean(p.InstallLocation).TrimEnd('\\')))
+            .Where(p => !string.IsNullOrWhiteSpace(p.InstallLocation)
+                && RemovalSafety.IsSameOrInside(path, WinPath.Clean(p.InstallLocation).TrimEnd('\\')))
             .OrderByDescending(p => p.InstallLocation!.Length).FirstOrDefault();
         if (owner is not null) return ResolveResult.Ok(RemovalTarget.ForProgram(owner));
 

@@ -46,14 +46,16 @@ public sealed class WindowsRemovalEnvironment : IRemovalEnvironment
     public async Task<IReadOnlyList<AppxPackage>> ReadPackagesAsync(CancellationToken ct)
     {
         var r = await PowerShellRunner.RunAsync(_services.Commands,
-            "ConvertTo-Json -Compress -InputObject @(Get-AppxPackage | Select-Object Name,PackageFullName,@{n='Version';e={$_.Version.ToString()}},InstallLocation,IsFramework,NonRemovable,SignatureKind)",
+            "ConvertTo-Json -Compress -InputObject @(Get-AppxPackage | Select-Object Name,PackageFullName," +
+            "@{n='Version';e={$_.Version.ToString()}},InstallLocation,IsFramework,NonRemovable,SignatureKind)",
             ct, TimeSpan.FromMinutes(2)).ConfigureAwait(false);
         return AppxPackageParser.Parse(r.StdOut);
     }
 
     public async Task<IReadOnlyList<ScheduledTaskRow>> ReadScheduledTasksAsync(CancellationToken ct)
     {
-        var r = await _services.Commands.RunAsync("cmd.exe", ["/c", "chcp 65001 >nul & schtasks /query /fo CSV /v"], ct, TimeSpan.FromSeconds(90)).ConfigureAwait(false);
+        var r = await _services.Commands.RunAsync("cmd.exe", ["/c", "chcp 65001 >nul & schtasks /query /fo CSV /v"], ct,
+            TimeSpan.FromSeconds(90)).ConfigureAwait(false);
         return ScheduledTaskCsvParser.Parse(r.StdOut);
     }
 
@@ -84,7 +86,8 @@ public sealed class WindowsRemovalEnvironment : IRemovalEnvironment
         long size = 0; int files = 0;
         try
         {
-            foreach (var f in new DirectoryInfo(directory).EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }))
+            foreach (var f in new DirectoryInfo(directory).EnumerateFiles("*",
+                new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }))
             { size += f.Length; files++; }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }

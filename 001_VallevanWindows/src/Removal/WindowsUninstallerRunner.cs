@@ -40,7 +40,8 @@ public sealed class WindowsUninstallerRunner(PlatformServices services) : IUnins
 
     public async Task<UninstallerRun> RemovePackageAsync(AppxPackage package, CancellationToken ct)
     {
-        var r = await PowerShellRunner.RunAsync(services.Commands, PreinstalledAppCatalog.RemoveScript(package.PackageFullName), ct, TimeSpan.FromMinutes(5)).ConfigureAwait(false);
+        var r = await PowerShellRunner.RunAsync(services.Commands, PreinstalledAppCatalog.RemoveScript(package.PackageFullName), ct,
+            TimeSpan.FromMinutes(5)).ConfigureAwait(false);
         return new UninstallerRun(true, r.ExitCode, r.TimedOut, r.Success ? null : r.ErrorSummary);
     }
 }

@@ -169,7 +169,8 @@ public static class DriverUpdateRules
             rows.Add(new DriverCheck(RebootId, GroupUpdates,
                 L.T("Sürücü kurulumunun tamamlanması için yeniden başlatın"),
                 L.T($"{pending.Count} sürücü değişikliği yeniden başlatmadan sonra tamamlanır: {string.Join("; ", pending.Take(5))}."),
-                Severity.Info, false, DriverFix.None, null, null, null, false, ManualSteps: L.T("Çalışmalarınızı kaydedip bilgisayarı yeniden başlatın.")));
+                Severity.Info, false, DriverFix.None, null, null, null, false,
+                ManualSteps: L.T("Çalışmalarınızı kaydedip bilgisayarı yeniden başlatın.")));
         }
         return rows;
     }

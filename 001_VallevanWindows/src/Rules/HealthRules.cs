@@ -529,7 +529,8 @@ public static class HealthRules
                 "uptime", GroupSystem, title,
                 L.T($"Bilgisayar {(int)p.Uptime.TotalDays} gündür yeniden başlatılmadı. Bekleyen güncellemeler ve biriken bellek için 'Yeniden başlat' kullanın; hızlı başlatma açıkken 'Kapat' çalışma süresini sıfırlamaz."),
                 Severity.Low, false, HealthFix.None, 0, IsObserved: true,
-                ManualSteps: L.T("Bilgisayarı yeniden başlatın (Başlat › Güç › Yeniden başlat; 'Kapat' yetmez)."), AcknowledgeForDays: UptimeAcknowledgeDays);
+                ManualSteps: L.T("Bilgisayarı yeniden başlatın (Başlat › Güç › Yeniden başlat; 'Kapat' yetmez)."),
+                AcknowledgeForDays: UptimeAcknowledgeDays);
         }
         return new HealthCheck(
             "uptime", GroupSystem, title,
@@ -673,6 +674,9 @@ public static class HealthRules
             countFmt + culpritPhrase + " " + L.T("Tekrarlayan mavi ekran çoğunlukla bir sürücüden ya da bellekten (RAM) kaynaklanır. Vallevan bunu onaramaz.") + detailsPhrase,
             Severity.Medium, false, HealthFix.None, 0, IsObserved: true,
             Actions: [memoryAction, openAction],
-            ManualSteps: L.T($"Sürücüleri güncelleyin ({culpritFix} için üreticinin sitesine ya da Windows Update'in isteğe bağlı güncellemelerine bakın), Windows Bellek Tanılama'yı çalıştırın (mdsched) ve sorun yeni bir program ya da sürücüden sonra başladıysa onu kaldırın."), AcknowledgeForDays: BlueScreenAcknowledgeDays);
+            ManualSteps: L.T($"Sürücüleri güncelleyin ({culpritFix} için üreticinin sitesine ya da Windows Update'in isteğe bağlı " +
+                $"güncellemelerine bakın), Windows Bellek Tanılama'yı çalıştırın (mdsched) ve sorun yeni bir program ya da " +
+                $"sürücüden sonra başladıysa onu kaldırın."),
+            AcknowledgeForDays: BlueScreenAcknowledgeDays);
     }
 }

@@ -211,10 +211,13 @@ public static partial class HijackRules
         var what = block ? L.T("engellenmiş") : L.T($"{e.Address} adresine yönlendirilmiş");
         return category switch
         {
-            HostCategory.Security => (Severity.Medium, L.T($"{host} {what}: bu bir güvenlik programının ya da Windows Defender'ın güncelleme / bulut adresi. Zararlı yazılımlar korumayı güncellenemez kılmak için bunu yapar.{revertHint}")),
-            HostCategory.WindowsUpdate => (Severity.Medium, L.T($"{host} {what}: bu bir Windows Update adresi; güncellemeler (güvenlik yamaları dâhil) alınamayabilir. Bir 'Windows güncellemelerini durdurma' aracı eklemiş olabilir.{revertHint}")),
+            HostCategory.Security => (Severity.Medium, L.T($"{host} {what}: bu bir güvenlik programının ya da Windows Defender'ın " +
+                $"güncelleme / bulut adresi. Zararlı yazılımlar korumayı güncellenemez kılmak için bunu yapar.{revertHint}")),
+            HostCategory.WindowsUpdate => (Severity.Medium, L.T($"{host} {what}: bu bir Windows Update adresi; güncellemeler " +
+                $"(güvenlik yamaları dâhil) alınamayabilir. Bir 'Windows güncellemelerini durdurma' aracı eklemiş olabilir.{revertHint}")),
             HostCategory.Popular => !block
-                ? (Severity.Medium, L.T($"{host} {what}: tarayıcı gerçek site yerine bu adrese gider. Siz ya da bir geliştirme aracı eklemediyseniz sahte bir siteye (kimlik avı) yönlendirme olabilir.{revertHint}"))
+                ? (Severity.Medium, L.T($"{host} {what}: tarayıcı gerçek site yerine bu adrese gider. Siz ya da bir geliştirme aracı " +
+                    $"eklemediyseniz sahte bir siteye (kimlik avı) yönlendirme olabilir.{revertHint}"))
                 : (Severity.Info, L.T($"{host} engellenmiş (siz ya da bir engelleme aracı eklemiş olabilir).{revertHint}")),
             // Docker Desktop hosts dosyasına kendi satırlarını yazar.
             HostCategory.Docker => (Severity.Info, L.T($"Docker Desktop'ın eklediği satır ({host}); Docker kullanıyorsanız kalsın.{revertHint}")),
@@ -718,7 +721,10 @@ public static partial class HijackRules
             {
                 CertificateVerdict.KnownInterceptor => (Severity.Info, L.T($"{note}: bu yazılım HTTPS trafiğini denetlemek için kendi kökünü ekler. Yazılımı kullanıyorsanız olağandır; kaldırdıysanız sertifika artık gereksizdir.")),
                 CertificateVerdict.PublicCa => (Severity.Info, L.T("Bilinen bir sertifika yetkilisinin adını taşıyor; bir program Windows'un kök listesine kopyalamış olabilir.")),
-                CertificateVerdict.UnknownRecent => (Severity.Medium, L.T($"Son {RecentCertificateDays} gün içinde güvenilen köklere eklenmiş ve tanınmıyor. Güvenilen bir kök sertifika, sahibinin her HTTPS bağlantısını (bankalar dâhil) açıp okuyabilmesi demektir. Bir güvenlik programı, VPN ya da kurumunuz eklediyse sorun yok; eklemediyseniz kaldırın. Vallevan sertifikalara dokunmaz.")),
+                CertificateVerdict.UnknownRecent => (Severity.Medium, L.T($"Son {RecentCertificateDays} gün içinde güvenilen köklere " +
+                    $"eklenmiş ve tanınmıyor. Güvenilen bir kök sertifika, sahibinin her HTTPS bağlantısını (bankalar dâhil) açıp " +
+                    $"okuyabilmesi demektir. Bir güvenlik programı, VPN ya da kurumunuz eklediyse sorun yok; eklemediyseniz kaldırın. " +
+                    $"Vallevan sertifikalara dokunmaz.")),
                 CertificateVerdict.UnknownOld => (Severity.Info, L.T("Microsoft'un kök programı dışında, uzun süredir güvenilen köklerde. Bir program eklemiş olabilir; tanımıyorsanız inceleyin.")),
                 _ => (Severity.Info, L.T("Kurum ilkesiyle (Grup İlkesi / kuruluş deposu) eklenmiş.")),
             };

@@ -37,12 +37,14 @@ public static partial class HijackRules
         {
             var id = $"prefs:{b.Browser}:{b.Profile}";
             var where = $"{b.Browser} ({b.Profile})";
-            var steps = L.T($"{b.Browser} ayarlarından arama motorunu ve açılış sayfasını kendi seçtiğinize döndürün; tanımadığınız eklentileri kaldırın.");
+            var steps = L.T($"{b.Browser} ayarlarından arama motorunu ve açılış sayfasını kendi seçtiğinize döndürün; " +
+                $"tanımadığınız eklentileri kaldırın.");
             if ((b.SearchUrl is not null || b.SearchName is not null) && !IsStandardSearch(b.SearchUrl ?? "", b.SearchName))
             {
                 shown++;
                 yield return new HijackItem(id + ":search", GroupPrefs, L.T($"{where}: varsayılan arama"),
-                    L.T($"Varsayılan arama {b.SearchName ?? UrlHost(b.SearchUrl) ?? b.SearchUrl} — bilinen bir arama motoru değil. Siz seçmediyseniz bir program değiştirmiş olabilir."),
+                    L.T($"Varsayılan arama {b.SearchName ?? UrlHost(b.SearchUrl) ?? b.SearchUrl} — bilinen bir arama motoru değil. " +
+                        $"Siz seçmediyseniz bir program değiştirmiş olabilir."),
                     Severity.Medium, HijackFix.None, b, steps, L.T("Ben seçtim"), [b.SearchUrl ?? b.SearchName!]);
             }
             var pages = new[] { b.Homepage }.Concat(b.StartupUrls).OfType<string>()

@@ -57,7 +57,9 @@ public static class RepairCatalog
                     RepairStep.StartService("wuauserv"),
                 },
                 RequiresElevation: true, Timeout: TimeSpan.FromMinutes(5),
-                ActionLabel: L.T("Sıfırla"), AfterNote: L.T("Bir sonraki güncelleme denetiminde Windows klasörleri yeniden oluşturur; ilk denetim her zamankinden uzun sürebilir."),
+                ActionLabel: L.T("Sıfırla"),
+                AfterNote: L.T("Bir sonraki güncelleme denetiminde Windows klasörleri yeniden oluşturur; ilk denetim her zamankinden " +
+                    "uzun sürebilir."),
                 Path: su),
             new(NetworkReset, GroupNetwork,
                 L.T("Ağ yığınını sıfırla"),
@@ -118,7 +120,8 @@ public static class RepairCatalog
                 },
                 RequiresElevation: true, Timeout: TimeSpan.FromMinutes(3),
                 ActionLabel: L.T("Yeniden oluştur"),
-                AfterNote: L.T("Dizin arka planda yeniden oluşturulur; dosya sayısına göre saatler sürebilir, bu sırada arama sonuçları eksik olur.")),
+                AfterNote: L.T("Dizin arka planda yeniden oluşturulur; dosya sayısına göre saatler sürebilir, bu sırada arama " +
+                    "sonuçları eksik olur.")),
             new(SpoolerReset, GroupServices,
                 L.T("Yazdırma biriktiricisini sıfırla"),
                 L.T("Ne yapar: Yazdırma Biriktiricisi (Spooler) servisini durdurur, kuyruk klasöründeki (System32\\spool\\PRINTERS) takılı işleri siler, servisi yeniden başlatır. Ne zaman: bir belge kuyrukta takılı kalıp silinemiyorsa, yazıcı 'çevrimdışı' görünüp yanıt vermiyorsa. Bekleyen tüm yazdırma işleri gider; yazıcılar ve sürücüler korunur. Yönetici yetkisi ister."),

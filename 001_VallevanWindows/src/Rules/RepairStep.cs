@@ -53,5 +53,6 @@ public sealed record RepairStep(RepairStepKind Kind, string File, IReadOnlyList<
         => new(RepairStepKind.DeleteFiles, folder, [pattern], L.T($"{WinPath.Combine(folder, pattern)} sil"));
 
     public static RepairStep SetDword(RegistryRoot root, string key, string name, int value)
-        => new(RepairStepKind.SetDword, key, [name, value.ToString(System.Globalization.CultureInfo.InvariantCulture)], $"{name} = {value}") { Root = root };
+        => new(RepairStepKind.SetDword, key, [name, value.ToString(System.Globalization.CultureInfo.InvariantCulture)],
+            $"{name} = {value}") { Root = root };
 }

@@ -208,7 +208,8 @@ public static class RuntimeComponentRules
             {
                 checks.Add(new DriverCheck(key, Group, title,
                     L.T($"{reason} winget bulunamadığı için Vallevan kuramıyor; Microsoft'un sayfasından indirip kurun."),
-                    Severity.Medium, false, DriverFix.None, [download], null, null, false, L.T($"{c.Name} paketini Microsoft'un indirme sayfasından kurun.")));
+                    Severity.Medium, false, DriverFix.None, [download], null, null, false,
+                    L.T($"{c.Name} paketini Microsoft'un indirme sayfasından kurun.")));
                 continue;
             }
 

@@ -302,10 +302,12 @@ public static class SecurityRules
                 return new("bitlocker", title,
                     L.T("Disk şifreli ama koruma askıda ya da etkinleştirilmeyi bekliyor: şifreleme anahtarı diskte açıkta duruyor, disk çalınırsa veriler okunabilir. Güncellemeler sırasında kısa süre askıya alınması normaldir; yeniden başlatınca kendiliğinden sürer. Windows 11 24H2'de yerel hesapla kurulan bilgisayarlarda Microsoft hesabıyla oturum açılana kadar bu durumda kalır."),
                     Severity.Low, false, SecurityFix.None, "ms-settings:deviceencryption",
-                    ManualSteps: L.T("Ayarlar › Gizlilik ve güvenlik › Cihaz şifreleme'yi açın (Microsoft hesabıyla oturum açınca kurtarma anahtarı yedeklenir ve koruma başlar) ya da Denetim Masası › BitLocker'dan 'Korumayı sürdür'ü seçin."));
+                    ManualSteps: L.T("Ayarlar › Gizlilik ve güvenlik › Cihaz şifreleme'yi açın (Microsoft hesabıyla oturum açınca " +
+                        "kurtarma anahtarı yedeklenir ve koruma başlar) ya da Denetim Masası › BitLocker'dan 'Korumayı sürdür'ü seçin."));
 
             if (volume.IsDecrypting)
-                return new("bitlocker", title, L.T("Şifre çözülüyor: sistem sürücüsündeki BitLocker kaldırılıyor."), Severity.Low, false, SecurityFix.None, "ms-settings:deviceencryption");
+                return new("bitlocker", title, L.T("Şifre çözülüyor: sistem sürücüsündeki BitLocker kaldırılıyor."), Severity.Low, false,
+                    SecurityFix.None, "ms-settings:deviceencryption");
         }
 
         return p.BitLocker switch
@@ -315,7 +317,8 @@ public static class SecurityRules
             BitLockerState.Off => new("bitlocker", title,
                 L.T("Sistem sürücüsü şifrelenmemiş. Disk şifreleme kayıp/çalınma durumunda verileri korur. Şifrelemeyi Vallevan başlatmaz: kurtarma anahtarını sizin saklamanız gerekir, yoksa veriler geri alınamaz hâle gelebilir."),
                 Severity.Medium, false, SecurityFix.None, "ms-settings:deviceencryption",
-                ManualSteps: L.T("Ayarlar › Gizlilik ve güvenlik › Cihaz şifreleme / BitLocker'ı açın; kurtarma anahtarını Microsoft hesabınıza ya da bir USB belleğe kaydedip saklayın.")),
+                ManualSteps: L.T("Ayarlar › Gizlilik ve güvenlik › Cihaz şifreleme / BitLocker'ı açın; kurtarma anahtarını Microsoft " +
+                    "hesabınıza ya da bir USB belleğe kaydedip saklayın.")),
             BitLockerState.Unknown => new("bitlocker", title,
                 L.T("Durum çözümlenemedi (manage-bde çıktısı beklenmedik)."),
                 Severity.Low, false, SecurityFix.None, "ms-settings:deviceencryption"),
@@ -376,12 +379,15 @@ public static class SecurityRules
 
     private static SecurityCheck SecureBoot(SecurityProbe p) => p.SecureBootEnabled switch
     {
-        true => new("secureboot", L.T("Güvenli Önyükleme"), L.T("Açık; önyükleme zinciri imzalı bileşenlerle sınırlı."), Severity.Low, true, SecurityFix.None, null),
+        true => new("secureboot", L.T("Güvenli Önyükleme"), L.T("Açık; önyükleme zinciri imzalı bileşenlerle sınırlı."),
+            Severity.Low, true, SecurityFix.None, null),
         false => new("secureboot", L.T("Güvenli Önyükleme"),
             L.T("Kapalı. Önyükleme sırasında yüklenen zararlı yazılımlara karşı koruma sağlar; UEFI (BIOS) ayarlarından açılır, Vallevan bunu değiştiremez."),
             Severity.Medium, false, SecurityFix.None, null,
-            ManualSteps: L.T("Bilgisayarı yeniden başlatıp UEFI (BIOS) ayarlarına girin ve Secure Boot'u etkinleştirin (disk eski MBR/Legacy kipindeyse önce üreticinin yönergesine bakın).")),
-        _ => new("secureboot", L.T("Güvenli Önyükleme"), L.T("Okunamadı (eski BIOS modu ya da yetki yok)."), Severity.Low, false, SecurityFix.None, null),
+            ManualSteps: L.T("Bilgisayarı yeniden başlatıp UEFI (BIOS) ayarlarına girin ve Secure Boot'u etkinleştirin (disk eski " +
+                "MBR/Legacy kipindeyse önce üreticinin yönergesine bakın).")),
+        _ => new("secureboot", L.T("Güvenli Önyükleme"), L.T("Okunamadı (eski BIOS modu ya da yetki yok)."),
+            Severity.Low, false, SecurityFix.None, null),
     };
 
     /// <summary>Yalnızca Güvenli Önyükleme açıkken, UEFI db'de "Windows UEFI CA 2023" sertifikasının bulunup bulunmadığını denetler;

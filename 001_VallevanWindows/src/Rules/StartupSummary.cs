@@ -12,6 +12,7 @@ public static class StartupSummary
     {
         int enabled = entries.Count(e => e.Enabled);
         return (L.T($"Açılışta {enabled} program başlıyor"),
-            L.T($"{entries.Count} başlangıç girdisi: {enabled} etkin, {entries.Count - enabled} devre dışı; oturum açılışında çalışan {logonTasks} zamanlanmış görev."));
+            L.T($"{entries.Count} başlangıç girdisi: {enabled} etkin, {entries.Count - enabled} devre dışı; " +
+                $"oturum açılışında çalışan {logonTasks} zamanlanmış görev."));
     }
 }

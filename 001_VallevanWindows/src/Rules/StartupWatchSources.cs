@@ -22,7 +22,8 @@ public static class StartupWatchSources
         => new("task:" + row.TaskName, row.ShortName, publisher, L.T("Zamanlanmış görev"), row.TaskToRun);
 
     public static StartupItem FromService(string name, string? displayName, string? imagePath, string? publisher)
-        => new("service:" + name, string.IsNullOrWhiteSpace(displayName) || displayName.StartsWith('@') ? name : displayName, publisher, L.T("Hizmet"), imagePath);
+        => new("service:" + name, string.IsNullOrWhiteSpace(displayName) || displayName.StartsWith('@') ? name : displayName,
+            publisher, L.T("Hizmet"), imagePath);
 
     public static bool IsMicrosoftPublisher(string? publisher)
         => publisher is not null && publisher.Contains("Microsoft", StringComparison.OrdinalIgnoreCase);
@@ -34,7 +35,8 @@ public static class StartupWatchSources
     public static bool IsWatchedService(int? start, int? type, string? imagePath, string systemRoot)
     {
         if (start != 2 || type is not { } t || (t & 0x30) == 0 || string.IsNullOrWhiteSpace(imagePath)) return false;
-        var path = RegistryPathResolver.ExtractExecutable(imagePath.Replace("%SystemRoot%", systemRoot, StringComparison.OrdinalIgnoreCase), s => s) ?? "";
+        var path = RegistryPathResolver.ExtractExecutable(
+            imagePath.Replace("%SystemRoot%", systemRoot, StringComparison.OrdinalIgnoreCase), s => s) ?? "";
         var root = systemRoot.TrimEnd('\\') + "\\";
         return !(path.StartsWith(root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(@"\SystemRoot\", StringComparison.OrdinalIgnoreCase)
                  || path.StartsWith(@"system32\", StringComparison.OrdinalIgnoreCase));

@@ -28,7 +28,11 @@ public sealed class StartupScanner(
     public static StartupScanner Real(IRegistry registry, KnownFolders folders) => new(
         registry,
         dir => Directory.Exists(dir) ? Directory.EnumerateFiles(dir) : [],
-        path => { try { return File.ReadAllBytes(path); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; } },
+        path =>
+        {
+            try { return File.ReadAllBytes(path); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+        },
         folders.Startup, folders.CommonStartup);
 
     public IEnumerable<StartupEntry> ScanRegistry()
@@ -48,7 +52,10 @@ public sealed class StartupScanner(
     public IEnumerable<StartupEntry> ScanFolders()
     {
         foreach (var (source, root, dir) in new[]
-                 { (StartupSource.UserFolder, RegistryRoot.CurrentUser, userStartup), (StartupSource.CommonFolder, RegistryRoot.LocalMachine, commonStartup) })
+                 {
+                     (StartupSource.UserFolder, RegistryRoot.CurrentUser, userStartup),
+                     (StartupSource.CommonFolder, RegistryRoot.LocalMachine, commonStartup)
+                 })
         {
             if (string.IsNullOrEmpty(dir)) continue;
             foreach (var path in listFiles(dir))

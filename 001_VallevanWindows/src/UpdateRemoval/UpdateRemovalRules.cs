@@ -21,7 +21,8 @@ public static partial class UpdateRemovalRules
 
     public static IReadOnlyList<string> DismInfoArgs(string identity) => ["/Online", "/English", "/Get-PackageInfo", "/PackageName:" + identity];
 
-    public static IReadOnlyList<string> DismRemoveArgs(string identity) => ["/Online", "/English", "/Remove-Package", "/PackageName:" + identity, "/Quiet", "/NoRestart"];
+    public static IReadOnlyList<string> DismRemoveArgs(string identity)
+        => ["/Online", "/English", "/Remove-Package", "/PackageName:" + identity, "/Quiet", "/NoRestart"];
 
     public static string Hex(int code) => "0x" + code.ToString("X8", CultureInfo.InvariantCulture);
 
@@ -45,7 +46,8 @@ public static partial class UpdateRemovalRules
     };
 
     /// <summary>The first KB number in a text (DISM's "Description : Fix for KB5034441").</summary>
-    public static string? KbOf(string? text) => text is null ? null : KbPattern().Match(text) is { Success: true } m ? m.Value.ToUpperInvariant() : null;
+    public static string? KbOf(string? text)
+        => text is null ? null : KbPattern().Match(text) is { Success: true } m ? m.Value.ToUpperInvariant() : null;
 
     /// <summary>Win32_QuickFixEngineering as JSON (array or one object); rows without a KB id are left out.</summary>
     public static IReadOnlyList<InstalledUpdate> ParseList(string? json)
@@ -91,7 +93,8 @@ public static partial class UpdateRemovalRules
     /// Installed packages naming the KB (exact), and the installed update packages that may hold it
     /// under another number (similar: rollups and other update packages, read one by one).
     /// </summary>
-    public static (IReadOnlyList<DismPackage> Exact, IReadOnlyList<DismPackage> Similar) Candidates(IReadOnlyList<DismPackage> packages, InstalledUpdate update)
+    public static (IReadOnlyList<DismPackage> Exact, IReadOnlyList<DismPackage> Similar) Candidates(
+        IReadOnlyList<DismPackage> packages, InstalledUpdate update)
     {
         var installed = packages.Where(p => p.IsInstalled).ToList();
         var exact = installed.Where(p => p.Identity.Contains(update.Kb, StringComparison.OrdinalIgnoreCase)).ToList();

@@ -111,7 +111,9 @@ public static partial class LinuxHardwareParsers
         if (model is null) return null;
         var flags = (first.GetValueOrDefault("flags") ?? "").Split(' ');
         int sockets = blocks.Select(b => b.GetValueOrDefault("physical id")).Where(x => x is not null).Distinct().Count();
-        int? cores = int.TryParse(first.GetValueOrDefault("cpu cores"), NumberStyles.Integer, Inv, out var c) && c > 0 ? c * Math.Max(1, sockets) : null;
+        int? cores = int.TryParse(first.GetValueOrDefault("cpu cores"), NumberStyles.Integer, Inv, out var c) && c > 0
+            ? c * Math.Max(1, sockets)
+            : null;
         return new CpuInfo
         {
             Model = Regex.Replace(model, @"\s{2,}", " "),

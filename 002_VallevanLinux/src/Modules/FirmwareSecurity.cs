@@ -223,7 +223,8 @@ public static partial class FirmwareSecurity
 
         // The level is shown with a "!" appended when runtime issues exist, for example "HSI-2!",
         // and the severity stays Pass whatever the level.
-        return new SecurityCheck("hsi", area, T($"Donanım güvenlik düzeyi: HSI-{report.Level}{(report.RuntimeIssues ? "!" : "")}"), intro, Severity.Info, null, false, null, findings)
+        return new SecurityCheck("hsi", area, T($"Donanım güvenlik düzeyi: HSI-{report.Level}{(report.RuntimeIssues ? "!" : "")}"), intro,
+            Severity.Info, null, false, null, findings)
         { ManualSteps = manualSteps.Count > 0 ? string.Join("; ", manualSteps) + "." : null };
     }
 }

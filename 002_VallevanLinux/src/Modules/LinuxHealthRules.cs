@@ -119,7 +119,8 @@ public static class LinuxHealthRules
             found.Add(Make($"inode:{mount}", L.T("Diskler"),
                 L.T($"{mount} inode tablosu %{percent} dolu"),
                 L.T("Yer olsa da yeni dosya oluşturulamayabilir; çok sayıda küçük dosya (önbellek, node_modules) temizlenmeli."),
-                Severity.Medium, manual: L.T("Gereksiz Dosyalar'ı çalıştırın; yetmezse çok sayıda küçük dosya barındıran klasörleri (önbellekler, eski node_modules) silin."), ackDays: DiskFullAcknowledgeDays));
+                Severity.Medium, manual: L.T("Gereksiz Dosyalar'ı çalıştırın; yetmezse çok sayıda küçük dosya barındıran klasörleri " +
+                    "(önbellekler, eski node_modules) silin."), ackDays: DiskFullAcknowledgeDays));
 
         foreach (var drive in p.Drives.Where(d => d.HasSmart))
         {

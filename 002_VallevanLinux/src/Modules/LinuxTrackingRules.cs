@@ -46,7 +46,8 @@ public static class LinuxTrackingRules
                 L.T("apt komutları Ubuntu Pro haberlerini ve tanıtımlarını gösterir."), true, true);
         if (p.UbuntuReportAvailable && p.UbuntuReportFile is not null)
             yield return Row("ubuntu-report", L.T("Sistem raporu paylaşımı (ubuntu-report)"), UbuntuReportOn(p),
-                L.T("Donanım ve kurulum bilgileriniz Canonical'a gönderilebilir; \"paylaşma\" tercihi kaydedilmemiş."), false, true, p.UbuntuReportFile);
+                L.T("Donanım ve kurulum bilgileriniz Canonical'a gönderilebilir; \"paylaşma\" tercihi kaydedilmemiş."), false, true,
+                p.UbuntuReportFile);
         if (p.InsightsAvailable)
         {
             var sources = InsightsOnSources(p);
@@ -59,12 +60,14 @@ public static class LinuxTrackingRules
     private static bool WhoopsieOn(LinuxTrackingProbe p) =>
         string.Equals(GetKey(p.WhoopsieDefaults, "report_crashes"), "true", StringComparison.OrdinalIgnoreCase)
         || p.WhoopsieUnits.Any(u => u.Enabled || u.Active);
-    private static bool PopconOn(LinuxTrackingProbe p) => string.Equals(GetKey(p.PopconConf, "PARTICIPATE"), "yes", StringComparison.OrdinalIgnoreCase);
+    private static bool PopconOn(LinuxTrackingProbe p) =>
+        string.Equals(GetKey(p.PopconConf, "PARTICIPATE"), "yes", StringComparison.OrdinalIgnoreCase);
     private static bool MotdOn(LinuxTrackingProbe p) => GetKey(p.MotdNews, "ENABLED") == "1";
     // No recorded opt-out means ubuntu-report has not been told "no".
     private static bool UbuntuReportOn(LinuxTrackingProbe p) =>
         p.UbuntuReportContent is null
-        || !System.Text.RegularExpressions.Regex.IsMatch(p.UbuntuReportContent, @"""OptOut""\s*:\s*true", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        || !System.Text.RegularExpressions.Regex.IsMatch(p.UbuntuReportContent, @"""OptOut""\s*:\s*true",
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
     private static List<string> InsightsOnSources(LinuxTrackingProbe p) =>
         p.InsightsConsent.Where(kv => kv.Value).Select(kv => kv.Key).OrderBy(s => s, StringComparer.Ordinal).ToList();
 

@@ -284,7 +284,8 @@ public static class ReleaseSupport
         if (extended && std < today) // ESM/LTS aktifken standart desteğin bitmesi alarm değildir — okunak
         {
             return new("release", category, L.T($"{info.DisplayName}: güvenlik desteği sürüyor"),
-                L.T($"Standart destek {std:dd.MM.yyyy} tarihinde bitti; güvenlik güncellemeleri {info.ExtendedName} ile {eol:dd.MM.yyyy} tarihine kadar geliyor."), Severity.Info);
+                L.T($"Standart destek {std:dd.MM.yyyy} tarihinde bitti; güvenlik güncellemeleri {info.ExtendedName} ile " +
+                    $"{eol:dd.MM.yyyy} tarihine kadar geliyor."), Severity.Info);
         }
         return new("release", category, L.T($"{info.DisplayName}: güvenlik desteği sürüyor"),
             L.T($"Güvenlik güncellemeleri {eol:dd.MM.yyyy} tarihine kadar geliyor{extNote}."), Severity.Info);

@@ -158,7 +158,8 @@ namespace Vallevan.App.Controls
     /// <summary>Ağaç haritasında bir blok: etiket, boyut, renk ve alt bloklar.</summary>
     public sealed class TreemapTile
     {
-        public TreemapTile(string label, long size, string sizeText, Color color, object tag = null, bool isFolder = false, IReadOnlyList<TreemapTile> children = null)
+        public TreemapTile(string label, long size, string sizeText, Color color, object tag = null, bool isFolder = false,
+            IReadOnlyList<TreemapTile> children = null)
         {
             Label = label;
             Size = size;

@@ -14,18 +14,23 @@ namespace Vallevan.App.Controls;
 /// </summary>
 public sealed class TreemapControl : Control
 {
-    public static readonly StyledProperty<IReadOnlyList<TreemapTile>?> TilesProperty = AvaloniaProperty.Register<TreemapControl, IReadOnlyList<TreemapTile>?>(nameof(Tiles));
+    public static readonly StyledProperty<IReadOnlyList<TreemapTile>?> TilesProperty =
+        AvaloniaProperty.Register<TreemapControl, IReadOnlyList<TreemapTile>?>(nameof(Tiles));
     public static readonly StyledProperty<string?> CaptionProperty = AvaloniaProperty.Register<TreemapControl, string?>(nameof(Caption));
     public static readonly StyledProperty<IBrush?> BackgroundProperty = Border.BackgroundProperty.AddOwner<TreemapControl>();
-    public static readonly StyledProperty<IBrush?> HighlightBrushProperty = AvaloniaProperty.Register<TreemapControl, IBrush?>(nameof(HighlightBrush));
+    public static readonly StyledProperty<IBrush?> HighlightBrushProperty =
+        AvaloniaProperty.Register<TreemapControl, IBrush?>(nameof(HighlightBrush));
     public static readonly StyledProperty<object?> SelectedTagProperty = AvaloniaProperty.Register<TreemapControl, object?>(nameof(SelectedTag));
-    public static readonly StyledProperty<ICommand?> ActivateCommandProperty = AvaloniaProperty.Register<TreemapControl, ICommand?>(nameof(ActivateCommand));
-    public static readonly StyledProperty<TreemapTile?> HoveredTileProperty = AvaloniaProperty.Register<TreemapControl, TreemapTile?>(nameof(HoveredTile));
+    public static readonly StyledProperty<ICommand?> ActivateCommandProperty =
+        AvaloniaProperty.Register<TreemapControl, ICommand?>(nameof(ActivateCommand));
+    public static readonly StyledProperty<TreemapTile?> HoveredTileProperty =
+        AvaloniaProperty.Register<TreemapControl, TreemapTile?>(nameof(HoveredTile));
 
     private const double Gap = 2, Header = 18, MinNested = 60;
     private readonly List<(Rect Rect, TreemapTile Tile)> _laid = [];
 
-    static TreemapControl() => AffectsRender<TreemapControl>(TilesProperty, BackgroundProperty, HighlightBrushProperty, SelectedTagProperty, HoveredTileProperty);
+    static TreemapControl() => AffectsRender<TreemapControl>(
+        TilesProperty, BackgroundProperty, HighlightBrushProperty, SelectedTagProperty, HoveredTileProperty);
 
     public IReadOnlyList<TreemapTile>? Tiles { get => GetValue(TilesProperty); set => SetValue(TilesProperty, value); }
     public string? Caption { get => GetValue(CaptionProperty); set => SetValue(CaptionProperty, value); }
@@ -103,7 +108,10 @@ public sealed class TreemapControl : Control
         if (highlighted && HighlightBrush is { } hl) context.DrawRectangle(new Pen(hl, 2), rect.Deflate(1), 3);
         if (rect.Width < 44 || rect.Height < 16) return;
         var text = new FormattedText(tile.Label + (rect.Height >= 34 ? "\n" + tile.SizeText : ""), CultureInfo.CurrentUICulture,
-            FlowDirection.LeftToRight, Typeface.Default, 11, Brushes.Black) { MaxTextWidth = rect.Width - 8, MaxTextHeight = rect.Height - 4, Trimming = TextTrimming.CharacterEllipsis };
+            FlowDirection.LeftToRight, Typeface.Default, 11, Brushes.Black)
+        {
+            MaxTextWidth = rect.Width - 8, MaxTextHeight = rect.Height - 4, Trimming = TextTrimming.CharacterEllipsis
+        };
         context.DrawText(text, new Point(rect.X + 4, rect.Y + 2));
     }
 

@@ -12,7 +12,8 @@ internal static class DesignCatalog
     [
         new DesignModule(new DesignModuleSpec
         {
-            Id = "junk", Name = L.T("Gereksiz Dosyalar"), Description = L.T("Önbellekler, geçici dosyalar ve eski günlükler."), Category = ModuleCategory.Cleanup,
+            Id = "junk", Name = L.T("Gereksiz Dosyalar"), Description = L.T("Önbellekler, geçici dosyalar ve eski günlükler."),
+            Category = ModuleCategory.Cleanup,
             ProgressMessages = [L.T("Önbellekler"), L.T("Geçici dosyalar"), L.T("Günlükler")],
             Findings = () =>
             [
@@ -28,13 +29,15 @@ internal static class DesignCatalog
             IncludedInQuickCare = false, FixVerb = L.T("Çöpe taşı"),
             Findings = () =>
             [
-                F("largefiles", "big:iso", L.T("Disk kalıpları"), "ubuntu-24.04.iso", "~/İndirilenler/ubuntu-24.04.iso", 5_800 * MB, safe: false, selected: false),
+                F("largefiles", "big:iso", L.T("Disk kalıpları"), "ubuntu-24.04.iso", "~/İndirilenler/ubuntu-24.04.iso", 5_800 * MB,
+                    safe: false, selected: false),
                 F("largefiles", "big:mkv", L.T("Videolar"), "tatil.mkv", "~/Videolar/tatil.mkv", 2_100 * MB, safe: false, selected: false),
             ],
         }),
     ];
 
-    private static Finding F(string module, string id, string group, string title, string path, long bytes, bool safe = true, bool selected = true) => new()
+    private static Finding F(string module, string id, string group, string title, string path, long bytes, bool safe = true,
+        bool selected = true) => new()
     {
         Id = id, ModuleId = module, Group = group, Title = title, Path = path, SizeBytes = bytes,
         Severity = Severity.Low, CanFix = true, SelectedByDefault = selected, SafeToAutoApply = safe,

@@ -317,9 +317,20 @@ internal sealed class DesignDiskMapScanner : IDiskMapScanner
         Content.Music => Vallevan.Core.Localization.L.F("Parça {0}.flac", (i + 1).ToString("000")),
         Content.Games => $"pak01_{i:000}.vpk",
         Content.Packages => Vallevan.Core.Localization.L.F("paket-{0}.js", (i + 1).ToString("000")),
-        Content.Documents => (i % 3) switch { 0 => Vallevan.Core.Localization.L.F("Rapor {0}.pdf", (i + 1).ToString("00")), 1 => Vallevan.Core.Localization.L.F("Taslak {0}.docx", (i + 1).ToString("00")), _ => Vallevan.Core.Localization.L.F("Tablo {0}.xlsx", (i + 1).ToString("00")) },
+        Content.Documents => (i % 3) switch
+        {
+            0 => Vallevan.Core.Localization.L.F("Rapor {0}.pdf", (i + 1).ToString("00")),
+            1 => Vallevan.Core.Localization.L.F("Taslak {0}.docx", (i + 1).ToString("00")),
+            _ => Vallevan.Core.Localization.L.F("Tablo {0}.xlsx", (i + 1).ToString("00"))
+        },
         Content.Cache => $"data_{i + 1:000}",
-        Content.Downloads => (i % 4) switch { 0 => Vallevan.Core.Localization.L.F("belge-{0}.pdf", (i + 1).ToString("00")), 1 => Vallevan.Core.Localization.L.F("kurulum-{0}.deb", (i + 1).ToString("00")), 2 => Vallevan.Core.Localization.L.F("arsiv-{0}.zip", (i + 1).ToString("00")), _ => Vallevan.Core.Localization.L.F("foto-{0}.jpg", (i + 1).ToString("00")) },
+        Content.Downloads => (i % 4) switch
+        {
+            0 => Vallevan.Core.Localization.L.F("belge-{0}.pdf", (i + 1).ToString("00")),
+            1 => Vallevan.Core.Localization.L.F("kurulum-{0}.deb", (i + 1).ToString("00")),
+            2 => Vallevan.Core.Localization.L.F("arsiv-{0}.zip", (i + 1).ToString("00")),
+            _ => Vallevan.Core.Localization.L.F("foto-{0}.jpg", (i + 1).ToString("00"))
+        },
         Content.Backups => Vallevan.Core.Localization.L.F("yedek-{0}.tar", (i + 1).ToString("000")),
         _ => Vallevan.Core.Localization.L.F("dosya-{0}.dat", (i + 1).ToString("000")),
     };

@@ -118,7 +118,8 @@ internal static class DesignHealth
     /// Every finding built here is informational: CanFix and SelectedByDefault are always false,
     /// and a null item list becomes empty.
     /// </summary>
-    private static Finding F(string id, string group, string title, string detail, Severity severity = Severity.Info, string? manual = null, IReadOnlyList<string>? items = null)
+    private static Finding F(string id, string group, string title, string detail, Severity severity = Severity.Info,
+        string? manual = null, IReadOnlyList<string>? items = null)
         => new()
         {
             Id = id, ModuleId = ModuleId, Group = group, Title = title, Detail = detail,
@@ -207,7 +208,15 @@ internal static class DesignHealth
             // the detail ends after the fixed text.
             findings.Add(F("battery:BAT0", L.T("Sistem"), L.T("Pil sağlığı %88 (BAT0)"), L.T("Tam şarj kapasitesi tasarım kapasitesinin %88'i. 256 döngü.") + (bat == null ? "" : L.T($" Eğilim: {TrendAnalysis.BatteryText(bat)}."))));
             findings.Add(F("charge-limit:BAT0", L.T("Pil"), L.T("Pil şarj sınırı yok (BAT0, %100'e kadar dolar)"), L.T("Pili sürekli %100'de tutmak yıpranmayı hızlandırır; %80–90'da durdurmak ömrü uzatır ama tam şarjla kullanım süresi kısalır. Vallevan değeri çekirdeğin şarj sınırı dosyasına yazar (yönetici parolası sorulur). Bazı dizüstüler değeri yeniden başlatınca unutur; o zaman yeniden ayarlayın.")));
-            findings.Add(F("power-managers", L.T("Sistem"), L.T("Birden çok güç yöneticisi etkin: TLP, power-profiles-daemon"), L.T("Aynı ayarları (işlemci hız kipi, USB / PCIe güç tasarrufu, şarj eşikleri) yönetirler ve birbirinin ayarını ezer: pil süresi ve performans tutarsızlaşır. Yalnızca biri etkin kalmalı; Vallevan hangisini tercih ettiğinizi bilemeyeceği için kendisi kapatmaz."), Severity.Info, L.T("Birini seçin: masaüstünün güç kipi düğmesini (Dengeli / Güç tasarrufu) kullanıyorsanız TLP'yi kapatın ('sudo systemctl disable --now tlp'); TLP'nin ayrıntılı ayarlarını istiyorsanız power-profiles-daemon'u maskeleyin ('sudo systemctl mask --now power-profiles-daemon'). Sonra yeniden başlatın."), items: ["tlp.service (enabled)", "power-profiles-daemon.service (enabled)"]));
+            findings.Add(F("power-managers", L.T("Sistem"), L.T("Birden çok güç yöneticisi etkin: TLP, power-profiles-daemon"),
+                L.T("Aynı ayarları (işlemci hız kipi, USB / PCIe güç tasarrufu, şarj eşikleri) yönetirler ve birbirinin ayarını ezer: " +
+                    "pil süresi ve performans tutarsızlaşır. Yalnızca biri etkin kalmalı; Vallevan hangisini tercih ettiğinizi " +
+                    "bilemeyeceği için kendisi kapatmaz."),
+                Severity.Info,
+                L.T("Birini seçin: masaüstünün güç kipi düğmesini (Dengeli / Güç tasarrufu) kullanıyorsanız TLP'yi kapatın " +
+                    "('sudo systemctl disable --now tlp'); TLP'nin ayrıntılı ayarlarını istiyorsanız power-profiles-daemon'u " +
+                    "maskeleyin ('sudo systemctl mask --now power-profiles-daemon'). Sonra yeniden başlatın."),
+                items: ["tlp.service (enabled)", "power-profiles-daemon.service (enabled)"]));
         }
 
         return findings;

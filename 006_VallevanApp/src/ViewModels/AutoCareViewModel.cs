@@ -266,7 +266,8 @@ public partial class AutoCareViewModel : ViewModelBase, IDisposable
             // The run is moved off the UI thread so the timer and the window stay responsive. The
             // continuation returns to the UI context, so Message and Refresh are still updated
             // there.
-            var result = await Task.Run(() => runner.RunAsync(new AutoCareRunOptions(trigger, Environment.IsPrivilegedProcess), null, CancellationToken.None));
+            var result = await Task.Run(() => runner.RunAsync(new AutoCareRunOptions(trigger, Environment.IsPrivilegedProcess), null,
+                CancellationToken.None));
             if (trigger != AutoCareTrigger.Manual && _settings.Current.NotifyAfterMaintenance && AutoCareTexts.ShouldNotify(result))
             {
                 // El ile başlatılan bakımlar bildirim göstermez.

@@ -23,7 +23,8 @@ public partial class ChangesViewModel : ViewModelBase
     }
 
     public string Title => L.T("Değişiklikler");
-    public string Subtitle => L.T("Vallevan'ın bu bilgisayarda yaptığı her değişiklik burada. Geri alınabilenleri tek tek ya da seçerek geri alabilirsiniz.");
+    public string Subtitle => L.T("Vallevan'ın bu bilgisayarda yaptığı her değişiklik burada. Geri alınabilenleri tek tek ya da " +
+        "seçerek geri alabilirsiniz.");
     public string Category => "changes";
     public string LoadingText => L.T("Değişiklikler okunuyor…");
     public string UndoSelectedLabel => L.T("Seçilenleri geri al");

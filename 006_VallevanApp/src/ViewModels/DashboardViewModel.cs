@@ -193,7 +193,9 @@ public partial class DashboardViewModel : ViewModelBase
                 _results.RemoveFindings(result.ModuleId, result.Outcomes.Where(o => o.Success).Select(o => o.Finding));
                 if (row is null) continue;
                 row.FixNote = result.Failed == 0
-                    ? (result.BytesFreed > 0 ? L.T($"{result.Succeeded} onarıldı · {SizeFormatter.Format(result.BytesFreed)}") : L.T($"{result.Succeeded} onarıldı"))
+                    ? (result.BytesFreed > 0
+                        ? L.T($"{result.Succeeded} onarıldı · {SizeFormatter.Format(result.BytesFreed)}")
+                        : L.T($"{result.Succeeded} onarıldı"))
                     : L.T($"{result.Succeeded} onarıldı, {result.Failed} başarısız");
                 if (_results.Get(result.ModuleId) is { } left) row.ApplyResult(left);
             }
@@ -202,7 +204,8 @@ public partial class DashboardViewModel : ViewModelBase
             NoticeIsError = failed > 0;
             Notice = failed > 0
                 ? L.T($"{results.Sum(r => r.Succeeded)} öğe onarıldı, {failed} öğe onarılamadı.")
-                : L.T($"{results.Sum(r => r.Succeeded)} öğe onarıldı; {SizeFormatter.Format(freed)} yer açıldı. Değişiklikler sayfasından geri alabilirsiniz.");
+                : L.T($"{results.Sum(r => r.Succeeded)} öğe onarıldı; {SizeFormatter.Format(freed)} yer açıldı. " +
+                    $"Değişiklikler sayfasından geri alabilirsiniz.");
             UpdateScore();
             StatusText = L.T("Onarım bitti.");
         }

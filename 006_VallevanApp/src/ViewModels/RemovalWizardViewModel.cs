@@ -196,8 +196,10 @@ public partial class RemovalWizardViewModel : ViewModelBase
             ? L.T("Zorla kaldır") : L.C("program", "Kaldır");
         ElevationNote = p.Elevation switch
         {
-            ElevationDecision.Relaunch => L.T("Yönetici izni gerekiyor: \"Kaldır\"a basınca bir kez onay istenir ve sihirbaz yönetici olarak devam eder."),
-            ElevationDecision.RunHereSkipElevated => L.T("Bazı kalıntılar yönetici izni istiyor; bu hesap yönetici olmadığı için onlara dokunulmayacak."),
+            ElevationDecision.Relaunch
+                => L.T("Yönetici izni gerekiyor: \"Kaldır\"a basınca bir kez onay istenir ve sihirbaz yönetici olarak devam eder."),
+            ElevationDecision.RunHereSkipElevated
+                => L.T("Bazı kalıntılar yönetici izni istiyor; bu hesap yönetici olmadığı için onlara dokunulmayacak."),
             _ => null,   // gerekmiyor: sessiz geç
         };
     }

@@ -228,7 +228,9 @@ public partial class DiskMapView : UserControl
                     ColumnDefinitions = new ColumnDefinitions("Auto,Auto,Auto,Auto,*"), ColumnSpacing = 8,
                     Children =
                     {
-                        new ComboBox { MinWidth = 240, MaxWidth = 340, [!ItemsControl.ItemsSourceProperty] = new Binding("Roots"), [!ComboBox.SelectedItemProperty] = new Binding("SelectedRoot"), [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
+                        new ComboBox { MinWidth = 240, MaxWidth = 340, [!ItemsControl.ItemsSourceProperty] = new Binding("Roots"),
+                            [!ComboBox.SelectedItemProperty] = new Binding("SelectedRoot"),
+                            [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
                             [AutomationProperties.NameProperty] = "Taranacak disk ya da klasör".T(),
                             ItemTemplate = new FuncDataTemplate<DiskMapRootViewModel>((_, _) => Root()) },
                         new Button { [Grid.ColumnProperty] = 1, [!Button.CommandProperty] = new Binding("PickFolderCommand"),
@@ -239,7 +241,8 @@ public partial class DiskMapView : UserControl
                             Content = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, Children = { new PathIcon { Data = Vallevan.App.Resources.Icons.Magnify, Width = 15, Height = 15 }, new TextBlock { Text = "Tara".T() } } } },
                         new Button { [Grid.ColumnProperty] = 3, Content = "İptal".T(), [!Button.CommandProperty] = new Binding("CancelCommand"),
                             [!Visual.IsVisibleProperty] = new Binding("IsBusy") },
-                        new TextBlock { [Grid.ColumnProperty] = 4, Classes = { "small", "muted" }, [!TextBlock.TextProperty] = new Binding("ScanInfoText"),
+                        new TextBlock { [Grid.ColumnProperty] = 4, Classes = { "small", "muted" },
+                            [!TextBlock.TextProperty] = new Binding("ScanInfoText"),
                             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, Margin = new Thickness(8, 0, 0, 0) },
                     }
                 },
@@ -265,7 +268,9 @@ public partial class DiskMapView : UserControl
                                 Children =
                                 {
                                     new PathIcon { Data = Vallevan.App.Resources.Icons.Info, Width = 18, Height = 18, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
-                                    new TextBlock { [Grid.ColumnProperty] = 1, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Margin = new Thickness(10, 0), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, [!TextBlock.TextProperty] = new Binding("Notice") },
+                                    new TextBlock { [Grid.ColumnProperty] = 1, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                                        Margin = new Thickness(10, 0), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                                        [!TextBlock.TextProperty] = new Binding("Notice") },
                                     new Button { [Grid.ColumnProperty] = 2, Classes = { "icon" }, [!Button.CommandProperty] = new Binding("DismissNoticeCommand"),
                                         [ToolTip.TipProperty] = "Kapat".T(), [AutomationProperties.NameProperty] = "Bildirimi kapat".T(),
                                         Content = new PathIcon { Data = Vallevan.App.Resources.Icons.Close, Width = 14, Height = 14 } },
@@ -285,11 +290,17 @@ public partial class DiskMapView : UserControl
                                     Children =
                                     {
                                         new PathIcon { Data = Vallevan.App.Resources.Icons.Alert, Width = 18, Height = 18, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
-                                        new TextBlock { [Grid.ColumnProperty] = 1, Margin = new Thickness(10, 0), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, TextWrapping = Avalonia.Media.TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding("WarningsTitle") },
-                                        new Button { [Grid.ColumnProperty] = 2, Classes = { "link" }, [!ContentControl.ContentProperty] = new Binding("UnreadableToggleText"), [!Button.CommandProperty] = new Binding("ToggleWarningsCommand") },
+                                        new TextBlock { [Grid.ColumnProperty] = 1, Margin = new Thickness(10, 0),
+                                            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                                            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                                            [!TextBlock.TextProperty] = new Binding("WarningsTitle") },
+                                        new Button { [Grid.ColumnProperty] = 2, Classes = { "link" },
+                                            [!ContentControl.ContentProperty] = new Binding("UnreadableToggleText"),
+                                            [!Button.CommandProperty] = new Binding("ToggleWarningsCommand") },
                                     }
                                 },
-                                new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("Warnings"), [!Visual.IsVisibleProperty] = new Binding("ShowWarnings"),
+                                new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("Warnings"),
+                                    [!Visual.IsVisibleProperty] = new Binding("ShowWarnings"),
                                     Margin = new Thickness(28, 0, 0, 0), MaxHeight = 160,
                                     ItemTemplate = new FuncDataTemplate<string>((_, _) => new TextBlock { Classes = { "mono", "small" }, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, [!TextBlock.TextProperty] = new Binding("."), [AutomationProperties.NameProperty] = "Okunamayan konum".T() }) }
                             }}
@@ -304,16 +315,24 @@ public partial class DiskMapView : UserControl
                     Children =
                     {
                         // Hedef seçilmedi — karşılama
-                        new ScrollViewer { [!Visual.IsVisibleProperty] = new Binding("IsEmpty"), VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
+                        new ScrollViewer { [!Visual.IsVisibleProperty] = new Binding("IsEmpty"),
+                            VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
                             Content = new StackPanel { Spacing = 14, MaxWidth = 780, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, Margin = new Thickness(0, 24, 0, 0),
                                 Children =
                                 {
                                     new TextBlock { Classes = { "h2" }, Text = "Diskte yeri ne kaplıyor?".T(), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center },
                                     new TextBlock { Classes = { "muted" }, Text = "Bir disk ya da klasör seçin; Vallevan içindeki klasörleri ölçüp harita olarak gösterir. Başka disklere, sembolik bağlara ve sistemin sanal klasörlerine girilmez.".T(), TextWrapping = Avalonia.Media.TextWrapping.Wrap, TextAlignment = Avalonia.Media.TextAlignment.Center, MaxWidth = 560 },
-                                    new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("Roots"), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
+                                    new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("Roots"),
+                                        HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
                                         ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel { ItemWidth = 410, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center }),
-                                        ItemTemplate = new FuncDataTemplate<DiskMapRootViewModel>((_, _) => new Button { Classes = { "row" }, Margin = new Thickness(4), Content = Root(), [!Button.CommandProperty] = new Binding("DataContext.ScanRootCommand") { Source = this }, [!Button.CommandParameterProperty] = new Binding(".") }) },
-                                    new Button { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, Padding = new Thickness(16, 7), [!Button.CommandProperty] = new Binding("PickFolderCommand"),
+                                        ItemTemplate = new FuncDataTemplate<DiskMapRootViewModel>((_, _) => new Button
+                                        {
+                                            Classes = { "row" }, Margin = new Thickness(4), Content = Root(),
+                                            [!Button.CommandProperty] = new Binding("DataContext.ScanRootCommand") { Source = this },
+                                            [!Button.CommandParameterProperty] = new Binding(".")
+                                        }) },
+                                    new Button { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, Padding = new Thickness(16, 7),
+                                        [!Button.CommandProperty] = new Binding("PickFolderCommand"),
                                         [AutomationProperties.NameProperty] = "Başka bir klasör seç…".T(),
                                         Content = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, Children = { new PathIcon { Data = Vallevan.App.Resources.Icons.FolderOpen, Width = 15, Height = 15 }, new TextBlock { Text = "Başka bir klasör seç…".T() } } } },
                                 }
@@ -344,8 +363,11 @@ public partial class DiskMapView : UserControl
                                     Orientation = Avalonia.Layout.Orientation.Horizontal,
                                     Children =
                                     {
-                                        WithClass(new Button { Classes = { "tab" }, Content = "Harita".T(), [!Button.CommandProperty] = new Binding("ShowMapTabCommand") }, "active", "IsHomeScreen"),
-                                        WithClass(new Button { Classes = { "tab" }, [!ContentControl.ContentProperty] = new Binding("LargestFilesHeader"), [!Button.CommandProperty] = new Binding("ShowFilesTabCommand") }, "active", "IsFilesTab"),
+                                        WithClass(new Button { Classes = { "tab" }, Content = "Harita".T(),
+                                            [!Button.CommandProperty] = new Binding("ShowMapTabCommand") }, "active", "IsHomeScreen"),
+                                        WithClass(new Button { Classes = { "tab" },
+                                            [!ContentControl.ContentProperty] = new Binding("LargestFilesHeader"),
+                                            [!Button.CommandProperty] = new Binding("ShowFilesTabCommand") }, "active", "IsFilesTab"),
                                     }
                                 },
 
@@ -374,9 +396,12 @@ public partial class DiskMapView : UserControl
                                                             [ToolTip.TipProperty] = "Üst klasöre çık (Geri tuşu)".T(), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
                                                             [AutomationProperties.NameProperty] = "Üst klasöre çık".T(),
                                                             Content = new PathIcon { Data = Vallevan.App.Resources.Icons.ArrowUp, Width = 14, Height = 14 } },
-                                                        new ItemsControl { [Grid.ColumnProperty] = 1, [!ItemsControl.ItemsSourceProperty] = new Binding("Breadcrumb"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                                                        new ItemsControl { [Grid.ColumnProperty] = 1,
+                                                            [!ItemsControl.ItemsSourceProperty] = new Binding("Breadcrumb"),
+                                                            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
                                                             ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 0 }),
-                                                            ItemTemplate = new FuncDataTemplate<DiskMapCrumbViewModel>((item, scope) => BuildBreadcrumbItem(item, scope)) },
+                                                            ItemTemplate = new FuncDataTemplate<DiskMapCrumbViewModel>(
+                                                                (item, scope) => BuildBreadcrumbItem(item, scope)) },
                                                     }
                                                 },
 
@@ -388,10 +413,13 @@ public partial class DiskMapView : UserControl
                                                 // Legend
                                                 new StackPanel { [Grid.RowProperty] = 2, Spacing = 6, Margin = new Thickness(0, 8, 0, 0), Children =
                                                 {
-                                                    new TextBlock { Classes = { "small", "muted" }, [!TextBlock.TextProperty] = new Binding("HoverText"), TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis },
+                                                    new TextBlock { Classes = { "small", "muted" },
+                                                        [!TextBlock.TextProperty] = new Binding("HoverText"),
+                                                        TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis },
                                                     new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("Legend"),
                                                         ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6 }),
-                                                        ItemTemplate = new FuncDataTemplate<DiskMapLegendItem>((item, scope) => BuildLegendItem(item, scope)) },
+                                                        ItemTemplate = new FuncDataTemplate<DiskMapLegendItem>(
+                                                            (item, scope) => BuildLegendItem(item, scope)) },
                                                 }},
                                             }
                                         },
@@ -405,22 +433,31 @@ public partial class DiskMapView : UserControl
                                                 {
                                                     new StackPanel { Margin = new Thickness(14, 12, 14, 10), Spacing = 2, Children =
                                                     {
-                                                        new TextBlock { Classes = { "h3" }, [!TextBlock.TextProperty] = new Binding("CurrentTitle"), TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis },
-                                                        new TextBlock { Classes = { "small", "muted" }, [!TextBlock.TextProperty] = new Binding("CurrentSummary"), TextWrapping = Avalonia.Media.TextWrapping.Wrap },
-                                                        new TextBlock { Classes = { "small", "muted" }, Text = "Dosyalar okunuyor…".T(), [!Visual.IsVisibleProperty] = new Binding("IsLoadingFiles") },
+                                                        new TextBlock { Classes = { "h3" }, [!TextBlock.TextProperty] = new Binding("CurrentTitle"),
+                                                            TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis },
+                                                        new TextBlock { Classes = { "small", "muted" },
+                                                            [!TextBlock.TextProperty] = new Binding("CurrentSummary"),
+                                                            TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                                                        new TextBlock { Classes = { "small", "muted" }, Text = "Dosyalar okunuyor…".T(),
+                                                            [!Visual.IsVisibleProperty] = new Binding("IsLoadingFiles") },
                                                     }},
                                                     new Border { [Grid.RowProperty] = 1, [!Border.BorderBrushProperty] = new DynamicResourceExtension("VallevanDividerBrush"), BorderThickness = new Thickness(0, 1, 0, 0),
                                                         Child = new ScrollViewer { VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
-                                                            Content = new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("Entries"), Margin = new Thickness(4),
+                                                            Content = new ItemsControl
+                                                            {
+                                                                [!ItemsControl.ItemsSourceProperty] = new Binding("Entries"),
+                                                                Margin = new Thickness(4),
                                                                 ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel()),
-                                                                ItemTemplate = new FuncDataTemplate<DiskMapEntryViewModel>((_, _) => BuildRow()) } } },
+                                                                ItemTemplate = new FuncDataTemplate<DiskMapEntryViewModel>((_, _) => BuildRow())
+                                                            } } },
                                                 }
                                             }
                                         },
                                     }
                                 },
 
-                                new Border { [Grid.RowProperty] = 1, Margin = new Thickness(0, 10, 0, 0), Classes = { "card" }, Padding = new Thickness(0), [!Visual.IsVisibleProperty] = new Binding("ShowLargestFiles"),
+                                new Border { [Grid.RowProperty] = 1, Margin = new Thickness(0, 10, 0, 0), Classes = { "card" },
+                                    Padding = new Thickness(0), [!Visual.IsVisibleProperty] = new Binding("ShowLargestFiles"),
                                     Child = new ScrollViewer { VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
                                         Content = new ItemsControl { [!ItemsControl.ItemsSourceProperty] = new Binding("LargestFiles"),
                                             ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel()),

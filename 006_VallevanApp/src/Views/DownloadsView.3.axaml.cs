@@ -150,7 +150,8 @@ public partial class DownloadsView : UserControl
         AutomationProperties.SetName(button, T(labelKey));
 
         // Commands live on the page's view model; the row item is the parameter
-        button.Bind(Button.CommandProperty, new Binding("DataContext." + commandName) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(DownloadsView) } });
+        button.Bind(Button.CommandProperty, new Binding("DataContext." + commandName)
+            { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(DownloadsView) } });
         // An empty Binding passes the row's own DataContext, so the command knows which download
         // to act on.
         button.Bind(Button.CommandParameterProperty, new Binding());

@@ -60,14 +60,43 @@ public partial class ModuleView : UserControl
 
         var text = new StackPanel { Spacing = 3 };
         Grid.SetColumn(text, 1);
-        text.Children.Add(new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.Title)) });
-        text.Children.Add(new TextBlock { Classes = { "small", "muted" }, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.Detail)), [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasDetail)) });
+        text.Children.Add(new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            TextWrapping = TextWrapping.Wrap,
+            [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.Title))
+        });
+        text.Children.Add(new TextBlock
+        {
+            Classes = { "small", "muted" },
+            TextWrapping = TextWrapping.Wrap,
+            [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.Detail)),
+            [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasDetail))
+        });
         // Detail is trimmed to one line; the tooltip carries the full text so nothing is lost.
-        text.Children.Add(new TextBlock { Classes = { "mono" }, TextTrimming = TextTrimming.CharacterEllipsis, [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.Path)), [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasPath)), [!ToolTip.TipProperty] = new Binding(nameof(FindingViewModel.Path)) });
+        text.Children.Add(new TextBlock
+        {
+            Classes = { "mono" },
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.Path)),
+            [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasPath)),
+            [!ToolTip.TipProperty] = new Binding(nameof(FindingViewModel.Path))
+        });
 
         var explanation = new StackPanel { Spacing = 4, [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasItems)) };
-        explanation.Children.Add(new Button { Classes = { "link" }, HorizontalAlignment = HorizontalAlignment.Left, [!ContentControl.ContentProperty] = new Binding(nameof(FindingViewModel.ItemsHeader)), [!Button.CommandProperty] = new Binding(nameof(FindingViewModel.ToggleItemsCommand)) });
-        explanation.Children.Add(new ListBox { Classes = { "details" }, [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(FindingViewModel.Items)), [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.ShowItems)) });
+        explanation.Children.Add(new Button
+        {
+            Classes = { "link" },
+            HorizontalAlignment = HorizontalAlignment.Left,
+            [!ContentControl.ContentProperty] = new Binding(nameof(FindingViewModel.ItemsHeader)),
+            [!Button.CommandProperty] = new Binding(nameof(FindingViewModel.ToggleItemsCommand))
+        });
+        explanation.Children.Add(new ListBox
+        {
+            Classes = { "details" },
+            [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(FindingViewModel.Items)),
+            [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.ShowItems))
+        });
         text.Children.Add(explanation);
 
         var severity = new StackPanel();
@@ -76,21 +105,57 @@ public partial class ModuleView : UserControl
         // or missing severity.
         severity.MinWidth = 72;
         severity.VerticalAlignment = VerticalAlignment.Top;
-        var severityText = new TextBlock { FontWeight = FontWeight.SemiBold, TextAlignment = TextAlignment.Right, [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.SizeText)), [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasSize)) };
-        var subject = new TextBlock { Classes = { "small", "muted" }, TextAlignment = TextAlignment.Right, [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.ItemCountText)), [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasItemCount)) };
-        var applesTo = new TextBlock { Classes = { "small", "muted" }, TextAlignment = TextAlignment.Right, [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.TimestampText)), [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.IsVisible)) };
+        var severityText = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            TextAlignment = TextAlignment.Right,
+            [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.SizeText)),
+            [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasSize))
+        };
+        var subject = new TextBlock
+        {
+            Classes = { "small", "muted" },
+            TextAlignment = TextAlignment.Right,
+            [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.ItemCountText)),
+            [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasItemCount))
+        };
+        var applesTo = new TextBlock
+        {
+            Classes = { "small", "muted" },
+            TextAlignment = TextAlignment.Right,
+            [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.TimestampText)),
+            [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.IsVisible))
+        };
         severity.Children.Add(severityText);
         severity.Children.Add(subject);
         severity.Children.Add(applesTo);
 
-        var dot = new Border { Classes = { "sev" }, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 1, 0, 0), Child = new TextBlock { [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.SeverityText)), [!AutomationProperties.NameProperty] = new Binding(nameof(FindingViewModel.SeverityName)) } };
+        var dot = new Border
+        {
+            Classes = { "sev" },
+            VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(0, 1, 0, 0),
+            Child = new TextBlock
+            {
+                [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.SeverityText)),
+                [!AutomationProperties.NameProperty] = new Binding(nameof(FindingViewModel.SeverityName))
+            }
+        };
         // At most one of the three trust flags is expected to be true; if several are, the badge
         // carries several classes and the styles decide which one shows.
         dot.BindClass("low", new Binding(nameof(FindingViewModel.IsLow)), null);
         dot.BindClass("medium", new Binding(nameof(FindingViewModel.IsMedium)), null);
         dot.BindClass("high", new Binding(nameof(FindingViewModel.IsHigh)), null);
         Grid.SetColumn(dot, 3);
-        var lockIcon = new PathIcon { Data = Vallevan.App.Resources.Icons.ShieldLock, Width = 16, Height = 16, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 0, 0), [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.RequiresElevation)) };
+        var lockIcon = new PathIcon
+        {
+            Data = Vallevan.App.Resources.Icons.ShieldLock,
+            Width = 16,
+            Height = 16,
+            VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(0, 2, 0, 0),
+            [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.RequiresElevation))
+        };
         // The warning brush is bound the same way, so the lock icon recolours with the theme.
         lockIcon.Bind(TemplatedControl.ForegroundProperty, lockIcon.GetResourceObservable("VallevanWarningBrush"));
         // The text is looked up once, when the row is built, so it is fixed text rather than a
@@ -130,7 +195,10 @@ public partial class ModuleView : UserControl
         // The expanded explanation sits in row 1 from column 1 across six columns, so it lines up
         // under the title and spans the badge, icon, buttons and toggle, leaving the checkbox
         // column empty.
-        var explanationHost = new ContentControl { [!ContentControl.ContentProperty] = new Binding($"{nameof(FindingViewModel.Explanation)}.Content") };
+        var explanationHost = new ContentControl
+        {
+            [!ContentControl.ContentProperty] = new Binding($"{nameof(FindingViewModel.Explanation)}.Content")
+        };
         Grid.SetRow(explanationHost, 1);
         Grid.SetColumn(explanationHost, 1);
         Grid.SetColumnSpan(explanationHost, 6);

@@ -30,7 +30,8 @@ public partial class PhonesView
         Grid.SetColumn(score, 1);
         header.Children.Add(score);
         var remove = new Button { Classes = { "compact" }, Content = T("Eşlemeyi kaldır"), VerticalAlignment = VerticalAlignment.Top };
-        remove.Bind(Button.CommandProperty, new Binding("DataContext.RemovePhoneCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(PhonesView) } });
+        remove.Bind(Button.CommandProperty, new Binding("DataContext.RemovePhoneCommand")
+            { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(PhonesView) } });
         remove.Bind(Button.CommandParameterProperty, new Binding());
         remove.Bind(AutomationProperties.NameProperty, new Binding("RemoveName"));
         Grid.SetColumn(remove, 2);

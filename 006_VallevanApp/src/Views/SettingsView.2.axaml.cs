@@ -61,7 +61,8 @@ public partial class SettingsView : UserControl
             // ElementName "Root" reaches past the row's own DataContext to the view's, so one
             // RemoveCommand serves every row; renaming the root element silently unbinds the
             // button.
-            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(SettingsView) } });
+            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveCommand")
+                { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(SettingsView) } });
             // An empty Binding passes the row's item itself, so the command learns which entry to
             // remove.
             removeButton.Bind(Button.CommandParameterProperty, new Binding());
@@ -101,7 +102,8 @@ public partial class SettingsView : UserControl
             addButton.Bind(AutomationProperties.HelpTextProperty, new Binding("CountText"));
             // Same root lookup as the remove button; the item goes in as the parameter so
             // AddCommand knows which suggestion was picked.
-            addButton.Bind(Button.CommandProperty, new Binding("DataContext.AddCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(SettingsView) } });
+            addButton.Bind(Button.CommandProperty, new Binding("DataContext.AddCommand")
+                { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(SettingsView) } });
             addButton.Bind(Button.CommandParameterProperty, new Binding());
 
             var content = new StackPanel

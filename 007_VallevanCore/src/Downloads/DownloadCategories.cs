@@ -13,7 +13,8 @@ public static class DownloadCategories
 
     public static IReadOnlyList<DownloadCategory> All { get; } =
     [
-        new("programlar", "Programlar", ["exe", "msi", "msix", "appx", "appimage", "deb", "rpm", "apk", "dmg", "pkg", "iso", "flatpakref", "snap", "run"]),
+        new("programlar", "Programlar",
+            ["exe", "msi", "msix", "appx", "appimage", "deb", "rpm", "apk", "dmg", "pkg", "iso", "flatpakref", "snap", "run"]),
         new("arsivler", "Arşivler", ["zip", "rar", "7z", "tar", "gz", "tgz", "bz2", "tbz2", "xz", "txz", "zst", "lz", "cab"]),
         new("belgeler", "Belgeler", ["pdf", "doc", "docx", "xls", "xlsx", "ppt", "pptx", "odt", "ods", "odp", "rtf", "txt", "csv", "epub", "md"]),
         new("videolar", "Videolar", ["mp4", "mkv", "webm", "avi", "mov", "wmv", "flv", "m4v", "ts", "mpg", "mpeg", "3gp"]),

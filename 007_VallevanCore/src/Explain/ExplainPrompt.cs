@@ -12,7 +12,8 @@ public static class ExplainPrompt
     public static string Build(string moduleName, Finding finding, PrivacyRedactor redactor)
     {
         var sb = new StringBuilder();
-        sb.AppendLine(L.T("Bir bilgisayar bakım programı aşağıdaki bulguyu gösteriyor. Kısaca ve sade bir dille açıkla: bu nedir, güvenle temizlenebilir ya da değiştirilebilir mi, neye dikkat etmeli?"));
+        sb.AppendLine(L.T("Bir bilgisayar bakım programı aşağıdaki bulguyu gösteriyor. Kısaca ve sade bir dille açıkla: bu nedir, " +
+            "güvenle temizlenebilir ya da değiştirilebilir mi, neye dikkat etmeli?"));
         sb.AppendLine(L.T($"Modül: {moduleName}"));
         sb.AppendLine(L.T($"Bulgu: {redactor.Redact(finding.Title)}"));
         if (!string.IsNullOrWhiteSpace(finding.Detail)) sb.AppendLine(L.T($"Ayrıntı: {redactor.Redact(finding.Detail)}"));

@@ -12,7 +12,10 @@ public sealed class OllamaClient(string baseUrl, HttpMessageHandler? handler = n
 {
     public static readonly TimeSpan GenerateTimeout = TimeSpan.FromSeconds(120);
 
-    private readonly HttpClient _http = new(handler ?? new HttpClientHandler()) { BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/"), Timeout = GenerateTimeout };
+    private readonly HttpClient _http = new(handler ?? new HttpClientHandler())
+    {
+        BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/"), Timeout = GenerateTimeout
+    };
 
     public async Task<LocalAiResult> GenerateAsync(string model, string prompt, CancellationToken ct)
     {

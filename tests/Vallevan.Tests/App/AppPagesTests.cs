@@ -81,7 +81,8 @@ public class AppPagesTests
     {
         using var shell = new Shell();
         var file = Plant(shell, "gizli.txt", 1);
-        var page = new FileShredderViewModel(new FileShredderModule(new HomeOnly(shell.Home)), new AnsweringDialogs(), Vallevan.App.AppServices.Engine);
+        var page = new FileShredderViewModel(new FileShredderModule(new HomeOnly(shell.Home)), new AnsweringDialogs(),
+            Vallevan.App.AppServices.Engine);
         shell.Window.Content = new FileShredderView { DataContext = page };
         page.AddPaths([file]);
         Assert.Single(page.Entries);
@@ -99,7 +100,8 @@ public class AppPagesTests
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
             Asked.Add(request.RequestUri!);
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(hash[5..] + ":3\r\n0000000000000000000000000000000000A:1") });
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+                { Content = new StringContent(hash[5..] + ":3\r\n0000000000000000000000000000000000A:1") });
         }
     }
 

@@ -38,7 +38,8 @@ internal sealed class Shell : IDisposable
 
     public Shell(Action<VallevanSettings>? settings = null, IDialogService? dialogs = null)
     {
-        foreach (var (name, value) in new[] { ("HOME", ""), ("XDG_DATA_HOME", ".local/share"), ("XDG_CONFIG_HOME", ".config"), ("XDG_CACHE_HOME", ".cache"), ("VALLEVAN_YEREL_HEDEF", null),
+        foreach (var (name, value) in new[] { ("HOME", ""), ("XDG_DATA_HOME", ".local/share"), ("XDG_CONFIG_HOME", ".config"),
+            ("XDG_CACHE_HOME", ".cache"), ("VALLEVAN_YEREL_HEDEF", null),
             ("VALLEVAN_NATIVEHOST", Path.Combine(AppContext.BaseDirectory, "vallevan-nativehost")) })
         {
             _env[name] = Environment.GetEnvironmentVariable(name);

@@ -52,7 +52,13 @@ public class DownloadHandOffTests
         {
             while (http.IsListening)
             {
-                try { var c = await http.GetContextAsync(); c.Response.ContentLength64 = data.Length; await c.Response.OutputStream.WriteAsync(data); c.Response.Close(); }
+                try
+                {
+                    var c = await http.GetContextAsync();
+                    c.Response.ContentLength64 = data.Length;
+                    await c.Response.OutputStream.WriteAsync(data);
+                    c.Response.Close();
+                }
                 catch (Exception) { return; }
             }
         });
@@ -60,7 +66,9 @@ public class DownloadHandOffTests
         try
         {
             var channel = new VallevanChannel(new VallevanPipeClient(VallevanPipeClient.DefaultPipeName()), app, VallevanChannelTimings.Default);
-            var input = new MemoryStream([.. Frame($"{{\"tur\":\"indir\",\"url\":\"{url}dosya\",\"dosyaAdi\":\"teslim.bin\",\"start\":true}}"), .. Frame("{\"tur\":\"durum\"}")]);
+            var input = new MemoryStream([
+                .. Frame($"{{\"tur\":\"indir\",\"url\":\"{url}dosya\",\"dosyaAdi\":\"teslim.bin\",\"start\":true}}"),
+                .. Frame("{\"tur\":\"durum\"}")]);
             var output = new MemoryStream();
             Assert.Equal(0, await new HostSession(channel, "1.0.0").RunAsync(input, output, TimeSpan.FromSeconds(30)));
             output.Position = 0;

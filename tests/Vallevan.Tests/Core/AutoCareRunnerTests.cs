@@ -15,7 +15,8 @@ public class AutoCareRunnerTests
         public override string Description => "";
         public override ModuleCategory Category => ModuleCategory.Cleanup;
 
-        protected override Task<IReadOnlyList<Finding>> ScanCoreAsync(IProgress<ScanProgress>? progress, List<string> warnings, CancellationToken ct) =>
+        protected override Task<IReadOnlyList<Finding>> ScanCoreAsync(IProgress<ScanProgress>? progress, List<string> warnings,
+            CancellationToken ct) =>
             Task.FromResult<IReadOnlyList<Finding>>([.. Directory.GetFiles(dir).Order().Select(f => new Finding
             {
                 Id = Path.GetFileName(f), ModuleId = Id, Title = Path.GetFileName(f), Path = f,

@@ -12,7 +12,8 @@ public class BrowserIntegrationTests
         try
         {
             Directory.CreateDirectory(Path.Combine(home, ".config", "chromium"));
-            var svc = new BrowserIntegrationService(BrowserRegistrationPlan.ForLinux(home, null, "/opt/v/vallevan-nativehost"), new ManifestFileSystem(), null);
+            var svc = new BrowserIntegrationService(BrowserRegistrationPlan.ForLinux(home, null, "/opt/v/vallevan-nativehost"),
+                new ManifestFileSystem(), null);
             var first = svc.Register();
             Assert.Equal(1, first.Changed);
             Assert.Equal(["Chromium"], first.RegisteredBrowsers);

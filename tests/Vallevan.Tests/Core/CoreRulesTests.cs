@@ -30,7 +30,8 @@ public class CoreRulesTests
             Assert.False(none.IsAllowed);
             Assert.Equal(LockReason.NeedsInternet, none.Reason);
 
-            static string B64(string s) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            static string B64(string s) =>
+                Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
             var far = DateTimeOffset.UtcNow.AddYears(1).ToUnixTimeMilliseconds();
             var forged = $"{B64("{\"alg\":\"ES256\"}")}.{B64($"{{\"s\":\"abone\",\"ae\":{far},\"exp\":{far}}}")}.{B64(new string('x', 64))}";
             File.WriteAllText(Path.Combine(paths.ConfigDir, "lisans.json"), JsonSerializer.Serialize(new { Token = forged }));
@@ -53,7 +54,8 @@ public class CoreRulesTests
     [Fact]
     public void JournalParse_SkipsTornLines_AndFoldsMarkerWrittenBeforeItsEntry()
     {
-        var entry = ChangeJournal.Serialize(new JournalEntry { Id = "abc123", At = DateTimeOffset.UtcNow, ModuleId = "junk", Title = "t", Reversible = true });
+        var entry = ChangeJournal.Serialize(new JournalEntry
+            { Id = "abc123", At = DateTimeOffset.UtcNow, ModuleId = "junk", Title = "t", Reversible = true });
         var all = ChangeJournal.Parse(["{\"undone\":\"abc123\",\"at\":\"2026-01-01T00:00:00Z\"}", entry, entry[..^5], "çöp"]);
         var e = Assert.Single(all);
         Assert.True(e.IsUndone);

@@ -41,7 +41,8 @@ public sealed class DownloadManagerTests : IDisposable
         manager.Failed += item => done.TrySetException(new Exception(item.Error));
         manager.Start();
 
-        var added = manager.Add(new DownloadRequest { Url = server.Url + "dosyalar/veri.bin", Sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data)) });
+        var added = manager.Add(new DownloadRequest
+            { Url = server.Url + "dosyalar/veri.bin", Sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data)) });
         var finished = await done.Task.WaitAsync(TimeSpan.FromSeconds(30), TestContext.Current.CancellationToken);
         await manager.StopAsync();
 

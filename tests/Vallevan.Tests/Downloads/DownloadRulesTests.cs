@@ -9,7 +9,8 @@ public sealed class DownloadRulesTests
     // The page's name wins, made safe for every file system.
     [InlineData("rapor: 2026?.pdf", "attachment; filename=\"x.pdf\"", "https://o.test/a.pdf", null, "rapor_ 2026_.pdf")]
     // filename* (UTF-8, percent-encoded) wins over filename; a sent path keeps only its last part.
-    [InlineData(null, "attachment; filename=\"yedek.zip\"; filename*=UTF-8''%C3%A7%C4%B1kt%C4%B1.zip", "https://o.test/indir?id=4", null, "çıktı.zip")]
+    [InlineData(null, "attachment; filename=\"yedek.zip\"; filename*=UTF-8''%C3%A7%C4%B1kt%C4%B1.zip", "https://o.test/indir?id=4", null,
+        "çıktı.zip")]
     [InlineData(null, "attachment; filename=\"C:\\\\dir\\\\setup.exe\"", "https://o.test/indir", null, "setup.exe")]
     // Raw UTF-8 bytes read as Latin-1 by the header parser are mended.
     [InlineData(null, "attachment; filename=\"\u00c3\u00b6rnek.txt\"", "https://o.test/x", null, "örnek.txt")]
@@ -30,7 +31,8 @@ public sealed class DownloadRulesTests
     public void Queue_starts_by_priority_within_free_slots_and_keeps_scheduled_ones_for_the_window()
     {
         var settings = new DownloadSettings { MaxConcurrent = 2, ScheduleEnabled = true, ScheduleStart = "22:00", ScheduleStop = "06:00" };
-        DownloadItem Item(string id, DownloadStatus status, long order, DownloadPriority priority = DownloadPriority.Normal, bool scheduled = false) =>
+        DownloadItem Item(string id, DownloadStatus status, long order, DownloadPriority priority = DownloadPriority.Normal,
+            bool scheduled = false) =>
             new() { Id = id, Status = status, Order = order, Priority = priority, Scheduled = scheduled };
         var items = new[]
         {

@@ -81,7 +81,8 @@ public sealed class GameModeTests : IDisposable
     [Fact]
     public void Ultimate_performance_is_preferred_and_memory_is_trimmed_only_when_full()
     {
-        PowerScheme high = new(GameModeRules.HighPerformanceGuid, "Yüksek", false), ultimate = new(GameModeRules.UltimatePerformanceGuid, "Nihai", false);
+        PowerScheme high = new(GameModeRules.HighPerformanceGuid, "Yüksek", false),
+            ultimate = new(GameModeRules.UltimatePerformanceGuid, "Nihai", false);
 
         Assert.Same(ultimate, GameModeRules.ChoosePerformanceScheme([high, ultimate]));
         Assert.Null(GameModeRules.ChoosePerformanceScheme([new(Balanced, "Dengeli", true)]));

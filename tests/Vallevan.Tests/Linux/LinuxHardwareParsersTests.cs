@@ -11,7 +11,8 @@ public sealed class LinuxHardwareParsersTests
     public void Tool_output_gives_cpu_memory_pci_and_disks()
     {
         var pci = LinuxHardwareParsers.ParseLspci(
-            "0000:01:00.0 \"VGA compatible controller\" \"NVIDIA Corporation\" \"TU104 [GeForce RTX 2080 Rev. A]\" -ra1 \"ASUSTeK\" \"Device 8678\"\n" +
+            "0000:01:00.0 \"VGA compatible controller\" \"NVIDIA Corporation\" \"TU104 [GeForce RTX 2080 Rev. A]\" " +
+            "-ra1 \"ASUSTeK\" \"Device 8678\"\n" +
             "0000:00:1f.6 \"Ethernet controller\" \"Intel Corporation\" \"Ethernet Connection (7) I219-V\" -r10 \"ASUSTeK\" \"Device 8672\"\n");
         Assert.Equal(2, pci.Count);
         Assert.True(pci[0].IsGpu);
@@ -25,15 +26,18 @@ public sealed class LinuxHardwareParsersTests
              {"field":"Core(s) per socket:","data":"8"},{"field":"Socket(s):","data":"1"},{"field":"CPU max MHz:","data":"5000.0000"}]},
              {"field":"Virtualization:","data":"VT-x"},{"field":"L3 cache:","data":"16 MiB (1 instance)"}]}
             """)!;
-        Assert.Equal(("Intel(R) Core(TM) i9-9900K CPU @ 3.60GHz", 8, 16, 5000.0, "VT-x"), (cpu.Model, cpu.Cores, cpu.Threads, cpu.MaxMHz, cpu.Virtualization));
+        Assert.Equal(("Intel(R) Core(TM) i9-9900K CPU @ 3.60GHz", 8, 16, 5000.0, "VT-x"),
+            (cpu.Model, cpu.Cores, cpu.Threads, cpu.MaxMHz, cpu.Virtualization));
         var fromProc = LinuxHardwareParsers.ParseCpuInfo(
             "processor\t: 0\nvendor_id\t: AuthenticAMD\nmodel name\t: AMD Ryzen 5\ncpu cores\t: 2\nphysical id\t: 0\nflags\t: fpu svm\n\n" +
             "processor\t: 1\nmodel name\t: AMD Ryzen 5\nphysical id\t: 0\n")!;
         Assert.Equal((2, 2, "AMD-V"), (fromProc.Cores!.Value, fromProc.Threads!.Value, fromProc.Virtualization));
 
-        Assert.Equal((16L << 30, 8L << 30), LinuxHardwareParsers.ParseMemInfo("MemTotal:       16777216 kB\nMemFree: 1 kB\nMemAvailable:    8388608 kB\n"));
+        Assert.Equal((16L << 30, 8L << 30),
+            LinuxHardwareParsers.ParseMemInfo("MemTotal:       16777216 kB\nMemFree: 1 kB\nMemAvailable:    8388608 kB\n"));
         var (slots, modules) = LinuxHardwareParsers.ParseDmidecodeMemory(
-            "Handle 0x0040, DMI type 17\nMemory Device\n\tSize: 8 GB\n\tLocator: DIMM A1\n\tType: DDR4\n\tSpeed: 3200 MT/s\n\tManufacturer: Unknown\n\n" +
+            "Handle 0x0040, DMI type 17\nMemory Device\n\tSize: 8 GB\n\tLocator: DIMM A1\n\tType: DDR4\n" +
+            "\tSpeed: 3200 MT/s\n\tManufacturer: Unknown\n\n" +
             "Handle 0x0041, DMI type 17\nMemory Device\n\tSize: No Module Installed\n\tLocator: DIMM A2\n");
         Assert.Equal(2, slots);
         Assert.Equal(new MemoryModule { Slot = "DIMM A1", SizeBytes = 8L << 30, SpeedMTs = 3200, Type = "DDR4" }, Assert.Single(modules));
@@ -43,7 +47,8 @@ public sealed class LinuxHardwareParsersTests
             {"blockdevices":[
              {"name":"nvme0n1","model":"Samsung SSD 970","size":500107862016,"rota":false,"tran":"nvme","type":"disk","children":[
                {"name":"nvme0n1p1","size":536870912,"type":"part","fstype":"vfat","mountpoint":"/boot/efi"},
-               {"name":"nvme0n1p2","size":499570991104,"type":"part","fstype":"crypto_LUKS","children":[{"name":"root","type":"crypt","mountpoint":"/"}]}]},
+               {"name":"nvme0n1p2","size":499570991104,"type":"part","fstype":"crypto_LUKS","children":[
+                 {"name":"root","type":"crypt","mountpoint":"/"}]}]},
              {"name":"sda","model":"WDC WD10","size":"1000204886016","rota":"1","tran":"sata","type":"disk"},
              {"name":"sr0","type":"rom"}]}
             """, smart);
@@ -67,7 +72,8 @@ public sealed class LinuxHardwareParsersTests
             ["cycle_count"] = "120", ["capacity"] = "80", ["charge_control_end_threshold"] = "80",
         })!;
         Assert.Equal((50000L, 90, 80, "mWh"), (bat.DesignCapacity!.Value, bat.HealthPercent!.Value, bat.ChargeLimitPercent!.Value, bat.CapacityUnit));
-        Assert.Null(LinuxHardwareParsers.BatteryFromValues("hid-mouse", new Dictionary<string, string> { ["type"] = "Battery", ["scope"] = "Device" }));
+        Assert.Null(LinuxHardwareParsers.BatteryFromValues("hid-mouse",
+            new Dictionary<string, string> { ["type"] = "Battery", ["scope"] = "Device" }));
 
         Assert.Equal("eDP-1", LinuxHardwareParsers.ConnectorName("card1-eDP-1"));
         Assert.Null(LinuxHardwareParsers.ConnectorName("renderD128"));

@@ -22,7 +22,8 @@ public sealed class LinuxTrackingRulesTests
     [Fact]
     public void Evaluate_rates_each_present_knob_and_marks_vallevans_own()
     {
-        var saved = new LinuxRestoreEntry("popcon", Now) { Files = [new FileSnapshot(LinuxTrackingRules.PopconFile, true, "PARTICIPATE=\"yes\"\n", true)] };
+        var saved = new LinuxRestoreEntry("popcon", Now)
+            { Files = [new FileSnapshot(LinuxTrackingRules.PopconFile, true, "PARTICIPATE=\"yes\"\n", true)] };
         var checks = LinuxTrackingRules.Evaluate(Ubuntu, new LinuxTrackingRestoreStore([saved]), Now).ToDictionary(c => c.Id);
 
         Assert.Equal(["apport", "popcon", "motd-news", "apt-news", "ubuntu-insights"], checks.Keys);

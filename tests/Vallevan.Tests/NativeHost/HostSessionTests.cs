@@ -32,7 +32,8 @@ public sealed class HostSessionTests
     private static async Task<(int Code, List<JsonObject> Replies)> RunAsync(IVallevanChannel channel, params byte[][] frames)
     {
         var output = new MemoryStream();
-        var code = await new HostSession(channel, "1.2.3").RunAsync(new MemoryStream(frames.SelectMany(f => f).ToArray()), output, TimeSpan.FromSeconds(10));
+        var code = await new HostSession(channel, "1.2.3").RunAsync(new MemoryStream(frames.SelectMany(f => f).ToArray()), output,
+            TimeSpan.FromSeconds(10));
         output.Position = 0;
         var replies = new List<JsonObject>();
         while (await HostSession.ReadFrameAsync(output) is { } body) replies.Add((JsonObject)JsonNode.Parse(body)!);
@@ -61,12 +62,15 @@ public sealed class HostSessionTests
     {
         var channel = new FakeChannel(r => new JsonObject { ["tamam"] = r["url"]!.GetValue<string>().Length > 0 });
         var (code, replies) = await RunAsync(channel,
-            Frame("""{"tur":"indir","url":"https://e.org/a.zip","dosyaAdi":"a.zip","referans":"https://e.org/","cerezler":"k=v","kullaniciAjani":"UA","boyut":42,"sayfa":false,"yokla":true,"start":true,"fazla":1}"""),
+            Frame("""{"tur":"indir","url":"https://e.org/""" +
+                """a.zip","dosyaAdi":"a.zip","referans":"https://e.org/","cerezler":"k=v","kullaniciAjani":"UA","boyut":""" +
+                """42,"sayfa":false,"yokla":true,"start":true,"fazla":1}"""),
             Frame("""{"tur":"toplu","ogeler":[{"url":"https://e.org/1"},{"dosyaAdi":"x"}]}"""));
 
         Assert.Equal(0, code);
         Assert.Equal([
-            ("""{"tur":"indir","url":"https://e.org/a.zip","dosyaAdi":"a.zip","referans":"https://e.org/","cerezler":"k=v","kullaniciAjani":"UA","boyut":42,"yokla":true}""", true),
+            ("""{"tur":"indir","url":"https://e.org/""" +
+                """a.zip","dosyaAdi":"a.zip","referans":"https://e.org/","cerezler":"k=v","kullaniciAjani":"UA","boyut":42,"yokla":true}""", true),
             ("""{"tur":"indir","url":"https://e.org/1"}""", false),
             // An unusable entry still goes to Vallevan, which rejects it.
             ("""{"tur":"indir","url":"","dosyaAdi":"x"}""", false),

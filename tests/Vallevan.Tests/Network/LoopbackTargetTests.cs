@@ -57,7 +57,8 @@ public sealed class LoopbackTargetTests
     private sealed class Configurator(DnsSystemState state) : IDnsConfigurator
     {
         public Task<DnsSystemState> ReadAsync(CancellationToken ct) => Task.FromResult(state);
-        public Task<DnsChangeResult> ApplyAsync(IReadOnlyList<DnsConnectionSetting> settings, CancellationToken ct) => throw new NotSupportedException();
+        public Task<DnsChangeResult> ApplyAsync(IReadOnlyList<DnsConnectionSetting> settings, CancellationToken ct)
+            => throw new NotSupportedException();
     }
 
     [Fact]
@@ -66,7 +67,8 @@ public sealed class LoopbackTargetTests
         using var current = new UdpResponder(CannedA, TimeSpan.FromMilliseconds(40));
         using var fast = new UdpResponder(CannedA);
         using var silent = new UdpResponder(_ => null);
-        var options = new DnsBenchmarkOptions { Domains = ["ornek.test"], RandomNamesPerRound = 1, Rounds = 2, Timeout = TimeSpan.FromMilliseconds(300) };
+        var options = new DnsBenchmarkOptions
+            { Domains = ["ornek.test"], RandomNamesPerRound = 1, Rounds = 2, Timeout = TimeSpan.FromMilliseconds(300) };
         // The configurator's servers would be probed without the setting; with it they are not.
         var state = new DnsSystemState { Servers = [new DnsCurrentServer(IPAddress.Parse("192.168.1.1"), "wlan0")] };
 
@@ -134,7 +136,11 @@ public sealed class LoopbackTargetTests
         });
         var recorder = new Recorder();
         var lan = new LanSnapshot { Gateway = new LanGateway(IPAddress.Parse("192.168.1.1"), "wlan0", IPAddress.Parse("192.168.1.50")) };
-        var options = new LanProbeOptions { Timeout = TimeSpan.FromMilliseconds(300), SsdpTarget = new IPEndPoint(SsdpDiscovery.MulticastEndPoint.Address, ssdp.EndPoint.Port) };
+        var options = new LanProbeOptions
+        {
+            Timeout = TimeSpan.FromMilliseconds(300),
+            SsdpTarget = new IPEndPoint(SsdpDiscovery.MulticastEndPoint.Address, ssdp.EndPoint.Port)
+        };
 
         var report = await WithSetting("127.0.0.1", () =>
             new NetworkAuditModule(new Lan(lan), options, () => new HttpClient(recorder)).AuditAsync(null, CancellationToken.None));

@@ -32,8 +32,10 @@ public sealed class UpdateTests : IDisposable
         string hash = Convert.ToHexString(SHA256.HashData(package)).ToLowerInvariant();
         const string feed = """
             [
-              { "tag_name": "v2.0.0", "prerelease": true, "assets": [ { "name": "vallevan_2.0.0_amd64.deb", "browser_download_url": "/p/2", "size": 1 } ] },
-              { "tag_name": "v1.3.0", "draft": true, "assets": [ { "name": "vallevan_1.3.0_amd64.deb", "browser_download_url": "/p/3", "size": 1 } ] },
+              { "tag_name": "v2.0.0", "prerelease": true,
+                "assets": [ { "name": "vallevan_2.0.0_amd64.deb", "browser_download_url": "/p/2", "size": 1 } ] },
+              { "tag_name": "v1.3.0", "draft": true,
+                "assets": [ { "name": "vallevan_1.3.0_amd64.deb", "browser_download_url": "/p/3", "size": 1 } ] },
               { "tag_name": "v1.2.0", "body": "## Yenilikler\n- DNS testi", "published_at": "2026-12-01T10:00:00Z",
                 "assets": [ { "name": "vallevan_1.2.0_amd64.deb", "browser_download_url": "/p/vallevan_1.2.0_amd64.deb", "size": 9 },
                             { "name": "SHA256SUMS", "browser_download_url": "https://updates.invalid/p/SHA256SUMS", "size": 90 } ] },

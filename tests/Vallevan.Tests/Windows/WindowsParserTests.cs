@@ -11,7 +11,8 @@ public class WindowsParserTests
     [Fact]
     public void NetshFirewall_ReadsEachProfile_InEitherLanguage()
     {
-        var en = NetshFirewallParser.Parse("Domain Profile Settings:\n----\nState                                 ON\n\nPrivate Profile Settings:\nState OFF\n\nPublic Profile Settings:\nState ON\nOk.\n");
+        var en = NetshFirewallParser.Parse("Domain Profile Settings:\n----\nState                                 ON\n\n" +
+            "Private Profile Settings:\nState OFF\n\nPublic Profile Settings:\nState ON\nOk.\n");
         Assert.Equal(new FirewallProfiles(true, false, true), en);
         var tr = NetshFirewallParser.Parse("Etki Alanı Profili Ayarları:\nDurum AÇIK\nÖzel Profil Ayarları:\nDurum KAPALI\n");
         Assert.Equal(true, tr!.Domain);
@@ -24,7 +25,8 @@ public class WindowsParserTests
     public void Sfc_Verdicts()
     {
         Assert.Equal(RepairOutcome.NoProblems, RepairOutputSummary.Sfc("Windows Resource Protection did not find any integrity violations.").Outcome);
-        Assert.Equal(RepairOutcome.Repaired, RepairOutputSummary.Sfc("Windows Resource Protection found corrupt files and successfully repaired them.").Outcome);
+        Assert.Equal(RepairOutcome.Repaired,
+            RepairOutputSummary.Sfc("Windows Resource Protection found corrupt files and successfully repaired them.").Outcome);
         Assert.Equal(RepairOutcome.Unknown, RepairOutputSummary.Sfc(null).Outcome);
     }
 
@@ -71,9 +73,13 @@ public class WindowsParserTests
     [Fact]
     public void ScheduledTaskCsv_FindsLogonTasks_OutsideMicrosoft()
     {
-        const string csv = "\"HostName\",\"TaskName\",\"Next Run Time\",\"Status\",\"Logon Mode\",\"Last Run Time\",\"Last Result\",\"Author\",\"Task To Run\",\"Start In\",\"Comment\",\"Scheduled Task State\",\"Idle Time\",\"Power Management\",\"Run As User\",\"Delete Task If Not Rescheduled\",\"Stop Task If Runs X Hours and X Mins\",\"Schedule\",\"Schedule Type\"\n"
-            + "\"PC\",\"\\Updater\",\"N/A\",\"Ready\",\"Interactive only\",\"N/A\",\"0\",\"Acme\",\"C:\\Acme\\up.exe\",\"N/A\",\"N/A\",\"Enabled\",\"Disabled\",\"\",\"user\",\"Disabled\",\"72:00:00\",\"\",\"At logon time\"\n"
-            + "\"PC\",\"\\Microsoft\\Windows\\X\",\"N/A\",\"Ready\",\"Interactive only\",\"N/A\",\"0\",\"MS\",\"x.exe\",\"N/A\",\"N/A\",\"Enabled\",\"Disabled\",\"\",\"SYSTEM\",\"Disabled\",\"72:00:00\",\"\",\"At logon time\"\n";
+        const string csv = "\"HostName\",\"TaskName\",\"Next Run Time\",\"Status\",\"Logon Mode\",\"Last Run Time\",\"Last Result\",\"Author\","
+            + "\"Task To Run\",\"Start In\",\"Comment\",\"Scheduled Task State\",\"Idle Time\",\"Power Management\",\"Run As User\","
+            + "\"Delete Task If Not Rescheduled\",\"Stop Task If Runs X Hours and X Mins\",\"Schedule\",\"Schedule Type\"\n"
+            + "\"PC\",\"\\Updater\",\"N/A\",\"Ready\",\"Interactive only\",\"N/A\",\"0\",\"Acme\",\"C:\\Acme\\up.exe\",\"N/A\","
+            + "\"N/A\",\"Enabled\",\"Disabled\",\"\",\"user\",\"Disabled\",\"72:00:00\",\"\",\"At logon time\"\n"
+            + "\"PC\",\"\\Microsoft\\Windows\\X\",\"N/A\",\"Ready\",\"Interactive only\",\"N/A\",\"0\",\"MS\",\"x.exe\",\"N/A\","
+            + "\"N/A\",\"Enabled\",\"Disabled\",\"\",\"SYSTEM\",\"Disabled\",\"72:00:00\",\"\",\"At logon time\"\n";
         var rows = ScheduledTaskCsvParser.Parse(csv);
         Assert.Equal(2, rows.Count);
         var logon = Assert.Single(ScheduledTaskCsvParser.LogonTasks(rows, false));
@@ -94,7 +100,9 @@ public class WindowsParserTests
     [Fact]
     public void UpdateRemoval_ParsesQfeJson_AndDismPackages()
     {
-        var updates = UpdateRemovalRules.ParseList("""[{"HotFixID":"KB5034441","Description":"Security Update","InstalledOn":"2024-01-10","InstalledBy":"NT AUTHORITY\\SYSTEM"},{"HotFixID":"File 1","Description":null,"InstalledOn":null,"InstalledBy":null}]""");
+        var updates = UpdateRemovalRules.ParseList("""[{"HotFixID":"KB5034441","Description":"Security """ +
+            """Update","InstalledOn":"2024-01-10","InstalledBy":"NT AUTHORITY\\SYSTEM"},{"HotFixID":"File """ +
+            """1","Description":null,"InstalledOn":null,"InstalledBy":null}]""");
         var u = Assert.Single(updates);
         Assert.Equal("5034441", u.Number);
         Assert.Equal(new DateTime(2024, 1, 10), u.InstalledOn!.Value.Date);

@@ -26,15 +26,19 @@ public class WindowsRemovalTests
     {
         bool Exists(string p) => paths.Any(x => x.Equals(p.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase));
         public IRegistry Registry { get; } = new MemoryRegistry();
-        public FileProbe Files => new(p => Exists(p) && WinPath.Extension(p).Length > 0, p => Exists(p) && WinPath.Extension(p).Length == 0, s => s, _ => "");
-        public RemovalLocations Locations { get; } = new(Folders, [@"C:\Users\me\Documents"], [@"C:\Users\me\Desktop"], @"C:\Users\me\Downloads", [@"C:\Users\me\AppData\Local\Programs\Vallevan"]);
+        public FileProbe Files => new(p => Exists(p) && WinPath.Extension(p).Length > 0, p => Exists(p) && WinPath.Extension(p).Length == 0,
+            s => s, _ => "");
+        public RemovalLocations Locations { get; } = new(Folders, [@"C:\Users\me\Documents"], [@"C:\Users\me\Desktop"],
+            @"C:\Users\me\Downloads", [@"C:\Users\me\AppData\Local\Programs\Vallevan"]);
         public bool IsElevated => false;
         public bool CanElevateSameUser => true;
         public IReadOnlyList<InstalledProgram> ReadPrograms() => programs;
         public Task<IReadOnlyList<AppxPackage>> ReadPackagesAsync(CancellationToken ct) => Task.FromResult<IReadOnlyList<AppxPackage>>([]);
-        public Task<IReadOnlyList<ScheduledTaskRow>> ReadScheduledTasksAsync(CancellationToken ct) => Task.FromResult<IReadOnlyList<ScheduledTaskRow>>([]);
+        public Task<IReadOnlyList<ScheduledTaskRow>> ReadScheduledTasksAsync(CancellationToken ct)
+            => Task.FromResult<IReadOnlyList<ScheduledTaskRow>>([]);
         public IReadOnlyList<RunningProcess> ReadProcesses() => [];
-        public IEnumerable<string> ListDirectories(string d) => paths.Where(p => WinPath.DirectoryName(p)?.Equals(d.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) == true && WinPath.Extension(p).Length == 0);
+        public IEnumerable<string> ListDirectories(string d) => paths.Where(p =>
+            WinPath.DirectoryName(p)?.Equals(d.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) == true && WinPath.Extension(p).Length == 0);
         public IEnumerable<string> ListShortcuts(string d) => paths.Where(p => WinPath.Extension(p) == ".lnk" && RemovalSafety.IsInside(p, d));
         public ShellLinkInfo ReadShortcut(string path) => new(path.Contains("Tool") ? @"C:\Tools\Tool\tool.exe" : null, null, null, null, null);
         public (long Size, int Files) Measure(string directory) => (1234, 2);
@@ -53,7 +57,8 @@ public class WindowsRemovalTests
         Assert.Same(editor, (await resolver.ResolveAsync("kayit:" + editor.Id, ct)).Target!.Program);
         Assert.Same(editor, (await resolver.ResolveAsync(@"C:\Program Files\Editor\bin\ed.exe", ct)).Target!.Program);
         var portable = (await resolver.ResolveAsync(@"""C:\Tools\Tool\tool.exe""", ct)).Target!;
-        Assert.Equal((RemovalTargetKind.Portable, @"C:\Tools\Tool", @"C:\Tools\Tool\tool.exe"), (portable.Kind, portable.PortableFolder, portable.PortableExe));
+        Assert.Equal((RemovalTargetKind.Portable, @"C:\Tools\Tool", @"C:\Tools\Tool\tool.exe"),
+            (portable.Kind, portable.PortableFolder, portable.PortableExe));
         Assert.Equal(ResolveFailure.Ambiguous, (await resolver.ResolveAsync("Twin", ct)).Failure);
         Assert.Equal(ResolveFailure.Vallevan, (await resolver.ResolveAsync(@"C:\Users\me\AppData\Local\Programs\Vallevan", ct)).Failure);
         Assert.Equal(ResolveFailure.NotFound, (await resolver.ResolveAsync(@"C:\Nowhere\x.exe", ct)).Failure);
@@ -63,7 +68,8 @@ public class WindowsRemovalTests
     public async Task Scanner_PlansAPortableFolderAndItsShortcut()
     {
         var env = new FakeEnvironment([@"C:\Tools\Tool", @"C:\Tools\Tool\tool.exe", @"C:\Users\me\Desktop\Tool.lnk"]);
-        var target = new RemovalTarget(RemovalTargetKind.Portable, "Tool", @"C:\Tools\Tool") { PortableFolder = @"C:\Tools\Tool", PortableExe = @"C:\Tools\Tool\tool.exe" };
+        var target = new RemovalTarget(RemovalTargetKind.Portable, "Tool", @"C:\Tools\Tool")
+            { PortableFolder = @"C:\Tools\Tool", PortableExe = @"C:\Tools\Tool\tool.exe" };
         var plan = await new LeftoverScanner(env, new RemovalSafety(env.Locations)).ScanAsync(target, TestContext.Current.CancellationToken);
         Assert.Contains(plan.Items, i => i.Kind == RemovalItemKind.Folder && i.Path == @"C:\Tools\Tool");
         Assert.Contains(plan.Items, i => i.Kind == RemovalItemKind.Shortcut && i.Path == @"C:\Users\me\Desktop\Tool.lnk");

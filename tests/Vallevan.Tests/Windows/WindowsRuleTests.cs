@@ -63,15 +63,18 @@ public class WindowsRuleTests
     [Fact]
     public void Undo_CapturesValuesAndRestoresOrDeletesThem()
     {
-        var reg = new MemoryRegistry().Set(RegistryRoot.CurrentUser, @"Software\A", "On", 1).Set(RegistryRoot.CurrentUser, @"Software\A", "List", new[] { "x", "y" });
-        var undo = UndoRules.Capture(reg, [new(RegistryRoot.CurrentUser, @"Software\A", "On"), new(RegistryRoot.CurrentUser, @"Software\A", "List"), new(RegistryRoot.CurrentUser, @"Software\A", "New")]);
+        var reg = new MemoryRegistry().Set(RegistryRoot.CurrentUser, @"Software\A", "On", 1)
+            .Set(RegistryRoot.CurrentUser, @"Software\A", "List", new[] { "x", "y" });
+        var undo = UndoRules.Capture(reg, [new(RegistryRoot.CurrentUser, @"Software\A", "On"),
+            new(RegistryRoot.CurrentUser, @"Software\A", "List"), new(RegistryRoot.CurrentUser, @"Software\A", "New")]);
         var json = System.Text.Json.JsonSerializer.Serialize(undo);
         var (restore, delete) = UndoRules.Operations(System.Text.Json.JsonSerializer.Deserialize<RegistryUndo>(json)!);
         Assert.Equal([(object)1, new[] { "x", "y" }], restore.Select(a => a.Value));
         Assert.Equal(RegistryValueType.DWord, restore[0].Type);
         Assert.Equal("New", Assert.Single(delete).ValueName);
 
-        Assert.Equal([["config", "Spooler", "start=", "delayed-auto"]], UndoRules.ServiceCommands("Spooler", "disable", ServiceState.Running, ServiceStart.Automatic, true));
+        Assert.Equal([["config", "Spooler", "start=", "delayed-auto"]],
+            UndoRules.ServiceCommands("Spooler", "disable", ServiceState.Running, ServiceStart.Automatic, true));
         Assert.Empty(UndoRules.ServiceCommands("Spooler", "stop", ServiceState.Stopped, ServiceStart.Manual, false));
         Assert.True(UndoRules.SystemProtectionOn([@"\\?\Volume{1}\:(C%3A)"], true, null, "C:"));
         Assert.False(UndoRules.SystemProtectionOn([@"\\?\Volume{1}\:(D%3A)"], true, null, @"C:\"));
@@ -100,7 +103,8 @@ public class WindowsRuleTests
         var at = new DateTimeOffset(2024, 5, 1, 12, 0, 0, TimeSpan.Zero);
         var reg = new MemoryRegistry()
             .Set(RegistryRoot.CurrentUser, run, "Chat", @"""C:\Chat\chat.exe"" --tray")
-            .Set(RegistryRoot.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", "Chat", StartupApprovedCodec.Disabled(at))
+            .Set(RegistryRoot.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", "Chat",
+                StartupApprovedCodec.Disabled(at))
             .Set(RegistryRoot.LocalMachine, @"Software\Microsoft\Windows\CurrentVersion\RunOnce", "Setup", @"C:\s.exe");
         var scanner = new StartupScanner(reg, _ => [], _ => null, @"C:\Startup", "");
         var entries = scanner.ScanRegistry().ToList();
@@ -127,14 +131,17 @@ public class WindowsRuleTests
         Assert.Equal(UpdateRemovalStatus.Cancelled, UpdateRemovalRules.JudgeDism(1223).Status);
         Assert.Equal(UpdateRemovalStatus.Permanent, UpdateRemovalRules.JudgeDism(unchecked((int)0x800F0825)).Status);
         Assert.Equal(UpdateRemovalStatus.Refused, UpdateRemovalRules.JudgeWusa(5).Status);
-        Assert.Equal(["/uninstall", "/kb:5034441", "/quiet", "/norestart"], UpdateRemovalRules.WusaArgs(new InstalledUpdate("KB5034441", null, null, null)));
+        Assert.Equal(["/uninstall", "/kb:5034441", "/quiet", "/norestart"],
+            UpdateRemovalRules.WusaArgs(new InstalledUpdate("KB5034441", null, null, null)));
     }
 
     [Fact]
     public void Preinstalled_MatchesOnlyRemovableCatalogApps_AndKeepsTheRemovalLog()
     {
-        AppxPackage Pkg(string name, bool framework = false) => new(name, name + "_1.0.0.0_x64__8wekyb3d8bbwe", "1.0.0.0", "", framework, false, "Store");
-        var matches = PreinstalledAppCatalog.Select([Pkg("Microsoft.BingNews"), Pkg("king.com.CandyCrushSaga"), Pkg("Microsoft.WindowsCalculator"), Pkg("Microsoft.GetHelp", framework: true)]);
+        AppxPackage Pkg(string name, bool framework = false) =>
+            new(name, name + "_1.0.0.0_x64__8wekyb3d8bbwe", "1.0.0.0", "", framework, false, "Store");
+        var matches = PreinstalledAppCatalog.Select([Pkg("Microsoft.BingNews"), Pkg("king.com.CandyCrushSaga"),
+            Pkg("Microsoft.WindowsCalculator"), Pkg("Microsoft.GetHelp", framework: true)]);
         Assert.Equal(["Microsoft.BingNews", "king.com.CandyCrushSaga"], matches.Select(m => m.Package.Name).Order().Reverse());
         Assert.Equal("Microsoft.BingNews_8wekyb3d8bbwe", matches.First(m => m.Package.Name == "Microsoft.BingNews").PackageFamilyName);
 
@@ -169,7 +176,8 @@ public class WindowsRuleTests
     [Fact]
     public void Shortcuts_BrokenOnlyWhenTheTargetIsProvablyGone()
     {
-        var probe = ShortcutProbe.Fake(existing: [@"C:\Apps\a.exe"], drives: new Dictionary<char, DriveState> { ['C'] = DriveState.Fixed, ['E'] = DriveState.Missing });
+        var probe = ShortcutProbe.Fake(existing: [@"C:\Apps\a.exe"],
+            drives: new Dictionary<char, DriveState> { ['C'] = DriveState.Fixed, ['E'] = DriveState.Missing });
         Assert.Equal(ShortcutVerdict.Ok, BrokenShortcutRules.JudgeTarget(@"C:\Apps\a.exe", probe).Verdict);
         Assert.Equal(ShortcutVerdict.Broken, BrokenShortcutRules.JudgeTarget(@"C:\Apps\gone.exe", probe).Verdict);
         Assert.Equal(ShortcutVerdict.Skipped, BrokenShortcutRules.JudgeTarget(@"E:\Games\g.exe", probe).Verdict);
@@ -182,9 +190,11 @@ public class WindowsRuleTests
         var pkg = new WingetPackage("Editor", "Acme.Editor", "1.0", "2.0", "winget", false);
         var plain = UpdateRules.ForPackage(pkg);
         Assert.True(plain.CanFix);
-        Assert.Equal(UpdateRules.GroupRunning, UpdateRules.ForPackage(pkg, new PackageContext(RunningAs: new PackageProcess("ed.exe", @"C:\Acme\ed.exe"))).Group);
+        Assert.Equal(UpdateRules.GroupRunning,
+            UpdateRules.ForPackage(pkg, new PackageContext(RunningAs: new PackageProcess("ed.exe", @"C:\Acme\ed.exe"))).Group);
         Assert.Equal(UpdateRules.GroupSkipped, UpdateRules.ForPackage(pkg, new PackageContext(VersionSkipped: true)).Group);
-        var info = RunningPackageRules.InfoFor(pkg, [new InstalledProgram(RegistryRoot.LocalMachine, "k", "k", "Editor", "1.0", "Acme Corp", null, 0, @"C:\Acme", null, null, false, null)]);
+        var info = RunningPackageRules.InfoFor(pkg, [new InstalledProgram(RegistryRoot.LocalMachine, "k", "k", "Editor", "1.0", "Acme Corp",
+            null, 0, @"C:\Acme", null, null, false, null)]);
         Assert.Equal("Acme Corp", info.Publisher);
         Assert.NotNull(RunningPackageRules.FindRunning(pkg, info, [new PackageProcess("ed.exe", @"C:\Acme\ed.exe")]));
         Assert.Null(RunningPackageRules.FindRunning(pkg, info, [new PackageProcess("x.exe", @"C:\AcmeOther\x.exe")]));

@@ -30,7 +30,8 @@ public class RemovalSessionTests
         public bool CanElevateSameUser => true;
         public IReadOnlyList<InstalledProgram> ReadPrograms() => [Editor];
         public Task<IReadOnlyList<AppxPackage>> ReadPackagesAsync(CancellationToken ct) => Task.FromResult<IReadOnlyList<AppxPackage>>([]);
-        public Task<IReadOnlyList<ScheduledTaskRow>> ReadScheduledTasksAsync(CancellationToken ct) => Task.FromResult<IReadOnlyList<ScheduledTaskRow>>([]);
+        public Task<IReadOnlyList<ScheduledTaskRow>> ReadScheduledTasksAsync(CancellationToken ct)
+            => Task.FromResult<IReadOnlyList<ScheduledTaskRow>>([]);
         public IReadOnlyList<RunningProcess> ReadProcesses() => [];
         public IEnumerable<string> ListDirectories(string d) => [];
         public IEnumerable<string> ListShortcuts(string d) => [];
@@ -69,7 +70,8 @@ public class RemovalSessionTests
             if (removesKey) reg.Keys.Remove(Editor.Root + "\\" + Editor.Key);
             return Task.FromResult(new UninstallerRun(true, 0, false));
         }
-        public Task<UninstallerRun> RemovePackageAsync(AppxPackage package, CancellationToken ct) => Task.FromResult(new UninstallerRun(true, 0, false));
+        public Task<UninstallerRun> RemovePackageAsync(AppxPackage package, CancellationToken ct)
+            => Task.FromResult(new UninstallerRun(true, 0, false));
     }
 
     private static RemovalSession Session(Machine m, Actions a, bool removesKey, ChangeJournal? journal = null) =>
@@ -123,7 +125,8 @@ public class RemovalSessionTests
                 Kind = RemovalItemKind.RegistryKey, Location = k, Root = root, Key = k, Reason = "test",
                 RequiresElevation = root == RegistryRoot.LocalMachine, PerUser = root == RegistryRoot.CurrentUser,
             };
-            var folder = new RemovalItem { Kind = RemovalItemKind.Folder, Location = Editor.InstallLocation!, Path = Editor.InstallLocation, Reason = "test", PerUser = true, SizeBytes = 4096 };
+            var folder = new RemovalItem { Kind = RemovalItemKind.Folder, Location = Editor.InstallLocation!, Path = Editor.InstallLocation,
+                Reason = "test", PerUser = true, SizeBytes = 4096 };
             var step = new UninstallStep(UninstallStatus.Completed, 0, false, "ok");
 
             var outcome = await session.RemoveAsync(RemovalTarget.ForProgram(Editor), step,
