@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -28,15 +27,11 @@ public class InstallFolderTests
 
             // The companions run from there by their apphosts: the host answers (the App is closed on
             // this pipe) and the CLI lists its modules.
-            var body = Encoding.UTF8.GetBytes("{\"tur\":\"durum\"}");
-            var frame = new byte[4 + body.Length];
-            BinaryPrimitives.WriteUInt32LittleEndian(frame, (uint)body.Length);
-            body.CopyTo(frame, 4);
-            var (hostCode, hostOut) = await Run(Path.Combine(app, "vallevan-nativehost"), [], home, frame);
+            var (hostCode, hostOut) = await Run(Path.Combine(app, "vallevan-nativehost"), [], home, new JsonObject { ["tur"] = "durum" });
             var reply = (JsonObject)JsonNode.Parse((await HostSession.ReadFrameAsync(new MemoryStream(hostOut)))!)!;
             Assert.Equal((0, false, "1.0.0"), (hostCode, reply["tamam"]!.GetValue<bool>(), reply["araci"]!.GetValue<string>()));
 
-            var (cliCode, cliOut) = await Run(Path.Combine(app, "vallevan-cli"), ["--ev", home, "--ayar", home, "modüller"], home, []);
+            var (cliCode, cliOut) = await Run(Path.Combine(app, "vallevan-cli"), ["--ev", home, "--ayar", home, "modüller"], home, null);
             Assert.Equal(0, cliCode);
             Assert.Contains("junk", Encoding.UTF8.GetString(cliOut));
         }
@@ -46,7 +41,7 @@ public class InstallFolderTests
         }
     }
 
-    private static async Task<(int Code, byte[] Out)> Run(string file, string[] args, string home, byte[] input)
+    private static async Task<(int Code, byte[] Out)> Run(string file, string[] args, string home, JsonObject? message)
     {
         var start = new ProcessStartInfo(file, args) { RedirectStandardInput = true, RedirectStandardOutput = true };
         foreach (var (name, value) in new[] { ("HOME", ""), ("XDG_DATA_HOME", ".local/share"), ("XDG_CONFIG_HOME", ".config"),
@@ -55,7 +50,7 @@ public class InstallFolderTests
         // A pipe of its own, so a running Vallevan is not reached.
         start.Environment["VALLEVAN_INDIR_KANALI"] = "vallevan-test-" + Guid.NewGuid().ToString("N")[..12];
         using var process = Process.Start(start)!;
-        await process.StandardInput.BaseStream.WriteAsync(input);
+        if (message is not null) await HostSession.WriteFrameAsync(process.StandardInput.BaseStream, message);
         process.StandardInput.Close();
         var output = new MemoryStream();
         await process.StandardOutput.BaseStream.CopyToAsync(output);
