@@ -39,7 +39,7 @@ public abstract class CareModuleBase : ICareModule
         }
         catch (Exception ex)
         {
-            return new ScanResult { ModuleId = Id, Findings = [], Error = ex.Message, Duration = watch.Elapsed, Warnings = warnings };
+            return ScanResult.FromError(Id, ex, watch.Elapsed, warnings);
         }
     }
 

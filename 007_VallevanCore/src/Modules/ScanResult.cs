@@ -40,8 +40,12 @@ public sealed class ScanResult
         new() { ModuleId = moduleId, Findings = Array.Empty<Finding>() };
 
     /// <summary>Result when the scan fails.</summary>
-    public static ScanResult FromError(string moduleId, Exception ex, TimeSpan duration) =>
-        new() { ModuleId = moduleId, Findings = Array.Empty<Finding>(), Error = ex.Message, Duration = duration };
+    public static ScanResult FromError(string moduleId, Exception ex, TimeSpan duration, IReadOnlyList<string>? warnings = null) =>
+        new()
+        {
+            ModuleId = moduleId, Findings = Array.Empty<Finding>(), Error = ex.Message, Duration = duration,
+            Warnings = warnings ?? Array.Empty<string>(),
+        };
 
     /// <summary>Non-fatal warnings during the scan (folder/file that could not be read, etc.).</summary>
     public IReadOnlyList<string> Warnings { get; init; } = Array.Empty<string>();

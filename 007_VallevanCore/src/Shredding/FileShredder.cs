@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using Vallevan.Core.Localization;
+using Vallevan.Core.Util;
 
 namespace Vallevan.Core.Shredding;
 
@@ -28,9 +29,6 @@ public sealed class FileShredder
         _guard = guard;
         _platform = platform;
     }
-
-    private static StringComparison Comparison =>
-        OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
     /// <summary>Measures the given paths; missing and guarded ones go to <see cref="ShredPlan.Refused"/>.</summary>
     public ShredPlan Plan(IEnumerable<string> paths)
@@ -70,7 +68,7 @@ public sealed class FileShredder
             }
         }
         // A path inside a listed folder is shredded with that folder.
-        targets.RemoveAll(t => targets.Any(d => d.IsDirectory && !ReferenceEquals(d, t) && IsInside(t.Path, d.Path)));
+        targets.RemoveAll(t => targets.Any(d => d.IsDirectory && !ReferenceEquals(d, t) && PathUtil.IsUnder(t.Path, d.Path)));
         return new ShredPlan(targets, refused);
     }
 
@@ -119,12 +117,6 @@ public sealed class FileShredder
         var root = Path.GetPathRoot(full) ?? "";
         var trimmed = full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         return trimmed.Length < root.Length ? root : trimmed;
-    }
-
-    private static bool IsInside(string path, string folder)
-    {
-        var prefix = folder.EndsWith(Path.DirectorySeparatorChar) ? folder : folder + Path.DirectorySeparatorChar;
-        return path.StartsWith(prefix, Comparison);
     }
 
     private static bool IsLink(string path)
