@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Runtime.Versioning;
+using Vallevan.Windows.Interop;
 
 namespace Vallevan.Windows.GameMode;
 
@@ -6,13 +8,10 @@ namespace Vallevan.Windows.GameMode;
 /// Who turned game mode on: this process's id and start time, so a later run can tell whether
 /// that owner is still alive (a reused pid has another start time).
 /// </summary>
+[SupportedOSPlatform("windows")]
 public static class GameModeOwner
 {
-    public static (int Pid, DateTimeOffset? StartedAt) Current()
-    {
-        using var self = Process.GetCurrentProcess();
-        return (self.Id, StartTime(self));
-    }
+    public static (int Pid, DateTimeOffset? StartedAt) Current() => (Environment.ProcessId, StartTime(Environment.ProcessId));
 
     public static bool IsAlive(int pid, DateTimeOffset? startedAt)
     {
@@ -21,7 +20,7 @@ public static class GameModeOwner
             using var p = Process.GetProcessById(pid);
             if (p.HasExited) return false;
             // Start times are compared to the second; an unknown time on either side trusts the pid.
-            return startedAt is null || StartTime(p) is not { } started
+            return startedAt is null || StartTime(pid) is not { } started
                 || Math.Abs((started - startedAt.Value).TotalSeconds) < 1;
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
@@ -30,9 +29,5 @@ public static class GameModeOwner
         }
     }
 
-    static DateTimeOffset? StartTime(Process p)
-    {
-        try { return new DateTimeOffset(p.StartTime); }
-        catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException) { return null; }
-    }
+    static DateTimeOffset? StartTime(int pid) => Win32.GetProcessStartTime(pid) is { } utc ? new DateTimeOffset(utc) : null;
 }

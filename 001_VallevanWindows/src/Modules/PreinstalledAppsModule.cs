@@ -31,7 +31,7 @@ public sealed class PreinstalledAppsModule : CareModuleBase
 
     // Bu kullanıcının kurulu uygulamalarını sıkıştırılmış JSON olarak verir. -InputObject @(...) sayesinde
     // tek paket olduğunda da çıktı bir dizidir.
-    private const string ListScript =
+    internal const string ListScript =
         "ConvertTo-Json -Compress -InputObject @(" +
         "Get-AppxPackage | Select-Object Name,PackageFullName,@{n='Version';e={$_.Version.ToString()}}," +
         "InstallLocation,IsFramework,NonRemovable,SignatureKind)";

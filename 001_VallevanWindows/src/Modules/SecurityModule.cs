@@ -24,12 +24,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
 {
     public const string ModuleKey = "security";
 
-    const string CurrentVersion = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
-    const string PoliciesSystem = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
-    const string Winlogon = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon";
-    const string ExplorerKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer";
-    const string InternetSettings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
-    const string WinHttpKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\Connections";
+    const string InternetSettings = WindowsRegistryKeys.CurrentVersion + @"\Internet Settings";
+    const string WinHttpKey = InternetSettings + @"\Connections";
 
     private readonly PlatformServices _services;
     private readonly IRegistry _registry;
@@ -73,7 +69,8 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
 
     private async Task<SecurityProbe> ReadProbeAsync(List<string> warnings, CancellationToken ct)
     {
-        var build = int.TryParse(_registry.GetString(RegistryRoot.LocalMachine, CurrentVersion, "CurrentBuild"), out var b) ? b : (int?)null;
+        var build = int.TryParse(_registry.GetString(RegistryRoot.LocalMachine, WindowsRegistryKeys.WindowsNtCurrentVersion, "CurrentBuild"),
+            out var b) ? b : (int?)null;
         var defender = DefenderStatusParser.Parse(await PowerShellAsync(
             "Get-MpComputerStatus | Select-Object AntivirusEnabled,RealTimeProtectionEnabled,AntivirusSignatureLastUpdated," +
             "QuickScanEndTime,IsTamperProtected | ConvertTo-Json -Compress", ct).ConfigureAwait(false));
@@ -86,13 +83,13 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
         var extras = SecurityExtrasParser.Parse(await PowerShellAsync(SecurityScripts.ExtrasOneLine(build is < 22000), ct).ConfigureAwait(false));
         if (defender is null) warnings.Add(L.T("Microsoft Defender durumu okunamadı (Get-MpComputerStatus)."));
 
-        var firmware = Dword(@"SYSTEM\CurrentControlSet\Control", "PEFirmwareType");
-        var cpu = _registry.GetString(RegistryRoot.LocalMachine, @"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString");
+        var firmware = Dword(WindowsRegistryKeys.Control, "PEFirmwareType");
+        var cpu = _registry.GetString(RegistryRoot.LocalMachine, WindowsRegistryKeys.CentralProcessor0, "ProcessorNameString");
         long? disk = null;
         try { disk = new DriveInfo(_folders.SystemDrive).TotalSize; }
         catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException) { }
-        var wuStart = Dword(@"SYSTEM\CurrentControlSet\Services\wuauserv", "Start");
-        var smb1Key = @"SYSTEM\CurrentControlSet\Services\mrxsmb10";
+        var wuStart = Dword(WindowsRegistryKeys.Services + @"\wuauserv", "Start");
+        var smb1Key = WindowsRegistryKeys.Services + @"\mrxsmb10";
 
         return new SecurityProbe
         {
@@ -100,31 +97,29 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
             OtherAntivirus = antivirus ?? ["unknown"],
             Firewall = NetshFirewallParser.Parse(netsh.StdOut)!,
             FirewallAtRiskPorts = atRisk,
-            Uac = new UacState(Dword(PoliciesSystem, "EnableLUA"), Dword(PoliciesSystem, "ConsentPromptBehaviorAdmin")),
-            SmartScreen = _registry.GetString(RegistryRoot.LocalMachine, ExplorerKey, "SmartScreenEnabled") ?? "",
-            RemoteDesktopEnabled = Dword(@"SYSTEM\CurrentControlSet\Control\Terminal Server", "fDenyTSConnections") is { } deny ? deny == 0 : null,
-            AutoLogon = new AutoLogonState(_registry.GetString(RegistryRoot.LocalMachine, Winlogon, "AutoAdminLogon"),
-                _registry.ValueExists(RegistryRoot.LocalMachine, Winlogon, "DefaultPassword")),
+            Uac = new UacState(Dword(WindowsRegistryKeys.PoliciesSystem, "EnableLUA"),
+                Dword(WindowsRegistryKeys.PoliciesSystem, "ConsentPromptBehaviorAdmin")),
+            SmartScreen = _registry.GetString(RegistryRoot.LocalMachine, WindowsRegistryKeys.Explorer, "SmartScreenEnabled") ?? "",
+            RemoteDesktopEnabled = Dword(WindowsRegistryKeys.TerminalServer, "fDenyTSConnections") is { } deny ? deny == 0 : null,
+            AutoLogon = new AutoLogonState(_registry.GetString(RegistryRoot.LocalMachine, WindowsRegistryKeys.Winlogon, "AutoAdminLogon"),
+                _registry.ValueExists(RegistryRoot.LocalMachine, WindowsRegistryKeys.Winlogon, "DefaultPassword")),
             BitLocker = bitlocker.Success ? BitLockerStatusParser.Parse(bitlocker.StdOut) : BitLockerState.Unknown,
-            SecureBootEnabled = Dword(@"SYSTEM\CurrentControlSet\Control\SecureBoot\State", "UEFISecureBootEnabled") is { } sb ? sb == 1 : null,
+            SecureBootEnabled = Dword(WindowsRegistryKeys.SecureBootState, "UEFISecureBootEnabled") is { } sb ? sb == 1 : null,
             Smb1Enabled = _registry.KeyExists(RegistryRoot.LocalMachine, smb1Key) ? Dword(smb1Key, "Start") != 4 : false,
             WindowsUpdateStart = wuStart is null ? null : ServiceRules.StartFromRegistry(wuStart),
             Build = build,
-            Ubr = Dword(CurrentVersion, "UBR"),
-            ProductName = _registry.GetString(RegistryRoot.LocalMachine, CurrentVersion, "ProductName"),
-            EditionId = _registry.GetString(RegistryRoot.LocalMachine, CurrentVersion, "EditionID"),
-            RebootPending = _registry.KeyExists(RegistryRoot.LocalMachine,
-                                @"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending")
-                            || _registry.KeyExists(RegistryRoot.LocalMachine,
-                                @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired"),
+            Ubr = Dword(WindowsRegistryKeys.WindowsNtCurrentVersion, "UBR"),
+            ProductName = _registry.GetString(RegistryRoot.LocalMachine, WindowsRegistryKeys.WindowsNtCurrentVersion, "ProductName"),
+            EditionId = _registry.GetString(RegistryRoot.LocalMachine, WindowsRegistryKeys.WindowsNtCurrentVersion, "EditionID"),
+            RebootPending = _registry.KeyExists(RegistryRoot.LocalMachine, WindowsRegistryKeys.CbsRebootPending)
+                            || _registry.KeyExists(RegistryRoot.LocalMachine, WindowsRegistryKeys.WindowsUpdateRebootRequired),
             Extras = extras!,
             TamperProtected = defender?.TamperProtected,
-            HvciEnabled = Dword(@"SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity", "Enabled"),
-            LsaRunAsPpl = Dword(@"SYSTEM\CurrentControlSet\Control\Lsa", "RunAsPPL"),
-            VulnerableDriverBlocklist = Dword(@"SYSTEM\CurrentControlSet\Control\CI\Config", "VulnerableDriverBlocklistEnable"),
-            SmartAppControl = Dword(@"SYSTEM\CurrentControlSet\Control\CI\Policy", "VerifiedAndReputablePolicyState"),
-            SecureBootCa2023Status = _registry.GetString(RegistryRoot.LocalMachine,
-                @"SYSTEM\CurrentControlSet\Control\SecureBoot\Servicing", "UEFICA2023Status"),
+            HvciEnabled = Dword(WindowsRegistryKeys.MemoryIntegrity, "Enabled"),
+            LsaRunAsPpl = Dword(WindowsRegistryKeys.Lsa, "RunAsPPL"),
+            VulnerableDriverBlocklist = Dword(WindowsRegistryKeys.CodeIntegrityConfig, "VulnerableDriverBlocklistEnable"),
+            SmartAppControl = Dword(WindowsRegistryKeys.CodeIntegrityPolicy, "VerifiedAndReputablePolicyState"),
+            SecureBootCa2023Status = _registry.GetString(RegistryRoot.LocalMachine, WindowsRegistryKeys.SecureBootServicing, "UEFICA2023Status"),
             Upgrade = new UpgradeProbe(extras?.TpmPresent, extras?.TpmSpecVersion, firmware is null ? null : firmware == 2,
                 extras?.MemoryBytes, disk, cpu),
         };
@@ -207,20 +202,11 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
         }
         var list = new List<BrowserStartupPrefs>();
-        foreach (var (browser, dir) in new[]
-                 {
-                     ("Google Chrome", Path.Combine(_folders.LocalAppData, "Google", "Chrome", "User Data")),
-                     ("Microsoft Edge", Path.Combine(_folders.LocalAppData, "Microsoft", "Edge", "User Data")),
-                     ("Brave", Path.Combine(_folders.LocalAppData, "BraveSoftware", "Brave-Browser", "User Data")),
-                 })
-        {
-            if (!Directory.Exists(dir)) continue;
-            foreach (var profile in Directory.EnumerateDirectories(dir).Select(Path.GetFileName).OfType<string>()
-                         .Where(n => n == "Default" || n.StartsWith("Profile ", StringComparison.Ordinal)))
-                if (BrowserPrefsParser.Chromium(browser, profile, Read(Path.Combine(dir, profile, "Preferences")),
-                        Read(Path.Combine(dir, profile, "Secure Preferences"))) is { } prefs)
+        foreach (var browser in PrivacyCatalog.ChromiumBrowsers(_folders).Where(b => b.Name is "Google Chrome" or "Microsoft Edge" or "Brave"))
+            foreach (var profile in PrivacyCatalog.ChromiumProfiles(browser.ProfileRoot))
+                if (BrowserPrefsParser.Chromium(browser.Name, profile, Read(Path.Combine(browser.ProfileRoot, profile, "Preferences")),
+                        Read(Path.Combine(browser.ProfileRoot, profile, "Secure Preferences"))) is { } prefs)
                     list.Add(prefs);
-        }
         var firefox = Path.Combine(_folders.RoamingAppData, "Mozilla", "Firefox", "Profiles");
         if (Directory.Exists(firefox))
             foreach (var dir in Directory.EnumerateDirectories(firefox))
@@ -276,13 +262,12 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
     /// <summary>The registry values a fix writes (null for fixes that run a command instead).</summary>
     private static IReadOnlyList<RegistryAssignment>? Writes(SecurityFix fix) => fix switch
     {
-        SecurityFix.UacOn => [Set(PoliciesSystem, "EnableLUA", 1)],
-        SecurityFix.SmartScreenWarn => [Set(ExplorerKey, "SmartScreenEnabled", "Warn", RegistryValueType.String)],
-        SecurityFix.AutoLogonOff => [Set(Winlogon, "AutoAdminLogon", "0", RegistryValueType.String)],
-        SecurityFix.MemoryIntegrityOn
-            => [Set(@"SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity", "Enabled", 1)],
-        SecurityFix.LsaProtectionOn => [Set(@"SYSTEM\CurrentControlSet\Control\Lsa", "RunAsPPL", 1)],
-        SecurityFix.DriverBlocklistOn => [Set(@"SYSTEM\CurrentControlSet\Control\CI\Config", "VulnerableDriverBlocklistEnable", 1)],
+        SecurityFix.UacOn => [Set(WindowsRegistryKeys.PoliciesSystem, "EnableLUA", 1)],
+        SecurityFix.SmartScreenWarn => [Set(WindowsRegistryKeys.Explorer, "SmartScreenEnabled", "Warn", RegistryValueType.String)],
+        SecurityFix.AutoLogonOff => [Set(WindowsRegistryKeys.Winlogon, "AutoAdminLogon", "0", RegistryValueType.String)],
+        SecurityFix.MemoryIntegrityOn => [Set(WindowsRegistryKeys.MemoryIntegrity, "Enabled", 1)],
+        SecurityFix.LsaProtectionOn => [Set(WindowsRegistryKeys.Lsa, "RunAsPPL", 1)],
+        SecurityFix.DriverBlocklistOn => [Set(WindowsRegistryKeys.CodeIntegrityConfig, "VulnerableDriverBlocklistEnable", 1)],
         _ => null,
     };
 
@@ -292,7 +277,7 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
         SecurityFix.FirewallOn => ("netsh", ["advfirewall", "set", "allprofiles", "state", "on"]),
         SecurityFix.Smb1Off => ("dism", ["/Online", "/Disable-Feature", "/FeatureName:SMB1Protocol", "/NoRestart"]),
         SecurityFix.WindowsUpdateManual => ("sc.exe", ["config", "wuauserv", "start=", "demand"]),
-        SecurityFix.RemoveStoredPassword => ("reg", ["delete", @"HKLM\" + Winlogon, "/v", "DefaultPassword", "/f"]),
+        SecurityFix.RemoveStoredPassword => ("reg", ["delete", @"HKLM\" + WindowsRegistryKeys.Winlogon, "/v", "DefaultPassword", "/f"]),
         SecurityFix.UpdateDefenderSignatures => ("powershell.exe", ["-NoProfile", "-Command", "Update-MpSignature"]),
         SecurityFix.PuaOn => ("powershell.exe", ["-NoProfile", "-Command", "Set-MpPreference -PUAProtection Enabled"]),
         SecurityFix.ControlledFolderAccessOn
@@ -399,7 +384,7 @@ public sealed class SecurityModule : CareModuleBase, IReversibleModule
                 return JournalJson.ToElement(new WindowsSecurityUndo(c.Fix, OffProfiles: off is null ? null : ProfileNames(off)));
             case SecurityCheck { Fix: SecurityFix.WindowsUpdateManual } c:
                 return JournalJson.ToElement(new WindowsSecurityUndo(c.Fix,
-                    WindowsUpdateStart: Dword(@"SYSTEM\CurrentControlSet\Services\wuauserv", "Start") is 2 ? "auto" : null));
+                    WindowsUpdateStart: Dword(WindowsRegistryKeys.Services + @"\wuauserv", "Start") is 2 ? "auto" : null));
             case HijackItem { Fix: HijackFix.RemoveHostsLine, Data: HostsLineRef line } h:
                 return JournalJson.ToElement(new HijackUndo(h.Fix, HostsIndex: line.Index, HostsLine: line.Raw));
             case HijackItem { Fix: HijackFix.DisableProxy } h:

@@ -15,8 +15,6 @@ public enum RemovalItemKind
     Shortcut,
     File,
     Folder,
-    // An emptied folder removed only when nothing is left in it.
-    FolderPrune,
     // Store (AppX/MSIX) packages: per-user registration, machine-wide provisioning, an MSI product.
     Registration,
     ProvisionedPackage,

@@ -61,7 +61,7 @@ public sealed record RemovalOutcome(
         // reflects the change. An empty kinds array matches nothing and yields 0, and a kind
         // passed twice is still counted once per result. Only succeeded results count, so failed
         // items of the same kind are never included; BytesFreed likewise sums sizes only for
-        // succeeded File and Folder items (FolderPrune is never planned; the folders swept are Folder).
+        // succeeded File and Folder items.
         return Succeeded.Count(r => kinds.Contains(r.Item.Kind));
     }
 }

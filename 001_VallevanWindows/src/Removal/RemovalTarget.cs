@@ -23,7 +23,8 @@ public sealed record RemovalTarget(RemovalTargetKind Kind, string DisplayName, s
     public string? InstallFolder => Program?.InstallLocation is { Length: > 0 } loc ? WinPath.Clean(loc)
         : Package?.InstallLocation is { Length: > 0 } pkg ? pkg : PortableFolder;
 
-    public string Link => Program is { } p ? p.Id : Package is { } a ? "appx:" + a.PackageFullName : "portable:" + PortableFolder;
+    public string Link => Program is { } p ? p.Id
+        : Package is { } a ? RemovalArguments.PackageLinkPrefix + a.PackageFullName : "portable:" + PortableFolder;
 
     /// <summary>Whether removing it touches machine-wide places: an HKLM entry, or a portable folder outside the user's profile.</summary>
     public bool IsPerMachine(RemovalSafety safety) => Kind switch
@@ -34,7 +35,7 @@ public sealed record RemovalTarget(RemovalTargetKind Kind, string DisplayName, s
     };
 
     public static RemovalTarget ForProgram(InstalledProgram p) => new(RemovalTargetKind.Installed, p.DisplayName,
-        "kayit:" + RegistryRootNames.Short(p.Root) + @"\" + p.Key)
+        RemovalArguments.RegistryLinkPrefix + RegistryRootNames.Short(p.Root) + @"\" + p.Key)
     {
         Program = p,
         Publisher = p.Publisher,

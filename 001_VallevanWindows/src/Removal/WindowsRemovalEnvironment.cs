@@ -1,6 +1,8 @@
 using System.Runtime.Versioning;
 using Vallevan.Core.Platform;
+using Vallevan.Core.Scanning;
 using Vallevan.Windows.Interop;
+using Vallevan.Windows.Modules;
 using Vallevan.Windows.Parsing;
 using Vallevan.Windows.Platform;
 using Vallevan.Windows.Rules;
@@ -45,10 +47,8 @@ public sealed class WindowsRemovalEnvironment : IRemovalEnvironment
 
     public async Task<IReadOnlyList<AppxPackage>> ReadPackagesAsync(CancellationToken ct)
     {
-        var r = await PowerShellRunner.RunAsync(_services.Commands,
-            "ConvertTo-Json -Compress -InputObject @(Get-AppxPackage | Select-Object Name,PackageFullName," +
-            "@{n='Version';e={$_.Version.ToString()}},InstallLocation,IsFramework,NonRemovable,SignatureKind)",
-            ct, TimeSpan.FromMinutes(2)).ConfigureAwait(false);
+        var r = await PowerShellRunner.RunAsync(_services.Commands, PreinstalledAppsModule.ListScript, ct, TimeSpan.FromMinutes(2))
+            .ConfigureAwait(false);
         return AppxPackageParser.Parse(r.StdOut);
     }
 
@@ -83,15 +83,8 @@ public sealed class WindowsRemovalEnvironment : IRemovalEnvironment
 
     public (long Size, int Files) Measure(string directory)
     {
-        long size = 0; int files = 0;
-        try
-        {
-            foreach (var f in new DirectoryInfo(directory).EnumerateFiles("*",
-                new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }))
-            { size += f.Length; files++; }
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
-        return (size, files);
+        var size = FolderSizer.Measure(directory, new WalkOptions { OnError = (_, _) => { } });
+        return (size.Bytes, size.Files);
     }
 
     public bool IsEmptyDirectory(string directory)

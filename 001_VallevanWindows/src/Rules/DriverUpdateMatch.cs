@@ -84,5 +84,4 @@ public enum DriverComparison
 
     /// <summary>Version and date were not comparable.</summary>
     Unknown,
-
 }

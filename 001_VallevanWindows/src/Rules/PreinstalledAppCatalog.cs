@@ -48,12 +48,6 @@ public static class PreinstalledAppCatalog
         => packages.Select(p => Match(p) is { } app ? new PreinstalledMatch(app, p) : null).OfType<PreinstalledMatch>()
             .OrderByDescending(m => m.App.Recommended).ThenBy(m => m.App.DisplayName, StringComparer.CurrentCulture).ToList();
 
-    public static string FamilyName(string fullName)
-    {
-        var parts = fullName.Split('_');
-        return parts.Length >= 5 ? parts[0] + "_" + parts[^1] : fullName;
-    }
-
     public static string StoreLink(string familyName) => "ms-windows-store://pdp/?PFN=" + Uri.EscapeDataString(familyName);
 
     static string Quote(string s) => "'" + s.Replace("'", "''") + "'";

@@ -1,4 +1,5 @@
 using Vallevan.Windows.Parsing;
+using Vallevan.Windows.Removal;
 
 namespace Vallevan.Windows.Rules;
 
@@ -6,5 +7,5 @@ namespace Vallevan.Windows.Rules;
 public sealed record PreinstalledMatch(PreinstalledApp App, AppxPackage Package)
 {
     /// <summary>"Name_PublisherId" from the full name "Name_Version_Arch_Resource_PublisherId".</summary>
-    public string PackageFamilyName => PreinstalledAppCatalog.FamilyName(Package.PackageFullName);
+    public string PackageFamilyName => LeftoverScanner.PackageFamilyName(Package.PackageFullName) ?? Package.PackageFullName;
 }

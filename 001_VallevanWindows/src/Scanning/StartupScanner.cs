@@ -12,17 +12,14 @@ public sealed class StartupScanner(
     string userStartup,
     string commonStartup)
 {
-    const string CurrentVersion = @"Software\Microsoft\Windows\CurrentVersion";
-    const string Approved = CurrentVersion + @"\Explorer\StartupApproved";
-
     static readonly (StartupSource Source, RegistryRoot Root, string Key, string? ApprovedKey)[] RunKeys =
     [
-        (StartupSource.UserRun, RegistryRoot.CurrentUser, CurrentVersion + @"\Run", Approved + @"\Run"),
-        (StartupSource.UserRunOnce, RegistryRoot.CurrentUser, CurrentVersion + @"\RunOnce", null),
-        (StartupSource.MachineRun, RegistryRoot.LocalMachine, CurrentVersion + @"\Run", Approved + @"\Run"),
-        (StartupSource.MachineRun32, RegistryRoot.LocalMachine, @"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Run", Approved + @"\Run32"),
-        (StartupSource.MachineRunOnce, RegistryRoot.LocalMachine, CurrentVersion + @"\RunOnce", null),
-        (StartupSource.MachineRunOnce32, RegistryRoot.LocalMachine, @"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\RunOnce", null),
+        (StartupSource.UserRun, RegistryRoot.CurrentUser, WindowsRegistryKeys.Run, WindowsRegistryKeys.StartupApprovedRun),
+        (StartupSource.UserRunOnce, RegistryRoot.CurrentUser, WindowsRegistryKeys.RunOnce, null),
+        (StartupSource.MachineRun, RegistryRoot.LocalMachine, WindowsRegistryKeys.Run, WindowsRegistryKeys.StartupApprovedRun),
+        (StartupSource.MachineRun32, RegistryRoot.LocalMachine, WindowsRegistryKeys.Run32, WindowsRegistryKeys.StartupApprovedRun32),
+        (StartupSource.MachineRunOnce, RegistryRoot.LocalMachine, WindowsRegistryKeys.RunOnce, null),
+        (StartupSource.MachineRunOnce32, RegistryRoot.LocalMachine, WindowsRegistryKeys.RunOnce32, null),
     ];
 
     public static StartupScanner Real(IRegistry registry, KnownFolders folders) => new(
@@ -65,9 +62,10 @@ public sealed class StartupScanner(
                 string? target = path;
                 if (WinPath.Extension(path) == ".lnk")
                     target = readBytes(path) is { } bytes ? ShellLinkParser.Parse(bytes)?.TargetPath : null;
-                var state = registry.GetValue(root, Approved + @"\StartupFolder", name) as byte[];
+                var state = registry.GetValue(root, WindowsRegistryKeys.StartupApprovedFolder, name) as byte[];
                 yield return new StartupEntry(source, name, path, path, target,
-                    StartupApprovedCodec.IsEnabled(state), StartupApprovedCodec.DisabledAt(state), root, dir, root, Approved + @"\StartupFolder");
+                    StartupApprovedCodec.IsEnabled(state), StartupApprovedCodec.DisabledAt(state), root, dir, root,
+                    WindowsRegistryKeys.StartupApprovedFolder);
             }
         }
     }

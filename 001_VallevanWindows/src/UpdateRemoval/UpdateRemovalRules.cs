@@ -24,8 +24,6 @@ public static partial class UpdateRemovalRules
     public static IReadOnlyList<string> DismRemoveArgs(string identity)
         => ["/Online", "/English", "/Remove-Package", "/PackageName:" + identity, "/Quiet", "/NoRestart"];
 
-    public static string Hex(int code) => "0x" + code.ToString("X8", CultureInfo.InvariantCulture);
-
     public static (UpdateRemovalStatus Status, bool Reboot) JudgeWusa(int exitCode) => exitCode switch
     {
         0 => (UpdateRemovalStatus.Removed, false),

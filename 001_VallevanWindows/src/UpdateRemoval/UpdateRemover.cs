@@ -1,5 +1,6 @@
 using Vallevan.Core.Localization;
 using Vallevan.Core.Platform;
+using Vallevan.Windows.Rules;
 
 namespace Vallevan.Windows.UpdateRemoval;
 
@@ -54,7 +55,7 @@ public sealed class UpdateRemover
 
         // Any wusa status not handled above, including Refused, falls through to the DISM path.
         progress?.Report(L.T(
-            $"{update.Kb}: wusa kaldıramadı ({UpdateRemovalRules.Hex(wusa.ExitCode)}); DISM paketleri aranıyor…"));
+            $"{update.Kb}: wusa kaldıramadı ({WindowsUpdateErrors.Hex(wusa.ExitCode)}); DISM paketleri aranıyor…"));
         var list = await _backend.RunDismAsync(UpdateRemovalRules.DismListArgs(), ct)
             .ConfigureAwait(false);
 
@@ -64,7 +65,7 @@ public sealed class UpdateRemover
         if (packages.Count == 0 && !list.Success)
         {
             return Result(update, UpdateRemovalStatus.Refused, false,
-                L.T($"{update.Kb} kaldırılamadı: wusa reddetti ({UpdateRemovalRules.Hex(wusa.ExitCode)}) ve DISM paket listesi okunamadı: {list.ErrorSummary}"),
+                L.T($"{update.Kb} kaldırılamadı: wusa reddetti ({WindowsUpdateErrors.Hex(wusa.ExitCode)}) ve DISM paket listesi okunamadı: {list.ErrorSummary}"),
                 null);
         }
 
@@ -99,7 +100,7 @@ public sealed class UpdateRemover
         if (cand is null)
         {
             return Result(update, UpdateRemovalStatus.Refused, false,
-                L.T($"{update.Kb} kaldırılamadı: wusa reddetti ({UpdateRemovalRules.Hex(wusa.ExitCode)}) ve DISM'de karşılığı bulunamadı. " +
+                L.T($"{update.Kb} kaldırılamadı: wusa reddetti ({WindowsUpdateErrors.Hex(wusa.ExitCode)}) ve DISM'de karşılığı bulunamadı. " +
                     $"Hizmet yığınıyla birleşik gelen bazı toplu güncelleştirmeler kaldırılamaz; " +
                     $"Ayarlar › Windows Update › Güncelleştirme geçmişi › Güncelleştirmeleri kaldır'ı " +
                     $"ya da Windows Kurtarma'daki \"En son kalite güncelleştirmesini kaldır\"ı deneyin."),
@@ -140,7 +141,7 @@ public sealed class UpdateRemover
                 L.T($"{update.Kb} kalıcı olarak işaretli bir paket: Windows kaldırılmasına izin vermiyor."),
                 "DISM"),
             _ => Result(update, dStatus, false,
-                L.T($"{update.Kb} kaldırılamadı: DISM {UpdateRemovalRules.Hex(dism.ExitCode)} koduyla bitti. {dism.ErrorSummary}"),
+                L.T($"{update.Kb} kaldırılamadı: DISM {WindowsUpdateErrors.Hex(dism.ExitCode)} koduyla bitti. {dism.ErrorSummary}"),
                 "DISM"),
         };
     }
