@@ -71,9 +71,7 @@ public sealed class HostSession
             if (frame is null) return 0;
 
             _onMessage?.Invoke();
-            JsonObject reply;
-            try { reply = await HandleAsync(frame, CancellationToken.None).ConfigureAwait(false); }
-            catch (VallevanChannelException e) { reply = Error(e.Code, e.Message); }
+            var reply = await HandleAsync(frame, CancellationToken.None).ConfigureAwait(false);
             if (reply["hata"] is JsonObject failed) _log?.Invoke($"error {failed["kod"]}: {failed["mesaj"]}");
             await WriteFrameAsync(stdout, reply).ConfigureAwait(false);
         }

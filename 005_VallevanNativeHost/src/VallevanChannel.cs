@@ -54,7 +54,8 @@ public sealed class VallevanChannel : IVallevanChannel
 
         // By default this allows up to 10 s to connect after the launch, then 15 s for the reply
         // line.
-        reply = await _client.WaitAndSendAsync(request, _timings.StartupConnect, _timings.Reply, ct).ConfigureAwait(false);
+        // The connect keeps retrying within that time until the started Vallevan opens its pipe.
+        reply = await _client.TrySendAsync(request, _timings.StartupConnect, _timings.Reply, ct).ConfigureAwait(false);
         return reply;
     }
 }

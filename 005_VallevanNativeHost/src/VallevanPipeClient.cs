@@ -134,13 +134,6 @@ public sealed class VallevanPipeClient
     }
 
     /// <summary>
-    /// After a launch: the connect keeps retrying until the freshly started Vallevan opens its pipe
-    /// or <paramref name="connectTimeout"/> ends; null when it never does.
-    /// </summary>
-    public Task<JsonObject?> WaitAndSendAsync(JsonObject request, TimeSpan connectTimeout, TimeSpan replyTimeout, CancellationToken ct)
-        => TrySendAsync(request, connectTimeout, replyTimeout, ct);
-
-    /// <summary>
     /// Validate one reply line: a JSON object carrying <c>tamam</c> as a JSON
     /// boolean (a string "true" does not pass).
     /// </summary>

@@ -123,7 +123,7 @@ public sealed partial class DiskOptimizeModule : CareModuleBase
         // unknown disk it stays Optional, and a score above 30 alone is Optional too.
         var severity = needs == true
             ? (rotational == true ? Severity.Low : Severity.Info)
-            : score > 30 ? Severity.Info : Severity.Info;
+            : Severity.Info;
         var verdict = needs == true ? L.T("birleştirme öneriliyor")
             : score > 30 ? L.T("hafif parçalanmış") : L.T("sorun yok");
         return new Finding

@@ -105,7 +105,7 @@ public sealed class LinuxLanEnvironment : ILanEnvironment
         bool vpnBySystem = vpnConns.Any(x => x.type == "vpn");
 
         var getResult = await routeGetTask.ConfigureAwait(false);
-        string? routeGetResult = getResult is { Success: true } ? LinuxLanParsers.ParseRouteGetDevice(getResult.StdOut) : null;
+        string? routeGetResult = getResult is { Success: true } ? LocalSubnet.ParseDefaultInterface(getResult.StdOut) : null;
 
         VpnStatus vpn = VpnStatus.None;
         if (vpnDevices.Count > 0 || vpnBySystem)

@@ -65,14 +65,6 @@ public static class LinuxLanParsers
     public static bool IsVpnInterfaceName(string name) =>
         VpnPrefixes.Any(p => name.StartsWith(p, StringComparison.Ordinal));
 
-    /// <summary>The <c>dev</c> of <c>ip -4 route get …</c>'s answer.</summary>
-    public static string? ParseRouteGetDevice(string output)
-    {
-        var words = output.Split((char[])[' ', '\n', '\t'], StringSplitOptions.RemoveEmptyEntries);
-        int i = Array.IndexOf(words, "dev");
-        return i >= 0 && i + 1 < words.Length ? words[i + 1] : null;
-    }
-
     /// <summary>Every <c>default …</c> line of <c>ip -4 route show default</c>.</summary>
     public static IReadOnlyList<DefaultRoute> ParseDefaultRoutes(string output)
     {

@@ -37,7 +37,7 @@ public sealed class LinuxLanParsersTests
         var via = LinuxLanParsers.SelectGateway(routes, new HashSet<string> { "wg0" });
         Assert.Equal(new LinuxLanParsers.DefaultRoute(IPAddress.Parse("10.0.0.1"), "enp3s0", null, 100), via);
         Assert.Null(LinuxLanParsers.SelectGateway(routes.Take(1).ToList(), new HashSet<string>()));
-        Assert.Equal("wg0", LinuxLanParsers.ParseRouteGetDevice("1.1.1.1 dev wg0 table 51820 src 10.2.0.2 uid 1000\n    cache\n"));
+        Assert.Equal("wg0", LocalSubnet.ParseDefaultInterface("1.1.1.1 dev wg0 table 51820 src 10.2.0.2 uid 1000\n    cache\n"));
     }
 
     [Fact]
