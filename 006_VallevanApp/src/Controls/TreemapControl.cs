@@ -4,12 +4,13 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
+using Vallevan.Core.DiskMap;
 
 namespace Vallevan.App.Controls;
 
 /// <summary>
-/// The disk map: draws <see cref="TreemapTile"/>s as nested rectangles sized by bytes (halves split
-/// along the longer side). Hover reports the tile under the pointer, a click on a folder tile runs
+/// The disk map: draws <see cref="TreemapTile"/>s as nested rectangles sized by bytes
+/// (<see cref="SquarifiedTreemap"/>). Hover reports the tile under the pointer, a click on a folder tile runs
 /// <see cref="ActivateCommand"/> with its tag, a right click raises <see cref="TileContextRequested"/>.
 /// </summary>
 public sealed class TreemapControl : Control
@@ -43,9 +44,6 @@ public sealed class TreemapControl : Control
     /// <summary>Right click on a tile (the view builds its context menu).</summary>
     public event EventHandler<TreemapTile>? TileContextRequested;
 
-    /// <summary>The tiles as laid out in the last render, innermost last.</summary>
-    public IReadOnlyList<(Rect Rect, TreemapTile Tile)> Layout => _laid;
-
     public TreemapTile? TileAt(Point p)
     {
         for (var i = _laid.Count - 1; i >= 0; i--)
@@ -62,43 +60,19 @@ public sealed class TreemapControl : Control
         foreach (var (rect, tile) in _laid) DrawTile(context, rect, tile);
     }
 
+    /// <summary>Lays the tiles out with the core's squarified treemap; big enough folders get their children inside.</summary>
     private void Place(IReadOnlyList<TreemapTile> tiles, Rect area, int depth)
     {
-        var sized = tiles.Where(t => t.Size > 0).OrderByDescending(t => t.Size).ToList();
-        Split(sized, area, depth);
-    }
-
-    /// <summary>Splits the list into two halves of about equal bytes, each taking its share of the longer side.</summary>
-    private void Split(List<TreemapTile> tiles, Rect area, int depth)
-    {
-        if (tiles.Count == 0 || area.Width < 1 || area.Height < 1) return;
-        if (tiles.Count == 1)
+        var rects = SquarifiedTreemap.Layout([.. tiles.Select(t => (double)t.Size)], new TreemapRect(area.X, area.Y, area.Width, area.Height));
+        for (var i = 0; i < tiles.Count; i++)
         {
-            var tile = tiles[0];
-            var rect = area.Deflate(Gap / 2);
+            if (rects[i].Width < 1 || rects[i].Height < 1) continue;
+            var tile = tiles[i];
+            var rect = new Rect(rects[i].X, rects[i].Y, rects[i].Width, rects[i].Height).Deflate(Gap / 2);
             _laid.Add((rect, tile));
             if (tile.Children.Count > 0 && rect.Width >= MinNested && rect.Height >= MinNested + Header && depth < 2)
                 Place(tile.Children, new Rect(rect.X + Gap, rect.Y + Header, rect.Width - 2 * Gap, rect.Height - Header - Gap), depth + 1);
-            return;
         }
-        double total = tiles.Sum(t => (double)t.Size), half = 0;
-        var cut = 0;
-        while (cut < tiles.Count - 1 && half + tiles[cut].Size <= total / 2) half += tiles[cut++].Size;
-        if (cut == 0) half = tiles[cut++].Size;
-        var share = half / total;
-        Rect a, b;
-        if (area.Width >= area.Height)
-        {
-            a = new Rect(area.X, area.Y, area.Width * share, area.Height);
-            b = new Rect(area.X + a.Width, area.Y, area.Width - a.Width, area.Height);
-        }
-        else
-        {
-            a = new Rect(area.X, area.Y, area.Width, area.Height * share);
-            b = new Rect(area.X, area.Y + a.Height, area.Width, area.Height - a.Height);
-        }
-        Split(tiles[..cut], a, depth);
-        Split(tiles[cut..], b, depth);
     }
 
     private void DrawTile(DrawingContext context, Rect rect, TreemapTile tile)

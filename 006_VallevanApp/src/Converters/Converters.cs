@@ -9,9 +9,7 @@ namespace Vallevan.App.Converters;
 public static class Converters
 {
     /// <summary>Icon key (page key or module id) to its path geometry; unknown keys get a sparkle.</summary>
-    public static readonly IValueConverter Icon = new FuncValueConverter<string?, Geometry>(key => IconFor(key));
-
-    public static Geometry IconFor(string? key) => key?.ToLowerInvariant() switch
+    public static readonly IValueConverter Icon = new FuncValueConverter<string?, Geometry>(key => key?.ToLowerInvariant() switch
     {
         "dashboard" or "pano" => Icons.Dashboard,
         "settings" or "ayarlar" => Icons.Settings,
@@ -35,5 +33,5 @@ public static class Converters
         "shredder" => Icons.Delete,
         "temperature" => Icons.Thermometer,
         _ => Icons.Sparkle,
-    };
+    });
 }

@@ -22,7 +22,6 @@ public static class Icons
         "M19,6.41L17.59,5L12,10.59L6.41,5L5,6.41L10.59,12L5,17.59L6.41,19L12,13.41L17.59,19L19,17.59L13.41,12L19,6.41Z");
     public static readonly StreamGeometry ContentCopy = P(
         "M19,21H8V7H19M19,5H8A2,2 0 0,0 6,7V21A2,2 0 0,0 8,23H19A2,2 0 0,0 21,21V7A2,2 0 0,0 19,5M16,1H4A2,2 0 0,0 2,3V17H4V3H16V1Z");
-    public static readonly StreamGeometry Copy = ContentCopy;
     public static readonly StreamGeometry Dashboard = P("M13,3V9H21V3M13,21H21V11H13M3,21H11V15H3M3,13H11V3H3V13Z");
     public static readonly StreamGeometry Delete = P("M19,4H15.5L14.5,3H9.5L8.5,4H5V6H19M6,19A2,2 0 0,0 8,21H16A2,2 0 0,0 18,19V7H6V19Z");
     public static readonly StreamGeometry DeleteSweep = P(
@@ -87,8 +86,6 @@ public static class Icons
         "V15.8C16,16.4 15.4,17 14.7,17H9.2C8.6,17 8,16.4 8,15.7V12.2C8,11.6 8.6,11 9.2,11V9.5C9.2,8.1 10.6,7 12,7M12,8.2" +
         "C11.2,8.2 10.5,8.7 10.5,9.5V11H13.5V9.5C13.5,8.7 12.8,8.2 12,8.2Z");
     public static readonly StreamGeometry Sparkle = P("M12,2L14.4,9.6L22,12L14.4,14.4L12,22L9.6,14.4L2,12L9.6,9.6L12,2Z");
-    public static readonly StreamGeometry Sparkles = P(
-        "M9,4L11.2,10.8L18,13L11.2,15.2L9,22L6.8,15.2L0,13L6.8,10.8L9,4M19,1L20,4L23,5L20,6L19,9L18,6L15,5L18,4L19,1Z");
     public static readonly StreamGeometry Speedometer = P(
         "M12,16A3,3 0 0,1 9,13C9,11.88 9.61,10.9 10.5,10.39L20.21,4.77L14.68,14.35C14.18,15.33 13.17,16 12,16M12,3" +
         "C13.81,3 15.5,3.5 16.97,4.32L14.87,5.53C14,5.19 13,5 12,5A8,8 0 0,0 4,13C4,15.21 4.89,17.21 6.34,18.65H6.35" +

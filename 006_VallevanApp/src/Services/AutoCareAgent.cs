@@ -3,6 +3,7 @@ using Vallevan.App.ViewModels;
 using Vallevan.Core.AutoCare;
 using Vallevan.Core.GameMode;
 using Vallevan.Core.Licensing;
+using Vallevan.Core.Platform;
 using Vallevan.Core.Settings;
 
 namespace Vallevan.App.Services;
@@ -43,16 +44,8 @@ public sealed class AutoCareAgent
         try
         {
             var now = DateTimeOffset.Now;
-            long? free = null, total = null;
-            try
-            {
-                var drive = new DriveInfo(Path.GetPathRoot(OperatingSystem.IsWindows() ? Environment.SystemDirectory : "/")!);
-                free = drive.AvailableFreeSpace;
-                total = drive.TotalSize;
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { }
-
-            var probe = new AutoCareProbe(now, _autoCare.Host.GetIdleTime(), free, total, _gameMode.PausesAutoCare(now));
+            var space = SystemDrive.GetSpace();
+            var probe = new AutoCareProbe(now, _autoCare.Host.GetIdleTime(), space?.Free, space?.Total, _gameMode.PausesAutoCare(now));
             if (AutoCareTriggers.Decide(_autoCare.Store.Load(), probe) is { } trigger)
                 await _autoCare.StartAsync(trigger);
         }
