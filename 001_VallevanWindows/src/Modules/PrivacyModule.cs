@@ -161,7 +161,7 @@ public sealed class PrivacyModule : CareModuleBase, ICookieSource
                 Id = g.Id, ModuleId = Id, Group = g.Group, Title = title,
                 Path = database.Value.File, CanFix = false, SelectedByDefault = false,
                 Detail = L.T($"Çerez istisnası tanımlı ({string.Join(", ", keepDomains)}) ama Windows'un SQLite kitaplığı (winsqlite3.dll) yüklenemedi; " +
-                             "istisnalar korunarak temizlenemiyor. Dosyayı bütünüyle silmek istisnaları da sileceği için dokunulmadı."),
+                             $"istisnalar korunarak temizlenemiyor. Dosyayı bütünüyle silmek istisnaları da sileceği için dokunulmadı."),
             };
             return true;
         }

@@ -203,7 +203,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
         Group = "Winget",
         Title = L.T($"winget eski (v{version})"),
         Detail = L.T($"Bu winget sürümü eski; en az v{UpdateRules.MinimumWinget} gerekir. Sabitleme ve bazı " +
-                     "güncellemeler çalışmayabilir. Microsoft Store'daki 'Uygulama Yükleyici' güncellenince winget de güncellenir."),
+                     $"güncellemeler çalışmayabilir. Microsoft Store'daki 'Uygulama Yükleyici' güncellenince winget de güncellenir."),
         Severity = Severity.Medium,
         CanFix = false,
         SelectedByDefault = false,
@@ -288,7 +288,7 @@ public sealed class UpdatesModule : CareModuleBase, IReversibleModule
         Group = GroupPinned,
         Title = pin.Name.Length > 0 ? pin.Name : pin.Id,
         Detail = L.T($"{pin.Id} · kurulu {pin.Version} · {WingetCommands.DescribePin(pin)}. winget bu paketi toplu " +
-                     "güncellemede atlar; \"Sabitlemeyi kaldır\" normale döndürür."),
+                     $"güncellemede atlar; \"Sabitlemeyi kaldır\" normale döndürür."),
         Severity = Severity.Info,
         CanFix = false,
         SelectedByDefault = false,

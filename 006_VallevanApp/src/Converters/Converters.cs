@@ -2,6 +2,7 @@ using System.Globalization;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 using Vallevan.App.Resources;
+using Vallevan.Core.Localization;
 
 namespace Vallevan.App.Converters;
 
@@ -34,4 +35,11 @@ public static class Converters
         "temperature" => Icons.Thermometer,
         _ => Icons.Sparkle,
     });
+
+    /// <summary>
+    /// A saved setting value (kept in Turkish) shown in the UI language; the parameter, when given, is its
+    /// <see cref="L.C"/> context.
+    /// </summary>
+    public static readonly IValueConverter Setting = new FuncValueConverter<string?, string?, string?>((value, context) =>
+        value is null ? null : context is null ? L.T(value) : L.C(context, value));
 }

@@ -222,7 +222,7 @@ public sealed partial class PhonesViewModel : ViewModelBase, IDisposable
         var confirmed = await _dialogs.ConfirmAsync(
             L.T("Eşleme kaldırılsın mı?"),
             L.T($"{card.Name} artık bu bilgisayara özet gönderemez; saklanan {card.History.Count} özet de silinir. " +
-                "Telefonda da Ayarlar › Bilgisayara gönder › Eşlemeyi kaldır'a basın."),
+                $"Telefonda da Ayarlar › Bilgisayara gönder › Eşlemeyi kaldır'a basın."),
             L.T("Eşlemeyi kaldır"), destructive: true);
         if (!confirmed) return;
 

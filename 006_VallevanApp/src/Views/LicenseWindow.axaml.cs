@@ -41,7 +41,7 @@ public partial class LicenseWindow : Window
         BodyText.Text = L.F(
             "Vallevan {0} gün ücretsiz denenebilir. Devam etmek için yıllık abonelik gerekir; Google Play veya App Store'dan alınan tek abonelik, aynı Google/Apple hesabıyla giriş yapılan Windows, Linux ve Android'de tam sürümü açar.",
             7);
-        PriceText.Text = "• " + L.F("Yıllık abonelik: {0}", "249,99 TL / yıl");
+        PriceText.Text = "• " + L.F("Yıllık abonelik: {0}", L.T("249,99 TL / yıl"));
         PlatformText.Text = "• " + L.T("Aynı hesapla Windows, Linux ve Android için geçerlidir (en çok 5 cihaz).");
         RenewText.Text = "• " + L.T("Abonelik her yıl otomatik yenilenir; Google Play veya App Store ayarlarından istediğiniz zaman iptal edebilirsiniz.");
         HowText.Text = L.T("Windows ve Linux'ta abonelik satın alınmaz: Vallevan'ı Android telefona Google Play'den kurup oradan abone olun, sonra burada aynı Google veya Apple hesabıyla giriş yapın.");

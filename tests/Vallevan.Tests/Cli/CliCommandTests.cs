@@ -120,6 +120,15 @@ public sealed class CliCommandTests : IDisposable
     }
 
     [Fact]
+    public async Task Modules_in_english_are_read_from_the_shipped_catalogs()
+    {
+        var (code, output) = await Main("--dil", "en", "modüller");
+        Assert.Equal(0, code);
+        Assert.Contains("junk", output);
+        Assert.DoesNotMatch("[çğıöşüÇĞİÖŞÜ]", output);
+    }
+
+    [Fact]
     public async Task Licence_status_is_read_offline_and_reports_the_lock()
     {
         var (code, output) = await Run("LicenseCommandAsync", _paths, new List<string>());
