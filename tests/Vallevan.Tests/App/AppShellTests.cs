@@ -1,3 +1,4 @@
+using System.Net;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -9,6 +10,7 @@ using Vallevan.App.Views;
 using Vallevan.Core.Journal;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Settings;
+using Vallevan.Core.Update;
 using Vallevan.Hosting;
 using Xunit;
 
@@ -36,7 +38,8 @@ internal sealed class Shell : IDisposable
     public readonly MainViewModel Vm;
     private readonly Dictionary<string, string?> _env = [];
 
-    public Shell(Action<VallevanSettings>? settings = null, IDialogService? dialogs = null)
+    /// <param name="updateFeed">When given, the updater is UpdateFactory's, as App builds it, reading its feed through this handler.</param>
+    public Shell(Action<VallevanSettings>? settings = null, IDialogService? dialogs = null, HttpMessageHandler? updateFeed = null)
     {
         foreach (var (name, value) in new[] { ("HOME", ""), ("XDG_DATA_HOME", ".local/share"), ("XDG_CONFIG_HOME", ".config"),
             ("XDG_CACHE_HOME", ".cache"), ("VALLEVAN_YEREL_HEDEF", null),
@@ -50,7 +53,8 @@ internal sealed class Shell : IDisposable
         if (settings is not null) { var s = store.Current.Clone(); settings(s); store.Save(s); }
         Vallevan.App.AppServices.Initialize(PlatformFactory.Create(Paths, store), store, new CareHistoryStore(Paths), new ChangeJournal(Paths));
         Vm = new MainViewModel(Vallevan.App.AppServices.Platform, store, Vallevan.App.AppServices.History, Vallevan.App.AppServices.Engine,
-            new ResultsStore(), dialogs ?? new DialogService(() => Window), new ThemeService());
+            new ResultsStore(), dialogs ?? new DialogService(() => Window), new ThemeService(), updateFeed is null ? null
+                : UpdateFactory.Create(Vallevan.App.AppServices.Platform, AppVersion.Of(typeof(Vallevan.App.App).Assembly), updateFeed));
         Window.DataContext = Vm;
         Window.Show();
     }
@@ -130,6 +134,32 @@ public class AppShellTests
 
         Assert.True(File.Exists(file));
         Assert.Contains(changes.Days.SelectMany(d => d.Rows), r => r.Entry.ModuleId == "largefiles" && r.IsUndone);
+    }
+
+    [AvaloniaFact]
+    public async Task UpdateBanner_ShowsTheNewerReleaseACheckFinds()
+    {
+        using var shell = new Shell(updateFeed: new NewerReleaseFeed());
+        var banner = shell.Find<Border>("UpdateBanner");
+        Assert.False(banner.IsVisible);
+
+        var check = shell.Window.GetVisualDescendants().OfType<Button>().Single(b => b.Command == shell.Vm.Updates.CheckCommand);
+        check.Command!.Execute(null);
+        await Until(() => banner.IsVisible);
+
+        var shown = banner.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        Assert.Contains(shown, t => t!.Contains("9.0.0"));
+        Assert.Contains("• Güncelleme bandı", shown);
+    }
+
+    /// <summary>A feed holding 9.0.0 (the App is older) with its .deb; nothing leaves the process.</summary>
+    private sealed class NewerReleaseFeed : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("""
+                [ { "tag_name": "v9.0.0", "body": "- Güncelleme bandı",
+                    "assets": [ { "name": "vallevan_9.0.0_amd64.deb", "browser_download_url": "p/vallevan_9.0.0_amd64.deb", "size": 9 } ] } ]
+                """) });
     }
 
     internal static void Dispatch() => Avalonia.Threading.Dispatcher.UIThread.RunJobs();
