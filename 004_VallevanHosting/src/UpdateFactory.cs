@@ -31,7 +31,9 @@ public static class UpdateFactory
             _ => null,
         };
         return new Updater(
-            new HttpUpdateService(installedVersion, handler, "https://downloads.example/surumler/vallevan-surumler.json"),
+            // VALLEVAN_SURUM_LISTESI points the feed at a stand-in on this machine.
+            new HttpUpdateService(installedVersion, handler, Vallevan.Core.Network.LoopbackTargets.Address(
+                "VALLEVAN_SURUM_LISTESI", "https://downloads.example/surumler/vallevan-surumler.json")),
             target,
             installer,
             installedVersion,

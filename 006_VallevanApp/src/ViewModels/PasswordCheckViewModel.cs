@@ -65,7 +65,7 @@ public partial class PasswordCheckViewModel : ViewModelBase
 
     /// <summary>What was sent to the server: the first characters of the hash.</summary>
     public string SentText => Result is { } done
-        ? L.T($"Sunucuya giden: {"https://api.pwnedpasswords.com/range/"}{done.SentPrefix} (özetin ilk 5 karakteri). Parola kutudan silindi.")
+        ? L.T($"Sunucuya giden: {PwnedPasswordRules.RangeBase}{done.SentPrefix} (özetin ilk 5 karakteri). Parola kutudan silindi.")
         : "";
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasError))]

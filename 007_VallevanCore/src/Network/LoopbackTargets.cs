@@ -25,4 +25,10 @@ public static class LoopbackTargets
         }
         return list;
     }
+
+    /// <summary>An http(s) address on this machine given in <paramref name="variable"/>, pointing a service at a
+    /// stand-in (<c>stubs/</c>); anything else, unset included, leaves <paramref name="fallback"/>, the code's own.</summary>
+    public static string Address(string variable, string fallback) =>
+        Uri.TryCreate(Environment.GetEnvironmentVariable(variable), UriKind.Absolute, out var uri)
+            && uri.Scheme is "http" or "https" && uri.IsLoopback ? uri.OriginalString : fallback;
 }

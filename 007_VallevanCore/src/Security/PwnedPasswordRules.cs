@@ -90,8 +90,12 @@ public static class PwnedPasswordRules
         {
             throw new ArgumentException("Geçersiz önek.", nameof(prefix));
         }
-        return new(RangeUrl + prefix.ToUpperInvariant());
+        return new(RangeBase + prefix.ToUpperInvariant());
     }
+
+    /// <summary>The range address in use: <see cref="RangeUrl"/>, or a stand-in on this machine given in
+    /// <c>VALLEVAN_PAROLA_ARALIGI</c>.</summary>
+    public static string RangeBase => Network.LoopbackTargets.Address("VALLEVAN_PAROLA_ARALIGI", RangeUrl);
 
     const char Colon = ':';
 

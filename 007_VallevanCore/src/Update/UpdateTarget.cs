@@ -89,9 +89,9 @@ public sealed record UpdateTarget(
     public static UpdateTarget Detect(InstallContext context)
     {
         // The asset is fixed by platform alone: every Windows outcome names the setup program and
-        // every Linux outcome, including LinuxDeb, carries LinuxPortable.
+        // every Linux outcome the .deb, the only Linux package with a name (UpdateAssets.FileName).
         bool w = context.IsWindows;
-        var asset = w ? UpdateAssetKind.WindowsSetup : UpdateAssetKind.LinuxPortable;
+        var asset = w ? UpdateAssetKind.WindowsSetup : UpdateAssetKind.LinuxDeb;
 
         if (string.IsNullOrWhiteSpace(context.ProcessPath))
         {

@@ -52,7 +52,8 @@ public sealed class UpdateTests : IDisposable
 
     private static Updater NewUpdater(Feed feed, string dir) => new(
         new HttpUpdateService("1.1.0+abc", feed, "https://updates.invalid/feed.json"),
-        new UpdateTarget(InstallKind.LinuxDeb, UpdateAssetKind.LinuxDeb, UpdateTarget.DebDirectory, null, false),
+        // The target Detect gives the .deb install, so the check asks for the package Linux names.
+        UpdateTarget.Detect(new InstallContext { IsWindows = false, ProcessPath = "/usr/lib/vallevan/vallevan", CanElevate = true }),
         null, "1.1.0+abc", dir);
 
     [Fact]
