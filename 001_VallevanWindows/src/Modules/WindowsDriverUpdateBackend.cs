@@ -60,7 +60,7 @@ public sealed class WindowsDriverUpdateBackend(PlatformServices services, KnownF
 
     public bool IsElevated => services.Privileged.IsAlreadyElevated;
 
-    public string BackupRoot => Path.Combine(services.Paths.ConfigDir, "surucu-yedekleri");
+    public string BackupRoot => Path.Combine(services.Paths.ConfigDir, DriverBackupRules.RootFolderName);
 
     public DateTimeOffset BootTime => DateTimeOffset.Now - TimeSpan.FromMilliseconds(Environment.TickCount64);
 

@@ -1,6 +1,8 @@
+using Vallevan.Core.Localization;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Platform.Elevation;
 using Vallevan.Core.Settings;
+using Vallevan.Core.Update;
 using Vallevan.Hosting;
 using Xunit;
 
@@ -55,5 +57,40 @@ public sealed class LinuxPlatformTests
         Assert.False(answers[1]!.Ok);   // rm is not on the policy's list
         Assert.True(answers[2]!.Ok);
         Assert.True(Vallevan.Linux.HelperMode.IsRequested(["--yardimci", "--dil", "en"]));
+    }
+    [Fact]
+    public async Task Helper_refuses_an_update_package_of_another_name_and_installs_nothing()
+    {
+        if (!OperatingSystem.IsLinux() || !File.Exists("/usr/bin/dpkg-deb")) return;
+        using var turkish = L.Use(UiLanguage.Turkish);
+        var ct = TestContext.Current.CancellationToken;
+        var root = Directory.CreateTempSubdirectory("vallevan-deb-").FullName;
+        try
+        {
+            // A real package named "vallevan-baska" under the staging folder the policy accepts.
+            var tree = Path.Combine(root, "paket");
+            Directory.CreateDirectory(Path.Combine(tree, "DEBIAN"));
+            Directory.CreateDirectory(Path.Combine(tree, "usr", "share", "doc", "vallevan-baska"));
+            File.WriteAllText(Path.Combine(tree, "usr", "share", "doc", "vallevan-baska", "BENIOKU"), "deneme\n");
+            File.WriteAllText(Path.Combine(tree, "DEBIAN", "control"),
+                "Package: vallevan-baska\nVersion: 9.9.9\nArchitecture: amd64\nMaintainer: Deneme <deneme@localhost>\nDescription: deneme\n");
+            var staging = Directory.CreateDirectory(Path.Combine(root, "vallevan", "guncelleme")).FullName;
+            var deb = Path.Combine(staging, "vallevan_9.9.9_amd64.deb");
+            var runner = new CommandRunner();
+            Assert.True((await runner.RunAsync("/usr/bin/dpkg-deb", ct, "--root-owner-group", "--build", tree, deb)).Success);
+            string sha;
+            await using (var file = File.OpenRead(deb)) sha = await Sha256Sums.HashAsync(file, null, ct);
+
+            var answer = await HelperServer.HandleAsync(
+                new HelperRequest { Op = "install-deb", File = deb, Sha256 = sha }, HelperPolicy.Linux(), runner, ct);
+
+            Assert.False(answer.Ok);
+            Assert.Equal("Bu dosya Vallevan paketi değil; kurulmadı.", answer.Err);
+            Assert.False((await runner.RunAsync("/usr/bin/dpkg-query", ct, "-W", "vallevan-baska")).Success);
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
     }
 }

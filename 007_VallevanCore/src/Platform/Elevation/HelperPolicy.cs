@@ -292,6 +292,8 @@ public sealed class HelperPolicy
     public HelperPolicy AllowVallevanUpdates()
     {
         AllowUpdatePackage = true;
+        UpdatePackageName = "vallevan";
+        MaxUpdatePackageBytes = 512L * 1024 * 1024;
         // No dpkg --force-* options: if a package needs one, it is not an
         // everyday Vallevan update by this policy.
         UpdatePackageCommands.Add(["apt-get", "install", "-y", "--no-remove", "-o", "DPkg::Lock::Timeout=120"]);
