@@ -604,7 +604,7 @@ public static class HardwareInventoryParser
         if (text.Length == 0) return null;
         if (text.StartsWith("/Date(", StringComparison.Ordinal))
             // The millisecond value is the instant; any trailing offset is ignored.
-            return long.TryParse(new string(text[6..].TakeWhile(c => char.IsAsciiDigit(c) || c == '-').ToArray()),
+            return long.TryParse(new string(text[6..].TakeWhile((c, i) => char.IsAsciiDigit(c) || (i == 0 && c == '-')).ToArray()),
                 NumberStyles.Integer, CultureInfo.InvariantCulture, out var ms)
                 ? DateTimeOffset.FromUnixTimeMilliseconds(ms) : null;
         // A string without an offset is taken as local time; dates up to 1980
