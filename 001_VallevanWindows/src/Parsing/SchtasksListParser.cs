@@ -124,7 +124,14 @@ public static class SchtasksListParser
         // parsing can misread them.
         if (!v.Any(char.IsDigit)) return null; // "<Devre dışı>", "<Boş>", "[ERROR]" ve diğer çevrilmiş değerler
         // Önce açık biçimler (sabit kültür), ardından verilen kültür, geçerli kültür ve sabit kültür.
-        if (DateTime.TryParseExact(v, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeLocal, out var e))
+        // Where the culture writes the day first, the month-first formats are tried last, so
+        // "05/01/2026" reads as 5 January.
+        var dayFirst = (culture ?? CultureInfo.CurrentCulture).DateTimeFormat.ShortDatePattern.TrimStart()
+            .StartsWith("d", StringComparison.Ordinal);
+        var formats = dayFirst
+            ? DateFormats.OrderBy(f => f.StartsWith("M/", StringComparison.Ordinal) ? 1 : 0).ToArray()
+            : DateFormats;
+        if (DateTime.TryParseExact(v, formats, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeLocal, out var e))
             return ToOffset(e);
         // The explicit formats run first so a fixed shape like "30.09.2026 14:30:00" never depends
         // on the caller's culture.
