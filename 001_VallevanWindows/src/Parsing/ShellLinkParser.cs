@@ -52,12 +52,32 @@ public sealed record ShellLinkInfo(
 
         if (!string.IsNullOrWhiteSpace(RelativePath) && linkDirectory is not null)
         {
-            // Leading dots and backslashes are trimmed, so "..\\..\\app.exe" becomes "app.exe"
-            // under the link's own directory, not two levels up.
-            return WinPath.Combine(linkDirectory, RelativePath!.TrimStart('.', '\\'));
+            // Leading ".\\" steps are dropped and each leading "..\\" climbs one level from the
+            // link's directory, so "..\\..\\app.exe" names "app.exe" two levels up.
+            return CombineRelative(linkDirectory, RelativePath!);
         }
 
         return null;
+    }
+
+    private static string CombineRelative(string directory, string relative)
+    {
+        while (true)
+        {
+            if (relative.StartsWith("..\\", StringComparison.Ordinal))
+            {
+                directory = WinPath.DirectoryName(directory) ?? directory;
+                relative = relative[3..];
+            }
+            else if (relative.StartsWith(".\\", StringComparison.Ordinal))
+            {
+                relative = relative[2..];
+            }
+            else
+            {
+                return WinPath.Combine(directory, relative);
+            }
+        }
     }
 }
 
