@@ -124,7 +124,7 @@ public sealed class FreedesktopTrashService : ITrashService, IRestorableTrash
         infoName,
         "[Trash Info]\n"
         + $"Path={EncodePath(fullPath)}\n"
-        + $"DeletionDate={DateTime.Now:yyyy-MM-ddTHH:mm:ss}\n",
+        + $"DeletionDate={DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)}\n",
         new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
       // The record is written before the move; if the move fails it is deleted so no record points
       // at nothing.
