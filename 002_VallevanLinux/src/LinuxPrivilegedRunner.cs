@@ -322,10 +322,7 @@ public sealed class LinuxPrivilegedRunner : IPrivilegedRunner, IAsyncDisposable
             // The helper start is given up to three minutes, which covers the time the user spends
             // on the password dialog.
             _helper = await HelperClient.StartAsync(launch, TimeSpan.FromMinutes(3), ct, Log).ConfigureAwait(false);
-            if (_helper is null)
-            {
-                _helperFailed = true;
-            }
+            _helperFailed = _helper is null;
             return _helper;
         }
         finally
