@@ -154,7 +154,7 @@ public sealed class DriversModule : CareModuleBase
             progress?.Report(new ScanProgress(L.T("Aygıt yazılımı (fwupd)")));
             var r = await _s.Commands.RunAsync("fwupdmgr", new[] { "get-updates", "--json" }, ct, timeout: TimeSpan.FromSeconds(60)).ConfigureAwait(false);
             var updates = ParseFwupdUpdates(r.StdOut);
-            foreach (var (name, from, to) in updates)
+            foreach (var (name, from, to, device) in updates)
             {
                 items.Add(new Finding
                 {
@@ -167,7 +167,7 @@ public sealed class DriversModule : CareModuleBase
                     CanFix = true,
                     SelectedByDefault = false,
                     RequiresElevation = true,
-                    Payload = new Item("fwupd", name),
+                    Payload = new Item("fwupd", device ?? name),
                 });
             }
             // This also covers a failed query, because unparseable or empty JSON gives no updates.
@@ -308,10 +308,10 @@ public sealed class DriversModule : CareModuleBase
         return list;
     }
 
-    /// <summary>Parses <c>fwupdmgr get-updates --json</c>, returns (device name, from version, to version) per pending device.</summary>
-    public static IReadOnlyList<(string Name, string From, string To)> ParseFwupdUpdates(string json)
+    /// <summary>Parses <c>fwupdmgr get-updates --json</c>, returns (device name, from version, to version, fwupd device id) per pending device.</summary>
+    public static IReadOnlyList<(string Name, string From, string To, string? DeviceId)> ParseFwupdUpdates(string json)
     {
-        var list = new List<(string, string, string)>();
+        var list = new List<(string, string, string, string?)>();
         try
         {
             using var doc = JsonDocument.Parse(json);
@@ -326,7 +326,7 @@ public sealed class DriversModule : CareModuleBase
                 // Only the first release is reported as the target version. Missing names or
                 // versions show as "?".
                 var to = releases[0].TryGetProperty("Version", out var r) ? r.GetString() ?? "?" : "?";
-                list.Add((name, from, to));
+                list.Add((name, from, to, dev.TryGetProperty("DeviceId", out var id) ? id.GetString() : null));
             }
         }
         catch (JsonException)
@@ -353,7 +353,7 @@ public sealed class DriversModule : CareModuleBase
             case "fwupd":
                 // "-y" and "--no-reboot-check" keep fwupdmgr from waiting for input, since there
                 // is no terminal to answer it.
-                r = await _s.Privileged.RunAsync("fwupdmgr", new[] { "update", "-y", "--no-reboot-check" }, ct,
+                r = await _s.Privileged.RunAsync("fwupdmgr", new[] { "update", it.Target!, "-y", "--no-reboot-check" }, ct,
                     timeout: TimeSpan.FromMinutes(30)).ConfigureAwait(false);
                 break;
             default:
