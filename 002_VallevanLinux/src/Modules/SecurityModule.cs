@@ -354,6 +354,8 @@ public sealed partial class SecurityModule : CareModuleBase, IReversibleModule
                         // The file change only takes effect on reload. If the reload fails, the
                         // result reports failure even though the file is already written.
                         var reload = await _s.Privileged.RunAsync("systemctl", new[] { "reload", "ssh" }, ct).ConfigureAwait(false);
+                        if (!reload.Success)
+                            reload = await _s.Privileged.RunAsync("systemctl", new[] { "reload", "sshd" }, ct).ConfigureAwait(false);
                         return reload.Success
                             ? new FixOutcome(finding, true, 0, null)
                             : new FixOutcome(finding, false, 0, L.T($"Ayar yazıldı ama ssh yeniden yüklenemedi: {reload.ErrorSummary}"));
@@ -575,6 +577,8 @@ public sealed partial class SecurityModule : CareModuleBase, IReversibleModule
                         var wr = await _s.Privileged.WriteFileAsync(SshDropIn, content, ct).ConfigureAwait(false);
                         if (!wr.Success) return UndoResult.Fail(wr.ErrorSummary);
                         var r = await _s.Privileged.RunAsync("systemctl", new[] { "reload", "ssh" }, ct).ConfigureAwait(false);
+                        if (!r.Success)
+                            r = await _s.Privileged.RunAsync("systemctl", new[] { "reload", "sshd" }, ct).ConfigureAwait(false);
                         return r.Success
                             ? UndoResult.Ok(L.T("SSH root girişi ayarı önceki hâline döndü."))
                             : UndoResult.Fail(L.T($"Ayar yazıldı ama ssh yeniden yüklenemedi: {r.ErrorSummary}"));
