@@ -110,7 +110,7 @@ public partial class DnsViewModel : ViewModelBase
 
     // ---- Öneri
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasRecommendationText))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasRecommendationText), nameof(IsFastEnough))]
     private string? _recommendationText;
 
     public bool HasRecommendationText => !string.IsNullOrEmpty(RecommendationText);
