@@ -201,7 +201,17 @@ public partial class FileShredderViewModel : ViewModelBase
         var options = new ShredOptions(ThreePasses ? 3 : 1);
 
         // Planı yürüyerek üretmek diskte gezinir; ekranı kilitlememek için arka planda.
-        var plan = await Task.Run(() => _module.Shredder.Plan(Entries.Select(e => e.Path)));
+        ShredPlan plan;
+        try
+        {
+            plan = await Task.Run(() => _module.Shredder.Plan(Entries.Select(e => e.Path)));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Summary = L.T($"Parçalama sırasında beklenmeyen bir hata oluştu: {ex.Message}");
+            SummaryIsError = true;
+            return;
+        }
 
         // An empty plan still triggers a re-measure, so each refused entry shows why it was
         // skipped.
