@@ -95,7 +95,7 @@ public partial class ModuleViewModel : ViewModelBase
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsEmpty), nameof(IsScanning), nameof(HasResults),
-        nameof(IsFixing), nameof(IsBusy), nameof(ShowProgress), nameof(CanFix))]
+        nameof(IsFixing), nameof(IsBusy), nameof(ShowProgress), nameof(CanFix), nameof(NoFindings))]
     [NotifyCanExecuteChangedFor(nameof(ScanCommand), nameof(CancelCommand),
         nameof(FixCommand), nameof(SelectAllCommand), nameof(SelectNoneCommand))]
     public partial ModuleState State { get; private set; }
