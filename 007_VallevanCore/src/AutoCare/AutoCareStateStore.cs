@@ -31,7 +31,9 @@ public sealed class AutoCareStateStore
 
     public string FilePath => _file;
 
-    public AutoCareState Load()
+    public AutoCareState Load() => Load(tolerateReadErrors: true);
+
+    private AutoCareState Load(bool tolerateReadErrors)
     {
         try
         {
@@ -48,7 +50,8 @@ public sealed class AutoCareStateStore
             return JsonSerializer.Deserialize<AutoCareState>(text, JsonOptions)
                 ?? new AutoCareState();
         }
-        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is JsonException
+                                   || (tolerateReadErrors && ex is IOException or UnauthorizedAccessException))
         {
             return new AutoCareState();
         }
@@ -64,9 +67,9 @@ public sealed class AutoCareStateStore
         // Only one process can hold the lock file because it is opened with FileShare.None, so the
         // read, change and write below cannot interleave with another Update.
         using var _ = AcquireLock();
-        // An unreadable or corrupt file loads as a fresh state, so this write replaces it with
-        // defaults plus the change.
-        var state = Load();
+        // A corrupt file loads as a fresh state, so this write replaces it with defaults plus the
+        // change; read and access errors propagate and leave the file untouched.
+        var state = Load(tolerateReadErrors: false);
         change(state);
 
         var tmp = _file + ".tmp";
@@ -88,10 +91,10 @@ public sealed class AutoCareStateStore
         {
             try
             {
-                // DeleteOnClose removes the lock file when the stream is disposed, so no stale
-                // lock remains after a normal exit.
+                // The lock file itself is kept; the lock ends when the stream is disposed, so no
+                // stale lock remains after a normal exit.
                 return new FileStream(_lockFile, FileMode.OpenOrCreate, FileAccess.ReadWrite,
-                    FileShare.None, 1, FileOptions.DeleteOnClose);
+                    FileShare.None, 1, FileOptions.None);
             }
             catch (IOException) when (DateTime.UtcNow < deadline)
             {
