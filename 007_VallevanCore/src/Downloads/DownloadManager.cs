@@ -58,6 +58,7 @@ public sealed class DownloadManager : IAsyncDisposable
     private readonly long _origin;
     private Task? _pump;
     private bool _dirty;
+    private bool _stopping;
     private TimeSpan _lastSave;
     /// <summary>
     /// Ever-increasing order for new items. It starts from the highest loaded Order, so items added
@@ -484,6 +485,7 @@ public sealed class DownloadManager : IAsyncDisposable
         List<Task> tasks;
         lock (_gate)
         {
+            _stopping = true;
             foreach (var job in _jobs.Values) Stop(job, StopReason.Shutdown);
             // Jobs whose Task is not yet assigned are skipped by OfType.
             tasks = _jobs.Values.Select(j => j.Task).OfType<Task>().ToList();
@@ -627,7 +629,7 @@ public sealed class DownloadManager : IAsyncDisposable
                 ? new DownloadItem { Id = i.Id, Status = DownloadStatus.Running } : i);
             foreach (var item in QueueRules.ToStart(snapshot, settings, now))
             {
-                if (_jobs.ContainsKey(item.Id)) continue;
+                if (_stopping || _jobs.ContainsKey(item.Id)) continue;
                 StartJob(item, settings);
                 changed = true;
             }
