@@ -66,7 +66,7 @@ public static class TrendMetrics
 
     /// A SMART subject split back into its two parts, cutting at the
     /// LAST "/" so bus paths inside the disk part survive intact.
-    public static (string Key, string Attribute)? SplitSmartSubject(string subject)
+    public static (string DiskKey, string Attr)? SplitSmartSubject(string subject)
     {
         var cut = subject.LastIndexOf('/');
         // If "/" is the first or last character, one part would be empty, so the result is null.

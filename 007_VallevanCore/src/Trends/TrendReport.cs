@@ -54,7 +54,7 @@ public static class TrendReport
         // ve ozellik adina ayrilir.
         var series = history.OfMetric("smart")
             .Select(s => (s, split: TrendMetrics.SplitSmartSubject(s.Subject)))
-            .Where(x => x.split?.Key == diskKey && x.s.Last != null)
+            .Where(x => x.split?.DiskKey == diskKey && x.s.Last != null)
             .ToList();
         if (series.Count == 0) return null;
         // The assessment is dated by the newest day across all attributes of this disk, not by any
@@ -89,7 +89,7 @@ public static class TrendReport
 
         // Only the first series whose attribute matches is read; the split is never null here
         // because the filter above kept only matching keys.
-        long? Find(string attr) => series.FirstOrDefault(x => x.split!.Value.Attribute == attr).s?.Last is { } p
+        long? Find(string attr) => series.FirstOrDefault(x => x.split!.Value.Attr == attr).s?.Last is { } p
             ? (long)p.Value : null;
     }
 
@@ -115,7 +115,7 @@ public static class TrendReport
 
         // A disk reports several SMART series, so keys are deduplicated to give one line per disk.
         foreach (var disk in history.OfMetric("smart")
-                     .Select(s => TrendMetrics.SplitSmartSubject(s.Subject)?.Key)
+                     .Select(s => TrendMetrics.SplitSmartSubject(s.Subject)?.DiskKey)
                      .OfType<string>()
                      .Distinct(StringComparer.Ordinal))
         {
