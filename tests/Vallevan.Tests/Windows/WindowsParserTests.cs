@@ -84,6 +84,9 @@ public class WindowsParserTests
         Assert.Equal(2, rows.Count);
         var logon = Assert.Single(ScheduledTaskCsvParser.LogonTasks(rows, false));
         Assert.Equal(@"C:\Acme\up.exe", logon.TaskToRun);
+        // A day-first culture reads "05/01/2026" as 5 January.
+        var next = SchtasksListParser.ParseDateTime("05/01/2026 08:00:00", new System.Globalization.CultureInfo("en-GB"));
+        Assert.Equal(new DateTime(2026, 1, 5, 8, 0, 0), next!.Value.DateTime);
     }
 
     [Fact]
@@ -95,6 +98,9 @@ public class WindowsParserTests
         Assert.Equal(CommandTargetKind.MsiExec, RegistryPathResolver.Resolve("MsiExec.exe /X{1234}", s => s, _ => false).Kind);
         Assert.Equal(CommandTargetKind.Host, RegistryPathResolver.Resolve("notepad.exe file.txt", s => s, _ => false).Kind);
         Assert.Same(CommandTarget.None, RegistryPathResolver.Resolve("  "));
+        // A shortcut's relative path climbs from the link's own folder.
+        var link = new ShellLinkInfo(null, null, null, @"..\..\Acme\app.exe", null);
+        Assert.Equal(@"C:\Tools\Acme\app.exe", link.ResolveTarget(@"C:\Tools\Links\Menu"));
     }
 
     [Fact]
