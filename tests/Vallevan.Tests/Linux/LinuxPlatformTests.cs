@@ -1,9 +1,11 @@
 using Vallevan.Core.Localization;
+using Vallevan.Core.Modules;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Platform.Elevation;
 using Vallevan.Core.Settings;
 using Vallevan.Core.Update;
 using Vallevan.Hosting;
+using Vallevan.Linux.Modules;
 using Xunit;
 
 namespace Vallevan.Tests.Linux;
@@ -92,5 +94,48 @@ public sealed class LinuxPlatformTests
         {
             Directory.Delete(root, recursive: true);
         }
+    }
+
+    [Fact]
+    public async Task Root_login_fix_reloads_the_sshd_unit_where_no_ssh_unit_exists()
+    {
+        var home = Directory.CreateTempSubdirectory("vallevan-ssh-").FullName;
+        try
+        {
+            var paths = new AppPaths(home, Path.Combine(home, "config"));
+            var privileged = new SshdOnlyRunner();
+            var module = new SecurityModule(new PlatformServices
+            {
+                Paths = paths, Settings = new SettingsStore(paths), Commands = new CommandRunner(), Trash = null!, Privileged = privileged,
+            });
+            var finding = SecurityModule.ToFinding(new SecurityCheck("ssh-root", "SSH", "root", "", Severity.High, "ssh-root-disable", RequiresElevation: true));
+
+            var result = await module.FixAsync([finding], null, TestContext.Current.CancellationToken);
+
+            Assert.Equal(1, result.Succeeded);
+            Assert.Contains("systemctl reload sshd", privileged.Runs);
+        }
+        finally
+        {
+            Directory.Delete(home, recursive: true);
+        }
+    }
+
+    /// <summary>A distribution whose SSH unit is "sshd": reloading "ssh" fails as systemctl does.</summary>
+    private sealed class SshdOnlyRunner : IPrivilegedRunner
+    {
+        public List<string> Runs { get; } = [];
+        public bool IsAvailable => true;
+        public bool IsAlreadyElevated => true;
+
+        public Task<CommandResult> RunAsync(string file, IReadOnlyList<string> args, CancellationToken ct, TimeSpan? timeout = null)
+        {
+            Runs.Add(file + " " + string.Join(' ', args));
+            return Task.FromResult(args.Contains("ssh")
+                ? new CommandResult(5, "", "Failed to reload ssh.service: Unit ssh.service not found.")
+                : new CommandResult(0, "", ""));
+        }
+
+        public Task<CommandResult> WriteFileAsync(string path, string content, CancellationToken ct) => Task.FromResult(new CommandResult(0, "", ""));
     }
 }
