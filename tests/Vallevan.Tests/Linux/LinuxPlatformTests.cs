@@ -1,3 +1,4 @@
+using System.Globalization;
 using Vallevan.Core.Localization;
 using Vallevan.Core.Modules;
 using Vallevan.Core.Platform;
@@ -5,6 +6,7 @@ using Vallevan.Core.Platform.Elevation;
 using Vallevan.Core.Settings;
 using Vallevan.Core.Update;
 using Vallevan.Hosting;
+using Vallevan.Linux;
 using Vallevan.Linux.Modules;
 using Xunit;
 
@@ -93,6 +95,29 @@ public sealed class LinuxPlatformTests
         finally
         {
             Directory.Delete(root, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void Manual_trash_move_is_found_again_under_a_culture_with_another_calendar()
+    {
+        var home = Directory.CreateTempSubdirectory("vallevan-trash-").FullName;
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            var file = Path.Combine(home, "rapor.txt");
+            File.WriteAllText(file, "x");
+            var trash = new FreedesktopTrashService(new AppPaths(home, home), new CommandRunner(), Path.Combine(home, "Trash"),
+                useGio: false, scanTopDirs: false);
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+
+            Assert.True(trash.MoveManually(file));
+            Assert.NotNull(trash.Locate(file, DateTimeOffset.Now));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            Directory.Delete(home, recursive: true);
         }
     }
 
