@@ -148,6 +148,33 @@ public class AppPagesTests
     }
 
     [AvaloniaFact]
+    public async Task DnsPage_ResultWithoutSuggestionShowsItsRecommendationBanner()
+    {
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var q = await udp.ReceiveAsync();
+                var a = q.Buffer.ToArray();
+                a[2] = 0x81; a[3] = 0x80;
+                await udp.SendAsync(a, q.RemoteEndPoint);
+            }
+        });
+        using var shell = new Shell();
+        Environment.SetEnvironmentVariable("VALLEVAN_YEREL_HEDEF", udp.Client.LocalEndPoint!.ToString());
+        var page = Open<DnsViewModel>(shell, m => m is DnsModule);
+        await Until(() => !page.IsBusy);
+
+        await page.StartCommand.ExecuteAsync(null);
+        Dispatch();
+
+        Assert.False(page.HasSuggestion);
+        Assert.Contains(shell.Find<DnsView>().GetVisualDescendants().OfType<TextBlock>(),
+            t => t.Text == page.RecommendationText && t.IsEffectivelyVisible);
+    }
+
+    [AvaloniaFact]
     public async Task MigrationPage_ExportsTheProgramList()
     {
         var target = Path.Combine(Path.GetTempPath(), $"vallevan-liste-{Guid.NewGuid():N}.json");
