@@ -1,9 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Vallevan.App.Controls;
 using Vallevan.App.ViewModels;
 using Vallevan.App.Views;
+using Vallevan.Core.Localization;
 using Vallevan.Core.Modules;
 using Vallevan.Core.Modules.Common;
 using Vallevan.Core.Security;
@@ -49,6 +52,20 @@ public class AppPagesTests
 
         Assert.False(File.Exists(file));
         Assert.True(page.HasFixSummary);
+    }
+
+    [AvaloniaFact]
+    public async Task ModulePage_FirstScanFindingNothingShowsTheCleanNote()
+    {
+        using var shell = new Shell();
+        var page = Open<ModuleViewModel>(shell, m => m.Id == "largefiles");
+
+        await page.ScanCommand.ExecuteAsync(null);
+        Dispatch();
+
+        Assert.Equal(0, page.TotalCount);
+        Assert.Contains(shell.Find<ModuleView>().GetVisualDescendants().OfType<TextBlock>(),
+            t => t.Text == L.T("Sorun bulunamadı") && t.IsEffectivelyVisible);
     }
 
     [AvaloniaFact]
