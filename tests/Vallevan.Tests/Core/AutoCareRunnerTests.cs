@@ -54,4 +54,18 @@ public class AutoCareRunnerTests
         Assert.False(File.Exists(Path.Combine(dir, "kisisel.db")));
         Assert.Empty(store.Load().Approved);
     }
+
+    [Fact]
+    public void Update_during_a_read_error_leaves_the_stored_state_intact()
+    {
+        using var p = new CoreTestPlatform(_ => []);
+        var store = new AutoCareStateStore(p.Paths);
+        AutoCareRunner.Approve(store, ["junk:a.tmp"]);
+
+        // Another process holding the file exclusively makes the read fail for a moment.
+        using (new FileStream(store.FilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => store.Update(s => s.BackgroundHintShown = true));
+
+        Assert.Equal(["junk:a.tmp"], store.Load().Approved);
+    }
 }
