@@ -1,9 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Vallevan.App.Controls;
 using Vallevan.App.ViewModels;
 using Vallevan.App.Views;
+using Vallevan.Core.Localization;
 using Vallevan.Core.Modules;
 using Vallevan.Core.Modules.Common;
 using Vallevan.Core.Security;
@@ -49,6 +52,20 @@ public class AppPagesTests
 
         Assert.False(File.Exists(file));
         Assert.True(page.HasFixSummary);
+    }
+
+    [AvaloniaFact]
+    public async Task ModulePage_FirstScanFindingNothingShowsTheCleanNote()
+    {
+        using var shell = new Shell();
+        var page = Open<ModuleViewModel>(shell, m => m.Id == "largefiles");
+
+        await page.ScanCommand.ExecuteAsync(null);
+        Dispatch();
+
+        Assert.Equal(0, page.TotalCount);
+        Assert.Contains(shell.Find<ModuleView>().GetVisualDescendants().OfType<TextBlock>(),
+            t => t.Text == L.T("Sorun bulunamadı") && t.IsEffectivelyVisible);
     }
 
     [AvaloniaFact]
@@ -145,6 +162,33 @@ public class AppPagesTests
 
         Assert.True(page.HasResults);
         Assert.Contains(page.Rows, r => !r.HasFailures);
+    }
+
+    [AvaloniaFact]
+    public async Task DnsPage_ResultWithoutSuggestionShowsItsRecommendationBanner()
+    {
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var q = await udp.ReceiveAsync();
+                var a = q.Buffer.ToArray();
+                a[2] = 0x81; a[3] = 0x80;
+                await udp.SendAsync(a, q.RemoteEndPoint);
+            }
+        });
+        using var shell = new Shell();
+        Environment.SetEnvironmentVariable("VALLEVAN_YEREL_HEDEF", udp.Client.LocalEndPoint!.ToString());
+        var page = Open<DnsViewModel>(shell, m => m is DnsModule);
+        await Until(() => !page.IsBusy);
+
+        await page.StartCommand.ExecuteAsync(null);
+        Dispatch();
+
+        Assert.False(page.HasSuggestion);
+        Assert.Contains(shell.Find<DnsView>().GetVisualDescendants().OfType<TextBlock>(),
+            t => t.Text == page.RecommendationText && t.IsEffectivelyVisible);
     }
 
     [AvaloniaFact]
