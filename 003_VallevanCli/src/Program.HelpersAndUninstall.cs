@@ -90,7 +90,7 @@ internal static partial class Program
         }
     }
 
-    /// <summary>AG-11: modüllerin bulgularından toplanan sağlık puanı ve ayrıntısı (komutun başlığı).</summary>
+    /// <summary>Modüllerin bulgularından toplanan sağlık puanı ve ayrıntısı (komutun başlığı).</summary>
     private static void PrintHealth(IPlatform platform, IReadOnlyList<ScanResult> results)
     {
         // Module ids are compared case-insensitively, matching how results refer to modules by id.

@@ -242,7 +242,7 @@ internal static partial class Program
         return install.Status is InstallStatus.ReadyToInstall or InstallStatus.Cancelled ? 0 : 1;
     }
 
-    /// <summary>AG-1: yapılandırılmış DNS ile izlenen alan adlarını çözüp gecikmeleri ölçer (salt okunur).</summary>
+    /// <summary>Yapılandırılmış DNS ile izlenen alan adlarını çözüp gecikmeleri ölçer (salt okunur).</summary>
     private static async Task<int> DnsTestAsync(CareEngine engine, List<string> args, CancellationToken ct)
     {
         // A missing module and a module of another type are both treated as absent.
@@ -266,7 +266,7 @@ internal static partial class Program
         return 0;
     }
 
-    /// <summary>AG-2: istenen resolver'ları göndererek karşılaştırır; çift onayla uygular, geri alır.</summary>
+    /// <summary>İstenen resolver'ları göndererek karşılaştırır; çift onayla uygular, geri alır.</summary>
     private static async Task<int> DnsChangeAsync(CareEngine engine, DnsModule dns, string use, bool automatic, bool undo, bool yes, CancellationToken ct)
     {
         await dns.ScanAsync(new Progress<string>(Console.WriteLine), ct);
@@ -377,7 +377,7 @@ internal static partial class Program
         return applied.Verification == SafetyVerification.Failed || !applied.ApplySucceeded ? 1 : 0;
     }
 
-    /// <summary>AG-7: sağlayıcı veritabanıyla etki haritasını üretir; isteğe bağlı CSV/JSON yazar.</summary>
+    /// <summary>Sağlayıcı veritabanıyla etki haritasını üretir; isteğe bağlı CSV/JSON yazar.</summary>
     private static async Task<int> ProgramsAsync(CareEngine engine, List<string> args, CancellationToken ct)
     {
         bool json = args.Remove("--json");
