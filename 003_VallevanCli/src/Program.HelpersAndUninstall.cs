@@ -300,7 +300,7 @@ internal static partial class Program
                 // optional updates.
                 string mark = !drift ? " " : selected.Contains(f.Id) ? "x" : "+";
                 string sev = f.Severity == Severity.Info ? "" : $" [{f.Severity}]";
-                Console.WriteLine((string)$"     [{mark}] {f.Title}{sev}");
+                Console.WriteLine($"     [{mark}] {f.Title}{sev}");
                 // Detail is shown for updates, for findings of Matter severity or higher, and for
                 // the driver-updates summary finding.
                 if (!string.IsNullOrEmpty(f.Detail) && (drift || f.Severity >= Severity.Medium || f.Id == "driver-updates"))

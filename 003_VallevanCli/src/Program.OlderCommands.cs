@@ -113,7 +113,7 @@ internal static partial class Program
                     {
                         // Tasks with no next run print a localized "none" instead of a date.
                         string next = task.NextRun is { } n ? n.LocalDateTime.ToString("yyyy-MM-dd HH:mm") : L.T("yok");
-                        Console.WriteLine((string)$"   {task.Name}  —  sonraki: {next}  —  son: {task.LastResult}");
+                        Console.WriteLine($"   {task.Name}  —  sonraki: {next}  —  son: {task.LastResult}");
                     }
                     Console.WriteLine(L.T("vallevan-cli zamanlama kaldır --ad {ad} ile silinebilir."));
                 }
@@ -129,7 +129,7 @@ internal static partial class Program
                 if (registration.Success)
                 {
                     Console.WriteLine(registration.Message);
-                    Console.WriteLine((string)$"   {string.Join(' ', plan.RunnerArguments)}");
+                    Console.WriteLine($"   {string.Join(' ', plan.RunnerArguments)}");
                     return 0;
                 }
 
@@ -189,7 +189,7 @@ internal static partial class Program
             return adjust.Status == AdjustmentStatus.Failed ? 1 : 0;
         }
 
-        Console.WriteLine((string)$"vallevan-cli {updater.CurrentVersion}");
+        Console.WriteLine($"vallevan-cli {updater.CurrentVersion}");
         Console.WriteLine(updater.IsAutomaticCheckScheduled()
             ? L.T("Otomatik denetleme: açık (her gün öğle, Yazılım Güncellemeci modülü ile = en iyi uygulama).")
             : L.T("Otomatik denetleme: kapalı — vallevan-cli güncelle --ac"));
@@ -205,7 +205,7 @@ internal static partial class Program
 
         if (!release.IsNewer)
         {
-            Console.WriteLine((string)$"✓ En son sürüm: {updater.CurrentVersion}");
+            Console.WriteLine($"✓ En son sürüm: {updater.CurrentVersion}");
             return 0;
         }
 
@@ -452,7 +452,7 @@ internal static partial class Program
                 foreach (var footprint in group)
                 {
                     Console.WriteLine();
-                    Console.WriteLine((string)$"{footprint.Program.Name}   [{footprint.Group}]");
+                    Console.WriteLine($"{footprint.Program.Name}   [{footprint.Group}]");
                     foreach (string line in ProgramsCommandLine.Describe(footprint, engine.Journal.Snapshots))
                     {
                         Console.WriteLine(line);
@@ -601,7 +601,7 @@ internal static partial class Program
             Console.WriteLine(Describe(batch));
             foreach (var group in items.GroupBy(DescribeChangeGroup, StringComparer.OrdinalIgnoreCase))
             {
-                Console.WriteLine((string)$"-- {group.Key} (" + group.Count() + ")");
+                Console.WriteLine($"-- {group.Key} (" + group.Count() + ")");
                 foreach (var item in group)
                 {
                     string suffix = item.Quarantine is null ? "" : L.T("  [karantinada]");
@@ -745,20 +745,20 @@ internal static partial class Program
                 if (!json)
                 {
                     Console.WriteLine();
-                    Console.WriteLine((string)$"Onarım geçmişi: {fix.Label} - {ItemStats.Summary(fix.AppliedStats)}");
+                    Console.WriteLine($"Onarım geçmişi: {fix.Label} - {ItemStats.Summary(fix.AppliedStats)}");
                     for (int i = 0; i < fix.AppliedItems.Count; i++)
                     {
                         var applied = fix.AppliedItems[i];
                         string name = applied.Location.Length > 0 ? applied.Location : applied.DisplayName;
-                        Console.WriteLine((string)$"  {i + 1}. {name}  --  {FormatOrNever(applied.RemovedAt)}  {applied.Detail}");
+                        Console.WriteLine($"  {i + 1}. {name}  --  {FormatOrNever(applied.RemovedAt)}  {applied.Detail}");
                     }
 
                     if (fix.Issues.Count > 0)
                     {
-                        Console.WriteLine((string)$"-- Tamamlanmayanlar ({fix.Issues.Count})");
+                        Console.WriteLine($"-- Tamamlanmayanlar ({fix.Issues.Count})");
                         foreach (var issue in fix.Issues)
                         {
-                            Console.WriteLine((string)$"  ! {issue.Value}");
+                            Console.WriteLine($"  ! {issue.Value}");
                         }
                     }
 
@@ -768,11 +768,11 @@ internal static partial class Program
                         .PendingRequestMessageAsync(CancellationToken.None);
                     if (refused.Length > 0)
                     {
-                        Console.WriteLine((string)$"  ! {refused} " + L.T("Onarım Seçeneklerine Git komutu artık ürettiği için hâlâ isteniyorsa aynı yere gidin; birkaç kez aynı engel yenilenirse bu sürümü üretici sitesinden alın."));
+                        Console.WriteLine($"  ! {refused} " + L.T("Onarım Seçeneklerine Git komutu artık ürettiği için hâlâ isteniyorsa aynı yere gidin; birkaç kez aynı engel yenilenirse bu sürümü üretici sitesinden alın."));
                     }
                     else if (fix.Fixed.Count > 0)
                     {
-                        Console.WriteLine((string)$"  ~ Aranıyor ve kuruluyor: işletim sistemi bildirimleri; indirme yoksa kullanıcı isteği artık oluşur, açınca durum sürer. Üretici sürücü sitesini Yazılım Güncellemeci Tara sekmesindeki indirme ve sürüm bilgisiyle doğrulayın.");
+                        Console.WriteLine($"  ~ Aranıyor ve kuruluyor: işletim sistemi bildirimleri; indirme yoksa kullanıcı isteği artık oluşur, açınca durum sürer. Üretici sürücü sitesini Yazılım Güncellemeci Tara sekmesindeki indirme ve sürüm bilgisiyle doğrulayın.");
                     }
                 }
             }
