@@ -51,8 +51,6 @@ internal static partial class Program
         // does not stay in front of the report on stdout.
         Console.Error.Write("\r\x1b[K");
 
-        // Clamped to at least 1 so an empty scan with zero bytes still gives a usable divisor.
-        var total = Math.Max(1, result.TotalBytes);
         Console.WriteLine(L.T($"Disk haritası: {result.Root.FullPath} — {SizeFormatter.Format(result.TotalBytes)} · {result.TotalFiles:N0} dosya · {result.TotalFolders:N0} klasör · {TimeFormatter.Duration(result.Duration)}"));
         if (result.UnreadableCount > 0)
             Console.WriteLine(L.T($"   ! {result.UnreadableCount:N0} klasör okunamadı (izin yok), sayılmadı; ilki: {result.UnreadableSamples.FirstOrDefault()}"));

@@ -342,11 +342,10 @@ internal static partial class Program
         }
         else
         {
-            var hardwareInventory = inventory;
             // Trends may be absent; the null-conditional passes null on to the text report instead
             // of throwing. Trends appear only in the text output, never in the JSON.
             var trends = platform.Services.Trends?.History();
-            Console.Write(HardwareReport.ToText(hardwareInventory, null, trends));
+            Console.Write(HardwareReport.ToText(inventory, null, trends));
         }
 
         return 0;
