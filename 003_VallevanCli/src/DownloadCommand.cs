@@ -17,7 +17,7 @@ internal static class DownloadCommand
         string? connText = Take(args, "--baglanti") ?? Take(args, "--bağlantı"), checksum = Take(args, "--sha256");
         string? quality = Take(args, "--kalite");
         bool mp4 = args.Remove("--mp4"), page = args.Remove("--sayfa");
-        int? connections = int.TryParse(connText, out var c) && c is >= 1 and <= 16 ? c : null;
+        int? connections = int.TryParse(connText, out var c) && c is >= 1 and <= DownloadSettings.MaxConnectionCount ? c : null;
         if (args.FirstOrDefault() is not { } url || !url.Contains("://") || (connText != null && connections == null))
         {
             Console.Error.WriteLine(L.T("Kullanım: vallevan-cli indir <adres> [--klasor X] [--baglanti N (1–16)] [--sha256 H] [--mp4] " +
