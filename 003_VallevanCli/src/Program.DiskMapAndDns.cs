@@ -109,11 +109,11 @@ internal static partial class Program
 
         PrintDnsState(result.State);
         Console.WriteLine();
-        var rank = L.T("Sunucu");
+        var server = L.T("Sunucu");
         var median = L.T("Medyan");
         var fail = L.T("Başarısız");
         var note = L.T("Not");
-        Console.WriteLine($"{"#",3}  {rank,-36} {median,9} {"p90",9}  {fail,-16} {note}");
+        Console.WriteLine($"{"#",3}  {server,-36} {median,9} {"p90",9}  {fail,-16} {note}");
         foreach (var stats in result.Report.Results)
         {
             var target = stats.Target;

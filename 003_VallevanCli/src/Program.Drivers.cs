@@ -144,7 +144,7 @@ internal static partial class Program
                 Console.Error.Write($"\r\x1b[K{PathUtil.Ellipsize(p.Progress.Message, 70)} ({Math.Min(p.Progress.Done + 1, p.Progress.Total)}/{p.Progress.Total})"));
 
         // Geri alma listesine gerçekten ne girdiğini buradaki kayıttan anlıyoruz.
-        IReadOnlyList<FixResult> all = await engine.FixAsync(
+        IReadOnlyList<FixResult> results = await engine.FixAsync(
             [(module, selected)], fixProgress, ct);
         if (!options.Json)
         {
@@ -153,7 +153,7 @@ internal static partial class Program
 
         // A missing result is replaced by an empty one, so the loops below run with zero outcomes
         // instead of failing on null.
-        FixResult outcome = all.SingleOrDefault() ?? FixResult.Empty(module.Id);
+        FixResult outcome = results.SingleOrDefault() ?? FixResult.Empty(module.Id);
         // Only journal entries for this module written since the install began belong to this run;
         // older entries for the same finding would otherwise supply a stale undo id.
         var entries = journal

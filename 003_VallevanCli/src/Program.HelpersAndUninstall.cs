@@ -289,21 +289,21 @@ internal static partial class Program
         var selected = DriversCommandLine.Select(r.Findings, all: false)
             .Select(finding => finding.Id)
             .ToHashSet(StringComparer.Ordinal);
-        foreach (IGrouping<string, Finding> clusters in r.Findings.GroupBy(f => f.Group))
+        foreach (IGrouping<string, Finding> group in r.Findings.GroupBy(f => f.Group))
         {
             Console.WriteLine();
-            Console.WriteLine("   " + clusters.Key);
-            foreach (var f in clusters)
+            Console.WriteLine("   " + group.Key);
+            foreach (var f in group)
             {
-                bool drift = DriversCommandLine.IsUpdate(f);
+                bool isUpdate = DriversCommandLine.IsUpdate(f);
                 // Marks: blank for non-updates, "x" for updates selected by default, "+" for
                 // optional updates.
-                string mark = !drift ? " " : selected.Contains(f.Id) ? "x" : "+";
+                string mark = !isUpdate ? " " : selected.Contains(f.Id) ? "x" : "+";
                 string sev = f.Severity == Severity.Info ? "" : $" [{f.Severity}]";
                 Console.WriteLine($"     [{mark}] {f.Title}{sev}");
                 // Detail is shown for updates, for findings of Matter severity or higher, and for
                 // the driver-updates summary finding.
-                if (!string.IsNullOrEmpty(f.Detail) && (drift || f.Severity >= Severity.Medium || f.Id == "driver-updates"))
+                if (!string.IsNullOrEmpty(f.Detail) && (isUpdate || f.Severity >= Severity.Medium || f.Id == "driver-updates"))
                 {
                     Console.WriteLine("         " + f.Detail);
                 }

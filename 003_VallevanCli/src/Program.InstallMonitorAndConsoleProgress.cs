@@ -12,10 +12,10 @@ internal static partial class Program
     /// </summary>
     private static async Task<int> InstallMonitorAsync(CareEngine engine, List<string> args, CancellationToken ct)
     {
-        List<string> outcomes = args.Where(a => !a.StartsWith("--", StringComparison.Ordinal)).ToList();
+        List<string> positional = args.Where(a => !a.StartsWith("--", StringComparison.Ordinal)).ToList();
         // Exactly one argument is accepted, and it must not start with "--". Any extra argument,
         // including a flag, fails the check.
-        if (outcomes.Count != 1 || args.Count != 1)
+        if (positional.Count != 1 || args.Count != 1)
         {
             Console.Error.WriteLine(L.T("Kullanım: vallevan-cli izle-kur \"C:\\…\\kurulum.exe\" (ya da .msi)"));
             // Exit code 2 means a usage error, and the unsupported-OS case below returns it too.
@@ -28,7 +28,7 @@ internal static partial class Program
             return 2;
         }
 
-        return await RunMonitoredInstallAsync(engine, outcomes[0], ct);
+        return await RunMonitoredInstallAsync(engine, positional[0], ct);
     }
 
     private sealed class ConsoleProgress<T> : IProgress<T>

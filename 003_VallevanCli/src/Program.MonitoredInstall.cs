@@ -10,8 +10,8 @@ internal static partial class Program
     {
         // If the engine has no "uninstall" module, the session is labelled with the localized
         // default name instead.
-        var programModule = engine.FindModule("uninstall")?.Name ?? L.T("Program Kaldırıcı");
-        var session = WindowsInstallMonitor.CreateSession(engine.Platform.Services, engine.Journal, programModule);
+        var moduleName = engine.FindModule("uninstall")?.Name ?? L.T("Program Kaldırıcı");
+        var session = WindowsInstallMonitor.CreateSession(engine.Platform.Services, engine.Journal, moduleName);
 
         // A non-null result is the reason the installer cannot run. It is printed to stderr, and
         // the command exits with 1 before anything is launched.

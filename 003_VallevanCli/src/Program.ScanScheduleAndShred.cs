@@ -92,11 +92,11 @@ internal static partial class Program
                 {
                     // The box is ticked only for fixable findings selected by default; non-fixable
                     // findings always show an empty box.
-                    var code = finding.CanFix ? (finding.SelectedByDefault ? "x" : " ") : " ";
+                    var mark = finding.CanFix ? (finding.SelectedByDefault ? "x" : " ") : " ";
                     // Info findings carry no severity tag, to keep the common case short.
                     var severity = finding.Severity == Severity.Info ? "" : $" [{finding.Severity}]";
                     var elevation = finding.RequiresElevation ? L.T(" (yetki)") : "";
-                    Console.WriteLine($"     [{code}] {finding.Title,-48} {SizeFormatter.Format(finding.SizeBytes),10}{severity}{elevation}");
+                    Console.WriteLine($"     [{mark}] {finding.Title,-48} {SizeFormatter.Format(finding.SizeBytes),10}{severity}{elevation}");
                     // Details are shown only for Notice severity and above; lower severities would
                     // add noise to the terminal listing.
                     if (!string.IsNullOrEmpty(finding.Detail) && finding.Severity >= Severity.Low)

@@ -402,10 +402,10 @@ internal static partial class Program
 
         // Everything after the module id is joined with single spaces into one finding id, so an
         // id containing spaces can be typed without quotes.
-        var context = args.Count > 1 ? string.Join(' ', args.Skip(1)) : null;
-        if (context is not null)
+        var findingId = args.Count > 1 ? string.Join(' ', args.Skip(1)) : null;
+        if (findingId is not null)
         {
-            var match = ExplanationCatalog.FindById(explained.Id, context);
+            var match = ExplanationCatalog.FindById(explained.Id, findingId);
             if (match is { } explanation)
             {
                 Console.WriteLine($"[{explanation.Key.Raw}]");
@@ -416,8 +416,8 @@ internal static partial class Program
 
             // A finding id that isn't in the catalog still prints a generic explanation built from
             // a placeholder finding, and exits 0; an unknown id is not treated as an error.
-            Console.WriteLine(L.T($"\"{context}\" için katalogda yazılmış bir açıklama yok; genel açıklama:"));
-            var finding = new Finding { Id = context, ModuleId = explained.Id, Group = "", Title = context, CanFix = false };
+            Console.WriteLine(L.T($"\"{findingId}\" için katalogda yazılmış bir açıklama yok; genel açıklama:"));
+            var finding = new Finding { Id = findingId, ModuleId = explained.Id, Group = "", Title = findingId, CanFix = false };
             Console.Write(ExplanationCatalog.Generic(explained, finding).ToText("  "));
             return 0;
         }
@@ -425,8 +425,8 @@ internal static partial class Program
         // Aynı metne düşen kimlikler yan yana
         // gösterilir; açıklama türü kadar bölüm basılır.
         var blocks = entries.GroupBy(entry => entry.Entry).ToList();
-        var catalog = module is not null ? L.T($"{explained.Name} ({explained.Id}) — {blocks.Count} açıklama") : L.T($"{explained.Id} (bu işletim sisteminde yok) — {blocks.Count} açıklama");
-        Console.WriteLine(catalog);
+        var heading = module is not null ? L.T($"{explained.Name} ({explained.Id}) — {blocks.Count} açıklama") : L.T($"{explained.Id} (bu işletim sisteminde yok) — {blocks.Count} açıklama");
+        Console.WriteLine(heading);
         // A known module with no catalog entries still prints its heading with a count of 0,
         // followed by this note, and then no blocks.
         if (entries.Count == 0)
