@@ -301,7 +301,7 @@ internal static partial class Program
                 string mark = !isUpdate ? " " : selected.Contains(f.Id) ? "x" : "+";
                 string sev = f.Severity == Severity.Info ? "" : $" [{f.Severity}]";
                 Console.WriteLine($"     [{mark}] {f.Title}{sev}");
-                // Detail is shown for updates, for findings of Matter severity or higher, and for
+                // Detail is shown for updates, for findings of Medium severity or higher, and for
                 // the driver-updates summary finding.
                 if (!string.IsNullOrEmpty(f.Detail) && (isUpdate || f.Severity >= Severity.Medium || f.Id == "driver-updates"))
                 {

@@ -97,7 +97,7 @@ internal static partial class Program
                     var severity = finding.Severity == Severity.Info ? "" : $" [{finding.Severity}]";
                     var elevation = finding.RequiresElevation ? L.T(" (yetki)") : "";
                     Console.WriteLine($"     [{mark}] {finding.Title,-48} {SizeFormatter.Format(finding.SizeBytes),10}{severity}{elevation}");
-                    // Details are shown only for Notice severity and above; lower severities would
+                    // Details are shown only for Low severity and above; lower severities would
                     // add noise to the terminal listing.
                     if (!string.IsNullOrEmpty(finding.Detail) && finding.Severity >= Severity.Low)
                         Console.WriteLine($"         {finding.Detail}");
