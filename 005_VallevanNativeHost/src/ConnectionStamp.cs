@@ -25,12 +25,12 @@ public static class ConnectionStamp
         // other value is used as the path.
         if (over is { Length: > 0 }) return over == "-" ? null : over;
         // Core's AppPaths.ConfigDir + BrowserIntegrationPaths.StampFile, where the App reads the stamp.
-        var local = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
         // Without an application data folder there is no place for the stamp, so stamping is
         // off.
-        return string.IsNullOrEmpty(local)
+        return string.IsNullOrEmpty(appData)
             ? null
-            : Path.Combine(local, OperatingSystem.IsWindows() ? "Vallevan" : "vallevan", "tarayici", "son-baglanti.json");
+            : Path.Combine(appData, OperatingSystem.IsWindows() ? "Vallevan" : "vallevan", "tarayici", "son-baglanti.json");
     }
 
     /// <summary>
@@ -47,8 +47,8 @@ public static class ConnectionStamp
         // argument is accepted if it is 1 to 255 characters long.
         if (args.Count >= 2 && args[0].EndsWith(".json", StringComparison.OrdinalIgnoreCase))
         {
-            var id = args[1].Length;
-            if (id > 0 && id < 256) return "firefox:" + args[1];
+            var idLength = args[1].Length;
+            if (idLength > 0 && idLength < 256) return "firefox:" + args[1];
         }
         return null;
     }
