@@ -31,8 +31,8 @@ public sealed class LinuxPerformanceSampler : IPerformanceSampler
         if (_prevCpu is { } prev && cpu.Total > prev.Total)
         {
             var total = cpu.Total - prev.Total;
-            var busy = cpu.Idle - prev.Idle;
-            cpuPercent = Math.Clamp(100.0 * (total - busy) / total, 0, 100);
+            var idle = cpu.Idle - prev.Idle;
+            cpuPercent = Math.Clamp(100.0 * (total - idle) / total, 0, 100);
         }
         // Always stored, so the next call measures from this sample.
         _prevCpu = cpu;
