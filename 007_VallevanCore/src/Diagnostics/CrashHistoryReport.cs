@@ -29,7 +29,7 @@ public sealed record CrashHistoryReport
     /// <summary>Where the app-crash aggregation came from: <c>Event 1000</c> or a fallback label.</summary>
     public string AppCrashSource { get; init; } = string.Empty;
 
-    /// <summary>Recent boot duration records (Event 100), oldest first.</summary>
+    /// <summary>Recent boot duration records (Event 100), newest first.</summary>
     public IReadOnlyList<BootRecord> Boots { get; init; } = [];
 
     /// <summary>Boot apps and drivers Windows resolved slowly (Diagnostics-Performance 505/339/508).</summary>
