@@ -2,8 +2,8 @@ using Avalonia.Controls;
 
 namespace Vallevan.App.Views;
 
-// Moved out of DiskMapView.axaml.cs and DiskMapView.5.axaml.cs: repeats of the constructor, which
-// DiskMapView.2.axaml.cs builds in code (it also subscribes the map's TileContextRequested); left out of the build.
+// Moved out of DiskMapView.axaml.cs and DiskMapView.Rows.axaml.cs: repeats of the constructor, which
+// DiskMapView.Layout.axaml.cs builds in code (it also subscribes the map's TileContextRequested); left out of the build.
 public partial class DiskMapView : UserControl
 {
     /// <summary>
