@@ -14,7 +14,7 @@ public partial class CrashHistoryView : UserControl
     {
         // Loads the AXAML layout; must run before any named control is touched.
         InitializeComponent();
-        // The row, bar and bar-panel templates are built in code (CrashHistoryView.3.axaml.cs, .axaml.generated.cs).
+        // The row, bar and bar-panel templates are built in code (CrashHistoryView.Rows.axaml.cs, .axaml.generated.cs).
         DataTemplates.Clear();
         DataTemplates.Add(new FuncDataTemplate<ViewModels.CrashRowViewModel>((_, _) => BuildCrashEntry()));
         BootBarList.ItemsPanel = new FuncTemplate<Panel?>(BuildBadgePanel);
