@@ -15,7 +15,7 @@ public partial class DownloadsView : UserControl
     {
         // Must run first so XAML-defined controls exist before use.
         InitializeComponent();
-        // Rows are built in code (DownloadsView.3.axaml.cs).
+        // Rows are built in code (DownloadsView.Rows.axaml.cs).
         RowList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildDownloadRow());
     }
 }
