@@ -68,7 +68,7 @@ public partial class SettingsView : UserControl
             removeButton.Bind(Button.CommandParameterProperty, new Binding());
             removeButton.Content = new PathIcon
             {
-                Data = (Geometry)Icons.Close,
+                Data = Icons.Close,
                 Width = 12,
                 Height = 12
             };
@@ -113,7 +113,7 @@ public partial class SettingsView : UserControl
             };
             content.Children.Add(new PathIcon
             {
-                Data = (Geometry)Icons.Plus,
+                Data = Icons.Plus,
                 Width = 12,
                 Height = 12
             });
