@@ -18,7 +18,7 @@ public partial class DashboardView : UserControl
     {
         AvaloniaXamlLoader.Load(this);
         // The row and storage-card templates are built in code.
-        this.FindControl<ItemsControl>("ModuleRows")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_6.Build_6(null!));
+        this.FindControl<ItemsControl>("ModuleRows")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ModuleRow.Build(null!));
         this.FindControl<ItemsControl>("StorageList")!.ItemTemplate = StorageCardTemplate;
     }
 
@@ -26,9 +26,9 @@ public partial class DashboardView : UserControl
     /// Builds one dashboard row in code. Every binding path resolves against the row's DataContext,
     /// so each row item must expose these property names.
     /// </summary>
-    private class XamlClosure_6
+    private class ModuleRow
     {
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             // The whole row is a Button, so clicking anywhere on it runs the item's Command. The
             // checkbox is the only other control inside that takes input.

@@ -13,9 +13,9 @@ namespace Vallevan.App.Views;
 
 public partial class SettingsView : UserControl
 {
-    private partial class XamlClosure_18
+    private partial class CookieTemplates
     {
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static object BuildKeepRow(IServiceProvider serviceProvider)
         {
             // The star column takes the leftover width and the two Auto columns size to their
             // content, so only the value text shrinks and gets an ellipsis when space runs short.
@@ -77,7 +77,7 @@ public partial class SettingsView : UserControl
             return grid;
         }
 
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object BuildSuggestionPanel(IServiceProvider serviceProvider)
         {
             var panel = new WrapPanel();
             // Set at Style priority, so a style or a local value can still override the horizontal
@@ -86,7 +86,7 @@ public partial class SettingsView : UserControl
             return panel;
         }
 
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static object BuildSuggestionButton(IServiceProvider serviceProvider)
         {
             // Right and bottom margins space the wrapped buttons apart without adding a gap at the
             // panel's top or left edge.

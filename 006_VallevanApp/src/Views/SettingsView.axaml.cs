@@ -9,8 +9,8 @@ public partial class SettingsView : UserControl
 		// Loads the compiled markup layout; named elements are unset before this call.
 		InitializeComponent();
 		// The row and suggestion templates are built in code (SettingsView.Cookies.axaml.cs).
-		KeepList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_18.Build_3(null!));
-		SuggestionList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_18.Build_4(null!));
-		SuggestionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_18.Build_5(null!));
+		KeepList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CookieTemplates.BuildKeepRow(null!));
+		SuggestionList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CookieTemplates.BuildSuggestionPanel(null!));
+		SuggestionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CookieTemplates.BuildSuggestionButton(null!));
 	}
 }
