@@ -121,7 +121,7 @@ public partial class ModuleView : UserControl
 
         var findings = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<FindingViewModel>((_, _) => BuildTemplate(null!)),
+            ItemTemplate = new FuncDataTemplate<FindingViewModel>((_, _) => BuildFindingRow(null!)),
         };
         findings.Bind(ItemsControl.ItemsSourceProperty, new Binding("Findings"));
         body.Child = findings;

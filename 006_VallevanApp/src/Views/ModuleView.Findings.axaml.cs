@@ -15,7 +15,7 @@ namespace Vallevan.App.Views;
 
 public partial class ModuleView : UserControl
 {
-    private static Control BuildTemplate(IServiceProvider services)
+    private static Control BuildFindingRow(IServiceProvider services)
     {
         var row = new Border
         {
@@ -83,52 +83,52 @@ public partial class ModuleView : UserControl
             [!ToolTip.TipProperty] = new Binding(nameof(FindingViewModel.Path))
         });
 
-        var explanation = new StackPanel { Spacing = 4, [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasItems)) };
-        explanation.Children.Add(new Button
+        var items = new StackPanel { Spacing = 4, [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasItems)) };
+        items.Children.Add(new Button
         {
             Classes = { "link" },
             HorizontalAlignment = HorizontalAlignment.Left,
             [!ContentControl.ContentProperty] = new Binding(nameof(FindingViewModel.ItemsHeader)),
             [!Button.CommandProperty] = new Binding(nameof(FindingViewModel.ToggleItemsCommand))
         });
-        explanation.Children.Add(new ListBox
+        items.Children.Add(new ListBox
         {
             Classes = { "details" },
             [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(FindingViewModel.Items)),
             [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.ShowItems))
         });
-        text.Children.Add(explanation);
+        text.Children.Add(items);
 
-        var severity = new StackPanel();
-        Grid.SetColumn(severity, 2);
-        // A minimum width keeps severity texts right-aligned at the same edge in rows with short
-        // or missing severity.
-        severity.MinWidth = 72;
-        severity.VerticalAlignment = VerticalAlignment.Top;
-        var severityText = new TextBlock
+        var values = new StackPanel();
+        Grid.SetColumn(values, 2);
+        // A minimum width keeps the value texts right-aligned at the same edge in rows with short
+        // or missing values.
+        values.MinWidth = 72;
+        values.VerticalAlignment = VerticalAlignment.Top;
+        var size = new TextBlock
         {
             FontWeight = FontWeight.SemiBold,
             TextAlignment = TextAlignment.Right,
             [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.SizeText)),
             [!IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasSize))
         };
-        var subject = new TextBlock
+        var itemCount = new TextBlock
         {
             Classes = { "small", "muted" },
             TextAlignment = TextAlignment.Right,
             [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.ItemCountText)),
             [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.HasItemCount))
         };
-        var applesTo = new TextBlock
+        var timestamp = new TextBlock
         {
             Classes = { "small", "muted" },
             TextAlignment = TextAlignment.Right,
             [!TextBlock.TextProperty] = new Binding(nameof(FindingViewModel.TimestampText)),
             [!TextBlock.IsVisibleProperty] = new Binding(nameof(FindingViewModel.IsVisible))
         };
-        severity.Children.Add(severityText);
-        severity.Children.Add(subject);
-        severity.Children.Add(applesTo);
+        values.Children.Add(size);
+        values.Children.Add(itemCount);
+        values.Children.Add(timestamp);
 
         var dot = new Border
         {
@@ -206,7 +206,7 @@ public partial class ModuleView : UserControl
         // Children are added in column order, which also sets the keyboard tab order through the
         // row.
         grid.Children.Add(text);
-        grid.Children.Add(severity);
+        grid.Children.Add(values);
         grid.Children.Add(dot);
         grid.Children.Add(lockIcon);
         grid.Children.Add(actionButtons);
