@@ -17,7 +17,7 @@ public partial class CrashHistoryView : UserControl
         // The row, bar and bar-panel templates are built in code (CrashHistoryView.Rows.axaml.cs, .axaml.generated.cs).
         DataTemplates.Clear();
         DataTemplates.Add(new FuncDataTemplate<ViewModels.CrashRowViewModel>((_, _) => BuildCrashEntry()));
-        BootBarList.ItemsPanel = new FuncTemplate<Panel?>(BuildBadgePanel);
+        BootBarList.ItemsPanel = new FuncTemplate<Panel?>(BuildBarPanel);
         BootBarList.ItemTemplate = new FuncDataTemplate<ViewModels.BootBarViewModel>((_, _) => BuildHistoryBar());
     }
 }

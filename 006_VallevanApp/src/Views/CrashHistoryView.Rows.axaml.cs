@@ -67,7 +67,7 @@ public partial class CrashHistoryView : UserControl
 		return grid;
 	}
 
-	private static Panel BuildBadgePanel()
+	private static Panel BuildBarPanel()
 	{
 		return new StackPanel
 		{
