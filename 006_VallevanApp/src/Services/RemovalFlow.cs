@@ -59,7 +59,7 @@ public static class RemovalFlow
         var vm = new RemovalWizardViewModel(session, request.Target, Relauncher());
         // The password prompt is only requested when the command line marked the request as
         // confirmed; the in-app entry points always pass false.
-        var window = new RemovalWizardWindow(vm, askPassword: request.Confirmed);
+        var window = new RemovalWizardWindow(vm, autoStart: request.Confirmed);
         // Automation hooks are attached before the window becomes MainWindow, so they see it from
         // its first show.
         AutomationHooks.AttachRemovalWizard(window, vm, desktop, env);
@@ -74,7 +74,7 @@ public static class RemovalFlow
         if (session is null) return false;
         // Owner is checked for null even though the parameter is non-nullable, so callers passing
         // null get a centred, unowned window.
-        var wizard = new RemovalWizardWindow(new RemovalWizardViewModel(session, target, Relauncher()), askPassword: false)
+        var wizard = new RemovalWizardWindow(new RemovalWizardViewModel(session, target, Relauncher()), autoStart: false)
         { WindowStartupLocation = owner is not null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen };
         if (owner is not null) wizard.Show(owner); else wizard.Show();
         return true;
@@ -91,7 +91,7 @@ public static class RemovalFlow
         // Every uninstalled program becomes its own target, but all of them share one session and
         // one window.
         var targets = uninstalled.Select(RemovalTarget.ForProgram).ToList();
-        var wizard = new RemovalWizardWindow(new RemovalWizardViewModel(session, targets), askPassword: false)
+        var wizard = new RemovalWizardWindow(new RemovalWizardViewModel(session, targets), autoStart: false)
         { WindowStartupLocation = owner is not null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen };
         if (owner is not null) wizard.Show(owner); else wizard.Show();
         return true;

@@ -6,12 +6,12 @@ namespace Vallevan.App.Views;
 /// <summary>The wizard window over its view model; the layout is built by <c>BuildLayout</c>.</summary>
 public partial class RemovalWizardWindow
 {
-    /// <param name="askPassword">The request came confirmed (<c>--onayli</c>): removal starts on open, asking only for
+    /// <param name="autoStart">The request came confirmed (<c>--onayli</c>): removal starts on open, asking only for
     /// the elevation the plan needs; otherwise the wizard waits for the user's Kaldır.</param>
-    public RemovalWizardWindow(RemovalWizardViewModel viewModel, bool askPassword)
+    public RemovalWizardWindow(RemovalWizardViewModel viewModel, bool autoStart)
     {
         DataContext = viewModel;
         BuildLayout(this);
-        Opened += async (_, _) => await viewModel.InitializeAsync(autoStart: askPassword);
+        Opened += async (_, _) => await viewModel.InitializeAsync(autoStart: autoStart);
     }
 }
