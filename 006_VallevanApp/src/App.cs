@@ -200,7 +200,7 @@ public partial class App : Avalonia.Application
 
             // Auto start counts only outside automation and design mode, so those runs always open
             // the window normally.
-            bool fromAutoStart = desktop.Args?.Contains("--arka-plan") == true
+            bool fromAutoStart = desktop.Args?.Contains(SingleInstance.BackgroundFlag) == true
                 && !env.IsAutomation && !AppServices.IsDesign;
 
             // Outside automation and design mode the download service starts with the app.

@@ -43,12 +43,12 @@ internal sealed class Program
 
             // The original arguments are replaced, so any other flags passed with the download
             // request are dropped.
-            args = ["--arka-plan"]; // Beklerken kabuk saklıdır
+            args = [SingleInstance.BackgroundFlag]; // Beklerken kabuk saklıdır
         }
 
         // İkinci örnek varsa isteği ona devret ve çık.
         if (SingleInstance.AppliesTo(args) && !EnvFlags.Read().IsAutomation
-            && SingleInstance.TrySignalExisting(!args.Contains("--arka-plan")))
+            && SingleInstance.TrySignalExisting(!args.Contains(SingleInstance.BackgroundFlag)))
         {
             return DownloadRequestEntry.ForwardPendingToRunning();
         }
