@@ -376,7 +376,7 @@ public sealed partial class DownloadsViewModel : ViewModelBase, IDisposable
         // and Low.
         SelectedPriority = PriorityOptions.First(o => o.Value == value.Priority.ToString());
         // The stored cap is in bytes/s, and the field shows KB/s, so 2048 shows as 2.
-        SelectedSpeedLimitKb = (decimal)value.SpeedLimit / 1024m;
+        SelectedSpeedLimitKb = value.SpeedLimit / 1024m;
     }
 
     /// <summary>Applies the priority and speed cap to the selected row.</summary>
@@ -887,7 +887,7 @@ public sealed partial class DownloadsViewModel : ViewModelBase, IDisposable
         var settings = _manager.Settings.Current;
         SettingMaxConcurrent = settings.MaxConcurrent;
         SettingConnections = settings.Connections;
-        SettingGlobalLimitKb = (decimal)settings.GlobalSpeedLimit / 1024m;
+        SettingGlobalLimitKb = settings.GlobalSpeedLimit / 1024m;
         SettingScheduleEnabled = settings.ScheduleEnabled;
         SettingScheduleStart = settings.ScheduleStart;
         SettingScheduleStop = settings.ScheduleStop;

@@ -97,8 +97,8 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
         module.Filter = filter;
         // The scan starts only when the list is empty and the command can run, so opening a
         // filtered view never repeats a running or finished scan.
-        if (module.IsEmpty && ((System.Windows.Input.ICommand)module.ScanCommand).CanExecute(null))
-            ((System.Windows.Input.ICommand)module.ScanCommand).Execute(null);
+        if (module.IsEmpty && module.ScanCommand.CanExecute(null))
+            module.ScanCommand.Execute(null);
     }
 
     public string AppName => "Vallevan";
