@@ -83,7 +83,7 @@ public static class PhysicalDiskParser
         };
     }
 
-    /// <summary>M4 sensörünün biriktireceği kritik alanlar. Boşsa null — sessiz sensör olmasın.</summary>
+    /// <summary>Sensörün biriktireceği kritik alanlar. Boşsa null — sessiz sensör olmasın.</summary>
     public static DiskCriticalValues? ToCritical(PhysicalDisk disk, DiskReliability? c)
     {
         // With no counters there is nothing worth tracking, so no snapshot is made.

@@ -4,14 +4,14 @@ using System;
 using Vallevan.Windows.Parsing;
 using Vallevan.Windows.Platform;
 
-/// <summary>WP010- <c>hosts</c> dosyasindaki bir satira referans.</summary>
+/// <summary><c>hosts</c> dosyasindaki bir satira referans.</summary>
 /// <param name="Index">0 tabanli satir indeksi.</param>
 /// <param name="Raw">Satirin ham metni.</param>
 public sealed record HostsLineRef(int Index, string Raw);
 
 
-/// <summary>WP010- okunan tarayici politika registry degeri.</summary>
-/// <param name="Browser">Tarayici kisa adi (WP010 etiketi: <c>chrome</c>/<c>msedge</c>/<c>brave</c>/<c>firefox</c>).</param>
+/// <summary>okunan tarayici politika registry degeri.</summary>
+/// <param name="Browser">Tarayici kisa adi (etiketi: <c>chrome</c>/<c>msedge</c>/<c>brave</c>/<c>firefox</c>).</param>
 /// <param name="Root">Ait hive.</param>
 /// <param name="BrowserKey">Bu degerin bagli oldugu tarayici ust yolu.</param>
 /// <param name="Key">Registry anahtar yolu.</param>
@@ -27,7 +27,7 @@ public sealed record BrowserPolicyValue(
     string Value,
     bool IsFirefox = false)
 {
-    /// <summary>WP010- tarayici anahtarina gore goreli ad.</summary>
+    /// <summary>tarayici anahtarina gore goreli ad.</summary>
     public string RelativeName
     {
         // Key is expected to be BrowserKey followed by a backslash and a subpath. When Key is no
@@ -45,36 +45,36 @@ public sealed record BrowserPolicyValue(
         }
     }
 
-    /// <summary>WP010- degerin registry referansi.</summary>
+    /// <summary>degerin registry referansi.</summary>
     public RegistryValueRef Ref => new(Root, Key, Name);
 
-    /// <summary>WP010- <c>HKLM\Software\Policies\Google\Chrome\URLBlocklist\1</c> seklinde gosterim.</summary>
+    /// <summary><c>HKLM\Software\Policies\Google\Chrome\URLBlocklist\1</c> seklinde gosterim.</summary>
     public string Display => $"{RegistryRootNames.Display(Root, Key)}\\{Name}";
 }
 
 
-/// <summary>WP072- kullanici hive'indaki WinINET baglanti ayarlarindan efektif vekil profilinin sadelestirilmis hali.</summary>
+/// <summary>kullanici hive'indaki WinINET baglanti ayarlarindan efektif vekil profilinin sadelestirilmis hali.</summary>
 /// <param name="Enabled">Manuel vekil etkin mi.</param>
 /// <param name="Server">Manuel vekil sunucusu; yoksa null.</param>
 /// <param name="AutoConfigUrl">Otomatik yapilandirma URL'si; yoksa null.</param>
 /// <param name="Connection">Ayni WinINET dugumunden dogrulanmis ayrik alanlar ve bayt blob.</param>
 public sealed record UserProxySettings(bool Enabled, string? Server, string? AutoConfigUrl, ConnectionSettings? Connection)
 {
-    /// <summary>WP072- manuel vekil etkin ve sunucu doluysa kirpilmis sunucu; degilse baglanti ayarlarindaki vekil (kullaniliyorsa).</summary>
+    /// <summary>manuel vekil etkin ve sunucu doluysa kirpilmis sunucu; degilse baglanti ayarlarindaki vekil (kullaniliyorsa).</summary>
     public string? EffectiveServer =>
         Enabled && !string.IsNullOrWhiteSpace(Server) ? (Server ?? "").Trim() :
         Connection is { UsesProxy: true } connection ? connection.Proxy : null;
 
-    /// <summary>WP072- otomatik yapilandirma URL'si doluysa kirpilmis hali; degilse baglanti ayarlarindaki URL (kullaniliyorsa).</summary>
+    /// <summary>otomatik yapilandirma URL'si doluysa kirpilmis hali; degilse baglanti ayarlarindaki URL (kullaniliyorsa).</summary>
     public string? EffectivePac =>
         string.IsNullOrWhiteSpace(AutoConfigUrl) ? (Connection is { UsesAutoConfig: true } connection ? connection.AutoConfigUrl : null) : (AutoConfigUrl ?? "").Trim();
 
-    /// <summary>WP072- etkin bir vekil ya da otomatik yapilandirma var mi.</summary>
+    /// <summary>etkin bir vekil ya da otomatik yapilandirma var mi.</summary>
     public bool Active => EffectiveServer is not null || EffectivePac is not null;
 }
 
 
-/// <summary>WP083- kok sertifika kaydi.</summary>
+/// <summary>kok sertifika kaydi.</summary>
 /// <param name="MachineStore">Yerel makine deposu mu.</param>
 /// <param name="PhysicalStore">Fiziksel depo (<c>Enterprise</c>/<c>GroupPolicy</c> politika kaynakli).</param>
 /// <param name="Thumbprint">Parmak izi.</param>
@@ -93,9 +93,9 @@ public sealed record RootCertificate(
     DateTimeOffset? NotAfter,
     DateTimeOffset? AddedAt)
 {
-    /// <summary>WP083- Subject ve Issuer (buyuk/kucuk harf duyarsiz) ayni mi.</summary>
+    /// <summary>Subject ve Issuer (buyuk/kucuk harf duyarsiz) ayni mi.</summary>
     public bool IsSelfSigned => string.Equals(Subject, Issuer, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>WP083- Enterprise ya da GroupPolicy fiziksel deposunda mi.</summary>
+    /// <summary>Enterprise ya da GroupPolicy fiziksel deposunda mi.</summary>
     public bool FromPolicy => PhysicalStore is "GroupPolicy" or "Enterprise";
 }

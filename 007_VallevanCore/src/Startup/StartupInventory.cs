@@ -1,7 +1,7 @@
 namespace Vallevan.Core.Startup;
 
 /// <summary>
-/// Açılışta başlayan tek bir öğe (Issue #50). <see cref="Key"/> kaynak türü ile
+/// Açılışta başlayan tek bir öğe. <see cref="Key"/> kaynak türü ile
 /// öğe adını ':' ile birleştiren anahtardır.
 /// </summary>
 public sealed record StartupItem(string Key, string Name, string? Publisher, string Source, string? Command)

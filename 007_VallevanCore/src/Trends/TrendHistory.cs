@@ -1,7 +1,7 @@
 namespace Vallevan.Core.Trends;
 
 /// <summary>
-/// Yerelde biriken sağlık trendlerinin hafızada tutulan, salt okunur hali (Issue #47).
+/// Yerelde biriken sağlık trendlerinin hafızada tutulan, salt okunur hali.
 /// Seriler ölçüt + konu anahtarıyla aranabilir.
 /// </summary>
 public sealed class TrendHistory

@@ -6,7 +6,7 @@ using Vallevan.Core.Settings;
 namespace Vallevan.Core.Trends;
 
 /// <summary>
-/// Sağlık trend geçmişinin (<c>saglik-gecmisi.json</c>) tutulduğu yer (Issue #47).
+/// Sağlık trend geçmişinin (<c>saglik-gecmisi.json</c>) tutulduğu yer.
 /// Yazma <see cref="Record"/> ile kilit altında yapılır; okuma tarafı
 /// <see cref="Snapshot"/> üzerinden kendi kopyasını alır.
 /// </summary>
