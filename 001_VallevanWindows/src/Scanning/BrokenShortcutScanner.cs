@@ -5,7 +5,7 @@ using Vallevan.Windows.Rules;
 namespace Vallevan.Windows.Scanning;
 
 /// <summary>
-/// A <c>.lnk</c> that fails the FIX-MAPPING §5.3 judgement, together with the
+/// A <c>.lnk</c> that fails the judgement, together with the
 /// root it was found under and the judgement itself.
 /// </summary>
 public sealed record ShortcutCandidate(
@@ -13,7 +13,7 @@ public sealed record ShortcutCandidate(
     ShortcutRoot Root,
     ShortcutJudgement Judgement)
 {
-    /// <summary>Shortcut name — the file name without its <c>.lnk</c> extension (sample §8 `name`).</summary>
+    /// <summary>Shortcut name — the file name without its <c>.lnk</c> extension.</summary>
     public string Name => WinPath.FileName(LinkPath) is var file
         && file.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase)
         ? file[..^".lnk".Length]
@@ -21,10 +21,10 @@ public sealed record ShortcutCandidate(
 }
 
 /// <summary>
-/// Walks the shortcut roots enumerating <c>.lnk</c> files and — per C-01/C-12
-/// — yields one candidate per broken file, **deduped case-insensitively** on the
+/// Walks the shortcut roots enumerating <c>.lnk</c> files and
+/// yields one candidate per broken file, **deduped case-insensitively** on the
 /// path (a shortcut that appears under several roots is judged and reported exactly
-/// once; Phase-2 S1-F2). Directory lists come through the injected lister and file
+/// once). Directory lists come through the injected lister and file
 /// contents through the injected reader, so the scanner stays testable with an
 /// injected lister and an injected handle probe.
 /// </summary>
@@ -37,7 +37,7 @@ public sealed class BrokenShortcutScanner(
     /// <summary>
     /// Returns one <see cref="ShortcutCandidate"/> per broken <c>.lnk</c> across
     /// <paramref name="roots"/> — the age filter is a consumer-side rendering
-    /// choice (SRS §6 SC_FR_070), so candidates already failing are carried
+    /// choice, so candidates already failing are carried
     /// with their judgement rather than dropped.
     /// </summary>
     public IReadOnlyList<ShortcutCandidate> Scan(

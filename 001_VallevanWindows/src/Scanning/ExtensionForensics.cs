@@ -17,7 +17,7 @@ public sealed record BrowserExtension(
     bool IsFirefox);
 
 /// <summary>
-/// Static List-of-Browser entry (FIX-MAPPING §9); the key names are the wire
+/// Static List-of-Browser entry; the key names are the wire
 /// contract.
 /// </summary>
 public sealed record BrowserDefinition(

@@ -6,7 +6,7 @@ using Vallevan.Windows.Rules;
 namespace Vallevan.Windows.Scanning;
 
 /// <summary>
-/// Aşama 2b: var olmayan dosyalara işaret eden artık kayıt defteri girdilerini bulur.
+/// Var olmayan dosyalara işaret eden artık kayıt defteri girdilerini bulur.
 /// </summary>
 public sealed class RegistryOrphanScanner
 {
@@ -37,7 +37,7 @@ public sealed class RegistryOrphanScanner
         _fontsDirectory = fontsDirectory;
     }
 
-    /// <summary>Tüm Aşama 2b taramalarını sırayla çalıştırır.</summary>
+    /// <summary>Tüm taramalarını sırayla çalıştırır.</summary>
     public IReadOnlyList<RegistryOrphan> ScanAll(
         Action<string>? progress = null,
         CancellationToken ct = default)

@@ -6,7 +6,7 @@ using Vallevan.Linux.Native;
 namespace Vallevan.Linux.Modules;
 
 /// <summary>
-/// Linux’ta yedekleme (§7 sıra 14) — salt okunur.
+/// Linux’ta yedekleme — salt okunur.
 ///
 /// Linux’ta aynı amaca hizmet eden birkaç olağan araç var: Timeshift, Snapper, Déjà Dup, Back In Time,
 /// Vorta (Borg), Pika Backup, borgmatic. Modül hiçbirini çalıştırmaz; yalnız en son yedeğin ne zaman alındığını okur.

@@ -2,7 +2,7 @@ using Vallevan.Core.Modules;
 
 namespace Vallevan.Core.AutoCare;
 
-/// <summary>Bir bulgu otomatik bakımda ne olur — sınıflandırma. Davranış: §18.3 <c>classify</c>.</summary>
+/// <summary>Bir bulgu otomatik bakımda ne olur — sınıflandırma. Davranış: <c>classify</c>.</summary>
 public readonly record struct AutoCareDecision(AutoCareAction Action, AutoCareReason Reason);
 
 /// <summary>
@@ -38,7 +38,7 @@ public static class AutoCarePolicy
         "junk", "packages", "privacy", "driverstore",
     ];
 
-    /// <summary>Anahtar biçimi "modül:kimlik" — §18.5 değişmez kuralı.</summary>
+    /// <summary>Anahtar biçimi "modül:kimlik" — değişmez kuralı.</summary>
     public static string KeyOf(string moduleId, Finding finding) => moduleId + ":" + finding.Id;
 
     /// <summary>

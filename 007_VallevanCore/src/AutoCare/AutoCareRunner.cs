@@ -67,7 +67,7 @@ public sealed class AutoCareRunner
         ];
 
         progress?.Report(Vallevan.Core.Localization.L.T("Taranıyor…"));
-        // DegreeOfParallelism KASTEN 3 — §11.2 "en fazla 3 paralel modül".
+        // DegreeOfParallelism KASTEN 3 — "en fazla 3 paralel modül".
         CareReport report = await _engine.ScanAsync(modules, progress: null, ct, maxParallel: 3)
             .ConfigureAwait(false);
 

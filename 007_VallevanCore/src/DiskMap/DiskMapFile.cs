@@ -7,7 +7,7 @@ public sealed record DiskMapFile(string Path, long Bytes, DateTime LastWriteUtc,
 
     /// <summary>
     /// Aynı disk dosyasına birden fazla ad bağlıysa silince <b>hiçbir</b> alan
-    /// boşalmayabilir (docs/11 §11.5).
+    /// boşalmayabilir.
     /// </summary>
     public bool IsHardLinked => LinkCount > 1;
 }

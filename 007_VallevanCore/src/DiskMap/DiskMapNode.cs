@@ -44,7 +44,7 @@ public sealed class DiskMapNode
 
     /// <summary>
     /// Erişilemediği için boyutu eksik hesaplanan dizin — "küçük görünüyor ama
-    /// içeride bir Docker volume'ü var" yalanını engeller (docs/11 §11.8).
+    /// içeride bir Docker volume'ü var" yalanını engeller.
     /// </summary>
     public bool IsUnreadable { get; private set; }
 

@@ -6,7 +6,7 @@ using Vallevan.Core.Platform;
 namespace Vallevan.Core.Downloads;
 
 /// <summary>
-/// yt-dlp'yi çalıştırır (docs/06 §5-6). DRM'li ve canlı içerik reddedilir.
+/// yt-dlp'yi çalıştırır. DRM'li ve canlı içerik reddedilir.
 /// </summary>
 public sealed class YtDlpRunner
 {
@@ -28,7 +28,7 @@ public sealed class YtDlpRunner
     }
 
     /// <summary>
-    /// --dump-single-json --flat-playlist --no-playlist (docs/06 §5a). Playlist
+    /// --dump-single-json --flat-playlist --no-playlist. Playlist
     /// çözülmez. ffmpeg gerektirmez.
     /// </summary>
     public async Task<object?> FetchAsync(string url, DownloadSecrets secrets, string? referrer,
@@ -61,11 +61,11 @@ public sealed class YtDlpRunner
             }
 
             var value = YtDlpJson.Parse(result.StdOut);
-            // tek video kaydı → DRM / canlı yayın reddi (docs/06 §2.4-2.5)
+            // tek video kaydı → DRM / canlı yayın reddi
             if (value is VideoInfo info)
             {
                 if (info.AllDrm) throw new DownloadRefusedException(YtDlpOutput.DrmRefusal);
-                // canlı yayın kaydı reddedilir (§2.5)
+                // canlı yayın kaydı reddedilir
                 if (info.IsLive) throw new DownloadRefusedException(L.T("Bu canlı bir yayın; Vallevan yalnızca tamamlanmış videoları indirir."));
             }
             return value;
@@ -77,7 +77,7 @@ public sealed class YtDlpRunner
     }
 
     /// <summary>
-    /// Temp, -o, --print-to-file after_move:filepath, --newline, -P (docs/06 §5c-5e).
+    /// Temp, -o, --print-to-file after_move:filepath, --newline, -P.
     /// Kalite seçici asla URL’den türetilmez.
     /// </summary>
     public List<string> BuildDownloadArguments(
@@ -199,7 +199,7 @@ public sealed class YtDlpRunner
     }
 
     /// <summary>
-    /// Tarayıcının çerezlerini Netscape çerez dosyasına yazar (docs/06 §5g) —
+    /// Tarayıcının çerezlerini Netscape çerez dosyasına yazar —
     /// üçüncü taraf motora çerez dosyasıyla devredilir. Çerezler URL’nin
     /// sitesine yazılır. Geçici bir dosyaya yazılır; sonuçta silinir.
     /// </summary>
@@ -260,7 +260,7 @@ public sealed class YtDlpRunner
               .LastOrDefault()?.Message;
 
     /// <summary>
-    /// yt-dlp çıktısından parça parça ilerlemeyi toplar (docs/06 §5j).
+    /// yt-dlp çıktısından parça parça ilerlemeyi toplar.
     /// </summary>
     private sealed class Tracker(DownloadProgress progress)
     {

@@ -6,12 +6,12 @@ namespace Vallevan.Core.Hardware;
 
 /// <summary>
 /// The hardware screens' report. Two structures, which otherwise drift
-/// apart (Chapter 27):
+/// apart:
 ///
 /// <list type="bullet">
 /// <item><see cref="Sections"/> — the facts of the inventory, in section
-///   form. The Donanım tab renders exactly these, in two columns (Chapter
-///   36); downstream (Chapters 28–31) consumes them as well.</item>
+///   form. The Donanım tab renders exactly these, in two columns;
+///   downstream consumes them as well.</item>
 /// <item><see cref="ToText"/> — the same sections as copyable plain text,
 ///   for tickets and backups ("copyable text is a product feature").</item>
 /// </list>
@@ -54,9 +54,9 @@ public static class HardwareReport
             Memory(inv.Memory),
             Gpus(inv.Gpus),
             Board(inv.Board),
-            Disks(inv.Disks, trends, today),   // Chapter 31
+            Disks(inv.Disks, trends, today),
             Network(inv.NetworkAdapters),
-            Batteries(inv.Batteries, trends),  // Chapter 31
+            Batteries(inv.Batteries, trends),
             Displays(inv.Displays),
         };
     }
@@ -296,7 +296,7 @@ public static class HardwareReport
             rows.Add(L.C("disk", "Bağlantı"), d.Bus);
             rows.Add(L.T("Sağlık"), d.Health);
 
-            // Chapter 31: the SMART monitoring line, when trend history exists.
+            // The SMART monitoring line, when trend history exists.
             if (trends is not null)
                 rows.Add(L.T("SMART izleme"),
                     Vallevan.Core.Trends.TrendReport.DiskLine(
@@ -311,7 +311,7 @@ public static class HardwareReport
                 if (!string.IsNullOrEmpty(p.MountPoint)) bits.Add(p.MountPoint!);
                 rows.Add(p.Name, bits.Count > 0 ? string.Join(" · ", bits) : L.T("bölüm"));
 
-                // Chapter 31, fs: the fill trend of the volume.
+                // The fill trend of the volume.
                 if (trends is not null)
                 {
                     // The partition name stands in for the mount point when the volume is not
@@ -387,7 +387,7 @@ public static class HardwareReport
             if (b.ChargeLimitPercent is { } limit)
                 rows.Add(L.T("Şarj sınırı"), limit < 100 ? L.T($"%{limit}'de durur") : L.T("yok (%100'e kadar dolar)"));
 
-            // Chapter 31: the capacity trend, looked up by name, then by position.
+            // The capacity trend, looked up by name, then by position.
             var battery = trends is null
                 ? null
                 : (Vallevan.Core.Trends.TrendReport.Battery(trends, b.Name)

@@ -46,7 +46,7 @@ public sealed record PairRequest
     public string Name { get; init; } = "";
 }
 
-/// Wire formatı (ADR-0026).
+/// Wire formatı.
 public static class PhoneSnapshotJson
 {
     public const string KindWarning = "warning";

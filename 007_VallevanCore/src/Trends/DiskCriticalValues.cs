@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Vallevan.Core.Trends;
 
 /// <summary>
-/// One drive's critical SMART values (PLAN §7), the same case
+/// One drive's critical SMART values, the same case
 /// <see cref="SmartScan"/> assesses and <see cref="TrendRecorder"/> records. A
 /// record rather than a list of parameters because the trend recorder and, later,
 /// the warnings service consume exactly the same bundle.
@@ -11,7 +11,7 @@ namespace Vallevan.Core.Trends;
 /// <remarks>
 /// Only the drive's model and its size are taken from the JSON scan. Its serial
 /// number is deliberately not read at all, so it can neither be recorded nor
-/// surface in a bundle (PLAN §7).
+/// surface in a bundle.
 /// </remarks>
 public sealed record DiskCriticalValues
 {

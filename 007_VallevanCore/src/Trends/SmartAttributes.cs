@@ -6,7 +6,7 @@ using static Vallevan.Core.Localization.L;
 namespace Vallevan.Core.Trends;
 
 /// <summary>
-/// The SMART vocabulary the product speaks (PLAN §7), shared by the on-demand
+/// The SMART vocabulary the product speaks, shared by the on-demand
 /// check (<see cref="SmartScan"/>), the trend recorder and the warnings service so
 /// the three agree on what an attribute is called.
 /// </summary>
@@ -39,7 +39,7 @@ public static class SmartAttributes
 
     /// <summary>
     /// Attributes that are expected to be zero on a healthy drive, so any non-zero
-    /// value is worth showing even without a known threshold (PLAN §7).
+    /// value is worth showing even without a known threshold.
     /// </summary>
     public static readonly int[] WarnIfNonZero =
         [Reallocated, ReportedUncorrect, PendingSector, OfflineUncorrectable];
@@ -74,9 +74,9 @@ public static class SmartAttributes
 
     /// <summary>
     /// Folds smartctl's named critical-warning strings into NVMe's bit values.
-    /// PLAN §7 records "the raw bits, not the named booleans", so the conversion
+    /// The raw bits are recorded, not the named booleans, so the conversion
     /// happens here rather than being left to each caller. Unknown names are
-    /// ignored: smartctl names only the bits a drive sets (PLAN §18.7).
+    /// ignored: smartctl names only the bits a drive sets.
     /// </summary>
     public static int CriticalWarningBits(IEnumerable<string> names)
     {
@@ -103,7 +103,7 @@ public static class SmartAttributes
 
     /// <summary>
     /// The plain meaning of the raw warning bits, whose numbers are not meant to be
-    /// shown (PLAN §3.2). An empty collection is good news: none of them is set.
+    /// shown. An empty collection is good news: none of them is set.
     /// </summary>
     public static IReadOnlyList<string> DescribeCriticalWarning(int bits)
     {
