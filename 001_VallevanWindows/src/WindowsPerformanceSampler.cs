@@ -59,7 +59,7 @@ public sealed partial class WindowsPerformanceSampler : IPerformanceSampler
                 pageTotal = m.PageFileTotal;
             }
 
-            var nowRx = ReadNetworkTotals();
+            var nowNet = ReadNetworkTotals();
             var rx = 0L;
             var tx = 0L;
             // Rates are bytes since the last sample divided by elapsed seconds: 5,000,000 bytes
@@ -70,12 +70,12 @@ public sealed partial class WindowsPerformanceSampler : IPerformanceSampler
                 var seconds = (now - _lastAt).TotalSeconds;
                 if (seconds > 0)
                 {
-                    rx = (long)Math.Max(0, (nowRx.Item1 - prevNet.In) / seconds);
-                    tx = (long)Math.Max(0, (nowRx.Item2 - prevNet.Out) / seconds);
+                    rx = (long)Math.Max(0, (nowNet.In - prevNet.In) / seconds);
+                    tx = (long)Math.Max(0, (nowNet.Out - prevNet.Out) / seconds);
                 }
             }
 
-            _lastNet = nowRx;
+            _lastNet = nowNet;
             _lastAt = now;
 
             var sample = new PerformanceSample(

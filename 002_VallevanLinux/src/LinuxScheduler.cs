@@ -189,15 +189,15 @@ public sealed class LinuxScheduler : IMaintenanceScheduler
             tokens.RemoveAt(0);
 
         var damga = string.Join(' ', tokens);
-        var icerik = new[] { "yyyy-MM-dd HH:mm:ss zz", "yyyy-MM-dd HH:mm:ss zzz",
+        var bicimler = new[] { "yyyy-MM-dd HH:mm:ss zz", "yyyy-MM-dd HH:mm:ss zzz",
                              "yyyy-MM-dd HH:mm:ss 'UTC'", "yyyy-MM-dd HH:mm:ss" };
 
         // Named zones such as EEST match no exact pattern and fall to the general parse; if that
         // fails too, null comes back. Times without an offset are taken as local.
-        return DateTimeOffset.TryParseExact(damga, icerik, CultureInfo.InvariantCulture,
-                   DateTimeStyles.AssumeLocal, out var eksik)
-            ? eksik
+        return DateTimeOffset.TryParseExact(damga, bicimler, CultureInfo.InvariantCulture,
+                   DateTimeStyles.AssumeLocal, out var kesin)
+            ? kesin
             : DateTimeOffset.TryParse(damga, CultureInfo.InvariantCulture,
-                  DateTimeStyles.AssumeLocal, out var tam) ? tam : null;
+                  DateTimeStyles.AssumeLocal, out var genel) ? genel : null;
     }
 }

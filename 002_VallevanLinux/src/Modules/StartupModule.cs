@@ -159,12 +159,12 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule
             bool enabled = entry.AutostartEnabled;
             // An empty OnlyShowIn list means the entry is shown on every desktop; only a non-empty
             // list that matches none of the current desktops excludes it.
-            bool deEllegemiSeviyor = entry.OnlyShowIn.Count > 0
+            bool onlyElsewhere = entry.OnlyShowIn.Count > 0
                                      && !entry.OnlyShowIn.Any(d => desktop.Contains(d, StringComparer.OrdinalIgnoreCase));
             // NotShowIn excludes the entry as soon as any current desktop matches, and it applies
             // even when OnlyShowIn also matches.
             bool otherOut = entry.NotShowIn.Any(d => desktop.Contains(d, StringComparer.OrdinalIgnoreCase));
-            bool inThisDesktop = deEllegemiSeviyor is false && otherOut is false;
+            bool inThisDesktop = onlyElsewhere is false && otherOut is false;
 
             string? executable = DesktopEntry.ResolveExecutable(entry.Exec);
             string detail = DesktopEntry.CleanExec(entry.Exec ?? "");

@@ -46,7 +46,7 @@ public sealed class ProbeResult : IDisposable
             var etag = DownloadHttp.Header(resp, "ETag");
             var lastMod = DownloadHttp.Header(resp, "Last-Modified");
             var cd = DownloadFileNames.FixMojibake(DownloadHttp.Header(resp, "Content-Disposition"));
-            var ct2 = resp.Content.Headers.ContentType?.ToString();
+            var contentType = resp.Content.Headers.ContentType?.ToString();
 
             if (status == System.Net.HttpStatusCode.PartialContent)
             {
@@ -61,7 +61,7 @@ public sealed class ProbeResult : IDisposable
                     TotalBytes = cr?.Total,
                     AcceptsRanges = cr is not null,
                     ETag = etag, LastModified = lastMod,
-                    ContentDisposition = cd, ContentType = ct2,
+                    ContentDisposition = cd, ContentType = contentType,
                 };
             }
             if (status == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
@@ -73,7 +73,7 @@ public sealed class ProbeResult : IDisposable
                     return new ProbeResult
                     {
                         FinalUrl = final, Status = status, TotalBytes = 0, AcceptsRanges = true,
-                        ETag = etag, LastModified = lastMod, ContentDisposition = cd, ContentType = ct2,
+                        ETag = etag, LastModified = lastMod, ContentDisposition = cd, ContentType = contentType,
                     };
                 throw new DownloadException(Localization.L.T(
                     "Sunucu istenen aralığı veremedi (416)."));
@@ -91,7 +91,7 @@ public sealed class ProbeResult : IDisposable
                     TotalBytes = resp.Content.Headers.ContentLength, // indirilen = tam dosya
                     AcceptsRanges = false,
                     ETag = etag, LastModified = lastMod,
-                    ContentDisposition = cd, ContentType = ct2,
+                    ContentDisposition = cd, ContentType = contentType,
                     OpenResponse = resp,
                 };
             }

@@ -29,7 +29,7 @@ public static class ShredText
     {
         // BytesOverwritten adds up every pass, so dividing by Passes gives the data size: 3 passes
         // over 10 MB report 30 MB and show 10 MB. Math.Max guards against a zero pass count.
-        var verilen = report.BytesOverwritten > 0
+        var boyut = report.BytesOverwritten > 0
             ? " · " + SizeFormatter.Format(report.BytesOverwritten / Math.Max(1, report.Passes))
             : "";
 
@@ -39,9 +39,9 @@ public static class ShredText
         if (report.ShreddedFiles == 0 && report.ShreddedFolders == 0)
             metin = L.T("Hiçbir şey parçalanmadı.");
         else if (report.ShreddedFolders <= 0)
-            metin = L.T($"{report.ShreddedFiles} dosya parçalandı{verilen} ({report.Passes} geçiş).");
+            metin = L.T($"{report.ShreddedFiles} dosya parçalandı{boyut} ({report.Passes} geçiş).");
         else
-            metin = L.T($"{report.ShreddedFiles} dosya ve {report.ShreddedFolders} klasör parçalandı{verilen} ({report.Passes} geçiş).");
+            metin = L.T($"{report.ShreddedFiles} dosya ve {report.ShreddedFolders} klasör parçalandı{boyut} ({report.Passes} geçiş).");
 
         var notlar = new List<string>();
         // Cancellation and problems are appended after the main sentence, so a partial run is

@@ -293,7 +293,7 @@ public static class HelperServer
             // resolved path, so only the remaining elements are arguments. The package path is
             // always appended last.
             var arguments = new List<string>(installer.Command.Skip(1)) { privatePath };
-            CommandResult out_ = await runner.RunAsync(installer.Executable, arguments, ct,
+            CommandResult install = await runner.RunAsync(installer.Executable, arguments, ct,
                     timeout: TimeSpan.FromSeconds(Math.Clamp(request.TimeoutSeconds, 60, 7200)),
                     environment: new Dictionary<string, string>
                     {
@@ -302,10 +302,10 @@ public static class HelperServer
                 .ConfigureAwait(false);
             return new HelperResponse
             {
-                Ok = out_.Success,
-                Code = out_.ExitCode,
-                Out = out_.StdOut,
-                Err = out_.TimedOut ? L.T("Paket kurulumu zaman aşımına uğradı.") : out_.StdErr,
+                Ok = install.Success,
+                Code = install.ExitCode,
+                Out = install.StdOut,
+                Err = install.TimedOut ? L.T("Paket kurulumu zaman aşımına uğradı.") : install.StdErr,
             };
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
