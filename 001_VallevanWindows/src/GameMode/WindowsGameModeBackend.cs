@@ -3,9 +3,7 @@ using Vallevan.Core.Localization;
 using Vallevan.Core.Platform;
 using Vallevan.Windows.Parsing;
 using Vallevan.Windows.Rules;
-using WinSvc = System.ServiceProcess.ServiceController;
-using WinSvcStatus = System.ServiceProcess.ServiceControllerStatus;
-using WinSvcStartType = System.ServiceProcess.ServiceStartMode;
+using System.ServiceProcess;
 
 namespace Vallevan.Windows.GameMode;
 
@@ -97,12 +95,12 @@ public sealed class WindowsGameModeBackend : IGameModeBackend
         {
             // ServiceController opens the service lazily, so a missing service fails on the Status
             // read and lands in the catch below.
-            using var controller = new WinSvc(name);
+            using var controller = new ServiceController(name);
             var status = controller.Status;
             // ServiceName comes from the controller's own name; an empty display name falls back
             // to the requested name.
             return new ServiceSnapshot(controller.ServiceName, string.IsNullOrWhiteSpace(controller.DisplayName) ? name : controller.DisplayName,
-                status == WinSvcStatus.Running, controller.CanStop, controller.StartType == WinSvcStartType.Disabled, null);
+                status == ServiceControllerStatus.Running, controller.CanStop, controller.StartType == ServiceStartMode.Disabled, null);
         }
         catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception)
         {
@@ -127,8 +125,8 @@ public sealed class WindowsGameModeBackend : IGameModeBackend
 
         try
         {
-            using var controller = new WinSvc(name);
-            var target = stop ? WinSvcStatus.Stopped : WinSvcStatus.Running;
+            using var controller = new ServiceController(name);
+            var target = stop ? ServiceControllerStatus.Stopped : ServiceControllerStatus.Running;
             // A service that is already in the target state counts as a success, so repeating a
             // call is harmless.
             if (controller.Status == target)
