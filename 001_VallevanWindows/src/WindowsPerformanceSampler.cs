@@ -52,11 +52,10 @@ public sealed partial class WindowsPerformanceSampler : IPerformanceSampler
             var pageTotal = 0L;
             if (mem is not null)
             {
-                var m = mem;
-                usedPhysical = m.UsedPhysical;
-                totalPhysical = m.TotalPhysical;
-                pageUsed = m.PageFileUsed;
-                pageTotal = m.PageFileTotal;
+                usedPhysical = mem.UsedPhysical;
+                totalPhysical = mem.TotalPhysical;
+                pageUsed = mem.PageFileUsed;
+                pageTotal = mem.PageFileTotal;
             }
 
             var nowNet = ReadNetworkTotals();

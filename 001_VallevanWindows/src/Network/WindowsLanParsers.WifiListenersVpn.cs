@@ -32,16 +32,14 @@ public static class WindowsLanParsers
             // If no localized authentication key is found, the first value that looks like a
             // security term is used instead, because keys and values can drift apart in badly
             // encoded output.
-            var authValueGuess = Find(block, IsAuthenticationKey)
+            var authentication = Find(block, IsAuthenticationKey)
                 ?? block.Select(kv => kv.Value).FirstOrDefault(LooksLikeAuthentication);
             // A block with neither an SSID nor an authentication value is not the connected
             // interface, so the search moves on to the next block.
-            if (ssid is null && authValueGuess is null) continue;
-            var authentication = authValueGuess;
+            if (ssid is null && authentication is null) continue;
 
-            var cipherValueGuess = Find(block, IsCipherKey)
+            var cipher = Find(block, IsCipherKey)
                 ?? block.Select(kv => kv.Value).FirstOrDefault(LooksLikeCipher);
-            var cipher = cipherValueGuess;
 
             // Missing values become empty strings so Classify can return Unknown instead of
             // failing.
