@@ -39,7 +39,7 @@ public sealed class JunkModule : CareModuleBase
 
     protected override Task<IReadOnlyList<Finding>> ScanCoreAsync(
         IProgress<ScanProgress>? progress, List<string> warnings, CancellationToken ct)
-        => Task.Run(() => (IReadOnlyList<Finding>)Scan(progress, warnings, ct), ct);
+        => Task.Run(() => Scan(progress, warnings, ct), ct);
 
     private IReadOnlyList<Finding> Scan(IProgress<ScanProgress>? progress, List<string> warnings, CancellationToken ct)
     {

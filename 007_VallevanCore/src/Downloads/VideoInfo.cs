@@ -43,7 +43,7 @@ public sealed record VideoInfo
     public IEnumerable<VideoFormat> Usable => Formats.Where(f => !f.Drm);
 
     /// <summary>De grootste hoogte onder de bruikbare videoformaten (of <c>null</c>).</summary>
-    public int? MaxHeight => Usable.Where(f => f.HasVideo).Max(f => (int?)f.Height);
+    public int? MaxHeight => Usable.Where(f => f.HasVideo).Max(f => f.Height);
 
     /// <summary>Heeft een bruikbaar formaat audio, of een formaat zonder codecinformatie?</summary>
     public bool HasAudio => Usable.Any(f => f.HasAudio || (f.AudioCodec == null && f.VideoCodec == null));
