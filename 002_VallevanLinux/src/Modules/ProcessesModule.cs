@@ -143,7 +143,7 @@ public sealed class ProcessesModule : CareModuleBase
             case ProcPayload { Mine: true } p:
             {
                 // Önce yumuşak (SIGTERM), 1,5 sn sonra zorla — tarayıcı gibi düzgün kapanması için süre
-                if (!ProcFs.SendSignal(p.Pid, 15))
+                if (!ProcFs.SendSignal(p.Pid, ProcFs.SIGTERM))
                     return new FixOutcome(finding, false, 0, L.T("Sinyal gönderilemedi (süreç bitmiş olabilir)."));
                 // The grace period lets a process handle SIGTERM and exit cleanly; cancellation
                 // here aborts before the SIGKILL is sent.
@@ -151,7 +151,7 @@ public sealed class ProcessesModule : CareModuleBase
                 // A null read is taken to mean the process is gone; otherwise it is killed
                 // forcibly, and the result of that second signal is not checked.
                 if (ProcFs.ReadProcess(p.Pid) is not null)
-                    ProcFs.SendSignal(p.Pid, 9);
+                    ProcFs.SendSignal(p.Pid, ProcFs.SIGKILL);
                 // The freed amount is the RSS recorded at scan time, not a fresh measurement.
                 return new FixOutcome(finding, true, finding.SizeBytes);
             }
@@ -193,11 +193,11 @@ public sealed class ProcessesModule : CareModuleBase
             // Guards on Mine route own processes to a direct signal; without them a foreign "term"
             // would try an unprivileged signal and fail.
             case "term" when p.Mine:
-                return ProcFs.SendSignal(p.Pid, 15)
+                return ProcFs.SendSignal(p.Pid, ProcFs.SIGTERM)
                     ? ActionResult.Ok(L.T($"{finding.Title} sonlandırıldı."), true)
                     : ActionResult.Fail(L.T("Sinyal gönderilemedi."));
             case "kill" when p.Mine:
-                return ProcFs.SendSignal(p.Pid, 9)
+                return ProcFs.SendSignal(p.Pid, ProcFs.SIGKILL)
                     ? ActionResult.Ok(L.T($"{finding.Title} zorla sonlandırıldı."), true)
                     : ActionResult.Fail(L.T("Sinyal gönderilemedi."));
             // Reached only for foreign processes; "kill" for them falls to the default branch,

@@ -67,7 +67,7 @@ public sealed class DownloadPipeClient
 
             // The reply line is capped at 1 MiB (1,048,576) by the shared reader used on the
             // server side.
-            string? line = await DownloadPipeServer.ReadLineAsync(reader, 1024 * 1024, linked.Token).ConfigureAwait(false);
+            string? line = await DownloadPipeServer.ReadLineAsync(reader, DownloadPipeProtocol.MaxLineChars, linked.Token).ConfigureAwait(false);
             // A null or unparseable line becomes a failed reply, not an exception, so the caller
             // does not try to start the app again.
             return DownloadPipeProtocol.ParseReply(line) ?? DownloadPipeReply.Fail(L.T("Vallevan'tan anlaşılır bir yanıt gelmedi."));

@@ -148,7 +148,7 @@ public sealed class DownloadRunner(
     internal TransferOptions Options(DownloadItem item, DownloadSettings settings, TokenBucket? limit = null) =>
         (TransferOverrides ?? new TransferOptions()) with
         {
-            Connections = Math.Clamp(item.Connections, 1, 16),
+            Connections = Math.Clamp(item.Connections, 1, DownloadSettings.MaxConnectionCount),
             MaxRetries = settings.MaxRetries,
             Limit = limit ?? (item.SpeedLimit > 0 ? new TokenBucket(item.SpeedLimit) : null),
             GlobalLimit = GlobalLimit,

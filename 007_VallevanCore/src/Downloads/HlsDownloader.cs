@@ -199,7 +199,7 @@ public sealed partial class HlsDownloader
         SaveState();
         // Between 1 and 16 workers run. They start with CancellationToken.None so each one starts
         // even after cancellation; it checks the linked token itself and returns quietly.
-        var workers = Enumerable.Range(0, Math.Clamp(options.Connections, 1, 16))
+        var workers = Enumerable.Range(0, Math.Clamp(options.Connections, 1, DownloadSettings.MaxConnectionCount))
             .Select(_ => Task.Run(Worker, CancellationToken.None))
             .ToList();
         var saver = Task.Run(Saver, CancellationToken.None);

@@ -82,7 +82,7 @@ public static class HttpTransfer
 
         Save();
         var workers = segmented
-            ? Enumerable.Range(0, Math.Clamp(options.Connections, 1, 16))
+            ? Enumerable.Range(0, Math.Clamp(options.Connections, 1, DownloadSettings.MaxConnectionCount))
                 .Select(_ => Task.Run(() => job.SegmentWorkerAsync(token), CancellationToken.None)).ToList()
             : [Task.Run(() => job.SingleStreamAsync(single, token), CancellationToken.None)];
         var saver = Task.Run(Saver, CancellationToken.None);

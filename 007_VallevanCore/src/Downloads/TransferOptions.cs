@@ -6,7 +6,7 @@ namespace Vallevan.Core.Downloads;
 public sealed record TransferOptions
 {
     /// <summary>Eşzamanlı bağlantı (bölüm) sayısı. Çok fazlası yerine yaygın 8 yeterli.</summary>
-    public int Connections { get; init; } = 8;
+    public int Connections { get; init; } = DownloadSettings.DefaultConnectionCount;
 
     /// <summary>Tekil bir bölüm kaç kere denesin.</summary>
     public int MaxRetries { get; init; } = 6;

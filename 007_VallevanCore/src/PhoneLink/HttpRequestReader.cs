@@ -91,7 +91,7 @@ public static class HttpRequestReader
             // refused, not merged into the previous header.
             if (line[0] is '\t' or ' ')
                 return HttpReadResult.Fail(400, "Katlanmış başlık desteklenmiyor.");
-            if (++count > 32)
+            if (++count > PhoneLinkProtocol.MaxHeaderCount)
                 return HttpReadResult.Fail(431, "Çok fazla başlık.");
 
             int colon = line.IndexOf(':');
@@ -133,7 +133,7 @@ public static class HttpRequestReader
         {
             return HttpReadResult.Fail(400, "Content-Length geçersiz.");
         }
-        if (length > 65536)
+        if (length > PhoneLinkProtocol.MaxBodyBytes)
             return HttpReadResult.Fail(413, "Gövde çok büyük.");
 
         var contentType = headers.GetValueOrDefault("Content-Type");
@@ -169,7 +169,7 @@ public static class HttpRequestReader
     /// <summary>Başlık sonundaki boş satıra (CRLF CRLF) kadar baytları tek tek okur; gövdeden bayt tüketmez. Sınır aşılırsa ya da akış erken biterse null, hiç veri gelmezse boş dizi döner.</summary>
     private static async Task<byte[]?> ReadHeadAsync(Stream stream, CancellationToken ct)
     {
-        var buffer = new byte[8192];
+        var buffer = new byte[PhoneLinkProtocol.MaxHeaderBytes];
         var one = new byte[1];
         int length = 0;
         do

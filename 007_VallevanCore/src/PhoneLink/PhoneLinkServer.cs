@@ -20,7 +20,7 @@ public sealed class PhoneLinkServer : IAsyncDisposable
     private readonly List<TcpListener> _listeners = [];
     private readonly List<Task> _loops = [];
     private readonly CancellationTokenSource _cts = new();
-    private readonly SemaphoreSlim _slots = new(4, 4);
+    private readonly SemaphoreSlim _slots = new(PhoneLinkProtocol.MaxConcurrentConnections, PhoneLinkProtocol.MaxConcurrentConnections);
     private int _active;
 
     public IReadOnlyList<IPEndPoint> Endpoints { get; private set; } = [];

@@ -23,9 +23,9 @@ public sealed class PhoneLinkService : IAsyncDisposable
     /// Port kullanıcının ayarından gelir: geçerli 1024–65535 aralığı, değilse
     /// varsayılan.
     /// </summary>
-    public static int SanitizePort(int port) => port is >= 1024 and <= 65535
+    public static int SanitizePort(int port) => port is >= PhoneLinkProtocol.MinPort and <= PhoneLinkProtocol.MaxPort
         ? port
-        : 47831;
+        : PhoneLinkProtocol.DefaultPort;
 
     private readonly string _configDir;
     private readonly ISettingsProvider _settings;

@@ -1,5 +1,6 @@
 using Vallevan.Core.Engine;
 using Vallevan.Core.Network;
+using Vallevan.Core.PhoneLink;
 using Vallevan.Core.Platform;
 using Vallevan.Core.Privacy;
 
@@ -80,7 +81,7 @@ public sealed class VallevanSettings
     public bool PhoneLinkEnabled { get; set; }
 
     /// <summary>Telefon bağının dinlediği yerel ağ portu.</summary>
-    public int PhoneLinkPort { get; set; } = 47831;
+    public int PhoneLinkPort { get; set; } = PhoneLinkProtocol.DefaultPort;
 
     // --- Gelişmiş ---
     public bool ExplorerUninstallVerb { get; set; } = true;
