@@ -100,7 +100,7 @@ public sealed class WindowsAutoCareHost(
 
         // 1223 is the exit code returned when the user declines the elevation prompt, so it is
         // turned into a plain message.
-        return !result.Success && result.ExitCode == 1223
+        return !result.Success && result.ExitCode == Platform.WindowsPrivilegedRunner.ErrorCancelled
             ? result with { StdErr = L.T("Yönetici izni verilmedi; otonom bakım görevi kurulmadı.") }
             : result;
     }

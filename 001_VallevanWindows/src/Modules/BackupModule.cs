@@ -140,7 +140,7 @@ public sealed class BackupModule : CareModuleBase, IReversibleModule
         return result.Success
             ? new FixOutcome(finding, true)
             : new FixOutcome(finding, false, 0,
-                result.ExitCode == 1223
+                result.ExitCode == WindowsPrivilegedRunner.ErrorCancelled
                     ? L.T("Yetki yükseltme iptal edildi.")
                     : L.T($"Sistem koruması açılamadı: {result.ErrorSummary}"));
     }

@@ -406,7 +406,7 @@ public sealed class DriversModule : CareModuleBase, IReversibleModule
         // Exit code 1223 is the Win32 "operation cancelled by the user" code, returned when the
         // elevation prompt is declined; pnputil never ran, so the folder is still empty and is
         // removed.
-        if (run.ExitCode == 1223)
+        if (run.ExitCode == WindowsPrivilegedRunner.ErrorCancelled)
         {
             TryDeleteEmpty(folder);
             bool ok = false; string msg = L.T("Yetki yükseltme iptal edildi.");
@@ -530,7 +530,7 @@ public sealed class DriversModule : CareModuleBase, IReversibleModule
         if (run.Success) return null;
         // Same 1223 check as in ExportDriversAsync: a declined elevation prompt gets its own
         // message instead of the generic error summary.
-        if (run.ExitCode == 1223) return L.T("Yetki yükseltme iptal edildi.");
+        if (run.ExitCode == WindowsPrivilegedRunner.ErrorCancelled) return L.T("Yetki yükseltme iptal edildi.");
         if (run.TimedOut) return L.T($"{Path.GetFileName(file)} {timeout.TotalMinutes:0} dakikada bitmedi.");
         return run.ErrorSummary;
     }

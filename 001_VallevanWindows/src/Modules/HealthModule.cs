@@ -609,7 +609,7 @@ public sealed class HealthModule : CareModuleBase
         }
         // 1223 is the Win32 code for an operation cancelled by the user, returned here when the
         // elevation prompt is declined.
-        if (r.ExitCode == 1223)
+        if (r.ExitCode == WindowsPrivilegedRunner.ErrorCancelled)
         {
             return L.T("Yetki yükseltme iptal edildi.");
         }
@@ -686,7 +686,7 @@ public sealed class HealthModule : CareModuleBase
         CommandResult r = await _services.Privileged.RunAsync("cmd.exe",
             ["/c", "Dism.exe", "/Online", "/Cleanup-Image", "/AnalyzeComponentStore", "/English", ">", cacheFile], ct,
             TimeSpan.FromMinutes(5)).ConfigureAwait(false);
-        if (r.ExitCode == 1223)
+        if (r.ExitCode == WindowsPrivilegedRunner.ErrorCancelled)
         {
             return ActionResult.Fail(L.T("Yetki yükseltme iptal edildi."));
         }
@@ -747,7 +747,7 @@ public sealed class HealthModule : CareModuleBase
         CommandResult r = await _services.Privileged.RunAsync("cmd.exe",
             ["/c", "defrag", .. DefragArguments(volumes), ">", cacheFile], ct,
             TimeSpan.FromMinutes(10)).ConfigureAwait(false);
-        if (r.ExitCode == 1223)
+        if (r.ExitCode == WindowsPrivilegedRunner.ErrorCancelled)
         {
             return ActionResult.Fail(L.T("Yetki yükseltme iptal edildi."));
         }

@@ -278,7 +278,7 @@ public sealed class RegistryCleanerModule : CareModuleBase, ICareModule, IRevers
 
         if (!result.Success)
         {
-            string message = result.ExitCode == 1223 // ERROR_CANCELLED: UAC reddedildi
+            string message = result.ExitCode == WindowsPrivilegedRunner.ErrorCancelled // ERROR_CANCELLED: UAC reddedildi
                 ? L.T("Yetki yükseltme iptal edildi.")
                 : L.T($"reg import başarısız: {result.ErrorSummary}");
             return UndoResult.Fail(message);

@@ -415,7 +415,7 @@ public sealed class RepairModule : CareModuleBase
 
         // This code treats exit code 1223 as the user declining the elevation prompt. It is
         // reported on its own, before any step is verified, because nothing ran.
-        if (r.ExitCode == 1223)
+        if (r.ExitCode == WindowsPrivilegedRunner.ErrorCancelled)
         {
             return ActionResult.Fail(L.T("Yetki yükseltme iptal edildi."));
         }

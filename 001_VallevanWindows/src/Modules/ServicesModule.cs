@@ -219,7 +219,7 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
         var result = await _services.Privileged.RunAsync("sc.exe", args, ct, timeout: TimeSpan.FromMinutes(1)).ConfigureAwait(false);
         // Every successful change reports that a reboot may be needed.
         return result.Success ? ActionResult.Ok(doing, true)
-             : ActionResult.Fail(result.ExitCode == 1223
+             : ActionResult.Fail(result.ExitCode == WindowsPrivilegedRunner.ErrorCancelled
                  ? L.T("Yetki yükseltme iptal edildi.")
                  : L.T($"sc başarısız: {result.ErrorSummary}"));
     }
@@ -292,7 +292,7 @@ public sealed class ServicesModule : CareModuleBase, IReversibleModule
         {
             var result = await _services.Privileged.RunAsync("sc.exe", command, ct, timeout: TimeSpan.FromMinutes(1)).ConfigureAwait(false);
             if (!result.Success)
-                return UndoResult.Fail(result.ExitCode == 1223
+                return UndoResult.Fail(result.ExitCode == WindowsPrivilegedRunner.ErrorCancelled
                     ? L.T("Yetki yükseltme iptal edildi.")
                     : $"sc {string.Join(' ', command)}: {result.ErrorSummary}");
         }

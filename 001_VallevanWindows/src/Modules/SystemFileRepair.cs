@@ -53,7 +53,7 @@ internal sealed class SystemFileRepair
             .ConfigureAwait(false);
 
         // ERROR_CANCELLED: the user declined the elevation prompt.
-        if (result.ExitCode == 1223)
+        if (result.ExitCode == WindowsPrivilegedRunner.ErrorCancelled)
             return ActionResult.Fail(T("Yetki yükseltme iptal edildi."));
 
         // The timeout covers only the wait; the message warns that the tool may still be running

@@ -300,7 +300,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
                 timeout: UninstallTimeout).ConfigureAwait(false);
             // 1223 is the Win32 code for a cancelled operation; here it means the elevation prompt
             // was refused.
-            if (result.ExitCode == 1223) return (false, L.T("Yetki yükseltme iptal edildi."));
+            if (result.ExitCode == WindowsPrivilegedRunner.ErrorCancelled) return (false, L.T("Yetki yükseltme iptal edildi."));
             if (result.TimedOut) return (false, L.T("msiexec 30 dakikada bitmedi; kaldırma yarım kalmış olabilir, Ayarlar › Uygulamalar'dan denetleyin."));
             exitCode = result.ExitCode;
         }
@@ -390,7 +390,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or FileNotFoundException)
         {
             // Win32Exception 1223: kullanicinin yukseltme istemini reddetmesi, hata degil.
-            return (null, ex is System.ComponentModel.Win32Exception { NativeErrorCode: 1223 }
+            return (null, ex is System.ComponentModel.Win32Exception { NativeErrorCode: WindowsPrivilegedRunner.ErrorCancelled }
                 ? L.T("Yetki yükseltme iptal edildi.")
                 : L.T($"Kaldırıcı başlatılamadı: {ex.Message}"));
         }
@@ -722,7 +722,7 @@ public sealed class UninstallModule : CareModuleBase, IReversibleModule
             ? await _services.Privileged.RunAsync("powershell.exe", args, ct, timeout: TimeSpan.FromMinutes(3)).ConfigureAwait(false)
             : await _services.Commands.RunAsync("powershell.exe", args, ct, timeout: TimeSpan.FromMinutes(3)).ConfigureAwait(false);
 
-        if (result.ExitCode == 1223)
+        if (result.ExitCode == WindowsPrivilegedRunner.ErrorCancelled)
             return UndoResult.Fail(L.T("Yetki yükseltme iptal edildi."));
 
         // The result is confirmed by checking each key or value in the registry; only when every

@@ -127,7 +127,7 @@ public sealed class WindowsDnsConfigurator(PlatformServices services, IRegistry 
 
         // The check has to come before the Success test, so that a declined prompt is reported as
         // a cancellation and not as a netsh failure with code 1223.
-        if (run.ExitCode == 1223) // ERROR_CANCELLED: the user declined elevation.
+        if (run.ExitCode == WindowsPrivilegedRunner.ErrorCancelled) // ERROR_CANCELLED: the user declined elevation.
         {
             return DnsChangeResult.Fail([L.T("Yetki yükseltme iptal edildi.")]);
         }

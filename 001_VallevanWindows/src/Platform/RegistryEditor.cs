@@ -103,7 +103,7 @@ public sealed class RegistryEditor
             {
                 // Exit code 1223 is reported as a cancelled elevation prompt, not as an import
                 // error, so the user sees a cancellation message.
-                failures.Add(elevated.ExitCode == 1223
+                failures.Add(elevated.ExitCode == WindowsPrivilegedRunner.ErrorCancelled
                     ? L.T("Yetki yükseltme iptal edildi.")
                     : L.T($"reg import başarısız: {elevated.ErrorSummary}"));
             }
@@ -162,7 +162,7 @@ public sealed class RegistryEditor
         // A null return means success. Any failure, including the cancelled-prompt code 1223,
         // comes back as a message.
         return result.Success ? null
-            : result.ExitCode == 1223
+            : result.ExitCode == WindowsPrivilegedRunner.ErrorCancelled
                 ? L.T("Yetki yükseltme iptal edildi.")
                 : result.ErrorSummary;
     }
@@ -217,7 +217,7 @@ public sealed class RegistryEditor
             // failures, and nothing is read back per value.
             if (!elevated.Success)
             {
-                failures.Add(elevated.ExitCode == 1223
+                failures.Add(elevated.ExitCode == WindowsPrivilegedRunner.ErrorCancelled
                     ? L.T("Yetki yükseltme iptal edildi.")
                     : L.T($"reg import başarısız: {elevated.ErrorSummary}"));
             }
