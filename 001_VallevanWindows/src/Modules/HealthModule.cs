@@ -764,8 +764,8 @@ public sealed class HealthModule : CareModuleBase
             TryDelete(cacheFile);
             // The text may show that defrag itself refused for lack of rights even though cmd was
             // elevated, and that case gets its own message.
-            bool reportedErrorState = DefragAnalysisParser.NeedsElevation(text);
-            return ActionResult.Fail(reportedErrorState
+            bool needsElevation = DefragAnalysisParser.NeedsElevation(text);
+            return ActionResult.Fail(needsElevation
                 ? L.T("Parçalanma çözümlemesi okunamadı (yönetici yetkisi alınamadı).")
                 : r.Success
                     ? L.T("Parçalanma çözümlemesi okunamadı.")

@@ -37,8 +37,8 @@ public static class RemovalDrop
         // Shell bazen yolu file:// URI olarak veriyor. Yerel yola çözülür; UNC olarak gelirse UNC olarak kalır.
         if (p.StartsWith("file:", StringComparison.OrdinalIgnoreCase) && Uri.TryCreate(p, UriKind.Absolute, out var u) && u.IsFile)
         {
-            var escaped = Uri.UnescapeDataString(u.AbsolutePath).TrimStart('/');
-            p = u.IsUnc ? @"\\" + u.Host + "\\" + escaped.Replace('/', '\\') : escaped.Replace('/', '\\');
+            var unescaped = Uri.UnescapeDataString(u.AbsolutePath).TrimStart('/');
+            p = u.IsUnc ? @"\\" + u.Host + "\\" + unescaped.Replace('/', '\\') : unescaped.Replace('/', '\\');
         }
 
         p = p.Replace('/', '\\');

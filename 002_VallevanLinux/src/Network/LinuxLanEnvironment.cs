@@ -32,23 +32,23 @@ public sealed class LinuxLanEnvironment : ILanEnvironment
     public async Task<LanSnapshot> ReadAsync(CancellationToken ct)
     {
         List<string> notes = new();
-        var winner = CommandRunner.IsAvailable("nmcli");
-        var routed = CommandRunner.IsAvailable("ip");
+        var hasNmcli = CommandRunner.IsAvailable("nmcli");
+        var hasIp = CommandRunner.IsAvailable("ip");
 
         // Komutlar ve soket taraması birbirinden bağımsız olarak aynı anda başlatılır.
-        var wifiTask = winner
+        var wifiTask = hasNmcli
             ? Run("nmcli", new[] { "-t", "-f", "ACTIVE,SSID,SECURITY,WPA-FLAGS,RSN-FLAGS", "dev", "wifi", "list", "--rescan", "no" }, ct)
             : Task.FromResult<CommandResult?>(null);
 
-        var vpnTask = winner
+        var vpnTask = hasNmcli
             ? Run("nmcli", new[] { "-t", "-f", "TYPE,DEVICE", "connection", "show", "--active" }, ct)
             : Task.FromResult<CommandResult?>(null);
 
-        var routeTask = routed
+        var routeTask = hasIp
             ? Run("ip", new[] { "-4", "route", "show", "default" }, ct)
             : Task.FromResult<CommandResult?>(null);
 
-        var routeGetTask = routed
+        var routeGetTask = hasIp
             ? Run("ip", new[] { "-4", "route", "get", "1.1.1.1" }, ct)
             : Task.FromResult<CommandResult?>(null);
 
@@ -72,7 +72,7 @@ public sealed class LinuxLanEnvironment : ILanEnvironment
             var wlan = WirelessInterfaceUp();
             if (wlan is not null)
             {
-                wifiUnreadable = winner
+                wifiUnreadable = hasNmcli
                     ? L.T($"{wlan} Wi-Fi arabirimi açık ama NetworkManager güvenlik türünü bildirmedi ({wifiResult?.ErrorSummary}).")
                     : L.T($"{wlan} Wi-Fi arabirimi açık ama güvenlik türü okunamadı: NetworkManager (nmcli) yok.");
             }
@@ -143,7 +143,7 @@ public sealed class LinuxLanEnvironment : ILanEnvironment
                 gateway = new LanGateway(via.Via, via.Device, source);
             }
         }
-        else if (!routed)
+        else if (!hasIp)
         {
             notes.Add(L.T("ip komutu yok; ağ geçidi okunamadı."));
         }

@@ -235,8 +235,8 @@ public sealed class BrowserRegistrationPlan
     {
         // folder may hold several segments; config is put first so Path.Combine joins them in one
         // call.
-        var classDir = new[] { config }.Concat(folder).ToArray();
-        var home = Path.Combine(classDir);
+        var segments = new[] { config }.Concat(folder).ToArray();
+        var home = Path.Combine(segments);
 
         return new ManifestFileTarget(
             id,

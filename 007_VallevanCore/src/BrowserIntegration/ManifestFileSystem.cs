@@ -21,9 +21,9 @@ public sealed class ManifestFileSystem : IManifestFileSystem
     {
         // StateFile.Write reports failure through a message rather than an exception; it is turned
         // into an IOException so that callers' IO catches handle it.
-        var once = StateFile.Write(path, content);
-        if (once is not null)
-            throw new IOException(once);
+        var error = StateFile.Write(path, content);
+        if (error is not null)
+            throw new IOException(error);
     }
 
     public bool Delete(string path)
