@@ -134,11 +134,11 @@ public sealed partial class SecurityModule : CareModuleBase, IReversibleModule
                     var name = Path.GetFileName(f);
                     // Genel açık anahtarlar ve known_hosts/config/authorized_keys gevşek olabilir —
                     // yalnız özel anahtarlar (.pub olmayanlar) kontrol ediliyor.
-                    var isKeyAnchorish = name.EndsWith(".pub", StringComparison.Ordinal) ||
+                    var meantToBeReadable = name.EndsWith(".pub", StringComparison.Ordinal) ||
                                           name is "known_hosts" or "known_hosts.old" or "config" or "authorized_keys" or "environment";
                     // Public keys and these config files are meant to be readable, so only the
                     // remaining files are treated as private keys.
-                    if (isKeyAnchorish) continue;
+                    if (meantToBeReadable) continue;
                     var mode = File.GetUnixFileMode(f);
                     // Any group or other read or write bit counts as loose; execute bits are
                     // ignored. A mode of 0644 is flagged, 0600 is not.
