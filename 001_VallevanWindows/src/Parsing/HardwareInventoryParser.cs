@@ -560,7 +560,7 @@ public static class HardwareInventoryParser
             if (sizes.TryGetValue(instance, out var size)
                 && JsonOutput.Int64(size, "MaxHorizontalImageSize") is > 0 and var hcm
                 && JsonOutput.Int64(size, "MaxVerticalImageSize") is > 0 and var vcm)
-                diagonal = Math.Round(Math.Sqrt((double)(hcm * hcm + vcm * vcm)) / 2.54, 1);
+                diagonal = Math.Round(Math.Sqrt(hcm * hcm + vcm * vcm) / 2.54, 1);
             displays.Add(new DisplayInfo
             {
                 Name = name ?? (maker is not null ? L.T($"{maker} ekranı") : L.T("Ekran")),
