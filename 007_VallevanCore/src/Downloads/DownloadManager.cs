@@ -294,7 +294,7 @@ public sealed class DownloadManager : IAsyncDisposable
                 TotalBytes = request.Size is > 0 ? request.Size : null,
                 Priority = request.Priority,
                 Scheduled = request.Scheduled ?? false,
-                Connections = Math.Clamp(request.Connections ?? settings.Connections, 1, 16),
+                Connections = Math.Clamp(request.Connections ?? settings.Connections, 1, DownloadSettings.MaxConnectionCount),
                 SpeedLimit = Math.Max(0, request.SpeedLimit),
                 Sha256 = string.IsNullOrWhiteSpace(request.Sha256) ? null : DownloadRunner.NormalizeHash(request.Sha256),
                 Referrer = string.IsNullOrWhiteSpace(request.Referrer) ? null : request.Referrer,

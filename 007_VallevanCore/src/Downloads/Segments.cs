@@ -40,7 +40,7 @@ public static class SegmentPlanner
         // Caps the count so that no segment drops below minSegment. 5 MB with a 1 MB minimum
         // allows at most 5 parts.
         int byteCount = (int)Math.Min(int.MaxValue, Math.Max(1, total / minSegment));
-        int count = Math.Clamp(Math.Min(connections, byteCount), 1, 16);
+        int count = Math.Clamp(Math.Min(connections, byteCount), 1, DownloadSettings.MaxConnectionCount);
         long segment = total / count;
         var list = new List<Segment>(count);
         for (int i = 0; i < count; i++)
