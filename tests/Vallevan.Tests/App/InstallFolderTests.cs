@@ -14,10 +14,10 @@ public class InstallFolderTests
     public async Task AppOutput_HoldsTheCliAndTheNativeHost_WhereTheLocatorsLook()
     {
         if (!OperatingSystem.IsLinux()) return;
-        // tests/Vallevan.Tests/bin/<configuration>/<framework>/ → 006_VallevanApp/bin/<configuration>/<framework>/
+        // tests/Vallevan.Tests/bin/<configuration>/<framework>/ → Vallevan.App/bin/<configuration>/<framework>/
         var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
         var root = here.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-        var app = Path.Combine(root, "006_VallevanApp", "bin", here.Parent.Name, here.Name);
+        var app = Path.Combine(root, "Vallevan.App", "bin", here.Parent.Name, here.Name);
         var home = Directory.CreateTempSubdirectory("vallevan-kurulum-").FullName;
         try
         {
