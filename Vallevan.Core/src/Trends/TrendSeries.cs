@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Vallevan.Core.Trends;
 
 /// <summary>Bir ölçütün (<see cref="Metric"/>) bir konu (<see cref="Subject"/> — disk
-/// serisi, RTX kimliği, ağ bağdaştırıcısı) için günlük değerlerinin birikmiş hali
+/// serisi, RTX kimliği, ağ bağdaştırıcısı) için günlük değerlerinin birikmiş hali.
 /// <see cref="Points"/> <c>Day</c>'e göre artan sırada tutulur;
 /// <see cref="LastBefore"/> ikili arama yerine doğrusal tarıyor (en fazla 400 nokta).</summary>
 public sealed record TrendSeries(string Metric, string Subject, string? Label,

@@ -135,7 +135,7 @@ public sealed partial class SecurityModule : CareModuleBase, IReversibleModule
                     // Genel açık anahtarlar ve known_hosts/config/authorized_keys gevşek olabilir —
                     // yalnız özel anahtarlar (.pub olmayanlar) kontrol ediliyor.
                     var meantToBeReadable = name.EndsWith(".pub", StringComparison.Ordinal) ||
-                                          name is "known_hosts" or "known_hosts.old" or "config" or "authorized_keys" or "environment";
+                                             name is "known_hosts" or "known_hosts.old" or "config" or "authorized_keys" or "environment";
                     // Public keys and these config files are meant to be readable, so only the
                     // remaining files are treated as private keys.
                     if (meantToBeReadable) continue;

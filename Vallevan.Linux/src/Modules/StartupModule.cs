@@ -160,7 +160,7 @@ public sealed class StartupModule : CareModuleBase, IReversibleModule
             // An empty OnlyShowIn list means the entry is shown on every desktop; only a non-empty
             // list that matches none of the current desktops excludes it.
             bool onlyElsewhere = entry.OnlyShowIn.Count > 0
-                                     && !entry.OnlyShowIn.Any(d => desktop.Contains(d, StringComparer.OrdinalIgnoreCase));
+                                 && !entry.OnlyShowIn.Any(d => desktop.Contains(d, StringComparer.OrdinalIgnoreCase));
             // NotShowIn excludes the entry as soon as any current desktop matches, and it applies
             // even when OnlyShowIn also matches.
             bool otherOut = entry.NotShowIn.Any(d => desktop.Contains(d, StringComparer.OrdinalIgnoreCase));

@@ -10,8 +10,8 @@ using Vallevan.Windows.Platform;
 public sealed record HostsLineRef(int Index, string Raw);
 
 
-/// <summary>okunan tarayici politika registry degeri.</summary>
-/// <param name="Browser">Tarayici kisa adi (etiketi: <c>chrome</c>/<c>msedge</c>/<c>brave</c>/<c>firefox</c>).</param>
+/// <summary>Okunan tarayici politika registry degeri.</summary>
+/// <param name="Browser">Tarayici kisa adi (<c>chrome</c>/<c>msedge</c>/<c>brave</c>/<c>firefox</c>).</param>
 /// <param name="Root">Ait hive.</param>
 /// <param name="BrowserKey">Bu degerin bagli oldugu tarayici ust yolu.</param>
 /// <param name="Key">Registry anahtar yolu.</param>
@@ -27,7 +27,7 @@ public sealed record BrowserPolicyValue(
     string Value,
     bool IsFirefox = false)
 {
-    /// <summary>tarayici anahtarina gore goreli ad.</summary>
+    /// <summary>Tarayici anahtarina gore goreli ad.</summary>
     public string RelativeName
     {
         // Key is expected to be BrowserKey followed by a backslash and a subpath. When Key is no
@@ -45,7 +45,7 @@ public sealed record BrowserPolicyValue(
         }
     }
 
-    /// <summary>degerin registry referansi.</summary>
+    /// <summary>Degerin registry referansi.</summary>
     public RegistryValueRef Ref => new(Root, Key, Name);
 
     /// <summary><c>HKLM\Software\Policies\Google\Chrome\URLBlocklist\1</c> seklinde gosterim.</summary>
@@ -53,28 +53,28 @@ public sealed record BrowserPolicyValue(
 }
 
 
-/// <summary>kullanici hive'indaki WinINET baglanti ayarlarindan efektif vekil profilinin sadelestirilmis hali.</summary>
+/// <summary>Kullanici hive'indaki WinINET baglanti ayarlarindan efektif vekil profilinin sadelestirilmis hali.</summary>
 /// <param name="Enabled">Manuel vekil etkin mi.</param>
 /// <param name="Server">Manuel vekil sunucusu; yoksa null.</param>
 /// <param name="AutoConfigUrl">Otomatik yapilandirma URL'si; yoksa null.</param>
 /// <param name="Connection">Ayni WinINET dugumunden dogrulanmis ayrik alanlar ve bayt blob.</param>
 public sealed record UserProxySettings(bool Enabled, string? Server, string? AutoConfigUrl, ConnectionSettings? Connection)
 {
-    /// <summary>manuel vekil etkin ve sunucu doluysa kirpilmis sunucu; degilse baglanti ayarlarindaki vekil (kullaniliyorsa).</summary>
+    /// <summary>Manuel vekil etkin ve sunucu doluysa kirpilmis sunucu; degilse baglanti ayarlarindaki vekil (kullaniliyorsa).</summary>
     public string? EffectiveServer =>
         Enabled && !string.IsNullOrWhiteSpace(Server) ? (Server ?? "").Trim() :
         Connection is { UsesProxy: true } connection ? connection.Proxy : null;
 
-    /// <summary>otomatik yapilandirma URL'si doluysa kirpilmis hali; degilse baglanti ayarlarindaki URL (kullaniliyorsa).</summary>
+    /// <summary>Otomatik yapilandirma URL'si doluysa kirpilmis hali; degilse baglanti ayarlarindaki URL (kullaniliyorsa).</summary>
     public string? EffectivePac =>
         string.IsNullOrWhiteSpace(AutoConfigUrl) ? (Connection is { UsesAutoConfig: true } connection ? connection.AutoConfigUrl : null) : (AutoConfigUrl ?? "").Trim();
 
-    /// <summary>etkin bir vekil ya da otomatik yapilandirma var mi.</summary>
+    /// <summary>Etkin bir vekil ya da otomatik yapilandirma var mi.</summary>
     public bool Active => EffectiveServer is not null || EffectivePac is not null;
 }
 
 
-/// <summary>kok sertifika kaydi.</summary>
+/// <summary>Kok sertifika kaydi.</summary>
 /// <param name="MachineStore">Yerel makine deposu mu.</param>
 /// <param name="PhysicalStore">Fiziksel depo (<c>Enterprise</c>/<c>GroupPolicy</c> politika kaynakli).</param>
 /// <param name="Thumbprint">Parmak izi.</param>

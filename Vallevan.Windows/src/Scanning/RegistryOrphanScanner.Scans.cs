@@ -37,7 +37,7 @@ public sealed class RegistryOrphanScanner
         _fontsDirectory = fontsDirectory;
     }
 
-    /// <summary>Tüm taramalarını sırayla çalıştırır.</summary>
+    /// <summary>Tüm taramaları sırayla çalıştırır.</summary>
     public IReadOnlyList<RegistryOrphan> ScanAll(
         Action<string>? progress = null,
         CancellationToken ct = default)
