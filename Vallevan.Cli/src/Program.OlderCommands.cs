@@ -151,11 +151,12 @@ internal static partial class Program
                         && (name.Length == prefix.Length || name[prefix.Length] == ' ');
                 }
 
-                // The single-task path wraps the lookup result with !, so the list always has one
-                // entry and the empty-list message is reached only on the remove-all path.
+                // The single-task path lists the default task only when it is registered, so an
+                // empty list gives the 'no schedule' message on both paths.
                 var tasksToRemove = kaldir
                     ? scheduler.List().Where(t => OwnsTask(t.Name)).ToList()
-                    : new List<TaskStatus> { scheduler.Get(ScheduleInstaller.DefaultTaskName)! };
+                    : scheduler.Get(ScheduleInstaller.DefaultTaskName) is { } defaultTask
+                        ? new List<TaskStatus> { defaultTask } : new List<TaskStatus>();
                 if (tasksToRemove.Count == 0)
                 {
                     Console.WriteLine(kaldir ? L.T("Kaldırılacak zamanlama yok.") : L.T("Bu bilgisayarda zamanlama kayıtlı değil."));
@@ -558,12 +559,12 @@ internal static partial class Program
 
         if (args.Remove("--geri"))
         {
-            // Undo runs only when the last scan's action reports Busy; otherwise execution falls
-            // through and --geri has no effect of its own.
+            // Undo runs unless the last scan's action reports Busy; then execution falls through
+            // and --geri has no effect of its own.
             CareStatus? current = engine.LastScan is { } last
                 ? engine.BuildAction(last, ".", null).Status
                 : null;
-            if (current == CareStatus.Busy)
+            if (current != CareStatus.Busy)
             {
                 // The crumb is set before undo starts and filled only when an outcome exists, so
                 // an interrupted undo leaves a start-phase record.

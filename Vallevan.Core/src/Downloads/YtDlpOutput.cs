@@ -110,8 +110,8 @@ public static partial class YtDlpOutput
                     rest[..^" has already been downloaded".Length].Trim());
 
             // Matched against the whole trimmed line, not rest, because the pattern is anchored on
-            // the "[download]" tag. Lines under that tag that fit none of these shapes fall
-            // through to null.
+            // the "[download]" tag. The formats-count line under that tag goes on to its check
+            // below; other lines that fit none of these shapes fall through to null.
             var m = ProgressLine().Match(trimmed);
             if (m.Success)
             {
@@ -127,7 +127,7 @@ public static partial class YtDlpOutput
                     Finished: m.Groups["took"].Success || pct >= 100);
             }
 
-            return null;
+            if (!FormatsLine().IsMatch(trimmed)) return null;
         }
 
         var post = PostLine().Match(trimmed);

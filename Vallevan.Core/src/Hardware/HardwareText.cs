@@ -123,7 +123,7 @@ public static class HardwareText
     /// <summary>.NET'in mimari adı okunur etikete çevrilir.</summary>
     public static string Architecture(Architecture architecture) => architecture switch
     {
-        System.Runtime.InteropServices.Architecture.X64 => L.T(""),
+        System.Runtime.InteropServices.Architecture.X64 => L.T("64 bit (x64)"),
         System.Runtime.InteropServices.Architecture.Arm64 => L.T("64 bit (ARM64)"),
         System.Runtime.InteropServices.Architecture.X86 => L.T("32 bit (x86)"),
         System.Runtime.InteropServices.Architecture.Arm => L.T("32 bit (ARM)"),

@@ -28,6 +28,10 @@ public sealed class DownloadRulesTests
     }
 
     [Fact]
+    public void Yt_dlp_formats_line_under_the_download_tag_gives_the_part_count() =>
+        Assert.Equal(new YtDlpLine.Formats(2), YtDlpOutput.Parse("[download] Downloading 2 format(s): 137+140"));
+
+    [Fact]
     public void Queue_starts_by_priority_within_free_slots_and_keeps_scheduled_ones_for_the_window()
     {
         var settings = new DownloadSettings { MaxConcurrent = 2, ScheduleEnabled = true, ScheduleStart = "22:00", ScheduleStop = "06:00" };

@@ -32,6 +32,7 @@ public sealed class LinuxHardwareParsersTests
             "processor\t: 0\nvendor_id\t: AuthenticAMD\nmodel name\t: AMD Ryzen 5\ncpu cores\t: 2\nphysical id\t: 0\nflags\t: fpu svm\n\n" +
             "processor\t: 1\nmodel name\t: AMD Ryzen 5\nphysical id\t: 0\n")!;
         Assert.Equal((2, 2, "AMD-V"), (fromProc.Cores!.Value, fromProc.Threads!.Value, fromProc.Virtualization));
+        Assert.Contains("x64", HardwareText.Architecture(System.Runtime.InteropServices.Architecture.X64));
 
         Assert.Equal((16L << 30, 8L << 30),
             LinuxHardwareParsers.ParseMemInfo("MemTotal:       16777216 kB\nMemFree: 1 kB\nMemAvailable:    8388608 kB\n"));
