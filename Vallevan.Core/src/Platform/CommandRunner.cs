@@ -111,16 +111,22 @@ public sealed class CommandRunner
         // A stream given to a callback is read by the callback as it comes; its text is not collected.
         Task<string> stdoutTask = onStdOut is null ? proc.StandardOutput.ReadToEndAsync(ct) : Pump(onStdOut, proc.StandardOutput);
         Task<string> stderrTask = onStdErr is null ? proc.StandardError.ReadToEndAsync(ct) : Pump(onStdErr, proc.StandardError);
-        if (stdin is not null)
-        {
-            // Stdin is closed after writing so a child that reads until end of input can finish.
-            await proc.StandardInput.WriteAsync(stdin).ConfigureAwait(false);
-            proc.StandardInput.Close();
-        }
-
         // Linking to ct lets one wait cover both the timeout and cancellation by the caller.
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(timeout ?? DefaultTimeout);
+        if (stdin is not null)
+        {
+            // Stdin is closed after writing so a child that reads until end of input can finish. A
+            // child that closed its end, or a write still blocked at the deadline, ends the write;
+            // the wait below then reports the exit or the timeout.
+            try
+            {
+                await proc.StandardInput.WriteAsync(stdin.AsMemory(), deadline.Token).ConfigureAwait(false);
+                proc.StandardInput.Close();
+            }
+            catch (Exception e) when (e is IOException or OperationCanceledException) { }
+        }
+
         bool timedOut = false;
         string stdout;
         string stderr;

@@ -146,6 +146,21 @@ public sealed class LinuxPlatformTests
         }
     }
 
+    [Fact]
+    public async Task Stdin_the_child_never_reads_becomes_a_result_not_an_exception_or_a_hang()
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        var ct = TestContext.Current.CancellationToken;
+        var runner = new CommandRunner();
+        var payload = new string('x', 1 << 20);
+
+        var exited = await runner.RunAsync("true", [], ct, stdin: payload).WaitAsync(TimeSpan.FromSeconds(20), ct);
+        var stuck = await runner.RunAsync("sleep", ["30"], ct, timeout: TimeSpan.FromSeconds(1), stdin: payload).WaitAsync(TimeSpan.FromSeconds(20), ct);
+
+        Assert.Equal((0, false), (exited.ExitCode, exited.TimedOut));
+        Assert.True(stuck.TimedOut);
+    }
+
     /// <summary>A distribution whose SSH unit is "sshd": reloading "ssh" fails as systemctl does.</summary>
     private sealed class SshdOnlyRunner : IPrivilegedRunner
     {
